@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Globalization;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using Beans;
+using DAO;
+using DAO.Millewin;
+using Eu.Dedalus.MilleCommons.Beans;
+using Eu.Dedalus.MilleCommons.Utility;
+using MilleBridge.Adapter;
+using Newtonsoft.Json;
+using RestSharp;
+using Utility;
+
+
+namespace App.Immunization
+{
+    partial class ImmunizationExtractor : MilleExtractor.IExtractor
+    {
+        private bool inoltro(MilleExtractor.ImmunizationView v, Vaccino vaccino, string vaccineProductCode, string codiceACN, string lotCode, string codiceFisc, IPaziente paz, bool isPrimaDose, string vaccineManufacturerCode)
+        {
+            string _regione = ((Beans.IPdsUser)this.tMuRZdcLSH).CodiceFiscale;
+            IUser IUser = null;
+
+            // If this lookup fails, IUser stays null; the submit call then throws inside its own
+            // try and the record takes the failure path.
+            try
+            {
+                MilleBridge.Adapter.Interface.IUserAdapter<IUser> userAdapter = new MilleBridge.Adapter.UserAdapter(this.UT2RGWqYf9.Afbs0T4M1P);
+                Beans.Interface.IIdMw idMedico = vaccino.IdMedicoResponsabile;
+                // The responsible doctor takes precedence; the executing doctor is the fallback.
+                if (idMedico == null)
+                {
+                    idMedico = vaccino.IdMedico;
+                }
+                IUser = userAdapter.GetUserFromId(idMedico.IdStr);
+                _ = ((Beans.IPdsUser)IUser).CodiceFiscale;
+            }
+            catch (Exception ex)
+            {
+
+            }
+
+            var authorID = "";
+
+            if (vaccino.PregressoCovid == "S")
+            {
+                DateTime dtTampone;
+                DateTime.TryParseExact(vaccino.TamponeCovid, "ddMMyyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out dtTampone);
+                dtTampone.ToString("MM/dd/yyyy");
+            }
+
+            // The expiry is looked up only when missing, matched on lotCode. A missing lot or
+            // unparsable reply is swallowed, leaving the expiry null, and submission still goes
+            // ahead.
+            if (vaccino.LottoScadenza == null)
+            {
+                RestSharp.RestResponse response = ((dynamic)this.b78RIwU8Te).getJSONIndirizzo("CODICE_ASL_PREFIX" + ((Beans.IPdsUser)this.tMuRZdcLSH).CodiceAsl, vaccino.CodiceCodifa, this.UT2RGWqYf9.username, this.UT2RGWqYf9.password, string.Empty);
+                if (response.Content.Contains("data_scadenza"))
+                {
+                    DateTime dtExp;
+                    try
+                    {
+                        List<MilleExtractor.LottiResponse> l = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MilleExtractor.LottiResponse>>(response.Content, new Newtonsoft.Json.JsonSerializerSettings()
+                        {
+                            NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
+                        });
+                        Predicate<MilleExtractor.LottiResponse> lotto = x => x.LottoId == lotCode;
+                        MilleExtractor.LottiResponse la = l.Find(new Predicate<MilleExtractor.LottiResponse>(lotto));
+                        dtExp = la.DataScadenza;
+                        vaccino.LottoScadenza = dtExp;
+                    }
+                    catch (Exception)
+                    {
+
+                    }
+                }
+            }
+
+            dynamic result = null;
+            string productCode = "";
+            if (string.IsNullOrEmpty((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("PUT_VACCINE_PRODUCTCODE", "IT")))
+            {
+                productCode = ((Beans.IPdsUser)this.tMuRZdcLSH).CodiceFiscale;
+            }
+
+			try
+			{
+				// PregressoCovid "S" is sent as "true" and other values pass unchanged;
+				// FornitoDaAsl null or false becomes "N".
+				var rispostaInoltro = ((dynamic)this.b78RIwU8Te).PostINoltroVaccinazioni(vaccineProductCode, codiceACN, vaccino.Id, vaccino.IdPazienteMw.IdStr, IUser.IdMw.IdStr, vaccino.PregressoCovid == "S" ? "true" : vaccino.PregressoCovid, vaccino.TamponeCovid, lotCode, "CODICE_FISCALE_EROGATORE", vaccino.CodiceIstatLuogoVaccinazione, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CodiceCodifa, vaccineManufacturerCode, vaccino.FornitoDaAsl == true ? "S" : "N", vaccino.DataEsecuzione, vaccino.DataScadenza);
+				result = rispostaInoltro;
+			}
+			catch (Exception ex)
+			{
+				v.StatoImg = this.UT2RGWqYf9.imageList1.Images[2];
+				v.Errore = ex.Message;
+				v.InErrore = true;
+			}
+
+			// Success means a non-empty reply without "Errore"; that reply is stored as the
+			// vaccination identifier.
+			if (!string.IsNullOrEmpty(result) && !((string)result).Contains("Errore"))
+			{
+				return this.SetInformazioniVaccino(v, vaccino, result);
+			}
+
+			// Drops the XML wrapper's opening tag so only the reply text is shown.
+			var r = ((string)result)?.Replace("<string xmlns=\"http://tempuri.org/\">", "");
+
+			// A null result means the call threw, so the exception message already in Errore is
+			// kept; a returned reply replaces it.
+			if (result != null)
+			{
+				v.Errore = "";
+			}
+			if (!string.IsNullOrEmpty(r))
+			{
+				v.Errore = "Inoltro fallito: " + r;
+			}
+
+			// DaInviare stays true so a failed record remains queued for another attempt.
+			v.InErrore = true;
+			v.StatoImg = this.UT2RGWqYf9.imageList1.Images[2];
+			v.DaInviare = true;
+
+			return false;
+		}
+
+        private bool SetInformazioniVaccino(MilleExtractor.ImmunizationView v, Beans.Vaccino vaccino, string idVaccino)
+        {
+            MilleBridge.Adapter.Interface.IVaccinoAdapter<Beans.Vaccino> vac = new MilleBridge.Adapter.VaccinoAdapter(this.UT2RGWqYf9.Afbs0T4M1P);
+            // The brand id is the text before the first '|' of the first reason, so "12|x" gives
+            // "12"; no reasons give "".
+            String idbrand = vaccino.MotivoVaccinazione.Count > 0 ? vaccino.MotivoVaccinazione[0].Split('|')[0] : "";
+            // Extra details are saved before the view is marked sent; a null Oscurato counts as
+            // false.
+            vac.SetInformazioniAggiuntiveVaccino(vaccino.IdPazienteMw.IdStr, vaccino.Id, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CampagnaVaccinale == true ? "S" : "N", vaccino.PercorsoVaccinale == true ? "S" : "N", idVaccino, idbrand, vaccino.CodicePip, vaccino.CodiceIstatLuogoVaccinazione, vaccino.CodiceDistrettoLuogoVaccinazione, vaccino.Oscurato.GetValueOrDefault());
+
+            v.Id = idVaccino;
+            v.DaInviare = false;
+            v.StatoImg = this.UT2RGWqYf9.imageList1.Images[1];
+            v.StatoVaccino = MilleExtractor.enStati.Inviato;
+            v.Stato = v.StatoVaccino.ToString();
+            v.InErrore = false;
+            v.Errore = "";
+
+            return true;
+        }
+    }
+}

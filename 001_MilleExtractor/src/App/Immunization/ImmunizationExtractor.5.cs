@@ -1,0 +1,126 @@
+using Beans;
+using Eu.Dedalus.MilleCommons.Beans;
+using Eu.Dedalus.MilleCommons.Utility;
+using MilleBridge;
+using MilleExtractor;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace App.Immunization
+{
+    partial class ImmunizationExtractor : IExtractor
+    {
+        /// <summary>
+        /// Builds the printable summary into htmlPage and returns a status line; on any failure
+        /// both come back empty, so callers get "" rather than an exception.
+        /// </summary>
+        public string Stampa(out string htmlPage)
+        {
+            try
+            {
+                Cursor.Current = Cursors.WaitCursor;
+
+                htmlPage = string.Empty;
+                // Empty list: warns and returns "" with htmlPage empty, before any text is built.
+                if (immunizationViews.Count == 0)
+                {
+                    TopMostMessageBox.Show("Nessuna somministrazione da esportare", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+
+                    htmlPage = string.Empty;
+
+                    return "";
+                }
+
+                try
+                {
+                    string intestazione_1_D_1 = "message-id=&mbox=<or giu/12/2019 21=56>Date: Wed, 12 Jun 2019 19:56:28 +0100Mime-Version: 1.02From : sender@mail.exampleto : ";
+                    List<string> ser = new List<string>();
+
+                    string richiedenteIntestazione = "postazione=" + ((IPdsUser)currentUser).Cognome + " " + ((IPdsUser)currentUser).Nome
+                        + "data_PRE=" + extractorForm.fromDatePicker.Value.ToShortDateString()
+                        + "data_POST=" + extractorForm.toDatePicker.Value.ToShortDateString()
+                        + "data_stampa=" + DateTime.Now.ToShortDateString() + "";
+                    foreach (ImmunizationView item in immunizationViews)
+                    {
+                        // DaInviare true prints "ESEGUITO" as send status; otherwise the record Id
+                        // is printed instead.
+                        bool InCorsoDiInvio = item.DaInviare;
+                        ser.Add("INVIO=" + (InCorsoDiInvio ? "ESEGUITO" : item.Id) + "nome=" + item.Nome + "CF=" + item.CodiceFiscale + "NOME VACCINAZIONE =" + item.NomeVaccino + "");
+                    }
+
+                    // Unreachable after the count check above, since every view adds one line;
+                    // kept as a second guard.
+                    if (ser.Count == 0)
+                    {
+                        TopMostMessageBox.Show("Nessun paziente da mandare a fascicolo", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+
+                        return "";
+                    }
+
+                    string intestazione_1_D_2 = "---------------------- Elenco Vaccinazioni "
+                            + "Totali inviate a fascicolo: " + immunizationViews.Count.ToString()
+                            + "------------";
+
+                    // Lines are sorted as whole strings, so order follows the "INVIO=" value
+                    // first, not the patient name. Aggregate needs at least one element, which the
+                    // checks above ensure.
+                    var elencoRiep = ser.OrderBy(c => c).Aggregate((s1, s2) => s1 + s2);
+
+                    htmlPage = intestazione_1_D_1 + Environment.NewLine + richiedenteIntestazione + Environment.NewLine + elencoRiep + Environment.NewLine + intestazione_1_D_2;
+                }
+                catch (Exception ex)
+                {
+                    // Rethrown to the outer catch, which turns it into an empty result.
+                    throw ex;
+                }
+                return "Stato Comunicazione " + DateTime.Now.ToString("dd/ MM/ yyyy    HH: mm: ss ");
+
+            }
+            catch (Exception)
+            {
+                htmlPage = "";
+                return "";
+            }
+            finally
+            {
+                // Restores the cursor on every exit path, including the early returns.
+                Cursor.Current = Cursors.Default;
+            }
+        }
+
+        /// <summary>
+        /// Returns true only when the service answers true; the record is then marked Eliminato and
+        /// no longer pending.
+        /// </summary>
+        private bool TryEliminate(ImmunizationView c)
+        {
+            dynamic b = null;
+            try
+            {
+                b = ServiceProxy.Fx5G6Qxldc("", "", c.Id, c.CodiceFiscale, ((IPdsUser)currentUser).CodiceFiscale);
+            }
+            catch (Exception ex)
+            {
+                // Image index 2 marks the row as failed; b stays null, so the method returns
+                // false.
+                c.StatoImg = extractorForm.imageList1.Images[2];
+
+                c.Errore = ex.Message;
+                c.InErrore = true;
+            }
+            if (b == true)
+            {
+                c.StatoVaccino = enStati.Eliminato;
+                c.DaInviare = false;
+                c.InErrore = false;
+                c.Errore = "";
+                c.Stato = c.StatoVaccino.ToString();
+                return true;
+            }
+            return false;
+        }
+    }
+}

@@ -1,0 +1,168 @@
+using MilleBridge.Adapter.Interface;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace App.Immunization
+{
+    internal partial class ImmunizationExtractor : MilleExtractor.IExtractor
+    {
+
+        /// <summary>
+        /// Sends one dose to the registry and returns the outcome of ProcessSubmitResult on
+        /// success; any failure marks the row in error (image 2) and returns false.
+        /// </summary>
+        private bool SubmitVaccine(MilleExtractor.ImmunizationView Item, Beans.Vaccino v, string IdPazSesam, string IdVaccinoSesam, string UtenteMw, string CodiceCodifa, Beans.IPaziente Paziente, bool Update, string UTV)
+        {
+            // Kept dynamic and null so a thrown call falls through to the shared error path below
+            // with no result string.
+            dynamic Result = null;
+            var NomeCampagna = "";
+            // Only when PregressoCovid is "true" is the campaign name filled, from TamponeCovid as
+            // dd/MM/yyyy, e.g. "05/03/2021" becomes "20210305"; an unparsable date leaves
+            // DateTime.MinValue, giving "00010101".
+            if (v.PregressoCovid == "true")
+            {
+                DateTime.TryParseExact(v.TamponeCovid, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime e);
+                NomeCampagna = e.ToString("yyyyMMdd");
+            }
+            string RegioneStr = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw.default.address.region.name", "NATION_DEFAULT");
+            // With no configured region name, the current user's CodiceFiscale is sent instead, or
+            // an empty string when that is null.
+            if (string.IsNullOrEmpty(RegioneStr))
+            {
+                RegioneStr = ((Beans.IPdsUser)currentUser).CodiceFiscale ?? "";
+            }
+            try
+            {
+                // PrimaryCodeMap and SecondaryCodeMap are indexed directly, so a site or route
+                // with no entry throws here and is reported as an error. PregressoCovid "true" is
+                // sent as "3", any other value as is.
+                Result = ServiceProxy.InserisciVaccino(
+                    Item.Id,
+                    IdPazSesam?.Replace("01^^^CF^CF", ""),
+                    IdVaccinoSesam?.Replace("02^^^CI^CI", ""),
+                    v.PregressoCovid == "true" ? "3" : v.PregressoCovid,
+                    UtenteMw,
+                    v.Luogo == Beans.LuogoEsecuzioneVaccino.Azienda ? "2" : "",
+                    PrimaryCodeMap[v.SitoInoculo],
+                    SecondaryCodeMap[v.ViaDiSomministrazione],
+                    UTV,
+                    NomeCampagna,
+                    Paziente.CodiceFiscale,
+                    v.LottoScadenza.GetValueOrDefault(),
+                    RegioneStr,
+                    v.CodiceCodifa,
+                    extractorForm.username,
+                    extractorForm.password
+                );
+            }
+            catch (Exception exc)
+            {
+                Item.StatoImg = extractorForm.imageList1.Images[2];
+                Item.Errore = exc.Message;
+                Item.InErrore = true;
+            }
+            // A reply counts as success only when non-empty and free of "ERRORE"; anything else,
+            // including a null after an exception, falls through to the error path.
+            if (!string.IsNullOrEmpty(Result) && !((string)Result).Contains("ERRORE"))
+            {
+                return ProcessSubmitResult(Item, v, Result);
+            }
+            string Dettaglio = ((string)Result)?.Replace("MWInteropNA.Vaccino2", "");
+            // This overwrites the exception message set in the catch, so a thrown call ends with
+            // an empty Errore.
+            Item.Errore = "";
+            if (!string.IsNullOrEmpty(Dettaglio))
+            {
+                Item.Errore = "\nDetails:" + Dettaglio;
+            }
+            Item.InErrore = true;
+            Item.StatoImg = extractorForm.imageList1.Images[2];
+            // DaInviare is set so a failed dose remains queued for a later send.
+            Item.DaInviare = true;
+            return false;
+        }
+
+        /// <summary>
+        /// Despite the name, r is used as a column index; the row always comes from the first
+        /// selected cell.
+        /// </summary>
+        public void GridCellClick(int r)
+        {
+            var c = extractorForm.resultsGrid.Columns[r];
+            if (c.Name.ToLower() == "dettagli")
+            {
+                var si = extractorForm.resultsGrid.SelectedCells[0].RowIndex;
+                var Item = (MilleExtractor.ImmunizationView)extractorForm.resultsGrid.Rows[si].DataBoundItem;
+                // Offline rows carry a full Vaccino for site and route; online rows only have
+                // NomeVaccino.
+                if (!extractorForm.chkOnlyOnline.Checked)
+                {
+                    Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Vaccino: " + Item.Vaccino.Nome + "\nCodice: " + Item.Vaccino.CodiceCodifa + "\nSomministrazione: " + Item.Dato.ToUpper() + "\nSito:" + GetInoculationSiteInfo(Item.Vaccino).Item2.ToUpper() + "\nVia:" + GetAdministrationRoute(Item.Vaccino).Item2.ToUpper(), "Dettagli");
+                }
+                else
+                {
+                    Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Vaccino: " + Item.NomeVaccino + "\nSomministrazione: " + Item.Dato.ToUpper(), "Dettagli");
+                }
+            }
+            // Resending is only offered in online mode and needs a non-empty Id.
+            if (c.Name.ToLower() == "invia" && extractorForm.chkOnlyOnline.Checked)
+            {
+                var si = extractorForm.resultsGrid.SelectedCells[0].RowIndex;
+                var Item = (MilleExtractor.ImmunizationView)extractorForm.resultsGrid.Rows[si].DataBoundItem;
+                if (string.IsNullOrEmpty(Item.Id))
+                {
+                    return;
+                }
+                if (Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Confermi l'invio di tutti i dati codificati del soggetto identificato con Id:" + Item.Id + "?", "Allineamento immunizzazioni", MessageBoxButtons.YesNo) == DialogResult.Yes)
+                {
+                    // Data is rebuilt only when TryEliminate succeeds; the grid refreshes either
+                    // way after a Yes.
+                    if (TryEliminate(Item))
+                    {
+                        IVaccinoAdapter<Beans.Vaccino> m_BridgeVaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.AppSettings);
+                        if (Item.Paziente == null)
+                        {
+                            var o = ((IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm.AppSettings)).GetPatientFromCF(currentUser.IdMw.IdStr, Item.CodiceFiscale);
+                            Item.Paziente = o;
+                        }
+                        if (Item.Vaccino == null)
+                        {
+                            var FindVaccino = m_BridgeVaccinoAdapter.GetVaccinoByPatient(Item.Paziente.IdMw.IdStr, null, Beans.TipoEstrazioneVaccino.ANAGRAFICA);
+                            var List = FindVaccino.FindAll(x => x.Id == Item.IdVaccino);
+                            // Only the first vaccine whose Id matches IdVaccino is used; with no
+                            // match Item.Vaccino stays null.
+                            if ((List != null ? List.FirstOrDefault() : null) != null)
+                            {
+                                Item.Vaccino = (List != null ? List.FirstOrDefault() : null);
+                            }
+                        }
+                        if (Item.Vaccino != null)
+                        {
+                            SaveImmunizationRecord(Item, Item.Vaccino, null, true, "");
+                        }
+                        // With Vaccino still null the call below throws, and that exception, like
+                        // any other from the adapter, is swallowed.
+                        try
+                        {
+                            var Motivo = Item.Vaccino?.MotivoVaccinazione?.Count > 0 ? Item.Vaccino.MotivoVaccinazione[0].Split('|')[0] : "";
+                            m_BridgeVaccinoAdapter.SetInformazioniAggiuntiveVaccino(Item.Vaccino.IdPazienteMw.IdStr, Item.Vaccino.Id, Item.Vaccino.SitoInoculo, Item.Vaccino.ViaDiSomministrazione, Item.Vaccino.CampagnaVaccinale == true ? "true" : "false", Item.Vaccino.PercorsoVaccinale == true ? "true" : "false", "", Motivo, Item.Vaccino.CodicePip, Item.Vaccino.CodiceIstatLuogoVaccinazione, Item.Vaccino.CodiceDistrettoLuogoVaccinazione, Item.Vaccino.Oscurato == true ? true : false);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                    extractorForm.resultsGrid.Refresh();
+                }
+            }
+            if (c.Name.ToLower() == "vaccinoselezionato")
+            {
+                toggleSelezionati();
+            }
+        }
+
+    }
+}

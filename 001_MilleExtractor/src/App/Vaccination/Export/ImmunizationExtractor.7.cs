@@ -1,0 +1,10 @@
+using MilleBridge.Configuration;
+using MilleBridge.Logging;
+using MilleExtractor;
+using Newtonsoft.Json;
+using PDS.Contract.Classes;
+using PDS.Contract.Classes.Caregiving;
+using RestSharp;
+using System.Linq.Expressions;
+using System.Net.Http;
+namespace App.Vaccination.Export { internal partial class ImmunizationExtractor : IExtractor { static bool ResetVaccinationStatus(ImmunizationView immunization) { immunization.StatoVaccino = enStati.Eliminato; immunization.DaInviare = false; immunization.InErrore = false; immunization.Errore = ""; immunization.Stato = immunization.StatoVaccino.ToString(); return true; } } }

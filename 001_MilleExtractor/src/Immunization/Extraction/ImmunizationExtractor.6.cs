@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using System.Windows.Forms;
+using RestSharp;
+using System.Data;
+using Beans;
+using DAO_BASE;
+using System.Runtime;
+using Eu.Dedalus.MilleCommons.Utility;
+
+namespace Immunization.Extraction
+{
+    partial class ImmunizationExtractor : MilleExtractor.IExtractor
+    {
+        /// <summary>
+        /// Stores the registry-side details of a sent vaccination, then moves its view row to the
+        /// sent state. Always returns true; any exception from the adapter propagates before the
+        /// row is changed.
+        /// </summary>
+        private bool SetInformazioniVaccino(MilleExtractor.ImmunizationView v, Vaccino vaccino, string idVaccino)
+        {
+            MilleBridge.Adapter.Interface.IVaccinoAdapter<Vaccino> vaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.Afbs0T4M1P);
+
+            // Only the first reason is stored, cut at its first '|'. For example "A01|Descrizione"
+            // yields "A01". With no reasons an empty string is passed.
+            var motiviAsString = vaccino.MotivoVaccinazione.Count > 0 ? vaccino.MotivoVaccinazione[0].Split('|')[0] : "";
+
+
+            vaccinoAdapter.SetInformazioniAggiuntiveVaccino(
+                vaccino.IdPazienteMw.IdStr
+                , vaccino.Id
+                , vaccino.SitoInoculo
+                , vaccino.ViaDiSomministrazione
+                , vaccino.CampagnaVaccinale == true ? "1" : "0"
+                , vaccino.PercorsoVaccinale == true ? "1" : "0"
+                , idVaccino
+                , motiviAsString
+                , vaccino.CodicePip
+                , vaccino.CodiceIstatLuogoVaccinazione
+                , vaccino.CodiceDistrettoLuogoVaccinazione
+                , vaccino.Oscurato.GetValueOrDefault()
+                );
+
+            // Once stored, the row takes the identifier returned by the registry, so it no longer
+            // reads as a new immunization in the summary.
+            v.Id = idVaccino;
+            v.DaInviare = false;
+            v.StatoImg = extractorForm.imageList1.Images[1];
+            v.StatoVaccino = MilleExtractor.enStati.Inviato;
+            v.Stato = v.StatoVaccino.ToString();
+            v.InErrore = false;
+            v.Errore = "";
+            return true;
+        }
+
+        /// <summary>
+        /// Returns a status message and fills htmlPage. On an empty list or any exception, both are
+        /// empty strings. The cursor is reset in every case.
+        /// </summary>
+        public string Stampa(out string htmlPage)
+        {
+            try
+            {
+                Cursor.Current = Cursors.WaitCursor;
+                htmlPage = String.Empty;
+                if (this.immunizations.Count == 0)
+                {
+                    TopMostMessageBox.Show("Non ci sono vaccinazioni da esportare, per cui non è possibile produrre alcun riepilogo", "Riepilogo HTML", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    htmlPage = String.Empty;
+                    return "";
+
+                }
+                try
+                {
+                    string title = "MilleExtractor - Riepilogo";
+                    List<string> righe = new List<string>();
+                    string headers = "Paziente: <b>" + this.currentUser.Cognome + " " + this.currentUser.Nome + "</b><br>Periodo Selezionato: Dal <b>" + extractorForm.fromDatePicker.Value.ToShortDateString() + "</b> Al <b>" + extractorForm.toDatePicker.Value.ToShortDateString() + "</b><br>Estrazione del giorno <b>" + DateTime.Now.ToShortDateString() + "</b>";
+                    foreach (MilleExtractor.ImmunizationView v in this.immunizations)
+                    {
+                        bool cDaInviare = v.DaInviare;
+                        // Unsent rows have no registry id yet, so a fixed label takes the place of
+                        // the id in the first cell.
+                        righe.Add("<tr class=notitle><td>" + (cDaInviare ? "Nuova Immunizzazione" : v.Id) + "</td><td>" + v.Nome + "</td><td>" + v.CodiceFiscale + "</td><td>" + v.NomeVaccino + "</td></tr>");
+                    }
+                    if (righe.Count == 0)
+                    {
+                        TopMostMessageBox.Show("Non ho trovato alcuna vaccinazione per il periodo selezionato", "Riepilogo HTML", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                        return "";
+                    }
+                    string countRows = "<tr class=notitle><td colspan=4>Trovate " + immunizations.Count.ToString() + " righe</tr>";
+                    // Rows are sorted as whole HTML strings, so the order follows the id cell
+                    // text. Because the accumulator is the second lambda argument, each next row
+                    // is put before the text gathered so far, which reverses the sorted order.
+                    string tbl = righe.OrderBy(k => k).Aggregate((kk, tot) => tot + kk);
+                    htmlPage = "<!DOCTYPE html><html><head><title>" + title + "</title><style>*{padding: 0px;}.title, .notitle{text-align: left;padding: 2px 7px;border: solid 1px black;font-size: 9pt;font-family: arial;}.title{background-color : lightgray;}.notitle:nth-child(odd) {background-color : lightyellow;}.notitle:nth-child(even) {background-color : white;}body{text-align : center;font-size : 12pt;font-family: arial;}table{border-collpase:collpase;width : 950px;}tr{height : 15px;} p{font-size : 7pt;} ul{font-size: 8pt;st list-style-type:none;text-align: left;}</style></head><body><p>" + headers + "</p><table id=riepilogo>" + tbl + countRows + "</table></body></html>";
+                }
+                catch (Exception ex)
+                {
+                    throw ex;
+                }
+                // The backslash keeps 'a' as a literal character in the date format instead of the
+                // AM/PM specifier.
+                string res = "Il riepilogo è stato generato il " + DateTime.Now.ToString("dddd d, \\alle ore H:mm");
+
+                return res; ;
+            }
+            catch (Exception) { htmlPage = ""; return ""; }
+            finally
+            {
+                Cursor.Current = Cursors.Default;
+            }
+        }
+
+        /// <summary>
+        /// Returns true only when the registry call yields true. On an exception the row is flagged
+        /// in error and false is returned. A non-true result with no exception leaves the row
+        /// unchanged.
+        /// </summary>
+        private bool DeleteVaccination(MilleExtractor.ImmunizationView a)
+        {
+            dynamic ret = null;
+            try
+            {
+                ret = this.dynamicHost.EliminaVaccinazione(extractorForm.username, extractorForm.password, a.Id, a.CodiceFiscale, this.currentUser.CodiceFiscale??"", this.currentUser.CodiceAsl);
+            }
+            catch (Exception ex)
+            {
+                a.StatoImg = extractorForm.imageList1.Images[2];
+
+                a.Errore = ex.Message;
+                a.InErrore = true;
+            }
+            // ret is dynamic, so this comparison resolves at run time, and a null ret makes it
+            // false.
+            if (ret == true)
+            {
+
+                a.StatoVaccino = MilleExtractor.enStati.Eliminato;
+                a.DaInviare = false;
+
+                a.InErrore = false;
+                a.Errore = "";
+                a.Stato = a.StatoVaccino.ToString();
+
+
+                return true;
+            }
+
+            return false;
+        }
+    }
+}

@@ -1,0 +1,56 @@
+using Beans;
+using Eu.Teltaza.MilleCommons.Beans;
+using Eu.Teltaza.MilleCommons.Utility;
+using Millewin.Contract;
+using MilleExtractor.Immunizations.Telbelia;
+using MilleExtractor.Telbelia;
+using System;
+using Utility_2._0;
+namespace MilleExtractor
+{
+    partial class TelbeliaImmunizations:IExtractor
+    {
+        private bool EliminaVaccino(ImmunizationView v)
+        {
+            dynamic ret = null;
+            try
+            {
+                ret = sist.Servizi.DeleteVaccinazione(((IPdsUser)practitioner).CodiceFiscale, v.Id);
+            }
+            catch (Exception ex)
+            {
+                v.StatoImg = mainFrm.imageList1.Images[2];
+                v.Errore = ex.Message;
+                v.InErrore = true;
+            }
+            // An exception leaves ret null, so the record falls through to the false branch with
+            // the exception message kept.
+            if (ret?.successo != null && ret.successo.esito == "OK")
+            {
+                v.StatoVaccino = enStati.Eliminato;
+                v.DaInviare = false;
+                v.InErrore = false;
+                v.Errore = "";
+                v.Stato = v.StatoVaccino.ToString();
+                return true;
+            }
+            else
+            {
+                // A reply with neither an OK outcome nor errors returns false without flagging the
+                // record in error.
+                if (ret?.errore != null && ret.errore.Length > 0)
+                {
+                    foreach (var err in ret.errore)
+                    {
+                        // Descriptions are appended to any earlier error text, each prefixed by "
+                        // - ".
+                        v.Errore = v.Errore + " - " + err.descrizione;
+                    }
+                    v.InErrore = true;
+                    v.StatoImg = mainFrm.imageList1.Images[2];
+                }
+                return false;
+            }
+        }
+    }
+}
