@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Beans;
 using Beans.Interface;
-using Eu.Dedalus.MilleCommons.Beans;
 using MilleBridge.Adapter;
 using MilleBridge.Queue;
 using Millennium.PDS.Contract;

@@ -1,8 +1,6 @@
-using DAO;
 using IO.Swagger.Api;
 using IO.Swagger.Client;
 using IO.Swagger.Model;
-using Millewin.Contract;
 using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations;
 using System.Windows.Forms;

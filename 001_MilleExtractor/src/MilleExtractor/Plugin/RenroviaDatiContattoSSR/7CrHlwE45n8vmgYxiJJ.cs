@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using RestSharp;
 using Newtonsoft.Json;
 using RestSharp.Authenticators;
-using MilleBridge.FW.Utility;
 namespace MilleExtractor.Plugin.RenroviaDatiContattoSSR
 {
     /// <summary>

@@ -1,0 +1,12 @@
+-- Host database of the stand-in (stubs/Host): the tables the host's adapters and the project's SQL read.
+create table if not exists utenti (
+  id serial primary key, username text, password text, nome text, cognome text,
+  codice_fiscale text, codice_asl text, codice_regionale text);
+create table if not exists pazienti (
+  id serial primary key, cognome text, nome text, codice_fiscale text, sesso char(1),
+  data_nascita date, cellulare text, email text, telefono text, tipo_convenzione char(1) default 'I',
+  id_medico integer);
+create table if not exists allegati (
+  id_paziente text not null, id text not null, pagina integer not null default 0, tipo integer not null,
+  testo text, id_medico text, riferimento text, id_accertamento text,
+  data_inserimento timestamp not null default now(), data_aggiornamento timestamp not null default now());
