@@ -5,8 +5,8 @@ using System.Windows.Forms;
 namespace Launcher
 {
     /// <summary>
-    /// The entry point only sets up Windows Forms rendering. It opens no form and returns right
-    /// away.
+    /// The entry point sets up Windows Forms rendering and opens the extractor window with the
+    /// arguments: userId, username, password, project, patientId.
     /// </summary>
     static class Program
     {
@@ -14,11 +14,13 @@ namespace Launcher
         /// The main entry point for the application.
         /// </summary>
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
             Application.EnableVisualStyles();
             // This must run before any control is created in the process, or it throws.
             Application.SetCompatibleTextRenderingDefault(false);
+            Array.Resize(ref args, 5);
+            MilleExtractor.ExtractorGUI.OpenGUI(args[0], args[1] ?? "", args[2] ?? "", args[3] ?? "", args[4] ?? "");
         }
     }
 }

@@ -11,23 +11,33 @@ namespace MilleExtractor
     {
         private static bool _formCloseCompleteFlag = true;
         private static frmExtractor _GUI = null;
+        private static readonly ManualResetEvent _shown = new ManualResetEvent(false);
 
         public static void OpenGUI(string userId, string username = "", string password = "", string project = "", string patientId = "")
         {
             // While the form thread is running, a second call only maximizes and focuses the
             // existing window instead of opening another.
-            if (_formCloseCompleteFlag == false)
+            lock (_shown)
             {
-                _GUI.WindowState = FormWindowState.Maximized;
-                _GUI.BringToFront();
-                _GUI.Activate();
-                return;
+                if (_formCloseCompleteFlag == false)
+                {
+                    _shown.WaitOne();
+                    _GUI.Invoke((MethodInvoker)delegate
+                    {
+                        _GUI.WindowState = FormWindowState.Maximized;
+                        _GUI.BringToFront();
+                        _GUI.Activate();
+                    });
+                    return;
+                }
+                _formCloseCompleteFlag = false;
+                _shown.Reset();
             }
 
             Thread thread = new Thread(delegate ()
             {
-                _formCloseCompleteFlag = false;
                 _GUI = new frmExtractor(userId, username, password, project, patientId);
+                _GUI.Shown += delegate { _shown.Set(); };
                 _GUI.ShowDialog();
                 _formCloseCompleteFlag = true;
             });
