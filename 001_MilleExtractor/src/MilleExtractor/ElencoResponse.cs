@@ -54,6 +54,102 @@ namespace MilleExtractor
             get { return _stato; }
             set { _stato = value; }
         }
+
+        private string _nomeProtocollo;
+
+        public string nomeProtocollo
+        {
+            get { return _nomeProtocollo; }
+            set { _nomeProtocollo = value; }
+        }
+
+        private string _numeroProtocollo;
+
+        public string numeroProtocollo
+        {
+            get { return _numeroProtocollo; }
+            set { _numeroProtocollo = value; }
+        }
+
+        private string _iccpInterno;
+
+        public string iccpInterno
+        {
+            get { return _iccpInterno; }
+            set { _iccpInterno = value; }
+        }
+
+        private string _rsArzCausale;
+
+        public string rsArzCausale
+        {
+            get { return _rsArzCausale; }
+            set { _rsArzCausale = value; }
+        }
+
+        private string _codiceAziendaAppartenenza;
+
+        public string codiceAziendaAppartenenza
+        {
+            get { return _codiceAziendaAppartenenza; }
+            set { _codiceAziendaAppartenenza = value; }
+        }
+
+        private string _tipologiaAusilioPaziente;
+
+        public string tipologiaAusilioPaziente
+        {
+            get { return _tipologiaAusilioPaziente; }
+            set { _tipologiaAusilioPaziente = value; }
+        }
+
+        private string _autorizzatoDa;
+
+        public string autorizzatoDa
+        {
+            get { return _autorizzatoDa; }
+            set { _autorizzatoDa = value; }
+        }
+
+        private string _autorizzatoCon;
+
+        public string autorizzatoCon
+        {
+            get { return _autorizzatoCon; }
+            set { _autorizzatoCon = value; }
+        }
+
+        private string _testo;
+
+        public string testo
+        {
+            get { return _testo; }
+            set { _testo = value; }
+        }
+
+        private string _numeroPerPaziente;
+
+        public string numeroPerPaziente
+        {
+            get { return _numeroPerPaziente; }
+            set { _numeroPerPaziente = value; }
+        }
+
+        private string _protocolloAIC;
+
+        public string protocolloAIC
+        {
+            get { return _protocolloAIC; }
+            set { _protocolloAIC = value; }
+        }
+
+        private string _codiceFiscaleReferente;
+
+        public string codiceFiscaleReferente
+        {
+            get { return _codiceFiscaleReferente; }
+            set { _codiceFiscaleReferente = value; }
+        }
     }
 
     public class ElencoResponse

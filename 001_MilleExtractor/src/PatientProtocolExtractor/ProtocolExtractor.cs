@@ -51,7 +51,7 @@ namespace PatientProtocolExtractor
         public void Init(Beans.IUser currentUser, frmExtractor extractorForm)
         {
             this.form = extractorForm;
-            this.patientAdapter = new MilleBridge.Adapter.PazienteAdapter(this.form.Afbs0T4M1P);
+            this.patientAdapter = new MilleBridge.Adapter.PazienteAdapter(this.form.ConnectionParams);
             this.user = currentUser;
             this.patient = this.patientAdapter.GetPatientFromId(this.form.SelectedPatient.IdStr);
             // A token failure must not stop the form from opening. Each request fetches its own
@@ -189,7 +189,7 @@ namespace PatientProtocolExtractor
             this.form.fromDatePicker.Visible = false;
             this.form.toDatePicker.Visible = false;
             this.form.lDataDa.Visible = false;
-            this.form.toLabel.Visible = false;
+            this.form.lblAl.Visible = false;
             this.form.lblVaccino.Visible = false;
             this.form.Text = "Elenco Protocolli Terapeutici/Ausilii/Dispositivi";
             this.form.chkZoster.Checked = false;
@@ -197,7 +197,7 @@ namespace PatientProtocolExtractor
             this.form.chkZoster.Visible = false;
             this.form.chkCovid.Visible = false;
             this.form.chkInfluenza.Visible = false;
-            this.form.pneumoCheckBox.Visible = false;
+            this.form.chkPneumo.Visible = false;
             this.form.radioButton1.Text = "Attivi al momento corrente";
             this.form.radioButton2.Text = "Attivi nelle ultime due settimane";
             this.form.radioButton3.Text = "Attivi in data specifica";
@@ -205,7 +205,7 @@ namespace PatientProtocolExtractor
             this.form.radioButton3.CheckedChanged += new EventHandler(OnDateRangeCheckedChanged);
             this.form.radioButton1.CheckedChanged += new EventHandler(OnCurrentCheckedChanged);
 
-            this.form.patientLabel.Text = this.patient.Cognome + " " + this.patient.Nome;
+            this.form.lblPaz.Text = this.patient.Cognome + " " + this.patient.Nome;
             this.form.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
             this.form.resultsGrid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             this.form.msgError = "<MSG_ERROR>";
@@ -229,7 +229,7 @@ namespace PatientProtocolExtractor
             this.form.fromDatePicker.Visible = this.form.radioButton3.Checked;
             this.form.toDatePicker.Visible = this.form.radioButton3.Checked;
             this.form.lDataDa.Visible = this.form.radioButton3.Checked;
-            this.form.toLabel.Visible = this.form.radioButton3.Checked;
+            this.form.lblAl.Visible = this.form.radioButton3.Checked;
         }
 
         private void FormatResultsCell(object sender, DataGridViewCellFormattingEventArgs e)
@@ -315,7 +315,7 @@ namespace PatientProtocolExtractor
 
             // Newest end-of-validity first. The sort is stable, so rows with equal dates keep the
             // service's order.
-            protocols = protocols.OrderByDescending(ord => ord.dataFineValidita).ToList();
+            protocols = protocols.OrderByDescending(ord => DateTime.Parse(ord.dataFineValidita)).ToList();
             this.form.ResultsBindingSource.DataSource = this.protocols;
             this.form.lblTotali.Text = "<TOTAL_PREFIX>" + protocols.Count().ToString() + " ";
 
@@ -428,19 +428,16 @@ namespace PatientProtocolExtractor
 
         public void GridCellClick(int columnIndex)
         {
-            // The column name is lower-cased before comparing, so DocumentKey only matches if it
-            // is itself all lower case.
-            if (this.form.resultsGrid.Columns[columnIndex].Name.ToLower() == DocumentKey && this.form.resultsGrid.CurrentRow != null)
+            // The column name is lower-cased before comparing.
+            if (this.form.resultsGrid.Columns[columnIndex].Name.ToLower() == "imagestring" && this.form.resultsGrid.CurrentRow != null)
 
             {
                 try
                 {
                     Cursor.Current = Cursors.WaitCursor;
-                    // FormattedValue returns the text set in FormatResultsCell, not the bound
-                    // protocol field. For this column that text is the patient's fiscal code.
-                    string numeroProtocollo = this.form.resultsGrid.CurrentRow.Cells["numeroProtocollo"].FormattedValue.ToString();
+                    string numeroProtocollo = this.form.resultsGrid.CurrentRow.Cells["numeroProtocollo"].Value.ToString();
                     string autorizzatoCon = this.form.resultsGrid.CurrentRow.Cells["autorizzatoCon"].FormattedValue.ToString();
-                    byte[] array = this.GetProtocolDocument(((Beans.IPdsUser)this.form.CurrentUser).CodiceFiscale, numeroProtocollo, autorizzatoCon);
+                    byte[] array = this.GetProtocolDocument(((Beans.IPdsUser)this.form.CurrentUser).CodiceFiscale, numeroProtocollo, ((Beans.Interface.IPazienteBase)this.patient).CodiceFiscale);
                     // A Guid file name keeps each opened document in its own temp file, so a
                     // document already open in a viewer is never overwritten.
                     string text = Path.GetTempPath() + Guid.NewGuid().ToString() + "<DOCUMENT_EXTENSION>";
@@ -458,24 +455,24 @@ namespace PatientProtocolExtractor
                 }
             }
 
-            if (this.form.resultsGrid.Columns[columnIndex].Name.ToLower() == "<delete-column>" && this.form.resultsGrid.CurrentRow != null)
+            if (this.form.resultsGrid.Columns[columnIndex].Name.ToLower() == "identificativo" && this.form.resultsGrid.CurrentRow != null)
 
             {
                 // An empty reason or Cancel yields an empty string, and nothing is deleted.
-                string text = Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.ShowInputBox(MilleExtractor.ConfigurationManager.messageErrorsDelete[0].ToString(), MilleExtractor.ConfigurationManager.messageErrorsDelete[1].ToString(), MessageBoxButtons.OKCancel, "<input-caption>", "", -1, true, "", false);
+                string text = Utility.TopMostMessageBox.ShowInputBox(MilleExtractor.ConfigurationManager.messageErrorsDelete[0].ToString(), MilleExtractor.ConfigurationManager.messageErrorsDelete[1].ToString(), MessageBoxButtons.OKCancel, "<input-caption>", "", -1, true, "", false);
                 if (!string.IsNullOrEmpty(text))
                 {
-                    string text2 = this.form.resultsGrid.CurrentRow.Cells["numeroProtocollo"].FormattedValue.ToString();
+                    string text2 = this.form.resultsGrid.CurrentRow.Cells["numeroProtocollo"].Value.ToString();
                     string text3 = this.form.resultsGrid.CurrentRow.Cells["autorizzatoCon"].FormattedValue.ToString();
                     // Format argument order is protocol, authorization, then reason. The
                     // configured message must use {0}-{2} in that order.
-                    if (Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show(string.Format(MilleExtractor.ConfigurationManager.messageErrorsDelete[3].ToString(), text2, text3, text), "<confirm-caption>", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes)
+                    if (Utility.TopMostMessageBox.Show(string.Format(MilleExtractor.ConfigurationManager.messageErrorsDelete[3].ToString(), text2, text3, text), "<confirm-caption>", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes)
                     {
                         try
                         {
-                            if (this.DeleteProtocol(((Beans.IPdsUser)this.form.CurrentUser).CodiceFiscale, text2, text3, text))
+                            if (this.DeleteProtocol(((Beans.IPdsUser)this.form.CurrentUser).CodiceFiscale, ((Beans.Interface.IPazienteBase)this.patient).CodiceFiscale, text2, text))
                             {
-                                Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show(MilleExtractor.ConfigurationManager.messageErrorsDelete[2].ToString());
+                                Utility.TopMostMessageBox.Show(MilleExtractor.ConfigurationManager.messageErrorsDelete[2].ToString());
                                 // The list is reloaded after a successful delete, using whichever
                                 // radio button is currently checked.
                                 this.ExtractAndShowData(null, null);
@@ -483,7 +480,7 @@ namespace PatientProtocolExtractor
                         }
                         catch (System.Exception ex)
                         {
-                            Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show(ex.Message, "<error-caption>", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                            Utility.TopMostMessageBox.Show(ex.Message, "<error-caption>", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                         }
                     }
                 }
@@ -613,7 +610,7 @@ namespace PatientProtocolExtractor
                 // The member is bound at run time. A missing dati_base64 throws
                 // RuntimeBinderException, and invalid base64 throws FormatException, and both
                 // reach the caller.
-                return Convert.FromBase64String(resJson[DocumentKey].dati_base64);
+                return Convert.FromBase64String((string)resJson[DocumentKey].dati_base64);
             }
             return null;
         }

@@ -1,6 +1,5 @@
 using DAO;
 using DAO.Millewin;
-using Eu.Dedalus.MilleCommons.Utility;
 using MilleBridge;
 using MilleBridge.Adapter.Interface;
 using MilleBridge.QueueAdapter;
@@ -45,9 +44,9 @@ namespace ProtocolExtraction
         public void Init(Beans.IUser currentUser, frmExtractor frm)
         {
             _frmExtractor = frm;
-            pazienteAdapter = new MilleBridge.Adapter.PazienteAdapter(_frmExtractor.spd);
+            pazienteAdapter = new MilleBridge.Adapter.PazienteAdapter(_frmExtractor.ConnectionParams);
             _user = currentUser;
-            _paziente = pazienteAdapter.GetPatientFromId(_frmExtractor.currentPatient.IdStr);
+            _paziente = pazienteAdapter.GetPatientFromId(_frmExtractor.SelectedPatient.IdStr);
             try
             {
                 // A failure here leaves urlservizietichetta as "". Each request calls the method
@@ -129,51 +128,51 @@ namespace ProtocolExtraction
             el.DataPropertyName = "nomeProtocollo";
             el.Name = "nomeProtocollo";
             el.Width = 240;
-            _frmExtractor.gvEsami.Columns.Add(el);
+            _frmExtractor.resultsGrid.Columns.Add(el);
 
             el = new DataGridViewTextBoxColumn();
             el.DataPropertyName = "numeroProtocollo";
             el.Name = "numeroProtocollo";
             el.Width = 120;
-            _frmExtractor.gvEsami.Columns.Add(el);
+            _frmExtractor.resultsGrid.Columns.Add(el);
 
             el = new DataGridViewTextBoxColumn();
             el.DataPropertyName = "dataFineValidita";
             el.Name = "dataFineValidita";
             el.Width = 120;
-            _frmExtractor.gvEsami.Columns.Add(el);
+            _frmExtractor.resultsGrid.Columns.Add(el);
 
             el = new DataGridViewTextBoxColumn();
             el.DataPropertyName = "iccpInterno";
             el.Name = "iccpInterno";
             el.Width = 120;
-            _frmExtractor.gvEsami.Columns.Add(el);
+            _frmExtractor.resultsGrid.Columns.Add(el);
 
             el = new DataGridViewTextBoxColumn();
             el.DataPropertyName = "rsArzCausale";
             el.Name = "rsArzCausale";
             el.Width = 250;
-            _frmExtractor.gvEsami.Columns.Add(el);
+            _frmExtractor.resultsGrid.Columns.Add(el);
 
             i = new DataGridViewImageColumn();
             i.DataPropertyName = "pdf";
             i.Name = "pdf";
             i.Width = 50;
-            _frmExtractor.gvEsami.Columns.Add(i);
+            _frmExtractor.resultsGrid.Columns.Add(i);
 
             lnk = new DataGridViewLinkColumn();
             lnk.DataPropertyName = "pazienteLink";
             lnk.Name = "pazienteLink";
             lnk.Width = 150;
-            _frmExtractor.gvEsami.Columns.Add(lnk);
+            _frmExtractor.resultsGrid.Columns.Add(lnk);
 
             // Handlers are attached here once. Calling SetGUI twice would add the columns and
             // every handler a second time.
-            _frmExtractor.gvEsami.CellDoubleClick += GvEsami_CellDoubleClick;
-            _frmExtractor.gvEsami.CellFormatting += GvRicercheNonMediche_CellFormatting;
+            _frmExtractor.resultsGrid.CellDoubleClick += GvEsami_CellDoubleClick;
+            _frmExtractor.resultsGrid.CellFormatting += GvRicercheNonMediche_CellFormatting;
             _frmExtractor.FormClosed += _frmExtractor_FormClosed;
-            _frmExtractor.dtDallaD.Visible = false;
-            _frmExtractor.dtAllaD.Visible = false;
+            _frmExtractor.fromDatePicker.Visible = false;
+            _frmExtractor.toDatePicker.Visible = false;
             _frmExtractor.lDataDa.Visible = false;
             _frmExtractor.lblAl.Visible = false;
             _frmExtractor.lblVaccino.Visible = false;
@@ -192,8 +191,8 @@ namespace ProtocolExtraction
             _frmExtractor.radioButton3.CheckedChanged += RbNonGiornate2_CheckedChanged;
             _frmExtractor.radioButton1.CheckedChanged += RbGiornate1_CheckedChanged;
             _frmExtractor.lblPaz.Text = _paziente.Cognome + " " + _paziente.Nome;
-            _frmExtractor.gvEsami.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            _frmExtractor.gvEsami.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            _frmExtractor.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            _frmExtractor.resultsGrid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             // Message the form shows when the list comes back empty.
             _frmExtractor.msgError = "Nessun piano terapeutico ha associato il paziente";
             _frmExtractor.chkOnlyOnline.Visible = false;
@@ -209,7 +208,7 @@ namespace ProtocolExtraction
         /// </summary>
         private void RbGiornate1_CheckedChanged(object sender, EventArgs e)
         {
-            _frmExtractor.gvEsami.Columns["iccpInterno"].Visible = _frmExtractor.radioButton1.Checked;
+            _frmExtractor.resultsGrid.Columns["iccpInterno"].Visible = _frmExtractor.radioButton1.Checked;
         }
 
         /// <summary>
@@ -220,8 +219,8 @@ namespace ProtocolExtraction
         {
             _frmExtractor.lDataDa.Visible = _frmExtractor.radioButton3.Checked;
             _frmExtractor.lblAl.Visible = _frmExtractor.radioButton3.Checked;
-            _frmExtractor.dtDallaD.Visible = _frmExtractor.radioButton3.Checked;
-            _frmExtractor.dtAllaD.Visible = _frmExtractor.radioButton3.Checked;
+            _frmExtractor.fromDatePicker.Visible = _frmExtractor.radioButton3.Checked;
+            _frmExtractor.toDatePicker.Visible = _frmExtractor.radioButton3.Checked;
         }
 
         /// <summary>
@@ -231,19 +230,19 @@ namespace ProtocolExtraction
         {
             // iccpInterno is not shown from the bound data. It always displays the patient's
             // fiscal code.
-            if (_frmExtractor.gvEsami.Columns[e.ColumnIndex].Name == "pdf")
+            if (_frmExtractor.resultsGrid.Columns[e.ColumnIndex].Name == "pdf")
             {
                 e.Value = _frmExtractor.imageList1.Images[12];
             }
-            if (_frmExtractor.gvEsami.Columns[e.ColumnIndex].Name == "pazienteLink")
+            if (_frmExtractor.resultsGrid.Columns[e.ColumnIndex].Name == "pazienteLink")
             {
                 e.Value = _paziente.Cognome + " " + _paziente.Nome;
             }
-            if (_frmExtractor.gvEsami.Columns[e.ColumnIndex].Name == "iccpInterno")
+            if (_frmExtractor.resultsGrid.Columns[e.ColumnIndex].Name == "iccpInterno")
             {
                 e.Value = _paziente.CodiceFiscale;
             }
-            if (_frmExtractor.gvEsami.Columns[e.ColumnIndex].Name == "inizioValidita")
+            if (_frmExtractor.resultsGrid.Columns[e.ColumnIndex].Name == "inizioValidita")
             {
                 e.Value = "N.D.";
             }
@@ -291,14 +290,14 @@ namespace ProtocolExtraction
         {
             // Clear the view and resume binding before rebinding, so a refresh after an update
             // does not show stale rows.
-            _frmExtractor.cvEsami.Clear();
-            _frmExtractor.cvEsami.ResumeBinding();
+            _frmExtractor.ResultsBindingSource.Clear();
+            _frmExtractor.ResultsBindingSource.ResumeBinding();
             _listaProtocolliPaziente.Clear();
-            _frmExtractor.gvEsami.DataSource = _frmExtractor.cvEsami;
+            _frmExtractor.resultsGrid.DataSource = _frmExtractor.ResultsBindingSource;
 
-            ProtocolFilter tipo = ProtocolFilter.ATTIVI;
+            ProtocolFilter tipo = ProtocolFilter.TUTTI;
             if (_frmExtractor.radioButton2.Checked)
-                tipo = ProtocolFilter.TUTTI;
+                tipo = ProtocolFilter.ATTIVI;
             else if (_frmExtractor.radioButton3.Checked)
                 tipo = ProtocolFilter.SCADUTI;
 
@@ -316,11 +315,11 @@ namespace ProtocolExtraction
                 _listaProtocolliPaziente = JsonConvert.DeserializeObject<ElencoResponse>(response, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore })?.listaProtocolli ?? new List<ListaProtocolli>();
 
             //Ordinamento per data desc
-            _listaProtocolliPaziente = _listaProtocolliPaziente.OrderByDescending(ord => ord.dataFineValidita).ToList();
+            _listaProtocolliPaziente = _listaProtocolliPaziente.OrderByDescending(ord => DateTime.Parse(ord.dataFineValidita)).ToList();
 
             // The grid is bound to cvEsami at the top, so assigning here refreshes it. The total
             // is counted after sorting, on the same list.
-            _frmExtractor.cvEsami.DataSource = _listaProtocolliPaziente;
+            _frmExtractor.ResultsBindingSource.DataSource = _listaProtocolliPaziente;
             _frmExtractor.lblTotali.Text = "Totali:" + _listaProtocolliPaziente.Count().ToString() + "";
 
         }
@@ -454,23 +453,21 @@ namespace ProtocolExtraction
 
         /// <summary>
         /// Column names are compared lowercase. Both branches need a current row, and both read the
-        /// protocol and iccp from that row's formatted cells.
+        /// protocol from that row's formatted cell and the iccp from its bound value.
         /// </summary>
         public void GridCellClick(int columnIndex)
         {
-            if (_frmExtractor.gvEsami.Columns[columnIndex].Name.ToLower() == "pdf" && _frmExtractor.gvEsami.CurrentRow != null)
+            if (_frmExtractor.resultsGrid.Columns[columnIndex].Name.ToLower() == "pdf" && _frmExtractor.resultsGrid.CurrentRow != null)
             {
                 try
                 {
                     // Cursor wait
                     Cursor.Current = Cursors.WaitCursor;
 
-                    string protocollo = _frmExtractor.gvEsami.CurrentRow.Cells["numeroProtocollo"].FormattedValue.ToString();
-                    // FormattedValue is read, so the iccp sent is the patient's fiscal code set in
-                    // CellFormatting, not the bound field.
-                    string iccp = _frmExtractor.gvEsami.CurrentRow.Cells["iccpInterno"].FormattedValue.ToString();
+                    string protocollo = _frmExtractor.resultsGrid.CurrentRow.Cells["numeroProtocollo"].FormattedValue.ToString();
+                    string iccp = _frmExtractor.resultsGrid.CurrentRow.Cells["iccpInterno"].Value.ToString();
 
-                    byte[] stampa = GetProtocolloPdf(_frmExtractor.medico.CodiceFiscale, protocollo, iccp);
+                    byte[] stampa = GetProtocolloPdf(_frmExtractor.CurrentUser.CodiceFiscale, protocollo, iccp);
 
                     // A GUID name keeps every download distinct in the temp folder. The files are
                     // never removed here.
@@ -490,24 +487,23 @@ namespace ProtocolExtraction
                 }
             }
 
-            if (_frmExtractor.gvEsami.Columns[columnIndex].Name.ToLower() == "dataaggiornamento" && _frmExtractor.gvEsami.CurrentRow != null)
+            if (_frmExtractor.resultsGrid.Columns[columnIndex].Name.ToLower() == "dataaggiornamento" && _frmExtractor.resultsGrid.CurrentRow != null)
             {
-                string motivo = Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.ShowInputBox("Inserire Motivo Aggiornamento", "Aggiorna Piano", MessageBoxButtons.OKCancel);
+                string motivo = Utility.TopMostMessageBox.ShowInputBox("Inserire Motivo Aggiornamento", "Aggiorna Piano", MessageBoxButtons.OKCancel);
 
                 // A null or empty reason stops the update before any confirmation or request.
                 if (!String.IsNullOrEmpty(motivo))
                 {
-                    string protocollo = _frmExtractor.gvEsami.CurrentRow.Cells["numeroProtocollo"].FormattedValue.ToString();
-                    // As in the PDF branch, FormattedValue makes iccp the patient's fiscal code.
-                    string iccp = _frmExtractor.gvEsami.CurrentRow.Cells["iccpInterno"].FormattedValue.ToString();
+                    string protocollo = _frmExtractor.resultsGrid.CurrentRow.Cells["numeroProtocollo"].FormattedValue.ToString();
+                    string iccp = _frmExtractor.resultsGrid.CurrentRow.Cells["iccpInterno"].Value.ToString();
 
-                    if (Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("Sei sicuro di aggiornare il piano: " + protocollo + " di " + iccp + " con il motivo: " + motivo + "?", "Attenzione", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
+                    if (Utility.TopMostMessageBox.Show("Sei sicuro di aggiornare il piano: " + protocollo + " di " + iccp + " con il motivo: " + motivo + "?", "Attenzione", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                     {
                         try
                         {
-                            if (SendUpdate(_frmExtractor.medico.CodiceFiscale, protocollo, iccp, motivo))
+                            if (SendUpdate(_frmExtractor.CurrentUser.CodiceFiscale, protocollo, iccp, motivo))
                             {
-                                Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show("Il piano è stato aggiornato");
+                                Utility.TopMostMessageBox.Show("Il piano è stato aggiornato");
                                 // Reloads with null dates, so the SCADUTI range is not resent
                                 // after an update.
                                 ExtractAndShowData(null, null);
@@ -515,7 +511,7 @@ namespace ProtocolExtraction
                         }
                         catch (Exception ex)
                         {
-                            Eu.Dedalus.MilleCommons.Utility.TopMostMessageBox.Show(ex.Message, "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            Utility.TopMostMessageBox.Show(ex.Message, "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
                 }
@@ -660,7 +656,7 @@ namespace ProtocolExtraction
 
                 // Expects data.pdf as a Base64 string. If it is missing, the dynamic access throws
                 // to the caller.
-                return Convert.FromBase64String(result.data.pdf);
+                return Convert.FromBase64String((string)result.data.pdf);
             }
 
             return null;

@@ -28,9 +28,9 @@ namespace RanolazinaPlans
 		public void Init(Beans.IUser pUser, frmExtractor pFrm)
 		{
 			this.form = pFrm;
-			this.patientAdapter = new PazienteAdapter(this.form.YLejtjAv9J);
+			this.patientAdapter = new PazienteAdapter(this.form.ConnectionParams);
 			this.user = pUser;
-			this.patient = this.patientAdapter.GetPatientFromId(this.form.xALDwm26FR.IdStr);
+			this.patient = this.patientAdapter.GetPatientFromId(this.form.SelectedPatient.IdStr);
 			try
 			{
 				this.userToken = this.GetUserToken();
@@ -114,44 +114,44 @@ namespace RanolazinaPlans
             dataGridViewColumn.DataPropertyName = "testo";
             dataGridViewColumn.Name = "testo";
             dataGridViewColumn.Width = 240;
-            this.form.RhIDNe8sy4.Columns.Add(dataGridViewColumn);
+            this.form.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
             dataGridViewColumn.DataPropertyName = "dataFineValidita";
             dataGridViewColumn.Name = "dataFineValidita";
             dataGridViewColumn.Width = 120;
-            this.form.RhIDNe8sy4.Columns.Add(dataGridViewColumn);
+            this.form.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn =
                 new DataGridViewTextBoxColumn();
             dataGridViewColumn.DataPropertyName = "numeroPerPaziente";
             dataGridViewColumn.Name = "numeroPerPaziente";
             dataGridViewColumn.Width = 120;
-            this.form.RhIDNe8sy4.Columns.Add(dataGridViewColumn);
+            this.form.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn =
                 new DataGridViewTextBoxColumn();
             dataGridViewColumn.DataPropertyName = "protocolloAIC";
             dataGridViewColumn.Name = "protocolloAIC";
             dataGridViewColumn.Width = 120;
-            this.form.RhIDNe8sy4.Columns.Add(dataGridViewColumn);
+            this.form.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn =
                 new DataGridViewTextBoxColumn();
             dataGridViewColumn.DataPropertyName = "codiceFiscaleReferente";
             dataGridViewColumn.Name = "referente";
             dataGridViewColumn.Width = 250;
-            this.form.RhIDNe8sy4.Columns.Add(dataGridViewColumn);
+            this.form.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn =
                 new DataGridViewImageColumn();
             dataGridViewColumn.DataPropertyName = "pdf";
             dataGridViewColumn.Name = "PDF";
             dataGridViewColumn.Width = 50;
-            this.form.RhIDNe8sy4.Columns.Add(dataGridViewColumn);
-            this.form.RhIDNe8sy4.CellDoubleClick += new DataGridViewCellEventHandler(
+            this.form.resultsGrid.Columns.Add(dataGridViewColumn);
+            this.form.resultsGrid.CellDoubleClick += new DataGridViewCellEventHandler(
                 this.Grid_CellDoubleClick);
-            this.form.RhIDNe8sy4.CellFormatting += new DataGridViewCellFormattingEventHandler(
+            this.form.resultsGrid.CellFormatting += new DataGridViewCellFormattingEventHandler(
                 this.Grid_CellFormatting);
             this.form.FormClosed += new FormClosedEventHandler(
                 this.Form_FormClosed);
-            this.form.nxiDVPfHYN.Visible = false;
-            this.form.flwD4WUmwF.Visible = false;
+            this.form.fromDatePicker.Visible = false;
+            this.form.toDatePicker.Visible = false;
             this.form.lDataDa.Visible = false;
             this.form.lblAl.Visible = false;
             this.form.lblVaccino.Visible = false;
@@ -169,8 +169,8 @@ namespace RanolazinaPlans
             this.form.radioButton3.CheckedChanged +=
                 new EventHandler(this.RadioPcsk9_CheckedChanged);
             this.form.lblPaz.Text = this.patient.Cognome + " " + this.patient.Nome;
-            this.form.RhIDNe8sy4.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            this.form.RhIDNe8sy4.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            this.form.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            this.form.resultsGrid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             this.form.msgError = "";
             this.form.chkOnlyOnline.Visible = false;
             this.form.lblTotali.Text = "Nr. Piani Terapeutici: ";
@@ -181,23 +181,23 @@ namespace RanolazinaPlans
 
         private void RadioPcsk9_CheckedChanged(object sender, EventArgs e)
         {
-            this.form.nxiDVPfHYN.Visible = this.form.radioButton3.Checked;
-            this.form.flwD4WUmwF.Visible = this.form.radioButton3.Checked;
+            this.form.fromDatePicker.Visible = this.form.radioButton3.Checked;
+            this.form.toDatePicker.Visible = this.form.radioButton3.Checked;
             this.form.lDataDa.Visible = this.form.radioButton3.Checked;
             this.form.lblAl.Visible = this.form.radioButton3.Checked;
         }
 
         private void Grid_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            if (this.form.RhIDNe8sy4.Columns[e.ColumnIndex].Name == "PDF")
+            if (this.form.resultsGrid.Columns[e.ColumnIndex].Name == "PDF")
             {
                 e.Value = this.form.imageList1.Images[12];
             }
-            if (this.form.RhIDNe8sy4.Columns[e.ColumnIndex].Name == "testo")
+            if (this.form.resultsGrid.Columns[e.ColumnIndex].Name == "testo")
             {
                 e.Value = this.patient.Cognome + " " + this.patient.Nome;
             }
-            if (this.form.RhIDNe8sy4.Columns[e.ColumnIndex].Name == "dataFineValidita")
+            if (this.form.resultsGrid.Columns[e.ColumnIndex].Name == "dataFineValidita")
             {
                 e.Value = this.patient.CodiceFiscale;
             }
@@ -225,11 +225,11 @@ namespace RanolazinaPlans
 
         public void ExtractAndShowData(DateTime? dataDa, DateTime? dataA)
         {
-            this.form.RfcDbkeJVL.Clear();
-            this.form.RfcDbkeJVL.ResumeBinding();
+            this.form.ResultsBindingSource.Clear();
+            this.form.ResultsBindingSource.ResumeBinding();
             this.protocols.Clear();
-            this.form.RhIDNe8sy4.DataSource =
-                this.form.RfcDbkeJVL;
+            this.form.resultsGrid.DataSource =
+                this.form.ResultsBindingSource;
             ProtocolTypes.ProtocolStatus tipo =
                 ProtocolTypes.ProtocolStatus.Ranolazina;
             if (this.form.radioButton2.Checked)
@@ -277,8 +277,8 @@ namespace RanolazinaPlans
                     NullValueHandling = NullValueHandling.Ignore
                 }).listaProtocolli;
             }
-            this.protocols = (from ord in this.protocols orderby ord.dataFineValidita descending select ord).ToList<ListaProtocolli>();
-            this.form.RfcDbkeJVL.DataSource = this.protocols;
+            this.protocols = (from ord in this.protocols orderby DateTime.Parse(ord.dataFineValidita) descending select ord).ToList<ListaProtocolli>();
+            this.form.ResultsBindingSource.DataSource = this.protocols;
             this.form.lblTotali.Text = "Nr. Piani Terapeutici: " + this.protocols.Count<ListaProtocolli>().ToString() + ".";
         }
 
@@ -402,16 +402,16 @@ namespace RanolazinaPlans
 
         public void GridCellClick(int colIndex)
         {
-            if (this.form.RhIDNe8sy4.Columns[colIndex].Name.ToLower() == "pdf" && this.form.RhIDNe8sy4.CurrentRow != null)
+            if (this.form.resultsGrid.Columns[colIndex].Name.ToLower() == "pdf" && this.form.resultsGrid.CurrentRow != null)
             {
                 try
                 {
                     Cursor.Current = Cursors.WaitCursor;
-                    string numeroPerPaziente = this.form.RhIDNe8sy4.CurrentRow.Cells["dataFineValidita"].FormattedValue.ToString();
-                    string protocolloAIC = this.form.RhIDNe8sy4.CurrentRow.Cells["referente"].FormattedValue.ToString();
+                    string numeroPerPaziente = this.form.resultsGrid.CurrentRow.Cells["numeroPerPaziente"].Value.ToString();
+                    string protocolloAIC = this.form.resultsGrid.CurrentRow.Cells["protocolloAIC"].Value.ToString();
 
                     byte[] array = this.DownloadPlanPdf(
-                        ((Beans.IPdsUser)this.form.T9XjzEPsy0).CodiceFiscale,
+                        ((Beans.IPdsUser)this.form.CurrentUser).CodiceFiscale,
                         numeroPerPaziente, 
                         protocolloAIC);
 
@@ -492,7 +492,7 @@ namespace RanolazinaPlans
             {
                 dynamic val = JsonConvert.DeserializeObject(str2, settings);
 
-                return Convert.FromBase64String(val.pdf.Base64Pdf);
+                return Convert.FromBase64String((string)val.pdf.Base64Pdf);
             }
             return null;
         }
