@@ -105,6 +105,8 @@ namespace MilleExtractor
             if (radioButton1.Checked && radioButton1.Text == allPatientsText)
                 SelectedPatient = null;
             Run(() => extractor.ExtractAndShowData(fromDatePicker.Value, toDatePicker.Value));
+            if (resultsGrid.Rows.Count == 0 && !string.IsNullOrEmpty(msgError))
+                MessageBox.Show(this, msgError, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         public void btnOk_Click(object sender, EventArgs e)
