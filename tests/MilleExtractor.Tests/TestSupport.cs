@@ -75,8 +75,12 @@ namespace MilleExtractor.Tests
                         }
                         else if (onDialog != null)
                         {
-                            try { onDialog(open); }
-                            catch (Exception ex) { error = error ?? ex; open.Close(); }
+                            Form dialog = open;
+                            dialog.BeginInvoke((MethodInvoker)delegate
+                            {
+                                try { onDialog(dialog); }
+                                catch (Exception ex) { error = error ?? ex; dialog.Close(); }
+                            });
                         }
                     }
                 };
