@@ -10,3 +10,7 @@ create table if not exists allegati (
   id_paziente text not null, id text not null, pagina integer not null default 0, tipo integer not null,
   testo text, id_medico text, riferimento text, id_accertamento text,
   data_inserimento timestamp not null default now(), data_aggiornamento timestamp not null default now());
+create table if not exists sync_utenti (id_utente text primary key, abilitato boolean not null default true);
+create table if not exists sync_queue (id serial primary key, id_utente text not null, richiesta timestamp not null default now());
+create schema if not exists dbo;
+create table if not exists dbo.allegato (id_paziente text, id_medico text, tipo_allegato text);

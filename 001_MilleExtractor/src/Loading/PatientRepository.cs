@@ -6,7 +6,7 @@ using Utility;
 using MilleBridge.Adapter;
 using MilleBridge;
 using Beans.Interface;
-using Records;
+using PatientRegistration;
 using Beans;
 using Batching;
 
@@ -152,11 +152,11 @@ namespace Loading
                                     // A linked column that is NULL in the database is therefore
                                     // still wrapped, using ToString() on DBNull, which gives an
                                     // empty string.
-                                    paziente.SetFirstLinkedPatient((dbDataReader[StringResources.StringDecoder.GetText(unchecked(-(135048538)) ^ -135037926)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-1303509447 >> 4 ^ -81473825)].ToString()));
-                                    paziente.SetSecondLinkedPatient((dbDataReader[StringResources.StringDecoder.GetText(-1161352424 ^ 1644495979 ^ -658374215)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-566839692 ^ -566847298)].ToString()));
-                                    paziente.SetThirdLinkedPatient((dbDataReader[StringResources.StringDecoder.GetText(-196800104 << 3 ^ -1574395368)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(1417232629 ^ 1417244205)].ToString()));
-                                    paziente.SetFourthLinkedPatient((dbDataReader[StringResources.StringDecoder.GetText(-232188783 ^ -1995218635 ^ 2067422028)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(512327493 ^ 464766318 ^ 87725251)].ToString()));
-                                    paziente.SetFifthLinkedPatient((dbDataReader[StringResources.StringDecoder.GetText(~-1987624560 ^ 1987612821)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-449916207 ^ -645818748 ^ 1018129071)].ToString()));
+                                    paziente.SetRelative((dbDataReader[StringResources.StringDecoder.GetText(unchecked(-(135048538)) ^ -135037926)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-1303509447 >> 4 ^ -81473825)].ToString()));
+                                    paziente.SetGuardian((dbDataReader[StringResources.StringDecoder.GetText(-1161352424 ^ 1644495979 ^ -658374215)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-566839692 ^ -566847298)].ToString()));
+                                    paziente.SetReferral((dbDataReader[StringResources.StringDecoder.GetText(-196800104 << 3 ^ -1574395368)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(1417232629 ^ 1417244205)].ToString()));
+                                    paziente.SetInsurer((dbDataReader[StringResources.StringDecoder.GetText(-232188783 ^ -1995218635 ^ 2067422028)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(512327493 ^ 464766318 ^ 87725251)].ToString()));
+                                    paziente.SetSponsor((dbDataReader[StringResources.StringDecoder.GetText(~-1987624560 ^ 1987612821)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-449916207 ^ -645818748 ^ 1018129071)].ToString()));
                                     // The record is added only after every field has been set, so
                                     // a row that fails partway through never reaches the list.
                                     _pazienti.Add(paziente);

@@ -18,6 +18,8 @@ namespace MilleExtractor
     /// </summary>
     public class JsonGenericReference
     {
+        public const string CATEGORY = "XENTRY_IMMU_SCAN";
+
         private List<JsonGeneric> data;
         public List<JsonGeneric> Data { get => data; set => data = value; }
     }
@@ -28,6 +30,8 @@ namespace MilleExtractor
     /// </summary>
     public class JsonImmunization
     {
+        public const string CATEGORY = "vacpugl";
+
         private string immunizationId;
         #region "Properties"
         public string ImmunizationId { get => immunizationId; set => immunizationId = value; }

@@ -1,6 +1,6 @@
 using Batching;
 using Loading;
-using Records;
+using PatientRegistration;
 using MilleBridge.Adapter;
 using System.Xml.Serialization;
 using System;
@@ -28,7 +28,6 @@ using System.Data;
 using System.Data.Common;
 using System.Data.OleDb;
 using Newtonsoft.Json;
-using Eu.Teltaza.MilleCommons.Utility;
 
 
 namespace Vaccination.Extraction
@@ -199,7 +198,7 @@ namespace Vaccination.Extraction
             form.fromDatePicker.Visible = false;
             form.toDatePicker.Visible = false;
             form.lDataDa.Visible = false;
-            form.toLabel.Visible = false;
+            form.lblAl.Visible = false;
             form.lblVaccino.Visible = false;
             form.Text = "Estrai dati di contatto";
 
@@ -208,7 +207,7 @@ namespace Vaccination.Extraction
             form.chkZoster.Visible = false;
             form.chkCovid.Visible = false;
             form.chkInfluenza.Visible = false;
-            form.pneumoCheckBox.Visible = false;
+            form.chkPneumo.Visible = false;
 
             form.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
             form.resultsGrid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
@@ -503,11 +502,11 @@ namespace Vaccination.Extraction
                                 Email = string.IsNullOrEmpty(email) ? "Email non disponibile" : email,
                                 ProprietarioCellulare = proprCellulare,
                                 ProprietarioEmail = proprEmail,
-                                Padre = p.GetFirstLinkedPatient(),
-                                Madre = p.GetSecondLinkedPatient(),
-                                Tutore = p.GetThirdLinkedPatient(),
-                                Tutore2 = p.GetFourthLinkedPatient(),
-                                CareGiver = p.GetFifthLinkedPatient(),
+                                Padre = p.GetRelative(),
+                                Madre = p.GetGuardian(),
+                                Tutore = p.GetReferral(),
+                                Tutore2 = p.GetInsurer(),
+                                CareGiver = p.GetSponsor(),
                                 PatientId = p.GetPatient().IdEsa,
                                 DataNascita = p.DataNascita,
                             };
@@ -520,8 +519,8 @@ namespace Vaccination.Extraction
                                 //Minorenne con un genitore collegato, oppure paziente con tutore o caregiver collegato:
                                 //verifica quanti contatti sono disponibili
                                 if (((GetAgeInYears(p.DataNascita) < 18)
-                                    && (!string.IsNullOrEmpty(p.GetFirstLinkedPatient()?.IdEsa) || !string.IsNullOrEmpty(p.GetSecondLinkedPatient()?.IdEsa))
-                                    || !string.IsNullOrEmpty(p.GetThirdLinkedPatient()?.IdEsa) || !string.IsNullOrEmpty(p.GetFourthLinkedPatient()?.IdEsa) || !string.IsNullOrEmpty(p.GetFifthLinkedPatient()?.IdEsa)))
+                                    && (!string.IsNullOrEmpty(p.GetRelative()?.IdEsa) || !string.IsNullOrEmpty(p.GetGuardian()?.IdEsa))
+                                    || !string.IsNullOrEmpty(p.GetReferral()?.IdEsa) || !string.IsNullOrEmpty(p.GetInsurer()?.IdEsa) || !string.IsNullOrEmpty(p.GetSponsor()?.IdEsa)))
                                 {
                                     Dictionary<ContactAddressType, string> contactAddressesMailContacts = new Dictionary<ContactAddressType, string>();
                                     contactAddressesMailContacts.Add(ContactAddressType.userMail, p.Email);
@@ -915,7 +914,7 @@ namespace Vaccination.Extraction
 
                 if (items.Count == 0)
                 {
-                    Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Non ci sono pazienti da stampare.", "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    Utility.TopMostMessageBox.Show("Non ci sono pazienti da stampare.", "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     htmlPage = string.Empty;
                     return "";
 
@@ -955,7 +954,7 @@ namespace Vaccination.Extraction
 
                         if (lstTr.Count == 0)
                         {
-                            Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Non ci sono contatti da stampare.", "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                            Utility.TopMostMessageBox.Show("Non ci sono contatti da stampare.", "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                             return "";
                         }
 
@@ -1093,7 +1092,7 @@ namespace Vaccination.Extraction
                 {
                     return;
                 }
-                if (Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Si desidera eliminare il record " + item.Id + "?", "UPTV", MessageBoxButtons.YesNo) == DialogResult.Yes)
+                if (Utility.TopMostMessageBox.Show("Si desidera eliminare il record " + item.Id + "?", "UPTV", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
 
                     form.resultsGrid.Refresh();
@@ -1339,7 +1338,7 @@ namespace Vaccination.Extraction
 
             ContactsView item = (ContactsView)form.resultsGrid.Rows[index].DataBoundItem;
 
-            if (Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Si desidera caricare il paziente " + item.Nome + "?", form.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
+            if (Utility.TopMostMessageBox.Show("Si desidera caricare il paziente " + item.Nome + "?", form.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 form.SelectedPatient = new IdMwPatient(item.PatientId);
                 form.radioButton2.Checked = true;
