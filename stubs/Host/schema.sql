@@ -12,3 +12,5 @@ create table if not exists allegati (
   data_inserimento timestamp not null default now(), data_aggiornamento timestamp not null default now());
 create table if not exists sync_utenti (id_utente text primary key, abilitato boolean not null default true);
 create table if not exists sync_queue (id serial primary key, id_utente text not null, richiesta timestamp not null default now());
+create schema if not exists dbo;
+create table if not exists dbo.allegato (id_paziente text, id_medico text, tipo_allegato text);
