@@ -32,6 +32,16 @@ namespace MilleExtractor
         public frmExtractor(string userId, string username, string password, string project, string patientId)
         {
             InitializeComponent();
+            // Mono's grid binds its columns only when its own data source is set: rebind it when the
+            // binding source is given a list (of another item type).
+            ResultsBindingSource.DataSourceChanged += (s, e) =>
+            {
+                if (resultsGrid.DataSource == ResultsBindingSource)
+                {
+                    resultsGrid.DataSource = null;
+                    resultsGrid.DataSource = ResultsBindingSource;
+                }
+            };
             singlePatientText = radioButton2.Text;
             allPatientsText = radioButton1.Text;
             ConnectionParams = GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString());
