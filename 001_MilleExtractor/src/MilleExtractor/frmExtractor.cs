@@ -47,10 +47,16 @@ namespace MilleExtractor
                 extractor = CreateExtractor(project);
                 extractor.Init(CurrentUser, this);
                 extractor.SetGUI();
-                if (extractor.GetRetrieveType() == enRetrieveType.OnlyAllPatients)
+                enRetrieveType retrieveType = extractor.GetRetrieveType();
+                if (retrieveType == enRetrieveType.OnlyAllPatients)
                 {
                     radioButton1.Checked = true;
                     radioButton2.Enabled = false;
+                }
+                else if (retrieveType == enRetrieveType.OnlySinglePAtient && radioButton1.Text == allPatientsText)
+                {
+                    radioButton2.Checked = true;
+                    radioButton1.Enabled = false;
                 }
             });
         }
@@ -113,8 +119,8 @@ namespace MilleExtractor
                 return;
             Run(() =>
             {
-                bool sent = extractor.Send();
-                extractor.PostSend(!sent);
+                bool errors = extractor.Send();
+                extractor.PostSend(errors);
             });
         }
 
