@@ -10,9 +10,8 @@ using System.Threading;
 using System.Windows.Forms;
 using Beans;
 using DAO.Millewin;
-using Eu.Dedalus.MilleCommons.Utility;
-using LoMfbe03MRdZpoAlybS;
-using Lvll4TmAvsrRPZejaLy;
+using Batching;
+using Loading;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
@@ -23,10 +22,9 @@ using Millennium.Millewin.Contract;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using RestSharp;
-using SSuRYpmtBh9n2PJYgcw;
+using PatientRegistration;
 using Utility;
 using Utility.Tools;
-using YaWSWZXLYd7AygpqaUT;
 using static DAO.Millewin.DaoTools;
 
 namespace VaccineContactExtraction
@@ -37,7 +35,7 @@ namespace VaccineContactExtraction
 
 		private frmExtractor form;
 
-		private ContactSource contactSource;
+		private IIdentityFinder contactSource;
 
 		private IUser user;
 
@@ -53,7 +51,7 @@ namespace VaccineContactExtraction
 		{
 			user = i;
 			form = pnl;
-			patientAdapter = new PazienteAdapter(form.connectionParams);
+			patientAdapter = new PazienteAdapter(form.ConnectionParams);
 			try
 			{
 				// The token endpoint settings are per region, and a built-in default replaces each
@@ -95,70 +93,70 @@ namespace VaccineContactExtraction
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(-1834910248 << 3 ^ -1794384736);
 			dataGridViewColumn.Name = "";
 			dataGridViewColumn.Width = 50;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(unchecked(-2080120142 - -708388904) ^ -1371719616);
 			dataGridViewColumn.Name = StringLookup.Get(1068513926 ^ 1068507998);
 			dataGridViewColumn.Width = 160;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(unchecked(-1156177314 + 1555378375) ^ 399204739);
 			dataGridViewColumn.Name = StringLookup.Get(1126837356 << 3 ^ 424769902);
 			dataGridViewColumn.Width = 120;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewLinkColumn();
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(unchecked(-838452710 + 478457669) ^ -360007505);
 			dataGridViewColumn.Name = StringLookup.Get(unchecked(-1236430816 - 1643716791) ^ 1414807191);
 			dataGridViewColumn.Width = 200;
 			dataGridViewColumn.ReadOnly = true;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(-491771442 ^ -491750462);
 			dataGridViewColumn.Name = StringLookup.Get(unchecked(-(-122061083)) ^ 122082071);
 			dataGridViewColumn.HeaderText = StringLookup.Get(1126837356 << 3 ^ 424751442);
 			dataGridViewColumn.Width = 100;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewLinkColumn();
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(-1883239738 ^ -1883219812);
 			dataGridViewColumn.Name = StringLookup.Get(1083050090 >> 5 ^ 33825331);
 			dataGridViewColumn.Width = 200;
 			dataGridViewColumn.ReadOnly = true;
 			dataGridViewColumn.Visible = true;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(unchecked(-(-1217673606)) ^ 1217686272);
 			dataGridViewColumn.Name = StringLookup.Get(27776678 ^ 27755552);
 			dataGridViewColumn.HeaderText = StringLookup.Get(-2053690686 ^ -2053670794);
 			dataGridViewColumn.Width = 100;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(-1834910248 << 3 ^ -1794389730);
 			dataGridViewColumn.Name = StringLookup.Get(298833812 ^ 298840138);
 			dataGridViewColumn.Width = 70;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewLinkColumn();
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(640798402 >> 6 ^ 10022409);
 			dataGridViewColumn.Name = StringLookup.Get(316146460 ^ 316156462);
 			dataGridViewColumn.Width = 120;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewCheckBoxColumn();
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(-1420421225 >> 6 ^ -22189190);
 			dataGridViewColumn.Name = StringLookup.Get(unchecked(1396622444 - 215381410) ^ 1181253102);
 			dataGridViewColumn.HeaderText = StringLookup.Get(-1569388798 ^ -1569377224);
 			dataGridViewColumn.Width = 70;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			dataGridViewColumn = new DataGridViewTextBoxColumn();
 			dataGridViewColumn.DefaultCellStyle.ForeColor = Color.Red;
 			dataGridViewColumn.DataPropertyName = StringLookup.Get(~-1050448129 ^ 1050452562);
 			dataGridViewColumn.Name = StringLookup.Get(-1471796952 >> 5 ^ -46005733);
 			dataGridViewColumn.Width = 450;
-			form.grid.Columns.Add(dataGridViewColumn);
+			form.resultsGrid.Columns.Add(dataGridViewColumn);
 			// Double-clicking a row reloads the view for that patient, and closing the form queues
 			// a sync and disconnects.
-			form.grid.CellDoubleClick += OnGridCellDoubleClick;
+			form.resultsGrid.CellDoubleClick += OnGridCellDoubleClick;
 			form.FormClosed += OnFormClosed;
-			form.dtpFrom.Visible = false;
-			form.dtpTo.Visible = false;
+			form.fromDatePicker.Visible = false;
+			form.toDatePicker.Visible = false;
 			form.lDataDa.Visible = false;
 			form.lblAl.Visible = false;
 			form.lblVaccino.Visible = false;
@@ -169,8 +167,8 @@ namespace VaccineContactExtraction
 			form.chkCovid.Visible = false;
 			form.chkInfluenza.Visible = false;
 			form.chkPneumo.Visible = false;
-			form.grid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-			form.grid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+			form.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+			form.resultsGrid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
 			form.msgError = StringLookup.Get(-1834910248 << 3 ^ -1794378490);
 			form.chkOnlyOnline.Visible = false;
 			form.lblTotali.Text = StringLookup.Get(1681477320 ^ 1681464772);
@@ -236,13 +234,13 @@ namespace VaccineContactExtraction
 				DateTime dal = new DateTime(corso.Year, dataDal.Value.Month, dataDal.Value.Day);
 				corso = dataAl.Value;
 				DateTime al = new DateTime(corso.Year, dataAl.Value.Month, dataAl.Value.Day);
-				contactSource = new ContactLoader();
-				contactSource.Load(form.selectedPatient, user, dal, al);
+				contactSource = new PatientRepository();
+				contactSource.FindIdentities(form.SelectedPatient, user, dal, al);
 				LoadContacts(contactSource);
-				using (MilleDbStorage milleDbStorage = new MilleDbStorage(form.connectionParams))
+				using (MilleDbStorage milleDbStorage = new MilleDbStorage(form.ConnectionParams))
 				{
 					DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-					using (DbConnection dbConnection = form.CreateConnection(providerFactory, form.connectionParams))
+					using (DbConnection dbConnection = form.CreateConnection(providerFactory, form.ConnectionParams))
 					{
 						using (DbCommand dbCommand = dbConnection.CreateCommand())
 						{
@@ -252,7 +250,7 @@ namespace VaccineContactExtraction
 								while (dbDataReader.Read())
 								{
 									JsonReference jsonReference = null;
-									Allegato allegatoByID = new AllegatiAdapter(form.connectionParams).GetAllegatoByID(dbDataReader[0].ToString(), StringLookup.Get(unchecked(-(773823630)) ^ -773836756), 0, TipoAllegato.Vaccinazione);
+									Allegato allegatoByID = new AllegatiAdapter(form.ConnectionParams).GetAllegatoByID(dbDataReader[0].ToString(), StringLookup.Get(unchecked(-(773823630)) ^ -773836756), 0, TipoAllegato.Vaccinazione);
 									if (allegatoByID != null)
 									{
 										jsonReference = JsonConvert.DeserializeObject<JsonReference>(allegatoByID.Testo, new JsonSerializerSettings
@@ -290,11 +288,11 @@ namespace VaccineContactExtraction
 			{
 				// The online-only branch rebuilds the list from the exported vaccination data of
 				// the selected patient only.
-				form.bindingSource.Clear();
-				form.bindingSource.ResumeBinding();
+				form.ResultsBindingSource.Clear();
+				form.ResultsBindingSource.ResumeBinding();
 				contacts.Clear();
-				form.grid.DataSource = form.bindingSource;
-				IPaziente patientFromId2 = form.GetPatientAdapter().GetPatientFromId(form.selectedPatient.IdStr);
+				form.resultsGrid.DataSource = form.ResultsBindingSource;
+				IPaziente patientFromId2 = form.GetPatientAdapter().GetPatientFromId(form.SelectedPatient.IdStr);
 				string vBBYZwQob = string.Empty;
 				if (!string.IsNullOrEmpty(vBBYZwQob))
 				{
@@ -332,7 +330,7 @@ namespace VaccineContactExtraction
 			contacts = contacts.OrderByDescending((ContactsView d) => d.InErrore).ThenByDescending((ContactsView d) => d.StatoContatto == enStati.Da_aggiornare).ThenByDescending((ContactsView d) => d.DaInviare)
 				.ThenBy((ContactsView d) => d.Nome)
 				.ToList();
-			form.bindingSource.DataSource = contacts;
+			form.ResultsBindingSource.DataSource = contacts;
 			form.btnSend.Enabled = contacts.Count > 0;
 			// The total label shows all rows, then rows with a region id, then rows without one.
 			form.lblTotali.Text = string.Format(StringLookup.Get(~-2124150490 ^ 2124129705), contacts.Count().ToString(), contacts.Count((ContactsView v) => !string.IsNullOrEmpty(v.Id)), contacts.Count((ContactsView v) => string.IsNullOrEmpty(v.Id)));
@@ -343,15 +341,15 @@ namespace VaccineContactExtraction
 		/// Rebuilds contacts from the loader results. Only result lists of PatientRecord are read,
 		/// and other result objects are ignored.
 		/// </summary>
-		private void LoadContacts(ContactSource estratto)
+		private void LoadContacts(IIdentityFinder estratto)
 		{
 			// The binding source is cleared and rebound before contacts is refilled, so the grid
 			// never shows stale rows during the reload.
-			form.bindingSource.Clear();
-			form.bindingSource.ResumeBinding();
+			form.ResultsBindingSource.Clear();
+			form.ResultsBindingSource.ResumeBinding();
 			contacts.Clear();
-			form.grid.DataSource = form.bindingSource;
-			foreach (object item in estratto.GetResults())
+			form.resultsGrid.DataSource = form.ResultsBindingSource;
+			foreach (object item in estratto.GetItems())
 			{
 				if (!(item is List<PatientRecord>))
 				{
@@ -374,7 +372,7 @@ namespace VaccineContactExtraction
 						// sent addresses. Deserialisation errors are swallowed, so a malformed
 						// text leads to a null or partial object, and the null-conditional reads
 						// below treat that the same as no attachment.
-						Allegato allegatoByID = new AllegatiAdapter(form.connectionParams).GetAllegatoByID(item2.GetIdMw().IdStr, StringLookup.Get(unchecked(1802694861 - 537615871) ^ 1265090960), 0, TipoAllegato.Vaccinazione);
+						Allegato allegatoByID = new AllegatiAdapter(form.ConnectionParams).GetAllegatoByID(item2.GetPatient().IdStr, StringLookup.Get(unchecked(1802694861 - 537615871) ^ 1265090960), 0, TipoAllegato.Vaccinazione);
 						if (allegatoByID != null)
 						{
 							jsonGenericReference = JsonConvert.DeserializeObject<JsonGenericReference>(allegatoByID.Testo, new JsonSerializerSettings
@@ -445,18 +443,18 @@ namespace VaccineContactExtraction
 							Email = (string.IsNullOrEmpty(email) ? StringLookup.Get(-2053690686 ^ -2053669348) : email),
 							ProprietarioCellulare = proprietarioCellulare,
 							ProprietarioEmail = proprietarioEmail,
-							Padre = item2.GetPadre(),
-							Madre = item2.GetMadre(),
-							Tutore = item2.GetTutore(),
-							Tutore2 = item2.GetTutore2(),
-							CareGiver = item2.GetCareGiver(),
-							PatientId = item2.GetIdMw().IdEsa,
+							Padre = item2.GetRelative(),
+							Madre = item2.GetGuardian(),
+							Tutore = item2.GetReferral(),
+							Tutore2 = item2.GetInsurer(),
+							CareGiver = item2.GetSponsor(),
+							PatientId = item2.GetPatient().IdEsa,
 							DataNascita = item2.DataNascita
 						};
 						// Guardians are checked only for patients never sent, which have no stored
 						// IdCustom. Father or mother count only when the patient is under 18. A
 						// guardian, second guardian or caregiver counts at any age.
-						if (string.IsNullOrEmpty(jsonGeneric?.IdCustom) && ((GetAge(item2.DataNascita) < 18 && (!string.IsNullOrEmpty(item2.GetPadre()?.IdEsa) || !string.IsNullOrEmpty(item2.GetMadre()?.IdEsa))) || !string.IsNullOrEmpty(item2.GetTutore()?.IdEsa) || !string.IsNullOrEmpty(item2.GetTutore2()?.IdEsa) || !string.IsNullOrEmpty(item2.GetCareGiver()?.IdEsa)))
+						if (string.IsNullOrEmpty(jsonGeneric?.IdCustom) && ((GetAge(item2.DataNascita) < 18 && (!string.IsNullOrEmpty(item2.GetRelative()?.IdEsa) || !string.IsNullOrEmpty(item2.GetGuardian()?.IdEsa))) || !string.IsNullOrEmpty(item2.GetReferral()?.IdEsa) || !string.IsNullOrEmpty(item2.GetInsurer()?.IdEsa) || !string.IsNullOrEmpty(item2.GetSponsor()?.IdEsa)))
 						{
 							Dictionary<ContactAddressType, string> value = new Dictionary<ContactAddressType, string>
 							{
@@ -683,7 +681,7 @@ namespace VaccineContactExtraction
 		private void SaveContactAttachment(ContactsView rowdata, string idCustom, bool handled = false)
 		{
 			JsonGenericReference jsonGenericReference = null;
-			IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(form.connectionParams);
+			IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(form.ConnectionParams);
 			Allegato allegato = allegatiAdapter.GetAllegatoByID(new IdMwPatient(rowdata.PatientId).IdStr, StringLookup.Get(~-2124150490 ^ 2124129671), 0, TipoAllegato.Vaccinazione);
 			if (allegato != null)
 			{
@@ -817,10 +815,10 @@ namespace VaccineContactExtraction
 		/// </summary>
 		public void GridCellClick(int colidx)
 		{
-			if (form.grid.Columns[colidx].Name.ToLower() == StringLookup.Get(786018124 ^ 2003685974 ^ 1504980202))
+			if (form.resultsGrid.Columns[colidx].Name.ToLower() == StringLookup.Get(786018124 ^ 2003685974 ^ 1504980202))
 			{
-				int rowIndex = form.grid.SelectedCells[0].RowIndex;
-				ContactsView contactsView = (ContactsView)form.grid.Rows[rowIndex].DataBoundItem;
+				int rowIndex = form.resultsGrid.SelectedCells[0].RowIndex;
+				ContactsView contactsView = (ContactsView)form.resultsGrid.Rows[rowIndex].DataBoundItem;
 				// The placeholder shown for a missing address is turned into an empty string, so
 				// it is never offered as a real address.
 				string emailAddress = ((!(contactsView.Email == StringLookup.Get(unchecked(-2080120142 - -708388904) ^ -1371709948))) ? contactsView.Email : "");
@@ -840,26 +838,26 @@ namespace VaccineContactExtraction
 				string text = ((0 <= idxContact && idxContact <= num) ? showAddresses[idxContact].contactAddresses[ContactAddressType.email] : ((idxContact >= 0) ? msg : string.Empty));
 				if (!string.IsNullOrEmpty(text))
 				{
-					form.grid.SelectedCells[0].Value = text;
+					form.resultsGrid.SelectedCells[0].Value = text;
 					if (0 <= idxContact && idxContact <= num)
 					{
-						form.grid.Rows[rowIndex].Cells[StringLookup.Get(-1501461737 ^ -1501441765)].Value = showAddresses[idxContact].role;
+						form.resultsGrid.Rows[rowIndex].Cells[StringLookup.Get(-1501461737 ^ -1501441765)].Value = showAddresses[idxContact].role;
 					}
 					else
 					{
-						form.grid.Rows[rowIndex].Cells[StringLookup.Get(-2136888799 ^ -2136868819)].Value = StringLookup.Get(~868956521 ^ -868947906);
+						form.resultsGrid.Rows[rowIndex].Cells[StringLookup.Get(-2136888799 ^ -2136868819)].Value = StringLookup.Get(~868956521 ^ -868947906);
 					}
 					// A changed address marks the row to be sent again.
 					if (emailAddress != text)
 					{
-						form.grid.Rows[rowIndex].Cells[StringLookup.Get(unchecked(381948583 + -2127522413) ^ -1745577186)].Value = true;
+						form.resultsGrid.Rows[rowIndex].Cells[StringLookup.Get(unchecked(381948583 + -2127522413) ^ -1745577186)].Value = true;
 					}
 				}
 			}
-			if (form.grid.Columns[colidx].Name.ToLower() == StringLookup.Get(-2130202759 ^ -2130182877))
+			if (form.resultsGrid.Columns[colidx].Name.ToLower() == StringLookup.Get(-2130202759 ^ -2130182877))
 			{
-				int rowIndex2 = form.grid.SelectedCells[0].RowIndex;
-				ContactsView contactsView2 = (ContactsView)form.grid.Rows[rowIndex2].DataBoundItem;
+				int rowIndex2 = form.resultsGrid.SelectedCells[0].RowIndex;
+				ContactsView contactsView2 = (ContactsView)form.resultsGrid.Rows[rowIndex2].DataBoundItem;
 				string phoneNumber = ((!(contactsView2.Cellulare == StringLookup.Get(unchecked(-(1043580495)) ^ -1043567249))) ? contactsView2.Cellulare : "");
 				List<Contact> showAddresses2 = GetMobileContacts(patientAdapter, contactsView2, new Dictionary<ContactAddressType, string> { 
 				{
@@ -871,30 +869,30 @@ namespace VaccineContactExtraction
 				string text2 = ((0 <= idxContact2 && idxContact2 <= num2) ? showAddresses2[idxContact2].contactAddresses[ContactAddressType.mobile] : ((idxContact2 >= 0) ? msg2 : string.Empty));
 				if (!string.IsNullOrEmpty(text2))
 				{
-					form.grid.SelectedCells[0].Value = text2;
+					form.resultsGrid.SelectedCells[0].Value = text2;
 					if (0 <= idxContact2 && idxContact2 <= num2)
 					{
-						form.grid.Rows[rowIndex2].Cells[StringLookup.Get(unchecked(-791689397 + -288198579) ^ -1079876322)].Value = showAddresses2[idxContact2].role;
+						form.resultsGrid.Rows[rowIndex2].Cells[StringLookup.Get(unchecked(-791689397 + -288198579) ^ -1079876322)].Value = showAddresses2[idxContact2].role;
 					}
 					else
 					{
-						form.grid.Rows[rowIndex2].Cells[StringLookup.Get(-1367150083 ^ -1367170181)].Value = StringLookup.Get(-270731285 ^ -270739133);
+						form.resultsGrid.Rows[rowIndex2].Cells[StringLookup.Get(-1367150083 ^ -1367170181)].Value = StringLookup.Get(-270731285 ^ -270739133);
 					}
 					if (phoneNumber != text2)
 					{
-						form.grid.Rows[rowIndex2].Cells[StringLookup.Get(unchecked(1136684720 + 755269550) ^ 1891949946)].Value = true;
+						form.resultsGrid.Rows[rowIndex2].Cells[StringLookup.Get(unchecked(1136684720 + 755269550) ^ 1891949946)].Value = true;
 					}
 				}
 			}
 			// Applies only in online-only mode, where rows are ImmunizationView. In the other mode
 			// rows are ContactsView, and the cast would fail.
-			if (form.grid.Columns[colidx].Name.ToLower() == StringLookup.Get(1681477320 ^ 1681458036) && form.chkOnlyOnline.Checked)
+			if (form.resultsGrid.Columns[colidx].Name.ToLower() == StringLookup.Get(1681477320 ^ 1681458036) && form.chkOnlyOnline.Checked)
 			{
-				int rowIndex3 = form.grid.SelectedCells[0].RowIndex;
-				ImmunizationView immunizationView = (ImmunizationView)form.grid.Rows[rowIndex3].DataBoundItem;
+				int rowIndex3 = form.resultsGrid.SelectedCells[0].RowIndex;
+				ImmunizationView immunizationView = (ImmunizationView)form.resultsGrid.Rows[rowIndex3].DataBoundItem;
 				if (!string.IsNullOrEmpty(immunizationView.Id) && TopMostMessageBox.Show(StringLookup.Get(27776678 ^ 27757240) + immunizationView.Id + StringLookup.Get(610861104 ^ 610873192), StringLookup.Get(unchecked(-1536569408 - -1952613494) ^ 416029244), MessageBoxButtons.YesNo) == DialogResult.Yes)
 				{
-					form.grid.Refresh();
+					form.resultsGrid.Refresh();
 				}
 			}
 		}
@@ -1187,11 +1185,11 @@ namespace VaccineContactExtraction
 		/// </summary>
 		private void SelectPatientAndReload()
 		{
-			int rowIndex = form.grid.SelectedCells[0].RowIndex;
-			ContactsView contactsView = (ContactsView)form.grid.Rows[rowIndex].DataBoundItem;
+			int rowIndex = form.resultsGrid.SelectedCells[0].RowIndex;
+			ContactsView contactsView = (ContactsView)form.resultsGrid.Rows[rowIndex].DataBoundItem;
 			if (TopMostMessageBox.Show(StringLookup.Get(unchecked(381948583 + -2127522413) ^ -1745582296) + contactsView.Nome + StringLookup.Get(-421506147 ^ -421495611), StringLookup.Get(-270731285 ^ -270739275), MessageBoxButtons.YesNo) == DialogResult.Yes)
 			{
-				form.selectedPatient = new IdMwPatient(contactsView.PatientId);
+				form.SelectedPatient = new IdMwPatient(contactsView.PatientId);
 				form.radioButton2.Checked = true;
 				form.radioButton2.Text = contactsView.Nome ?? "";
 				form.btnEstrai_Click(null, null);

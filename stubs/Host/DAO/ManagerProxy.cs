@@ -71,7 +71,7 @@ namespace DAO.Millewin
 
         public void LogRequest(string text) { Write("REQUEST", text, new string[0]); }
         public void LogResponse(string text) { Write("RESPONSE", text, new string[0]); }
-        public void LogRequest(string text, string company, string operation, string ext, bool append) { Write("REQUEST", text, new[] { company, operation }); }
-        public void LogResponse(string text, string company, string operation, string ext, bool append) { Write("RESPONSE", text, new[] { company, operation }); }
+        public void LogRequest(string text, string company, string operation, string ext, bool onlyWrite) { Write("REQUEST", text, new[] { company, operation }); }
+        public void LogResponse(string text, string company, string operation, string ext, bool onlyWrite) { Write("RESPONSE", text, new[] { company, operation }); }
     }
 }
