@@ -10,3 +10,10 @@ create table if not exists allegati (
   id_paziente text not null, id text not null, pagina integer not null default 0, tipo integer not null,
   testo text, id_medico text, riferimento text, id_accertamento text,
   data_inserimento timestamp not null default now(), data_aggiornamento timestamp not null default now());
+create table if not exists vaccini (
+  id serial primary key, id_paziente integer not null, id_medico integer, id_medico_responsabile integer,
+  codice_vaccino text, nome text, descrizione text, lotto text, lotto_scadenza date, data_scadenza date,
+  data_esecuzione timestamp, id_dose text, id_vaccino_codifa text, codice_codifa text, codice_cat_rischio text,
+  fornito_da_asl boolean, sito_inoculo text, via_somministrazione text, campagna_vaccinale text,
+  percorso_vaccinale text, motivi text[], codice_pip text, codice_istat_luogo text, codice_distretto_luogo text,
+  oscurato boolean, luogo integer, id_esterno text, pregresso_covid text, tampone_covid text, gravidanza text);
