@@ -17,3 +17,13 @@ create table if not exists vaccini (
   fornito_da_asl boolean, sito_inoculo text, via_somministrazione text, campagna_vaccinale text,
   percorso_vaccinale text, motivi text[], codice_pip text, codice_istat_luogo text, codice_distretto_luogo text,
   oscurato boolean, luogo integer, id_esterno text, pregresso_covid text, tampone_covid text, gravidanza text);
+-- issue 9 (App.Vaccination.Export): risk categories, vaccine codings, associated vaccines and the
+-- doses' diagnosis codes, with the columns the window's SQL reads.
+create table if not exists cat_rischio (
+  codice text, sentinella text, codcodifa text, nome text, descrizione text);
+create table if not exists codifica (
+  codcodifa text, codice text, nome text, indfar text);
+create table if not exists vaccino_ass (
+  codice text, descrizione text, codcodifa text, nome text);
+create table if not exists vaccin1 (
+  id text, codice text);

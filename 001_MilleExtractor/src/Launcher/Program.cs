@@ -20,6 +20,8 @@ namespace Launcher
             // This must run before any control is created in the process, or it throws.
             Application.SetCompatibleTextRenderingDefault(false);
             Array.Resize(ref args, 5);
+            // Stands in for the host's login: the host knows its user before it opens the window.
+            Utility.DatiGlobali.getInstance().SetIDUtente(args[0]);
             MilleExtractor.ExtractorGUI.OpenGUI(args[0], args[1] ?? "", args[2] ?? "", args[3] ?? "", args[4] ?? "");
         }
     }

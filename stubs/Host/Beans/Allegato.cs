@@ -32,12 +32,12 @@ namespace Beans
         public IIdMw IdPazienteMw { get; set; }
         public IIdMw IdMedico { get; set; }
         public string Testo { get; set; }
-        public TipoAllegato Tipo { get; set; }
+        public TipoAllegato? Tipo { get; set; }
         public int Pagina { get; set; }
         public string Riferimento { get; set; }
         public string IdAccertamento { get; set; }
-        public DateTime DataInserimento { get; set; }
-        public DateTime DataAggiornamento { get; set; }
+        public DateTime? DataInserimento { get; set; }
+        public DateTime? DataAggiornamento { get; set; }
     }
 }
 
@@ -97,8 +97,8 @@ namespace MilleBridge.Adapter
                 Scalar("insert into allegati (id_paziente, id, pagina, tipo, testo, id_medico, riferimento, id_accertamento, data_inserimento, data_aggiornamento) " +
                        "values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
                     a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo, a.Testo, a.IdMedico?.IdStr, a.Riferimento, a.IdAccertamento,
-                    a.DataInserimento == DateTime.MinValue ? DateTime.Now : a.DataInserimento,
-                    a.DataAggiornamento == DateTime.MinValue ? DateTime.Now : a.DataAggiornamento);
+                    a.DataInserimento ?? DateTime.Now,
+                    a.DataAggiornamento ?? DateTime.Now);
             }
         }
 

@@ -7,11 +7,9 @@ using Utility;
 
 namespace MilleBridge
 {
-    public partial class MilleDbStorage : MilleBridge.Adapter.AdapterBase
+    public partial class MilleDbStorage : BaseDao
     {
         public MilleDbStorage(DBConnectionParams p) : base(p) { }
-
-        public DbProviderFactory ProviderFactory { get { return NpgsqlFactory.Instance; } }
     }
 }
 

@@ -8,7 +8,7 @@ using Utility;
 
 namespace MilleBridge.Adapter.Interface
 {
-    public interface IVaccinoAdapter<T> : IDisposable
+    public partial interface IVaccinoAdapter<T> : IDisposable
     {
         List<T> GetVaccinoByPatient(string idPaziente, DateTime? dataDa, TipoEstrazioneVaccino tipo);
         List<T> GetVaccini(string idPaziente, string idMedico, DateTime? dataDa, DateTime? dataA, string codiceVaccino, TipoEstrazioneVaccino tipo, string idEsterno);

@@ -9,8 +9,7 @@ using System.Data.Common;
 using System.Collections.Generic;
 
 using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Beans.DTO;
-using Eu.Dedalus.MilleCommons.Utility;
+using Utility;
 using System.Data.SqlClient;
 using System.Linq;
 using MilleExtractor;
@@ -47,7 +46,7 @@ namespace App.Vaccination.Export
             if (extractorForm.chkInfluenza.Checked)
                 listaCodiciVaccini.Add(Constants.VaccinoInfluenza);
 
-            if (extractorForm.pneumoCheckBox.Checked)
+            if (extractorForm.chkPneumo.Checked)
             {
                 listaCodiciVaccini.Add(Constants.VaccinoPnemo);
                 listaCodiciVaccini.Add(Constants.VaccinoPnemo7);
@@ -163,7 +162,7 @@ namespace App.Vaccination.Export
                                 // Deserialization errors are ignored, so a damaged attachment
                                 // yields a partial or null reference, and the doses then appear
                                 // unsent.
-                                allegato = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(extractorForm._impostazioni)).GetAllegatoByID(pazienteMW.IdMw.IdStr, Constants.Vaccinazione, 0, TipoAllegato.JSON);
+                                allegato = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(extractorForm.ConnectionParams)).GetAllegatoByID(pazienteMW.IdMw.IdStr, Constants.Vaccinazione, 0, TipoAllegato.JSON);
                                 if (allegato != null)
                                 {
                                     jsonReference = JsonConvert.DeserializeObject<JsonReference>(allegato.Testo, new JsonSerializerSettings()
@@ -195,7 +194,7 @@ namespace App.Vaccination.Export
                                         // sent.
                                         lastImmunizationForCurrentSeason = dataList.LastOrDefault(
                                         (Func<JsonImmunization, bool>)(e =>
-                                            e.IdVaccinazione == v.Id &&
+                                            e.MwId == v.Id &&
                                             e.IdUtente == int.Parse(DatiGlobali.getInstance().IDUtente()) &&
                                             e.ImmuCheckData.Equals(string.Format("{0:yyyy-MM-ddTHH:mm:ss.fffzzzz}|{1}|{2}|{3}|{4}|{5}|{6}", v.DataEsecuzione, v.CodiceCodifa, datiCatRischio.Item1, v.FornitoDaAsl, v.Lotto, v.SitoInoculo, v.ViaDiSomministrazione))));
                                     }
@@ -211,8 +210,8 @@ namespace App.Vaccination.Export
                                     // patient and user alone, ignoring the fingerprint, so a dose
                                     // that was sent and then edited can be told apart from one
                                     // never sent.
-                                    JsonImmunization jsonImmunization = jsonReference.Data.Find((Predicate<JsonImmunization>)(e => e.IdVaccinazione == v.Id
-                     && e.IdPaziente == Convert.ToInt64(v.IdPazienteMw.IdStr)
+                                    JsonImmunization jsonImmunization = jsonReference.Data.Find((Predicate<JsonImmunization>)(e => e.MwId == v.Id
+                     && e.PatientId == v.IdPazienteMw.IdStr
                      && e.IdUtente == Int32.Parse(DatiGlobali.getInstance().IDUtente())));
 
                                     if (allegato != null)
@@ -300,10 +299,10 @@ namespace App.Vaccination.Export
         /// </summary>
         private Tuple<string, string> GetVaccinoAssSentinella(Vaccino vac, Tuple<string, string> Risultato)
         {
-            using (MilleDbStorage storageOrig = new MilleDbStorage(this.extractorForm._impostazioni))
+            using (MilleDbStorage storageOrig = new MilleDbStorage(this.extractorForm.ConnectionParams))
             {
                 DbProviderFactory factoryWeb = storageOrig.ProviderFactory;
-                using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm._impostazioni))
+                using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm.ConnectionParams))
                 {
                     using (DbCommand comm = conn.CreateCommand())
                     {
@@ -330,10 +329,10 @@ namespace App.Vaccination.Export
         private string LookupCleanCode(string _codiceVaccino, string _codCatRischio)
         {
             string _vaccinoAssociato = string.Empty;
-            using (MilleDbStorage _milleWeb = new MilleDbStorage(this.extractorForm._impostazioni))
+            using (MilleDbStorage _milleWeb = new MilleDbStorage(this.extractorForm.ConnectionParams))
             {
                 DbProviderFactory factoryWeb = _milleWeb.ProviderFactory;
-                using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm._impostazioni))
+                using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm.ConnectionParams))
                 {
                     if (conn.State != ConnectionState.Open)
                         conn.Open();
@@ -377,10 +376,10 @@ namespace App.Vaccination.Export
         private string LookupCode(string _codiceVaccino, string _codVaccinoAssociato)
         {
             string _vaccinoAssociato = string.Empty;
-            using (MilleDbStorage milleWeb = new MilleDbStorage(this.extractorForm._impostazioni))
+            using (MilleDbStorage milleWeb = new MilleDbStorage(this.extractorForm.ConnectionParams))
             {
                 DbProviderFactory factoryWeb = milleWeb.ProviderFactory;
-                using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm._impostazioni))
+                using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm.ConnectionParams))
                 {
                     if (conn.State != ConnectionState.Open)
                         conn.Open();
@@ -421,10 +420,10 @@ namespace App.Vaccination.Export
         /// </summary>
         public string GetCodiceDiagnosi(Vaccino vaccino)
         {
-            using (MilleDbStorage milleWeb = new MilleDbStorage(this.extractorForm._impostazioni))
+            using (MilleDbStorage milleWeb = new MilleDbStorage(this.extractorForm.ConnectionParams))
             {
                 DbProviderFactory factoryWeb = milleWeb.ProviderFactory;
-                using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm._impostazioni))
+                using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm.ConnectionParams))
                 {
 
                     using (DbCommand comm = conn.CreateCommand())
@@ -451,10 +450,10 @@ namespace App.Vaccination.Export
                 // all others in CAT_RISCHIO. The table name comes from this fixed choice, never
                 // from the input.
                 string table = (codice.StartsWith(Constants.CatRischioInfluenza0) || codice.StartsWith(Constants.CatRischioPnemoAss)) ? "VACCINO_ASS" : "CAT_RISCHIO";
-                using (MilleDbStorage milleWeb = new MilleDbStorage(this.extractorForm._impostazioni))
+                using (MilleDbStorage milleWeb = new MilleDbStorage(this.extractorForm.ConnectionParams))
                 {
                     DbProviderFactory factoryWeb = milleWeb.ProviderFactory;
-                    using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm._impostazioni))
+                    using (DbConnection conn = extractorForm.CreateConnection(factoryWeb, extractorForm.ConnectionParams))
                     {
                         using (DbCommand comm = conn.CreateCommand())
                         {
@@ -587,14 +586,14 @@ namespace App.Vaccination.Export
                             // when the dose is marked Oscurato. It is still posted, with that
                             // flag.
                             error = CheckExistingRecord(item, error) || v.Oscurato.GetValueOrDefault();
-                            ret = InvioPost(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
+                            ret = TrySendVaccination2(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
                             break;
                         case enStati.Da_aggiornare:
                             error = CheckExistingRecord(item, error);
-                            ret = PUTService(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
+                            ret = TrySendVaccination(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
                             break;
                         case enStati.Da_eliminare:
-                            ret = DeleteService(item);
+                            ret = ExtractImmunization(item);
                             break;
                         case enStati.Inviato:
                             break;

@@ -17,7 +17,7 @@ namespace App.Vaccination.Export
             ImmunizationLookup lookup = new ImmunizationLookup();
             lookup.Immunization = immunizationView;
             MilleExtractor.JsonReference jsonReference = null;
-            IAllegatiAdapter<Beans.Allegato> allegatiAdapter = new AllegatiAdapter(extractorForm.Transaction);
+            IAllegatiAdapter<Beans.Allegato> allegatiAdapter = new AllegatiAdapter(extractorForm.ConnectionParams);
             Beans.Allegato allegato = allegatiAdapter.GetAllegatoByID(lookup.Immunization.Paziente.IdMw.IdStr, StringResources.StringDecoder.GetText(26062), 0, Beans.TipoAllegato.Json);
             if (allegato != null)
             {

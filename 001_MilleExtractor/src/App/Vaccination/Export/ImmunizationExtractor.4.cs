@@ -15,7 +15,7 @@ namespace App.Vaccination.Export
             try
             {
                 var idMedico = vaccine.IdMedicoResponsabile;
-                IUserAdapter<IUser> userAdapter = new UserAdapter(extractorForm.Connection);
+                IUserAdapter<IUser> userAdapter = new UserAdapter(extractorForm.ConnectionParams);
                 cFiscaleUtengo = userAdapter.GetUserFromId(idMedico.IdStr).CodiceFiscale;
             }
             catch (Exception) { }
@@ -29,7 +29,7 @@ namespace App.Vaccination.Export
                     doseInfo,
                     batchInfo,
                     GetInjectionSite(vaccine).Item1,
-                    GetSenderCode(),
+                    GestioneConsensi(),
                     GetAdministrationRoute(vaccine).Item1,
                     Note,
                     vaccine.Luogo == LuogoEsecuzioneVaccino.Ambulatorio ? "C" : "",
@@ -47,7 +47,7 @@ namespace App.Vaccination.Export
             // returned with the row already flagged.
             if (result?.Result != null && result.Result.Code == "OK")
             {
-                return MarkAsSent(view, vaccine, result?.Result?.Id);
+                return SetInformazioniVaccino(view, vaccine, result?.Result?.Id);
             }
             if (result?.ErrorMessage != null && result.ErrorMessage.Count > 0)
             {
@@ -60,7 +60,7 @@ namespace App.Vaccination.Export
                     // not appended.
                     if (errto.Code == "DUPLICATE" && !string.IsNullOrEmpty(errto.Id))
                     {
-                        return MarkAsSent(view, vaccine, errto.Id);
+                        return SetInformazioniVaccino(view, vaccine, errto.Id);
                     }
                 }
                 view.InErrore = true;

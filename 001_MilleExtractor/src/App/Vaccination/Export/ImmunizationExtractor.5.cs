@@ -2,7 +2,7 @@ using MilleBridge.Adapter.Interface;
 using MilleExtractor;
 using MilleBridge.Adapter;
 using Beans;
-using Eu.Dedalus.MilleCommons.Utility;
+using Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +19,7 @@ namespace App.Vaccination.Export
         /// </summary>
         private bool SetInformazioniVaccino(ImmunizationView v, Vaccino vaccino, string idVaccino)
         {
-            IVaccinoAdapter<Vaccino> vAdapter = new VaccinoAdapter(extractorForm._DbConnection);
+            IVaccinoAdapter<Vaccino> vAdapter = new VaccinoAdapter(extractorForm.ConnectionParams);
 
             // Only the first reason is used, cut at the first '|'; an empty list gives an empty
             // string rather than an index error.

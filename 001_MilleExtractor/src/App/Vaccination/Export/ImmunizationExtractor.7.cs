@@ -1,9 +1,5 @@
-using MilleBridge.Configuration;
-using MilleBridge.Logging;
 using MilleExtractor;
 using Newtonsoft.Json;
-using PDS.Contract.Classes;
-using PDS.Contract.Classes.Caregiving;
 using RestSharp;
 using System.Linq.Expressions;
 using System.Net.Http;

@@ -49,7 +49,7 @@ namespace App.Vaccination.Export
                     lotNumber,
                     lotExpiry,
                     GetInjectionSite(vaccine).Item1,
-                    GetAdministrationContext(),
+                    GestioneConsensi(),
                     GetAdministrationRoute(vaccine).Item1,
                     doseNumber,
                     vaccine.Luogo == Beans.LuogoEsecuzioneVaccino.Italia ? "IN_ITALIA" : "ALL_ESTERO",
@@ -67,7 +67,7 @@ namespace App.Vaccination.Export
             // catch message stays as the error.
             if (response?.result != null && response.result.status == "OK")
             {
-                MilleBridge.Adapter.Interface.IVaccinoAdapter<Vaccino> adapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm._esamiAPI);
+                MilleBridge.Adapter.Interface.IVaccinoAdapter<Vaccino> adapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.ConnectionParams);
                 // Uses only the text before the first '|' of the first reason, so "A|B" gives "A".
                 // An empty list gives "".
                 string reason = vaccine.MotivoVaccinazione.Count > 0 ? vaccine.MotivoVaccinazione[0].Split('|')[0] : "";

@@ -1,6 +1,6 @@
 using Beans;
 using Beans.Interface;
-using Eu.Dedalus.MilleCommons.Utility;
+using Utility;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
@@ -50,10 +50,10 @@ namespace App.Vaccination.Export
         {
           // The online record is removed before the extra data is written, so if the local save
           // below fails the online record is already gone and the grid still refreshes.
-          DeleteImmunization(deleteView);
+          ExtractImmunization(deleteView);
           try
           {
-            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(extractorForm.ConnectionString);
+            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(extractorForm.ConnectionParams);
             // Only the part before the first '|' of the first reason is kept; an empty reason list
             // gives an empty string instead of throwing.
             string reason = deleteView.Vaccino.MotivoVaccinazione.Count > 0 ? deleteView.Vaccino.MotivoVaccinazione[0].Split('|')[0] : "";
@@ -100,10 +100,10 @@ namespace App.Vaccination.Export
     {
       // The storage object is used only to get the provider factory, so the connection matches the
       // configured database provider.
-      using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.ConnectionString))
+      using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.ConnectionParams))
       {
         DbProviderFactory providerFactory = ((BaseDao) milleDbStorage).ProviderFactory;
-        using (DbConnection connection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.ConnectionString))
+        using (DbConnection connection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.ConnectionParams))
         {
           using (DbCommand command = connection.CreateCommand())
           {

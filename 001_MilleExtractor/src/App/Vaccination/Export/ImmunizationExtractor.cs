@@ -13,7 +13,7 @@ namespace App.Vaccination.Export
         /// Created by reflection and reached only through InvokeMember, so no compile-time type is
         /// known for it.
         /// </summary>
-        object loadedExtractor;
+        dynamic loadedExtractor;
         MilleExtractor.frmExtractor extractorForm;
         IIdentityFinder dataContext;
         Beans.IUser currentUser;
