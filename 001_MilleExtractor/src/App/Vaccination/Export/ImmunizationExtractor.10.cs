@@ -17,6 +17,7 @@ namespace App.Vaccination.Export
             dataContext.FindIdentities(extractorForm.SelectedPatient, currentUser, dataDa.Value.Date, dataA.Value.Date);
             LoadImmunizations(dataContext);
             extractorForm.ResultsBindingSource.DataSource = immunizationViews;
+            extractorForm.ResultsBindingSource.ResetBindings(false);
             extractorForm.lblTotali.Text = string.Format("Totali: {0} - Da inviare: {1} - Inviati: {2}", immunizationViews.Count, immunizationViews.Count(x => x.DaInviare), immunizationViews.Count(x => !x.DaInviare));
         }
     }

@@ -610,6 +610,7 @@ namespace App.Vaccination.Export
                 }
                 catch (Exception)
                 {
+                    errori = true;
                 }
             }
 
