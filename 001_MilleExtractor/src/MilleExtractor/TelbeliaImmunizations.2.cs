@@ -2,7 +2,6 @@ using Beans;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
-using MilleBridge.Enumeratori;
 using MilleExtractor.DataExtractors;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -22,12 +21,12 @@ namespace MilleExtractor
         /// Rebuilds the grid from scratch: clears the bound source and the cached list, then adds
         /// one row per recorded dose whose vaccine code belongs to a ticked vaccine group.
         /// </summary>
-        private void ShowData(IMillewinExtractor extractor)
+        private void ShowData(Batching.IIdentityFinder extractor)
         {
-            mainFrm.source.Clear();
-            mainFrm.source.ResumeBinding();
+            mainFrm.ResultsBindingSource.Clear();
+            mainFrm.ResultsBindingSource.ResumeBinding();
             list.Clear();
-            mainFrm.dgVitaPaz.DataSource = mainFrm.source;
+            mainFrm.resultsGrid.DataSource = mainFrm.ResultsBindingSource;
             // Codes of the vaccine groups ticked on the form. If no box is ticked, the list stays
             // empty and no dose is shown.
             List<string> acceptedVax = new List<string>();
@@ -59,7 +58,7 @@ namespace MilleExtractor
             {
                 acceptedVax.Add("AHZ0");
             }
-            List<object> data = extractor.GetData();
+            List<object> data = extractor.GetItems();
             foreach (object item in data)
             {
                 // GetData returns mixed lists, and only the lists of Vaccino are read here.
@@ -84,7 +83,7 @@ namespace MilleExtractor
                         string _vacCategoriaRischioCalc = string.Empty;
                         string _vacCatetgoriaCondizioRischioCalc = string.Empty;
                         num2 = 0;
-                        paziente = mainFrm.pazAdap.GetPatientFromId(data2.IdPazienteMw.IdStr);
+                        paziente = mainFrm.GetPatientAdapter().GetPatientFromId(data2.IdPazienteMw.IdStr);
                         string vaccineExt = string.Empty;
                         // This default is kept when the category lookup finds no row or fails. The
                         // category then falls back to "00" and the condition to "01".
@@ -127,7 +126,7 @@ namespace MilleExtractor
                         {
                         }
                         JsonReference jsonReference = null;
-                        IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(mainFrm._connectionParams);
+                        IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(mainFrm.ConnectionParams);
                         // The per-patient "vacpugl" JSON attachment records every dose already
                         // sent to the registry, with its registry id and a fingerprint of the sent
                         // data.
@@ -224,10 +223,10 @@ namespace MilleExtractor
         /// </summary>
         private Tuple<string, string> GetCategoriaRischio(Vaccino vac, Tuple<string, string> categoria)
         {
-            using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm._connectionParams))
+            using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm.ConnectionParams))
             {
                 DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-                using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm._connectionParams))
+                using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm.ConnectionParams))
                 {
                     using (DbCommand dbCommand = dbConnection.CreateCommand())
                     {
@@ -255,10 +254,10 @@ namespace MilleExtractor
         private string GetCategoriaRischio(string mwCodiceVaccino, string mwCategoriaRischio)
         {
             string text = string.Empty;
-            using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm._connectionParams))
+            using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm.ConnectionParams))
             {
                 DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-                using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm._connectionParams))
+                using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm.ConnectionParams))
                 {
                     if (dbConnection.State != ConnectionState.Open)
                     {
@@ -298,10 +297,10 @@ namespace MilleExtractor
         private string GetCategoriaRischioDescrizione(string mwCodiceVaccino, string mwCategoriaRischio)
         {
             string text = string.Empty;
-            using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm._connectionParams))
+            using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm.ConnectionParams))
             {
                 DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-                using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm._connectionParams))
+                using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm.ConnectionParams))
                 {
                     if (dbConnection.State != ConnectionState.Open)
                     {
@@ -341,10 +340,10 @@ namespace MilleExtractor
         /// </summary>
         public string GetVaccineExt(Vaccino vac)
         {
-            using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm._connectionParams))
+            using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm.ConnectionParams))
             {
                 DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-                using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm._connectionParams))
+                using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm.ConnectionParams))
                 {
                     using (DbCommand dbCommand = dbConnection.CreateCommand())
                     {
@@ -371,10 +370,10 @@ namespace MilleExtractor
             try
             {
                 string str = ((codice.StartsWith("CS") || codice.StartsWith("CR")) ? "valore" : "codice");
-                using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm._connectionParams))
+                using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm.ConnectionParams))
                 {
                     DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-                    using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm._connectionParams))
+                    using (DbConnection dbConnection = mainFrm.CreateConnection(providerFactory, mainFrm.ConnectionParams))
                     {
                         using (DbCommand dbCommand = dbConnection.CreateCommand())
                         {
@@ -468,10 +467,10 @@ namespace MilleExtractor
                             // skips this dose without sending it and without updating its record.
                             scadenzaLottoCalc = DateTime.ParseExact(scadenzaLottoCalc, "yyMMdd", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd");
                         }
-                        paziente = mainFrm.pazAdap.GetPatientFromId(vaccino.IdPazienteMw.IdStr);
+                        paziente = mainFrm.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
                         // The first extension character is sent only for female patients. For
                         // anyone else the field stays empty.
-                        if (paziente.Sesso == Eu.Dedalus.MilleCommons.Beans.Sesso.Femmina)
+                        if (paziente.Sesso == Sesso.Femmina)
                         {
                             somministratoDaCalc = mwCategoriaRischioExt;
                             if (somministratoDaCalc.Length >= 1)
@@ -521,7 +520,7 @@ namespace MilleExtractor
         private void AggiornaListaVacciniPaziente(ImmunizationView v, Vaccino vaccino, Tuple<string, string> categoria)
         {
             JsonReference jsonReference = null;
-            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(mainFrm._connectionParams);
+            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(mainFrm.ConnectionParams);
             Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(v.Paziente.IdMw.IdStr, "vacpugl", 0, TipoAllegato.JSON);
             if (allegatoByID != null)
             {

@@ -1,13 +1,8 @@
 using System;
 using System.Windows.Forms;
 using Beans;
-using Beans.Interface.EMR;
-using BeansTo35.Interface.EMR;
 using MilleBridge.Adapter.Interface;
-using Millewin.Contract;
-using Millewin.Contract.PeseAltezze;
 using Newtonsoft.Json;
-using MilleExtractor.DataSource;
 using RestSharp;
 
 namespace MilleExtractor
@@ -31,7 +26,7 @@ namespace MilleExtractor
             try
             {
                 var idPratica = vaccino.IdMedicoResponsabile;
-                IUserAdapter<IUser> ua = new MilleBridge.Adapter.UserAdapter(mainFrm._connectionParams);
+                IUserAdapter<IUser> ua = new MilleBridge.Adapter.UserAdapter(mainFrm.ConnectionParams);
                 IUser user = ua.GetUserFromId(idPratica.IdStr);
                 CF = user.CodiceFiscale;
             }

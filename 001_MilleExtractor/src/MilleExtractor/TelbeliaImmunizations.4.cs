@@ -1,4 +1,3 @@
-using Eu.Teltaza.MilleCommons.Beans;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
 using Newtonsoft.Json;
@@ -7,14 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Beans;
-using Eu.Teltaza.MilleCommons.Utility;
-using Millewin.Contract.Factory;
-using Millewin.Contract.Interfaces;
-using Millewin.Contract.Model;
-using Eu.Teltaza.MilleCommons.Role;
-using Millewin.Contract.Adapters.Factory;
-using Eu.Teltaza.MilleCommons.RationalHeader;
-using Millewin.Contract.Model.Role;
+using Utility;
 
 namespace MilleExtractor
 {
@@ -26,7 +18,7 @@ namespace MilleExtractor
         /// </summary>
         private bool SetInformazioniVaccino(ImmunizationView v, Vaccino vaccino, string idVaccino)
         {
-            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.mainFrm._connectionParams);
+            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.mainFrm.ConnectionParams);
 
             // Only the first reason is used, and only its part before the first '|'. With no
             // reasons an empty id is passed on.
@@ -100,8 +92,8 @@ namespace MilleExtractor
                     // Header shows the doctor's name, the extraction range from the form's date
                     // pickers and today's date.
                     string intestazione = @"<p style=""border: 3px; border - style:solid; padding: 1em;"">Dott. " + ((IPdsUser)practitioner).Cognome + " " + ((IPdsUser)practitioner).Nome +
-                        "<br>Riepilogo estrazione dal " + this.mainFrm.dpDataDa.Value.ToShortDateString() +
-                        " al " + this.mainFrm.dpDataA.Value.ToShortDateString() +
+                        "<br>Riepilogo estrazione dal " + this.mainFrm.fromDatePicker.Value.ToShortDateString() +
+                        " al " + this.mainFrm.toDatePicker.Value.ToShortDateString() +
                         " - Estrazione del " + DateTime.Now.ToShortDateString() +
                         "</p>";
 

@@ -1,11 +1,5 @@
 using Beans;
-using Eu.Teltaza.MilleCommons.Beans;
-using Eu.Teltaza.MilleCommons.Utility;
-using Millewin.Contract;
-using MilleExtractor.Immunizations.Telbelia;
-using MilleExtractor.Telbelia;
 using System;
-using Utility_2._0;
 namespace MilleExtractor
 {
     partial class TelbeliaImmunizations:IExtractor

@@ -3,13 +3,7 @@ using Beans.Interface;
 using DAO;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
-using Millewin.Contract;
-using Millewin.Contract.Beans;
 using Newtonsoft.Json.Linq;
-using PDS.Caching;
-using PDS.Contract;
-using PDS.Writer;
-using PDS.Writer.Beans.Accoglienze;
 using RestSharp;
 using System;
 using System.Security.Cryptography;
@@ -80,7 +74,7 @@ namespace MilleExtractor
             }
             else
             {
-                IVaccinoAdapter<Vaccino> _adapter = new VaccinoAdapter(mainFrm._connectionParams);
+                IVaccinoAdapter<Vaccino> _adapter = new VaccinoAdapter(mainFrm.ConnectionParams);
                 // Only the part before the first '|' of the first reason is stored; with no
                 // reasons an empty string is stored.
                 string codiceValoreCampoMill = (vaccino.MotivoVaccinazione.Count > 0) ? vaccino.MotivoVaccinazione[0].Split('|')[0] : "";

@@ -1,6 +1,6 @@
 using Beans;
 using Beans.Interface;
-using Eu.Dedalus.MilleCommons.Utility;
+using Utility;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
@@ -14,7 +14,7 @@ namespace MilleExtractor
 {
     partial class TelbeliaImmunizations : IExtractor
     {
-        object sist = null;
+        dynamic sist = null;
 
         frmExtractor mainFrm = null;
 
@@ -25,10 +25,10 @@ namespace MilleExtractor
 
         public void GridCellClick(int columnIndex)
         {
-            if (mainFrm.dgVitaPaz.Columns[columnIndex].Name.ToLower() == "dettaglio")
+            if (mainFrm.resultsGrid.Columns[columnIndex].Name.ToLower() == "dettaglio")
             {
-                int rowIndex = mainFrm.dgVitaPaz.SelectedCells[0].RowIndex;
-                ImmunizationView item = (ImmunizationView)mainFrm.dgVitaPaz.Rows[rowIndex].DataBoundItem;
+                int rowIndex = mainFrm.resultsGrid.SelectedCells[0].RowIndex;
+                ImmunizationView item = (ImmunizationView)mainFrm.resultsGrid.Rows[rowIndex].DataBoundItem;
                 // With the online-only view off, the detail text is built from the local vaccine,
                 // including site and route labels; online rows show only the name and the Dato
                 // text.
@@ -52,10 +52,10 @@ namespace MilleExtractor
 
             // Deletion is offered only in the online-only view, and only for rows that carry an
             // Id.
-            if (mainFrm.dgVitaPaz.Columns[columnIndex].Name.ToLower() == "id" && mainFrm.chkOnlyOnline.Checked)
+            if (mainFrm.resultsGrid.Columns[columnIndex].Name.ToLower() == "id" && mainFrm.chkOnlyOnline.Checked)
             {
-                int rowIndex = mainFrm.dgVitaPaz.SelectedCells[0].RowIndex;
-                ImmunizationView item = (ImmunizationView)mainFrm.dgVitaPaz.Rows[rowIndex].DataBoundItem;
+                int rowIndex = mainFrm.resultsGrid.SelectedCells[0].RowIndex;
+                ImmunizationView item = (ImmunizationView)mainFrm.resultsGrid.Rows[rowIndex].DataBoundItem;
                 if (string.IsNullOrEmpty(item.Id)) return;
 
                 if (TopMostMessageBox.Show($"Eliminare la vaccinazione con ID {item.Id}?", "Elimina vaccinazione", MessageBoxButtons.YesNo) == DialogResult.Yes)
@@ -70,7 +70,7 @@ namespace MilleExtractor
                     // stands even when the local copy is not written.
                     try
                     {
-                        IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(mainFrm._connectionParams);
+                        IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(mainFrm.ConnectionParams);
                         // Only the part before the first '|' of the first reason is kept; with no
                         // reasons an empty string is sent.
                         var motivoVaccinazione = item.Vaccino.MotivoVaccinazione.Count > 0 ? item.Vaccino.MotivoVaccinazione[0].Split('|')[0] : "";
@@ -97,22 +97,22 @@ namespace MilleExtractor
                     }
                     #endregion
 
-                    mainFrm.dgVitaPaz.Refresh();
+                    mainFrm.resultsGrid.Refresh();
                 }
             }
 
-            if (mainFrm.dgVitaPaz.Columns[columnIndex].Name.ToLower() == "cognome nome")
+            if (mainFrm.resultsGrid.Columns[columnIndex].Name.ToLower() == "cognome nome")
             {
-                int rowIndex = mainFrm.dgVitaPaz.SelectedCells[0].RowIndex;
-                ImmunizationView item = (ImmunizationView)mainFrm.dgVitaPaz.Rows[rowIndex].DataBoundItem;
+                int rowIndex = mainFrm.resultsGrid.SelectedCells[0].RowIndex;
+                ImmunizationView item = (ImmunizationView)mainFrm.resultsGrid.Rows[rowIndex].DataBoundItem;
 
                 if (TopMostMessageBox.Show($"Filtrare la lista sull'assistito {item.Paziente.Cognome} {item.Paziente.Nome}?", "Filtro", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
                     // Setting the patient id and the single-patient option before calling
                     // btnEstrai_Click makes the extraction rerun for that patient alone.
-                    mainFrm.idPatient = item.Paziente.IdMw;
-                    mainFrm.rbSingoloAssistito.Checked = true;
-                    mainFrm.rbSingoloAssistito.Text = item.Paziente.Cognome + " " + item.Paziente.Nome;
+                    mainFrm.SelectedPatient = item.Paziente.IdMw;
+                    mainFrm.radioButton2.Checked = true;
+                    mainFrm.radioButton2.Text = item.Paziente.Cognome + " " + item.Paziente.Nome;
                     mainFrm.btnEstrai_Click(null, null);
 
                 }
@@ -126,10 +126,10 @@ namespace MilleExtractor
         /// </summary>
         private bool GetOscuramentoFSE(ImmunizationView v, bool oscurato)
         {
-            using (var db = new MilleDbStorage(mainFrm._connectionParams))
+            using (var db = new MilleDbStorage(mainFrm.ConnectionParams))
             {
                 DbProviderFactory factory = db.ProviderFactory;
-                using (DbConnection connection = mainFrm.CreateConnection(factory, mainFrm._connectionParams))
+                using (DbConnection connection = mainFrm.CreateConnection(factory, mainFrm.ConnectionParams))
                 {
                     using (DbCommand command = connection.CreateCommand())
                     {

@@ -1,18 +1,13 @@
 using Beans;
-using Beans.Impl;
 using Beans.Interface;
 using DAO;
-using DAO_BASE;
 using Microsoft.CSharp.RuntimeBinder;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
-using MilleBridge.Internals;
 using MilleExtractor.DataExtractors;
-using Millewin.Contract;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using PDS.Contract;
 using System;
 using System.Data;
 using System.Data.Common;
@@ -24,7 +19,7 @@ namespace MilleExtractor
 {
     partial class TelbeliaImmunizations : IExtractor
     {
-        IMillewinExtractor dataExtractor;
+        Batching.IIdentityFinder dataExtractor;
         public void Init(IUser practitionerUser, frmExtractor mainForm)
         {
             practitioner = practitionerUser;
@@ -67,66 +62,66 @@ namespace MilleExtractor
             imageColumn.DataPropertyName = "StatoImg";
             imageColumn.Name = "";
             imageColumn.Width = 50;
-            mainFrm.dgVitaPaz.Columns.Add(imageColumn);
+            mainFrm.resultsGrid.Columns.Add(imageColumn);
             DataGridViewColumn textColumn = new DataGridViewTextBoxColumn();
             textColumn.DataPropertyName = "DataVaccino";
             textColumn.Name = "Data";
             textColumn.Width = 70;
-            mainFrm.dgVitaPaz.Columns.Add(textColumn);
+            mainFrm.resultsGrid.Columns.Add(textColumn);
             DataGridViewColumn textVaccino = new DataGridViewLinkColumn();
             textVaccino.DataPropertyName = "Nome";
             textVaccino.Name = "Cognome Nome";
             textVaccino.Width = 160;
-            mainFrm.dgVitaPaz.Columns.Add(textVaccino);
+            mainFrm.resultsGrid.Columns.Add(textVaccino);
             textColumn = new DataGridViewTextBoxColumn();
             textColumn.DataPropertyName = "CodiceFiscale";
             textColumn.Name = "Codice Fiscale";
             textColumn.Width = 120;
-            mainFrm.dgVitaPaz.Columns.Add(textColumn);
+            mainFrm.resultsGrid.Columns.Add(textColumn);
             textColumn = new DataGridViewTextBoxColumn();
             textColumn.DataPropertyName = "NomeVaccino";
             textColumn.Name = "Vaccino";
             textColumn.Width = 430;
-            mainFrm.dgVitaPaz.Columns.Add(textColumn);
+            mainFrm.resultsGrid.Columns.Add(textColumn);
             textColumn = new DataGridViewTextBoxColumn();
             textColumn.DataPropertyName = "Dato";
             textColumn.Name = "Rischio";
             textColumn.Width = 200;
             textColumn.Visible = true;
-            mainFrm.dgVitaPaz.Columns.Add(textColumn);
+            mainFrm.resultsGrid.Columns.Add(textColumn);
             imageColumn = new DataGridViewImageColumn();
             imageColumn.DataPropertyName = "Dettaglio";
             imageColumn.Name = "Dettaglio";
             imageColumn.Width = 50;
-            mainFrm.dgVitaPaz.Columns.Add(imageColumn);
+            mainFrm.resultsGrid.Columns.Add(imageColumn);
             textColumn = new DataGridViewTextBoxColumn();
             textColumn.DataPropertyName = "Stato";
             textColumn.Name = "Stato";
             textColumn.Width = 70;
-            mainFrm.dgVitaPaz.Columns.Add(textColumn);
+            mainFrm.resultsGrid.Columns.Add(textColumn);
             textVaccino = new DataGridViewLinkColumn();
             textVaccino.DataPropertyName = "Id";
             textVaccino.Name = "Id";
             textVaccino.Width = 70;
-            mainFrm.dgVitaPaz.Columns.Add(textVaccino);
+            mainFrm.resultsGrid.Columns.Add(textVaccino);
             DataGridViewColumn checkColumn = new DataGridViewCheckBoxColumn();
             checkColumn.DataPropertyName = "DaInviare";
             checkColumn.Name = "Da Inviare";
             checkColumn.Width = 70;
-            mainFrm.dgVitaPaz.Columns.Add(checkColumn);
+            mainFrm.resultsGrid.Columns.Add(checkColumn);
             textColumn = new DataGridViewTextBoxColumn();
             textColumn.DefaultCellStyle.ForeColor = System.Drawing.Color.Red;
             textColumn.DataPropertyName = "Errore";
             textColumn.Name = "Errore";
             textColumn.Width = 300;
-            mainFrm.dgVitaPaz.Columns.Add(textColumn);
+            mainFrm.resultsGrid.Columns.Add(textColumn);
             // The default period runs from the first day of the current month to now.
-            mainFrm.dpDataDa.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-            mainFrm.dpDataA.Value = DateTime.Now;
+            mainFrm.fromDatePicker.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+            mainFrm.toDatePicker.Value = DateTime.Now;
 
 
         }
-        public void ExtractAndShowData(DateTime dpDataDa, DateTime dpDataA)
+        public void ExtractAndShowData(DateTime? dpDataDa, DateTime? dpDataA)
         {
 
             if (!this.mainFrm.chkOnlyOnline.Checked)
@@ -134,16 +129,16 @@ namespace MilleExtractor
                 dataExtractor = new VacciniExtractor();
                 // Dates are cut to midnight so the local extraction works on whole days regardless
                 // of the time part the pickers carry.
-                DateTime data1 = new DateTime(dpDataDa.Year, dpDataDa.Month, dpDataDa.Day);
-                DateTime data2 = new DateTime(dpDataA.Year, dpDataA.Month, dpDataA.Day);
-                dataExtractor.LoadData(mainFrm.idPatient, practitioner, data1, data2);
+                DateTime data1 = new DateTime(dpDataDa.Value.Year, dpDataDa.Value.Month, dpDataDa.Value.Day);
+                DateTime data2 = new DateTime(dpDataA.Value.Year, dpDataA.Value.Month, dpDataA.Value.Day);
+                dataExtractor.FindIdentities(mainFrm.SelectedPatient, practitioner, data1, data2);
                 // Local rows are shown first; the pending deletions found below are appended to
                 // list afterwards and appear once the list is rebound at the end.
                 ShowData(dataExtractor);
-                using (MilleDbStorage adap = new MilleDbStorage(mainFrm._connectionParams))
+                using (MilleDbStorage adap = new MilleDbStorage(mainFrm.ConnectionParams))
                 {
                     DbProviderFactory fact = adap.ProviderFactory;
-                    using (DbConnection connection = mainFrm.CreateConnection(fact, mainFrm._connectionParams))
+                    using (DbConnection connection = mainFrm.CreateConnection(fact, mainFrm.ConnectionParams))
                     {
                         using (DbCommand miaQuery1 = connection.CreateCommand())
                         {
@@ -157,7 +152,7 @@ namespace MilleExtractor
                                 while (res1.Read())
                                 {
                                     JsonReference data = null;
-                                    IAllegatiAdapter<Allegato> adapAllegati = new AllegatiAdapter(mainFrm._connectionParams);
+                                    IAllegatiAdapter<Allegato> adapAllegati = new AllegatiAdapter(mainFrm.ConnectionParams);
                                     var allegatoList = adapAllegati.GetAllegatoByID(res1[0].ToString(), "vacpugl", 0, TipoAllegato.REPORT);
                                     if (allegatoList != null)
                                     {
@@ -180,7 +175,7 @@ namespace MilleExtractor
                                         // The first column of the query is used both as the
                                         // attachment key and as the patient id, so each row stands
                                         // for one patient's pending deletions.
-                                        IPaziente pat = mainFrm.pazAdap.GetPatientFromId(res1[0].ToString());
+                                        IPaziente pat = mainFrm.GetPatientAdapter().GetPatientFromId(res1[0].ToString());
                                         list.Add(new ImmunizationView
                                         {
                                             StatoImg = mainFrm.imageList1.Images[3],
@@ -210,11 +205,11 @@ namespace MilleExtractor
                 // The online path rebuilds the grid from scratch: the binding source and list are
                 // emptied before the registry is queried, so nothing from an earlier extraction
                 // remains.
-                mainFrm.source.Clear();
-                mainFrm.source.ResumeBinding();
+                mainFrm.ResultsBindingSource.Clear();
+                mainFrm.ResultsBindingSource.ResumeBinding();
                 list.Clear();
-                mainFrm.dgVitaPaz.DataSource = mainFrm.source;
-                IPaziente p = mainFrm.pazAdap.GetPatientFromId(mainFrm.idPatient.IdStr);
+                mainFrm.resultsGrid.DataSource = mainFrm.ResultsBindingSource;
+                IPaziente p = mainFrm.GetPatientAdapter().GetPatientFromId(mainFrm.SelectedPatient.IdStr);
                 // This call goes through the dynamically loaded library; if Init failed to load
                 // it, sist is not set and the call throws here.
                 var listaVac = sist.Servizi.GetVaccinazioni(p.CodiceFiscale, practitioner.CodiceFiscale, GetTipoErogatore());
@@ -259,9 +254,9 @@ namespace MilleExtractor
             // copy replaces list, so the same object is what gets bound below.
             list = list.OrderByDescending(ord => ord.InErrore).ThenByDescending(ord => ord.DaInviare).ThenBy(ord => ord.Nome).ToList();
 
-            mainFrm.source.DataSource = list;
+            mainFrm.ResultsBindingSource.DataSource = list;
             // Confirm and print are only enabled when there is at least one row, for either path.
-            mainFrm.btnOk.Enabled = (list.Count > 0) ? true : false;
+            mainFrm.btnSend.Enabled = (list.Count > 0) ? true : false;
             mainFrm.lblTotali.Text = "Totale Vaccini: " + list.Count();
             mainFrm.btnStampa.Enabled = (list.Count > 0) ? true : false;
 
