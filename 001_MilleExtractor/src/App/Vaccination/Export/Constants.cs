@@ -3,7 +3,8 @@ namespace App.Vaccination.Export
     /// <summary>
     /// The vaccine codes and defaults the export window names. The vaccine codes are those the
     /// regional vaccination window (MilleExtractor.TelbeliaImmunizations) lists for the same
-    /// vaccines, in the same order.
+    /// vaccines, in the same order. The prefixes and defaults below are named by no other file; their
+    /// values are chosen here.
     /// </summary>
     internal static class Constants
     {
