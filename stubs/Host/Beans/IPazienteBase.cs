@@ -1,11 +1,11 @@
-// Stand-in for the host's basic patient view: the same patient bean, read through IPazienteBase.
+// Stand-in for the host's base patient view: the patient bean read through IPazienteBase.
 namespace Beans.Interface
 {
     public partial interface IPazienteBase
     {
+        IIdMw IdMw { get; }
         string Nome { get; }
         string Cognome { get; }
-        string CodiceFiscale { get; }
     }
 }
 
