@@ -53,6 +53,9 @@ namespace MilleExtractor.Tests
     {
         public static readonly List<string> Messages = new List<string>();
 
+        /// <summary>Answers given to the next message boxes, in order (set as their result); a box without one is closed.</summary>
+        public static readonly Queue<DialogResult> Answers = new Queue<DialogResult>();
+
         public static void Run(Func<Form> create, Action<Form> act, Action<Form> onDialog = null)
         {
             Exception error = null;
@@ -71,7 +74,10 @@ namespace MilleExtractor.Tests
                         if (open.GetType().Name == "MessageBoxForm")
                         {
                             Messages.Add((string)open.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(open));
-                            open.Close();
+                            if (Answers.Count > 0)
+                                open.DialogResult = Answers.Dequeue();
+                            else
+                                open.Close();
                         }
                         else if (onDialog != null)
                         {

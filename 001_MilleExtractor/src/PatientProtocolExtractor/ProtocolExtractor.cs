@@ -580,7 +580,8 @@ namespace PatientProtocolExtractor
                 NumeroProtocollo = NumeroProtocollo,
                 CodiceFiscalePaziente = CodiceFiscalePaziente
             };
-            req.AddJsonBody(body);
+            // Sent as the signed text: RestSharp's JSON writer would camel-case these names.
+            req.AddStringBody(Newtonsoft.Json.JsonConvert.SerializeObject(body), DataFormat.Json);
             string certFileName = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(RegionCode, "TMP_ASPC_FILE", "");
             if (string.IsNullOrEmpty(certFileName))
             {

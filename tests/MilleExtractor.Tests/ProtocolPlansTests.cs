@@ -1,0 +1,301 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using RegionServices;
+using Xunit;
+
+namespace MilleExtractor.Tests
+{
+    /// <summary>
+    /// The regional plan services on the address of the settings the program reads, with a
+    /// throwaway client certificate made by stubs/RegionServices/make-certs.sh (openssl).
+    /// </summary>
+    public class PlanServices : IDisposable
+    {
+        public readonly string BaseUrl;
+        private readonly RegionServer server;
+
+        public PlanServices()
+        {
+            var url = new Uri(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("URLBEIDESIDERATI_PS", "PAZIENTI", ""));
+            BaseUrl = url.GetLeftPart(UriPartial.Authority) + "/";
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs/RegionServices/make-certs.sh")))
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            var make = Process.Start(new ProcessStartInfo("bash", string.Join(" ", new[]
+            {
+                Path.Combine(dir, "stubs/RegionServices/make-certs.sh"), Utility.GenericUtils.ROOTFOLDER,
+                Environment.CurrentDirectory, Path.GetDirectoryName(ProtocolRoutes.CertificateFile), Application.StartupPath,
+            }.Select(a => "'" + a + "'"))) { UseShellExecute = false });
+            make.WaitForExit();
+            Assert.Equal(0, make.ExitCode);
+            server = RegionServer.Start(BaseUrl);
+        }
+
+        public string Post(string path, object body)
+        {
+            using (var web = new WebClient())
+                return web.UploadString(BaseUrl + path, JsonConvert.SerializeObject(body));
+        }
+
+        public JArray Plans()
+        {
+            using (var web = new WebClient())
+                return JArray.Parse(web.DownloadString(BaseUrl + "stand-in/piani"));
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+        }
+    }
+
+    public class ProtocolPlansTests : IClassFixture<PlanServices>
+    {
+        private readonly PlanServices services;
+        private readonly string user = HostDb.NewUser();
+
+        public ProtocolPlansTests(PlanServices services)
+        {
+            this.services = services;
+        }
+
+        private static string Day(int days)
+        {
+            return DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
+        }
+
+        /// <summary>A new patient and the plans the services hold for them.</summary>
+        private string Patient(params object[] plans)
+        {
+            string cf = "TST" + Guid.NewGuid().ToString("N").Substring(0, 13).ToUpper();
+            foreach (JObject plan in plans.Select(JObject.FromObject))
+            {
+                plan["codiceFiscaleAssistito"] = cf;
+                services.Post("stand-in/piani", plan);
+            }
+            return HostDb.NewPatient("Bianchi", "Anna", cf, user, "F");
+        }
+
+        private static string[] Column(frmExtractor form, string column)
+        {
+            return form.resultsGrid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[column].Value)).ToArray();
+        }
+
+        private static void Extract(frmExtractor form, RadioButton choice)
+        {
+            choice.Checked = true;
+            form.btnEstrai_Click(null, null);
+        }
+
+        /// <summary>Clicks a grid cell as the user does and answers the PDF files written to the temp folder meanwhile that name the text.</summary>
+        private static string[] Click(frmExtractor form, int row, string column, string text = "")
+        {
+            string[] before = Directory.GetFiles(Path.GetTempPath());
+            DataGridViewCell cell = form.resultsGrid.Rows[row].Cells[column];
+            form.resultsGrid.CurrentCell = cell;
+            typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form.resultsGrid, new object[] { new DataGridViewCellEventArgs(cell.ColumnIndex, row) });
+            return Directory.GetFiles(Path.GetTempPath()).Except(before).Select(File.ReadAllText).Where(t => t.StartsWith("%PDF") && t.Contains(text)).ToArray();
+        }
+
+        private static void Open(string user, string project, string patient, Action<frmExtractor> act, Action<Form> onDialog = null)
+        {
+            Ui.Run(() => new frmExtractor(user, "medico", "pwd", project, patient), f => act((frmExtractor)f), onDialog);
+        }
+
+        [Fact]
+        public void DiabeticAidFiltersListThePlansAndTheirPdfOpens()
+        {
+            string patient = Patient(
+                new { servizio = "ausili", numeroProtocollo = "PT-A", nomeProtocollo = "Strisce", iccpInterno = "ICCP-A", dataInizioValidita = Day(-100), dataFineValidita = Day(200) },
+                new { servizio = "ausili", numeroProtocollo = "PT-S", nomeProtocollo = "Lancette", iccpInterno = "ICCP-S", dataInizioValidita = Day(-400), dataFineValidita = Day(-20) });
+            Open(user, "ProtocolExtraction.ProtocolExtractor", patient, form =>
+            {
+                Assert.Equal(new[] { "PT-A", "PT-S" }, Column(form, "numeroProtocollo"));
+                Assert.Equal("Totali:2", form.lblTotali.Text);
+                Extract(form, form.radioButton2);
+                Assert.Equal(new[] { "PT-A" }, Column(form, "numeroProtocollo"));
+                form.fromDatePicker.Value = DateTime.Today.AddDays(-30);
+                form.toDatePicker.Value = DateTime.Today;
+                Extract(form, form.radioButton3);
+                Assert.Equal(new[] { "PT-S" }, Column(form, "numeroProtocollo"));
+                Assert.Equal("Totali:1", form.lblTotali.Text);
+                string pdf = Click(form, 0, "pdf", "PT-S").Single();
+                Assert.StartsWith("%PDF", pdf);
+                Assert.Contains("numeroProtocollo: PT-S", pdf);
+            });
+            Assert.Empty(Ui.Messages);
+        }
+
+        [Fact]
+        public void DiabeticAidPatientWithoutPlansShowsTheMessage()
+        {
+            Open(user, "ProtocolExtraction.ProtocolExtractor", Patient(), form => Assert.Equal(0, form.resultsGrid.Rows.Count));
+            Assert.Equal(new[] { "Nessun piano terapeutico ha associato il paziente" }, Ui.Messages);
+        }
+
+        [Fact]
+        public void ProtocolDateModesListTheRightProtocolsAndTheDocumentOpens()
+        {
+            string patient = Patient(
+                new { servizio = "protocolli", numeroProtocollo = "PR-C", autorizzatoCon = "Aut. C", dataInizioValidita = Day(-30), dataFineValidita = Day(300) },
+                new { servizio = "protocolli", numeroProtocollo = "PR-W", autorizzatoCon = "Aut. W", dataInizioValidita = Day(-50), dataFineValidita = Day(-10) },
+                new { servizio = "protocolli", numeroProtocollo = "PR-O", autorizzatoCon = "Aut. O", dataInizioValidita = Day(-500), dataFineValidita = Day(-100) });
+            Open(user, "PatientProtocolExtractor.ProtocolExtractor", patient, form =>
+            {
+                Assert.Equal(new[] { "PR-C" }, Column(form, "numeroProtocollo"));
+                string document = Click(form, 0, "imageString", "PR-C").Single();
+                Assert.Contains("numeroProtocollo: PR-C", document);
+                Extract(form, form.radioButton2);
+                Assert.Equal(new[] { "PR-C", "PR-W" }, Column(form, "numeroProtocollo"));
+                form.fromDatePicker.Value = DateTime.Today.AddDays(-120);
+                form.toDatePicker.Value = DateTime.Today.AddDays(-110);
+                Extract(form, form.radioButton3);
+                Assert.Equal(new[] { "PR-O" }, Column(form, "numeroProtocollo"));
+            });
+        }
+
+        [Fact]
+        public void DeletingAProtocolWithAReasonRemovesItAndAnEmptyReasonIsRefused()
+        {
+            string patient = Patient(
+                new { servizio = "protocolli", numeroProtocollo = "PR-1", autorizzatoCon = "Aut. 1", dataInizioValidita = Day(-30), dataFineValidita = Day(300) },
+                new { servizio = "protocolli", numeroProtocollo = "PR-2", autorizzatoCon = "Aut. 2", dataInizioValidita = Day(-20), dataFineValidita = Day(200) });
+            string cf = (string)HostDb.Scalar("select codice_fiscale from pazienti where id = @p0", int.Parse(patient));
+            Func<string[]> held = () => services.Plans().Where(p => (string)p["codiceFiscaleAssistito"] == cf).Select(p => (string)p["numeroProtocollo"]).ToArray();
+            string reason = "";
+            Action<Form> answer = dialog =>
+            {
+                dialog.Controls.Find("inputText", true).OfType<TextBox>().Single().Text = reason;
+                dialog.Controls.Find("ok", true).OfType<Button>().Single().PerformClick();
+            };
+            Open(user, "PatientProtocolExtractor.ProtocolExtractor", patient, form => Click(form, 0, "Identificativo"), answer);
+            Assert.Empty(Ui.Messages);
+            Assert.Equal(new[] { "PR-1", "PR-2" }, held());
+
+            reason = "Terapia sospesa";
+            Ui.Answers.Enqueue(DialogResult.Yes);
+            Open(user, "PatientProtocolExtractor.ProtocolExtractor", patient, form =>
+            {
+                Click(form, 0, "Identificativo");
+                Assert.Equal(new[] { "PR-2" }, Column(form, "numeroProtocollo"));
+            }, answer);
+            Assert.Equal(new[] { "Sei sicuro di eliminare il protocollo: PR-1 (Aut. 1) con il motivo: Terapia sospesa?", "Il protocollo è stato eliminato" }, Ui.Messages);
+            Assert.Equal(new[] { "PR-2" }, held());
+        }
+
+        [Fact]
+        public void DrugChoicesListThatDrugsPlansAndThePdfOpens()
+        {
+            string patient = Patient(
+                new { servizio = "farmaci", farmaco = "Ranolazina", numeroPerPaziente = "R-1", protocolloAIC = "AIC-1", dataInizioValidita = Day(-10), dataFineValidita = Day(300) },
+                new { servizio = "farmaci", farmaco = "Ticagrelor", numeroPerPaziente = "T-1", protocolloAIC = "AIC-2", dataInizioValidita = Day(-10), dataFineValidita = Day(300) },
+                new { servizio = "farmaci", farmaco = "Ticagrelor", numeroPerPaziente = "T-2", protocolloAIC = "AIC-3", dataInizioValidita = Day(-10), dataFineValidita = Day(100) },
+                new { servizio = "farmaci", farmaco = "InibitoriPCSK9", numeroPerPaziente = "P-1", protocolloAIC = "AIC-4", dataInizioValidita = Day(-10), dataFineValidita = Day(300) });
+            Open(user, "RanolazinaPlans.PlanExtractor", patient, form =>
+            {
+                Assert.Equal(new[] { "R-1" }, Column(form, "numeroPerPaziente"));
+                Extract(form, form.radioButton2);
+                Assert.Equal(new[] { "T-1", "T-2" }, Column(form, "numeroPerPaziente"));
+                Assert.Equal("Nr. Piani Terapeutici: 2.", form.lblTotali.Text);
+                string pdf = Click(form, 1, "PDF", "T-2").Single();
+                Assert.Contains("numeroPerPaziente: T-2", pdf);
+                form.fromDatePicker.Value = DateTime.Today;
+                form.toDatePicker.Value = DateTime.Today.AddDays(30);
+                Extract(form, form.radioButton3);
+                Assert.Equal(new[] { "P-1" }, Column(form, "numeroPerPaziente"));
+            });
+            Assert.Empty(Ui.Messages);
+        }
+
+        // ---- the rules the jobs rest on: signature, token, filters and error answers of the services
+
+        private HttpWebResponse Send(string path, string body, string token, string signatureHeader, string signature)
+        {
+            var req = (HttpWebRequest)WebRequest.Create(services.BaseUrl + path);
+            req.Method = "POST";
+            req.ContentType = "application/json";
+            if (token != null)
+                req.Headers["Authorization"] = "Bearer " + token;
+            if (signature != null)
+                req.Headers[signatureHeader] = signature;
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            using (Stream s = req.GetRequestStream())
+                s.Write(bytes, 0, bytes.Length);
+            try { return (HttpWebResponse)req.GetResponse(); }
+            catch (WebException e) when (e.Response != null) { return (HttpWebResponse)e.Response; }
+        }
+
+        private static string Sign(string body, string file, string password)
+        {
+            var rsa = (RSACryptoServiceProvider)new X509Certificate2(file, password).PrivateKey;
+            return Convert.ToBase64String(rsa.SignHash(new SHA256Managed().ComputeHash(Encoding.UTF8.GetBytes(body)), CryptoConfig.MapNameToOID("SHA256")));
+        }
+
+        private string Token()
+        {
+            return (string)JObject.Parse(services.Post("integrato9/token", new { }))["urlServizi"];
+        }
+
+        [Fact]
+        public void SignatureIsCheckedWithTheCertificatesPublicKey()
+        {
+            string cert = Utility.GenericUtils.ROOTFOLDER + "client.certs.example.p12";
+            string body = JsonConvert.SerializeObject(new { motivo = "l'assistito <rinuncia> è d'accordo" });
+            string signature = Sign(body, cert, "<CERTIFICATE_PASSWORD>");
+            Assert.True(ProtocolRoutes.SignatureValid(body, signature));
+            // the same JSON written with other escapes is still the signed text
+            Assert.True(ProtocolRoutes.SignatureValid("{\"motivo\":\"l\\u0027assistito \\u003Crinuncia\\u003E \\u00E8 d\\u0027accordo\"}", signature));
+            Assert.False(ProtocolRoutes.SignatureValid(body.Replace("rinuncia", "conferma"), signature));
+            Assert.False(ProtocolRoutes.SignatureValid(body, Sign(body.Replace("rinuncia", "conferma"), cert, "<CERTIFICATE_PASSWORD>")));
+            Assert.False(ProtocolRoutes.SignatureValid(body, null));
+        }
+
+        [Fact]
+        public void ServicesRefuseUnknownTokensBadSignaturesAndUnknownFilters()
+        {
+            string cert = Utility.GenericUtils.ROOTFOLDER + "client.certs.example.p12";
+            string body = JsonConvert.SerializeObject(new { codiceFiscaleAssistito = "X", tipo = "TUTTI" });
+            string list = "integrato9/piano-terapeutico/elenco-pi";
+            Assert.Equal(401, (int)Send(list, body, "sconosciuto", "x-pleadssignature", Sign(body, cert, "<CERTIFICATE_PASSWORD>")).StatusCode);
+            Assert.Equal(403, (int)Send(list, body, Token(), "x-pleadssignature", Sign(body + " ", cert, "<CERTIFICATE_PASSWORD>") + "x").StatusCode);
+            Assert.Equal(200, (int)Send(list, body, Token(), "x-pleadssignature", Sign(body, cert, "<CERTIFICATE_PASSWORD>")).StatusCode);
+            string bad = JsonConvert.SerializeObject(new { codiceFiscaleAssistito = "X", tipo = "QUALCUNO" });
+            HttpWebResponse res = Send(list, bad, Token(), "x-pleadssignature", Sign(bad, cert, "<CERTIFICATE_PASSWORD>"));
+            Assert.Equal(400, (int)res.StatusCode);
+            using (var reader = new StreamReader(res.GetResponseStream()))
+                Assert.Contains("tipo non valido", (string)JObject.Parse(reader.ReadToEnd())["apierror"]["debugMessage"]);
+        }
+
+        [Fact]
+        public void ExpiredPlansAreSortedByEndDateAndFilteredByTheRange()
+        {
+            int year = DateTime.Today.Year;
+            Func<int, int, int, string> date = (y, m, d) => new DateTime(y, m, d).ToString("yyyy-MM-dd");
+            string patient = Patient(
+                new { servizio = "ausili", numeroProtocollo = "S-1", iccpInterno = "I-1", dataInizioValidita = date(year - 3, 1, 1), dataFineValidita = date(year - 2, 11, 20) },
+                new { servizio = "ausili", numeroProtocollo = "S-2", iccpInterno = "I-2", dataInizioValidita = date(year - 3, 1, 1), dataFineValidita = date(year - 1, 2, 10) },
+                new { servizio = "ausili", numeroProtocollo = "S-3", iccpInterno = "I-3", dataInizioValidita = date(year - 3, 1, 1), dataFineValidita = date(year - 2, 12, 1) });
+            Open(user, "ProtocolExtraction.ProtocolExtractor", patient, form =>
+            {
+                // newest end first, by the date rather than by the text of the date
+                Assert.Equal(new[] { "S-2", "S-3", "S-1" }, Column(form, "numeroProtocollo"));
+                form.fromDatePicker.Value = new DateTime(year - 2, 11, 25);
+                form.toDatePicker.Value = new DateTime(year - 1, 1, 31);
+                Extract(form, form.radioButton3);
+                Assert.Equal(new[] { "S-3" }, Column(form, "numeroProtocollo"));
+            });
+        }
+    }
+}
