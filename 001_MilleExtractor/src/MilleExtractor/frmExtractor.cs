@@ -120,8 +120,10 @@ namespace MilleExtractor
                 return;
             if (radioButton1.Checked && radioButton1.Text == allPatientsText)
                 SelectedPatient = null;
-            Run(() => extractor.ExtractAndShowData(fromDatePicker.Value, toDatePicker.Value));
-            if (resultsGrid.Rows.Count == 0 && !string.IsNullOrEmpty(msgError))
+            bool extracted = false;
+            Run(() => { extractor.ExtractAndShowData(fromDatePicker.Value, toDatePicker.Value); extracted = true; });
+            // The extractor's message for an empty list.
+            if (extracted && resultsGrid.Rows.Count == 0 && !string.IsNullOrEmpty(msgError))
                 MessageBox.Show(this, msgError, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
