@@ -10,3 +10,6 @@ create table if not exists allegati (
   id_paziente text not null, id text not null, pagina integer not null default 0, tipo integer not null,
   testo text, id_medico text, riferimento text, id_accertamento text,
   data_inserimento timestamp not null default now(), data_aggiornamento timestamp not null default now());
+create table if not exists accertamenti (
+  id serial primary key, id_paziente integer not null, codice_accertamento text, data_registrazione timestamp,
+  codice_mw_risultato_fuori_norma text, valore_normale text);
