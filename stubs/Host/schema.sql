@@ -13,3 +13,11 @@ create table if not exists allegati (
 create table if not exists accertamenti (
   id serial primary key, id_paziente integer not null, codice_accertamento text, data_registrazione timestamp,
   codice_mw_risultato_fuori_norma text, valore_normale text);
+create table if not exists credenziali (
+  servizio text not null, id_utente text not null, username text, password text, pincode text,
+  bloccata boolean not null default false);
+alter table allegati alter column id_medico type integer using id_medico::text::integer;
+alter table allegati add column if not exists nome_file text;
+alter table allegati add column if not exists full_path_name text;
+alter table allegati add column if not exists nome_directory text;
+alter table allegati add column if not exists annotazione text;

@@ -60,10 +60,10 @@ namespace PatientResultExtraction
 				this.identityFinder = new AccertamentiQuery();
 				this.identityFinder.FindIdentities(this.parentForm.SelectedPatient, this.currentUser, dateTime, dateTime2);
 				this.LoadBatchResults(this.identityFinder);
-				using(MilleDbStorage mdb = new MilleDbStorage(this.parentForm.Afbs0T4M1P))
+				using(MilleDbStorage mdb = new MilleDbStorage(this.parentForm.ConnectionParams))
 				{
 					DbProviderFactory providerFactory = ((BaseDao)mdb).ProviderFactory;
-					using(DbConnection connection = this.parentForm.CreateConnection(providerFactory, this.parentForm.Afbs0T4M1P))
+					using(DbConnection connection = this.parentForm.CreateConnection(providerFactory, this.parentForm.ConnectionParams))
 					{
 						using(DbCommand dbCommand = connection.CreateCommand())
 						{
@@ -107,8 +107,8 @@ namespace PatientResultExtraction
 											StatoDescrizione = "Cancellato",
 											DaInviare = true
 										});
-										ff.XNhEG8hAcE(this.parentForm.imageList1.Images[14]);
-										ff.oqrEPimarf(false);
+										ff.Elimina = this.parentForm.imageList1.Images[14];
+										ff.InErrore = false;
 										// Da_eliminare makes Send call DeleteReview for this row
 										// instead of DoReviewInsert.
 										ff.Stato = MilleExtractor.enStati.Da_eliminare;
@@ -171,11 +171,11 @@ namespace PatientResultExtraction
 									StatoDescrizione = "Inviato",
 									DaInviare = false
 								});
-								orderItem2.XNhEG8hAcE(this.parentForm.imageList1.Images[14]);
-								orderItem2.oqrEPimarf(flag2);
+								orderItem2.Elimina = this.parentForm.imageList1.Images[14];
+								orderItem2.InErrore = flag2;
 								orderItem2.Errore = "";
 								orderItem2.Stato = MilleExtractor.enStati.Inviato;
-								orderItem2.APtEKu16HW(null);
+								orderItem2.Dati = null;
 								// Portal-only rows have no patient and no exam. GridCellClick
 								// returns early for them, and they are not sent, because DaInviare
 								// is false.
@@ -209,11 +209,11 @@ namespace PatientResultExtraction
 					throw ex2;
 				}
 			}
-			// Both paths end here: the list is sorted by the FIqEZ05Tbv value, then items still to
+			// Both paths end here: the list is sorted by InErrore, then items still to
 			// send, then name. Binding, the send button, the total and the print button all follow
 			// the sorted list.
 			this.items = (from ord in this.items
-						  orderby ord.FIqEZ05Tbv() descending, ord.DaInviare descending, ord.Nome
+						  orderby ord.InErrore descending, ord.DaInviare descending, ord.Nome
 						  select ord).ToList<ExtractionResult>();
 			this.parentForm.ResultsBindingSource.DataSource = this.items;
 			this.parentForm.btnSend.Enabled = (this.items.Count > 0);
@@ -230,7 +230,7 @@ namespace PatientResultExtraction
 		internal MilleExtractor.JsonGenericReference LoadJsonReference(string patientId)
 		{
 			MilleExtractor.JsonGenericReference result = null;
-			Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(this.parentForm.Afbs0T4M1P)).GetAllegatoByID(patientId, "DatiArmadioWeb", 0, TipoAllegato.Referto);
+			Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(this.parentForm.ConnectionParams)).GetAllegatoByID(patientId, "DatiArmadioWeb", 0, TipoAllegato.Referto);
 			if(allegatoByID != null)
 			{
 				result = JsonConvert.DeserializeObject<MilleExtractor.JsonGenericReference>(allegatoByID.Testo, new JsonSerializerSettings
@@ -312,11 +312,11 @@ namespace PatientResultExtraction
 									// Only items without a portal Id (or Da_aggiornare) are marked
 									// for sending.
 									item.DaInviare = ((!string.IsNullOrEmpty(jsonGeneric?.Id) && enStati != MilleExtractor.enStati.Da_aggiornare) ? false : true);
-									item.XNhEG8hAcE(this.parentForm.imageList1.Images[14]);
-									item.oqrEPimarf(flag3);
+									item.Elimina = this.parentForm.imageList1.Images[14];
+									item.InErrore = flag3;
 									item.Errore = jsonGeneric?.Error;
 									item.Stato = enStati;
-									item.APtEKu16HW(accertamento);
+									item.Dati = accertamento;
 									item.Paziente = paziente;
 									ExtractionResult orderItem2 = orderItem;
 									this.items.Add(orderItem2);
@@ -379,7 +379,7 @@ namespace PatientResultExtraction
 				bool flag5 = !string.IsNullOrEmpty(ord2.Id);
 				if(flag5)
 				{
-					Accertamento accertamento = (Accertamento)ord2.bosE6ogbx0();
+					Accertamento accertamento = (Accertamento)ord2.Dati;
 					bool flag6 = accertamento == null;
 					if(!flag6)
 					{
@@ -453,7 +453,7 @@ namespace PatientResultExtraction
 					string password2 = credenziali2.Password;
 					string username2 = credenziali2.Username;
 					string pincode = credenziali2.Pincode;
-					WebProxy proxy = MillepatPorting.GetProxy(this.parentForm.Afbs0T4M1P);
+					WebProxy proxy = MillepatPorting.GetProxy(this.parentForm.ConnectionParams);
 					this.portalClient.GetType().InvokeMember("do7UZzgFfr", BindingFlags.InvokeMethod, null, this.portalClient, new object[]
 					{
 						username2,
@@ -502,7 +502,7 @@ namespace PatientResultExtraction
 				try
 				{
 					Application.DoEvents();
-					accertamento = (Accertamento)orderItem.bosE6ogbx0();
+					accertamento = (Accertamento)orderItem.Dati;
 					MilleExtractor.enStati stato = orderItem.Stato;
 					if(stato == MilleExtractor.enStati.Da_inviare)
 					{
@@ -559,7 +559,7 @@ namespace PatientResultExtraction
 								orderItem.Stato = MilleExtractor.enStati.Inviato;
 								orderItem.StatoDescrizione = orderItem.Stato.ToString();
 								orderItem.pdf = this.parentForm.imageList1.Images[12];
-								orderItem.oqrEPimarf(false);
+								orderItem.InErrore = false;
 								orderItem.Errore = "";
 								// The returned document is stored as a PDF attachment of the exam.
 								this.LinkRefertoToAccertamento(accertamento, insertResult.Document, this.currentUser.IdMw, orderItem.Paziente.IdMw, insertResult.REQUEST_ID);
@@ -569,7 +569,7 @@ namespace PatientResultExtraction
 								orderItem.pdf = this.parentForm.imageList1.Images[16];
 								orderItem.StatoImg = this.parentForm.imageList1.Images[2];
 								orderItem.Errore = insertResult.Status + " " + insertResult.Error;
-								orderItem.oqrEPimarf(true);
+								orderItem.InErrore = true;
 								result = true;
 							}
 						}
@@ -583,19 +583,19 @@ namespace PatientResultExtraction
 							orderItem.StatoImg = this.parentForm.imageList1.Images[1];
 							orderItem.Stato = MilleExtractor.enStati.Eliminato;
 							orderItem.StatoDescrizione = orderItem.Stato.ToString();
-							orderItem.oqrEPimarf(false);
+							orderItem.InErrore = false;
 							orderItem.Errore = "";
 						}
 						else
 						{
 							orderItem.StatoImg = this.parentForm.imageList1.Images[2];
 							orderItem.Errore = eliminationResult.Status + " " + eliminationResult.Error;
-							orderItem.oqrEPimarf(true);
+							orderItem.InErrore = true;
 							// ALREADY_DELETED still shows the error text, but the row counts as
 							// deleted and is not retried.
 							if(eliminationResult.Status == "ALREADY_DELETED")
 							{
-								orderItem.oqrEPimarf(false);
+								orderItem.InErrore = false;
 								orderItem.Stato = MilleExtractor.enStati.Eliminato;
 								orderItem.DaInviare = false;
 							}
@@ -621,7 +621,7 @@ namespace PatientResultExtraction
 					}
 					orderItem.StatoImg = this.parentForm.imageList1.Images[2];
 					orderItem.Errore = "Errore durante la richiesta: " + ex.Message + "\nDati ";
-					orderItem.oqrEPimarf(true);
+					orderItem.InErrore = true;
 					result = true;
 					this.SaveResultToAttachment(orderItem, accertamento);
 				}
@@ -637,7 +637,7 @@ namespace PatientResultExtraction
 					}
 					orderItem.StatoImg = this.parentForm.imageList1.Images[2];
 					orderItem.Errore = "Errore durante la richiesta: " + text6 + "\nDati ";
-					orderItem.oqrEPimarf(true);
+					orderItem.InErrore = true;
 					result = true;
 					this.SaveResultToAttachment(orderItem, accertamento);
 				}
@@ -713,7 +713,7 @@ namespace PatientResultExtraction
 		internal void SaveResultToAttachment(ExtractionResult ord, Accertamento a)
 		{
 			MilleExtractor.JsonGenericReference jsonGenericReference = null;
-			IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.parentForm.Afbs0T4M1P);
+			IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.parentForm.ConnectionParams);
 			Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(ord.Paziente.IdMw.IdStr, "DatiArmadioWeb", 0, TipoAllegato.Referto);
 			if(allegatoByID != null)
 			{
@@ -821,7 +821,7 @@ namespace PatientResultExtraction
 					Annotazione = "Eleggibilità",
 					Testo = null
 				};
-				AllegatiAdapter allegatiAdapter = new AllegatiAdapter(this.parentForm.Afbs0T4M1P);
+				AllegatiAdapter allegatiAdapter = new AllegatiAdapter(this.parentForm.ConnectionParams);
 				List<Allegato> allegati = new List<Allegato>
 				{
 					item
@@ -927,7 +927,7 @@ namespace PatientResultExtraction
 			this.parentForm.toDatePicker.Value = DateTime.Now;
 			this.parentForm.Text = "Eleggibilità Certificati Covid";
 			this.parentForm.chkInfluenza.Visible = false;
-			this.parentForm.pneumoCheckBox.Visible = false;
+			this.parentForm.chkPneumo.Visible = false;
 			this.parentForm.chkZoster.Visible = false;
 			this.parentForm.chkCovid.Visible = false;
 			this.parentForm.lblVaccino.Visible = false;

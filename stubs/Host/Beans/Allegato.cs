@@ -32,12 +32,12 @@ namespace Beans
         public IIdMw IdPazienteMw { get; set; }
         public IIdMw IdMedico { get; set; }
         public string Testo { get; set; }
-        public TipoAllegato Tipo { get; set; }
+        public TipoAllegato? Tipo { get; set; }
         public int Pagina { get; set; }
         public string Riferimento { get; set; }
         public string IdAccertamento { get; set; }
-        public DateTime DataInserimento { get; set; }
-        public DateTime DataAggiornamento { get; set; }
+        public DateTime? DataInserimento { get; set; }
+        public DateTime? DataAggiornamento { get; set; }
     }
 }
 
@@ -72,6 +72,10 @@ namespace MilleBridge.Adapter
                 IdAccertamento = Str(r, "id_accertamento"),
                 DataInserimento = Convert.ToDateTime(r["data_inserimento"]),
                 DataAggiornamento = Convert.ToDateTime(r["data_aggiornamento"]),
+                NomeFile = Str(r, "nome_file"),
+                FullPathName = Str(r, "full_path_name"),
+                NomeDirectory = Str(r, "nome_directory"),
+                Annotazione = Str(r, "annotazione"),
             };
         }
 
@@ -93,12 +97,13 @@ namespace MilleBridge.Adapter
             foreach (Allegato a in allegati)
             {
                 Scalar("delete from allegati where id_paziente = @p0 and id = @p1 and pagina = @p2 and tipo = @p3",
-                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo);
-                Scalar("insert into allegati (id_paziente, id, pagina, tipo, testo, id_medico, riferimento, id_accertamento, data_inserimento, data_aggiornamento) " +
-                       "values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
-                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo, a.Testo, a.IdMedico?.IdStr, a.Riferimento, a.IdAccertamento,
-                    a.DataInserimento == DateTime.MinValue ? DateTime.Now : a.DataInserimento,
-                    a.DataAggiornamento == DateTime.MinValue ? DateTime.Now : a.DataAggiornamento);
+                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo.GetValueOrDefault());
+                Scalar("insert into allegati (id_paziente, id, pagina, tipo, testo, id_medico, riferimento, id_accertamento, data_inserimento, data_aggiornamento, " +
+                       "nome_file, full_path_name, nome_directory, annotazione) " +
+                       "values (@p0, @p1, @p2, @p3, @p4, @p5::int, @p6, @p7, @p8, @p9, @p10, @p11, @p12, @p13)",
+                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo.GetValueOrDefault(), a.Testo, a.IdMedico?.IdStr, a.Riferimento, a.IdAccertamento,
+                    a.DataInserimento ?? DateTime.Now, a.DataAggiornamento ?? DateTime.Now,
+                    a.NomeFile, a.FullPathName, a.NomeDirectory, a.Annotazione);
             }
         }
 
@@ -106,7 +111,7 @@ namespace MilleBridge.Adapter
         {
             foreach (Allegato a in allegati)
                 Scalar("delete from allegati where id_paziente = @p0 and id = @p1 and pagina = @p2 and tipo = @p3",
-                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo);
+                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo.GetValueOrDefault());
         }
     }
 }

@@ -7,7 +7,7 @@ using Utility;
 
 namespace MilleBridge
 {
-    public partial class MilleDbStorage : MilleBridge.Adapter.AdapterBase
+    public partial class MilleDbStorage : DAO.BaseDao
     {
         public MilleDbStorage(DBConnectionParams p) : base(p) { }
 
