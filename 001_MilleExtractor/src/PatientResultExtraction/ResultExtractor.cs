@@ -67,19 +67,17 @@ namespace PatientResultExtraction
 					{
 						using(DbCommand dbCommand = connection.CreateCommand())
 						{
-							// Finds patients of this doctor that have attachments with the MileEsa
-							// or MilleVax references. Note that SaveResultToAttachment writes
-							// "MilleEsaWeb_SCS", which does not match 'MileEsa%'.
-							dbCommand.CommandText = "SELECT ID_PAZIENTE FROM ALLEGATI WHERE ID_MEDICO = " + this.currentUser.IdMw.IdStr + " and (riferimento like 'MileEsa%' or riferimento like 'MilleVax%') ";
+							// Finds patients of this doctor that have attachments with the MilleEsa
+							// (as SaveResultToAttachment writes, "MilleEsaWeb_SCS") or MilleVax
+							// references.
+							dbCommand.CommandText = "SELECT ID_PAZIENTE FROM ALLEGATI WHERE ID_MEDICO = " + this.currentUser.IdMw.IdStr + " and (riferimento like 'MilleEsa%' or riferimento like 'MilleVax%') ";
 							using(DbDataReader reader = dbCommand.ExecuteReader())
 							{
 								while(reader.Read())
 								{
-									// Only entries flagged ToBeDeleted become deletion rows. If
-									// the patient has no readable attachment, LoadJsonReference
-									// returns null and .Data throws here, which ends the whole
-									// load.
-									foreach(MilleExtractor.JsonGeneric jsonGeneric in this.LoadJsonReference(reader[0].ToString()).Data.FindAll((MilleExtractor.JsonGeneric d) => d.ToBeDeleted))
+									// Only entries flagged ToBeDeleted become deletion rows. A
+									// patient with no readable attachment gives none.
+									foreach(MilleExtractor.JsonGeneric jsonGeneric in this.LoadJsonReference(reader[0].ToString())?.Data?.FindAll((MilleExtractor.JsonGeneric d) => d.ToBeDeleted) ?? new List<MilleExtractor.JsonGeneric>())
 									{
 										bool? flag;
 										if(jsonGeneric?.Error != null)
@@ -383,8 +381,7 @@ namespace PatientResultExtraction
 					bool flag6 = accertamento == null;
 					if(!flag6)
 					{
-						ProcessStartInfo processStartInfo = new ProcessStartInfo("https://www.armadioweb.com/PortaleMedici/cache/redirect.php");
-						processStartInfo.Arguments = string.Concat(new string[]
+						ProcessStartInfo processStartInfo = new ProcessStartInfo("https://www.armadioweb.com/PortaleMedici/cache/redirect.php?" + string.Concat(new string[]
 						{
 							"REQ=MES&USER=",
 							this.currentUser.IdMw.IdEsa,
@@ -393,11 +390,11 @@ namespace PatientResultExtraction
 							"&REQ_ID=",
 							Eu.Dedalus.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(accertamento.Id),
 							"&FROM_EXTERNAL_SOURCE=1"
-						});
+						}));
 						processStartInfo.WindowStyle = ProcessWindowStyle.Normal;
 						processStartInfo.CreateNoWindow = false;
-						processStartInfo.UseShellExecute = false;
-						processStartInfo.RedirectStandardError = true;
+						processStartInfo.UseShellExecute = true;
+						processStartInfo.RedirectStandardError = false;
 						Process.Start(processStartInfo);
 					}
 				}
@@ -730,7 +727,9 @@ namespace PatientResultExtraction
 				jsonGenericReference = new MilleExtractor.JsonGenericReference();
 				jsonGenericReference.Data = new List<MilleExtractor.JsonGeneric>();
 			}
-			if(jsonGenericReference.Data.FindAll((MilleExtractor.JsonGeneric d) => d.Id == ord.Id).Count == 0)
+			// Entries without a portal Id are told apart by their exam.
+			Predicate<MilleExtractor.JsonGeneric> sameEntry = (MilleExtractor.JsonGeneric d) => d.Id == ord.Id && (!string.IsNullOrEmpty(ord.Id) || d.MwId == ((a == null) ? "" : a.Id));
+			if(jsonGenericReference.Data.FindAll(sameEntry).Count == 0)
 			{
 				jsonGenericReference.Data.Add(new MilleExtractor.JsonGeneric
 				{
@@ -747,7 +746,7 @@ namespace PatientResultExtraction
 			}
 			else
 			{
-				foreach(MilleExtractor.JsonGeneric jsonGeneric in jsonGenericReference.Data.FindAll((MilleExtractor.JsonGeneric d) => d.Id == ord.Id))
+				foreach(MilleExtractor.JsonGeneric jsonGeneric in jsonGenericReference.Data.FindAll(sameEntry))
 				{
 					try
 					{
@@ -817,7 +816,7 @@ namespace PatientResultExtraction
 					NomeFile = Path.GetFileName(fileName),
 					FullPathName = fileName,
 					NomeDirectory = dirImmagini,
-					Tipo = new TipoAllegato?(default(TipoAllegato)),
+					Tipo = new TipoAllegato?(TipoAllegato.PDF),
 					Annotazione = "Eleggibilità",
 					Testo = null
 				};
@@ -965,6 +964,8 @@ namespace PatientResultExtraction
 							{
 								"<td>",
 								daInviare ? "&nbsp;" : (resultItem.Id + ((resultItem != null && resultItem.IdSecondario?.Length > 1) ? (" ( " + resultItem?.IdSecondario + " ) ") : "")),
+								"</td><td>",
+								resultItem.Data,
 								"</td><td>",
 								resultItem.Nome,
 								"</td><td>",
