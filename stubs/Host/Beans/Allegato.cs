@@ -97,11 +97,11 @@ namespace MilleBridge.Adapter
             foreach (Allegato a in allegati)
             {
                 Scalar("delete from allegati where id_paziente = @p0 and id = @p1 and pagina = @p2 and tipo = @p3",
-                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo.GetValueOrDefault());
+                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo);
                 Scalar("insert into allegati (id_paziente, id, pagina, tipo, testo, id_medico, riferimento, id_accertamento, data_inserimento, data_aggiornamento, " +
                        "nome_file, full_path_name, nome_directory, annotazione) " +
                        "values (@p0, @p1, @p2, @p3, @p4, @p5::int, @p6, @p7, @p8, @p9, @p10, @p11, @p12, @p13)",
-                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo.GetValueOrDefault(), a.Testo, a.IdMedico?.IdStr, a.Riferimento, a.IdAccertamento,
+                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo, a.Testo, a.IdMedico?.IdStr, a.Riferimento, a.IdAccertamento,
                     a.DataInserimento ?? DateTime.Now, a.DataAggiornamento ?? DateTime.Now,
                     a.NomeFile, a.FullPathName, a.NomeDirectory, a.Annotazione);
             }
@@ -111,7 +111,7 @@ namespace MilleBridge.Adapter
         {
             foreach (Allegato a in allegati)
                 Scalar("delete from allegati where id_paziente = @p0 and id = @p1 and pagina = @p2 and tipo = @p3",
-                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo.GetValueOrDefault());
+                    a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo);
         }
     }
 }

@@ -1,9 +1,9 @@
-// Stand-in for the host's DAO base: the database provider of the host database (PostgreSQL).
+// Stand-in for the host's base data-access class: the provider factory of the host database.
 using System.Data.Common;
 using Npgsql;
 using Utility;
 
-namespace DAO
+namespace MilleBridge
 {
     public abstract partial class BaseDao : MilleBridge.Adapter.AdapterBase
     {
