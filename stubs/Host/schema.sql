@@ -42,3 +42,4 @@ alter table allegati add column if not exists nome_file text;
 alter table allegati add column if not exists full_path_name text;
 alter table allegati add column if not exists nome_directory text;
 alter table allegati add column if not exists annotazione text;
+create table if not exists vaccinati (id integer, mw_data_invio_app text, asl text);

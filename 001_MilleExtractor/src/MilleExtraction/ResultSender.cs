@@ -1,4 +1,4 @@
-using ExportModels;
+using ExtractionResults;
 using Eu.Dedalus.MilleCommons.Beans;
 using Eu.Dedalus.MilleCommons.Utility;
 using Beans;
@@ -11,9 +11,8 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using ClientCore;
-using Builders;
-using ResultModels;
+using Batching;
+using MiMr1HZVobs6QCutHU0;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
@@ -24,46 +23,45 @@ using DAO.Millewin;
 using System.Security.Cryptography.X509Certificates;
 using System.Reflection;
 using MilleExtractor;
-using ViewModes;
 
 namespace MilleExtraction
 {
-    internal class ResultSender : ReportBase
+    internal class ResultSender : IExtractor
     {
         internal frmExtractor Extractor;
         internal IUser User;
-        internal ResultBatch Batch;
-        internal List<ExportRow> Rows;
+        internal IIdentityFinder Batch;
+        internal List<ExtractionResult> Rows;
         internal dynamic Provider;
         private readonly string domainName;
 
         public ResultSender(string domainName)
         {
-            this.Rows = new List<ExportRow>();
+            this.Rows = new List<ExtractionResult>();
             this.domainName = domainName;
         }
 
-        public virtual void LoadResultsForPeriod(DateTime dateFrom, DateTime dateTo)
+        public virtual void ExtractAndShowData(DateTime? dateFrom, DateTime? dateTo)
         {
             if (!Extractor.chkOnlyOnline.Checked)
             {
                 // Time of day is dropped so that the whole first and last days fall inside the
                 // period.
-                DateTime daStd = new DateTime(dateFrom.Year, dateFrom.Month, dateFrom.Day);
-                DateTime aStd = new DateTime(dateTo.Year, dateTo.Month, dateTo.Day);
+                DateTime daStd = new DateTime(dateFrom.Value.Year, dateFrom.Value.Month, dateFrom.Value.Day);
+                DateTime aStd = new DateTime(dateTo.Value.Year, dateTo.Value.Month, dateTo.Value.Day);
 
-                this.Batch = new ResultBatchBuilder();
-                this.Batch.F3y7ThoDeo(Extractor.hnPg9gwCel, this.User, daStd, aStd);
+                this.Batch = new AccertamentiQuery();
+                this.Batch.FindIdentities(Extractor.SelectedPatient, this.User, daStd, aStd);
                 // LoadAccertamenti clears Rows, so rows waiting for deletion are added after it.
                 // Calling it in the other order would wipe them out.
                 this.LoadAccertamenti(this.Batch);
 
 
-                using (var dbStorage = new MilleDbStorage(Extractor.TEng4t9RET))
+                using (var dbStorage = new MilleDbStorage(Extractor.ConnectionParams))
                 {
                     var providerFac = dbStorage.ProviderFactory;
 
-                    using (var conn = Extractor.CreateConnection(providerFac, Extractor.TEng4t9RET))
+                    using (var conn = Extractor.CreateConnection(providerFac, Extractor.ConnectionParams))
                     {
                         using (var selectCommand = conn.CreateCommand())
                         {
@@ -99,9 +97,9 @@ namespace MilleExtraction
                                             continue;
                                         }
 
-                                        var p = Extractor.PKXgQae2R3().GetPatientFromId(selectReader[0].ToString());
+                                        var p = Extractor.GetPatientAdapter().GetPatientFromId(selectReader[0].ToString());
 
-                                        ExportRow ord = new ExportRow()
+                                        ExtractionResult ord = new ExtractionResult()
                                         {
                                             StatoImg = Extractor.imageList1.Images[3],
                                             Data = "",
@@ -116,7 +114,7 @@ namespace MilleExtraction
                                             DaInviare = true
                                         };
 
-                                        ord.SaXSTcpJ0T(Extractor.imageList1.Images[14]);
+                                        ord.Elimina = Extractor.imageList1.Images[14];
                                         ord.InErrore = false;
                                         ord.Stato = enStati.Da_eliminare;
                                         ord.Paziente = p;
@@ -127,7 +125,7 @@ namespace MilleExtraction
                                         // The marker is written back to the attachment so the next
                                         // load skips this entry instead of trying the delete
                                         // again.
-                                        if (d?.Error?.StartsWith("404 NOT FOUND") == true)
+                                        if (d?.Error?.StartsWith("404 : NOT FOUND") == true)
                                         {
                                             ord.Errore += " |E|";
                                             this.SaveReferenceAttachment(ord, null);
@@ -147,17 +145,17 @@ namespace MilleExtraction
             else
             {
                 // Adesso le vaccinazioni
-                Extractor.PiCgBR0hEb.Clear();
-                Extractor.PiCgBR0hEb.ResumeBinding();
+                Extractor.ResultsBindingSource.Clear();
+                Extractor.ResultsBindingSource.ResumeBinding();
                 this.Rows.Clear();
 
 
 
-                Extractor.SBUgLINoOn.DataSource = Extractor.PiCgBR0hEb;
+                Extractor.resultsGrid.DataSource = Extractor.ResultsBindingSource;
 
                 // In online mode the rows come from the service instead of the local records. They
                 // have no patient and no exam attached, so they cannot be sent or opened.
-                List<Dictionary<string, string>> ds = this.Provider.jNo7Z1sIhC(dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), ((IPdsUser)this.User).CodiceFiscale, ((IPdsUser)this.User).CodiceFiscale);
+                List<Dictionary<string, string>> ds = this.Provider.jNo7Z1sIhC(dateFrom.Value.ToString("yyyy-MM-dd"), dateTo.Value.ToString("yyyy-MM-dd"), ((IPdsUser)this.User).CodiceFiscale, ((IPdsUser)this.User).CodiceFiscale);
 
 
 
@@ -169,7 +167,7 @@ namespace MilleExtraction
                         // calls may take minutes.
                         Application.DoEvents();
                         var e = false;
-                        ExportRow vaccinazione = new ExportRow()
+                        ExtractionResult vaccinazione = new ExtractionResult()
                         {
                             StatoImg = Extractor.imageList1.Images[1],
                             Data = row["DataSomministrazione"],
@@ -182,11 +180,11 @@ namespace MilleExtraction
                             StatoDescrizione = "Da_inviare",
                             DaInviare = false
                         };
-                        vaccinazione.SaXSTcpJ0T(Extractor.imageList1.Images[14]);
+                        vaccinazione.Elimina = Extractor.imageList1.Images[14];
                         vaccinazione.InErrore = e;
                         vaccinazione.Errore = "";
                         vaccinazione.Stato = enStati.Inviato;
-                        vaccinazione.wYFSkjs4iY(null);
+                        vaccinazione.Dati = null;
                         vaccinazione.Paziente = null;
                         this.Rows.Add(vaccinazione);
 
@@ -205,8 +203,8 @@ namespace MilleExtraction
             // sort with false before true, so the descending sorts put true first. The grid and
             // the totals below read this sorted list, not the one built above.
             Rows = this.Rows.OrderByDescending(o => o.InErrore).ThenByDescending(o => o.DaInviare).ThenBy(o => o.Nome).ToList();
-            Extractor.PiCgBR0hEb.DataSource = this.Rows;
-            Extractor.btnOk.Enabled = this.Rows.Count > 0;
+            Extractor.ResultsBindingSource.DataSource = this.Rows;
+            Extractor.btnSend.Enabled = this.Rows.Count > 0;
             Extractor.lblTotali.Text = "Totali:" + this.Rows.Count().ToString();
             Extractor.btnStampa.Enabled = this.Rows.Count > 0;
 
@@ -215,7 +213,7 @@ namespace MilleExtraction
         internal JsonGenericReference GetReferenceByPatientId(string patientId)
         {
             JsonGenericReference r = null;
-            IAllegatiAdapter<Beans.Allegato> daImmagini = new AllegatiAdapter(Extractor.TEng4t9RET);
+            IAllegatiAdapter<Beans.Allegato> daImmagini = new AllegatiAdapter(Extractor.ConnectionParams);
             var rr = daImmagini.GetAllegatoByID(patientId, "MilleExtractor", 0, TipoAllegato.LINK);
             if (rr != null)
             {
@@ -230,18 +228,18 @@ namespace MilleExtraction
 
         }
 
-        internal virtual void LoadAccertamenti(ResultBatch batch)
+        internal virtual void LoadAccertamenti(IIdentityFinder batch)
         {
             int ix = 0;
 
-            Extractor.PiCgBR0hEb.Clear();
-            Extractor.PiCgBR0hEb.ResumeBinding();
+            Extractor.ResultsBindingSource.Clear();
+            Extractor.ResultsBindingSource.ResumeBinding();
             this.Rows.Clear();
 
 
-            Extractor.SBUgLINoOn.DataSource = Extractor.PiCgBR0hEb;
+            Extractor.resultsGrid.DataSource = Extractor.ResultsBindingSource;
 
-            foreach (object o in batch.ySG7yJM9w7())
+            foreach (object o in batch.GetItems())
             {
                 // The batch returns mixed object lists, and only exam lists are used.
                 if (o is List<Beans.Accertamento>)
@@ -270,7 +268,7 @@ namespace MilleExtraction
                                     // Guardo se c'è nella tabella link degli allegati recupero id_ws_vaccPrenotata
 
 
-                                    p = Extractor.PKXgQae2R3().GetPatientFromId(a.IdPazienteMw.IdStr);
+                                    p = Extractor.GetPatientAdapter().GetPatientFromId(a.IdPazienteMw.IdStr);
 
 
                                     JsonGenericReference json = this.GetReferenceByPatientId(a.IdPazienteMw.IdStr);
@@ -294,24 +292,24 @@ namespace MilleExtraction
                                         continue;
                                     }
 
-                                    ExportRow ord = new ExportRow()
+                                    ExtractionResult ord = new ExtractionResult()
                                     {
                                         StatoImg = statoVacc == enStati.Da_inviare ? Extractor.imageList1.Images[ix] : Extractor.imageList1.Images[1],
                                         Data = a.DataRegistrazione.Value.ToString("dd/MM/yyyy"),
                                         Nome = p.Cognome + " " + p.Nome,
                                         CodiceFiscale = p.CodiceFiscale,
                                         Telefono = statoVacc == enStati.Inviato ? KeepDigits(j?.CustomData) : KeepDigits(p.Cellulare),
-                                        Risultato = a.CodiceMwRisultatoFuoriNorma == "YES" ? "NOVAX" : "YESVAX",
+                                        Risultato = a.CodiceMwRisultatoFuoriNorma == "1" ? "NOVAX" : "YESVAX",
                                         Id = j?.Id,
                                         pdf = string.IsNullOrEmpty(j?.Id) ? Extractor.imageList1.Images[16] : Extractor.imageList1.Images[12],
                                         StatoDescrizione = statoVacc.ToString(),
                                         DaInviare = string.IsNullOrEmpty(j?.Id) || statoVacc == enStati.Da_aggiornare
                                     };
-                                    ord.SaXSTcpJ0T(Extractor.imageList1.Images[14]);
+                                    ord.Elimina = Extractor.imageList1.Images[14];
                                     ord.InErrore = e;
                                     ord.Errore = j?.Error;
                                     ord.Stato = statoVacc;
-                                    ord.wYFSkjs4iY(a);
+                                    ord.Dati = a;
                                     ord.Paziente = p;
 
 
@@ -321,7 +319,7 @@ namespace MilleExtraction
                                     // A Bad Request answer from an earlier send is marked with "
                                     // |E|" and saved back to the attachment at once. The row still
                                     // shows in this run but will not appear on the next load.
-                                    if (j?.Error?.StartsWith("400  Bad Requ") == true)
+                                    if (j?.Error?.StartsWith("400 : Bad Requ") == true)
                                     {
                                         ord.Errore += " |E|";
                                         this.SaveReferenceAttachment(ord, null);
@@ -341,14 +339,14 @@ namespace MilleExtraction
             }
         }
 
-        public void OnCellClick(int columnIndex)
+        public void GridCellClick(int columnIndex)
         {
             // Column names are compared in lower case, so this matches the "Paziente" column added
-            // in ConfigureColumns.
-            if (Extractor.SBUgLINoOn.Columns[columnIndex].Name.ToLower() == "paziente" && Extractor.SBUgLINoOn.SelectedCells.Count > 0)
+            // in SetGUI.
+            if (Extractor.resultsGrid.Columns[columnIndex].Name.ToLower() == "paziente" && Extractor.resultsGrid.SelectedCells.Count > 0)
             {
-                int rowIndex = Extractor.SBUgLINoOn.SelectedCells[0].RowIndex;
-                ExportRow row = (ExportRow)Extractor.SBUgLINoOn.Rows[rowIndex].DataBoundItem;
+                int rowIndex = Extractor.resultsGrid.SelectedCells[0].RowIndex;
+                ExtractionResult row = (ExtractionResult)Extractor.resultsGrid.Rows[rowIndex].DataBoundItem;
 
                 if (row.Paziente == null)
                 {
@@ -359,18 +357,18 @@ namespace MilleExtraction
                 {
                     // Selecting the patient and running the extraction again reloads the list for
                     // that single patient.
-                    Extractor.hnPg9gwCel = row.Paziente.IdMw;
-                    Extractor.rbSingoloAssistito.Checked = true;
-                    Extractor.rbSingoloAssistito.Text = row.Nome ?? "";
+                    Extractor.SelectedPatient = row.Paziente.IdMw;
+                    Extractor.radioButton2.Checked = true;
+                    Extractor.radioButton2.Text = row.Nome ?? "";
                     Extractor.btnEstrai_Click(null, null);
                 }
             }
 
-            if (Extractor.SBUgLINoOn.Columns[columnIndex].Name.ToLower() == "id" && Extractor.SBUgLINoOn.SelectedCells.Count > 0)
+            if (Extractor.resultsGrid.Columns[columnIndex].Name.ToLower() == "id" && Extractor.resultsGrid.SelectedCells.Count > 0)
             {
 
-                int rowIndex = Extractor.SBUgLINoOn.SelectedCells[0].RowIndex;
-                ExportRow row = (ExportRow)Extractor.SBUgLINoOn.Rows[rowIndex].DataBoundItem;
+                int rowIndex = Extractor.resultsGrid.SelectedCells[0].RowIndex;
+                ExtractionResult row = (ExtractionResult)Extractor.resultsGrid.Rows[rowIndex].DataBoundItem;
 
                 if (string.IsNullOrEmpty(row.Id) == false)
                 {
@@ -378,7 +376,7 @@ namespace MilleExtraction
 
                     // A browser is opened only for rows that carry an exam, so rows built from
                     // service data only are ignored.
-                    Beans.Accertamento va = (Beans.Accertamento)row.hK4Sa2UNqC();
+                    Beans.Accertamento va = (Beans.Accertamento)row.Dati;
 
                     if (va == null)
                     {
@@ -387,7 +385,7 @@ namespace MilleExtraction
 
 
                     ProcessStartInfo psI = new ProcessStartInfo("BROWSER_EXECUTABLE");
-                    psI.Arguments = "http://go.millewin.it/apzm-prenotazione-pub/?patientId=" + this.User.IdMw.IdEsa + "&cfAsl=" + ((Beans.Interface.IPazienteBase)row.Paziente).IdMw.IdEsa + "&ref=" + Eu.Dedalus.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(va.Id) + "&optionId=1";
+                    psI.Arguments = "http://go.millewin.it/apzm-prenotazione-pub/?patientId=" + ((Beans.Interface.IPazienteBase)row.Paziente).IdMw.IdEsa + "&cfAsl=" + this.User.IdMw.IdEsa + "&ref=" + Eu.Dedalus.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(va.Id) + "&optionId=1";
                     psI.WindowStyle = ProcessWindowStyle.Normal;
                     psI.CreateNoWindow = false;
                     psI.UseShellExecute = false;
@@ -401,7 +399,7 @@ namespace MilleExtraction
 
         }
 
-        public void Initialize(IUser user, frmExtractor extractor)
+        public void Init(IUser user, frmExtractor extractor)
         {
             this.User = user;
             Extractor = extractor;
@@ -460,7 +458,7 @@ namespace MilleExtraction
                     var username = credenziali.Username;
                     var pin = credenziali.Pincode;
                     // Only the second provider is given the proxy and the PIN.
-                    var wp = MillepatPorting.GetProxy(Extractor.TEng4t9RET);
+                    var wp = MillepatPorting.GetProxy(Extractor.ConnectionParams);
 
                     this.Provider.SaveCredential(username, password, pin, wp);
 
@@ -498,16 +496,16 @@ namespace MilleExtraction
             }
         }
 
-        public virtual bool SendPendingItems()
+        public virtual bool Send()
         {
             bool daSalvare = false;
-            foreach (ExportRow row in Rows.FindAll(l => l.DaInviare))
+            foreach (ExtractionResult row in Rows.FindAll(l => l.DaInviare))
             {
                 Accertamento accertamento = null;
                 try
                 {
                     Application.DoEvents();
-                    accertamento = (Accertamento)row.hK4Sa2UNqC();
+                    accertamento = (Accertamento)row.Dati;
                     switch (row.Stato)
                     {
                         case enStati.Da_inviare:
@@ -721,11 +719,11 @@ namespace MilleExtraction
         }
 
 
-        internal void SaveReferenceAttachment(ExportRow row, Accertamento accertamento)
+        internal void SaveReferenceAttachment(ExtractionResult row, Accertamento accertamento)
         {
             JsonGenericReference json = null;
 
-            IAllegatiAdapter<Beans.Allegato> daImmagini = new AllegatiAdapter(Extractor.TEng4t9RET);
+            IAllegatiAdapter<Beans.Allegato> daImmagini = new AllegatiAdapter(Extractor.ConnectionParams);
             var r = daImmagini.GetAllegatoByID(row.Paziente.IdMw.IdStr, "MilleExtractor", 0, TipoAllegato.LINK);
             if (r != null)
             {
@@ -860,7 +858,7 @@ namespace MilleExtraction
                     Annotazione = "Esito Vaccinale",
                     Testo = null
                 };
-                new AllegatiAdapter(Extractor.TEng4t9RET).Store(new List<Beans.Allegato>() { allegato }, true);
+                new AllegatiAdapter(Extractor.ConnectionParams).Store(new List<Beans.Allegato>() { allegato }, true);
 
                 result = true;
             }
@@ -873,78 +871,78 @@ namespace MilleExtraction
             return result;
         }
 
-        public virtual void ConfigureColumns()
+        public virtual void SetGUI()
         {
             DataGridViewColumn column = new DataGridViewImageColumn();
             column.DataPropertyName = "StatoImg";
-            // Text and link columns take their Name as the header, and OnCellClick looks columns
+            // Text and link columns take their Name as the header, and GridCellClick looks columns
             // up by that name.
             column.Name = "";
             column.Width = 50;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "N_p_t_e";
             column.Name = "N_p_t_e";
             column.Width = 70;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = "Nome";
             column.Name = "Paziente";
             column.Width = 160;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "CodiceFiscale";
             column.Name = "Cod. Fiscale";
             column.Width = 120;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "Telefono";
             column.Name = "Telefono";
             column.Width = 120;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "DataNascita";
             column.Name = "Nascita";
             column.Width = 120;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = "codiceAss";
             column.Name = "Cod.Ass";
             column.Width = 70;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = "Data";
             column.Name = "Data Inv./eff";
             column.Width = 130;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewImageColumn();
             column.DataPropertyName = "pdf";
             column.Name = "Collegato";
             column.Width = 50;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewCheckBoxColumn();
             column.DataPropertyName = "DaInviare";
             column.Name = "Da Inv.";
             column.Width = 70;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewTextBoxColumn();
@@ -952,12 +950,12 @@ namespace MilleExtraction
             column.DataPropertyName = "Errore";
             column.Name = "Note";
             column.Width = 300;
-            Extractor.SBUgLINoOn.Columns.Add(column);
+            Extractor.resultsGrid.Columns.Add(column);
 
 
             // The default period runs from the first day of the current month to now.
-            Extractor.cTygAvlRHy.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-            Extractor.yJKgzYdPvT.Value = DateTime.Now;
+            Extractor.fromDatePicker.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+            Extractor.toDatePicker.Value = DateTime.Now;
             Extractor.Text = "COVID 19";
             Extractor.chkInfluenza.Visible = false;
             Extractor.chkPneumo.Visible = false;
@@ -993,10 +991,10 @@ namespace MilleExtraction
                     List<string> righe = new List<string>();
 
 
-                    string htmlTitle = "<div class='titolo'>" + ((IPdsUser)this.User).Cognome + " " + ((IPdsUser)this.User).Nome + " dal " + Extractor.cTygAvlRHy.Value.ToShortDateString() + "  al " + Extractor.yJKgzYdPvT.Value.ToShortDateString() + " - Data estrazione : " + DateTime.Now.ToShortDateString() + " </div>";
+                    string htmlTitle = "<div class='titolo'>" + ((IPdsUser)this.User).Cognome + " " + ((IPdsUser)this.User).Nome + " dal " + Extractor.fromDatePicker.Value.ToShortDateString() + "  al " + Extractor.toDatePicker.Value.ToShortDateString() + " - Data estrazione : " + DateTime.Now.ToShortDateString() + " </div>";
 
 
-                    foreach (ExportRow row in this.Rows)
+                    foreach (ExtractionResult row in this.Rows)
                     {
                         bool daInviare = row.DaInviare;
 
@@ -1073,12 +1071,12 @@ namespace MilleExtraction
             }
         }
 
-        public DisplayMode GetDisplayMode()
+        public enRetrieveType GetRetrieveType()
         {
-            return DisplayMode.PluginCovidVax;
+            return enRetrieveType.SingleAndAll;
         }
 
-        public void SetFlag(bool value)
+        public void PostSend(bool value)
         {
         }
 
