@@ -17,3 +17,35 @@ create table if not exists vaccini (
   fornito_da_asl boolean, sito_inoculo text, via_somministrazione text, campagna_vaccinale text,
   percorso_vaccinale text, motivi text[], codice_pip text, codice_istat_luogo text, codice_distretto_luogo text,
   oscurato boolean, luogo integer, id_esterno text, pregresso_covid text, tampone_covid text, gravidanza text);
+-- issue 6 (regional vaccinations): the attachments index the project's SQL reads (kept in step with
+-- allegati by a trigger), the regional risk-category codes, the doses' extension values and the
+-- patients' authorisations.
+create table if not exists cart_immagini (codice text, userid text, rowid text);
+alter table cart_immagini add column if not exists codice text;
+alter table cart_immagini add column if not exists userid text;
+alter table cart_immagini add column if not exists rowid text;
+create or replace function allegati_cart_immagini() returns trigger language plpgsql as $$
+begin
+  if tg_op in ('DELETE', 'UPDATE') then
+    delete from cart_immagini c where c.codice = old.id_paziente and c.rowid = old.id
+      and not exists (select 1 from allegati a where a.id_paziente = old.id_paziente and a.id = old.id);
+  end if;
+  if tg_op in ('INSERT', 'UPDATE') then
+    insert into cart_immagini (codice, userid, rowid) select new.id_paziente, new.id_medico, new.id
+      where not exists (select 1 from cart_immagini c where c.codice = new.id_paziente and c.rowid = new.id
+                        and c.userid is not distinct from new.id_medico);
+  end if;
+  return null;
+end $$;
+drop trigger if exists allegati_cart_immagini on allegati;
+create trigger allegati_cart_immagini after insert or update or delete on allegati
+  for each row execute function allegati_cart_immagini();
+create table if not exists tbl_attributi (tabella text, attributo text, regione text, codice text, valore text, descrizione text);
+alter table tbl_attributi add column if not exists tabella text;
+alter table tbl_attributi add column if not exists attributo text;
+alter table tbl_attributi add column if not exists regione text;
+alter table tbl_attributi add column if not exists codice text;
+alter table tbl_attributi add column if not exists valore text;
+alter table tbl_attributi add column if not exists descrizione text;
+create table if not exists cart_virtual (virtual_id text, virtual_sub_id text, item_id text, valore text);
+create table if not exists public.autorizzazioni (tipo text, codice text, userid text, attivata text);

@@ -507,6 +507,7 @@ namespace MilleExtractor
                 }
                 catch (Exception)
                 {
+                    result = true;
                 }
             }
             return result;
@@ -537,8 +538,9 @@ namespace MilleExtractor
                 jsonReference = new JsonReference();
                 jsonReference.Data = new List<JsonImmunization>();
             }
-            // Entries are keyed by registry id. When no entry has v.Id, a new entry is added.
-            if (jsonReference.Data.FindAll((JsonImmunization d) => d.ImmunizationId == v.Id).Count == 0)
+            // Entries are keyed by registry id, those without one by the local dose id. When no entry
+            // matches, a new entry is added.
+            if (jsonReference.Data.FindAll((JsonImmunization d) => d.ImmunizationId == v.Id && (!string.IsNullOrEmpty(v.Id) || d.MwId == vaccino.Id)).Count == 0)
             {
                 jsonReference.Data.Add(new JsonImmunization
                 {
@@ -554,7 +556,7 @@ namespace MilleExtractor
             }
             else
             {
-                foreach (JsonImmunization item in jsonReference.Data.FindAll((JsonImmunization d) => d.ImmunizationId == v.Id))
+                foreach (JsonImmunization item in jsonReference.Data.FindAll((JsonImmunization d) => d.ImmunizationId == v.Id && (!string.IsNullOrEmpty(v.Id) || d.MwId == vaccino.Id)))
                 {
                     try
                     {

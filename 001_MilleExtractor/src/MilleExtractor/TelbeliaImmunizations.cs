@@ -153,7 +153,7 @@ namespace MilleExtractor
                                 {
                                     JsonReference data = null;
                                     IAllegatiAdapter<Allegato> adapAllegati = new AllegatiAdapter(mainFrm.ConnectionParams);
-                                    var allegatoList = adapAllegati.GetAllegatoByID(res1[0].ToString(), "vacpugl", 0, TipoAllegato.REPORT);
+                                    var allegatoList = adapAllegati.GetAllegatoByID(res1[0].ToString(), "vacpugl", 0, TipoAllegato.JSON);
                                     if (allegatoList != null)
                                     {
 
@@ -236,7 +236,9 @@ namespace MilleExtractor
                             Stato = "Inviato",
                             DaInviare = false,
                             Elimina = mainFrm.imageList1.Images[14],
-                            InErrore = InErrore
+                            InErrore = InErrore,
+                            Paziente = p,
+                            Vaccino = new VaccinoAdapter(mainFrm.ConnectionParams).GetVaccini(p.IdMw.IdStr, null, null, null, null, TipoEstrazioneVaccino.DaTutti, (string)vac.idVaccinazione).FirstOrDefault()
                         });
                     }
                     catch (Exception)
