@@ -88,6 +88,7 @@ namespace MilleExtractor.Tests
                 Assert.All(rows, r => Assert.True(r.DaInviare));
                 Assert.Equal("Totale Vaccini: 4", f.lblTotali.Text);
                 Assert.Equal("Verdi Anna", rows[0].Nome);
+                Assert.Equal("Verdi Anna", f.resultsGrid.Rows[0].Cells["Cognome Nome"].Value);
 
                 f.chkCovid.Checked = false;
                 f.chkZoster.Checked = false;
