@@ -193,6 +193,23 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
+        public void ASinglePatientListsOnlyTheirExams()
+        {
+            string user = Doctor();
+            string chosen = Patient(user, Cf("BNCNNA"));
+            Exam(chosen, "1");
+            Exam(Patient(user, Cf("VRDLCU"), "Verdi", "Luca"), "1");
+            Ui.Run(() => new frmExtractor(user, "medico", "pwd", Project, chosen), f =>
+            {
+                var form = (frmExtractor)f;
+                form.radioButton2.Checked = true;
+                form.fromDatePicker.Value = DateTime.Now.AddDays(-7);
+                form.btnEstrai_Click(null, null);
+                Assert.Equal(new[] { "Bianchi Anna" }, Column(form, "Paziente"));
+            });
+        }
+
+        [Fact]
         public void ARefusalShowsItsMessageAndIsOfferedOnceMore()
         {
             string user = Doctor();
