@@ -17,3 +17,14 @@ create table if not exists vaccini (
   fornito_da_asl boolean, sito_inoculo text, via_somministrazione text, campagna_vaccinale text,
   percorso_vaccinale text, motivi text[], codice_pip text, codice_istat_luogo text, codice_distretto_luogo text,
   oscurato boolean, luogo integer, id_esterno text, pregresso_covid text, tampone_covid text, gravidanza text);
+-- COVID-19 vaccination window (App.Immunization): the host's patient list, work-area notes, dose codes and code tables.
+create or replace view lg_pazienti as select id as mw_id_paz from pazienti;
+create table if not exists connettore_area_lavoro (mwidnotepaziente integer, mwtiponota text, mwidarealavoro integer);
+create table if not exists immunizations (internal_id text, codice_ts text);
+create table if not exists vaccini_codifa (codice text, codice2 text, categoria text);
+create table if not exists vaccini_tel (codice text, codice2 text);
+create table if not exists via_somministrazione (vaccino text, via_di_somministrazione text);
+create table if not exists beans_categorie_rischio_patologie (codice_cat_rischio text, patologia text);
+create table if not exists sys_classifications (code_system text, codice text, description text);
+create table if not exists sync_utenti (id_utente text primary key, abilitato boolean not null default true);
+create table if not exists sync_queue (id serial primary key, id_utente text not null, richiesta timestamp not null default now());

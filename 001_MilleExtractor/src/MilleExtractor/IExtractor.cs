@@ -41,6 +41,7 @@ namespace MilleExtractor
         Da_eliminare,
         Inviato,
         Eliminato,
-        Non_inviabile
+        Non_inviabile,
+        Aggiornato
     }
 }

@@ -7,7 +7,7 @@ namespace MilleExtractor
     /// A plain row model for the vaccination window. It holds display images, text values and the
     /// linked Vaccino and IPaziente objects, and does no checks of its own.
     /// </summary>
-    public class ImmunizationView
+    public partial class ImmunizationView
     {
         private enStati statoVaccino;
         #region "Properties"

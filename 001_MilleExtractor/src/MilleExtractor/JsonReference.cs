@@ -26,7 +26,7 @@ namespace MilleExtractor
     /// One entry from a scanned prescription. MwId is compared with the decoded segvac value to
     /// pick the entries to flag.
     /// </summary>
-    public class JsonImmunization
+    public partial class JsonImmunization
     {
         private string immunizationId;
         #region "Properties"

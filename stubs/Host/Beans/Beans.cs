@@ -14,7 +14,7 @@ namespace Beans
 {
     using Beans.Interface;
 
-    public enum Sesso { Male = 0, Maschio = 0, M = 0, Female = 1, Femmina = 1, F = 1 }
+    public enum Sesso { Male = 0, Maschio = 0, M = 0, Maschile = 0, Female = 1, Femmina = 1, F = 1 }
     public enum Convenzione { Interno, Esterno }
 
     public partial class IdMw : IIdMw

@@ -11,7 +11,7 @@ using Utility;
 
 namespace MilleBridge.Adapter.Interface
 {
-    public interface IPatientAdapter<T> : IDisposable where T : IPaziente
+    public partial interface IPatientAdapter<T> : IDisposable where T : IPaziente
     {
         T GetPatientFromId(string id);
     }

@@ -7,11 +7,9 @@ using System.Linq;
 using System.Windows.Forms;
 using Batching;
 using Beans;
-using ImmunizationServices;
 using Microsoft.CSharp.RuntimeBinder;
 using MilleBridge;
 using MilleBridge.Adapter;
-using MilleBridge.DAO;
 using MilleExtractor;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -30,13 +28,13 @@ namespace App.Immunization
 				// day dropped.
 				DateTime fromDay = new DateTime(fromDate.Value.Year, fromDate.Value.Month, fromDate.Value.Day);
 				DateTime toDay = new DateTime(toDate.Value.Year, toDate.Value.Month, toDate.Value.Day);
-				this.ConfigSource = new ImmunizationQuery();
+				this.ConfigSource = new MilleExtractor.DataExtractors.VacciniExtractor();
 				this.ConfigSource.FindIdentities(extractorForm.SelectedPatient, this.currentUser, fromDay, toDay);
 				this.LoadVaccinations(this.ConfigSource);
-				using (MilleDbStorage milleDbStorage = new MilleDbStorage(extractorForm.ConnectionString))
+				using (MilleDbStorage milleDbStorage = new MilleDbStorage(extractorForm.ConnectionParams))
 				{
 					DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-					using (DbConnection dbConnection = extractorForm.CreateConnection(providerFactory, extractorForm.ConnectionString))
+					using (DbConnection dbConnection = extractorForm.CreateConnection(providerFactory, extractorForm.ConnectionParams))
 					{
 						using (DbCommand dbCommand = dbConnection.CreateCommand())
 						{
@@ -48,13 +46,14 @@ namespace App.Immunization
 								while (dbDataReader.Read())
 								{
 									JsonReference jsonReference = null;
-									Allegato allegatoByID = new AllegatiAdapter(extractorForm.ConnectionString).GetAllegatoByID(dbDataReader[0].ToString(), "IMMUNIZATIONS_V1.0", 0, TipoAllegato.RiepilogoCartellaBase64);
+									Allegato allegatoByID = new AllegatiAdapter(extractorForm.ConnectionParams).GetAllegatoByID(dbDataReader[0].ToString(), "IMMUNIZATIONS_V1.0", 0, TipoAllegato.RiepilogoCartellaBase64);
 									if (allegatoByID != null)
 									{
 										jsonReference = JsonConvert.DeserializeObject<JsonReference>(allegatoByID.Testo, new JsonSerializerSettings
 										{
 											Error = delegate(object sender, ErrorEventArgs err)
 											{
+												err.ErrorContext.Handled = true;
 											}
 										});
 									}
@@ -110,15 +109,15 @@ namespace App.Immunization
 				// refreshed.
 				if (!string.IsNullOrEmpty(obj))
 				{
-					List<DatiVaccinaliMarche> datiVaccinali = ((DatiVaccinaliExportMarche)JsonConvert.DeserializeObject<DatiVaccinaliExportMarche>(obj, new JsonSerializerSettings
+					List<DatiVaccinali> datiVaccinali = ((DatiVaccinaliExport)JsonConvert.DeserializeObject<DatiVaccinaliExport>(obj, new JsonSerializerSettings
 					{
 						NullValueHandling = NullValueHandling.Ignore
 					})).DatiVaccinali;
-					using (List<DatiVaccinaliMarche>.Enumerator enumerator2 = datiVaccinali.GetEnumerator())
+					using (List<DatiVaccinali>.Enumerator enumerator2 = datiVaccinali.GetEnumerator())
 					{
 						while (enumerator2.MoveNext())
 						{
-							DatiVaccinaliMarche ji2 = enumerator2.Current;
+							DatiVaccinali ji2 = enumerator2.Current;
 							try
 							{
 								// This keeps the form responsive while rows are added. A row that
@@ -128,7 +127,7 @@ namespace App.Immunization
 								this.immunizationViews.Add(new ImmunizationView
 								{
 									StatoImg = extractorForm.imageList1.Images[1],
-									DataVaccino = ji2.DataEffettuazione,
+									DataVaccino = ji2.DataEffettuazione.ToShortDateString(),
 									Dettaglio = extractorForm.imageList1.Images[4],
 									Nome = patientFromId2.Cognome + Convert.ToChar(28).ToString() + patientFromId2.Nome,
 									CodiceFiscale = patientFromId2.CodiceFiscale,
@@ -169,7 +168,7 @@ namespace App.Immunization
 			extractorForm.ResultsBindingSource.ResumeBinding();
 			this.immunizationViews.Clear();
 			extractorForm.resultsGrid.DataSource = extractorForm.ResultsBindingSource;
-			using (List<object>.Enumerator enumerator = finder.GetItems().GetEnumerator())
+			using (List<object>.Enumerator enumerator = finder.GetItems().OfType<IEnumerable<Vaccino>>().SelectMany(l => l).ToList<object>().GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
@@ -198,25 +197,26 @@ namespace App.Immunization
 									// space-padded to three and trimmed at the end. For example,
 									// "X12 3" yields "12" and "3".
 									string codice_dose = text2.Substring(1).PadRight(3, ' ').Substring(0, 3).TrimEnd(new char[0]);
-									arg = this.GetDoseDescription(vaccino.CodiceVaccino, codice_dose);
+									arg = this.ConvertFromCovidFormat(vaccino.CodiceVaccino, codice_dose);
 								}
 								if (text2.Length >= 5)
 								{
 									string codice_dose2 = text2.Substring(4).PadRight(3, ' ').Substring(0, 3).TrimEnd(new char[0]);
-									arg2 = this.GetDoseDescription(vaccino.CodiceVaccino, codice_dose2);
+									arg2 = this.ConvertFromCovidFormat(vaccino.CodiceVaccino, codice_dose2);
 								}
 							}
 							catch (Exception)
 							{
 							}
 							JsonReference jsonReference = null;
-							Allegato allegatoByID = new AllegatiAdapter(extractorForm.ConnectionString).GetAllegatoByID(iPaziente.IdMw.IdStr, "IMMUNIZATIONS_V1.0", 0, TipoAllegato.RiepilogoCartellaBase64);
+							Allegato allegatoByID = new AllegatiAdapter(extractorForm.ConnectionParams).GetAllegatoByID(iPaziente.IdMw.IdStr, "{E609AAE8-793E-450D-A707-35B76E39A9C1}", 0, TipoAllegato.Covid);
 							if (allegatoByID != null)
 							{
 								jsonReference = JsonConvert.DeserializeObject<JsonReference>(allegatoByID.Testo, new JsonSerializerSettings
 								{
 									Error = delegate(object sender, ErrorEventArgs err)
 									{
+										err.ErrorContext.Handled = true;
 									}
 								});
 							}
@@ -236,7 +236,7 @@ namespace App.Immunization
 								{
 									// The last matching entry wins when the stored list repeats an
 									// id.
-									jsonImmunization = data.LastOrDefault((JsonImmunization x) => x.ImmunizationId == vaccino.IdEsterno);
+									jsonImmunization = data.LastOrDefault((JsonImmunization x) => x.MwId == vaccino.Id);
 								}
 							}
 							// A record counts as Aggiornato if either the stored registry entry or

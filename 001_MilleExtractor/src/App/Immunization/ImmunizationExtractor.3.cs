@@ -9,17 +9,13 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Windows.Forms;
-using Millewin.Contract;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
 using MilleBridge.QueueAdapter;
 using Utility;
-using Eu.Dedalus.MilleCommons.Utility;
-using Eu.Dedalus.MilleCommons.Beans;
 using Microsoft.Win32;
 using System.Globalization;
 using Beans.Interface;
-using PDS.Contract;
 using System.IO;
 using System.Threading;
 using System.Linq;
@@ -38,11 +34,11 @@ namespace App.Immunization
         //Metodo per la estrazione del codice rischio, suddiviso per patologia
         Tuple<string, string> GetRiskCategoryPathology(Vaccino vaccine, Tuple<string, string> riskPathology)
         {
-            using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.Afbs0T4M1P))
+            using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.ConnectionParams))
             {
                 var factory = MilleDbStorage.ProviderFactory;
 
-                using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.Afbs0T4M1P))
+                using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.ConnectionParams))
                 using (var command1 = conn1.CreateCommand())
                 {
                     command1.CommandText = "select CODICE_CAT_RISCHIO, PATOLOGIA from BEANS_CATEGORIE_RISCHIO_PATOLOGIE where CODICE_CAT_RISCHIO='" + EscapeSqlValue(vaccine.CodiceCatRischio) + "'";
@@ -65,11 +61,11 @@ namespace App.Immunization
         private string ConvertFromCovidFormat(string vaccineCode, string code)
         {
             string result = string.Empty;
-            using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.Afbs0T4M1P))
+            using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.ConnectionParams))
             {
                 var factory = MilleDbStorage.ProviderFactory;
 
-                using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.Afbs0T4M1P))
+                using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.ConnectionParams))
                 {
                     if (conn1.State != ConnectionState.Open) conn1.Open();
 
@@ -109,11 +105,11 @@ namespace App.Immunization
         private string LookupVaccineCodeRaw(string vaccineCode, string code)
         {
             string result = string.Empty;
-            using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.Afbs0T4M1P))
+            using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.ConnectionParams))
             {
                 var factory = MilleDbStorage.ProviderFactory;
 
-                using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.Afbs0T4M1P))
+                using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.ConnectionParams))
                 {
                     if (conn1.State != ConnectionState.Open) conn1.Open();
 
@@ -151,11 +147,11 @@ namespace App.Immunization
 
         public string GetVaccineCodes(Vaccino vaccine)
         {
-            using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.Afbs0T4M1P))
+            using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.ConnectionParams))
             {
                 var factory = MilleDbStorage.ProviderFactory;
 
-                using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.Afbs0T4M1P))
+                using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.ConnectionParams))
                 using (var command1 = conn1.CreateCommand())
                 {
                     command1.CommandText = "SELECT CODICE_TS FROM Immunizations where INTERNAL_ID='" + EscapeSqlValue(vaccine.Id) + "'";
@@ -183,11 +179,11 @@ namespace App.Immunization
                 // RGEM system.
                 string codeSystem = codice.StartsWith("N0") || codice.StartsWith("N1") ? "ICD-9-cm" : "RGEM";
 
-                using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.Afbs0T4M1P))
+                using (MilleDbStorage MilleDbStorage = new MilleDbStorage(extractorForm.ConnectionParams))
                 {
                     var factory = MilleDbStorage.ProviderFactory;
 
-                    using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.Afbs0T4M1P))
+                    using (var conn1 = extractorForm.CreateConnection(factory, extractorForm.ConnectionParams))
                     using (var command1 = conn1.CreateCommand())
                     {
                         //controllo in più il filtro del CodeSystem
@@ -303,7 +299,7 @@ namespace App.Immunization
                         }
 
                         patient = extractorForm.GetPatientAdapter().GetPatientFromId(vaccine.IdPazienteMw.IdStr);
-                        if (patient.Sesso == Eu.Dedalus.MilleCommons.Beans.Sesso.Maschile)
+                        if (patient.Sesso == Beans.Sesso.Maschile)
                         {
                             sexCode = vaccineCodes;
                             // sexCode stays empty for any patient not recorded as male, so only
@@ -335,7 +331,7 @@ namespace App.Immunization
                     switch (view.StatoVaccino)
                     {
                         case enStati.Da_inviare:
-                            sent = SendVaccination(view, vaccine, firstCode, secondCode, lot, lotExpiry, patient, forceSend, sexCode);
+                            sent = inoltro(view, vaccine, firstCode, secondCode, lot, lotExpiry, patient, forceSend, sexCode);
                             break;
                         case enStati.Da_aggiornare:
                             sent = SubmitVaccine(view, vaccine, firstCode, secondCode, lot, lotExpiry, patient, forceSend, sexCode);
@@ -417,16 +413,16 @@ namespace App.Immunization
                 // date: 60 gives "111", 61 to 64 give "112", and the risk code becomes "2-3".
                 // Outside 60 to 64 the mapped values are kept.
                 if (vaccine.CodiceCatRischio == "USE0401")
-                    if (CalculateAge(patient.DataNascita.Value, vaccine.DataEsecuzione.Value) >= 60)
-                        if (CalculateAge(patient.DataNascita.Value, vaccine.DataEsecuzione.Value) < 65)
+                    if (CalculateAge(patient.DataNascita, vaccine.DataEsecuzione.Value) >= 60)
+                        if (CalculateAge(patient.DataNascita, vaccine.DataEsecuzione.Value) < 65)
                         {
                             riskCode = "2-3";
-                            if (CalculateAge(patient.DataNascita.Value, vaccine.DataEsecuzione.Value) == 60)
+                            if (CalculateAge(patient.DataNascita, vaccine.DataEsecuzione.Value) == 60)
                             {
                                 pathologyCode = "111";
                             }
 
-                            if (CalculateAge(patient.DataNascita.Value, vaccine.DataEsecuzione.Value) > 60)
+                            if (CalculateAge(patient.DataNascita, vaccine.DataEsecuzione.Value) > 60)
                             {
                                 pathologyCode = "112";
                             }
@@ -446,7 +442,7 @@ namespace App.Immunization
 
         void SaveImmunizationRecord(ImmunizationView view, Vaccino vaccine, Tuple<string, string> riskPathology, bool markDeleted, string lot)
         {
-            JsonReference reference = null; IAllegatiAdapter<Allegato> attachmentAdapter = new AllegatiAdapter(extractorForm.Afbs0T4M1P);
+            JsonReference reference = null; IAllegatiAdapter<Allegato> attachmentAdapter = new AllegatiAdapter(extractorForm.ConnectionParams);
             // Every patient keeps a single status attachment under this fixed id and page 0; the
             // same id is written back below, so each store replaces the previous JSON.
             Allegato attachment = attachmentAdapter.GetAllegatoByID(view.Paziente.IdMw.IdStr, "{E609AAE8-793E-450D-A707-35B76E39A9C1}", 0, TipoAllegato.Covid);
@@ -456,7 +452,7 @@ namespace App.Immunization
                 // nothing could be read, an empty list is started and earlier statuses are
                 // overwritten.
                 reference = JsonConvert.DeserializeObject<JsonReference>(attachment.Testo,
-                    new JsonSerializerSettings { Error = delegate (object sender, Newtonsoft.Json.Serialization.ErrorEventArgs args) { } });
+                    new JsonSerializerSettings { Error = delegate (object sender, Newtonsoft.Json.Serialization.ErrorEventArgs args) { args.ErrorContext.Handled = true; } });
             }
 
             if (reference == null)

@@ -8,8 +8,6 @@ using System.Xml.Serialization;
 using Beans;
 using DAO;
 using DAO.Millewin;
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Utility;
 using MilleBridge.Adapter;
 using Newtonsoft.Json;
 using RestSharp;
@@ -22,14 +20,14 @@ namespace App.Immunization
     {
         private bool inoltro(MilleExtractor.ImmunizationView v, Vaccino vaccino, string vaccineProductCode, string codiceACN, string lotCode, string codiceFisc, IPaziente paz, bool isPrimaDose, string vaccineManufacturerCode)
         {
-            string _regione = ((Beans.IPdsUser)this.tMuRZdcLSH).CodiceFiscale;
+            string _regione = ((Beans.IPdsUser)this.currentUser).CodiceFiscale;
             IUser IUser = null;
 
             // If this lookup fails, IUser stays null; the submit call then throws inside its own
             // try and the record takes the failure path.
             try
             {
-                MilleBridge.Adapter.Interface.IUserAdapter<IUser> userAdapter = new MilleBridge.Adapter.UserAdapter(this.UT2RGWqYf9.Afbs0T4M1P);
+                MilleBridge.Adapter.Interface.IUserAdapter<IUser> userAdapter = new MilleBridge.Adapter.UserAdapter(this.extractorForm.ConnectionParams);
                 Beans.Interface.IIdMw idMedico = vaccino.IdMedicoResponsabile;
                 // The responsible doctor takes precedence; the executing doctor is the fallback.
                 if (idMedico == null)
@@ -58,7 +56,7 @@ namespace App.Immunization
             // ahead.
             if (vaccino.LottoScadenza == null)
             {
-                RestSharp.RestResponse response = ((dynamic)this.b78RIwU8Te).getJSONIndirizzo("CODICE_ASL_PREFIX" + ((Beans.IPdsUser)this.tMuRZdcLSH).CodiceAsl, vaccino.CodiceCodifa, this.UT2RGWqYf9.username, this.UT2RGWqYf9.password, string.Empty);
+                RestSharp.RestResponse response = ((dynamic)this.ServiceProxy).getJSONIndirizzo("CODICE_ASL_PREFIX" + ((Beans.IPdsUser)this.currentUser).CodiceAsl, vaccino.CodiceCodifa, this.extractorForm.username, this.extractorForm.password, string.Empty);
                 if (response.Content.Contains("data_scadenza"))
                 {
                     DateTime dtExp;
@@ -68,7 +66,7 @@ namespace App.Immunization
                         {
                             NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
                         });
-                        Predicate<MilleExtractor.LottiResponse> lotto = x => x.LottoId == lotCode;
+                        Predicate<MilleExtractor.LottiResponse> lotto = x => x.CodiceLotto == lotCode;
                         MilleExtractor.LottiResponse la = l.Find(new Predicate<MilleExtractor.LottiResponse>(lotto));
                         dtExp = la.DataScadenza;
                         vaccino.LottoScadenza = dtExp;
@@ -84,19 +82,19 @@ namespace App.Immunization
             string productCode = "";
             if (string.IsNullOrEmpty((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("PUT_VACCINE_PRODUCTCODE", "IT")))
             {
-                productCode = ((Beans.IPdsUser)this.tMuRZdcLSH).CodiceFiscale;
+                productCode = ((Beans.IPdsUser)this.currentUser).CodiceFiscale;
             }
 
 			try
 			{
 				// PregressoCovid "S" is sent as "true" and other values pass unchanged;
 				// FornitoDaAsl null or false becomes "N".
-				var rispostaInoltro = ((dynamic)this.b78RIwU8Te).PostINoltroVaccinazioni(vaccineProductCode, codiceACN, vaccino.Id, vaccino.IdPazienteMw.IdStr, IUser.IdMw.IdStr, vaccino.PregressoCovid == "S" ? "true" : vaccino.PregressoCovid, vaccino.TamponeCovid, lotCode, "CODICE_FISCALE_EROGATORE", vaccino.CodiceIstatLuogoVaccinazione, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CodiceCodifa, vaccineManufacturerCode, vaccino.FornitoDaAsl == true ? "S" : "N", vaccino.DataEsecuzione, vaccino.DataScadenza);
+				var rispostaInoltro = ((dynamic)this.ServiceProxy).PostINoltroVaccinazioni(vaccineProductCode, codiceACN, vaccino.Id, vaccino.IdPazienteMw.IdStr, IUser.IdMw.IdStr, vaccino.PregressoCovid == "S" ? "true" : vaccino.PregressoCovid, vaccino.TamponeCovid, lotCode, "CODICE_FISCALE_EROGATORE", vaccino.CodiceIstatLuogoVaccinazione, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CodiceCodifa, vaccineManufacturerCode, vaccino.FornitoDaAsl == true ? "S" : "N", vaccino.DataEsecuzione, vaccino.DataScadenza);
 				result = rispostaInoltro;
 			}
 			catch (Exception ex)
 			{
-				v.StatoImg = this.UT2RGWqYf9.imageList1.Images[2];
+				v.StatoImg = this.extractorForm.imageList1.Images[2];
 				v.Errore = ex.Message;
 				v.InErrore = true;
 			}
@@ -124,7 +122,7 @@ namespace App.Immunization
 
 			// DaInviare stays true so a failed record remains queued for another attempt.
 			v.InErrore = true;
-			v.StatoImg = this.UT2RGWqYf9.imageList1.Images[2];
+			v.StatoImg = this.extractorForm.imageList1.Images[2];
 			v.DaInviare = true;
 
 			return false;
@@ -132,7 +130,7 @@ namespace App.Immunization
 
         private bool SetInformazioniVaccino(MilleExtractor.ImmunizationView v, Beans.Vaccino vaccino, string idVaccino)
         {
-            MilleBridge.Adapter.Interface.IVaccinoAdapter<Beans.Vaccino> vac = new MilleBridge.Adapter.VaccinoAdapter(this.UT2RGWqYf9.Afbs0T4M1P);
+            MilleBridge.Adapter.Interface.IVaccinoAdapter<Beans.Vaccino> vac = new MilleBridge.Adapter.VaccinoAdapter(this.extractorForm.ConnectionParams);
             // The brand id is the text before the first '|' of the first reason, so "12|x" gives
             // "12"; no reasons give "".
             String idbrand = vaccino.MotivoVaccinazione.Count > 0 ? vaccino.MotivoVaccinazione[0].Split('|')[0] : "";
@@ -142,7 +140,7 @@ namespace App.Immunization
 
             v.Id = idVaccino;
             v.DaInviare = false;
-            v.StatoImg = this.UT2RGWqYf9.imageList1.Images[1];
+            v.StatoImg = this.extractorForm.imageList1.Images[1];
             v.StatoVaccino = MilleExtractor.enStati.Inviato;
             v.Stato = v.StatoVaccino.ToString();
             v.InErrore = false;

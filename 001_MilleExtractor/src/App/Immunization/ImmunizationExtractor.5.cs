@@ -1,6 +1,5 @@
 using Beans;
-using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Utility;
+using Utility;
 using MilleBridge;
 using MilleExtractor;
 using System;

@@ -11,7 +11,7 @@ namespace App.Immunization
     {
 
         /// <summary>
-        /// Sends one dose to the registry and returns the outcome of ProcessSubmitResult on
+        /// Sends one dose to the registry and returns the outcome of SetInformazioniVaccino on
         /// success; any failure marks the row in error (image 2) and returns false.
         /// </summary>
         private bool SubmitVaccine(MilleExtractor.ImmunizationView Item, Beans.Vaccino v, string IdPazSesam, string IdVaccinoSesam, string UtenteMw, string CodiceCodifa, Beans.IPaziente Paziente, bool Update, string UTV)
@@ -69,7 +69,7 @@ namespace App.Immunization
             // including a null after an exception, falls through to the error path.
             if (!string.IsNullOrEmpty(Result) && !((string)Result).Contains("ERRORE"))
             {
-                return ProcessSubmitResult(Item, v, Result);
+                return SetInformazioniVaccino(Item, v, Result);
             }
             string Dettaglio = ((string)Result)?.Replace("MWInteropNA.Vaccino2", "");
             // This overwrites the exception message set in the catch, so a thrown call ends with
@@ -101,11 +101,11 @@ namespace App.Immunization
                 // NomeVaccino.
                 if (!extractorForm.chkOnlyOnline.Checked)
                 {
-                    Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Vaccino: " + Item.Vaccino.Nome + "\nCodice: " + Item.Vaccino.CodiceCodifa + "\nSomministrazione: " + Item.Dato.ToUpper() + "\nSito:" + GetInoculationSiteInfo(Item.Vaccino).Item2.ToUpper() + "\nVia:" + GetAdministrationRoute(Item.Vaccino).Item2.ToUpper(), "Dettagli");
+                    Utility.TopMostMessageBox.Show("Vaccino: " + Item.Vaccino.Nome + "\nCodice: " + Item.Vaccino.CodiceCodifa + "\nSomministrazione: " + Item.Dato.ToUpper() + "\nSito:" + GetInoculationSiteInfo(Item.Vaccino).Item2.ToUpper() + "\nVia:" + GetAdministrationRoute(Item.Vaccino).Item2.ToUpper(), "Dettagli");
                 }
                 else
                 {
-                    Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Vaccino: " + Item.NomeVaccino + "\nSomministrazione: " + Item.Dato.ToUpper(), "Dettagli");
+                    Utility.TopMostMessageBox.Show("Vaccino: " + Item.NomeVaccino + "\nSomministrazione: " + Item.Dato.ToUpper(), "Dettagli");
                 }
             }
             // Resending is only offered in online mode and needs a non-empty Id.
@@ -117,16 +117,16 @@ namespace App.Immunization
                 {
                     return;
                 }
-                if (Eu.Teltaza.MilleCommons.Utility.TopMostMessageBox.Show("Confermi l'invio di tutti i dati codificati del soggetto identificato con Id:" + Item.Id + "?", "Allineamento immunizzazioni", MessageBoxButtons.YesNo) == DialogResult.Yes)
+                if (Utility.TopMostMessageBox.Show("Confermi l'invio di tutti i dati codificati del soggetto identificato con Id:" + Item.Id + "?", "Allineamento immunizzazioni", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
                     // Data is rebuilt only when TryEliminate succeeds; the grid refreshes either
                     // way after a Yes.
                     if (TryEliminate(Item))
                     {
-                        IVaccinoAdapter<Beans.Vaccino> m_BridgeVaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.AppSettings);
+                        IVaccinoAdapter<Beans.Vaccino> m_BridgeVaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.ConnectionParams);
                         if (Item.Paziente == null)
                         {
-                            var o = ((IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm.AppSettings)).GetPatientFromCF(currentUser.IdMw.IdStr, Item.CodiceFiscale);
+                            var o = ((IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm.ConnectionParams)).GetPatientFromCF(currentUser.IdMw.IdStr, Item.CodiceFiscale);
                             Item.Paziente = o;
                         }
                         if (Item.Vaccino == null)

@@ -1,10 +1,8 @@
 using System;
-using Millewin.Contract;
 using System.Windows.Forms;
-using Eu.Dedalus.MilleCommons.Utility;
+using Utility;
 using Beans;
 using MilleBridge;
-using PDS.Contract;
 using App.Immunization;
 
 using Newtonsoft.Json;

@@ -1,5 +1,4 @@
 using Beans;
-using Eu.Dedalus.MilleCommons.Utility;
 using Batching;
 using MilleBridge;
 using MilleBridge.Adapter;
@@ -22,7 +21,7 @@ namespace App.Immunization
 {
     internal partial class ImmunizationExtractor : IExtractor
     {
-        private object ServiceProxy;
+        private dynamic ServiceProxy;
         private frmExtractor extractorForm;
         private IIdentityFinder ConfigSource;
         private IUser currentUser;
@@ -75,61 +74,61 @@ namespace App.Immunization
             // Columns bind by DataPropertyName, and the order of Add sets the display order. Names
             // are the header text; the first column has none.
             DataGridViewColumn dataGridViewColumn = new DataGridViewImageColumn();
-            dataGridViewColumn.DataPropertyName = "p5Z4YrR289BFYsePbrM";
+            dataGridViewColumn.DataPropertyName = "StatoImg";
             dataGridViewColumn.Name = "";
             dataGridViewColumn.Width = 50;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
-            dataGridViewColumn.DataPropertyName = "fQxL0b5DOSxfip0PzCk";
+            dataGridViewColumn.DataPropertyName = "DataVaccino";
             dataGridViewColumn.Name = "Data";
             dataGridViewColumn.Width = 70;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewLinkColumn();
-            dataGridViewColumn.DataPropertyName = "ZRqBuDrIlHCTDXLXun2";
+            dataGridViewColumn.DataPropertyName = "Nome";
             dataGridViewColumn.Name = "Paziente";
             dataGridViewColumn.Width = 160;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
-            dataGridViewColumn.DataPropertyName = "uo56ZNaMcas1WdsrnSl";
+            dataGridViewColumn.DataPropertyName = "CodiceFiscale";
             dataGridViewColumn.Name = "Codice Fiscale";
             dataGridViewColumn.Width = 120;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
-            dataGridViewColumn.DataPropertyName = "Fi3BYoKexYSR8riFUov";
+            dataGridViewColumn.DataPropertyName = "NomeVaccino";
             dataGridViewColumn.Name = "Categoria";
             dataGridViewColumn.Width = 430;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
-            dataGridViewColumn.DataPropertyName = "xKXM5DQqZBcy0HNNiI8";
+            dataGridViewColumn.DataPropertyName = "Id";
             dataGridViewColumn.Name = "Id";
             dataGridViewColumn.Width = 200;
             // The Id column is bound but hidden from the user.
             dataGridViewColumn.Visible = false;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewImageColumn();
-            dataGridViewColumn.DataPropertyName = "U9v0K6zhYl3B5eSlugV";
+            dataGridViewColumn.DataPropertyName = "Dettaglio";
             dataGridViewColumn.Name = "Duplicato";
             dataGridViewColumn.Width = 50;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
-            dataGridViewColumn.DataPropertyName = "Gb6mV5TkzZXzx3IFPYo";
+            dataGridViewColumn.DataPropertyName = "Stato";
             dataGridViewColumn.Name = "Eseguita da";
             dataGridViewColumn.Width = 70;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewLinkColumn();
-            dataGridViewColumn.DataPropertyName = "dLEkOaSxWed4Gsjc8Xe";
+            dataGridViewColumn.DataPropertyName = "Dato";
             dataGridViewColumn.Name = "Centro";
             dataGridViewColumn.Width = 120;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewCheckBoxColumn();
-            dataGridViewColumn.DataPropertyName = "doJhwmrNmMiZo2SrRtL";
+            dataGridViewColumn.DataPropertyName = "DaInviare";
             dataGridViewColumn.Name = "Atto";
             dataGridViewColumn.Width = 70;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
             dataGridViewColumn = new DataGridViewTextBoxColumn();
             // Text in the Duplicato2 column is drawn in red.
             dataGridViewColumn.DefaultCellStyle.ForeColor = Color.Red;
-            dataGridViewColumn.DataPropertyName = "UsQKV3nZksgscrznxkI";
+            dataGridViewColumn.DataPropertyName = "Errore";
             dataGridViewColumn.Name = "Duplicato2";
             dataGridViewColumn.Width = 450;
             extractorForm.resultsGrid.Columns.Add(dataGridViewColumn);
@@ -143,7 +142,7 @@ namespace App.Immunization
             extractorForm.chkZoster.Visible = false;
             extractorForm.chkCovid.Visible = false;
             extractorForm.chkInfluenza.Visible = false;
-            extractorForm.pneumoCheckBox.Visible = false;
+            extractorForm.chkPneumo.Visible = false;
             extractorForm.lblVaccino.Visible = false;
             // Wrapping plus row auto-size lets long text span several lines.
             extractorForm.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
@@ -176,16 +175,16 @@ namespace App.Immunization
 
         private void OnFormClosed(object a, FormClosedEventArgs b)
         {
-            // A successful send takes priority over the failure message. Only one of the two
+            // A send left unfinished takes priority over the success message. Only one of the two
             // messages is ever shown.
             if (isSending)
             {
-                TopMostMessageBox.Show("Ok, Vaccinazioni COVID-19 inviate correttamente!", "Avviso", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                TopMostMessageBox.Show("Estrazione dati non riuscita!" + Environment.NewLine + Environment.NewLine + "Potrebbero esserci problemi di connessione al database del PDS, se il problema persiste, contattare l\'assistenza.", "Avviso", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
             else
             if (immunizationViews.FindAll(view => view.Paziente == null)?.Count > 0)
             {
-                TopMostMessageBox.Show("Estrazione dati non riuscita!" + Environment.NewLine + Environment.NewLine + "Potrebbero esserci problemi di connessione al database del PDS, se il problema persiste, contattare l\'assistenza.", "Avviso", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                TopMostMessageBox.Show("Ok, Vaccinazioni COVID-19 inviate correttamente!", "Avviso", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
           
             // Queueing the sync and disconnecting run on every close, whatever message was shown.
@@ -221,7 +220,7 @@ namespace App.Immunization
             // the view, so later double-clicks skip the database.
             if(selectedView.Paziente == null)
             {
-                var paziente = new PazienteAdapter(extractorForm.dbConnectionParams).GetPatientFromCF(currentUser.IdMw.IdStr, selectedView.CodiceFiscale);
+                var paziente = new PazienteAdapter(extractorForm.ConnectionParams).GetPatientFromCF(currentUser.IdMw.IdStr, selectedView.CodiceFiscale);
                 selectedView.Paziente = paziente;
             }
             string text = selectedView.Paziente.IdMw.IdStr;
