@@ -10,6 +10,10 @@ create table if not exists allegati (
   id_paziente text not null, id text not null, pagina integer not null default 0, tipo integer not null,
   testo text, id_medico text, riferimento text, id_accertamento text,
   data_inserimento timestamp not null default now(), data_aggiornamento timestamp not null default now());
+create table if not exists sync_utenti (id_utente text primary key, abilitato boolean not null default true);
+create table if not exists sync_queue (id serial primary key, id_utente text not null, richiesta timestamp not null default now());
+create schema if not exists dbo;
+create table if not exists dbo.allegato (id_paziente text, id_medico text, tipo_allegato text);
 create table if not exists vaccini (
   id serial primary key, id_paziente integer not null, id_medico integer, id_medico_responsabile integer,
   codice_vaccino text, nome text, descrizione text, lotto text, lotto_scadenza date, data_scadenza date,
@@ -26,5 +30,3 @@ create table if not exists vaccini_tel (codice text, codice2 text);
 create table if not exists via_somministrazione (vaccino text, via_di_somministrazione text);
 create table if not exists beans_categorie_rischio_patologie (codice_cat_rischio text, patologia text);
 create table if not exists sys_classifications (code_system text, codice text, description text);
-create table if not exists sync_utenti (id_utente text primary key, abilitato boolean not null default true);
-create table if not exists sync_queue (id serial primary key, id_utente text not null, richiesta timestamp not null default now());
