@@ -32,6 +32,8 @@ namespace MilleExtractor
         public frmExtractor(string userId, string username, string password, string project, string patientId)
         {
             InitializeComponent();
+            // Mono's grid does not pick up the columns of a new data source of the binding source: rebind it.
+            ResultsBindingSource.DataSourceChanged += (s, e) => { resultsGrid.DataSource = null; resultsGrid.DataSource = ResultsBindingSource; };
             singlePatientText = radioButton2.Text;
             allPatientsText = radioButton1.Text;
             ConnectionParams = GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString());
