@@ -30,3 +30,10 @@ create table if not exists vaccini_tel (codice text, codice2 text);
 create table if not exists via_somministrazione (vaccino text, via_di_somministrazione text);
 create table if not exists beans_categorie_rischio_patologie (codice_cat_rischio text, patologia text);
 create table if not exists sys_classifications (code_system text, codice text, description text);
+-- Vaccination window with hidden strings (Immunization.Extraction): the code tables of its plain SQL.
+create table if not exists tcodifavaccini (id integer, codice text);
+create table if not exists tcheckcodifafarmaci (codicefarmaco text, codiceaic text, nomear text);
+create table if not exists c_modalivaccini (codicerischio text, nmodalemw text, nmodalear text);
+create table if not exists tluogomw (modulo text, codice text, nluogo text);
+create table if not exists t_h (categoriarischio text, ncategoriarischio text);
+create table if not exists t_n (categoriarischio text, ncategoriarischio text);

@@ -6,6 +6,7 @@ namespace Eu.Dedalus.MilleCommons.Beans
         libero_professionista = 0,
         Dedalus = 1,
         Cronico = 2,
+        Pediatra = 3,
     }
 }
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Beans;
 using Batching;
-using kq4BbQZmRUx3bheZ1Me;
+using MilleExtractor.DataExtractors;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleExtractor;
@@ -41,17 +41,17 @@ namespace Immunization.Extraction
                 var endMonth = date.Month;
                 date = b.Value;
                 endDate = new DateTime(endYear, endMonth, date.Day);
-                dataService = new ImmunizationQuery();
+                dataService = new VacciniExtractor();
                 dataService.FindIdentities(extractorForm.SelectedPatient, currentUser, startDate, endDate);
                 // LoadImmunizations runs before the database pass, so the rows marked for deletion
                 // below are appended to whatever it has already put in immunizations.
                 LoadImmunizations(dataService);
-                using (MilleDbStorage storage = new MilleDbStorage(extractorForm.DbConnectionInfo))
+                using (MilleDbStorage storage = new MilleDbStorage(extractorForm.ConnectionParams))
                 {
                     var factory =
                         storage.ProviderFactory;
                     using (DbConnection connection = extractorForm.CreateConnection(factory,
-                               extractorForm.DbConnectionInfo))
+                               extractorForm.ConnectionParams))
                     {
                         using (DbCommand command = connection.CreateCommand())
                         {
@@ -66,7 +66,7 @@ namespace Immunization.Extraction
                                 while (reader.Read())
                                 {
                                     JsonReference reference = null;
-                                    Allegato attachment = new AllegatiAdapter(extractorForm.DbConnectionInfo)
+                                    Allegato attachment = new AllegatiAdapter(extractorForm.ConnectionParams)
                                         .GetAllegatoByID(reader[0].ToString(),
                                             StringDecoder.GetText(1026082460 ^ 1026074254), 0, TipoAllegato.Immunization);
                                     if (attachment != null)

@@ -10,8 +10,6 @@ using Batching;
 using Beans;
 using DAO.Millewin;
 using Eu.Dedalus.MilleCommons.Beans;
-using Eu.Dedalus.MilleCommons.Cronologia;
-using Eu.Dedalus.MilleCommons.Utility;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
@@ -36,7 +34,7 @@ namespace Immunization.Extraction
 			{
 				codes.Add("CHIUD");
 			}
-			if (this.extractorForm.pneumoCheckBox.Checked)
+			if (this.extractorForm.chkPneumo.Checked)
 			{
 				codes.Add("0073");
 				codes.Add("DC23");
@@ -107,7 +105,7 @@ namespace Immunization.Extraction
 									}
 									patient = this.extractorForm.GetPatientAdapter().GetPatientFromId(context.Vaccine.IdPazienteMw.IdStr);
 									JsonReference json = null;
-									Allegato attachment = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(this.extractorForm.DbParameters)).GetAllegatoByID(patient.IdMw.IdStr, "NETVAX", 0, TipoAllegato.CRONOLOGIA);
+									Allegato attachment = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(this.extractorForm.ConnectionParams)).GetAllegatoByID(patient.IdMw.IdStr, "NETVAX", 0, TipoAllegato.CRONOLOGIA);
 									if (attachment != null)
 									{
 										json = JsonConvert.DeserializeObject<JsonReference>(attachment.Testo, new JsonSerializerSettings
@@ -185,10 +183,10 @@ namespace Immunization.Extraction
 
 		private Tuple<string, string> GetRiskCategoryDoses(Vaccino vaccine, Tuple<string, string> doses)
 		{
-			using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.DbParameters))
+			using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.ConnectionParams))
 			{
 				DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-				using (DbConnection dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.DbParameters))
+				using (DbConnection dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.ConnectionParams))
 				{
 					using (DbCommand dbCommand = dbConnection.CreateCommand())
 					{
@@ -212,10 +210,10 @@ namespace Immunization.Extraction
 		private string LookupVaccineCode(string drugCode, string aicCode)
 		{
 			string text = string.Empty;
-			using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.DbParameters))
+			using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.ConnectionParams))
 			{
 				DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-				using (DbConnection connection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.DbParameters))
+				using (DbConnection connection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.ConnectionParams))
 				{
 					bool isClosed = connection.State != ConnectionState.Open;
 					if (isClosed)
@@ -258,10 +256,10 @@ namespace Immunization.Extraction
 		private string LookupDoseCode(string module, string code)
 		{
 			string result = string.Empty;
-			using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.DbParameters))
+			using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.ConnectionParams))
 			{
 				DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-				using (DbConnection connection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.DbParameters))
+				using (DbConnection connection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.ConnectionParams))
 				{
 					bool isClosed = connection.State != ConnectionState.Open;
 					if (isClosed)
@@ -300,10 +298,10 @@ namespace Immunization.Extraction
 
 		public string GetVaccineCode(Vaccino vaccine)
 		{
-			using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.DbParameters))
+			using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.ConnectionParams))
 			{
 				DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-				using (DbConnection dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.DbParameters))
+				using (DbConnection dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.ConnectionParams))
 				{
 					using (DbCommand dbCommand = dbConnection.CreateCommand())
 					{
@@ -330,10 +328,10 @@ namespace Immunization.Extraction
 				// Codes starting with "R2" or "RAB" look up their description in T_H. All other
 				// codes use T_N.
 				string table = (codice.StartsWith("R2") || codice.StartsWith("RAB")) ? "T_H" : "T_N";
-				using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.DbParameters))
+				using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.ConnectionParams))
 				{
 					DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
-					using (DbConnection dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.DbParameters))
+					using (DbConnection dbConnection = this.extractorForm.CreateConnection(providerFactory, this.extractorForm.ConnectionParams))
 					{
 						using (DbCommand dbCommand = dbConnection.CreateCommand())
 						{
@@ -584,19 +582,19 @@ namespace Immunization.Extraction
 				bool isAgeCategory = vaccine.CodiceCatRischio == "TA-ET";
 				if (isAgeCategory)
 				{
-					bool atLeast60 = ImmunizationExtractor.CalculateAge(patient.DataNascita.Value, vaccine.DataEsecuzione.Value) >= 60;
+					bool atLeast60 = ImmunizationExtractor.CalculateAge(patient.DataNascita, vaccine.DataEsecuzione.Value) >= 60;
 					if (atLeast60)
 					{
-						bool under65 = ImmunizationExtractor.CalculateAge(patient.DataNascita.Value, vaccine.DataEsecuzione.Value) < 65;
+						bool under65 = ImmunizationExtractor.CalculateAge(patient.DataNascita, vaccine.DataEsecuzione.Value) < 65;
 						if (under65)
 						{
 							firstDose = "NOTCHM70";
-							bool exactly60 = ImmunizationExtractor.CalculateAge(patient.DataNascita.Value, vaccine.DataEsecuzione.Value) == 60;
+							bool exactly60 = ImmunizationExtractor.CalculateAge(patient.DataNascita, vaccine.DataEsecuzione.Value) == 60;
 							if (exactly60)
 							{
 								secondDose = "CHMPRI";
 							}
-							bool over60 = ImmunizationExtractor.CalculateAge(patient.DataNascita.Value, vaccine.DataEsecuzione.Value) > 60;
+							bool over60 = ImmunizationExtractor.CalculateAge(patient.DataNascita, vaccine.DataEsecuzione.Value) > 60;
 							if (over60)
 							{
 								secondDose = "CHMCOM";

@@ -20,7 +20,7 @@ namespace Immunization.Extraction
             ImmunizationState state = new ImmunizationState();
             state.Vaccine = vaccino;
             JsonReference jsonReference = null;
-            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(extractorForm.Afbs0T4M1P);
+            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(extractorForm.ConnectionParams);
             Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(((IPazienteBase)immunizationView.Paziente).IdMw.IdStr, "Vaccini", 0, TipoAllegato.Vaccini);
             if (allegatoByID != null)
             {

@@ -6,9 +6,8 @@ using System.Windows.Forms;
 using RestSharp;
 using System.Data;
 using Beans;
-using DAO_BASE;
 using System.Runtime;
-using Eu.Dedalus.MilleCommons.Utility;
+using Utility;
 
 namespace Immunization.Extraction
 {
@@ -21,7 +20,7 @@ namespace Immunization.Extraction
         /// </summary>
         private bool SetInformazioniVaccino(MilleExtractor.ImmunizationView v, Vaccino vaccino, string idVaccino)
         {
-            MilleBridge.Adapter.Interface.IVaccinoAdapter<Vaccino> vaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.Afbs0T4M1P);
+            MilleBridge.Adapter.Interface.IVaccinoAdapter<Vaccino> vaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.ConnectionParams);
 
             // Only the first reason is stored, cut at its first '|'. For example "A01|Descrizione"
             // yields "A01". With no reasons an empty string is passed.

@@ -11,7 +11,7 @@ using DAO.Millewin;
 using System.Globalization;
 using Newtonsoft.Json.Linq;
 using System.Data.SqlTypes;
-using Eu.Teltaza.MilleCommons.Utility;
+using Utility;
 
 #pragma warning disable 1591, 1573, 0219, 0612, 0618, 0168, 0693
 
@@ -74,7 +74,7 @@ namespace Immunization.Extraction
           // Only a non-empty reply without "true" counts as an outcome to process. A null or empty
           // reply, or one containing "true", marks the row as failed.
           if (!string.IsNullOrEmpty(response) && !((string) response).Contains("true"))
-            return this.ProcessSubmissionResult(view, vaccine, response);
+            return this.SetInformazioniVaccino(view, vaccine, response);
           // Quotes are removed from the reply before it is shown as the error text.
           string errorText = ((string) response)?.Replace("\"", "");
           view.Errore = "";
@@ -103,7 +103,7 @@ namespace Immunization.Extraction
                 // the local vaccine record. Online-only mode shows just the name and date.
                 if (!this.extractorForm.chkOnlyOnline.Checked)
                 {
-                    TopMostMessageBox.Show("Vaccino: " + itemSel.Vaccino.Nome + " Codice: " + itemSel.Vaccino.CodiceCodifa + " \nData Vaccino: " + itemSel.Dato.ToUpper() + " Insieme: " + this.GetInsieme(itemSel.Vaccino).Item2.ToUpper() + " Codice: " + this.MapAdministrationRoute(itemSel.Vaccino).Item2.ToUpper() + " \nMalattie Protette: ", "Informazioni");
+                    TopMostMessageBox.Show("Vaccino: " + itemSel.Vaccino.Nome + " Codice: " + itemSel.Vaccino.CodiceCodifa + " \nData Vaccino: " + itemSel.Dato.ToUpper() + " Insieme: " + MapInjectionSite(itemSel.Vaccino).Item2.ToUpper() + " Codice: " + MapAdministrationRoute(itemSel.Vaccino).Item2.ToUpper() + " \nMalattie Protette: ", "Informazioni");
                 }
                 else
                 {
@@ -127,12 +127,12 @@ namespace Immunization.Extraction
                   // successfully.
                   if (this.DeleteVaccination(view))
                   {
-                    IVaccinoAdapter<Vaccino> vaccinoAdapter = (IVaccinoAdapter<Vaccino>) new VaccinoAdapter(this.extractorForm.connection);
+                    IVaccinoAdapter<Vaccino> vaccinoAdapter = (IVaccinoAdapter<Vaccino>) new VaccinoAdapter(this.extractorForm.ConnectionParams);
                     // Rows loaded from the registry may have no patient yet, so the patient is
                     // looked up by fiscal code under the current user's id.
                     if (view.Paziente == null)
                     {
-                      IPaziente paziente = ((IPatientAdapter<IPaziente>) new PazienteAdapter(this.extractorForm.connection)).GetPatientFromCF((string) this.currentUser.IdMw.IdStr, view.CodiceFiscale);
+                      IPaziente paziente = ((IPatientAdapter<IPaziente>) new PazienteAdapter(this.extractorForm.ConnectionParams)).GetPatientFromCF((string) this.currentUser.IdMw.IdStr, view.CodiceFiscale);
                       view.Paziente = paziente;
                     }
                     if (view.Vaccino == null)
@@ -144,7 +144,7 @@ namespace Immunization.Extraction
                         view.Vaccino = list.FirstOrDefault<Vaccino>();
                     }
                     if (view.Vaccino != null)
-                      this.SaveImmunization(view, view.Vaccino, (string) null, true, "");
+                      this.SaveImmunization(view, view.Vaccino, (Tuple<string, string>) null, true, "");
                     try
                     {
                       Vaccino vaccino = view.Vaccino;

@@ -1,11 +1,10 @@
 using System;
 using MilleExtractor;
 using Beans;
-using Eu.Dedalus.MilleCommons.Utility;
+using Utility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
-using Millewin.Contract;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Forms;
 using Newtonsoft.Json.Converters;

@@ -12,18 +12,18 @@ namespace Immunization.Extraction
         /// </summary>
         public ImmunizationExtractor()
         {
-            lstsZN2lRP = new List<MilleExtractor.ImmunizationView>();
-            YaQsPeG0yk = new DAO.Millewin.Millewin();
+            immunizations = new List<MilleExtractor.ImmunizationView>();
+            millewin = new DAO.Millewin.Millewin();
 
-            JtRs7SsbsO = GetText(12142);
+            defaultRoute = GetText(12142);
 
             // Empty rather than null until something assigns it.
-            J57seDHklY = "";
+            defaultSite = "";
 
             // The collection initializer calls Add, so a repeated key throws ArgumentException and
             // every construction of the extractor fails. Several codes share a pair; the first two
             // entries give identical tuples, so either code yields the same texts.
-            zICsHoNkfN = new Dictionary<string, Tuple<string, string>>() {
+            fieldMappings = new Dictionary<string, Tuple<string, string>>() {
                 { GetText(20050), new Tuple<string, string>(GetText(16252), GetText(20060)) },
                 { GetText(20060), new Tuple<string, string>(GetText(16252), GetText(20060)) },
                 { GetText(20068), new Tuple<string, string>(GetText(16252), GetText(20078)) },

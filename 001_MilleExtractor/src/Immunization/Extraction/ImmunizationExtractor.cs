@@ -1,6 +1,5 @@
 using Beans;
 using Beans.Interface;
-using Eu.Dedalus.MilleCommons.Utility;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
 using MilleBridge.QueueAdapter;
@@ -24,7 +23,7 @@ namespace Immunization.Extraction
 {
 	internal partial class ImmunizationExtractor : IExtractor
 	{
-		private object dynamicHost;
+		private dynamic dynamicHost;
 
 		private frmExtractor extractorForm;
 
@@ -156,7 +155,7 @@ namespace Immunization.Extraction
 			extractorForm.chkZoster.Visible = false;
 			extractorForm.chkCovid.Visible = false;
 			extractorForm.chkInfluenza.Visible = false;
-			extractorForm.pneumoCheckBox.Visible = false;
+			extractorForm.chkPneumo.Visible = false;
 			extractorForm.lblVaccino.Visible = false;
 			// Wrapping with row autosize lets long error texts in the last column show in full.
 			extractorForm.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
@@ -235,7 +234,7 @@ namespace Immunization.Extraction
 			// view so later double-clicks skip the lookup.
 			if (immunizationView.Paziente == null)
 			{
-				IPaziente paziente = ((IPatientAdapter<IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm.connectionParams)).GetPatientFromCF(currentUser.IdMw.IdStr, immunizationView.CodiceFiscale);
+				IPaziente paziente = ((IPatientAdapter<IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm.ConnectionParams)).GetPatientFromCF(currentUser.IdMw.IdStr, immunizationView.CodiceFiscale);
 				immunizationView.Paziente = paziente;
 			}
 			string text = ((IPazienteBase)immunizationView.Paziente).IdMw.IdStr;

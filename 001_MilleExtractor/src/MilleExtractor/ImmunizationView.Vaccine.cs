@@ -10,5 +10,13 @@ namespace MilleExtractor
         /// </summary>
         public string IdVaccino { get => idVaccino; set => idVaccino = value; }
         #endregion
+
+        private string codiceVaccino;
+        #region "Properties"
+        /// <summary>
+        /// The code of the vaccine of the dose, used with IdVaccino to find the dose again.
+        /// </summary>
+        public string CodiceVaccino { get => codiceVaccino; set => codiceVaccino = value; }
+        #endregion
     }
 }
