@@ -214,4 +214,28 @@ namespace MilleExtractor.Tests
             });
         }
     }
+
+    /// <summary>
+    /// The twin window with hidden strings (project Immunization.Extraction.ImmunizationExtractor):
+    /// its registry client's path and type and its patient query are hidden strings.
+    /// </summary>
+    public class HiddenStringImmunizationTests
+    {
+        [Fact]
+        public void OpensLaysOutItsGridAndStopsAtThePatientQuery()
+        {
+            string user = HostDb.NewUser();
+            string patient = HostDb.NewPatient("Verdi", "Carla", "VRDCRL" + DateTime.Now.Ticks % 10000000000, user, "F");
+            Ui.Run(() => new frmExtractor(user, "medico", "pwd", "Immunization.Extraction.ImmunizationExtractor", patient), f =>
+            {
+                var form = (frmExtractor)f;
+                Assert.Equal(11, form.resultsGrid.Columns.Count);
+                Assert.Equal("#12942", form.resultsGrid.Columns[1].Name);
+                Assert.Equal(DateTime.Now.Month > 8 ? DateTime.Now.Year : DateTime.Now.Year - 1, form.fromDatePicker.Value.Year);
+                form.btnEstrai_Click(null, null);
+                Assert.True(form.btnEstrai.Enabled && form.Visible);
+            });
+            Assert.Equal(2, Ui.Messages.Count(m => m.Contains("syntax error at or near \"#\"")));
+        }
+    }
 }
