@@ -5,14 +5,12 @@ using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Eu.Dedalus.MilleCommons.Utility;
 using MilleBridge;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
 using Beans;
 using DAO.Millewin;
 using MilleExtractor;
-using Millewin.Contract;
 using Newtonsoft.Json;
 using RestSharp;
 using Utility;
@@ -69,10 +67,9 @@ namespace Lanvedor.GALSARA
 
             string configKey = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "LANVEDOR_Invio_Vaccinazioni_Realtime", "200");
 
-            // The guard returns "OK" without sending only when the key is set to something not
-            // found in "true|si|yes|1|"; an empty or missing key lets the send go ahead. The test
-            // is a substring match, so values such as "es" or "|" also count as enabled.
-            if ((string.IsNullOrEmpty(configKey) || !"true|si|yes|1|".Contains(configKey)) && !string.IsNullOrEmpty(configKey))
+            // The guard returns "OK" without sending only when the key is set to something other
+            // than true, si, yes or 1 (in any case); an empty or missing key lets the send go ahead.
+            if ((string.IsNullOrEmpty(configKey) || !"true|si|yes|1|".Split('|').Contains(configKey, StringComparer.OrdinalIgnoreCase)) && !string.IsNullOrEmpty(configKey))
                 return "OK";
             System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
             xmlDoc.LoadXml(xml);
@@ -110,7 +107,7 @@ namespace Lanvedor.GALSARA
 
             // Same enable rule as the send path: only a set key that is not in the accepted list
             // turns the check off.
-            if ((string.IsNullOrEmpty(configKey) || !"true|si|yes|1|".Contains(configKey)) && !string.IsNullOrEmpty(configKey))
+            if ((string.IsNullOrEmpty(configKey) || !"true|si|yes|1|".Split('|').Contains(configKey, StringComparer.OrdinalIgnoreCase)) && !string.IsNullOrEmpty(configKey))
                 return false;
 
             VaccinoAdapter vaccinoAdapter = new VaccinoAdapter(_connectionParams);
@@ -235,8 +232,7 @@ namespace Lanvedor.GALSARA
                     dataTampone = data_tampone_date.ToString("yyyy-MM-dd'T'HH:mm:ss");
                 }
                 // A test vaccinator code in national configuration overrides the user's tax code
-                // when set. The value is computed here but the call below passes the supplying
-                // unit for both the responsible person and the vaccinator.
+                // when set; it is sent as the responsible person and the vaccinator.
                 esecutore = (string)ManagerProxy.getInstance().PropertiesManager
                                 .getResourceForNation("mw_gate", "LANVEDOR_vaccinatore_test");
                 if (string.IsNullOrEmpty(esecutore)) esecutore = user.CodiceFiscale;
@@ -259,7 +255,7 @@ namespace Lanvedor.GALSARA
 
                 // Place "2" means at home and is passed as "1", which NuovaVaccinazioneCore turns
                 // into ADomicilio = "True"; any other place gives "False".
-                string esito = NuovaVaccinazioneCore(user.CodiceAsl, codiceVaccinoTampone, codiceFarmacoTampone, pregresso_covid, codice_lotto, luogo_esecuzione == "2" ? "1" : "", comune_erogazione, sede, via_somm, cod_aic_farmaco, gravidanza, fornito_da_asl, dataTampone, paziente, dataEsecuzione, dataScadLotto, erogatore, assVacc, nomeCommerciale, erogatore, username, password);
+                string esito = NuovaVaccinazioneCore(user.CodiceAsl, codiceVaccinoTampone, codiceFarmacoTampone, pregresso_covid, codice_lotto, luogo_esecuzione == "2" ? "1" : "", comune_erogazione, sede, via_somm, cod_aic_farmaco, gravidanza, fornito_da_asl, dataTampone, paziente, dataEsecuzione, dataScadLotto, erogatore, assVacc, nomeCommerciale, esecutore, username, password);
 
                 string vaccinazioneId = string.Empty;
                 string error = string.Empty;
@@ -349,7 +345,7 @@ namespace Lanvedor.GALSARA
             {                                
                 json.Data.Add(new JsonImmunization()
                 {
-                    Deleted = false,
+                    Deleted = forceAsDeleted,
                     ImmuCheckData = gravidanza         + "|" +
                                        mwLuogo         + "|" +
                                        viaDiSomministrazione + "|" +
@@ -357,7 +353,7 @@ namespace Lanvedor.GALSARA
                                        condizioneRischio + "|" +
                                        categoriaRischio + "|" +
                                        lotto            + "|" +
-                                       Convert.ToDateTime(lottoScadenza).ToString("dd/MM/yy 00:00:00")   + "|" +
+                                       (string.IsNullOrEmpty(lottoScadenza) ? "" : Convert.ToDateTime(lottoScadenza).ToString("dd/MM/yy 00:00:00")) + "|" +
                                        codiceAic        + "|" +
                                        pregressoCovid   + "|" +
                                        tamponeCovid,
@@ -459,11 +455,11 @@ namespace Lanvedor.GALSARA
                 CodiceIstatComuneEffettuazione = comuneSomministrazione,
                 CodiceLotto                    = lotto,
                 CodiceNomeCommerciale          = nomeCommerciale,
-                CodiceSitoInoculazione         = SitoDiInoculo.ContainsKey(sitoInoculo) ? SitoDiInoculo[sitoInoculo]: sitoInoculo,
+                CodiceSitoInoculazione         = SitoDiInoculo.ContainsKey(sitoInoculo ?? "") ? SitoDiInoculo[sitoInoculo]: sitoInoculo,
                 CodiceStruttura                = "200" + codiceUSL,
                 CodiceUnitaErogatrice          = unitaErogatrice,
                 CodiceUsl                      = "200" + codiceUSL,
-                CodiceViaSomministrazione      = ViaDiSomministrazione.ContainsKey(viaSomm) ? ViaDiSomministrazione[viaSomm] : viaSomm,
+                CodiceViaSomministrazione      = ViaDiSomministrazione.ContainsKey(viaSomm ?? "") ? ViaDiSomministrazione[viaSomm] : viaSomm,
                 DataEffettuazione              = dataEsecuzione.ToString("yyyy-MM-dd'T'HH:mm:ss"),
                 DataPrimoTamponePositivoCovid  = dataPrimoTampone,
                 DataScadenzaLotto              = dataScadenzaLotto.ToString("yyyy-MM-dd'T'HH:mm:ss"),
@@ -477,9 +473,9 @@ namespace Lanvedor.GALSARA
             };
 
             RestClient client = new RestClient();
-            client.BaseUrl = new System.Uri(baseUrl);
+            client.Options.BaseUrl = new System.Uri(baseUrl);
             RestRequest request = new RestRequest();
-            request.Method = Method.POST;
+            request.Method = Method.Post;
             request.Resource = "/RegistrazioneVaccinazione/InserisciVaccinazione";
             request.AddJsonBody(vacciniInserimento);
             string codiceKeyAzienda = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "LANVEDOR_auth_azienda", "200");
@@ -494,7 +490,7 @@ namespace Lanvedor.GALSARA
             // part of it.
             ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(vacciniInserimento, Newtonsoft.Json.Formatting.None), "LANVEDOR", "Vaccinazione_ADD", ".xml", false);
 
-            IRestResponse response = client.Execute(request);
+            RestResponse response = client.Execute(request);
 
             // A 401 is reported as invalid credentials before the body is read. A null response
             // would pass this check and fail on Content below.
@@ -656,9 +652,9 @@ namespace Lanvedor.GALSARA
                 string nomeCommerciale = cod_aic_farmaco;
                 string cfPaziente = string.Empty;
                 
-                // Place is passed raw here, so only "1" means at home; the insert path maps "2"
-                // instead. The lot expiry is sent, the execution date is not.
-                string esito = ModificaVaccinazioneCore(vaccino.IdEsterno, codiceVaccinoTampone, codiceFarmacoTampone, pregresso_covid, codice_lotto, luogo_esecuzione, sede, via_somm, gravidanza, dataTampone, paziente.CodiceFiscale, dataScadLotto, erogatore, nomeCommerciale, username, password);
+                // Place "2" (at home) is passed as "1", as on insert. The lot expiry is sent, the
+                // execution date is not.
+                string esito = ModificaVaccinazioneCore(vaccino.IdEsterno, codiceVaccinoTampone, codiceFarmacoTampone, pregresso_covid, codice_lotto, luogo_esecuzione == "2" ? "1" : "", sede, via_somm, gravidanza, dataTampone, paziente.CodiceFiscale, dataScadLotto, erogatore, nomeCommerciale, username, password);
 
                 string vaccinazioneId = string.Empty;
                 string error = string.Empty;
@@ -703,9 +699,9 @@ namespace Lanvedor.GALSARA
                 CodiceFiscalePaziente   = cfPaziente,
                 CodiceLotto = lotto,
                 CodiceNomeCommerciale   = nomeCommerciale,
-                CodiceSitoInoculazione  = SitoDiInoculo.ContainsKey(sitoInoculo) ? SitoDiInoculo[sitoInoculo] : sitoInoculo,
+                CodiceSitoInoculazione  = SitoDiInoculo.ContainsKey(sitoInoculo ?? "") ? SitoDiInoculo[sitoInoculo] : sitoInoculo,
                 CodiceUnitaErogatrice   = unitaErogatrice,
-                CodiceViaSomministrazione = ViaDiSomministrazione.ContainsKey(viaSomm) ? ViaDiSomministrazione[viaSomm] : viaSomm,
+                CodiceViaSomministrazione = ViaDiSomministrazione.ContainsKey(viaSomm ?? "") ? ViaDiSomministrazione[viaSomm] : viaSomm,
                 DataPrimoTamponePositivoCovid = dataPrimoTampone,                
                 DataScadenzaLotto       = dataScadenzaLotto.ToString("yyyy-MM-dd'T'HH:mm:ss"),
                 Gravidanza              = (gravidanza == "1").ToString(),
@@ -718,10 +714,10 @@ namespace Lanvedor.GALSARA
             if (string.IsNullOrEmpty(baseUrl)) baseUrl = "https://registry.example/OnVacApi/api";
 
             RestClient client = new RestClient();
-            client.BaseUrl = new System.Uri(baseUrl);
+            client.Options.BaseUrl = new System.Uri(baseUrl);
 
             RestRequest request = new RestRequest();
-            request.Method = Method.POST;
+            request.Method = Method.Post;
             request.Resource = "/RegistrazioneVaccinazione/ModificaVaccinazione";
             request.AddJsonBody(vacciniInserimento);
             string codiceKeyAzienda = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "LANVEDOR_auth_azienda", "200");
@@ -731,7 +727,7 @@ namespace Lanvedor.GALSARA
             request.AddHeader("AUTH_PWD", password);
             request.AddHeader("AUTH_AZIENDA", codiceKeyAzienda);
             ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(vacciniInserimento, Newtonsoft.Json.Formatting.None), "LANVEDOR", "Vaccinazione_MOD", ".xml", false);
-            IRestResponse response = client.Execute(request);
+            RestResponse response = client.Execute(request);
 
             if (response?.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 return "[ERROR]Credenziali non valide.";
@@ -777,7 +773,7 @@ namespace Lanvedor.GALSARA
             string deleted = "NI";
             string configKey = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "LANVEDOR_Invio_Vaccinazioni_Realtime", "200");
 
-            if ((string.IsNullOrEmpty(configKey) || !"true|si|yes|1|".Contains(configKey)) && !string.IsNullOrEmpty(configKey))
+            if ((string.IsNullOrEmpty(configKey) || !"true|si|yes|1|".Split('|').Contains(configKey, StringComparer.OrdinalIgnoreCase)) && !string.IsNullOrEmpty(configKey))
                 return deleted;
             try
             {
@@ -819,9 +815,8 @@ namespace Lanvedor.GALSARA
 
                 if (esito)
                 { 
-                    // forceAsDeleted marks the local entry deleted; empty fields are passed, and
-                    // the expiry reaches Convert.ToDateTime only on the no-error, not-deleted
-                    // branch, which this call skips.
+                    // forceAsDeleted marks the local entry deleted (a new entry, without check data,
+                    // when the record does not hold it); empty fields are passed.
                     AggiornaListaVacciniPaziente(paziente.IdMw, user.IdMw, idVaccinoEvacs, true, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, 
                         string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
                 }
@@ -857,10 +852,10 @@ namespace Lanvedor.GALSARA
             };
 
             RestClient client = new RestClient();
-            client.BaseUrl = new System.Uri(baseUrl);
+            client.Options.BaseUrl = new System.Uri(baseUrl);
             RestRequest request = new RestRequest();
             request.Resource = "/RegistrazioneVaccinazione/EliminaVaccinazione";
-            request.Method = Method.POST;
+            request.Method = Method.Post;
             request.AddJsonBody(inserimento);
             string codiceKeyAzienda = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "LANVEDOR_auth_azienda", "200");
             if (string.IsNullOrEmpty(codiceKeyAzienda)) codiceKeyAzienda = "200201";
@@ -869,7 +864,7 @@ namespace Lanvedor.GALSARA
             request.AddHeader("AUTH_PWD", password);
             request.AddHeader("AUTH_AZIENDA", codiceKeyAzienda);
             ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(inserimento, Newtonsoft.Json.Formatting.None), "LANVEDOR", "Vaccinazione_DEL", ".xml", false);
-            IRestResponse response = client.Execute(request);
+            RestResponse response = client.Execute(request);
             
             string content = response.Content;
             LogFull(request, response, "Vaccinazione_DEL_Full", client);
@@ -913,11 +908,11 @@ namespace Lanvedor.GALSARA
                                     .getResourceForNation("mw_gate", "LANVEDOR_unita_erogatrice_test");
                 if (!string.IsNullOrEmpty(uniErog)) unitaErogatrice = uniErog;
                 RestClient client = new RestClient();
-                client.BaseUrl = new System.Uri(baseUrl);
+                client.Options.BaseUrl = new System.Uri(baseUrl);
 
                 RestRequest request = new RestRequest();
                 request.Resource = "/CertificatoVaccinale/GetCertificatoVaccinaleCovid";
-                request.Method = Method.GET;
+                request.Method = Method.Get;
 
                 request.AddParameter("CodiceFiscale", cfPaziente, ParameterType.QueryString);
                 request.AddParameter("UnitaErogatrice", unitaErogatrice, ParameterType.QueryString);
@@ -929,7 +924,7 @@ namespace Lanvedor.GALSARA
                 request.AddHeader("AUTH_PWD", password);
                 request.AddHeader("AUTH_AZIENDA", codiceKeyAzienda);
 
-                IRestResponse response = client.Execute(request);
+                RestResponse response = client.Execute(request);
                 string content = response.Content;
                 LogFull(request, response, "CertificatoVaccinale_Full", client);
 
@@ -972,7 +967,7 @@ namespace Lanvedor.GALSARA
                 if (string.IsNullOrEmpty(baseUrl)) baseUrl = "https://registry.example/OnVacApi/api";
 
                 RestClient client = new RestClient();
-                client.BaseUrl = new System.Uri(baseUrl);
+                client.Options.BaseUrl = new System.Uri(baseUrl);
 
                 string unitaErogatrice = (string)ManagerProxy.getInstance().PropertiesManager
                                     .getResourceForNation("mw_gate", "LANVEDOR_unita_erogatrice_test");
@@ -981,7 +976,7 @@ namespace Lanvedor.GALSARA
 
                 RestRequest request = new RestRequest();
                 request.Resource = "/VaccinazioniEseguite/GetDatiVaccinali";
-                request.Method = Method.GET;
+                request.Method = Method.Get;
 
                 request.AddParameter("CodiceFiscale", cfPaziente, ParameterType.QueryString);
                 request.AddParameter("UnitaErogatrice", unitaErogatrice, ParameterType.QueryString);
@@ -993,7 +988,7 @@ namespace Lanvedor.GALSARA
                 request.AddHeader("AUTH_PWD", password);
                 request.AddHeader("AUTH_AZIENDA", codiceKeyAzienda);
 
-                IRestResponse response = client.Execute(request);
+                RestResponse response = client.Execute(request);
                 string content = response.Content;
 
                 ManagerProxy.getInstance().DebugLogManager.LogResponse(content, "LANVEDOR", "GetDatiVaccinali", ".xml", false);
@@ -1119,11 +1114,11 @@ namespace Lanvedor.GALSARA
             if (string.IsNullOrEmpty(baseUrl)) baseUrl = "https://registry.example/OnVacApi/api";
 
             RestClient client = new RestClient();
-            client.BaseUrl = new System.Uri(baseUrl);
+            client.Options.BaseUrl = new System.Uri(baseUrl);
 
             RestRequest request = new RestRequest();
             request.Resource = "/Lotti/GetLotti";
-            request.Method = Method.GET;
+            request.Method = Method.Get;
 
             request.AddParameter("CodiceUsl", codiceUsl, ParameterType.QueryString); //Codice USL
             string codiceKeyAzienda = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "LANVEDOR_auth_azienda", "200");
@@ -1156,7 +1151,7 @@ namespace Lanvedor.GALSARA
         /// the user name and response headers are logged as they are. Any logging failure is
         /// ignored.
         /// </summary>
-        private void LogFull(IRestRequest request, IRestResponse response, string serviceName, RestClient client)
+        private void LogFull(RestRequest request, RestResponse response, string serviceName, RestClient client)
         {
             try
             {

@@ -17,3 +17,19 @@ create table if not exists vaccini (
   fornito_da_asl boolean, sito_inoculo text, via_somministrazione text, campagna_vaccinale text,
   percorso_vaccinale text, motivi text[], codice_pip text, codice_istat_luogo text, codice_distretto_luogo text,
   oscurato boolean, luogo integer, id_esterno text, pregresso_covid text, tampone_covid text, gravidanza text);
+-- issue 13 (vaccination COM server): product attributes, products and virtual fields its SQL reads.
+create table if not exists tbl_attributi (tabella text, attributo text, regione text, codice text, valore text);
+alter table tbl_attributi add column if not exists tabella text;
+alter table tbl_attributi add column if not exists attributo text;
+alter table tbl_attributi add column if not exists regione text;
+alter table tbl_attributi add column if not exists codice text;
+alter table tbl_attributi add column if not exists valore text;
+create table if not exists mn_v_prodotti (codice_prodotto text, descr_alter text, codice_atc text);
+alter table mn_v_prodotti add column if not exists codice_prodotto text;
+alter table mn_v_prodotti add column if not exists descr_alter text;
+alter table mn_v_prodotti add column if not exists codice_atc text;
+create table if not exists cart_virtual (virtual_id text, virtual_sub_id text, item_id text, valore text);
+alter table cart_virtual add column if not exists virtual_id text;
+alter table cart_virtual add column if not exists virtual_sub_id text;
+alter table cart_virtual add column if not exists item_id text;
+alter table cart_virtual add column if not exists valore text;

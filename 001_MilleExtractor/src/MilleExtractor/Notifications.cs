@@ -33,13 +33,13 @@ namespace MilleExtractor
                 // The payload is Base64 text wrapped in a result node, and it holds a second XML
                 // document. SelectSingleNode returns null if that node is missing, so InnerText
                 // then throws and the event aborts.
-                string xmlToParse = Base64ToString(xmldoc.SelectSingleNode("OPEN_SCANNED_IMMUNIZATION_RESULT").InnerText);
+                string xmlToParse = Base64ToString(xmldoc.SelectSingleNode("//OPEN_SCANNED_IMMUNIZATION_RESULT").InnerText);
                 xmldoc.LoadXml(xmlToParse);
 
-                string idPaziente = ConvertHexToString(xmldoc.SelectSingleNode("segpaz").InnerText);
-                string idAccertamento = ConvertHexToString(xmldoc.SelectSingleNode("segvac").InnerText);
+                string idPaziente = ConvertHexToString(xmldoc.SelectSingleNode("//segpaz").InnerText);
+                string idAccertamento = ConvertHexToString(xmldoc.SelectSingleNode("//segvac").InnerText);
 
-                string idMedico = ConvertHexToString(xmldoc.SelectSingleNode("segmed").InnerText);
+                string idMedico = ConvertHexToString(xmldoc.SelectSingleNode("//segmed").InnerText);
 
                 // One shared attachment per patient, with the fixed id XENTRY_IMMU_SCAN at page 0,
                 // holds every entry extracted from the scanned vaccinations.
@@ -110,17 +110,17 @@ namespace MilleExtractor
                 XmlDocument xmldoc = new XmlDocument();
                 xmldoc.LoadXml(datiXml);
 
-                string idPaziente = ConvertHexToString(xmldoc.SelectSingleNode("segpaz").InnerText);
+                string idPaziente = ConvertHexToString(xmldoc.SelectSingleNode("//segpaz").InnerText);
 
-                string provider = xmldoc.SelectSingleNode("segprov").InnerText;
-                string vaccType = xmldoc.SelectSingleNode("segtvac").InnerText;
+                string provider = xmldoc.SelectSingleNode("//segprov").InnerText;
+                string vaccType = xmldoc.SelectSingleNode("//segtvac").InnerText;
 
                 // These two nodes are optional: the null-conditional gives null when they are
                 // absent. The three nodes above are required and throw when missing.
-                string patientNuID = xmldoc.SelectSingleNode("segnuid")?.InnerText;
-                string patientLocID = xmldoc.SelectSingleNode("segdanuid")?.InnerText;
+                string patientNuID = xmldoc.SelectSingleNode("//segnuid")?.InnerText;
+                string patientLocID = xmldoc.SelectSingleNode("//segdanuid")?.InnerText;
 
-                ExtractorGUI.OpenGUI(idPaziente, provider, vaccType, patientNuID, patientLocID);
+                ExtractorGUI.OpenGUI(provider, "", "", vaccType, idPaziente);
             }
 
             if (evento == @"OPEN_SCANNED_RECIPE")
@@ -131,15 +131,15 @@ namespace MilleExtractor
                 // The attachment id is read from the outer document before LoadXml replaces its
                 // content with the decoded payload. In the reverse order, segall would be looked
                 // up in the wrong document.
-                string xmlToParse = Base64ToString(xmldoc.SelectSingleNode("OPEN_SCANNED_RECIPE_RESULT").InnerText);
-                string idAllegato = xmldoc.SelectSingleNode("segall").InnerText;
+                string xmlToParse = Base64ToString(xmldoc.SelectSingleNode("//OPEN_SCANNED_RECIPE_RESULT").InnerText);
+                string idAllegato = xmldoc.SelectSingleNode("//segall").InnerText;
 
                 xmldoc.LoadXml(xmlToParse);
 
-                string idAccertamento = ConvertHexToString(xmldoc.SelectSingleNode("segvac").InnerText);
-                string idPaziente = ConvertHexToString(xmldoc.SelectSingleNode("segpaz").InnerText);
+                string idAccertamento = ConvertHexToString(xmldoc.SelectSingleNode("//segvac").InnerText);
+                string idPaziente = ConvertHexToString(xmldoc.SelectSingleNode("//segpaz").InnerText);
 
-                string idMedico = ConvertHexToString(xmldoc.SelectSingleNode("segmed").InnerText);
+                string idMedico = ConvertHexToString(xmldoc.SelectSingleNode("//segmed").InnerText);
 
                 JsonReference reference = null;
                 IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.sqlParams);

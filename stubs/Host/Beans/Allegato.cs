@@ -46,7 +46,7 @@ namespace MilleBridge.Adapter.Interface
     public interface IAllegatiAdapter<T> : IDisposable
     {
         T GetAllegatoByID(string idPaziente, string id, int pagina, TipoAllegato tipo);
-        void Store(List<T> allegati, bool aggiorna);
+        bool Store(List<T> allegati, bool aggiorna);
     }
 }
 
@@ -88,7 +88,7 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>Writes each attachment, replacing the one with the same patient, id, page and kind.</summary>
-        public void Store(List<Allegato> allegati, bool aggiorna)
+        public bool Store(List<Allegato> allegati, bool aggiorna)
         {
             foreach (Allegato a in allegati)
             {
@@ -100,6 +100,7 @@ namespace MilleBridge.Adapter
                     a.DataInserimento == DateTime.MinValue ? DateTime.Now : a.DataInserimento,
                     a.DataAggiornamento == DateTime.MinValue ? DateTime.Now : a.DataAggiornamento);
             }
+            return true;
         }
 
         public void Delete(List<Allegato> allegati, IdMwUser utente, bool definitivo)

@@ -39,7 +39,7 @@ namespace Beans
 
     public partial interface IUser
     {
-        IIdMw IdMw { get; }
+        IdMwUser IdMw { get; }
         string Username { get; }
         string Password { get; }
         string Nome { get; }
@@ -51,7 +51,7 @@ namespace Beans
 
     public partial class User : IUser
     {
-        public IIdMw IdMw { get; set; }
+        public IdMwUser IdMw { get; set; }
         public string Username { get; set; }
         public string Password { get; set; }
         public string Nome { get; set; }
@@ -63,7 +63,7 @@ namespace Beans
 
     public partial interface IPaziente
     {
-        IIdMw IdMw { get; }
+        IdMwPatient IdMw { get; }
         string Nome { get; }
         string Cognome { get; }
         string CodiceFiscale { get; }
@@ -77,7 +77,7 @@ namespace Beans
 
     public partial class Paziente : IPaziente
     {
-        public IIdMw IdMw { get; set; }
+        public IdMwPatient IdMw { get; set; }
         public string Nome { get; set; }
         public string Cognome { get; set; }
         public string CodiceFiscale { get; set; }
