@@ -33,3 +33,7 @@ alter table cart_virtual add column if not exists virtual_id text;
 alter table cart_virtual add column if not exists virtual_sub_id text;
 alter table cart_virtual add column if not exists item_id text;
 alter table cart_virtual add column if not exists valore text;
+create table if not exists sync_utenti (id_utente text primary key, abilitato boolean not null default true);
+create table if not exists sync_queue (id serial primary key, id_utente text not null, richiesta timestamp not null default now());
+create schema if not exists dbo;
+create table if not exists dbo.allegato (id_paziente text, id_medico text, tipo_allegato text);
