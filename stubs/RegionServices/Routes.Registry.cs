@@ -49,9 +49,10 @@ namespace RegionServices
             return Response.Json(reply);
         }
 
+        /// <summary>A field of a request or of a kept vaccination; names are matched in any case.</summary>
         private static string S(JObject o, string name)
         {
-            return (string)o?[name] ?? "";
+            return (string)o?.GetValue(name, StringComparison.OrdinalIgnoreCase) ?? "";
         }
 
         private static DateTime? Date(JObject o, string name)
@@ -99,7 +100,10 @@ namespace RegionServices
                 if (stored == null)
                     return Esito(false, "Vaccinazione " + S(v, "IdAssociazione") + " non trovata per il paziente");
                 foreach (JProperty p in v.Properties().Where(p => p.Value.Type != JTokenType.Null))
+                {
+                    stored.Property(p.Name, StringComparison.OrdinalIgnoreCase)?.Remove();
                     stored[p.Name] = p.Value;
+                }
                 return Esito(true, "", new { IdAssociazione = S(stored, "IdAssociazione") });
             }
         }
