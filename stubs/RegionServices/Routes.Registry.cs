@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace RegionServices
@@ -22,9 +23,9 @@ namespace RegionServices
 
         public void Register(RegionServer server)
         {
-            server.Map("POST", Api + "/RegistrazioneVaccinazione/InserisciVaccinazione", req => Authorized(req) ?? Inserisci(req.Json() as JObject));
-            server.Map("POST", Api + "/RegistrazioneVaccinazione/ModificaVaccinazione", req => Authorized(req) ?? Modifica(req.Json() as JObject));
-            server.Map("POST", Api + "/RegistrazioneVaccinazione/EliminaVaccinazione", req => Authorized(req) ?? Elimina(req.Json() as JObject));
+            server.Map("POST", Api + "/RegistrazioneVaccinazione/InserisciVaccinazione", req => Authorized(req) ?? Inserisci(Body(req)));
+            server.Map("POST", Api + "/RegistrazioneVaccinazione/ModificaVaccinazione", req => Authorized(req) ?? Modifica(Body(req)));
+            server.Map("POST", Api + "/RegistrazioneVaccinazione/EliminaVaccinazione", req => Authorized(req) ?? Elimina(Body(req)));
             server.Map("GET", Api + "/VaccinazioniEseguite/GetDatiVaccinali", req => Authorized(req) ?? DatiVaccinali(req.Query["CodiceFiscale"]));
             server.Map("GET", Api + "/CertificatoVaccinale/GetCertificatoVaccinaleCovid", req => Authorized(req) ?? Certificato(req.Query["CodiceFiscale"]));
             server.Map("GET", Api + "/Lotti/GetLotti", req => Authorized(req) ?? Lotti(req.Query["CodiceUsl"], req.Query["AIC"], req.Query["Antigene"]));
@@ -47,6 +48,12 @@ namespace RegionServices
             if (extra != null)
                 reply.Merge(JObject.FromObject(extra));
             return Response.Json(reply);
+        }
+
+        /// <summary>The request's JSON object; dates stay as the text sent.</summary>
+        private static JObject Body(Request req)
+        {
+            return JsonConvert.DeserializeObject<JObject>(req.Body ?? "", new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
         }
 
         /// <summary>A field of a request or of a kept vaccination; names are matched in any case.</summary>
