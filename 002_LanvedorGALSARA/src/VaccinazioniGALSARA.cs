@@ -525,7 +525,7 @@ namespace Lanvedor.GALSARA
                         try
                         {
                             VaccinoAdapter vaccinoAdapter = new VaccinoAdapter(_connectionParams);
-                            List<Vaccino> vaccini = vaccinoAdapter.GetVaccini(null, paziente.IdMw.IdStr, new DateTime(2022, 9, 1), null, null, TipoEstrazioneVaccino.Count, null);
+                            List<Vaccino> vaccini = vaccinoAdapter.GetVaccini(paziente.IdMw.IdStr, null, new DateTime(2022, 9, 1), null, null, TipoEstrazioneVaccino.Count, null);
                             string jsonVacc = RecuperoDatiVaccinali(paziente.CodiceFiscale, unitaErogatrice, username, password);
 
                             DatiVaccinaliExport export = JsonConvert.DeserializeObject<DatiVaccinaliExport>(jsonVacc, new JsonSerializerSettings

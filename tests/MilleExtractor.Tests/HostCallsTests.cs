@@ -153,6 +153,18 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
+        public void AlreadyRegisteredDoseIsAdoptedOnlyWhenNoOtherLocalDoseHoldsIt()
+        {
+            string dose = NewDose();
+            string id = Call(() => com.InvioVaccinazione(Evento(dose), "medico", "pwd"));
+            // sent again without its id: the registry's record is adopted
+            Assert.Equal(id, Call(() => com.InvioVaccinazione(Evento(dose), "medico", "pwd")));
+            HostDb.Exec("update vaccini set id_esterno = @p0 where id = @p1::int", id, dose);
+            // a second local dose on the same day: the record already belongs to the first
+            Assert.Equal("[ERROR]" + RegistryRoutes.AlreadyRegistered, Call(() => com.InvioVaccinazione(Evento(NewDose()), "medico", "pwd")));
+        }
+
+        [Fact]
         public void BadCredentialsAreReported()
         {
             Assert.Equal("[ERROR]Credenziali non valide.", Call(() => com.InvioVaccinazione(Evento(NewDose()), "medico", "sbagliata")));
