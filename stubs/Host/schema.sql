@@ -10,6 +10,10 @@ create table if not exists allegati (
   id_paziente text not null, id text not null, pagina integer not null default 0, tipo integer not null,
   testo text, id_medico text, riferimento text, id_accertamento text,
   data_inserimento timestamp not null default now(), data_aggiornamento timestamp not null default now());
+create table if not exists sync_utenti (id_utente text primary key, abilitato boolean not null default true);
+create table if not exists sync_queue (id serial primary key, id_utente text not null, richiesta timestamp not null default now());
+create schema if not exists dbo;
+create table if not exists dbo.allegato (id_paziente text, id_medico text, tipo_allegato text);
 create table if not exists vaccini (
   id serial primary key, id_paziente integer not null, id_medico integer, id_medico_responsabile integer,
   codice_vaccino text, nome text, descrizione text, lotto text, lotto_scadenza date, data_scadenza date,
@@ -17,6 +21,16 @@ create table if not exists vaccini (
   fornito_da_asl boolean, sito_inoculo text, via_somministrazione text, campagna_vaccinale text,
   percorso_vaccinale text, motivi text[], codice_pip text, codice_istat_luogo text, codice_distretto_luogo text,
   oscurato boolean, luogo integer, id_esterno text, pregresso_covid text, tampone_covid text, gravidanza text);
+-- issue 9 (App.Vaccination.Export): risk categories, vaccine codings, associated vaccines and the
+-- doses' diagnosis codes, with the columns the window's SQL reads.
+create table if not exists cat_rischio (
+  codice text, sentinella text, codcodifa text, nome text, descrizione text);
+create table if not exists codifica (
+  codcodifa text, codice text, nome text, indfar text);
+create table if not exists vaccino_ass (
+  codice text, descrizione text, codcodifa text, nome text);
+create table if not exists vaccin1 (
+  id text, codice text);
 -- issue 13 (vaccination COM server): product attributes, products and virtual fields its SQL reads.
 create table if not exists tbl_attributi (tabella text, attributo text, regione text, codice text, valore text);
 alter table tbl_attributi add column if not exists tabella text;
@@ -33,7 +47,3 @@ alter table cart_virtual add column if not exists virtual_id text;
 alter table cart_virtual add column if not exists virtual_sub_id text;
 alter table cart_virtual add column if not exists item_id text;
 alter table cart_virtual add column if not exists valore text;
-create table if not exists sync_utenti (id_utente text primary key, abilitato boolean not null default true);
-create table if not exists sync_queue (id serial primary key, id_utente text not null, richiesta timestamp not null default now());
-create schema if not exists dbo;
-create table if not exists dbo.allegato (id_paziente text, id_medico text, tipo_allegato text);
