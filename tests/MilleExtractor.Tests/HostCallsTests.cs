@@ -315,6 +315,8 @@ namespace MilleExtractor.Tests
             Assert.NotNull(window);
             string shownPatient = null, shownUser = null;
             window.Invoke((MethodInvoker)(() => { shownPatient = window.SelectedPatient.IdStr; shownUser = window.CurrentUser.IdMw.IdStr; window.Close(); }));
+            for (int i = 0; i < 50 && Application.OpenForms.OfType<frmExtractor>().Any(); i++)
+                Thread.Sleep(100);
             Assert.Equal(patient, shownPatient);
             Assert.Equal(user, shownUser);
         }
