@@ -79,3 +79,19 @@ create table if not exists c_modalivaccini (codicerischio text, nmodalemw text, 
 create table if not exists tluogomw (modulo text, codice text, nluogo text);
 create table if not exists t_h (categoriarischio text, ncategoriarischio text);
 create table if not exists t_n (categoriarischio text, ncategoriarischio text);
+-- issue 13 (vaccination COM server): product attributes, products and virtual fields its SQL reads.
+create table if not exists tbl_attributi (tabella text, attributo text, regione text, codice text, valore text);
+alter table tbl_attributi add column if not exists tabella text;
+alter table tbl_attributi add column if not exists attributo text;
+alter table tbl_attributi add column if not exists regione text;
+alter table tbl_attributi add column if not exists codice text;
+alter table tbl_attributi add column if not exists valore text;
+create table if not exists mn_v_prodotti (codice_prodotto text, descr_alter text, codice_atc text);
+alter table mn_v_prodotti add column if not exists codice_prodotto text;
+alter table mn_v_prodotti add column if not exists descr_alter text;
+alter table mn_v_prodotti add column if not exists codice_atc text;
+create table if not exists cart_virtual (virtual_id text, virtual_sub_id text, item_id text, valore text);
+alter table cart_virtual add column if not exists virtual_id text;
+alter table cart_virtual add column if not exists virtual_sub_id text;
+alter table cart_virtual add column if not exists item_id text;
+alter table cart_virtual add column if not exists valore text;
