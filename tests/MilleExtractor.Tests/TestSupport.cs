@@ -99,12 +99,12 @@ namespace MilleExtractor.Tests
                 }
                 finally
                 {
-                    timer.Stop();
                     if (form != null)
                     {
                         form.Close();
                         form.Dispose();
                     }
+                    timer.Stop();
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
