@@ -75,3 +75,35 @@ alter table allegati add column if not exists full_path_name text;
 alter table allegati add column if not exists nome_directory text;
 alter table allegati add column if not exists annotazione text;
 create table if not exists vaccinati (id integer, mw_data_invio_app text, asl text);
+-- COVID-19 vaccination window (App.Immunization): the host's patient list, work-area notes, dose codes and code tables.
+create or replace view lg_pazienti as select id as mw_id_paz from pazienti;
+create table if not exists connettore_area_lavoro (mwidnotepaziente integer, mwtiponota text, mwidarealavoro integer);
+create table if not exists immunizations (internal_id text, codice_ts text);
+create table if not exists vaccini_codifa (codice text, codice2 text, categoria text);
+create table if not exists vaccini_tel (codice text, codice2 text);
+create table if not exists via_somministrazione (vaccino text, via_di_somministrazione text);
+create table if not exists beans_categorie_rischio_patologie (codice_cat_rischio text, patologia text);
+create table if not exists sys_classifications (code_system text, codice text, description text);
+-- Vaccination window with hidden strings (Immunization.Extraction): the code tables of its plain SQL.
+create table if not exists tcodifavaccini (id integer, codice text);
+create table if not exists tcheckcodifafarmaci (codicefarmaco text, codiceaic text, nomear text);
+create table if not exists c_modalivaccini (codicerischio text, nmodalemw text, nmodalear text);
+create table if not exists tluogomw (modulo text, codice text, nluogo text);
+create table if not exists t_h (categoriarischio text, ncategoriarischio text);
+create table if not exists t_n (categoriarischio text, ncategoriarischio text);
+-- issue 13 (vaccination COM server): product attributes, products and virtual fields its SQL reads.
+create table if not exists tbl_attributi (tabella text, attributo text, regione text, codice text, valore text);
+alter table tbl_attributi add column if not exists tabella text;
+alter table tbl_attributi add column if not exists attributo text;
+alter table tbl_attributi add column if not exists regione text;
+alter table tbl_attributi add column if not exists codice text;
+alter table tbl_attributi add column if not exists valore text;
+create table if not exists mn_v_prodotti (codice_prodotto text, descr_alter text, codice_atc text);
+alter table mn_v_prodotti add column if not exists codice_prodotto text;
+alter table mn_v_prodotti add column if not exists descr_alter text;
+alter table mn_v_prodotti add column if not exists codice_atc text;
+create table if not exists cart_virtual (virtual_id text, virtual_sub_id text, item_id text, valore text);
+alter table cart_virtual add column if not exists virtual_id text;
+alter table cart_virtual add column if not exists virtual_sub_id text;
+alter table cart_virtual add column if not exists item_id text;
+alter table cart_virtual add column if not exists valore text;

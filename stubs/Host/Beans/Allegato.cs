@@ -46,7 +46,7 @@ namespace MilleBridge.Adapter.Interface
     public interface IAllegatiAdapter<T> : IDisposable
     {
         T GetAllegatoByID(string idPaziente, string id, int pagina, TipoAllegato tipo);
-        void Store(List<T> allegati, bool aggiorna);
+        bool Store(List<T> allegati, bool aggiorna);
     }
 }
 
@@ -92,7 +92,7 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>Writes each attachment, replacing the one with the same patient, id, page and kind.</summary>
-        public void Store(List<Allegato> allegati, bool aggiorna)
+        public bool Store(List<Allegato> allegati, bool aggiorna)
         {
             foreach (Allegato a in allegati)
             {
@@ -105,6 +105,7 @@ namespace MilleBridge.Adapter
                     a.DataInserimento ?? DateTime.Now, a.DataAggiornamento ?? DateTime.Now,
                     a.NomeFile, a.FullPathName, a.NomeDirectory, a.Annotazione);
             }
+            return true;
         }
 
         public void Delete(List<Allegato> allegati, IdMwUser utente, bool definitivo)
