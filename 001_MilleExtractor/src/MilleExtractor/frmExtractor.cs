@@ -32,16 +32,8 @@ namespace MilleExtractor
         public frmExtractor(string userId, string username, string password, string project, string patientId)
         {
             InitializeComponent();
-            // Mono's grid binds its columns only when its own data source is set: rebind it when the
-            // binding source is given a list (of another item type).
-            ResultsBindingSource.DataSourceChanged += (s, e) =>
-            {
-                if (resultsGrid.DataSource == ResultsBindingSource)
-                {
-                    resultsGrid.DataSource = null;
-                    resultsGrid.DataSource = ResultsBindingSource;
-                }
-            };
+            // Mono's grid does not pick up the columns of a new data source of the binding source: rebind it.
+            ResultsBindingSource.DataSourceChanged += (s, e) => { resultsGrid.DataSource = null; resultsGrid.DataSource = ResultsBindingSource; };
             singlePatientText = radioButton2.Text;
             allPatientsText = radioButton1.Text;
             ConnectionParams = GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString());

@@ -60,26 +60,24 @@ namespace PatientResultExtraction
 				this.identityFinder = new AccertamentiQuery();
 				this.identityFinder.FindIdentities(this.parentForm.SelectedPatient, this.currentUser, dateTime, dateTime2);
 				this.LoadBatchResults(this.identityFinder);
-				using(MilleDbStorage mdb = new MilleDbStorage(this.parentForm.Afbs0T4M1P))
+				using(MilleDbStorage mdb = new MilleDbStorage(this.parentForm.ConnectionParams))
 				{
 					DbProviderFactory providerFactory = ((BaseDao)mdb).ProviderFactory;
-					using(DbConnection connection = this.parentForm.CreateConnection(providerFactory, this.parentForm.Afbs0T4M1P))
+					using(DbConnection connection = this.parentForm.CreateConnection(providerFactory, this.parentForm.ConnectionParams))
 					{
 						using(DbCommand dbCommand = connection.CreateCommand())
 						{
-							// Finds patients of this doctor that have attachments with the MileEsa
-							// or MilleVax references. Note that SaveResultToAttachment writes
-							// "MilleEsaWeb_SCS", which does not match 'MileEsa%'.
-							dbCommand.CommandText = "SELECT ID_PAZIENTE FROM ALLEGATI WHERE ID_MEDICO = " + this.currentUser.IdMw.IdStr + " and (riferimento like 'MileEsa%' or riferimento like 'MilleVax%') ";
+							// Finds patients of this doctor that have attachments with the MilleEsa
+							// (as SaveResultToAttachment writes, "MilleEsaWeb_SCS") or MilleVax
+							// references.
+							dbCommand.CommandText = "SELECT ID_PAZIENTE FROM ALLEGATI WHERE ID_MEDICO = " + this.currentUser.IdMw.IdStr + " and (riferimento like 'MilleEsa%' or riferimento like 'MilleVax%') ";
 							using(DbDataReader reader = dbCommand.ExecuteReader())
 							{
 								while(reader.Read())
 								{
-									// Only entries flagged ToBeDeleted become deletion rows. If
-									// the patient has no readable attachment, LoadJsonReference
-									// returns null and .Data throws here, which ends the whole
-									// load.
-									foreach(MilleExtractor.JsonGeneric jsonGeneric in this.LoadJsonReference(reader[0].ToString()).Data.FindAll((MilleExtractor.JsonGeneric d) => d.ToBeDeleted))
+									// Only entries flagged ToBeDeleted become deletion rows. A
+									// patient with no readable attachment gives none.
+									foreach(MilleExtractor.JsonGeneric jsonGeneric in this.LoadJsonReference(reader[0].ToString())?.Data?.FindAll((MilleExtractor.JsonGeneric d) => d.ToBeDeleted) ?? new List<MilleExtractor.JsonGeneric>())
 									{
 										bool? flag;
 										if(jsonGeneric?.Error != null)
@@ -107,8 +105,8 @@ namespace PatientResultExtraction
 											StatoDescrizione = "Cancellato",
 											DaInviare = true
 										});
-										ff.XNhEG8hAcE(this.parentForm.imageList1.Images[14]);
-										ff.oqrEPimarf(false);
+										ff.Elimina = this.parentForm.imageList1.Images[14];
+										ff.InErrore = false;
 										// Da_eliminare makes Send call DeleteReview for this row
 										// instead of DoReviewInsert.
 										ff.Stato = MilleExtractor.enStati.Da_eliminare;
@@ -171,11 +169,11 @@ namespace PatientResultExtraction
 									StatoDescrizione = "Inviato",
 									DaInviare = false
 								});
-								orderItem2.XNhEG8hAcE(this.parentForm.imageList1.Images[14]);
-								orderItem2.oqrEPimarf(flag2);
+								orderItem2.Elimina = this.parentForm.imageList1.Images[14];
+								orderItem2.InErrore = flag2;
 								orderItem2.Errore = "";
 								orderItem2.Stato = MilleExtractor.enStati.Inviato;
-								orderItem2.APtEKu16HW(null);
+								orderItem2.Dati = null;
 								// Portal-only rows have no patient and no exam. GridCellClick
 								// returns early for them, and they are not sent, because DaInviare
 								// is false.
@@ -209,11 +207,11 @@ namespace PatientResultExtraction
 					throw ex2;
 				}
 			}
-			// Both paths end here: the list is sorted by the FIqEZ05Tbv value, then items still to
+			// Both paths end here: the list is sorted by InErrore, then items still to
 			// send, then name. Binding, the send button, the total and the print button all follow
 			// the sorted list.
 			this.items = (from ord in this.items
-						  orderby ord.FIqEZ05Tbv() descending, ord.DaInviare descending, ord.Nome
+						  orderby ord.InErrore descending, ord.DaInviare descending, ord.Nome
 						  select ord).ToList<ExtractionResult>();
 			this.parentForm.ResultsBindingSource.DataSource = this.items;
 			this.parentForm.btnSend.Enabled = (this.items.Count > 0);
@@ -230,7 +228,7 @@ namespace PatientResultExtraction
 		internal MilleExtractor.JsonGenericReference LoadJsonReference(string patientId)
 		{
 			MilleExtractor.JsonGenericReference result = null;
-			Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(this.parentForm.Afbs0T4M1P)).GetAllegatoByID(patientId, "DatiArmadioWeb", 0, TipoAllegato.Referto);
+			Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(this.parentForm.ConnectionParams)).GetAllegatoByID(patientId, "DatiArmadioWeb", 0, TipoAllegato.Referto);
 			if(allegatoByID != null)
 			{
 				result = JsonConvert.DeserializeObject<MilleExtractor.JsonGenericReference>(allegatoByID.Testo, new JsonSerializerSettings
@@ -312,11 +310,11 @@ namespace PatientResultExtraction
 									// Only items without a portal Id (or Da_aggiornare) are marked
 									// for sending.
 									item.DaInviare = ((!string.IsNullOrEmpty(jsonGeneric?.Id) && enStati != MilleExtractor.enStati.Da_aggiornare) ? false : true);
-									item.XNhEG8hAcE(this.parentForm.imageList1.Images[14]);
-									item.oqrEPimarf(flag3);
+									item.Elimina = this.parentForm.imageList1.Images[14];
+									item.InErrore = flag3;
 									item.Errore = jsonGeneric?.Error;
 									item.Stato = enStati;
-									item.APtEKu16HW(accertamento);
+									item.Dati = accertamento;
 									item.Paziente = paziente;
 									ExtractionResult orderItem2 = orderItem;
 									this.items.Add(orderItem2);
@@ -379,12 +377,11 @@ namespace PatientResultExtraction
 				bool flag5 = !string.IsNullOrEmpty(ord2.Id);
 				if(flag5)
 				{
-					Accertamento accertamento = (Accertamento)ord2.bosE6ogbx0();
+					Accertamento accertamento = (Accertamento)ord2.Dati;
 					bool flag6 = accertamento == null;
 					if(!flag6)
 					{
-						ProcessStartInfo processStartInfo = new ProcessStartInfo("https://www.armadioweb.com/PortaleMedici/cache/redirect.php");
-						processStartInfo.Arguments = string.Concat(new string[]
+						ProcessStartInfo processStartInfo = new ProcessStartInfo("https://www.armadioweb.com/PortaleMedici/cache/redirect.php?" + string.Concat(new string[]
 						{
 							"REQ=MES&USER=",
 							this.currentUser.IdMw.IdEsa,
@@ -393,11 +390,11 @@ namespace PatientResultExtraction
 							"&REQ_ID=",
 							Eu.Dedalus.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(accertamento.Id),
 							"&FROM_EXTERNAL_SOURCE=1"
-						});
+						}));
 						processStartInfo.WindowStyle = ProcessWindowStyle.Normal;
 						processStartInfo.CreateNoWindow = false;
-						processStartInfo.UseShellExecute = false;
-						processStartInfo.RedirectStandardError = true;
+						processStartInfo.UseShellExecute = true;
+						processStartInfo.RedirectStandardError = false;
 						Process.Start(processStartInfo);
 					}
 				}
@@ -453,7 +450,7 @@ namespace PatientResultExtraction
 					string password2 = credenziali2.Password;
 					string username2 = credenziali2.Username;
 					string pincode = credenziali2.Pincode;
-					WebProxy proxy = MillepatPorting.GetProxy(this.parentForm.Afbs0T4M1P);
+					WebProxy proxy = MillepatPorting.GetProxy(this.parentForm.ConnectionParams);
 					this.portalClient.GetType().InvokeMember("do7UZzgFfr", BindingFlags.InvokeMethod, null, this.portalClient, new object[]
 					{
 						username2,
@@ -502,7 +499,7 @@ namespace PatientResultExtraction
 				try
 				{
 					Application.DoEvents();
-					accertamento = (Accertamento)orderItem.bosE6ogbx0();
+					accertamento = (Accertamento)orderItem.Dati;
 					MilleExtractor.enStati stato = orderItem.Stato;
 					if(stato == MilleExtractor.enStati.Da_inviare)
 					{
@@ -559,7 +556,7 @@ namespace PatientResultExtraction
 								orderItem.Stato = MilleExtractor.enStati.Inviato;
 								orderItem.StatoDescrizione = orderItem.Stato.ToString();
 								orderItem.pdf = this.parentForm.imageList1.Images[12];
-								orderItem.oqrEPimarf(false);
+								orderItem.InErrore = false;
 								orderItem.Errore = "";
 								// The returned document is stored as a PDF attachment of the exam.
 								this.LinkRefertoToAccertamento(accertamento, insertResult.Document, this.currentUser.IdMw, orderItem.Paziente.IdMw, insertResult.REQUEST_ID);
@@ -569,7 +566,7 @@ namespace PatientResultExtraction
 								orderItem.pdf = this.parentForm.imageList1.Images[16];
 								orderItem.StatoImg = this.parentForm.imageList1.Images[2];
 								orderItem.Errore = insertResult.Status + " " + insertResult.Error;
-								orderItem.oqrEPimarf(true);
+								orderItem.InErrore = true;
 								result = true;
 							}
 						}
@@ -583,19 +580,19 @@ namespace PatientResultExtraction
 							orderItem.StatoImg = this.parentForm.imageList1.Images[1];
 							orderItem.Stato = MilleExtractor.enStati.Eliminato;
 							orderItem.StatoDescrizione = orderItem.Stato.ToString();
-							orderItem.oqrEPimarf(false);
+							orderItem.InErrore = false;
 							orderItem.Errore = "";
 						}
 						else
 						{
 							orderItem.StatoImg = this.parentForm.imageList1.Images[2];
 							orderItem.Errore = eliminationResult.Status + " " + eliminationResult.Error;
-							orderItem.oqrEPimarf(true);
+							orderItem.InErrore = true;
 							// ALREADY_DELETED still shows the error text, but the row counts as
 							// deleted and is not retried.
 							if(eliminationResult.Status == "ALREADY_DELETED")
 							{
-								orderItem.oqrEPimarf(false);
+								orderItem.InErrore = false;
 								orderItem.Stato = MilleExtractor.enStati.Eliminato;
 								orderItem.DaInviare = false;
 							}
@@ -621,7 +618,7 @@ namespace PatientResultExtraction
 					}
 					orderItem.StatoImg = this.parentForm.imageList1.Images[2];
 					orderItem.Errore = "Errore durante la richiesta: " + ex.Message + "\nDati ";
-					orderItem.oqrEPimarf(true);
+					orderItem.InErrore = true;
 					result = true;
 					this.SaveResultToAttachment(orderItem, accertamento);
 				}
@@ -637,7 +634,7 @@ namespace PatientResultExtraction
 					}
 					orderItem.StatoImg = this.parentForm.imageList1.Images[2];
 					orderItem.Errore = "Errore durante la richiesta: " + text6 + "\nDati ";
-					orderItem.oqrEPimarf(true);
+					orderItem.InErrore = true;
 					result = true;
 					this.SaveResultToAttachment(orderItem, accertamento);
 				}
@@ -713,7 +710,7 @@ namespace PatientResultExtraction
 		internal void SaveResultToAttachment(ExtractionResult ord, Accertamento a)
 		{
 			MilleExtractor.JsonGenericReference jsonGenericReference = null;
-			IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.parentForm.Afbs0T4M1P);
+			IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.parentForm.ConnectionParams);
 			Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(ord.Paziente.IdMw.IdStr, "DatiArmadioWeb", 0, TipoAllegato.Referto);
 			if(allegatoByID != null)
 			{
@@ -730,7 +727,9 @@ namespace PatientResultExtraction
 				jsonGenericReference = new MilleExtractor.JsonGenericReference();
 				jsonGenericReference.Data = new List<MilleExtractor.JsonGeneric>();
 			}
-			if(jsonGenericReference.Data.FindAll((MilleExtractor.JsonGeneric d) => d.Id == ord.Id).Count == 0)
+			// Entries without a portal Id are told apart by their exam.
+			Predicate<MilleExtractor.JsonGeneric> sameEntry = (MilleExtractor.JsonGeneric d) => d.Id == ord.Id && (!string.IsNullOrEmpty(ord.Id) || d.MwId == ((a == null) ? "" : a.Id));
+			if(jsonGenericReference.Data.FindAll(sameEntry).Count == 0)
 			{
 				jsonGenericReference.Data.Add(new MilleExtractor.JsonGeneric
 				{
@@ -747,7 +746,7 @@ namespace PatientResultExtraction
 			}
 			else
 			{
-				foreach(MilleExtractor.JsonGeneric jsonGeneric in jsonGenericReference.Data.FindAll((MilleExtractor.JsonGeneric d) => d.Id == ord.Id))
+				foreach(MilleExtractor.JsonGeneric jsonGeneric in jsonGenericReference.Data.FindAll(sameEntry))
 				{
 					try
 					{
@@ -817,11 +816,11 @@ namespace PatientResultExtraction
 					NomeFile = Path.GetFileName(fileName),
 					FullPathName = fileName,
 					NomeDirectory = dirImmagini,
-					Tipo = new TipoAllegato?(default(TipoAllegato)),
+					Tipo = new TipoAllegato?(TipoAllegato.PDF),
 					Annotazione = "Eleggibilità",
 					Testo = null
 				};
-				AllegatiAdapter allegatiAdapter = new AllegatiAdapter(this.parentForm.Afbs0T4M1P);
+				AllegatiAdapter allegatiAdapter = new AllegatiAdapter(this.parentForm.ConnectionParams);
 				List<Allegato> allegati = new List<Allegato>
 				{
 					item
@@ -927,7 +926,7 @@ namespace PatientResultExtraction
 			this.parentForm.toDatePicker.Value = DateTime.Now;
 			this.parentForm.Text = "Eleggibilità Certificati Covid";
 			this.parentForm.chkInfluenza.Visible = false;
-			this.parentForm.pneumoCheckBox.Visible = false;
+			this.parentForm.chkPneumo.Visible = false;
 			this.parentForm.chkZoster.Visible = false;
 			this.parentForm.chkCovid.Visible = false;
 			this.parentForm.lblVaccino.Visible = false;
@@ -965,6 +964,8 @@ namespace PatientResultExtraction
 							{
 								"<td>",
 								daInviare ? "&nbsp;" : (resultItem.Id + ((resultItem != null && resultItem.IdSecondario?.Length > 1) ? (" ( " + resultItem?.IdSecondario + " ) ") : "")),
+								"</td><td>",
+								resultItem.Data,
 								"</td><td>",
 								resultItem.Nome,
 								"</td><td>",

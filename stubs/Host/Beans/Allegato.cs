@@ -46,7 +46,7 @@ namespace MilleBridge.Adapter.Interface
     public interface IAllegatiAdapter<T> : IDisposable
     {
         T GetAllegatoByID(string idPaziente, string id, int pagina, TipoAllegato tipo);
-        void Store(List<T> allegati, bool aggiorna);
+        bool Store(List<T> allegati, bool aggiorna);
     }
 }
 
@@ -72,6 +72,10 @@ namespace MilleBridge.Adapter
                 IdAccertamento = Str(r, "id_accertamento"),
                 DataInserimento = Convert.ToDateTime(r["data_inserimento"]),
                 DataAggiornamento = Convert.ToDateTime(r["data_aggiornamento"]),
+                NomeFile = Str(r, "nome_file"),
+                FullPathName = Str(r, "full_path_name"),
+                NomeDirectory = Str(r, "nome_directory"),
+                Annotazione = Str(r, "annotazione"),
             };
         }
 
@@ -88,18 +92,20 @@ namespace MilleBridge.Adapter
         }
 
         /// <summary>Writes each attachment, replacing the one with the same patient, id, page and kind.</summary>
-        public void Store(List<Allegato> allegati, bool aggiorna)
+        public bool Store(List<Allegato> allegati, bool aggiorna)
         {
             foreach (Allegato a in allegati)
             {
                 Scalar("delete from allegati where id_paziente = @p0 and id = @p1 and pagina = @p2 and tipo = @p3",
                     a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo);
-                Scalar("insert into allegati (id_paziente, id, pagina, tipo, testo, id_medico, riferimento, id_accertamento, data_inserimento, data_aggiornamento) " +
-                       "values (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
+                Scalar("insert into allegati (id_paziente, id, pagina, tipo, testo, id_medico, riferimento, id_accertamento, data_inserimento, data_aggiornamento, " +
+                       "nome_file, full_path_name, nome_directory, annotazione) " +
+                       "values (@p0, @p1, @p2, @p3, @p4, @p5::int, @p6, @p7, @p8, @p9, @p10, @p11, @p12, @p13)",
                     a.IdPazienteMw.IdStr, a.Id, a.Pagina, (int)a.Tipo, a.Testo, a.IdMedico?.IdStr, a.Riferimento, a.IdAccertamento,
-                    a.DataInserimento ?? DateTime.Now,
-                    a.DataAggiornamento ?? DateTime.Now);
+                    a.DataInserimento ?? DateTime.Now, a.DataAggiornamento ?? DateTime.Now,
+                    a.NomeFile, a.FullPathName, a.NomeDirectory, a.Annotazione);
             }
+            return true;
         }
 
         public void Delete(List<Allegato> allegati, IdMwUser utente, bool definitivo)
