@@ -43,9 +43,9 @@ namespace RanolazinaExtractor
         public void Init(IUser user, frmExtractor frm)
         {
             extractorForm = frm;
-            patientAdapter = new MilleBridge.Adapter.PazienteAdapter(extractorForm.dbConnection);
+            patientAdapter = new MilleBridge.Adapter.PazienteAdapter(extractorForm.ConnectionParams);
             currentUser = user;
-            currentPatient = patientAdapter.GetPatientFromId(extractorForm.IdPaziente.IdStr);
+            currentPatient = patientAdapter.GetPatientFromId(extractorForm.SelectedPatient.IdStr);
             // A token failure is swallowed here, so accessToken can stay null. The request methods
             // call GetToken again anyway.
             try
@@ -166,47 +166,47 @@ namespace RanolazinaExtractor
             (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(-671969696 ^ -671967316);
             column.Name = StringLookup.Get(1302386023 ^ 1302383807);
             column.Width = 240;
-            extractorForm.gridData.Columns.Add(column);
+            extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(-1480950889 ^ -1480957341);
             column.Name = StringLookup.Get(-1995330306 ^ -1995327760);
             column.Width = 120;
-            extractorForm.gridData.Columns.Add(column);
+            extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(unchecked(-398039941 + -505487822) ^ -903522173);
             column.Name = StringLookup.Get(1878227430 ^ 1878221744);
             column.Width = 120;
-            extractorForm.gridData.Columns.Add(column);
+            extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(unchecked(1511738571 + 1472313098) ^ -1310910047);
             column.Name = StringLookup.Get(1972548745 ^ 1972547089);
             column.Width = 120;
-            extractorForm.gridData.Columns.Add(column);
+            extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(unchecked(-791689397 + -288198579) ^ -1079890642);
             column.Name = StringLookup.Get(unchecked(-1595553417 - -2018253294) ^ 422705585);
             column.Width = 250;
-            extractorForm.gridData.Columns.Add(column);
+            extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewImageColumn();
             (column as DataGridViewImageColumn).DataPropertyName = StringLookup.Get(-491771442 ^ -491769054);
             column.Name = StringLookup.Get(unchecked(740469266 + -144588493) ^ 595882419);
             column.Width = 50;
-            extractorForm.gridData.Columns.Add(column);
+            extractorForm.resultsGrid.Columns.Add(column);
 
             // Handlers are attached once per form. Calling SetGUI twice would add duplicate
             // columns and make each event fire twice.
-            extractorForm.gridData.CellDoubleClick += GridCellDoubleClick;
-            extractorForm.gridData.CellFormatting += GridCellFormatting;
+            extractorForm.resultsGrid.CellDoubleClick += GridCellDoubleClick;
+            extractorForm.resultsGrid.CellFormatting += GridCellFormatting;
 
             extractorForm.FormClosed += OnFormClosed;
 
-            extractorForm.dtpDataDa.Visible = false;
-            extractorForm.dtpDataA.Visible = false;
+            extractorForm.fromDatePicker.Visible = false;
+            extractorForm.toDatePicker.Visible = false;
             extractorForm.lDataDa.Visible = false;
             extractorForm.lblAl.Visible = false;
             extractorForm.lblVaccino.Visible = false;
@@ -228,8 +228,8 @@ namespace RanolazinaExtractor
             extractorForm.radioButton3.CheckedChanged += RadioProtocolliCheckedChanged;
 
             extractorForm.lblPaz.Text = (currentPatient as Beans.Interface.IPazienteBase).Cognome + StringLookup.Get(-1834910248 << 3 ^ -1794375824) + (currentPatient as Beans.Interface.IPazienteBase).Nome;
-            extractorForm.gridData.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            extractorForm.gridData.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
+            extractorForm.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
+            extractorForm.resultsGrid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
             extractorForm.msgError = StringLookup.Get(1126837356 << 3 ^ 424769702);
             extractorForm.chkOnlyOnline.Visible = false;
             extractorForm.lblTotali.Text = StringLookup.Get(-799019482 ^ -799018116);
@@ -244,8 +244,8 @@ namespace RanolazinaExtractor
         {
             // Date pickers only make sense for protocolli, because ExtractAndShowData sends dates
             // only for that filter.
-            extractorForm.dtpDataDa.Visible = extractorForm.radioButton3.Checked ? true : false;
-            extractorForm.dtpDataA.Visible = extractorForm.radioButton3.Checked ? true : false;
+            extractorForm.fromDatePicker.Visible = extractorForm.radioButton3.Checked ? true : false;
+            extractorForm.toDatePicker.Visible = extractorForm.radioButton3.Checked ? true : false;
             extractorForm.lDataDa.Visible = extractorForm.radioButton3.Checked ? true : false;
             extractorForm.lblAl.Visible = extractorForm.radioButton3.Checked ? true : false;
         }
@@ -258,7 +258,7 @@ namespace RanolazinaExtractor
         private void GridCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             //colonna ricetta
-            if (extractorForm.gridData.Columns[e.ColumnIndex].Name == StringLookup.Get(unchecked(-(1915878842)) ^ -1915873104))
+            if (extractorForm.resultsGrid.Columns[e.ColumnIndex].Name == StringLookup.Get(unchecked(-(1915878842)) ^ -1915873104))
             {
                 // Every row shows the same icon from the image list, so the list must hold at
                 // least 13 images.
@@ -266,14 +266,14 @@ namespace RanolazinaExtractor
             }
 
             //vien fuori il nome
-            if (extractorForm.gridData.Columns[e.ColumnIndex].Name == StringLookup.Get(unchecked(-(1762713843)) ^ -1762720043))
+            if (extractorForm.resultsGrid.Columns[e.ColumnIndex].Name == StringLookup.Get(unchecked(-(1762713843)) ^ -1762720043))
             {
                 // The name and fiscal code columns are filled from the open patient at display
                 // time, not from the service data. The grid shows a single patient only.
                 e.Value = (currentPatient as Beans.Interface.IPazienteBase).Cognome + StringLookup.Get(2073003089 ^ 1354414669 ^ 724905900) + (currentPatient as Beans.Interface.IPazienteBase).Nome;
             }
 
-            if (extractorForm.gridData.Columns[e.ColumnIndex].Name == StringLookup.Get(190547296 << 1 ^ 381096142))
+            if (extractorForm.resultsGrid.Columns[e.ColumnIndex].Name == StringLookup.Get(190547296 << 1 ^ 381096142))
             {
                 //viene fuori il codice fiscalle
                 e.Value = (currentPatient as Beans.Interface.IPazienteBase).CodiceFiscale;
@@ -315,10 +315,10 @@ namespace RanolazinaExtractor
         {
             // The old results are cleared before the call, so a failed or empty response leaves an
             // empty grid instead of stale rows.
-            extractorForm.bindingSource.Clear();
-            extractorForm.bindingSource.ResumeBinding();
+            extractorForm.ResultsBindingSource.Clear();
+            extractorForm.ResultsBindingSource.ResumeBinding();
             protocolList.Clear();
-            extractorForm.gridData.DataSource = extractorForm.bindingSource;
+            extractorForm.resultsGrid.DataSource = extractorForm.ResultsBindingSource;
 
             // The radio buttons map to the filters in order: button 1, or no button checked, gives
             // prestazioni.
@@ -355,7 +355,7 @@ namespace RanolazinaExtractor
             // the service sent.
             protocolList = protocolList.OrderByDescending(ord => ord.dataFineValidita).ToList();
 
-            extractorForm.bindingSource.DataSource = protocolList;
+            extractorForm.ResultsBindingSource.DataSource = protocolList;
             extractorForm.lblTotali.Text = StringLookup.Get(652141363 ^ -1688811418 ^ -1115146547) + protocolList.Count().ToString() + StringLookup.Get(unchecked(1636773111 + 372047598) ^ 2008824405);
         }
 
@@ -496,9 +496,9 @@ namespace RanolazinaExtractor
         /// <param name="iRow"></param>
         public void GridCellClick(int iRow)
         {
-            if (extractorForm.gridData.Columns[iRow].Name.ToLower() == StringLookup.Get(unchecked(1511738571 + 1472313098) ^ -1310910151))
+            if (extractorForm.resultsGrid.Columns[iRow].Name.ToLower() == StringLookup.Get(unchecked(1511738571 + 1472313098) ^ -1310910151))
             {
-                if (extractorForm.gridData.CurrentRow != null)
+                if (extractorForm.resultsGrid.CurrentRow != null)
                 {
                     try
                     {
@@ -506,8 +506,8 @@ namespace RanolazinaExtractor
                         // open fails.
                         Cursor.Current = Cursors.WaitCursor;
                         //leggo id e data per poter fare la seconda chiamata
-                        string id = extractorForm.gridData.CurrentRow.Cells[StringLookup.Get(-2103002541 ^ -2103009187)].FormattedValue.ToString();
-                        string data = extractorForm.gridData.CurrentRow.Cells[StringLookup.Get(-270731285 ^ -270734017)].FormattedValue.ToString();
+                        string id = extractorForm.resultsGrid.CurrentRow.Cells[StringLookup.Get(-2103002541 ^ -2103009187)].FormattedValue.ToString();
+                        string data = extractorForm.resultsGrid.CurrentRow.Cells[StringLookup.Get(-270731285 ^ -270734017)].FormattedValue.ToString();
 
                         //effettuo la chiamata
                         var bettyBlue = DownloadPrescrizione((extractorForm.CurrentUser as IPdsUser).CodiceFiscale, id, data);

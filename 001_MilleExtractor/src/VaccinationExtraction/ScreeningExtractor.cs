@@ -1,7 +1,7 @@
 using Beans;
 using Beans.Interface;
 using DAO.Millewin;
-using DAO.Millewin.DaoTools;
+using static DAO.Millewin.DaoTools;
 using Eu.Dedalus.MilleCommons.Utility;
 using MilleBridge;
 using MilleBridge.Adapter;
@@ -80,7 +80,7 @@ namespace VaccinationExtraction
     {
       this.user = user;
       form = gui;
-      patientAdapter = new PazienteAdapter(form.Afbs0T4M1P);
+      patientAdapter = new PazienteAdapter(form.ConnectionParams);
       try
       {
         // A failed token request is ignored, so accessToken stays null and the extractor still
@@ -200,7 +200,7 @@ namespace VaccinationExtraction
       form.fromDatePicker.Visible = false;
       form.toDatePicker.Visible = false;
       form.lDataDa.Visible = false;
-      form.toLabel.Visible = false;
+      form.lblAl.Visible = false;
       form.lblVaccino.Visible = false;
       form.Text = StringResources.StringDecoder.GetText(-414577081 >> 2 ^ -103634209);
       form.chkZoster.Checked = false;
@@ -208,7 +208,7 @@ namespace VaccinationExtraction
       form.chkZoster.Visible = false;
       form.chkCovid.Visible = false;
       form.chkInfluenza.Visible = false;
-      form.pneumoCheckBox.Visible = false;
+      form.chkPneumo.Visible = false;
       form.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
       form.resultsGrid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
       form.msgError = StringResources.StringDecoder.GetText(1798684269 - 1290779822 ^ 507910777);
@@ -298,7 +298,7 @@ namespace VaccinationExtraction
       // so later calls reuse it.
       if (contactsView.Paziente == null)
       {
-        PazienteAdapter pazienteAdapter = new PazienteAdapter(form.Afbs0T4M1P);
+        PazienteAdapter pazienteAdapter = new PazienteAdapter(form.ConnectionParams);
         IPaziente patientFromCF = pazienteAdapter.GetPatientFromCF(user.IdMw.IdStr, contactsView.CodiceFiscale);
         contactsView.Paziente = patientFromCF;
       }

@@ -7,27 +7,19 @@ using Beans;
 using DAO.Millewin;
 using MilleBridge.Adapter;
 using MilleBridge.Adapter.Interface;
-using MilleBridge.MODELS;
 using MilleBridge.QueueAdapter;
-using Millewin.Contract;
-using PDS.Contract;
 using RestSharp;
 using Eu.Dedalus.MilleCommons.Utility;
 using System.Linq;
 using Utility;
 using System.IO;
-using Eu.Dedalus.MilleCommons.Business;
 using Eu.Dedalus.MilleCommons.Beans;
 using System.Data.Common;
 using System.Data.OleDb;
 using System.Security;
-using MilleCommons.Utility.Data;
-using MilleBridge.PaperPrescription;
 using Beans.Interface;
 using Newtonsoft.Json;
-using DAO_BASE;
 using MilleBridge;
-using Eu.Dedalus.MilleCommons.Beans.Enums;
 using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -64,7 +56,7 @@ namespace jmoXJob4A95FoCGCebw
         public void Init(Beans.IUser user, MilleExtractor.frmExtractor frmExtractor)
         {
             _mainForm = frmExtractor;
-            _pazienteAdapter = new PazienteAdapter(_mainForm.Params);
+            _pazienteAdapter = new PazienteAdapter(_mainForm.ConnectionParams);
 
             _Utente = user;
             _assistito = _pazienteAdapter.GetPatientFromId(_mainForm.SelectedPatient.IdStr);
@@ -231,7 +223,7 @@ namespace jmoXJob4A95FoCGCebw
 
             _mainForm.toDatePicker.Visible = false;
             _mainForm.lDataDa.Visible = false;
-            _mainForm.toLabel.Visible = false;
+            _mainForm.lblAl.Visible = false;
             _mainForm.lblVaccino.Visible = false;
 
             _mainForm.Text = StringResources.StringDecoder.GetText(9550);
@@ -244,7 +236,7 @@ namespace jmoXJob4A95FoCGCebw
             _mainForm.chkZoster.Visible = false;
             _mainForm.chkCovid.Visible = false;
             _mainForm.chkInfluenza.Visible = false;
-            _mainForm.pneumoCheckBox.Visible = false;
+            _mainForm.chkPneumo.Visible = false;
 
 
             _mainForm.radioButton1.Text = StringResources.StringDecoder.GetText(7022);
@@ -258,7 +250,7 @@ namespace jmoXJob4A95FoCGCebw
 
             // The patient is resolved in Init, so SetGUI must run after Init, otherwise _assistito
             // is null.
-            _mainForm.patientLabel.Text = _assistito.Cognome + StringResources.StringDecoder.GetText(4528) + _assistito.Nome;
+            _mainForm.lblPaz.Text = _assistito.Cognome + StringResources.StringDecoder.GetText(4528) + _assistito.Nome;
 
             _mainForm.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
             _mainForm.resultsGrid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
@@ -290,7 +282,7 @@ namespace jmoXJob4A95FoCGCebw
             _mainForm.fromDatePicker.Visible = _mainForm.radioButton3.Checked;
             _mainForm.toDatePicker.Visible = _mainForm.radioButton3.Checked;
             _mainForm.lDataDa.Visible = _mainForm.radioButton3.Checked;
-            _mainForm.toLabel.Visible = _mainForm.radioButton3.Checked;
+            _mainForm.lblAl.Visible = _mainForm.radioButton3.Checked;
         }
 
 
