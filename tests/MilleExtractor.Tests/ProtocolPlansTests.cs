@@ -178,7 +178,7 @@ namespace MilleExtractor.Tests
             Action<Form> answer = dialog =>
             {
                 dialog.Controls.Find("inputText", true).OfType<TextBox>().Single().Text = reason;
-                dialog.Controls.Find("ok", true).OfType<Button>().Single().PerformClick();
+                dialog.DialogResult = dialog.Controls.Find("ok", true).OfType<Button>().Single().DialogResult;
             };
             Open(user, "PatientProtocolExtractor.ProtocolExtractor", patient, form => Click(form, 0, "Identificativo"), answer);
             Assert.Empty(Ui.Messages);
