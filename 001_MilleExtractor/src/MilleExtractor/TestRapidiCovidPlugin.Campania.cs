@@ -1,4 +1,5 @@
 using Beans;
+using ExtractionResults;
 using IO.Swagger.Api;
 using IO.Swagger.Client;
 using IO.Swagger.Model;
@@ -14,150 +15,151 @@ using System.Windows.Forms;
 
 namespace MilleExtractor
 {
-    class TestRapidiCovidCampaniaPlugin : TestRapidiCovidPlugin
+    class TestRapidiCovidCampaniaPlugin : PatientResultExtraction.ResultExtractor
     {
         public override void SetGUI()
         {
             // Enable all the protocols
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            mainFrm.chkOnlyOnline.Text = "Visualizza dati presenti sul server MEF";
+            parentForm.chkOnlyOnline.Text = "Visualizza dati presenti sul server MEF";
 
             //AA_Stato
             DataGridViewColumn ccl = new DataGridViewImageColumn();
             ccl.DataPropertyName = "StatoImg";
             ccl.Name = "";
             ccl.Width = 50;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             //Data Registrazione
             ccl = new DataGridViewTextBoxColumn();
             ccl.DataPropertyName = "Data";
             ccl.Name = "Data";
             ccl.Width = 70;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             ccl = new DataGridViewLinkColumn();
             ccl.DataPropertyName = "Nome";
             ccl.Name = "Cognome Nome";
             ccl.Width = 160;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             ccl = new DataGridViewTextBoxColumn();
             ccl.DataPropertyName = "CodiceFiscale";
             ccl.Name = "Codice Fiscale";
             ccl.Width = 120;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             ccl = new DataGridViewTextBoxColumn();
             ccl.DataPropertyName = "Telefono";
             ccl.Name = "Telefono";
             ccl.Width = 120;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             //Risultato
             ccl = new DataGridViewTextBoxColumn();
             ccl.DataPropertyName = "Risultato";
             ccl.Name = "Esito";
             ccl.Width = 120;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             //Stato invio
             ccl = new DataGridViewTextBoxColumn();
             ccl.DataPropertyName = "StatoDescrizione";
             ccl.Name = "Stato";
             ccl.Width = 70;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             ccl = new DataGridViewLinkColumn();
             ccl.DataPropertyName = "Id";
             ccl.Name = "Protocollo MEF";
             ccl.Width = 130;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             ccl = new DataGridViewLinkColumn();
             ccl.DataPropertyName = "IdSecondario";
             ccl.Name = "Prot. Sinfonia";
             ccl.Width = 130;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             //PDF
             ccl = new DataGridViewImageColumn();
             ccl.DataPropertyName = "pdf";
             ccl.Name = "Referto";
             ccl.Width = 50;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             //Da Inviare
             ccl = new DataGridViewCheckBoxColumn();
             ccl.DataPropertyName = "DaInviare";
             ccl.Name = "Da Inviare";
             ccl.Width = 70;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
             //Errore
             ccl = new DataGridViewTextBoxColumn();
             ccl.DefaultCellStyle.ForeColor = System.Drawing.Color.Red;
             ccl.DataPropertyName = "Errore";
             ccl.Name = "Errore";
             ccl.Width = 300;
-            mainFrm.dgVitaPaz.Columns.Add(ccl);
+            parentForm.resultsGrid.Columns.Add(ccl);
 
-            mainFrm.dpDataDa.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-            mainFrm.dpDataA.Value = DateTime.Now;
+            parentForm.fromDatePicker.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+            parentForm.toDatePicker.Value = DateTime.Now;
 
-            mainFrm.Text = "Invio Test Rapidi per Emergenza COVID-19";
+            parentForm.Text = "Invio Test Rapidi per Emergenza COVID-19";
 
-            mainFrm.chkInfluenza.Visible = false;
-            mainFrm.chkPneumo.Visible = false;
-            mainFrm.chkCovid.Visible = false;
-            mainFrm.chkZoster.Visible = false;
-            mainFrm.lblVaccino.Visible = false;
+            parentForm.chkInfluenza.Visible = false;
+            parentForm.chkPneumo.Visible = false;
+            parentForm.chkCovid.Visible = false;
+            parentForm.chkZoster.Visible = false;
+            parentForm.lblVaccino.Visible = false;
         }
 
-        public override void ExtractAndShowData(DateTime dpDataDa, DateTime dpDataA)
+        public override void ExtractAndShowData(DateTime? dataDaN, DateTime? dataAN)
         {
-            if (!mainFrm.chkOnlyOnline.Checked)
+            DateTime dpDataDa = dataDaN.Value, dpDataA = dataAN.Value;
+            if (!parentForm.chkOnlyOnline.Checked)
             {
                 var dataDa = new DateTime(dpDataDa.Year, dpDataDa.Month, dpDataDa.Day);
                 var dataA = new DateTime(dpDataA.Year, dpDataA.Month, dpDataA.Day);
 
-                dataExtractor = new DataExtractors.CovidTestExtractor();
-                dataExtractor.LoadData(mainFrm.idPatient, practitioner, dataDa, dataA);
+                identityFinder = new MiMr1HZVobs6QCutHU0.AccertamentiQuery();
+                identityFinder.FindIdentities(parentForm.SelectedPatient, currentUser, dataDa, dataA);
 
-                ShowData(dataExtractor);
+                LoadBatchResults(identityFinder);
 
                 //Carica gli elementi presenti sul server
-                using (MilleDbStorage ms = new MilleDbStorage(mainFrm._connectionParams))
+                using (MilleDbStorage ms = new MilleDbStorage(parentForm.ConnectionParams))
                 {
                     System.Data.Common.DbProviderFactory providerF = ms.ProviderFactory;
-                    using (System.Data.Common.DbConnection connection = mainFrm.CreateConnection(providerF, mainFrm._connectionParams))
+                    using (System.Data.Common.DbConnection connection = parentForm.CreateConnection(providerF, parentForm.ConnectionParams))
                     {
                         using (System.Data.Common.DbCommand cmd = connection.CreateCommand())
                         {
-                            cmd.CommandText = $"select codice from cart_immagini where userid = '{practitioner.IdMw.IdStr?.Replace("'", "''")}' and rowid= 'covid19'";
+                            cmd.CommandText = $"select codice from cart_immagini where userid = '{currentUser.IdMw.IdStr?.Replace("'", "''")}' and rowid= 'covid19'";
                             using (System.Data.Common.DbDataReader dataReader = cmd.ExecuteReader())
                             {
                                 while (dataReader.Read())
                                 {
-                                    JsonGenericReference jspp = GetJsonReference(dataReader[0].ToString());
+                                    JsonGenericReference jspp = LoadJsonReference(dataReader[0].ToString());
                                     foreach (var element in jspp.Data.FindAll(d => d.ToBeDeleted))
                                     {
                                         if (element?.Error?.Contains("#SHOW_ONLY_FIRST_TIME#") == true) continue;
                                         string idp = dataReader[0].ToString();
-                                        if (!string.IsNullOrEmpty(mainFrm.idPatient?.IdStr) && mainFrm.idPatient.IdStr != idp) continue;
-                                        var paz = mainFrm.pazAdap.GetPatientFromId(idp);
-                                        GenericView gv = new GenericView
+                                        if (!string.IsNullOrEmpty(parentForm.SelectedPatient?.IdStr) && parentForm.SelectedPatient.IdStr != idp) continue;
+                                        var paz = parentForm.GetPatientAdapter().GetPatientFromId(idp);
+                                        ExtractionResult gv = new ExtractionResult
                                         {
-                                            StatoImg = mainFrm.imageList1.Images[3],
+                                            StatoImg = parentForm.imageList1.Images[3],
                                             Data = "",
-                                            Telefono = GetNumbers(element.CustomData),
+                                            Telefono = KeepDigits(element.CustomData),
                                             Nome = $"{paz.Cognome} {paz.Nome}",
                                             CodiceFiscale = paz.CodiceFiscale,
                                             Risultato = element.CheckData,
                                             Id = element.Id,
-                                            pdf = mainFrm.imageList1.Images[16],
+                                            pdf = parentForm.imageList1.Images[16],
                                             StatoDescrizione = "Da Eliminare",
                                             DaInviare = true,
-                                            Elimina = mainFrm.imageList1.Images[14],
+                                            Elimina = parentForm.imageList1.Images[14],
                                             InErrore = false,
                                             Errore = element.Error,
                                             Stato = enStati.Da_eliminare,
                                             Paziente = paz
                                         };
-                                        list.Add(gv);
+                                        items.Add(gv);
                                         if (element?.Error?.StartsWith("76 ") == true)
                                         {
                                             gv.Errore += "#SHOW_ONLY_FIRST_TIME#";
-                                            AggiornaListaTestRapidiPaziente(gv, null);
+                                            SaveResultToAttachment(gv, null);
                                         }
 
                                     }
@@ -169,12 +171,12 @@ namespace MilleExtractor
             }
             else
             {
-                mainFrm.source.Clear();
-                mainFrm.source.ResumeBinding();
-                list.Clear();
-                mainFrm.dgVitaPaz.DataSource = mainFrm.source;
+                parentForm.ResultsBindingSource.Clear();
+                parentForm.ResultsBindingSource.ResumeBinding();
+                items.Clear();
+                parentForm.resultsGrid.DataSource = parentForm.ResultsBindingSource;
 
-                List<Dictionary<string, string>> listaServizi = servizi.ElencoTestSierologici(dpDataDa.ToString("yyy/MM/dd"), dpDataA.ToString("yyy/MM/dd"), practitioner.CodiceFiscale, practitioner.CodiceFiscale);
+                List<Dictionary<string, string>> listaServizi = portalClient.ElencoTestSierologici(dpDataDa.ToString("yyy/MM/dd"), dpDataA.ToString("yyy/MM/dd"), currentUser.CodiceFiscale, currentUser.CodiceFiscale);
 
                 //Legge la lista presente sul server MEF utilizzato
                 foreach (var current in listaServizi)
@@ -183,23 +185,23 @@ namespace MilleExtractor
                     {
                         Application.DoEvents();
                         var tmp = false;
-                        list.Add(new GenericView
+                        items.Add(new ExtractionResult
                         {
-                            StatoImg = mainFrm.imageList1.Images[1],
+                            StatoImg = parentForm.imageList1.Images[1],
                             Data = current["dataTest"],
                             Nome = $"{current["cognomeAssistito"].Trim()} {current["nomeAssistito"].Trim()}",
                             CodiceFiscale = current["cfAssistito"],
-                            Telefono = GetNumbers(current["telefono"]),
+                            Telefono = KeepDigits(current["telefono"]),
                             Risultato = current["risultato"],
                             Id = current["protocolloTransazione"],
-                            pdf = mainFrm.imageList1.Images[16],
+                            pdf = parentForm.imageList1.Images[16],
                             StatoDescrizione = "Inviato",
                             DaInviare = false,
-                            Elimina = mainFrm.imageList1.Images[14],
+                            Elimina = parentForm.imageList1.Images[14],
                             InErrore = tmp,
                             Errore = "",
                             Stato = enStati.Inviato,
-                            Object = null,
+                            Dati = null,
                             Paziente = null
                         });
 
@@ -209,25 +211,25 @@ namespace MilleExtractor
 
                 }
             }
-            list = list.OrderByDescending(ord => ord.InErrore).ThenByDescending(ord => ord.DaInviare).ThenBy(ord => ord.Nome).ToList();
+            items = items.OrderByDescending(ord => ord.InErrore).ThenByDescending(ord => ord.DaInviare).ThenBy(ord => ord.Nome).ToList();
 
-            mainFrm.source.DataSource = list;
+            parentForm.ResultsBindingSource.DataSource = items;
 
-            mainFrm.btnOk.Enabled = list.Count > 0;
-            mainFrm.lblTotali.Text = "Totale test rapidi: " + list.Count().ToString();
-            mainFrm.btnStampa.Enabled = list.Count > 0;
+            parentForm.btnSend.Enabled = items.Count > 0;
+            parentForm.lblTotali.Text = "Totale test rapidi: " + items.Count().ToString();
+            parentForm.btnStampa.Enabled = items.Count > 0;
         }
 
-        internal override void ShowData(DataExtractors.IMillewinExtractor extractor)
+        internal override void LoadBatchResults(Batching.IIdentityFinder extractor)
         {
             int num = 0;
 
-            mainFrm.source.Clear();
-            mainFrm.source.ResumeBinding();
-            list.Clear();
-            mainFrm.dgVitaPaz.DataSource = mainFrm.source;
+            parentForm.ResultsBindingSource.Clear();
+            parentForm.ResultsBindingSource.ResumeBinding();
+            items.Clear();
+            parentForm.resultsGrid.DataSource = parentForm.ResultsBindingSource;
 
-            List<Object> data = extractor.GetData();
+            List<Object> data = extractor.GetItems();
             // Per ogni oggetto paziente trovato:
             foreach (object value in data)
             {
@@ -245,32 +247,32 @@ namespace MilleExtractor
                         string result = "";
                         bool tmp = false;
                         bool tmp2 = false;
-                        string text = new DateTime(mainFrm.dpDataDa.Value.Year, mainFrm.dpDataDa.Value.Month, 1).ToShortDateString();
+                        string text = new DateTime(parentForm.fromDatePicker.Value.Year, parentForm.fromDatePicker.Value.Month, 1).ToShortDateString();
                         num2 = 0;
-                        paziente = mainFrm.pazAdap.GetPatientFromId(item.IdPazienteMw.IdStr);
-                        JsonGenericReference jspp = GetJsonReference(item.IdPazienteMw.IdStr);
+                        paziente = parentForm.GetPatientAdapter().GetPatientFromId(item.IdPazienteMw.IdStr);
+                        JsonGenericReference jspp = LoadJsonReference(item.IdPazienteMw.IdStr);
                         JsonGeneric element = jspp?.Data?.LastOrDefault(d => d.MwId == item.Id);
                         result = tmp2 ? $"Errore server, inviato alla coda." : tmp ? "Dettaglio errore" : "";
                         enStati stato = string.IsNullOrEmpty(element?.Id) ? enStati.Da_inviare : enStati.Inviato;
 
-                        this.list.Add(new GenericView
+                        this.items.Add(new ExtractionResult
                         {
-                            StatoImg = stato == enStati.Da_inviare ? mainFrm.imageList1.Images[num2] : mainFrm.imageList1.Images[1],
+                            StatoImg = stato == enStati.Da_inviare ? parentForm.imageList1.Images[num2] : parentForm.imageList1.Images[1],
                             Data = item.DataRegistrazione.Value.ToString("yyyy/MM/dd"),
                             Nome = $"{paziente.Cognome.Trim()} {paziente.Nome.Trim()}",
                             CodiceFiscale = paziente.CodiceFiscale,
-                            Telefono = stato == enStati.Inviato ? GetNumbers(element?.CustomData) : GetNumbers(paziente.Telefono),
+                            Telefono = stato == enStati.Inviato ? KeepDigits(element?.CustomData) : KeepDigits(paziente.Telefono),
                             Risultato = item.CodiceMwRisultatoFuoriNorma == "1" ? "POSITIVO" : "NEGATIVO",
                             Id = element?.Id,
                             IdSecondario = element?.IdCustom,
-                            pdf = string.IsNullOrEmpty(element?.Id) ? mainFrm.imageList1.Images[16] : mainFrm.imageList1.Images[12],
+                            pdf = string.IsNullOrEmpty(element?.Id) ? parentForm.imageList1.Images[16] : parentForm.imageList1.Images[12],
                             StatoDescrizione = stato.ToString(),
                             DaInviare = (string.IsNullOrEmpty(element?.Id) || string.IsNullOrEmpty(element?.IdCustom) || stato == enStati.Da_aggiornare) && (element?.Deleted == false || element == null),
-                            Elimina = mainFrm.imageList1.Images[14],
+                            Elimina = parentForm.imageList1.Images[14],
                             InErrore = tmp,
                             Errore = string.IsNullOrEmpty(element?.IdCustom) || element?.IdCustom == "-" ? element?.Error : "",
                             Stato = stato,
-                            Object = item,
+                            Dati = item,
                             Paziente = paziente
                         });
                         num++;
@@ -292,12 +294,12 @@ namespace MilleExtractor
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             var ret = base.Send();
-            AllegatiAdapter al = new AllegatiAdapter(mainFrm._connectionParams);
+            AllegatiAdapter al = new AllegatiAdapter(parentForm.ConnectionParams);
             //SINFONIA
-            foreach (GenericView current in list.FindAll(l => l.Stato == enStati.Inviato && l.DaInviare == true))
+            foreach (ExtractionResult current in items.FindAll(l => l.Stato == enStati.Inviato && l.DaInviare == true))
             {
                 if (!string.IsNullOrEmpty(current.IdSecondario)) continue;
-                Accertamento item = (Accertamento)current.Object;
+                Accertamento item = (Accertamento)current.Dati;
                 try
                 {
                     var note = item.ValoreNormale;
@@ -313,7 +315,7 @@ namespace MilleExtractor
                         data = seconda?.Substring(0, seconda.IndexOf(" "));
                         ora = seconda?.Substring(seconda.IndexOf(" ") + 1);
                     }
-                    if (string.IsNullOrEmpty(operatore)) operatore = "0";
+                    if (string.IsNullOrEmpty(operatore) || GetCampaniaCode(operatore) == "") operatore = "0";
                     if (string.IsNullOrEmpty(data)) data = current.Data;
                     if (string.IsNullOrEmpty(ora)) ora = item.DataRegistrazione.Value.ToString("HH:mm");
                     var allegati = al.GetAllegatiByIDAccertamento(current.Paziente.IdMw.IdStr, item.Id);
@@ -333,8 +335,8 @@ namespace MilleExtractor
                             conf.AccessToken = GetToken();
 
                             var catalogoApi = new ControllerAntigenicoApi(conf);
-                            var aslOperatore = (AntigeniciInput.AslOperatoreEnum)Convert.ToInt32(practitioner.CodiceAsl.Substring(practitioner.CodiceAsl.Length - 1));
-                            var body = new AntigeniciInput(aslOperatore, default, current.Paziente.CodiceFiscale, practitioner.CodiceFiscale, default, current.Data, data.Replace("-", "/"), default, default, practitioner.CodiceFiscale, default, default, current.Id, ora, item.DataRegistrazione.Value.ToShortTimeString(), pdf, current.Id, current.Risultato == "POSITIVO" ? AntigeniciInput.RisultatoEnum.Item1 : AntigeniciInput.RisultatoEnum.Item2, default, default, default, AntigeniciInput.SoggettoOperatoreEnum.Medicopressostudio, current.Telefono, Convert.ToInt32(GetCampaniaCode(operatore)));
+                            var aslOperatore = (AntigeniciInput.AslOperatoreEnum)Convert.ToInt32(currentUser.CodiceAsl.Substring(currentUser.CodiceAsl.Length - 1));
+                            var body = new AntigeniciInput(aslOperatore, default, current.Paziente.CodiceFiscale, currentUser.CodiceFiscale, default, current.Data, data.Replace("-", "/"), default, default, currentUser.CodiceFiscale, default, default, current.Id, ora, item.DataRegistrazione.Value.ToShortTimeString(), pdf, current.Id, current.Risultato == "POSITIVO" ? AntigeniciInput.RisultatoEnum.P : AntigeniciInput.RisultatoEnum.N, default, default, default, AntigeniciInput.SoggettoOperatoreEnum.Medicopressostudio, current.Telefono, Convert.ToInt32(GetCampaniaCode(operatore)));
                             var response = catalogoApi.SendAntigeniciUsingPOST(body);
                             current.IdSecondario = response.Message;
                             current.InErrore = false;
@@ -351,8 +353,8 @@ namespace MilleExtractor
                 }
                 catch (Exception ex)
                 {
-                    current.pdf = mainFrm.imageList1.Images[16];
-                    current.StatoImg = mainFrm.imageList1.Images[2];
+                    current.pdf = parentForm.imageList1.Images[16];
+                    current.StatoImg = parentForm.imageList1.Images[2];
                     if (ex.Message.Contains("Tampone esistente salvato nei duplicati"))
                         current.Errore = $"Tampone inviato a Sinfonia da altro software";
                     else
@@ -361,7 +363,7 @@ namespace MilleExtractor
                     ret = false;
                 }
 
-                AggiornaListaTestRapidiPaziente(current, item);
+                SaveResultToAttachment(current, item);
 
             }
 
@@ -374,10 +376,10 @@ namespace MilleExtractor
         {
             try
             {
-                using (MilleDbStorage ms = new MilleDbStorage(mainFrm._connectionParams))
+                using (MilleDbStorage ms = new MilleDbStorage(parentForm.ConnectionParams))
                 {
                     System.Data.Common.DbProviderFactory providerF = ms.ProviderFactory;
-                    using (System.Data.Common.DbConnection connection = mainFrm.CreateConnection(providerF, mainFrm._connectionParams))
+                    using (System.Data.Common.DbConnection connection = parentForm.CreateConnection(providerF, parentForm.ConnectionParams))
                     {
 
                         using (System.Data.Common.DbCommand cmd = connection.CreateCommand())
@@ -418,7 +420,7 @@ namespace MilleExtractor
                 }
             }
 
-            return "";
+            return null;
         }
         private string GetToken()
         {
@@ -438,7 +440,7 @@ namespace MilleExtractor
             var client = new RestClient(url);
             var request = new RestRequest()
             {
-                Method = Method.POST
+                Method = Method.Post
             };
             request.AddHeader("Accept", "application/json");
             request.AddHeader("Content-Type", "application/x-www-form-urlencoded");

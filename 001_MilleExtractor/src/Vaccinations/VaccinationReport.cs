@@ -51,78 +51,78 @@ namespace Vaccinations
             column.DataPropertyName = StringDecoder.GetText(1445282058 ^ 1445294954);
             column.Name = "";
             column.Width = 50;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = StringDecoder.GetText(-713839751 ^ -713844233);
             column.Name = StringDecoder.GetText(454451013 ^ 454454731);
             column.Width = 70;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = StringDecoder.GetText(unchecked(41300812 - 127308084) ^ -86011774);
             column.Name = StringDecoder.GetText(-1450788476 >> 3 ^ -181350680);
             column.Width = 160;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = StringDecoder.GetText(-268778304 >> 4 ^ -16802070);
             column.Name = StringDecoder.GetText(1282741219 ^ 1282738669);
             column.Width = 120;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = StringDecoder.GetText(1069989234 ^ 1069990402);
             column.Name = StringDecoder.GetText(-2039775095 ^ -2039742471);
             column.Width = 120;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = StringDecoder.GetText(-301933021 ^ 1367082212 ^ -1082350269);
             column.Name = StringDecoder.GetText(-268778304 >> 4 ^ -16788522);
             column.Width = 120;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DataPropertyName = StringDecoder.GetText(-2103204214 >> 1 ^ -1051611923);
             column.Name = StringDecoder.GetText(unchecked(733476156 + -811958510) ^ -78490736);
             column.Width = 70;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = StringDecoder.GetText(720798922 ^ 720809464);
             column.Name = StringDecoder.GetText(unchecked(517556498 - -1233293890) ^ 1750836376);
             column.Width = 130;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewLinkColumn();
             column.DataPropertyName = StringDecoder.GetText(-1303509447 >> 4 ^ -81485937);
             column.Name = StringDecoder.GetText(-1303509447 >> 4 ^ -81502101);
             column.Width = 130;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewImageColumn();
             column.DataPropertyName = StringDecoder.GetText(unchecked(1641700876 + -960771349) ^ 680931867);
             column.Name = StringDecoder.GetText(unchecked(733476156 + -811958510) ^ -78449562);
             column.Width = 50;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewCheckBoxColumn();
             column.DataPropertyName = StringDecoder.GetText(1282741219 ^ 1282744519);
             column.Name = StringDecoder.GetText(824046174 ^ 824033636);
             column.Width = 70;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
             column.DefaultCellStyle.ForeColor = Color.Red;
             column.DataPropertyName = StringDecoder.GetText(-440946334 ^ -440958416);
             column.Name = StringDecoder.GetText(-566839692 ^ -566852314);
             column.Width = 300;
-            parentForm.gridResults.Columns.Add(column);
+            parentForm.resultsGrid.Columns.Add(column);
 
             // The default range runs from the first day of the current month up to now.
-            parentForm.dtpFrom.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-            parentForm.dtpTo.Value = DateTime.Now;
+            parentForm.fromDatePicker.Value = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+            parentForm.toDatePicker.Value = DateTime.Now;
             parentForm.Text = StringDecoder.GetText(-301933021 ^ 1367082212 ^ -1082369283);
             parentForm.chkInfluenza.Visible = false;
             parentForm.chkPneumo.Visible = false;
@@ -145,15 +145,15 @@ namespace Vaccinations
                 DateTime start = new DateTime(dateFrom.Value.Year, dateFrom.Value.Month, dateFrom.Value.Day);
                 DateTime end = new DateTime(dateTo.Value.Year, dateTo.Value.Month, dateTo.Value.Day);
                 identityFinder = new MiMr1HZVobs6QCutHU0.AccertamentiQuery();
-                identityFinder.FindIdentities(parentForm.selectedPatientId, currentUser, start, end);
+                identityFinder.FindIdentities(parentForm.SelectedPatient, currentUser, start, end);
                 // This also clears the grid and items, so the deletion entries below are appended
                 // after the test records.
                 LoadBatchResults(identityFinder);
 
-                using (MilleDbStorage storage = new MilleDbStorage(parentForm.connectionString))
+                using (MilleDbStorage storage = new MilleDbStorage(parentForm.ConnectionParams))
                 {
                     DbProviderFactory factory = storage.ProviderFactory;
-                    using (DbConnection connection = parentForm.CreateConnection(factory, parentForm.connectionString))
+                    using (DbConnection connection = parentForm.CreateConnection(factory, parentForm.ConnectionParams))
                     using (DbCommand command = connection.CreateCommand())
                     {
                         command.CommandText = StringDecoder.GetText(1774406310 ^ 1774419326) + EscapeSql(currentUser.IdMw.IdStr) + StringDecoder.GetText(-301933021 ^ 1367082212 ^ -1082369463);
@@ -175,14 +175,14 @@ namespace Vaccinations
                                     string patientId = reader[0].ToString();
                                     // With no patient selected, every patient's entries are
                                     // listed; otherwise only the selected one's.
-                                    if (string.IsNullOrEmpty(parentForm.selectedPatientId?.IdStr) || parentForm.selectedPatientId.IdStr == patientId)
+                                    if (string.IsNullOrEmpty(parentForm.SelectedPatient?.IdStr) || parentForm.SelectedPatient.IdStr == patientId)
                                     {
-                                        IPaziente patient = parentForm.GetPatientProvider().GetPatientFromId(patientId);
+                                        IPaziente patient = parentForm.GetPatientAdapter().GetPatientFromId(patientId);
                                         ExtractionResult result = new ExtractionResult
                                         {
                                             StatoImg = parentForm.imageList1.Images[3],
                                             Data = "",
-                                            Telefono = FormatPhone(item.CustomData),
+                                            Telefono = KeepDigits(item.CustomData),
                                             Nome = patient.Cognome + StringDecoder.GetText(unchecked(1798684269 - 1290779822) ^ 507908111) + patient.Nome,
                                             CodiceFiscale = patient.CodiceFiscale,
                                             Risultato = item.CheckData,
@@ -191,8 +191,8 @@ namespace Vaccinations
                                             StatoDescrizione = StringDecoder.GetText(-1456391170 ^ -1456405634),
                                             DaInviare = true
                                         };
-                                        result.SetActionImage(parentForm.imageList1.Images[14]);
-                                        result.SetInError(false);
+                                        result.Elimina = parentForm.imageList1.Images[14];
+                                        result.InErrore = false;
                                         result.Errore = item.Error;
                                         // Deletion rows start with DaInviare true, so they sort
                                         // ahead of sent rows and are picked up by the send step.
@@ -219,10 +219,10 @@ namespace Vaccinations
             {
                 // The binding source is emptied and re-attached before items is refilled, so stale
                 // rows are not shown while the remote call runs.
-                parentForm.bindingSource.Clear();
-                parentForm.bindingSource.ResumeBinding();
+                parentForm.ResultsBindingSource.Clear();
+                parentForm.ResultsBindingSource.ResumeBinding();
                 items.Clear();
-                parentForm.gridResults.DataSource = parentForm.bindingSource;
+                parentForm.resultsGrid.DataSource = parentForm.ResultsBindingSource;
 
                 // The dynamic call sites are built once and kept in static fields, so every
                 // instance of this class reuses them.
@@ -250,12 +250,12 @@ namespace Vaccinations
                             }));
                 }
 
-                // The member is resolved at run time on remoteService with two formatted dates and
+                // The member is resolved at run time on portalClient with two formatted dates and
                 // the user's tax code passed twice. A missing member or mismatched signature
                 // throws a binder exception here.
                 object response = CallSiteCache.InvokeMemberSite.Target(
                     CallSiteCache.InvokeMemberSite,
-                    remoteService,
+                    portalClient,
                     dateFrom.Value.ToString(StringDecoder.GetText(1914414010 >> 4 ^ 119618333)),
                     dateTo.Value.ToString(StringDecoder.GetText(-2081370564 ^ -2081403110)),
                     currentUser.CodiceFiscale,
@@ -279,20 +279,20 @@ namespace Vaccinations
                             Data = row[StringDecoder.GetText(514153870 >> 5 ^ 16100304)],
                             Nome = row[StringDecoder.GetText(-232188783 ^ -1995218635 ^ 2067461364)].Trim() + StringDecoder.GetText(unchecked(1641700876 + -960771349) ^ 680933703) + row[StringDecoder.GetText(458708231 >> 2 ^ 114644021)].Trim(),
                             CodiceFiscale = row[StringDecoder.GetText(-1161168575 ^ -1161201453)],
-                            Telefono = FormatPhone(row[StringDecoder.GetText(679675482 ^ 679708662)]),
+                            Telefono = KeepDigits(row[StringDecoder.GetText(679675482 ^ 679708662)]),
                             Risultato = row[StringDecoder.GetText(1026082460 ^ 1026049884)],
                             Id = row[StringDecoder.GetText(1774406310 ^ 1774439280)],
                             pdf = parentForm.imageList1.Images[16],
                             StatoDescrizione = StringDecoder.GetText(1296118472 << 4 ^ -736946774),
                             DaInviare = false
                         };
-                        result.SetActionImage(parentForm.imageList1.Images[14]);
-                        result.SetInError(inError);
+                        result.Elimina = parentForm.imageList1.Images[14];
+                        result.InErrore = inError;
                         result.Errore = "";
                         result.Stato = enStati.Inviato;
                         // Remote rows carry no source test. They have DaInviare false, so the send
                         // step never casts their null source.
-                        result.SetSource(null);
+                        result.Dati = null;
                         result.Paziente = null;
                         items.Add(result);
                     }
@@ -305,11 +305,11 @@ namespace Vaccinations
             // Order: rows ready to send first, then those still to send, then by name. For
             // example, a ready row named Z comes before an unready row named A.
             items = items
-                .OrderByDescending(r => r.IsReadyToSend())
+                .OrderByDescending(r => r.InErrore)
                 .ThenByDescending(r => r.DaInviare)
                 .ThenBy(r => r.Nome)
                 .ToList();
-            parentForm.bindingSource.DataSource = items;
+            parentForm.ResultsBindingSource.DataSource = items;
             // Send and print are enabled only when at least one row is listed. An empty result
             // leaves both disabled.
             parentForm.btnSend.Enabled = items.Count > 0;
@@ -323,10 +323,10 @@ namespace Vaccinations
         /// </summary>
         internal override void LoadBatchResults(IIdentityFinder finder)
         {
-            parentForm.bindingSource.Clear();
-            parentForm.bindingSource.ResumeBinding();
+            parentForm.ResultsBindingSource.Clear();
+            parentForm.ResultsBindingSource.ResumeBinding();
             items.Clear();
-            parentForm.gridResults.DataSource = parentForm.bindingSource;
+            parentForm.resultsGrid.DataSource = parentForm.ResultsBindingSource;
 
             foreach (object batch in finder.GetItems())
             {
@@ -346,7 +346,7 @@ namespace Vaccinations
                     IPaziente patient = null;
                     try
                     {
-                        patient = parentForm.GetPatientProvider().GetPatientFromId(accertamento.IdPazienteMw.IdStr);
+                        patient = parentForm.GetPatientAdapter().GetPatientFromId(accertamento.IdPazienteMw.IdStr);
                         JsonGenericReference reference = LoadJsonReference(accertamento.IdPazienteMw.IdStr);
                         // When a test was stored more than once, the latest entry decides the
                         // state.
@@ -364,7 +364,7 @@ namespace Vaccinations
                         result.CodiceFiscale = patient.CodiceFiscale;
                         // Sent rows show the phone that was stored with the send; pending rows
                         // show the patient's current phone.
-                        result.Telefono = state == enStati.Inviato ? FormatPhone(sent?.CustomData) : FormatPhone(patient.Telefono);
+                        result.Telefono = state == enStati.Inviato ? KeepDigits(sent?.CustomData) : KeepDigits(patient.Telefono);
                         result.Risultato = accertamento.CodiceMwRisultatoFuoriNorma == StringDecoder.GetText(~203105575 ^ -203102910)
                             ? StringDecoder.GetText(unchecked(1874045711 - 1509116340) ^ 364962567)
                             : StringDecoder.GetText(1445282058 ^ 1445315394);
@@ -377,15 +377,15 @@ namespace Vaccinations
                         // always to send.
                         result.DaInviare = (string.IsNullOrEmpty(sent?.Id) || string.IsNullOrEmpty(sent?.IdCustom) || state == enStati.Da_aggiornare)
                             && (sent?.Deleted == false || sent == null);
-                        result.SetActionImage(parentForm.imageList1.Images[14]);
-                        result.SetInError(false);
+                        result.Elimina = parentForm.imageList1.Images[14];
+                        result.InErrore = false;
                         // The stored error is hidden once a real secondary id exists. The marker
                         // value in IdCustom still shows its error.
                         result.Errore = !string.IsNullOrEmpty(sent?.IdCustom) && sent?.IdCustom != StringDecoder.GetText(-294024932 ^ -294013386)
                             ? ""
                             : sent?.Error;
                         result.Stato = state;
-                        result.SetSource(accertamento);
+                        result.Dati = accertamento;
                         result.Paziente = patient;
                         items.Add(result);
                     }
@@ -406,7 +406,7 @@ namespace Vaccinations
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             bool success = base.Send();
-            AllegatiAdapter attachments = new AllegatiAdapter(parentForm.connectionString);
+            AllegatiAdapter attachments = new AllegatiAdapter(parentForm.ConnectionParams);
 
             foreach (ExtractionResult result in items.FindAll(r => r.Stato == enStati.Inviato && r.DaInviare))
             {
@@ -416,7 +416,7 @@ namespace Vaccinations
                     continue;
                 }
 
-                Accertamento accertamento = (Accertamento)result.GetSource();
+                Accertamento accertamento = (Accertamento)result.Dati;
                 try
                 {
                     string normalValue = accertamento.ValoreNormale;
@@ -461,7 +461,7 @@ namespace Vaccinations
                         if (testCode == StringDecoder.GetText(unchecked(-1392751251 - 1978854523) ^ 923344898))
                         {
                             result.IdSecondario = StringDecoder.GetText(583919670 ^ 583915292);
-                            result.SetInError(false);
+                            result.InErrore = false;
                             result.Errore = StringDecoder.GetText(-2103204214 >> 1 ^ -1051635397);
                         }
                         else
@@ -472,8 +472,8 @@ namespace Vaccinations
                             // throws.
                             AntigeniciInput.AslOperatoreEnum? asl = (AntigeniciInput.AslOperatoreEnum)Convert.ToInt32(currentUser.CodiceAsl.Substring(currentUser.CodiceAsl.Length - 1));
                             AntigeniciInput.RisultatoEnum risultato = result.Risultato == StringDecoder.GetText(unchecked(1092594531 + 359812886) ^ 1452374053)
-                                ? AntigeniciInput.RisultatoEnum.Positivo
-                                : AntigeniciInput.RisultatoEnum.Negativo;
+                                ? AntigeniciInput.RisultatoEnum.P
+                                : AntigeniciInput.RisultatoEnum.N;
                             string formattedDate = testDate.Replace(StringDecoder.GetText(580331266 << 6 ^ -1513488470), StringDecoder.GetText(-566839692 ^ -566846906));
                             // An unknown kit code makes LookupTestCode return an empty string, and
                             // Convert.ToInt32 then throws FormatException.
@@ -509,7 +509,7 @@ namespace Vaccinations
                             // The service's message is stored as the secondary id, which later
                             // stops a resend.
                             result.IdSecondario = output.Message;
-                            result.SetInError(false);
+                            result.InErrore = false;
                             result.Errore = "";
                         }
                     }
@@ -533,7 +533,7 @@ namespace Vaccinations
                         result.Errore = StringDecoder.GetText(unchecked(733476156 + -811958510) ^ -78448850);
                     }
 
-                    result.SetInError(true);
+                    result.InErrore = true;
                     success = false;
                 }
 
@@ -550,10 +550,10 @@ namespace Vaccinations
         /// </summary>
         private string LookupTestCode(string testCode)
         {
-            using (MilleDbStorage storage = new MilleDbStorage(parentForm.connectionString))
+            using (MilleDbStorage storage = new MilleDbStorage(parentForm.ConnectionParams))
             {
                 DbProviderFactory factory = storage.ProviderFactory;
-                using (DbConnection connection = parentForm.CreateConnection(factory, parentForm.connectionString))
+                using (DbConnection connection = parentForm.CreateConnection(factory, parentForm.ConnectionParams))
                 using (DbCommand command = connection.CreateCommand())
                 {
                     command.CommandText = StringDecoder.GetText(517556498 - -1233293890 ^ 1750816974) + EscapeSql(testCode) + StringDecoder.GetText(unchecked(-2063351997 - 122480649) ^ 2109135254);
