@@ -32,6 +32,8 @@ namespace MilleExtractor
         public frmExtractor(string userId, string username, string password, string project, string patientId)
         {
             InitializeComponent();
+            // Mono's grid does not pick up the columns of a new data source of the binding source: rebind it.
+            ResultsBindingSource.DataSourceChanged += (s, e) => { resultsGrid.DataSource = null; resultsGrid.DataSource = ResultsBindingSource; };
             singlePatientText = radioButton2.Text;
             allPatientsText = radioButton1.Text;
             ConnectionParams = GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString());
@@ -47,10 +49,16 @@ namespace MilleExtractor
                 extractor = CreateExtractor(project);
                 extractor.Init(CurrentUser, this);
                 extractor.SetGUI();
-                if (extractor.GetRetrieveType() == enRetrieveType.OnlyAllPatients)
+                enRetrieveType retrieveType = extractor.GetRetrieveType();
+                if (retrieveType == enRetrieveType.OnlyAllPatients)
                 {
                     radioButton1.Checked = true;
                     radioButton2.Enabled = false;
+                }
+                else if (retrieveType == enRetrieveType.OnlySinglePAtient && radioButton1.Text == allPatientsText)
+                {
+                    radioButton2.Checked = true;
+                    radioButton1.Enabled = false;
                 }
             });
         }
@@ -113,8 +121,8 @@ namespace MilleExtractor
                 return;
             Run(() =>
             {
-                bool sent = extractor.Send();
-                extractor.PostSend(!sent);
+                bool errors = extractor.Send();
+                extractor.PostSend(errors);
             });
         }
 
