@@ -71,7 +71,7 @@ namespace SYyoCHMF69JC4V5zqDC
     }
 
     /// <summary>What both client types do once logged in.</summary>
-    public abstract class PortalClientBase
+    public abstract partial class PortalClientBase
     {
         protected string Username;
         protected string Password;

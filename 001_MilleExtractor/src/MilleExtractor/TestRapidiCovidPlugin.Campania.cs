@@ -330,7 +330,7 @@ namespace MilleExtractor
                         }
                         else
                         {
-                            pdf = string.Empty;
+                            pdf = Convert.ToBase64String(System.IO.File.ReadAllBytes(allegati[0].FullPathName));
                             Configuration conf = new Configuration();
                             conf.AccessToken = GetToken();
 

@@ -548,7 +548,7 @@ namespace PatientResultExtraction
 							}
 							// Result flag: "0" for out of range, "1" otherwise. The asterisks are
 							// stripped from the second-line value.
-							dynamic insertResult = this.portalClient.DoReviewInsert((orderItem.Risultato == "Riferito fuori norma") ? "0" : "1", orderItem.Telefono, this.currentUser.CodiceFiscale, this.currentUser.CodiceFiscale, orderItem.Paziente.CodiceFiscale, orderItem.Data, accertamento.DataRegistrazione.Value.ToString("yyyyMMdd"), text, text2.Replace("*", "") + " " + text3, orderItem.Paziente.Email, accertamento.CodiceAccertamento);
+							dynamic insertResult = this.portalClient.DoReviewInsert((orderItem.Risultato == "Riferito fuori norma" || orderItem.Risultato == "POSITIVO") ? "0" : "1", orderItem.Telefono, this.currentUser.CodiceFiscale, this.currentUser.CodiceFiscale, orderItem.Paziente.CodiceFiscale, orderItem.Data, accertamento.DataRegistrazione.Value.ToString("yyyyMMdd"), text, text2.Replace("*", "") + " " + text3, orderItem.Paziente.Email, accertamento.CodiceAccertamento);
 							if(insertResult.Status == "OK")
 							{
 								orderItem.Id = insertResult.REQUEST_ID;

@@ -88,7 +88,7 @@ namespace MilleBridge.Adapter
 
         public List<Allegato> GetAllegatiByIDAccertamento(string idPaziente, string idAccertamento)
         {
-            return Query("select * from allegati where id_paziente = @p0 and id_accertamento = @p1", Map, idPaziente, idAccertamento);
+            return Query("select * from allegati where id_paziente = @p0 and (id = @p1 or id_accertamento = @p1)", Map, idPaziente, idAccertamento);
         }
 
         /// <summary>Writes each attachment, replacing the one with the same patient, id, page and kind.</summary>
