@@ -101,3 +101,4 @@ alter table cart_virtual add column if not exists virtual_id text;
 alter table cart_virtual add column if not exists virtual_sub_id text;
 alter table cart_virtual add column if not exists item_id text;
 alter table cart_virtual add column if not exists valore text;
+create table if not exists vaccinati (id integer, mw_data_invio_app text, asl text);
