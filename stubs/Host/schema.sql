@@ -35,9 +35,9 @@ begin
       and not exists (select 1 from allegati a where a.id_paziente = old.id_paziente and a.id = old.id);
   end if;
   if tg_op in ('INSERT', 'UPDATE') then
-    insert into cart_immagini (codice, userid, rowid) select new.id_paziente, new.id_medico, new.id
+    insert into cart_immagini (codice, userid, rowid) select new.id_paziente, new.id_medico::text, new.id
       where not exists (select 1 from cart_immagini c where c.codice = new.id_paziente and c.rowid = new.id
-                        and c.userid is not distinct from new.id_medico);
+                        and c.userid is not distinct from new.id_medico::text);
   end if;
   return null;
 end $$;
