@@ -235,5 +235,14 @@ namespace MilleExtractor.Tests
                 Assert.Equal("1", (string)National((string)sent["protocolloTransazione"])["Esito"]);
             });
         }
+
+        [Fact]
+        public void TheHiddenStringTwinStopsAtTheSqlOfTheDeletionEntries()
+        {
+            string user = Doctor();
+            Test(HostDb.NewPatient("Bianchi", "Anna", Cf("BNCNNA"), user, "F"), "1");
+            Ui.Run(() => new frmExtractor(user, "medico", "pwd", "Vaccinations.VaccinationReport:150", ""), f => ((frmExtractor)f).btnEstrai_Click(null, null));
+            Assert.Contains(Ui.Messages, m => m.Contains("syntax error at or near \"#\""));
+        }
     }
 }
