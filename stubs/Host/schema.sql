@@ -74,7 +74,17 @@ alter table allegati add column if not exists nome_file text;
 alter table allegati add column if not exists full_path_name text;
 alter table allegati add column if not exists nome_directory text;
 alter table allegati add column if not exists annotazione text;
-create table if not exists vaccinati (id integer, mw_data_invio_app text, asl text);
+-- issue 11 (rapid antigen tests, Campania): patients with rapid-test entries (rowid 'covid19') and the kit codes.
+create table if not exists cart_immagini (codice text, userid text, rowid text);
+alter table cart_immagini add column if not exists codice text;
+alter table cart_immagini add column if not exists userid text;
+alter table cart_immagini add column if not exists rowid text;
+create table if not exists tbl_attributi (oid text, tabella text, attributo text, regione text, valore text);
+alter table tbl_attributi add column if not exists oid text;
+alter table tbl_attributi add column if not exists tabella text;
+alter table tbl_attributi add column if not exists attributo text;
+alter table tbl_attributi add column if not exists regione text;
+alter table tbl_attributi add column if not exists valore text;
 -- COVID-19 vaccination window (App.Immunization): the host's patient list, work-area notes, dose codes and code tables.
 create or replace view lg_pazienti as select id as mw_id_paz from pazienti;
 create table if not exists connettore_area_lavoro (mwidnotepaziente integer, mwtiponota text, mwidarealavoro integer);
@@ -107,3 +117,4 @@ alter table cart_virtual add column if not exists virtual_id text;
 alter table cart_virtual add column if not exists virtual_sub_id text;
 alter table cart_virtual add column if not exists item_id text;
 alter table cart_virtual add column if not exists valore text;
+create table if not exists vaccinati (id integer, mw_data_invio_app text, asl text);
