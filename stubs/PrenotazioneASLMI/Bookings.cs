@@ -172,31 +172,7 @@ namespace Bookings
                 "Data: " + b.Data + "  " + b.DataOra,
                 "Vaccinazione: " + b.Risposta + " - " + b.Esito,
             };
-            StringBuilder text = new StringBuilder("BT /F1 12 Tf 50 780 Td 16 TL");
-            foreach (string line in lines)
-                text.Append(" (" + (line ?? "").Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ") '");
-            text.Append(" ET");
-            string[] objects =
-            {
-                "<< /Type /Catalog /Pages 2 0 R >>",
-                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
-                "<< /Length " + text.Length + " >>\nstream\n" + text + "\nendstream",
-                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
-            };
-            StringBuilder pdf = new StringBuilder("%PDF-1.4\n");
-            List<int> offsets = new List<int>();
-            for (int i = 0; i < objects.Length; i++)
-            {
-                offsets.Add(pdf.Length);
-                pdf.Append((i + 1) + " 0 obj\n" + objects[i] + "\nendobj\n");
-            }
-            int xref = pdf.Length;
-            pdf.Append("xref\n0 " + (objects.Length + 1) + "\n0000000000 65535 f \n");
-            foreach (int offset in offsets)
-                pdf.Append(offset.ToString("D10") + " 00000 n \n");
-            pdf.Append("trailer\n<< /Size " + (objects.Length + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
-            return Encoding.ASCII.GetBytes(pdf.ToString());
+            return StandIns.SimplePdf.FromLines(lines);
         }
     }
 }
