@@ -8,8 +8,9 @@ create table if not exists pazienti (
   id_medico integer);
 create table if not exists allegati (
   id_paziente text not null, id text not null, pagina integer not null default 0, tipo integer not null,
-  testo text, id_medico text, riferimento text, id_accertamento text,
-  data_inserimento timestamp not null default now(), data_aggiornamento timestamp not null default now());
+  testo text, id_medico integer, riferimento text, id_accertamento text,
+  data_inserimento timestamp not null default now(), data_aggiornamento timestamp not null default now(),
+  nome_file text, full_path_name text, nome_directory text, annotazione text);
 create table if not exists sync_utenti (id_utente text primary key, abilitato boolean not null default true);
 create table if not exists sync_queue (id serial primary key, id_utente text not null, richiesta timestamp not null default now());
 create schema if not exists dbo;
@@ -21,13 +22,8 @@ create table if not exists vaccini (
   fornito_da_asl boolean, sito_inoculo text, via_somministrazione text, campagna_vaccinale text,
   percorso_vaccinale text, motivi text[], codice_pip text, codice_istat_luogo text, codice_distretto_luogo text,
   oscurato boolean, luogo integer, id_esterno text, pregresso_covid text, tampone_covid text, gravidanza text);
--- issue 6 (regional vaccinations): the attachments index the project's SQL reads (kept in step with
--- allegati by a trigger), the regional risk-category codes, the doses' extension values and the
--- patients' authorisations.
+-- the attachments index the project's SQL reads, kept in step with allegati by a trigger
 create table if not exists cart_immagini (codice text, userid text, rowid text);
-alter table cart_immagini add column if not exists codice text;
-alter table cart_immagini add column if not exists userid text;
-alter table cart_immagini add column if not exists rowid text;
 create or replace function allegati_cart_immagini() returns trigger language plpgsql as $$
 begin
   if tg_op in ('DELETE', 'UPDATE') then
@@ -44,17 +40,12 @@ end $$;
 drop trigger if exists allegati_cart_immagini on allegati;
 create trigger allegati_cart_immagini after insert or update or delete on allegati
   for each row execute function allegati_cart_immagini();
-create table if not exists tbl_attributi (tabella text, attributo text, regione text, codice text, valore text, descrizione text);
-alter table tbl_attributi add column if not exists tabella text;
-alter table tbl_attributi add column if not exists attributo text;
-alter table tbl_attributi add column if not exists regione text;
-alter table tbl_attributi add column if not exists codice text;
-alter table tbl_attributi add column if not exists valore text;
-alter table tbl_attributi add column if not exists descrizione text;
+-- regional attributes (risk categories, kit codes, product attributes), virtual fields, authorisations
+create table if not exists tbl_attributi (
+  oid text, tabella text, attributo text, regione text, codice text, valore text, descrizione text);
 create table if not exists cart_virtual (virtual_id text, virtual_sub_id text, item_id text, valore text);
 create table if not exists public.autorizzazioni (tipo text, codice text, userid text, attivata text);
--- issue 9 (App.Vaccination.Export): risk categories, vaccine codings, associated vaccines and the
--- doses' diagnosis codes, with the columns the window's SQL reads.
+-- App.Vaccination.Export: risk categories, vaccine codings, associated vaccines, diagnosis codes
 create table if not exists cat_rischio (
   codice text, sentinella text, codcodifa text, nome text, descrizione text);
 create table if not exists codifica (
@@ -63,29 +54,14 @@ create table if not exists vaccino_ass (
   codice text, descrizione text, codcodifa text, nome text);
 create table if not exists vaccin1 (
   id text, codice text);
+-- exams and stored service credentials
 create table if not exists accertamenti (
   id serial primary key, id_paziente integer not null, codice_accertamento text, data_registrazione timestamp,
   codice_mw_risultato_fuori_norma text, valore_normale text);
 create table if not exists credenziali (
   servizio text not null, id_utente text not null, username text, password text, pincode text,
   bloccata boolean not null default false);
-alter table allegati alter column id_medico type integer using id_medico::text::integer;
-alter table allegati add column if not exists nome_file text;
-alter table allegati add column if not exists full_path_name text;
-alter table allegati add column if not exists nome_directory text;
-alter table allegati add column if not exists annotazione text;
--- issue 11 (rapid antigen tests, Campania): patients with rapid-test entries (rowid 'covid19') and the kit codes.
-create table if not exists cart_immagini (codice text, userid text, rowid text);
-alter table cart_immagini add column if not exists codice text;
-alter table cart_immagini add column if not exists userid text;
-alter table cart_immagini add column if not exists rowid text;
-create table if not exists tbl_attributi (oid text, tabella text, attributo text, regione text, valore text);
-alter table tbl_attributi add column if not exists oid text;
-alter table tbl_attributi add column if not exists tabella text;
-alter table tbl_attributi add column if not exists attributo text;
-alter table tbl_attributi add column if not exists regione text;
-alter table tbl_attributi add column if not exists valore text;
--- COVID-19 vaccination window (App.Immunization): the host's patient list, work-area notes, dose codes and code tables.
+-- App.Immunization: the host's patient list, work-area notes, dose codes and code tables
 create or replace view lg_pazienti as select id as mw_id_paz from pazienti;
 create table if not exists connettore_area_lavoro (mwidnotepaziente integer, mwtiponota text, mwidarealavoro integer);
 create table if not exists immunizations (internal_id text, codice_ts text);
@@ -94,27 +70,14 @@ create table if not exists vaccini_tel (codice text, codice2 text);
 create table if not exists via_somministrazione (vaccino text, via_di_somministrazione text);
 create table if not exists beans_categorie_rischio_patologie (codice_cat_rischio text, patologia text);
 create table if not exists sys_classifications (code_system text, codice text, description text);
--- Vaccination window with hidden strings (Immunization.Extraction): the code tables of its plain SQL.
+-- Immunization.Extraction: the code tables of its plain SQL
 create table if not exists tcodifavaccini (id integer, codice text);
 create table if not exists tcheckcodifafarmaci (codicefarmaco text, codiceaic text, nomear text);
 create table if not exists c_modalivaccini (codicerischio text, nmodalemw text, nmodalear text);
 create table if not exists tluogomw (modulo text, codice text, nluogo text);
 create table if not exists t_h (categoriarischio text, ncategoriarischio text);
 create table if not exists t_n (categoriarischio text, ncategoriarischio text);
--- issue 13 (vaccination COM server): product attributes, products and virtual fields its SQL reads.
-create table if not exists tbl_attributi (tabella text, attributo text, regione text, codice text, valore text);
-alter table tbl_attributi add column if not exists tabella text;
-alter table tbl_attributi add column if not exists attributo text;
-alter table tbl_attributi add column if not exists regione text;
-alter table tbl_attributi add column if not exists codice text;
-alter table tbl_attributi add column if not exists valore text;
+-- the vaccination COM server's products
 create table if not exists mn_v_prodotti (codice_prodotto text, descr_alter text, codice_atc text);
-alter table mn_v_prodotti add column if not exists codice_prodotto text;
-alter table mn_v_prodotti add column if not exists descr_alter text;
-alter table mn_v_prodotti add column if not exists codice_atc text;
-create table if not exists cart_virtual (virtual_id text, virtual_sub_id text, item_id text, valore text);
-alter table cart_virtual add column if not exists virtual_id text;
-alter table cart_virtual add column if not exists virtual_sub_id text;
-alter table cart_virtual add column if not exists item_id text;
-alter table cart_virtual add column if not exists valore text;
+-- MilleExtraction.ResultSender: the patients listed for the booking service
 create table if not exists vaccinati (id integer, mw_data_invio_app text, asl text);
