@@ -166,16 +166,35 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void AdoseWhoseRouteTheMapDoesNotKnowStopsBeforeTheRegistry()
+        public void AdoseWhoseSiteTheMapsDoNotKnowStopsBeforeTheRegistryWithItsReason()
         {
-            NewDose("FF1234", 3, via: "IM");
+            NewDose("FF1234", 3, sito: "BRACCIO");
             Window(form =>
             {
                 form.btnOk_Click(null, null);
                 var row = Rows(form).Single();
                 Assert.True(row.InErrore);
                 Assert.True(row.DaInviare);
+                Assert.Contains("dictionary", row.Errore);
                 Assert.Empty(Registry());
+            });
+        }
+
+        [Fact]
+        public void InviaDeletesTheWorkAreaNotesEntriesThatTheRegistryHolds()
+        {
+            NewDose("FF1234", 3);
+            Window(form =>
+            {
+                form.btnOk_Click(null, null);
+                string held = (string)Registry().Single()["Id"];
+                HostDb.Exec("insert into connettore_area_lavoro values (@p0::int, 'IMMUNIZATIONS_V1.0', @p1::int)", patient, user);
+                HostDb.Exec("insert into allegati (id_paziente, id, pagina, tipo, testo) values (@p0, 'IMMUNIZATIONS_V1.0', 0, 11, @p1)", patient,
+                    "{\"Data\":[{\"ImmunizationId\":\"" + held + "\"},{\"ImmunizationId\":\"VAX00000998\"}]}");
+                form.btnOk_Click(null, null);
+                Assert.Empty(Registry());
+                Assert.Equal("Eliminato", Rows(form).Single(r => r.Id == held && r.Vaccino == null).Stato);
+                Assert.Equal("Da eliminare", Rows(form).Single(r => r.Id == "VAX00000998").Stato);
             });
         }
 

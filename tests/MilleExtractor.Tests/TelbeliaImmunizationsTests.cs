@@ -145,6 +145,39 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
+        public void AchangedCovidDoseWithoutTheAslSupplyValueIsUpdated()
+        {
+            string covid = Dose("CO01", "Covid", "CV1");
+            HostDb.Exec("update vaccini set fornito_da_asl = null where id = @p0::int", covid);
+            Ui.Run(Window, form =>
+            {
+                var f = (frmExtractor)form;
+                Extract(f);
+                f.btnOk_Click(null, null);
+                HostDb.Exec("update vaccini set lotto = 'CV2' where id = @p0::int", covid);
+                Extract(f);
+                f.btnOk_Click(null, null);
+                Assert.Equal("CV2", (string)Registry().Single()["numeroLotto"]);
+            });
+        }
+
+        [Fact]
+        public void AnUpdateTheRegistryRefusesStaysToUpdate()
+        {
+            string flu = Dose("0005", "Antinfluenzale", "FLU1");
+            Ui.Run(Window, form =>
+            {
+                var f = (frmExtractor)form;
+                Extract(f);
+                f.btnOk_Click(null, null);
+                HostDb.Exec("update vaccini set lotto = '' where id = @p0::int", flu);
+                Extract(f);
+                f.btnOk_Click(null, null);
+                Assert.Equal("Da_aggiornare", Extract(f).Single().Stato);
+            });
+        }
+
+        [Fact]
         public void OnlineListPrintAndDetails()
         {
             string html = null;

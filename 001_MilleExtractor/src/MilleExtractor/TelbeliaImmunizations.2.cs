@@ -579,7 +579,8 @@ namespace MilleExtractor
                     }
                     // This keeps the fingerprint aligned with the format used in ShowData, so a
                     // successful update clears the Da_aggiornare state.
-                    item.ImmuCheckData = string.Format("{0}-{1}|{2}|{3}|{4}|{5}|{6}", vaccino.DataEsecuzione, vaccino.CodiceCodifa, categoria.Item1, vaccino.FornitoDaAsl, vaccino.Lotto, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione);
+                    if (!v.InErrore)
+                        item.ImmuCheckData = string.Format("{0}-{1}|{2}|{3}|{4}|{5}|{6}", vaccino.DataEsecuzione, vaccino.CodiceCodifa, categoria.Item1, vaccino.FornitoDaAsl, vaccino.Lotto, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione);
                 }
             }
             List<Allegato> allegati = new List<Allegato>

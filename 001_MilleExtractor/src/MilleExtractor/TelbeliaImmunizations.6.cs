@@ -36,7 +36,7 @@ namespace MilleExtractor
                    $"160{practitioner.CodiceAsl}",
                    condizioneRischio,
                    vaccino.DataEsecuzione?.ToString("yyyy-MM-dd"),
-                   vaccino.FornitoDaAsl.Value ? "01" : "03",
+                   vaccino.CodiceVaccino.StartsWith("CO0") ? "01" : (vaccino.FornitoDaAsl.Value ? "01" : "03"),
                    lotto,
                    expdate,
                    GetInoculo(vaccino).Item1,

@@ -315,14 +315,13 @@ namespace App.Immunization
                     bool defaultSiteUsed = false;
                     bool defaultRouteUsed = false;
 
-                    // vaccine is only assigned when view.Vaccino is not null; with a null Vaccino
-                    // this line throws and the outer catch counts the record as an error.
-                    if (string.IsNullOrEmpty(vaccine.SitoInoculo))
+                    // A row to delete has no dose, so the defaults apply only to rows with one.
+                    if (vaccine != null && string.IsNullOrEmpty(vaccine.SitoInoculo))
                     {
                         defaultSiteUsed = true;
                         vaccine.SitoInoculo = defaultInjectionSite;
                     }
-                    if (string.IsNullOrEmpty(vaccine.ViaDiSomministrazione))
+                    if (vaccine != null && string.IsNullOrEmpty(vaccine.ViaDiSomministrazione))
                     {
                         defaultRouteUsed = true;
                         vaccine.ViaDiSomministrazione = defaultAdministrationRoute;

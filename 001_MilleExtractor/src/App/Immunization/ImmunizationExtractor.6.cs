@@ -72,9 +72,8 @@ namespace App.Immunization
                 return SetInformazioniVaccino(Item, v, Result);
             }
             string Dettaglio = ((string)Result)?.Replace("MWInteropNA.Vaccino2", "");
-            // This overwrites the exception message set in the catch, so a thrown call ends with
-            // an empty Errore.
-            Item.Errore = "";
+            // A null result means the call threw and Errore already holds its message.
+            if (Result != null) Item.Errore = "";
             if (!string.IsNullOrEmpty(Dettaglio))
             {
                 Item.Errore = "\nDetails:" + Dettaglio;
