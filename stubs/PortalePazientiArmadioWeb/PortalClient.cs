@@ -106,8 +106,8 @@ namespace SYyoCHMF69JC4V5zqDC
         }
 
         /// <summary>
-        /// Publishes a review. Refused (Status KO) without login, with a patient tax code that is not
-        /// 16 letters and digits, or when the same exam of the patient is already published.
+        /// Publishes a review. Refused (Status KO) without login or with a patient tax code that is not
+        /// 16 letters and digits; an exam of the patient already published is answered with that status.
         /// </summary>
         public ReviewInsertResult DoReviewInsert(string esito, string nRequest, string codiceFiscaleUtente, string codiceFiscaleMedico,
             string codiceFiscalePaziente, string data, string dataRegistrazione, string contatto, string dataOra, string email, string codiceAccertamento)
@@ -121,7 +121,7 @@ namespace SYyoCHMF69JC4V5zqDC
             Review active = reviews.FirstOrDefault(r => !r.Deleted && r.CodiceFiscaleMedico == codiceFiscaleMedico && r.CodiceFiscalePaziente == codiceFiscalePaziente
                                                         && r.CodiceAccertamento == codiceAccertamento && r.DataRegistrazione == dataRegistrazione);
             if (active != null)
-                return new ReviewInsertResult { Status = "KO", Error = "Review Active and Published " + active.RequestId };
+                return new ReviewInsertResult { Status = "Review Active and Published", Error = active.RequestId };
             Review review = new Review
             {
                 RequestId = "AW" + (reviews.Count + 1).ToString("D6"),

@@ -101,12 +101,17 @@ namespace MilleExtractor.Tests
         /// <summary>Clicks a grid cell as the user does and answers the PDF files written to the temp folder meanwhile that name the text.</summary>
         private static string[] Click(frmExtractor form, int row, string column, string text = "")
         {
+            return ClickFiles(form, row, column, text).Select(File.ReadAllText).ToArray();
+        }
+
+        private static string[] ClickFiles(frmExtractor form, int row, string column, string text = "")
+        {
             string[] before = Directory.GetFiles(Path.GetTempPath());
             DataGridViewCell cell = form.resultsGrid.Rows[row].Cells[column];
             form.resultsGrid.CurrentCell = cell;
             typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(form.resultsGrid, new object[] { new DataGridViewCellEventArgs(cell.ColumnIndex, row) });
-            return Directory.GetFiles(Path.GetTempPath()).Except(before).Select(File.ReadAllText).Where(t => t.StartsWith("%PDF") && t.Contains(text)).ToArray();
+            return Directory.GetFiles(Path.GetTempPath()).Except(before).Where(f => File.ReadAllText(f).StartsWith("%PDF") && File.ReadAllText(f).Contains(text)).ToArray();
         }
 
         private static void Open(string user, string project, string patient, Action<frmExtractor> act, Action<Form> onDialog = null)
@@ -155,8 +160,9 @@ namespace MilleExtractor.Tests
             Open(user, "PatientProtocolExtractor.ProtocolExtractor", patient, form =>
             {
                 Assert.Equal(new[] { "PR-C" }, Column(form, "numeroProtocollo"));
-                string document = Click(form, 0, "imageString", "PR-C").Single();
-                Assert.Contains("numeroProtocollo: PR-C", document);
+                string document = ClickFiles(form, 0, "imageString", "PR-C").Single();
+                Assert.EndsWith(".pdf", document);
+                Assert.Contains("numeroProtocollo: PR-C", File.ReadAllText(document));
                 Extract(form, form.radioButton2);
                 Assert.Equal(new[] { "PR-C", "PR-W" }, Column(form, "numeroProtocollo"));
                 form.fromDatePicker.Value = DateTime.Today.AddDays(-120);
@@ -174,25 +180,50 @@ namespace MilleExtractor.Tests
                 new { servizio = "protocolli", numeroProtocollo = "PR-2", autorizzatoCon = "Aut. 2", dataInizioValidita = Day(-20), dataFineValidita = Day(200) });
             string cf = (string)HostDb.Scalar("select codice_fiscale from pazienti where id = @p0", int.Parse(patient));
             Func<string[]> held = () => services.Plans().Where(p => (string)p["codiceFiscaleAssistito"] == cf).Select(p => (string)p["numeroProtocollo"]).ToArray();
-            string reason = "";
-            Action<Form> answer = dialog =>
-            {
-                dialog.Controls.Find("inputText", true).OfType<TextBox>().Single().Text = reason;
-                dialog.DialogResult = dialog.Controls.Find("ok", true).OfType<Button>().Single().DialogResult;
-            };
-            Open(user, "PatientProtocolExtractor.ProtocolExtractor", patient, form => Click(form, 0, "Identificativo"), answer);
+            Open(user, "PatientProtocolExtractor.ProtocolExtractor", patient, form => Click(form, 0, "Identificativo"), Reason(""));
             Assert.Empty(Ui.Messages);
             Assert.Equal(new[] { "PR-1", "PR-2" }, held());
 
-            reason = "Terapia sospesa";
             Ui.Answers.Enqueue(DialogResult.Yes);
             Open(user, "PatientProtocolExtractor.ProtocolExtractor", patient, form =>
             {
                 Click(form, 0, "Identificativo");
                 Assert.Equal(new[] { "PR-2" }, Column(form, "numeroProtocollo"));
-            }, answer);
+            }, Reason("Terapia sospesa"));
             Assert.Equal(new[] { "Sei sicuro di eliminare il protocollo: PR-1 (Aut. 1) con il motivo: Terapia sospesa?", "Il protocollo è stato eliminato" }, Ui.Messages);
             Assert.Equal(new[] { "PR-2" }, held());
+        }
+
+        [Fact]
+        public void ADeleteTheServiceRefusesShowsTheServicesMessage()
+        {
+            string patient = Patient(new { servizio = "protocolli", numeroProtocollo = "PR-1", autorizzatoCon = "Aut. 1", dataInizioValidita = Day(-30), dataFineValidita = Day(300) });
+            foreach (DialogResult answer in new[] { DialogResult.Yes, DialogResult.OK, DialogResult.Yes })
+                Ui.Answers.Enqueue(answer);
+            Open(user, "PatientProtocolExtractor.ProtocolExtractor", patient, form =>
+            {
+                // another window deletes the protocol first
+                using (var other = new frmExtractor(user, "medico", "pwd", "PatientProtocolExtractor.ProtocolExtractor", patient))
+                {
+                    other.Show();
+                    Click(other, 0, "Identificativo");
+                }
+                Click(form, 0, "Identificativo");
+            }, Reason("Terapia sospesa"));
+            Assert.Equal("protocollo non trovato", Ui.Messages.Last());
+        }
+
+        /// <summary>Answers the reason dialog of a delete with the text; other windows are left as they are.</summary>
+        private static Action<Form> Reason(string reason)
+        {
+            return dialog =>
+            {
+                foreach (TextBox box in dialog.Controls.Find("inputText", true).OfType<TextBox>())
+                {
+                    box.Text = reason;
+                    dialog.DialogResult = dialog.Controls.Find("ok", true).OfType<Button>().Single().DialogResult;
+                }
+            };
         }
 
         [Fact]

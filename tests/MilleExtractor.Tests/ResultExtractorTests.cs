@@ -146,6 +146,28 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
+        public void AnExamThePortalAlreadyHoldsGetsTheAlreadySentNoteAndLeavesTheList()
+        {
+            string user = Doctor();
+            string patient = HostDb.NewPatient("Bianchi", "Anna", Cf("BNCNNA"), user, "F");
+            Exam(patient, "1");
+            Ui.Run(() => Open(user), f =>
+            {
+                var form = (frmExtractor)f;
+                form.btnEstrai_Click(null, null);
+                form.btnOk_Click(null, null);
+                // without its state attachment the exam is listed to send again
+                HostDb.Exec("delete from allegati where id_paziente = @p0 and id = 'DatiArmadioWeb'", patient);
+                form.btnEstrai_Click(null, null);
+                form.btnOk_Click(null, null);
+                form.btnEstrai_Click(null, null);
+                Assert.Contains("è già stata inviata", Column(form, "Errore").Single());
+                form.btnEstrai_Click(null, null);
+                Assert.Empty(Column(form, "Errore"));
+            });
+        }
+
+        [Fact]
         public void APortalRefusalShowsItsErrorAndKeepsEachExamsState()
         {
             string user = Doctor();

@@ -60,6 +60,12 @@ namespace MilleExtractor.Tests
             return form.resultsGrid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[column].Value)).ToArray();
         }
 
+        /// <summary>A property of the rows behind the grid, which shows only some of them.</summary>
+        private static string[] Rows(frmExtractor form, string property)
+        {
+            return form.resultsGrid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.DataBoundItem.GetType().GetProperty(property).GetValue(r.DataBoundItem))).ToArray();
+        }
+
         private static JArray State(string patient)
         {
             object text = HostDb.Scalar("select testo from allegati where id_paziente = @p0 and id = 'MilleExtractor'", patient);
@@ -95,8 +101,8 @@ namespace MilleExtractor.Tests
                 var form = (frmExtractor)f;
                 form.btnEstrai_Click(null, null);
                 Assert.Equal(new[] { "Bianchi Anna", "Verdi Luca" }, Column(form, "Paziente"));
-                Assert.Equal(new[] { "NOVAX", "YESVAX" }, Column(form, "Risposta"));
-                Assert.Equal(new[] { "Da_inviare", "Da_inviare" }, Column(form, "Stato"));
+                Assert.Equal(new[] { "NOVAX", "YESVAX" }, Rows(form, "Risultato"));
+                Assert.Equal(new[] { "Da_inviare", "Da_inviare" }, Rows(form, "StatoDescrizione"));
             });
             Assert.StartsWith("Attenzione le operazioni", Ui.Messages.Single());
         }
@@ -114,9 +120,9 @@ namespace MilleExtractor.Tests
                 form.btnEstrai_Click(null, null);
                 form.btnOk_Click(null, null);
                 form.btnEstrai_Click(null, null);
-                string id = Column(form, "Cod.Pren.").Single();
+                string id = Rows(form, "Id").Single();
                 Assert.StartsWith("PR", id);
-                Assert.Equal(new[] { "Inviato" }, Column(form, "Stato"));
+                Assert.Equal(new[] { "Inviato" }, Rows(form, "StatoDescrizione"));
 
                 JToken booking = Bookings().Single(r => (string)r["Id"] == id);
                 Assert.Equal(cf, (string)booking["CodiceFiscalePaziente"]);
@@ -143,11 +149,11 @@ namespace MilleExtractor.Tests
                 string id = (string)State(patient)[0]["Id"];
 
                 form.btnEstrai_Click(null, null);
-                Assert.Equal(new[] { "Da_eliminare" }, Column(form, "Stato"));
+                Assert.Equal(new[] { "Da_eliminare" }, Rows(form, "StatoDescrizione"));
                 form.btnOk_Click(null, null);
                 Assert.True((bool)Bookings().Single(r => (string)r["Id"] == id)["Deleted"]);
                 form.btnEstrai_Click(null, null);
-                Assert.Empty(Column(form, "Stato"));
+                Assert.Empty(Rows(form, "StatoDescrizione"));
             });
         }
 
@@ -167,7 +173,7 @@ namespace MilleExtractor.Tests
                 form.chkOnlyOnline.Checked = true;
                 form.btnEstrai_Click(null, null);
                 Assert.Equal(new[] { cf }, Column(form, "Cod. Fiscale"));
-                Assert.Equal(new[] { "SI" }, Column(form, "Risposta"));
+                Assert.Equal(new[] { "SI" }, Rows(form, "Risultato"));
                 form.btnStampa.PerformClick();
             });
             string id = (string)Bookings().Single(r => (string)r["CodiceFiscalePaziente"] == cf)["Id"];
@@ -184,10 +190,10 @@ namespace MilleExtractor.Tests
             {
                 var form = (frmExtractor)f;
                 form.btnEstrai_Click(null, null);
-                Assert.Equal(new[] { "NOVAX" }, Column(form, "Risposta"));
+                Assert.Equal(new[] { "NOVAX" }, Rows(form, "Risultato"));
                 form.btnOk_Click(null, null);
                 form.btnEstrai_Click(null, null);
-                Assert.StartsWith("PR", Column(form, "Cod.Pren.").Single());
+                Assert.StartsWith("PR", Rows(form, "Id").Single());
             });
             Assert.Single(Bookings(), r => (string)r["CodiceFiscalePaziente"] == cf);
         }
@@ -247,7 +253,7 @@ namespace MilleExtractor.Tests
                 Assert.Equal(new[] { "False" }, Column(form, "Da Inv."));
                 Assert.True((bool)State(patient).Single()["Deleted"]);
                 form.btnEstrai_Click(null, null);
-                Assert.Empty(Column(form, "Stato"));
+                Assert.Empty(Rows(form, "StatoDescrizione"));
             });
         }
     }

@@ -883,8 +883,8 @@ namespace MilleExtraction
 
 
             column = new DataGridViewTextBoxColumn();
-            column.DataPropertyName = "Risultato";
-            column.Name = "Risposta";
+            column.DataPropertyName = "N_p_t_e";
+            column.Name = "N_p_t_e";
             column.Width = 70;
             Extractor.resultsGrid.Columns.Add(column);
 
@@ -911,15 +911,15 @@ namespace MilleExtraction
 
 
             column = new DataGridViewTextBoxColumn();
-            column.DataPropertyName = "StatoDescrizione";
-            column.Name = "Stato";
+            column.DataPropertyName = "DataNascita";
+            column.Name = "Nascita";
             column.Width = 120;
             Extractor.resultsGrid.Columns.Add(column);
 
 
             column = new DataGridViewTextBoxColumn();
-            column.DataPropertyName = "Id";
-            column.Name = "Cod.Pren.";
+            column.DataPropertyName = "codiceAss";
+            column.Name = "Cod.Ass";
             column.Width = 70;
             Extractor.resultsGrid.Columns.Add(column);
 

@@ -440,7 +440,7 @@ namespace PatientProtocolExtractor
                     byte[] array = this.GetProtocolDocument(((Beans.IPdsUser)this.form.CurrentUser).CodiceFiscale, numeroProtocollo, ((Beans.Interface.IPazienteBase)this.patient).CodiceFiscale);
                     // A Guid file name keeps each opened document in its own temp file, so a
                     // document already open in a viewer is never overwritten.
-                    string text = Path.GetTempPath() + Guid.NewGuid().ToString() + "<DOCUMENT_EXTENSION>";
+                    string text = Path.GetTempPath() + Guid.NewGuid().ToString() + ".pdf";
                     // When GetProtocolDocument returns null, WriteAllBytes throws. The catch then
                     // ends the click with no file opened, and finally restores the cursor.
                     File.WriteAllBytes(text, array);
@@ -539,9 +539,9 @@ namespace PatientProtocolExtractor
             }
             else
             {
-                // The service's own debugMessage is shown only when the body carries the error
-                // marker. Any other failure gets the generic message.
-                if (responseJson != null && responseJson.Contains("<error-marker>"))
+                // The service's own debugMessage is shown only when the body carries "apierror".
+                // Any other failure gets the generic message.
+                if (responseJson != null && responseJson.Contains("apierror"))
                 {
                     throw new Exception(JsonConvert.DeserializeObject<Failure>(responseJson, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }).apierror.debugMessage);
                 }

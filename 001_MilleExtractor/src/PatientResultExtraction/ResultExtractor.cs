@@ -327,7 +327,7 @@ namespace PatientResultExtraction
 										if(flag5 != null && flag5.Value)
 										{
 											orderItem2.Errore = orderItem2.Errore + AlreadySentNote;
-											this.SaveResultToAttachment(orderItem2, null);
+											this.SaveResultToAttachment(orderItem2, accertamento);
 										}
 									}
 								}
