@@ -3,12 +3,15 @@
 // (ProgId GalsaraCom) with the event XML the host builds from the dose, keeping the registry id it
 // gets back on the dose.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Beans;
 using Lanvedor.GALSARA;
 using MilleBridge.Adapter;
 using MilleExtractor;
+using Npgsql;
 using Utility;
 
 namespace HostCalls
@@ -21,7 +24,7 @@ namespace HostCalls
             "notify scanned-recipe <userId> <patientId> <entryId> <attachmentId>\n" +
             "vaccine send|delete <patientId> <doseId> <username> <password>\n" +
             "vaccine pending <userId>\n" +
-            "vaccine lots <usl> <aic> <username> <password>\n" +
+            "vaccine lots <usl> <aic> <username> <password> [<vaccineCode>]\n" +
             "vaccine certificate|data <taxCode> <username> <password>\n" +
             "vaccine sendable <aic>";
 
@@ -36,17 +39,57 @@ namespace HostCalls
             return "<" + root + ">" + Convert.ToBase64String(Encoding.UTF8.GetBytes(xml)) + "</" + root + ">";
         }
 
-        /// <summary>The event XML of one dose, as the host hands it to the COM server.</summary>
+        private static string Node(string name, string value)
+        {
+            return value == null ? "" : "<" + name + ">" + value + "</" + name + ">";
+        }
+
+        /// <summary>The event XML of one dose, as the host hands it to the COM server; the nodes the server always reads are sent empty when the dose has no value.</summary>
         private static string Evento(Vaccino v)
         {
-            Func<string, string, string> node = (name, value) => value == null ? "" : "<" + name + ">" + value + "</" + name + ">";
-            return "<Evento><ELENCO_PARAMETRI>" + node("id_prescrizione_mw", Hex(v.Id)) + node("id_inoculatore_mw", v.IdMedico?.IdStr) +
-                   node("lotto", v.Lotto) + node("data_scadenza_lotto", v.LottoScadenza?.ToString("yyyy/MM/dd") ?? "") +
-                   node("luogo_esecuzione", v.Luogo == null ? "" : ((int)v.Luogo).ToString()) + node("comune_erogazione", v.CodiceIstatLuogoVaccinazione ?? "") +
-                   node("sito", v.SitoInoculo) + node("via", v.ViaDiSomministrazione) + node("codice_minsan", v.CodiceCodifa) +
-                   node("data_esecuzione", v.DataEsecuzione?.ToString("yyyy/MM/dd")) + node("gravidanza", v.Gravidanza) + node("pregresso_covid", v.PregressoCovid) +
-                   node("nome_vaccino", v.Nome) + node("nome_farmaco", v.Descrizione) + node("codice_mw_vaccino", v.CodiceVaccino) +
+            DateTime tampone;
+            bool conTampone = DateTime.TryParseExact(v.TamponeCovid, new[] { "dd/MM/yyyy", "yyyyMMdd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out tampone);
+            return "<Evento><ELENCO_PARAMETRI>" + Node("id_prescrizione_mw", Hex(v.Id)) + Node("id_inoculatore_mw", v.IdMedico?.IdStr ?? "") +
+                   Node("lotto", v.Lotto ?? "") + Node("data_scadenza_lotto", v.LottoScadenza?.ToString("yyyy/MM/dd") ?? "") +
+                   Node("luogo_esecuzione", v.Luogo == null ? "" : ((int)v.Luogo).ToString()) + Node("comune_erogazione", v.CodiceIstatLuogoVaccinazione ?? "") +
+                   Node("sito", v.SitoInoculo) + Node("via", v.ViaDiSomministrazione) + Node("codice_minsan", v.CodiceCodifa ?? "") +
+                   Node("data_esecuzione", v.DataEsecuzione?.ToString("yyyy/MM/dd") ?? "") + Node("gravidanza", v.Gravidanza) + Node("pregresso_covid", v.PregressoCovid) +
+                   Node("data_tampone_covid", conTampone ? tampone.ToString("yyyy-MM-dd") : null) + Node("fornito_da_asl", v.FornitoDaAsl == true ? "1" : "0") +
+                   Node("nome_vaccino", v.Nome) + Node("nome_farmaco", v.Descrizione) + Node("codice_mw_vaccino", v.CodiceVaccino) + Rischio(v) +
                    "</ELENCO_PARAMETRI><Elenco_pazienti><PAZIENTE id_paziente_mw=\"" + Hex(v.IdPazienteMw.IdStr) + "\"/></Elenco_pazienti></Evento>";
+        }
+
+        /// <summary>
+        /// The dose's risk nodes: its risk category and the category and condition of its extension
+        /// codes (characters 1-3 and 4-6), each looked up in the region's risk table, the vaccine's
+        /// own key first; a "P" code is the health condition, a "C" code the risk condition.
+        /// </summary>
+        private static string Rischio(Vaccino v)
+        {
+            var nodes = new SortedDictionary<string, string>();
+            using (var cn = new NpgsqlConnection(GenericUtils.MilleDbCnnString()))
+            {
+                cn.Open();
+                string ext = (Scalar(cn, "select valore from cart_virtual where virtual_id = 'vaccino' and item_id = 'vaccino_ext' and virtual_sub_id = @p0", v.Id) ?? "").PadRight(7);
+                foreach (string code in new[] { v.CodiceCatRischio, ext.Substring(1, 3).Trim(), ext.Substring(4, 3).Trim() }.Where(c => !string.IsNullOrEmpty(c)))
+                {
+                    string valore = Scalar(cn, "select valore from tbl_attributi where tabella = 'categoria_rischio' and attributo = 'cod_reg' and regione = '200' " +
+                                               "and codice in (@p0, @p1) order by codice = @p0 desc limit 1", v.CodiceVaccino + "_" + code, code) ?? "";
+                    if (valore.StartsWith("P") || valore.StartsWith("C"))
+                        nodes[valore.StartsWith("P") ? "sani_reg" : "cond_reg"] = valore;
+                }
+            }
+            return string.Concat(nodes.Select(n => Node("codice_mw_categoria_rischio_vaccino_" + n.Key, n.Value)));
+        }
+
+        private static string Scalar(NpgsqlConnection cn, string sql, params string[] values)
+        {
+            using (var cmd = new NpgsqlCommand(sql, cn))
+            {
+                for (int i = 0; i < values.Length; i++)
+                    cmd.Parameters.AddWithValue("p" + i, values[i] ?? "");
+                return cmd.ExecuteScalar() as string;
+            }
         }
 
         [STAThread]
@@ -86,14 +129,22 @@ namespace HostCalls
                     Console.WriteLine(com.VerificaStatoInvio(a[2]));
                     return 0;
                 case "vaccine lots":
-                    Console.WriteLine(com.GetLotti(a[2], a[3], null, a[4], a[5]));
+                    Console.WriteLine(com.GetLotti(a[2], a[3], a.Length > 6 ? a[6] : null, a[4], a[5]));
                     return 0;
                 case "vaccine certificate":
-                    Console.WriteLine(Encoding.UTF8.GetString(Convert.FromBase64String(com.CertificatoVaccinale(a[2], "", a[3], a[4]) ?? "")));
-                    return 0;
                 case "vaccine data":
-                    Console.WriteLine(com.RecuperoDatiVaccinali(a[2], "", a[3], a[4]));
-                    return 0;
+                    try
+                    {
+                        Console.WriteLine(a[1] == "data" ? com.RecuperoDatiVaccinali(a[2], "", a[3], a[4])
+                            : Encoding.UTF8.GetString(Convert.FromBase64String(com.CertificatoVaccinale(a[2], "", a[3], a[4]) ?? "")));
+                        return 0;
+                    }
+                    catch (Exception e)
+                    {
+                        // the registry's refusal, as the host shows it
+                        Console.WriteLine(e.Message);
+                        return 1;
+                    }
                 case "vaccine sendable":
                     Console.WriteLine(com.IsVaccinoInviabile(a[2]));
                     return 0;

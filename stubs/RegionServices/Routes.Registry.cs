@@ -158,6 +158,9 @@ namespace RegionServices
                 Gravidanza = S(x, "Gravidanza").Equals("True", StringComparison.OrdinalIgnoreCase),
                 InfezionePregressaCovid = S(x, "InfezionePregressaCovid"),
                 DataPrimoTamponePositivoCovid = Date(x, "DataPrimoTamponePositivoCovid"),
+                TipoPagamento = S(x, "TipoPagamento"),
+                CodiceCondizioneSanitaria = S(x, "CodiceCondizioneSanitaria"),
+                CodiceCondizioneRischio = S(x, "CodiceCondizioneRischio"),
                 Visibilita = true,
             }).ToList();
             return Esito(true, "", new { DatiVaccinali = dati });

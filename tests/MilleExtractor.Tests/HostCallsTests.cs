@@ -227,6 +227,31 @@ namespace MilleExtractor.Tests
             Assert.Equal("true", com.CancellaVaccinazione(Evento(NewDose()), "medico", "pwd"));
         }
 
+        /// <summary>Runs the example as the host's part and answers what it prints.</summary>
+        private static string Example(params string[] args)
+        {
+            TextWriter console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try { Call(() => HostCalls.Program.Main(args)); }
+            finally { Console.SetOut(console); }
+            return output.ToString().Trim();
+        }
+
+        [Fact]
+        public void TheExamplesEventCarriesTheWholeDose()
+        {
+            string dose = NewDose();
+            HostDb.Exec("update vaccini set lotto = 'LOT1', fornito_da_asl = true, pregresso_covid = '1', tampone_covid = '15/03/2021', codice_cat_rischio = 'T13R' where id = @p0::int", dose);
+            HostDb.Exec("insert into tbl_attributi (tabella, attributo, regione, codice, valore) values ('categoria_rischio', 'cod_reg', '200', 'T13R', 'P07')");
+            Assert.Equal("[ERROR]Codice lotto obbligatorio", Example("vaccine", "send", patient, NewDose(), "medico", "pwd"));
+            Example("vaccine", "send", patient, dose, "medico", "pwd");
+            JToken sent = Registry().Single();
+            Assert.Equal("01", (string)sent["TipoPagamento"]);
+            Assert.Equal("07", (string)sent["CodiceCondizioneSanitaria"]);
+            Assert.Equal(new DateTime(2021, 3, 15), (DateTime)sent["DataPrimoTamponePositivoCovid"]);
+        }
+
         [Fact]
         public void PendingSendsAreReported()
         {
