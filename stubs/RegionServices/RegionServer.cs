@@ -104,7 +104,7 @@ namespace RegionServices
                     Body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd(),
                 };
                 var route = routes
-                    .Where(r => (r.Item1 == "*" || string.Equals(r.Item1, req.Method, StringComparison.OrdinalIgnoreCase))
+                    .Where(r => string.Equals(r.Item1, req.Method, StringComparison.OrdinalIgnoreCase)
                                 && req.Path.StartsWith(r.Item2, StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(r => r.Item2.Length).FirstOrDefault();
                 res = route == null ? Response.Text("not found: " + req.Path, 404) : route.Item3(req);

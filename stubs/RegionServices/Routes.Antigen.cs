@@ -3,7 +3,6 @@
 // each test it receives and answers its regional protocol.
 using System;
 using System.Collections.Concurrent;
-using System.Net;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 
@@ -32,7 +31,7 @@ namespace RegionServices
 
             server.Map("POST", "/soresa/token", req =>
             {
-                var form = ParseForm(req.Body);
+                var form = ProtocolRoutes.Form(req);
                 string secret;
                 if (form["grant_type"] != "client_credentials")
                     return Response.Json(new { error = "unsupported_grant_type", error_description = "Unsupported grant type" }, 400);
@@ -67,18 +66,6 @@ namespace RegionServices
                     return Response.Json(new { message = protocol });
                 }
             });
-        }
-
-        private static System.Collections.Specialized.NameValueCollection ParseForm(string body)
-        {
-            var form = new System.Collections.Specialized.NameValueCollection();
-            foreach (string pair in (body ?? "").Split('&'))
-            {
-                int eq = pair.IndexOf('=');
-                if (eq > 0)
-                    form[WebUtility.UrlDecode(pair.Substring(0, eq))] = WebUtility.UrlDecode(pair.Substring(eq + 1));
-            }
-            return form;
         }
     }
 }

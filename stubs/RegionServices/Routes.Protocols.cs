@@ -1,7 +1,7 @@
-// Stand-in for the regional therapy-plan services: the diabetic-aid plans (token, list, PDF, update),
+// Stand-in for the regional therapy-plan services: the diabetic-aid plans (token, list, PDF),
 // the aid/device protocols (token, list, document, delete, all on one address) and the drug plans
 // (user token, list, PDF). It keeps the plans it is given per patient, answers the lists filtered by
-// what each request carries, makes every PDF from the plan it holds, applies updates and deletes, and
+// what each request carries, makes every PDF from the plan it holds, applies deletes, and
 // checks each request's signature header with the public key of the client certificate.
 using System;
 using System.Collections.Generic;
@@ -37,8 +37,6 @@ namespace RegionServices
 
         public void Register(RegionServer server)
         {
-            server.Store["protocols.plans"] = plans;
-
             // The plans the services hold: POST adds one plan or an array of them, GET lists them.
             server.Map("POST", "/stand-in/piani", AddPlans);
             server.Map("GET", "/stand-in/piani", req => { lock (plans) return Response.Json(plans); });
@@ -46,7 +44,6 @@ namespace RegionServices
             server.Map("POST", "/integrato9/token", req => Response.Json(new { urlServizi = NewToken() }));
             server.Map("POST", "/integrato9/piano-terapeutico/elenco-pi", req => Checked(req, "Authorization", "x-pleadssignature", AusiliList));
             server.Map("POST", "/integrato9/piano-terapeutico/stampa-pdf", req => Checked(req, "Authorization", "x-pleadssignature", AusiliPdf));
-            server.Map("POST", "/integrato9/piano-terapeutico/aggiorna", req => Checked(req, "Authorization", "x-pleadssignature", AusiliUpdate));
 
             server.Map("POST", "/dem/api", Protocols);
 
@@ -100,21 +97,6 @@ namespace RegionServices
             if (plan == null)
                 return Error(404, "NOT_FOUND", "piano non trovato");
             return Response.Json(new { data = new { pdf = Pdf("Piano terapeutico ausili diabetici", plan) } });
-        }
-
-        private Response AusiliUpdate(JObject body)
-        {
-            if (string.IsNullOrEmpty((string)body["motivoAggiornamento"]))
-                return Error(400, "BAD_REQUEST", "motivo di aggiornamento mancante");
-            JObject plan = Find("ausili", p => Is(p, "numeroProtocollo", body["acronimoProtocollo"]) && Is(p, "iccpInterno", body["iccpInterno"]));
-            if (plan == null)
-                return Error(404, "NOT_FOUND", "piano non trovato");
-            lock (plans)
-            {
-                plan["motivoAggiornamento"] = body["motivoAggiornamento"];
-                plan["dataAggiornamento"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-            }
-            return Response.Json(new { esito = "OK" });
         }
 
         // ---- aid/device protocols: token, list, document and delete share one address
@@ -244,7 +226,8 @@ namespace RegionServices
                 return JToken.ReadFrom(reader);
         }
 
-        private static NameValueCollection Form(Request req)
+        /// <summary>The request's form fields (URL-encoded body), then its query's.</summary>
+        internal static NameValueCollection Form(Request req)
         {
             var form = new NameValueCollection();
             foreach (string pair in (req.Body ?? "").Split('&'))

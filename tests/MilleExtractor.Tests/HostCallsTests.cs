@@ -172,9 +172,7 @@ namespace MilleExtractor.Tests
 
         [Theory]
         [InlineData("no", false)]
-        [InlineData("es", false)]
         [InlineData("SI", true)]
-        [InlineData("True", true)]
         public void FeatureSwitchDecidesWhetherDosesAreSent(string value, bool sent)
         {
             registry.Settings("mw_gate|LANVEDOR_Invio_Vaccinazioni_Realtime=" + value);

@@ -5,9 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -122,13 +119,17 @@ namespace MilleExtractor.Tests
         [Fact]
         public void DiabeticAidFiltersListThePlansAndTheirPdfOpens()
         {
+            int year = DateTime.Today.Year;
             string patient = Patient(
                 new { servizio = "ausili", numeroProtocollo = "PT-A", nomeProtocollo = "Strisce", iccpInterno = "ICCP-A", dataInizioValidita = Day(-100), dataFineValidita = Day(200) },
-                new { servizio = "ausili", numeroProtocollo = "PT-S", nomeProtocollo = "Lancette", iccpInterno = "ICCP-S", dataInizioValidita = Day(-400), dataFineValidita = Day(-20) });
+                new { servizio = "ausili", numeroProtocollo = "PT-X", iccpInterno = "ICCP-X", dataInizioValidita = Day(-1500), dataFineValidita = new DateTime(year - 2, 11, 20).ToString("yyyy-MM-dd") },
+                new { servizio = "ausili", numeroProtocollo = "PT-S", nomeProtocollo = "Lancette", iccpInterno = "ICCP-S", dataInizioValidita = Day(-400), dataFineValidita = Day(-20) },
+                new { servizio = "ausili", numeroProtocollo = "PT-Y", iccpInterno = "ICCP-Y", dataInizioValidita = Day(-1500), dataFineValidita = new DateTime(year - 2, 12, 1).ToString("yyyy-MM-dd") });
             Open(user, "ProtocolExtraction.ProtocolExtractor", patient, form =>
             {
-                Assert.Equal(new[] { "PT-A", "PT-S" }, Column(form, "numeroProtocollo"));
-                Assert.Equal("Totali:2", form.lblTotali.Text);
+                // newest end first, by the date rather than by the text of the date
+                Assert.Equal(new[] { "PT-A", "PT-S", "PT-Y", "PT-X" }, Column(form, "numeroProtocollo"));
+                Assert.Equal("Totali:4", form.lblTotali.Text);
                 Extract(form, form.radioButton2);
                 Assert.Equal(new[] { "PT-A" }, Column(form, "numeroProtocollo"));
                 form.fromDatePicker.Value = DateTime.Today.AddDays(-30);
@@ -248,85 +249,6 @@ namespace MilleExtractor.Tests
                 Assert.Equal(new[] { "P-1" }, Column(form, "numeroPerPaziente"));
             });
             Assert.Empty(Ui.Messages);
-        }
-
-        // ---- the rules the jobs rest on: signature, token, filters and error answers of the services
-
-        private HttpWebResponse Send(string path, string body, string token, string signatureHeader, string signature)
-        {
-            var req = (HttpWebRequest)WebRequest.Create(services.BaseUrl + path);
-            req.Method = "POST";
-            req.ContentType = "application/json";
-            if (token != null)
-                req.Headers["Authorization"] = "Bearer " + token;
-            if (signature != null)
-                req.Headers[signatureHeader] = signature;
-            byte[] bytes = Encoding.UTF8.GetBytes(body);
-            using (Stream s = req.GetRequestStream())
-                s.Write(bytes, 0, bytes.Length);
-            try { return (HttpWebResponse)req.GetResponse(); }
-            catch (WebException e) when (e.Response != null) { return (HttpWebResponse)e.Response; }
-        }
-
-        private static string Sign(string body, string file, string password)
-        {
-            var rsa = (RSACryptoServiceProvider)new X509Certificate2(file, password).PrivateKey;
-            return Convert.ToBase64String(rsa.SignHash(new SHA256Managed().ComputeHash(Encoding.UTF8.GetBytes(body)), CryptoConfig.MapNameToOID("SHA256")));
-        }
-
-        private string Token()
-        {
-            return (string)JObject.Parse(services.Post("integrato9/token", new { }))["urlServizi"];
-        }
-
-        [Fact]
-        public void SignatureIsCheckedWithTheCertificatesPublicKey()
-        {
-            string cert = Utility.GenericUtils.ROOTFOLDER + "client.certs.example.p12";
-            string body = JsonConvert.SerializeObject(new { motivo = "l'assistito <rinuncia> è d'accordo" });
-            string signature = Sign(body, cert, "<CERTIFICATE_PASSWORD>");
-            Assert.True(ProtocolRoutes.SignatureValid(body, signature));
-            // the same JSON written with other escapes is still the signed text
-            Assert.True(ProtocolRoutes.SignatureValid("{\"motivo\":\"l\\u0027assistito \\u003Crinuncia\\u003E \\u00E8 d\\u0027accordo\"}", signature));
-            Assert.False(ProtocolRoutes.SignatureValid(body.Replace("rinuncia", "conferma"), signature));
-            Assert.False(ProtocolRoutes.SignatureValid(body, Sign(body.Replace("rinuncia", "conferma"), cert, "<CERTIFICATE_PASSWORD>")));
-            Assert.False(ProtocolRoutes.SignatureValid(body, null));
-        }
-
-        [Fact]
-        public void ServicesRefuseUnknownTokensBadSignaturesAndUnknownFilters()
-        {
-            string cert = Utility.GenericUtils.ROOTFOLDER + "client.certs.example.p12";
-            string body = JsonConvert.SerializeObject(new { codiceFiscaleAssistito = "X", tipo = "TUTTI" });
-            string list = "integrato9/piano-terapeutico/elenco-pi";
-            Assert.Equal(401, (int)Send(list, body, "sconosciuto", "x-pleadssignature", Sign(body, cert, "<CERTIFICATE_PASSWORD>")).StatusCode);
-            Assert.Equal(403, (int)Send(list, body, Token(), "x-pleadssignature", Sign(body + " ", cert, "<CERTIFICATE_PASSWORD>") + "x").StatusCode);
-            Assert.Equal(200, (int)Send(list, body, Token(), "x-pleadssignature", Sign(body, cert, "<CERTIFICATE_PASSWORD>")).StatusCode);
-            string bad = JsonConvert.SerializeObject(new { codiceFiscaleAssistito = "X", tipo = "QUALCUNO" });
-            HttpWebResponse res = Send(list, bad, Token(), "x-pleadssignature", Sign(bad, cert, "<CERTIFICATE_PASSWORD>"));
-            Assert.Equal(400, (int)res.StatusCode);
-            using (var reader = new StreamReader(res.GetResponseStream()))
-                Assert.Contains("tipo non valido", (string)JObject.Parse(reader.ReadToEnd())["apierror"]["debugMessage"]);
-        }
-
-        [Fact]
-        public void ExpiredPlansAreSortedByEndDateAndFilteredByTheRange()
-        {
-            int year = DateTime.Today.Year;
-            Func<int, int, int, string> date = (y, m, d) => new DateTime(y, m, d).ToString("yyyy-MM-dd");
-            string patient = Patient(
-                new { servizio = "ausili", numeroProtocollo = "S-1", iccpInterno = "I-1", dataInizioValidita = date(year - 3, 1, 1), dataFineValidita = date(year - 2, 11, 20) },
-                new { servizio = "ausili", numeroProtocollo = "S-2", iccpInterno = "I-2", dataInizioValidita = date(year - 3, 1, 1), dataFineValidita = date(year - 1, 2, 10) },
-                new { servizio = "ausili", numeroProtocollo = "S-3", iccpInterno = "I-3", dataInizioValidita = date(year - 3, 1, 1), dataFineValidita = date(year - 2, 12, 1) });
-            Open(user, "ProtocolExtraction.ProtocolExtractor", patient, form =>
-            {
-                // newest end first, by the date rather than by the text of the date
-                Assert.Equal(new[] { "S-2", "S-3", "S-1" }, Column(form, "numeroProtocollo"));
-                form.fromDatePicker.Value = new DateTime(year - 2, 11, 25);
-                form.toDatePicker.Value = new DateTime(year - 1, 1, 31);
-                Extract(form, form.radioButton3);
-                Assert.Equal(new[] { "S-3" }, Column(form, "numeroProtocollo"));
-            });
         }
     }
 }

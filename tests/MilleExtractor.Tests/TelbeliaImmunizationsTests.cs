@@ -73,7 +73,7 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void Listing_ShowsTickedKindsWithStateAndTotal()
+        public void ListingShowsTickedKindsWithStateAndTotal()
         {
             Dose("0005", "Antinfluenzale", "FLU1");
             Dose("PCV", "Pneumococco", "PN1");
@@ -98,7 +98,7 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void Sending_NewChangedDeletedAndRefusedDoses()
+        public void SendingNewChangedDeletedAndRefusedDoses()
         {
             string flu = Dose("0005", "Antinfluenzale", "FLU1");
             string pcv = Dose("PCV", "Pneumococco", "PN1");
@@ -214,7 +214,7 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void RiskCategory_ExtensionCodesTakeVaccineSpecificKeyFirst()
+        public void RiskCategoryExtensionCodesTakeVaccineSpecificKeyFirst()
         {
             string flu = Dose("0005", "Antinfluenzale", "FLU1");
             string pcv = Dose("PCV", "Pneumococco", "PN1", "X1");
@@ -237,7 +237,7 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void RiskCategory_DoseCodeGivesCategoryOrConditionAndUnknownCodesShowDash()
+        public void RiskCategoryDoseCodeGivesCategoryOrConditionAndUnknownCodesShowDash()
         {
             Dose("0005", "Antinfluenzale", "FLU1", "R65");
             Dose("PCV", "Pneumococco", "PN1", "X1");
@@ -256,7 +256,7 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void Sending_FailedDosesKeepTheirOwnRecords()
+        public void SendingFailedDosesKeepTheirOwnRecords()
         {
             string a = Dose("0005", "Antinfluenzale", "");
             string b = Dose("PCV", "Pneumococco", "");

@@ -42,7 +42,7 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void Estrai_lists_the_doses_of_the_ticked_kinds_with_state_and_total()
+        public void EstraiListsTheDosesOfTheTickedKindsWithStateAndTotal()
         {
             string user = HostDb.NewUser();
             string patient = HostDb.NewPatient("Bianchi", "Anna", "BNCNNA50C44H501X", user, "F");
@@ -65,7 +65,7 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void Invia_stops_before_the_registry_and_stores_nothing()
+        public void InviaStopsBeforeTheRegistryAndStoresNothing()
         {
             string user = HostDb.NewUser();
             string patient = HostDb.NewPatient("Verdi", "Carlo", "VRDCRL40A01H501Z", user);
@@ -90,7 +90,7 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void The_send_state_comes_from_the_history_entries_of_the_dose()
+        public void TheSendStateComesFromTheHistoryEntriesOfTheDose()
         {
             string user = HostDb.NewUser();
             string patient = HostDb.NewPatient("Neri", "Luca", "NRELCU45B02H501Y", user);
@@ -121,7 +121,7 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
-        public void The_associated_vaccines_come_from_the_risk_category_or_the_dose_codes()
+        public void TheAssociatedVaccinesComeFromTheRiskCategoryOrTheDoseCodes()
         {
             string user = HostDb.NewUser();
             string patient = HostDb.NewPatient("Gialli", "Sara", "GLLSRA55C41H501W", user, "F");

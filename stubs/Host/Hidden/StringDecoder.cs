@@ -1,5 +1,5 @@
-// Stand-in for the host's hidden-string helper. It decodes nothing: each call answers a marker
-// built from the number alone (see DESIGN.md, "Hidden strings").
+// Stand-in for the host's hidden-string helper, which the code calls for its texts, SQL and URLs. It
+// decodes nothing: each call answers the marker "#n" built from the number n alone.
 namespace StringResources
 {
     public static class StringDecoder

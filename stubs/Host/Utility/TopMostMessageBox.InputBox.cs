@@ -15,10 +15,8 @@ namespace Utility
 
         /// <param name="label">text beside the field</param>
         /// <param name="defaultValue">initial text of the field</param>
-        /// <param name="maxLength">longest text accepted (-1: any)</param>
         /// <param name="multiline">a field of several lines</param>
-        /// <param name="allowedChars">the only characters accepted ("": any)</param>
-        /// <param name="password">hides the typed text</param>
+        /// <remarks>The project passes no length limit, no allowed characters and no password mode, so those are not handled.</remarks>
         public static string ShowInputBox(string text, string caption, MessageBoxButtons buttons, string label, string defaultValue,
             int maxLength, bool multiline, string allowedChars, bool password)
         {
@@ -39,12 +37,7 @@ namespace Utility
                     Location = new Point(10, 52),
                     Size = new Size(400, multiline ? 90 : 20),
                     Multiline = multiline,
-                    UseSystemPasswordChar = password,
                 };
-                if (maxLength > 0)
-                    box.MaxLength = maxLength;
-                if (!string.IsNullOrEmpty(allowedChars))
-                    box.KeyPress += (s, e) => e.Handled = !char.IsControl(e.KeyChar) && allowedChars.IndexOf(e.KeyChar) < 0;
                 int y = form.ClientSize.Height - 34;
                 var ok = new Button { Name = "ok", Text = "OK", DialogResult = DialogResult.OK, Location = new Point(250, y) };
                 form.Controls.AddRange(new Control[] { prompt, hint, box, ok });
