@@ -400,7 +400,7 @@ namespace Lanvedor.GALSARA
                                        condizioneRischio + "|" +
                                        categoriaRischio + "|" +
                                        lotto + "|" +
-                                       Convert.ToDateTime(lottoScadenza).ToString("dd/MM/yy 00:00:00") + "|" +
+                                       (string.IsNullOrEmpty(lottoScadenza) ? "" : Convert.ToDateTime(lottoScadenza).ToString("dd/MM/yy 00:00:00")) + "|" +
                                        codiceAic + "|" +
                                        pregressoCovid + "|" +
                                        tamponeCovid;

@@ -251,6 +251,18 @@ namespace MilleExtractor.Tests
         }
 
         [Fact]
+        public void ChangeOfADoseWithoutLotExpiryIsSent()
+        {
+            string dose = NewDose();
+            HostDb.Exec("update vaccini set lotto = 'LOT1', sito_inoculo = 'LD' where id = @p0::int", dose);
+            string id = Example("vaccine", "send", patient, dose, "medico", "pwd");
+            HostDb.Exec("update vaccini set sito_inoculo = 'RD' where id = @p0::int", dose);
+            Assert.Equal(id, Example("vaccine", "send", patient, dose, "medico", "pwd"));
+            Assert.Equal("DELD", (string)Registry().Single()["CodiceSitoInoculazione"]);
+            Assert.StartsWith("|||RD|||LOT1||", Record().Data.Single().ImmuCheckData);
+        }
+
+        [Fact]
         public void PendingSendsAreReported()
         {
             string dose = NewDose();

@@ -73,5 +73,24 @@ namespace MilleExtractor.Tests
                 });
             Assert.Equal(new[] { "Estrattore sconosciuto: Nessuno.Estrattore", Utility.Translation.InputCodiceFiscaleOCognome }, Ui.Messages);
         }
+
+        [Fact]
+        public void ContactWindowsPatientSearchListsOnlyInternalPatients()
+        {
+            string user = HostDb.NewUser();
+            string cognome = "Interni" + DateTime.Now.Ticks;
+            HostDb.NewPatient(cognome, "Ada", "NTRDAA50C44H501A", user);
+            HostDb.Exec("update pazienti set tipo_convenzione = 'E' where id = @p0::int", HostDb.NewPatient(cognome, "Bea", "NTRBEA50C44H501B", user));
+            Ui.Run(() => new frmExtractor(user, "medico", "pwd", "Vaccination.Extraction.ImmunizationExtractor", ""),
+                f => ((frmExtractor)f).radioButton2.PerformClick(),
+                dialog =>
+                {
+                    var search = (FindPatient)dialog;
+                    Find<TextBox>(search, "txtCognome").Text = cognome;
+                    Find<Button>(search, "btnRicerca").PerformClick();
+                    Assert.Equal(new[] { "Ada" }, Find<ListView>(search, "lstPatient").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+                    search.Close();
+                });
+        }
     }
 }

@@ -114,7 +114,7 @@ namespace MilleBridge.Adapter
 
         public List<IPaziente> GetPatientFromIdLst(List<string> ids)
         {
-            return Query("select * from pazienti where id::text = any(@p0) order by cognome, nome", Map, ids.ToArray())
+            return Query("select * from pazienti where id::text = any(@p0) order by cognome, nome", Map, (object)ids.ToArray())
                 .Cast<IPaziente>().ToList();
         }
     }
