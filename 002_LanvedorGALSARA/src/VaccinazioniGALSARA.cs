@@ -339,9 +339,10 @@ namespace Lanvedor.GALSARA
             // Same place mapping as the send: "2" becomes "1", anything else an empty string.
             string mwLuogo = luogo == "2" ? "1" : "";
 
-            // Entries are matched by registry id. A failed send has an empty id, so repeated
-            // failures update the same empty-id entry instead of adding new ones.
-            if (json.Data.FindAll(imm => imm.ImmunizationId == idVaccinoEvacs).Count == 0)
+            // Entries are matched by registry id. A failed send has an empty id, so its entry is
+            // told apart by the local vaccination id.
+            Predicate<JsonImmunization> sameEntry = imm => imm.ImmunizationId == idVaccinoEvacs && (!string.IsNullOrEmpty(idVaccinoEvacs) || imm.MwId == idVaccinoMw);
+            if (json.Data.FindAll(sameEntry).Count == 0)
             {                                
                 json.Data.Add(new JsonImmunization()
                 {
@@ -368,7 +369,7 @@ namespace Lanvedor.GALSARA
             else
             {
                 // Every entry sharing the id is updated, not only the first.
-                foreach (var vaccino in json.Data.FindAll(imm => imm.ImmunizationId == idVaccinoEvacs))
+                foreach (var vaccino in json.Data.FindAll(sameEntry))
                 {
                     try
                     {
@@ -387,8 +388,8 @@ namespace Lanvedor.GALSARA
                         {
                             vaccino.ToBeDeleted = false;
                             vaccino.Deleted = true;
-                            // Clearing the id means a later entry with an empty id will match this
-                            // deleted one.
+                            // Clearing the id leaves the deleted entry out of later matches by
+                            // registry id.
                             vaccino.ImmunizationId = "";
                         }
                         else

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -95,16 +96,20 @@ namespace MilleExtractor.Tests
         {
             string sent = NewDose("FF1234", 3);
             string refused = NewDose("", 2);
+            // a prior infection whose swab date is not written dd/MM/yyyy
+            HostDb.Exec("update vaccini set pregresso_covid = 'true', tampone_covid = '5/3/2021' where id = @p0::int", sent);
             Window(form =>
             {
                 form.btnOk_Click(null, null);
                 var held = Registry().Single();
                 Assert.Equal(codiceFiscale, (string)held["CodiceFiscale"]);
                 Assert.Equal("FF1234", (string)held["Lotto"]);
+                Assert.Equal("", (string)held["Campagna"]);
                 string id = (string)held["Id"];
                 Assert.Equal(id, HostDb.Scalar("select id_esterno from vaccini where id = @p0::int", sent));
                 var status = Status()["Data"];
                 Assert.Equal(id, (string)status.Single(s => (string)s["MwId"] == sent)["ImmunizationId"]);
+                Assert.EndsWith("#true#5/3/2021", (string)status.Single(s => (string)s["MwId"] == sent)["ImmuCheckData"]);
                 Assert.Contains("ERRORE: lotto mancante", (string)status.Single(s => (string)s["MwId"] == refused)["Error"]);
                 Assert.Contains("ERRORE: lotto mancante", Rows(form).Single(r => r.Vaccino.Id == refused).Errore);
 
@@ -122,11 +127,15 @@ namespace MilleExtractor.Tests
         {
             NewDose("FF1234", 3);
             NewDose("HH9012", 1);
+            NewDose("", 2);
             string html = Path.Combine(Path.GetTempPath(), "MilleExtractor_Stampa.html");
             File.Delete(html);
             Window(form =>
             {
                 form.btnOk_Click(null, null);
+                // the refused dose is still to send: only the two sent ones print as done
+                form.btnStampa.PerformClick();
+                Assert.Equal(2, Regex.Matches(File.ReadAllText(html), "INVIO=ESEGUITO").Count);
                 form.chkOnlyOnline.Checked = true;
                 form.btnEstrai_Click(null, null);
                 var rows = Rows(form);
@@ -138,7 +147,7 @@ namespace MilleExtractor.Tests
                 string summary = File.ReadAllText(html);
                 Assert.Contains("Totali inviate a fascicolo: 2", summary);
                 foreach (var row in rows)
-                    Assert.Contains("INVIO=" + row.Id + "nome=" + row.Nome + "CF=" + codiceFiscale, summary);
+                    Assert.Contains("INVIO=ESEGUITOnome=" + row.Nome + "CF=" + codiceFiscale, summary);
                 // closing with the registry's rows listed (rows without a patient) tells of the send
                 form.Close();
             });

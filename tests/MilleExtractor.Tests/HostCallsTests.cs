@@ -146,10 +146,14 @@ namespace MilleExtractor.Tests
         [Fact]
         public void RefusedDoseReturnsTheRegistryError()
         {
-            string esito = Call(() => com.InvioVaccinazione(Evento(NewDose("T13NOMAP"), "T13NOMAP"), "medico", "pwd"));
+            string first = NewDose("T13NOMAP"), second = NewDose("T13NOMAP");
+            string esito = Call(() => com.InvioVaccinazione(Evento(first, "T13NOMAP"), "medico", "pwd"));
             Assert.StartsWith("[ERROR]Associazione vaccinale non indicata", esito);
+            Call(() => com.InvioVaccinazione(Evento(second, "T13NOMAP"), "medico", "pwd"));
             Assert.Empty(Registry());
-            Assert.StartsWith("Associazione vaccinale non indicata", Record().Data.Single().Error);
+            // each refused dose keeps its own entry
+            Assert.Equal(new[] { first, second }, Record().Data.Select(e => e.MwId));
+            Assert.All(Record().Data, e => Assert.StartsWith("Associazione vaccinale non indicata", e.Error));
         }
 
         [Fact]

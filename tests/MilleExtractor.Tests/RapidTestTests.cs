@@ -205,11 +205,13 @@ namespace MilleExtractor.Tests
             string user = Doctor();
             Test(HostDb.NewPatient("Bianchi", "Anna", Cf("BNCNNA"), user, "F"), "1", "KIT9-Ignoto\tCOVID-19 Ag\n{0} 10:45");
             Test(HostDb.NewPatient("Verdi", "Luca", Cf("VRDLCU"), user), "0", null);
+            // a kit line without the dash before the kit's name
+            Test(HostDb.NewPatient("Neri", "Paolo", Cf("NREPLA"), user), "0", "Panbio\n{0} 10:45");
             Run(user, (form, server) =>
             {
                 Send(form);
-                Assert.Equal(new[] { "-", "-" }, Column(form, "Prot. Sinfonia"));
-                Assert.Equal(new[] { "Non inviabile a Sinfonia", "Non inviabile a Sinfonia" }, Column(form, "Errore"));
+                Assert.Equal(new[] { "-", "-", "-" }, Column(form, "Prot. Sinfonia"));
+                Assert.Equal(new[] { "Non inviabile a Sinfonia", "Non inviabile a Sinfonia", "Non inviabile a Sinfonia" }, Column(form, "Errore"));
                 Assert.Empty(Regional(server));
             });
         }

@@ -36,10 +36,10 @@ namespace MilleExtractor.Tests
             return user;
         }
 
-        private static string Exam(string patient, string code, int daysAgo = 1)
+        private static string Exam(string patient, string code, int daysAgo = 1, string valoreNormale = null)
         {
-            return HostDb.Scalar("insert into accertamenti (id_paziente, codice_accertamento, data_registrazione, codice_mw_risultato_fuori_norma) " +
-                                 "values (@p0::int, 'COV19AG', now() - make_interval(days => @p2), @p1) returning id", patient, code, daysAgo).ToString();
+            return HostDb.Scalar("insert into accertamenti (id_paziente, codice_accertamento, data_registrazione, codice_mw_risultato_fuori_norma, valore_normale) " +
+                                 "values (@p0::int, 'COV19AG', now() - make_interval(days => @p2), @p1, @p3) returning id", patient, code, daysAgo, valoreNormale).ToString();
         }
 
         private static frmExtractor Open(string user, string project = Project)
@@ -94,7 +94,8 @@ namespace MilleExtractor.Tests
             string user = Doctor();
             string cf = Cf("BNCNNA");
             string patient = HostDb.NewPatient("Bianchi", "Anna", cf, user, "F");
-            string exam = Exam(patient, "1");
+            // a normal value of one line without a tab: the defaults are sent
+            string exam = Exam(patient, "1", valoreNormale: "Tampone rapido");
             Ui.Run(() => Open(user), f =>
             {
                 var form = (frmExtractor)f;
@@ -133,6 +134,8 @@ namespace MilleExtractor.Tests
                 JArray state = State(patient);
                 state[0]["ToBeDeleted"] = true;
                 HostDb.Exec("update allegati set testo = @p1 where id_paziente = @p0 and id = 'DatiArmadioWeb'", patient, new JObject { ["Data"] = state }.ToString());
+                // another attachment of the patient does not list the deletion twice
+                HostDb.Exec("insert into allegati (id_paziente, id, tipo, id_medico, riferimento) values (@p0, 'vax', 1, @p1::int, 'MilleVax')", patient, user);
                 string id = (string)state[0]["Id"];
 
                 form.btnEstrai_Click(null, null);

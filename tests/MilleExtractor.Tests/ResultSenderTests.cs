@@ -42,10 +42,10 @@ namespace MilleExtractor.Tests
             return patient;
         }
 
-        private static string Exam(string patient, string code, int daysAgo = 1)
+        private static string Exam(string patient, string code, int daysAgo = 1, string valoreNormale = null)
         {
-            return HostDb.Scalar("insert into accertamenti (id_paziente, codice_accertamento, data_registrazione, codice_mw_risultato_fuori_norma) " +
-                                 "values (@p0::int, 'COV19AG', now() - make_interval(days => @p2), @p1) returning id", patient, code, daysAgo).ToString();
+            return HostDb.Scalar("insert into accertamenti (id_paziente, codice_accertamento, data_registrazione, codice_mw_risultato_fuori_norma, valore_normale) " +
+                                 "values (@p0::int, 'COV19AG', now() - make_interval(days => @p2), @p1, @p3) returning id", patient, code, daysAgo, valoreNormale).ToString();
         }
 
         private static frmExtractor Open(string user, string project = Project)
@@ -113,20 +113,26 @@ namespace MilleExtractor.Tests
             string user = Doctor();
             string cf = Cf("BNCNNA");
             string patient = Patient(user, cf);
-            string exam = Exam(patient, "1");
+            // a normal value of one line: the result only, the date and time from the exam
+            string exam = Exam(patient, "1", valoreNormale: "Positivo: antigene");
+            string timedCf = Cf("VRDLCU");
+            Exam(Patient(user, timedCf, "Verdi", "Luca"), "1", valoreNormale: "Negativo: antigene\n14/03/2026 Metodo Date10:45");
             Ui.Run(() => Open(user), f =>
             {
                 var form = (frmExtractor)f;
                 form.btnEstrai_Click(null, null);
                 form.btnOk_Click(null, null);
                 form.btnEstrai_Click(null, null);
-                string id = Rows(form, "Id").Single();
+                Assert.Equal(new[] { "Inviato", "Inviato" }, Rows(form, "StatoDescrizione"));
+                string id = (string)State(patient).Single()["Id"];
                 Assert.StartsWith("PR", id);
-                Assert.Equal(new[] { "Inviato" }, Rows(form, "StatoDescrizione"));
 
                 JToken booking = Bookings().Single(r => (string)r["Id"] == id);
                 Assert.Equal(cf, (string)booking["CodiceFiscalePaziente"]);
                 Assert.Equal("NO", (string)booking["Risposta"]);
+                Assert.Equal("Positivo", (string)booking["Esito"]);
+                Assert.Matches(@"^\d\d-\d\d-\d{4}T\d\d:\d\d$", (string)booking["DataOra"]);
+                Assert.EndsWith("T10:45", (string)Bookings().Single(r => (string)r["CodiceFiscalePaziente"] == timedCf)["DataOra"]);
                 Assert.Equal(exam, (string)State(patient).Single()["MwId"]);
                 string pdf = (string)HostDb.Scalar("select full_path_name from allegati where id_paziente = @p0 and id = @p1 and tipo = 2", patient, exam);
                 Assert.StartsWith("%PDF", File.ReadAllText(pdf));
@@ -219,16 +225,20 @@ namespace MilleExtractor.Tests
         public void ARefusalShowsItsMessageAndIsOfferedOnceMore()
         {
             string user = Doctor();
-            Exam(Patient(user, "NRIPLA", "Neri", "Paolo"), "0");
+            string patient = Patient(user, "NRIPLA", "Neri", "Paolo");
+            string first = Exam(patient, "0"), second = Exam(patient, "0", 2);
             Ui.Run(() => Open(user), f =>
             {
                 var form = (frmExtractor)f;
                 form.btnEstrai_Click(null, null);
                 form.btnOk_Click(null, null);
-                Assert.Equal(new[] { "400 : Bad Request: codice fiscale non valido NRIPLA" }, Column(form, "Note"));
-                // the next listing shows it closed, the one after leaves it out
+                Assert.Equal(new[] { "400 : Bad Request: codice fiscale non valido NRIPLA" }, Column(form, "Note").Distinct());
+                // each refused exam keeps its own entry
+                Assert.Equal(new[] { first, second }, State(patient).Select(e => (string)e["MwId"]).OrderBy(int.Parse));
+                // the next listing shows them closed, the one after leaves them out
                 form.btnEstrai_Click(null, null);
-                Assert.Equal(new[] { "400 : Bad Request: codice fiscale non valido NRIPLA |E|" }, Column(form, "Note"));
+                Assert.Equal(new[] { "400 : Bad Request: codice fiscale non valido NRIPLA |E|" }, Column(form, "Note").Distinct());
+                Assert.Equal(2, Column(form, "Note").Length);
                 form.btnEstrai_Click(null, null);
                 Assert.Empty(Column(form, "Note"));
             });

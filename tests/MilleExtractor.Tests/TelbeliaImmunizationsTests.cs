@@ -183,11 +183,14 @@ namespace MilleExtractor.Tests
             string html = null;
             Dose("0005", "Antinfluenzale", "FLU1");
             Dose("CO01", "Covid", "CV1");
+            HostDb.Exec("update vaccini set via_somministrazione = 'SQ' where id_paziente = @p0::int", patientId);
             Ui.Run(Window, form =>
             {
                 var f = (frmExtractor)form;
                 Extract(f);
                 f.btnOk_Click(null, null);
+                // subcutaneous
+                Assert.All(Registry(), v => Assert.Equal("03", (string)v["viaSomministrazione"]));
 
                 List<ImmunizationView> online = Extract(f, true);
                 Assert.Equal(2, online.Count);
@@ -201,7 +204,7 @@ namespace MilleExtractor.Tests
                 typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(f.resultsGrid, new object[] { new DataGridViewCellEventArgs(f.resultsGrid.Columns["Dettaglio"].Index, 0) });
                 Ui.Pump();
-                Assert.Contains(Ui.Messages, m => m.StartsWith("Vaccino: " + local[0].Vaccino.Nome) && m.Contains("Sito di inoculo: DELTOIDE SINISTRO"));
+                Assert.Contains(Ui.Messages, m => m.StartsWith("Vaccino: " + local[0].Vaccino.Nome) && m.Contains("Sito di inoculo: DELTOIDE SINISTRO") && m.Contains("Via di somministrazione: SOTTOCUTANEA"));
 
                 string file = Path.Combine(Path.GetTempPath(), "MilleExtractor_Stampa.html");
                 File.Delete(file);

@@ -114,9 +114,15 @@ namespace MilleExtractor.Tests
             {
                 Func<string, ImmunizationView> row = id => Rows(form).Single(r => r.Vaccino.Id == id);
                 Assert.Equal(new object[] { enStati.Inviato, false, "R1" }, new object[] { row(sent).StatoVaccino, row(sent).DaInviare, row(sent).Id });
-                Assert.Equal(new object[] { enStati.Da_inviare, true, null }, new object[] { row(edited).StatoVaccino, row(edited).DaInviare, row(edited).Id });
+                Assert.Equal(new object[] { enStati.Da_aggiornare, true, "R2" }, new object[] { row(edited).StatoVaccino, row(edited).DaInviare, row(edited).Id });
                 Assert.Equal(new object[] { enStati.Da_aggiornare, true, "R3" }, new object[] { row(updated).StatoVaccino, row(updated).DaInviare, row(updated).Id });
                 Assert.Equal("Totali: 3 - Da inviare: 2 - Inviati: 1", form.lblTotali.Text);
+
+                // a history that cannot be read lists the doses as not sent
+                HostDb.Exec("update allegati set testo = '{\"Data\":[{\"IdUtente\":\"x\"}' where id_paziente = @p0 and id = 'VACCINAZIONE'", patient);
+                form.btnEstrai_Click(null, null);
+                Assert.All(Rows(form), r => Assert.Equal(enStati.Da_inviare, r.StatoVaccino));
+                Assert.Equal(3, Rows(form).Count);
             });
         }
 

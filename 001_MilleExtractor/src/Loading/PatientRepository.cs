@@ -145,18 +145,16 @@ namespace Loading
                                     paziente.CodiceFiscale = dbDataReader[StringResources.StringDecoder.GetText(646971472 ^ 647010372)].ToString();
                                     paziente.Email = dbDataReader[StringResources.StringDecoder.GetText(-196800104 << 3 ^ -1574380240)].ToString();
                                     paziente.Cellulare = dbDataReader[StringResources.StringDecoder.GetText(-950076429 ^ -950115385)].ToString();
-                                    // The direct cast needs the column to come back as a DateTime.
-                                    // A DBNull or any other type throws InvalidCastException here.
-                                    paziente.DataNascita = (DateTime)dbDataReader[StringResources.StringDecoder.GetText(-240787815 << 2 ^ -963124692)];
-                                    // The null test compares against a C# null, not DBNull.Value.
-                                    // A linked column that is NULL in the database is therefore
-                                    // still wrapped, using ToString() on DBNull, which gives an
-                                    // empty string.
-                                    paziente.SetRelative((dbDataReader[StringResources.StringDecoder.GetText(unchecked(-(135048538)) ^ -135037926)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-1303509447 >> 4 ^ -81473825)].ToString()));
-                                    paziente.SetGuardian((dbDataReader[StringResources.StringDecoder.GetText(-1161352424 ^ 1644495979 ^ -658374215)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-566839692 ^ -566847298)].ToString()));
-                                    paziente.SetReferral((dbDataReader[StringResources.StringDecoder.GetText(-196800104 << 3 ^ -1574395368)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(1417232629 ^ 1417244205)].ToString()));
-                                    paziente.SetInsurer((dbDataReader[StringResources.StringDecoder.GetText(-232188783 ^ -1995218635 ^ 2067422028)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(512327493 ^ 464766318 ^ 87725251)].ToString()));
-                                    paziente.SetSponsor((dbDataReader[StringResources.StringDecoder.GetText(~-1987624560 ^ 1987612821)] == null) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-449916207 ^ -645818748 ^ 1018129071)].ToString()));
+                                    // A birth date that is NULL, or not a date, is left unset
+                                    // (DateTime.MinValue).
+                                    paziente.DataNascita = dbDataReader[StringResources.StringDecoder.GetText(-240787815 << 2 ^ -963124692)] as DateTime? ?? DateTime.MinValue;
+                                    // A linked column that is NULL in the database leaves that link
+                                    // unset.
+                                    paziente.SetRelative((dbDataReader[StringResources.StringDecoder.GetText(unchecked(-(135048538)) ^ -135037926)] == DBNull.Value) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-1303509447 >> 4 ^ -81473825)].ToString()));
+                                    paziente.SetGuardian((dbDataReader[StringResources.StringDecoder.GetText(-1161352424 ^ 1644495979 ^ -658374215)] == DBNull.Value) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-566839692 ^ -566847298)].ToString()));
+                                    paziente.SetReferral((dbDataReader[StringResources.StringDecoder.GetText(-196800104 << 3 ^ -1574395368)] == DBNull.Value) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(1417232629 ^ 1417244205)].ToString()));
+                                    paziente.SetInsurer((dbDataReader[StringResources.StringDecoder.GetText(-232188783 ^ -1995218635 ^ 2067422028)] == DBNull.Value) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(512327493 ^ 464766318 ^ 87725251)].ToString()));
+                                    paziente.SetSponsor((dbDataReader[StringResources.StringDecoder.GetText(~-1987624560 ^ 1987612821)] == DBNull.Value) ? null : new IdMwPatient(dbDataReader[StringResources.StringDecoder.GetText(-449916207 ^ -645818748 ^ 1018129071)].ToString()));
                                     // The record is added only after every field has been set, so
                                     // a row that fails partway through never reaches the list.
                                     _pazienti.Add(paziente);

@@ -322,7 +322,7 @@ namespace MilleExtraction
                                     if (j?.Error?.StartsWith("400 : Bad Requ") == true)
                                     {
                                         ord.Errore += " |E|";
-                                        this.SaveReferenceAttachment(ord, null);
+                                        this.SaveReferenceAttachment(ord, a);
                                     }
                                     ix++;
                                 }
@@ -519,17 +519,17 @@ namespace MilleExtraction
                                 {
                                     var firstLine = GetLine(valoreNormale, 1);
                                     // The result is the first line of ValoreNormale up to the
-                                    // first ':'. For example, "Positivo: 12" gives "Positivo". If
-                                    // a line has no ':', IndexOf returns -1, Substring throws, and
-                                    // the outer catch marks the row as failed.
-                                    esito = firstLine?.Substring(0, firstLine.IndexOf(":"));
+                                    // first ':'. For example, "Positivo: 12" gives "Positivo". A
+                                    // line without ':' gives an empty result, so the default below
+                                    // applies.
+                                    esito = firstLine?.Substring(0, Math.Max(0, firstLine.IndexOf(":")));
                                     var secondLine = GetLine(valoreNormale, 2);
-                                    // The date is the second line up to "Me". If "Me" is missing,
-                                    // this also throws and the row goes into error.
-                                    data = secondLine?.Substring(0, secondLine.IndexOf("Me"));
-                                    // If "Date" is missing, IndexOf gives -1, and -1 + 1 = 0, so
-                                    // the whole second line is taken.
-                                    ora = secondLine?.Substring(secondLine.IndexOf("Date") + 1);
+                                    // The date is the second line up to "Me"; it stays empty
+                                    // without "Me" or without a second line.
+                                    data = secondLine?.Substring(0, Math.Max(0, secondLine.IndexOf("Me")));
+                                    // The time follows the "Date" label. If "Date" is missing, the
+                                    // whole second line is taken.
+                                    ora = secondLine?.Substring(secondLine.IndexOf("Date") < 0 ? 0 : secondLine.IndexOf("Date") + "Date".Length);
                                 }
                                 // Defaults used when the text is empty or cannot give a value.
                                 // "Punti" is sent as "Negativo".
@@ -547,7 +547,7 @@ namespace MilleExtraction
                                 }
                                 if (string.IsNullOrEmpty(ora))
                                 {
-                                    ora = accertamento.DataRegistrazione.Value.ToString("dd/MM/yyyy");
+                                    ora = accertamento.DataRegistrazione.Value.ToString("HH:mm");
                                 }
 
                                 // The timestamp is the date with '/' replaced by '-', then "T",
@@ -688,7 +688,7 @@ namespace MilleExtraction
             return string.Empty;
         }
         /// <summary>
-        /// lineNumber starts at 1. Asking past the last line, or passing an empty text, gives "".
+        /// lineNumber starts at 1. Asking past the last line, or passing an empty text, gives null.
         /// </summary>
         public static string GetLine(string text, int lineNumber)
         {
@@ -708,7 +708,7 @@ namespace MilleExtraction
             }
 
 
-            return "";
+            return null;
 
         }
         private static System.Data.Common.DbConnection CreateMySqlConnection(string builder)
@@ -741,7 +741,9 @@ namespace MilleExtraction
 
 
             // Aggiungo
-            if (json.Data.FindAll(d => d.Id == row.Id).Count == 0)
+            // An entry without a service Id is told apart by its exam.
+            Predicate<JsonGeneric> sameEntry = d => d.Id == row.Id && (!string.IsNullOrEmpty(row.Id) || d.MwId == (accertamento == null ? "" : accertamento.Id));
+            if (json.Data.FindAll(sameEntry).Count == 0)
             {
                 json.Data.Add(new JsonGeneric()
                 {
@@ -762,7 +764,7 @@ namespace MilleExtraction
             else
             {
                 // Aggiorno
-                foreach (JsonGeneric l in json.Data.FindAll(d => d.Id == row.Id))
+                foreach (JsonGeneric l in json.Data.FindAll(sameEntry))
                 {
                     try
                     {

@@ -39,6 +39,7 @@ namespace MilleExtractor
                 _GUI = new frmExtractor(userId, username, password, project, patientId);
                 _GUI.Shown += delegate { _shown.Set(); };
                 _GUI.ShowDialog();
+                _GUI.Dispose();
                 _formCloseCompleteFlag = true;
             });
             // WinForms dialogs need a single-threaded apartment thread; this must be set before

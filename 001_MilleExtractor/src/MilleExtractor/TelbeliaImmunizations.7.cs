@@ -60,42 +60,43 @@ namespace MilleExtractor
 
                 if (TopMostMessageBox.Show($"Eliminare la vaccinazione con ID {item.Id}?", "Elimina vaccinazione", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
-                    // The grid row is deleted online first; the extra data below is then written
-                    // locally from the same in-memory item, so it must still hold the values read
-                    // before deletion.
-                    EliminaVaccino(item);
-
-                    #region salva informazioni aggiutive del vaccino
-                    // Any failure while saving the extra data is swallowed, so the online deletion
-                    // stands even when the local copy is not written.
-                    try
+                    // The grid row is deleted online first; only when the registry confirms the
+                    // deletion is the extra data below written locally from the same in-memory item,
+                    // so it must still hold the values read before deletion.
+                    if (EliminaVaccino(item))
                     {
-                        IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(mainFrm.ConnectionParams);
-                        // Only the part before the first '|' of the first reason is kept; with no
-                        // reasons an empty string is sent.
-                        var motivoVaccinazione = item.Vaccino.MotivoVaccinazione.Count > 0 ? item.Vaccino.MotivoVaccinazione[0].Split('|')[0] : "";
+                        #region salva informazioni aggiutive del vaccino
+                        // Any failure while saving the extra data is swallowed, so the online deletion
+                        // stands even when the local copy is not written.
+                        try
+                        {
+                            IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(mainFrm.ConnectionParams);
+                            // Only the part before the first '|' of the first reason is kept; with no
+                            // reasons an empty string is sent.
+                            var motivoVaccinazione = item.Vaccino.MotivoVaccinazione.Count > 0 ? item.Vaccino.MotivoVaccinazione[0].Split('|')[0] : "";
 
-                        // Boolean flags are stored as "1" or "0"; a null CampagnaVaccinale or
-                        // PercorsoVaccinale becomes "0", and a null Oscurato becomes false.
-                        vaccinoAdapter.SetInformazioniAggiuntiveVaccino(
-                            item.Vaccino.IdPazienteMw.IdStr,
-                            item.Vaccino.Id,
-                            item.Vaccino.SitoInoculo,
-                            item.Vaccino.ViaDiSomministrazione,
-                            item.Vaccino.CampagnaVaccinale == true ? "1" : "0",
-                            item.Vaccino.PercorsoVaccinale == true ? "1" : "0",
-                            "",
-                            motivoVaccinazione,
-                            item.Vaccino.CodicePip,
-                            item.Vaccino.CodiceIstatLuogoVaccinazione,
-                            item.Vaccino.CodiceDistrettoLuogoVaccinazione,
-                            item.Vaccino.Oscurato.GetValueOrDefault());
-                    }
-                    catch (Exception e)
-                    {
+                            // Boolean flags are stored as "1" or "0"; a null CampagnaVaccinale or
+                            // PercorsoVaccinale becomes "0", and a null Oscurato becomes false.
+                            vaccinoAdapter.SetInformazioniAggiuntiveVaccino(
+                                item.Vaccino.IdPazienteMw.IdStr,
+                                item.Vaccino.Id,
+                                item.Vaccino.SitoInoculo,
+                                item.Vaccino.ViaDiSomministrazione,
+                                item.Vaccino.CampagnaVaccinale == true ? "1" : "0",
+                                item.Vaccino.PercorsoVaccinale == true ? "1" : "0",
+                                "",
+                                motivoVaccinazione,
+                                item.Vaccino.CodicePip,
+                                item.Vaccino.CodiceIstatLuogoVaccinazione,
+                                item.Vaccino.CodiceDistrettoLuogoVaccinazione,
+                                item.Vaccino.Oscurato.GetValueOrDefault());
+                        }
+                        catch (Exception e)
+                        {
 
+                        }
+                        #endregion
                     }
-                    #endregion
 
                     mainFrm.resultsGrid.Refresh();
                 }
@@ -168,8 +169,8 @@ namespace MilleExtractor
             switch (vaccino.ViaDiSomministrazione)
             {
                 case "IM": return new Tuple<string, string>("01", "Intramuscolare");
-                case "ID": return new Tuple<string, string>("03", "Sottocutanea");
-                case "SQ": return new Tuple<string, string>("02", "Intradermica");
+                case "ID": return new Tuple<string, string>("02", "Intradermica");
+                case "SQ": return new Tuple<string, string>("03", "Sottocutanea");
                 case "PO": return new Tuple<string, string>("04", "Orale");
                 // NASINHL shares the "other route" pair with ALTRO.
                 case "NASINHL":

@@ -310,9 +310,9 @@ namespace MilleExtractor
                     if (!string.IsNullOrEmpty(note))
                     {
                         var prima = GetLine(note, 1);
-                        operatore = prima?.Substring(0, prima.IndexOf("-"));
+                        operatore = prima?.Substring(0, Math.Max(0, prima.IndexOf("-")));
                         var seconda = GetLine(note, 2);
-                        data = seconda?.Substring(0, seconda.IndexOf(" "));
+                        data = seconda?.Substring(0, Math.Max(0, seconda.IndexOf(" ")));
                         ora = seconda?.Substring(seconda.IndexOf(" ") + 1);
                     }
                     if (string.IsNullOrEmpty(operatore) || GetCampaniaCode(operatore) == "") operatore = "0";

@@ -474,8 +474,8 @@ namespace PatientProtocolExtractor
                             {
                                 Utility.TopMostMessageBox.Show(MilleExtractor.ConfigurationManager.messageErrorsDelete[2].ToString());
                                 // The list is reloaded after a successful delete, using whichever
-                                // radio button is currently checked.
-                                this.ExtractAndShowData(null, null);
+                                // radio button is currently checked and the chosen dates.
+                                this.ExtractAndShowData(this.form.fromDatePicker.Value, this.form.toDatePicker.Value);
                             }
                         }
                         catch (System.Exception ex)

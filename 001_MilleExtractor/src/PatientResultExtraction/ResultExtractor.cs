@@ -70,7 +70,7 @@ namespace PatientResultExtraction
 							// Finds patients of this doctor that have attachments with the MilleEsa
 							// (as SaveResultToAttachment writes, "MilleEsaWeb_SCS") or MilleVax
 							// references.
-							dbCommand.CommandText = "SELECT ID_PAZIENTE FROM ALLEGATI WHERE ID_MEDICO = " + this.currentUser.IdMw.IdStr + " and (riferimento like 'MilleEsa%' or riferimento like 'MilleVax%') ";
+							dbCommand.CommandText = "SELECT DISTINCT ID_PAZIENTE FROM ALLEGATI WHERE ID_MEDICO = " + this.currentUser.IdMw.IdStr + " and (riferimento like 'MilleEsa%' or riferimento like 'MilleVax%') ";
 							using(DbDataReader reader = dbCommand.ExecuteReader())
 							{
 								while(reader.Read())
@@ -515,13 +515,12 @@ namespace PatientResultExtraction
 							if(flag3)
 							{
 								// ValoreNormale line 1 gives the text up to the first tab. Line 2
-								// gives a first word and the rest after the first space. A line
-								// with no tab or space makes IndexOf return -1 and Substring
-								// throw, which is caught as an item error.
+								// gives a first word and the rest after the first space. A missing
+								// line, tab or space leaves the part empty, so its default applies.
 								string text4 = GetLineAt(valoreNormale, 1);
-								text = text4?.Substring(0, text4.IndexOf("\t"));
+								text = text4?.Substring(0, Math.Max(0, text4.IndexOf("\t")));
 								string text5 = GetLineAt(valoreNormale, 2);
-								text2 = text5?.Substring(0, text5.IndexOf(" "));
+								text2 = text5?.Substring(0, Math.Max(0, text5.IndexOf(" ")));
 								text3 = text5?.Substring(text5.IndexOf(" ") + 1);
 							}
 							bool flag4 = string.IsNullOrEmpty(text);
@@ -675,7 +674,7 @@ namespace PatientResultExtraction
 		}
 
 		/// <summary>
-		/// Line numbers start at 1. Returns "" when the text has fewer lines.
+		/// Line numbers start at 1. Returns null when the text has fewer lines.
 		/// </summary>
 		public static string GetLineAt(string text, int lineNumber)
 		{
@@ -693,7 +692,7 @@ namespace PatientResultExtraction
 					}
 				}
 			}
-			return "";
+			return null;
 		}
 
 		private static DbConnection CreateConnection(string connectionString)

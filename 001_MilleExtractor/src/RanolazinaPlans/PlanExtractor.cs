@@ -67,7 +67,7 @@ namespace RanolazinaPlans
             
             if (string.IsNullOrEmpty(text))
             {
-                text = "http://sissfarmaci.sanita/CEFarmaci/rest/farmaco/sundryUserService";
+                text = "https://sissfarmaci.sanita/CEFarmaci/rest/farmaco/sundryUserService";
             }
             string text2 = "SERVICE_USER_PLACEHOLDER";
             string text3 = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("SISS_FARMACI_EXTERNAL_UTENTE", "", "") as string;
@@ -275,7 +275,7 @@ namespace RanolazinaPlans
                 this.protocols = JsonConvert.DeserializeObject<ElencoResponse>(json, new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore
-                }).listaProtocolli;
+                }).listaProtocolli ?? new List<ListaProtocolli>();
             }
             this.protocols = (from ord in this.protocols orderby DateTime.Parse(ord.dataFineValidita) descending select ord).ToList<ListaProtocolli>();
             this.form.ResultsBindingSource.DataSource = this.protocols;

@@ -426,12 +426,12 @@ namespace Vaccinations
                     if (!string.IsNullOrEmpty(normalValue))
                     {
                         // Line 1 of the normal value holds the kit code up to a separator. Line 2
-                        // holds the date before a separator and the time after it. If a separator
-                        // is missing, Substring throws and the row is marked in error.
+                        // holds the date before a separator and the time after it. A missing line
+                        // or separator leaves the part empty, so its default below applies.
                         string firstLine = GetLineAt2(normalValue, 1);
-                        testCode = firstLine?.Substring(0, firstLine.IndexOf(StringDecoder.GetText(unchecked(16505531 - 1481217963) ^ -1464697798)));
+                        testCode = firstLine?.Substring(0, Math.Max(0, firstLine.IndexOf(StringDecoder.GetText(unchecked(16505531 - 1481217963) ^ -1464697798))));
                         string secondLine = GetLineAt2(normalValue, 2);
-                        testDate = secondLine?.Substring(0, secondLine.IndexOf(StringDecoder.GetText(-1377312812 << 6 ^ 2046289072)));
+                        testDate = secondLine?.Substring(0, Math.Max(0, secondLine.IndexOf(StringDecoder.GetText(-1377312812 << 6 ^ 2046289072))));
                         testTime = secondLine?.Substring(secondLine.IndexOf(StringDecoder.GetText(unchecked(-(1681606225)) ^ -1681610721)) + 1);
                     }
 
@@ -579,7 +579,7 @@ namespace Vaccinations
         }
 
         /// <summary>
-        /// Line numbers start at 1. For "a\nb", 2 gives "b", and 3 or 0 gives "".
+        /// Line numbers start at 1. For "a\nb", 2 gives "b", and 3 or 0 gives null.
         /// </summary>
         public static string GetLineAt2(string text, int lineNumber)
         {
@@ -597,7 +597,7 @@ namespace Vaccinations
                 }
             }
 
-            return "";
+            return null;
         }
 
         /// <summary>

@@ -261,6 +261,11 @@ namespace VaccineContactExtraction
 											}
 										});
 									}
+									// A patient without a readable attachment adds no rows.
+									if (jsonReference == null || jsonReference.Data == null)
+									{
+										continue;
+									}
 									foreach (JsonImmunization item in jsonReference.Data.FindAll((JsonImmunization d) => d.ToBeDeleted && !string.IsNullOrEmpty(d.ImmunizationId)))
 									{
 										IPaziente patientFromId = form.GetPatientAdapter().GetPatientFromId(dbDataReader[0].ToString());
@@ -635,8 +640,9 @@ namespace VaccineContactExtraction
 			{
 				codice_fiscale = codiceFiscale,
 				codice_fiscale_medico = codiceFiscaleMedico,
-				email = email,
-				mobile = cellulare,
+				// the placeholder of a missing address is not an address
+				email = (email == StringLookup.Get(1110062195 ^ 1110073517)) ? "" : email,
+				mobile = (cellulare == StringLookup.Get(unchecked(596319970 - 68245384) ^ 528061316)) ? "" : cellulare,
 				proprietario_cellulare = new ProprietarioCellulare
 				{
 					id = telephoneNumberId

@@ -491,7 +491,7 @@ namespace App.Immunization
                 reference.Data.Add(new JsonImmunization
                 {
                     Deleted = false,
-                    ImmuCheckData = string.Format("{0}#{1}#{2}#{3}#{4}#{5}#{6}#{7}#{8}#{9}",
+                    ImmuCheckData = string.Format("{0}#{1}#{2}#{3}#{4}#{5}#{6}#{7}#{8}#{9}#{10}",
                                 vaccine.Gravidanza,
                                 placeCode,
                             vaccine.ViaDiSomministrazione,
@@ -547,7 +547,7 @@ namespace App.Immunization
 
                         else
                         {
-                            immunization.ImmuCheckData = string.Format("{0}#{1}#{2}#{3}#{4}#{5}#{6}#{7}#{8}#{9}",
+                            immunization.ImmuCheckData = string.Format("{0}#{1}#{2}#{3}#{4}#{5}#{6}#{7}#{8}#{9}#{10}",
                                 vaccine.Gravidanza,
                                 placeCode,
                             vaccine.ViaDiSomministrazione,

@@ -57,7 +57,7 @@ namespace App.Immunization
             if (vaccino.LottoScadenza == null)
             {
                 RestSharp.RestResponse response = ((dynamic)this.ServiceProxy).getJSONIndirizzo("CODICE_ASL_PREFIX" + ((Beans.IPdsUser)this.currentUser).CodiceAsl, vaccino.CodiceCodifa, this.extractorForm.username, this.extractorForm.password, string.Empty);
-                if (response.Content.Contains("data_scadenza"))
+                if (response.Content != null && response.Content.Contains("data_scadenza"))
                 {
                     DateTime dtExp;
                     try
@@ -89,7 +89,7 @@ namespace App.Immunization
 			{
 				// PregressoCovid "S" is sent as "true" and other values pass unchanged;
 				// FornitoDaAsl null or false becomes "N".
-				var rispostaInoltro = ((dynamic)this.ServiceProxy).PostINoltroVaccinazioni(vaccineProductCode, codiceACN, vaccino.Id, vaccino.IdPazienteMw.IdStr, IUser.IdMw.IdStr, vaccino.PregressoCovid == "S" ? "true" : vaccino.PregressoCovid, vaccino.TamponeCovid, lotCode, "CODICE_FISCALE_EROGATORE", vaccino.CodiceIstatLuogoVaccinazione, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CodiceCodifa, vaccineManufacturerCode, vaccino.FornitoDaAsl == true ? "S" : "N", vaccino.DataEsecuzione, vaccino.DataScadenza);
+				var rispostaInoltro = ((dynamic)this.ServiceProxy).PostINoltroVaccinazioni(vaccineProductCode, codiceACN, vaccino.Id, vaccino.IdPazienteMw.IdStr, IUser.IdMw.IdStr, vaccino.PregressoCovid == "S" ? "true" : vaccino.PregressoCovid, vaccino.TamponeCovid, lotCode, "CODICE_FISCALE_EROGATORE", vaccino.CodiceIstatLuogoVaccinazione, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CodiceCodifa, vaccineManufacturerCode, vaccino.FornitoDaAsl == true ? "S" : "N", vaccino.DataEsecuzione, vaccino.LottoScadenza);
 				result = rispostaInoltro;
 			}
 			catch (Exception ex)

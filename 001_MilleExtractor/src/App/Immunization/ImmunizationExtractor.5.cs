@@ -44,9 +44,9 @@ namespace App.Immunization
                         + "data_stampa=" + DateTime.Now.ToShortDateString() + "";
                     foreach (ImmunizationView item in immunizationViews)
                     {
-                        // DaInviare true prints "ESEGUITO" as send status; otherwise the record Id
-                        // is printed instead.
-                        bool InCorsoDiInvio = item.DaInviare;
+                        // A row no longer to send prints "ESEGUITO" as send status; a row still to
+                        // send prints its record Id instead.
+                        bool InCorsoDiInvio = !item.DaInviare;
                         ser.Add("INVIO=" + (InCorsoDiInvio ? "ESEGUITO" : item.Id) + "nome=" + item.Nome + "CF=" + item.CodiceFiscale + "NOME VACCINAZIONE =" + item.NomeVaccino + "");
                     }
 

@@ -21,12 +21,12 @@ namespace App.Immunization
             dynamic Result = null;
             var NomeCampagna = "";
             // Only when PregressoCovid is "true" is the campaign name filled, from TamponeCovid as
-            // dd/MM/yyyy, e.g. "05/03/2021" becomes "20210305"; an unparsable date leaves
-            // DateTime.MinValue, giving "00010101".
+            // dd/MM/yyyy, e.g. "05/03/2021" becomes "20210305"; an unparsable date leaves it
+            // empty.
             if (v.PregressoCovid == "true")
             {
-                DateTime.TryParseExact(v.TamponeCovid, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime e);
-                NomeCampagna = e.ToString("yyyyMMdd");
+                if (DateTime.TryParseExact(v.TamponeCovid, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime e))
+                    NomeCampagna = e.ToString("yyyyMMdd");
             }
             string RegioneStr = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("mw.default.address.region.name", "NATION_DEFAULT");
             // With no configured region name, the current user's CodiceFiscale is sent instead, or
@@ -131,9 +131,11 @@ namespace App.Immunization
                         if (Item.Vaccino == null)
                         {
                             var FindVaccino = m_BridgeVaccinoAdapter.GetVaccinoByPatient(Item.Paziente.IdMw.IdStr, null, Beans.TipoEstrazioneVaccino.ANAGRAFICA);
-                            var List = FindVaccino.FindAll(x => x.Id == Item.IdVaccino);
-                            // Only the first vaccine whose Id matches IdVaccino is used; with no
-                            // match Item.Vaccino stays null.
+                            // Online rows carry only the registry id, which the dose keeps as its
+                            // external id.
+                            var List = FindVaccino.FindAll(x => x.Id == Item.IdVaccino || x.IdEsterno == Item.Id);
+                            // Only the first vaccine that matches is used; with no match
+                            // Item.Vaccino stays null.
                             if ((List != null ? List.FirstOrDefault() : null) != null)
                             {
                                 Item.Vaccino = (List != null ? List.FirstOrDefault() : null);

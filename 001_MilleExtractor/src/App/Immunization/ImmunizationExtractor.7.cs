@@ -171,6 +171,7 @@ namespace App.Immunization
                         MilleExtractor.frmInoculo siteForm = new MilleExtractor.frmInoculo();
                         siteForm.StartPosition = FormStartPosition.CenterParent;
                         siteForm.ShowDialog();
+                        siteForm.Dispose();
                         // Closing the dialog without a choice leaves the default site empty and
                         // skips resubmission.
                         if (!string.IsNullOrEmpty(siteForm.sitoInoculo))

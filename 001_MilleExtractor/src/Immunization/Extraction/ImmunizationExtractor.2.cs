@@ -80,9 +80,12 @@ namespace Immunization.Extraction
                                             });
                                     }
 
-                                    // If no attachment is found, reference stays null and reading
-                                    // reference.Data throws NullReferenceException. The same
-                                    // happens when deserialization yields null.
+                                    // A missing attachment, or one the deserialization leaves
+                                    // without Data, adds no rows for that patient.
+                                    if (reference == null || reference.Data == null)
+                                    {
+                                        continue;
+                                    }
                                     foreach (JsonImmunization item in reference.Data.FindAll(ImmunizationExtractor.DelegateCache.DeletableFilter ??=
                                                  ImmunizationExtractor.DelegateCache.Instance.IsMarkedForDeletion))
                                     {

@@ -482,13 +482,13 @@ namespace Immunization.Extraction
 					// The defaults for site and route exist only for the submission. They are
 					// cleared again before saving, so the stored vaccination keeps its original
 					// empty values.
-					bool noSite = string.IsNullOrEmpty(vaccine.SitoInoculo);
+					bool noSite = vaccine != null && string.IsNullOrEmpty(vaccine.SitoInoculo);
 					if (noSite)
 					{
 						siteDefaulted = true;
 						vaccine.SitoInoculo = this.defaultSite;
 					}
-					bool noRoute = string.IsNullOrEmpty(vaccine.ViaDiSomministrazione);
+					bool noRoute = vaccine != null && string.IsNullOrEmpty(vaccine.ViaDiSomministrazione);
 					if (noRoute)
 					{
 						routeDefaulted = true;
@@ -525,6 +525,7 @@ namespace Immunization.Extraction
 				}
 				catch (Exception)
 				{
+					hasFailures = true;
 				}
 				// The configured pause in milliseconds between items throttles registry calls. The
 				// value must fit in Int16, at most 32767, or Convert throws outside the item's try

@@ -49,10 +49,9 @@ namespace Immunization.Extraction
 			if (b.PregressoCovid == StringResources.StringDecoder.GetText(1026082460 ^ 1026095366))
 			{
 				DateTime dateTime;
-				// If parsing fails, dateTime stays default(DateTime). The default date is then
-				// formatted, so text is not left empty.
-				DateTime.TryParseExact(b.TamponeCovid, StringResources.StringDecoder.GetText(~-1987624560 ^ 1987620099), CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime);
-				text = dateTime.ToString(StringResources.StringDecoder.GetText(-449916207 ^ -645818748 ^ 1018102877));
+				// If parsing fails, text is left empty.
+				if (DateTime.TryParseExact(b.TamponeCovid, StringResources.StringDecoder.GetText(~-1987624560 ^ 1987620099), CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime))
+					text = dateTime.ToString(StringResources.StringDecoder.GetText(-449916207 ^ -645818748 ^ 1018102877));
 			}
 			// The expiry lookup runs only when it is missing. Any lookup failure leaves it null,
 			// and sending still goes ahead.

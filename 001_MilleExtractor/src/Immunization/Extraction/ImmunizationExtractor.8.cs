@@ -158,6 +158,7 @@ namespace Immunization.Extraction
                         frmInoculo frm = new frmInoculo();
                         frm.StartPosition = FormStartPosition.CenterParent;
                         frm.ShowDialog();
+                        frm.Dispose();
                         // An empty choice means the dialog was left without a site, so nothing is
                         // resent.
                         if (!string.IsNullOrEmpty(frm.sitoInoculo))

@@ -314,9 +314,14 @@ namespace Vaccination.Extraction
                                             }
                                         });
                                     }
+                                    // A patient without a readable attachment adds no rows.
+                                    if (report?.Data == null)
+                                    {
+                                        continue;
+                                    }
                                     // Only entries flagged for deletion that already have a
                                     // service id are added as "Da Eliminare" rows.
-                                    foreach (JsonImmunization imm in report!.Data.FindAll(d => d.ToBeDeleted && !string.IsNullOrEmpty(d.ImmunizationId)))
+                                    foreach (JsonImmunization imm in report.Data.FindAll(d => d.ToBeDeleted && !string.IsNullOrEmpty(d.ImmunizationId)))
                                     {
                                         var pz = form.GetPatientAdapter().GetPatientFromId(sqlRead[0].ToString());
 
@@ -764,8 +769,9 @@ namespace Vaccination.Extraction
             {
                 codice_fiscale = cf,
                 codice_fiscale_medico = medintcf,
-                email = email,
-                mobile = cell,
+                // the placeholder of a missing address is not an address
+                email = email == "Email non disponibile" ? "" : email,
+                mobile = cell == "Cellulare non disponibile" ? "" : cell,
                 proprietario_cellulare = new ProprietarioCellulare { id = proprCellulare },
                 proprietario_email = new ProprietarioEmail { id = proprEmail }
             };
@@ -801,7 +807,7 @@ namespace Vaccination.Extraction
             ManagerProxy.getInstance().DebugLogManager.LogResponse(content);
 
 
-            if (content.Contains(""))
+            if (content.Contains("\"id\""))
             {
                 return JsonConvert.DeserializeObject<ContattoResponse>(content)!.id;
             }

@@ -169,7 +169,7 @@ namespace App.Vaccination.Export
                                     {
                                         Error = (sender, args) =>
                                         {
-                                            // do nothing
+                                            args.ErrorContext.Handled = true;
                                         }
                                     });
                                 }
@@ -187,16 +187,13 @@ namespace App.Vaccination.Export
                                     }
                                     else
                                     {
-                                        // Matches only an entry sent by the current user for this
-                                        // same dose whose fingerprint still equals the dose's
-                                        // current fields. If any field changed, no entry matches,
-                                        // so the dose has no id here and is treated as not yet
-                                        // sent.
+                                        // Matches the last entry sent by the current user for this
+                                        // same dose, whatever its fingerprint; a changed dose is
+                                        // told apart below.
                                         lastImmunizationForCurrentSeason = dataList.LastOrDefault(
                                         (Func<JsonImmunization, bool>)(e =>
                                             e.MwId == v.Id &&
-                                            e.IdUtente == int.Parse(DatiGlobali.getInstance().IDUtente()) &&
-                                            e.ImmuCheckData.Equals(string.Format("{0:yyyy-MM-ddTHH:mm:ss.fffzzzz}|{1}|{2}|{3}|{4}|{5}|{6}", v.DataEsecuzione, v.CodiceCodifa, datiCatRischio.Item1, v.FornitoDaAsl, v.Lotto, v.SitoInoculo, v.ViaDiSomministrazione))));
+                                            e.IdUtente == int.Parse(DatiGlobali.getInstance().IDUtente())));
                                     }
                                 }
                                 // A dose counts as sent only when the matching stored entry
@@ -206,10 +203,9 @@ namespace App.Vaccination.Export
 
                                 if (vStato == enStati.Inviato)
                                 {
-                                    // Unlike the match above, this looks the dose up by id,
-                                    // patient and user alone, ignoring the fingerprint, so a dose
-                                    // that was sent and then edited can be told apart from one
-                                    // never sent.
+                                    // This looks the first entry of the dose up by id, patient
+                                    // and user, so a dose that was sent and then edited is told
+                                    // apart by its fingerprint.
                                     JsonImmunization jsonImmunization = jsonReference.Data.Find((Predicate<JsonImmunization>)(e => e.MwId == v.Id
                      && e.PatientId == v.IdPazienteMw.IdStr
                      && e.IdUtente == Int32.Parse(DatiGlobali.getInstance().IDUtente())));
@@ -219,8 +215,8 @@ namespace App.Vaccination.Export
                                         // Fingerprint of the dose: execution time, code, sentinel
                                         // risk category, ASL-supplied flag, lot, site and route,
                                         // joined with '|'. It must stay identical to the string
-                                        // used in the match above, or every sent dose would be
-                                        // seen as changed.
+                                        // stored when the dose is sent, or every sent dose would
+                                        // be seen as changed.
                                         string ImmuCheckData = String.Format("{0:yyyy-MM-ddTHH:mm:ss.fffzzzz}|{1}|{2}|{3}|{4}|{5}|{6}", v.DataEsecuzione, v.CodiceCodifa, datiCatRischio.Item1, v.FornitoDaAsl, v.Lotto, v.SitoInoculo, v.ViaDiSomministrazione);
                                         if (jsonImmunization != null)
                                         {

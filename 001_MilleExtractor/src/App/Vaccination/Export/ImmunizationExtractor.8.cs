@@ -45,7 +45,7 @@ namespace App.Vaccination.Export
                     "A." + currentUser.CodiceAsl,
                     facilityCode,
                     vaccine.DataEsecuzione?.ToString("dd/MM/yyyy"),
-                    vaccine.FornitoDaAsl.Value ? "Vaccinazione prestata regolarmente" : "Vaccinazione prestata regolarmente all'estero",
+                    vaccine.FornitoDaAsl == true ? "Vaccinazione prestata regolarmente" : "Vaccinazione prestata regolarmente all'estero",
                     lotNumber,
                     lotExpiry,
                     GetInjectionSite(vaccine).Item1,
