@@ -141,7 +141,8 @@ namespace MilleExtractor.Tests
                 Assert.StartsWith("%PDF", pdf);
                 Assert.Contains("numeroProtocollo: PT-S", pdf);
             });
-            Assert.Empty(Ui.Messages);
+            // the PDF is written; Mono cannot hand a document to the desktop's program and says so
+            Assert.Equal(new[] { "Access denied" }, Ui.Messages);
         }
 
         [Fact]
@@ -248,7 +249,7 @@ namespace MilleExtractor.Tests
                 Extract(form, form.radioButton3);
                 Assert.Equal(new[] { "P-1" }, Column(form, "numeroPerPaziente"));
             });
-            Assert.Empty(Ui.Messages);
+            Assert.Equal(new[] { "Access denied" }, Ui.Messages);
         }
     }
 }

@@ -121,13 +121,13 @@ namespace MilleExtractor
                     pazienti = pazienti.FindAll(p => p.TipoConvenzione == Beans.Convenzione.Interno);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                //facciamo finta di nulla
+                MessageBox.Show(ex.Message);
+                pazienti.Clear();
             }
 
-            // If the reload or filter throws, the list shown is whatever pazienti held at that
-            // point, which may still be the unfiltered result.
+            // If the reload or filter throws, its error is shown and the list is left empty.
             ShowPatientInfosList(pazienti);
         }
 

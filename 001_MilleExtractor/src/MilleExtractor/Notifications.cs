@@ -152,8 +152,8 @@ namespace MilleExtractor
                     reference.Data = new List<JsonImmunization>();
                 }
 
-                // The attachment is stored even when nothing matches, so a missing or unreadable
-                // attachment is rewritten as an empty Data list.
+                // The attachment is stored only when an entry matches, so a missing or unreadable
+                // attachment is left as it is.
                 if (reference.Data.FindAll(d => d.MwId == idAccertamento).Count > 0)
                 {
                     foreach (JsonImmunization xInfo in reference.Data.FindAll(d => d.MwId == idAccertamento))
@@ -175,7 +175,8 @@ namespace MilleExtractor
                             Riferimento = @"Informazioni estratte da scansioni"
                         }
                 };
-                allegatiAdapter.Store(allegatiAll, false);
+                if (reference.Data.FindAll(d => d.MwId == idAccertamento).Count > 0)
+                    allegatiAdapter.Store(allegatiAll, false);
             }
             return string.Empty;
         }

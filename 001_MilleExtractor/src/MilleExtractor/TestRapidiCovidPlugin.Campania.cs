@@ -206,7 +206,7 @@ namespace MilleExtractor
                         });
 
                     }
-                    catch (Exception) { }
+                    catch (Exception ex) { Utility.TopMostMessageBox.Show(ex.Message); }
 
 
                 }

@@ -476,9 +476,9 @@ namespace ProtocolExtraction
                     // open file
                     System.Diagnostics.Process.Start(tempFileName);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Nothing
+                    Utility.TopMostMessageBox.Show(ex.Message, "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 finally
                 {

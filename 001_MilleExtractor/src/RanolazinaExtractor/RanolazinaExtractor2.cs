@@ -519,9 +519,10 @@ namespace RanolazinaExtractor
                         // The file opens with the shell's default application for its extension.
                         System.Diagnostics.Process.Start(fileOut);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // Any error here, including a null download result, is silently ignored.
+                        // Any error here, including a null download result, is shown.
+                        Utility.TopMostMessageBox.Show(ex.Message);
                         return;
                     }
                     finally

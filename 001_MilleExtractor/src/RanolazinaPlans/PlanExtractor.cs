@@ -419,8 +419,9 @@ namespace RanolazinaPlans
                     File.WriteAllBytes(text, array);
                     Process.Start(text);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Utility.TopMostMessageBox.Show(ex.Message);
                 }
                 finally
                 {

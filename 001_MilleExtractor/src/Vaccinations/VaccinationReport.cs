@@ -272,7 +272,7 @@ namespace Vaccinations
                         Application.DoEvents();
                         bool inError = false;
                         // A row missing any expected key throws KeyNotFoundException and is
-                        // skipped, so the other rows still load.
+                        // skipped with its error shown, so the other rows still load.
                         ExtractionResult result = new ExtractionResult
                         {
                             StatoImg = parentForm.imageList1.Images[1],
@@ -296,8 +296,9 @@ namespace Vaccinations
                         result.Paziente = null;
                         items.Add(result);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Utility.TopMostMessageBox.Show(ex.Message);
                     }
                 }
             }
@@ -389,8 +390,9 @@ namespace Vaccinations
                         result.Paziente = patient;
                         items.Add(result);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Utility.TopMostMessageBox.Show(ex.Message);
                     }
                 }
             }

@@ -498,8 +498,9 @@ namespace VaccineContactExtraction
 						}
 						contacts.Add(contactsView);
 					}
-					catch (Exception)
+					catch (Exception ex)
 					{
+						TopMostMessageBox.Show(ex.Message);
 					}
 				}
 			}

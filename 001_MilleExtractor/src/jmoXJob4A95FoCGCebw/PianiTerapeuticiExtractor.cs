@@ -538,6 +538,7 @@ namespace jmoXJob4A95FoCGCebw
                 }
                 catch (Exception ex)
                 {
+                    Utility.TopMostMessageBox.Show(ex.Message);
                     return;
                 }
                 finally

@@ -121,7 +121,7 @@ namespace App.Immunization
 							try
 							{
 								// This keeps the form responsive while rows are added. A row that
-								// throws is skipped.
+								// throws is skipped and its error shown.
 								Application.DoEvents();
 								bool inErrore = false;
 								this.immunizationViews.Add(new ImmunizationView
@@ -140,8 +140,9 @@ namespace App.Immunization
 									InErrore = inErrore
 								});
 							}
-							catch (Exception)
+							catch (Exception ex)
 							{
+								Utility.TopMostMessageBox.Show(ex.Message);
 							}
 						}
 					}
@@ -183,7 +184,7 @@ namespace App.Immunization
 							string arg = string.Empty;
 							string arg2 = string.Empty;
 							// An exception anywhere in this block drops only this vaccine from the
-							// list.
+							// list and shows its error.
 							iPaziente = extractorForm.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
 							string text2 = string.Empty;
 							text2 = this.GetVaccineCodes(vaccino);
@@ -294,8 +295,9 @@ namespace App.Immunization
 							};
 							list.Add(item);
 						}
-						catch (Exception)
+						catch (Exception ex)
 						{
+							Utility.TopMostMessageBox.Show(ex.Message);
 						}
 					}
 				}

@@ -149,8 +149,8 @@ namespace Immunization.Extraction
                                      new JsonSerializerSettings
                                          {NullValueHandling = NullValueHandling.Ignore})).DatiVaccinali)
                     {
-                        // A record that throws while its row is built is skipped without notice,
-                        // and the rest of the list still loads.
+                        // A record that throws while its row is built is skipped with its error
+                        // shown, and the rest of the list still loads.
                         try
                         {
                             // Pumps the message loop for each record so the form stays responsive
@@ -179,8 +179,9 @@ namespace Immunization.Extraction
                             };
                             list.Add(view);
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            Utility.TopMostMessageBox.Show(ex.Message);
                         }
                     }
             }

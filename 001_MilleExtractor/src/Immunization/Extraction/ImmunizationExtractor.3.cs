@@ -157,13 +157,14 @@ namespace Immunization.Extraction
 									view.Vaccino = context.Vaccine;
 									view.Paziente = patient;
 									this.immunizations.Add(view);
-									// Any failure above drops the vaccination from the list
-									// silently. Examples are a missing patient or a null execution
+									// Any failure above drops the vaccination from the list and
+									// shows its error. Examples are a missing patient or a null execution
 									// date. The count stays at the number of rows actually added.
 									count++;
 								}
-								catch (Exception)
+								catch (Exception ex)
 								{
+									TopMostMessageBox.Show(ex.Message);
 								}
 							}
 						}

@@ -558,8 +558,9 @@ namespace Vaccination.Extraction
                             i++;
 
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            Utility.TopMostMessageBox.Show(ex.Message);
                         }
 
                     }

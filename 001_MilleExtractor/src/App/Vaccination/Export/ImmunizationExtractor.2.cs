@@ -260,8 +260,9 @@ namespace App.Vaccination.Export
 
                                 vaccId++;
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                TopMostMessageBox.Show(ex.Message);
                             }
 
                         }
