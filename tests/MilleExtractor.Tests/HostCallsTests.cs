@@ -20,7 +20,7 @@ namespace MilleExtractor.Tests
     public sealed class RegistryFixture : IDisposable
     {
         private readonly string oldSettings = Environment.GetEnvironmentVariable("MILLE_SETTINGS");
-        private readonly string file = Path.Combine(Path.GetTempPath(), "i13-" + Guid.NewGuid().ToString("N") + ".settings");
+        private readonly string file = Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid().ToString("N") + ".settings");
         public readonly string Url;
         private readonly RegionServer server;
 
@@ -71,8 +71,8 @@ namespace MilleExtractor.Tests
             this.registry = registry;
             registry.Settings();
             patient = HostDb.NewPatient("Verdi", "Anna", cf, user, "F");
-            HostDb.Exec("delete from tbl_attributi where codice like 'T13%'");
-            HostDb.Exec("insert into tbl_attributi (tabella, attributo, regione, codice, valore) values ('tab_vac', 'minsan', '200', 'T13AIC', 'COV19')");
+            HostDb.Exec("delete from tbl_attributi where codice like 'TST%'");
+            HostDb.Exec("insert into tbl_attributi (tabella, attributo, regione, codice, valore) values ('tab_vac', 'minsan', '200', 'TSTAIC', 'COV19')");
         }
 
         private static string Hex(string s)
@@ -80,14 +80,14 @@ namespace MilleExtractor.Tests
             return string.Concat(s.Select(c => ((int)c).ToString("X2")));
         }
 
-        private string NewDose(string aic = "T13AIC", string idEsterno = null)
+        private string NewDose(string aic = "TSTAIC", string idEsterno = null)
         {
             return HostDb.Scalar("insert into vaccini (id_paziente, id_medico, id_medico_responsabile, codice_vaccino, codice_codifa, data_esecuzione, luogo, codice_istat_luogo, id_esterno) " +
                                  "values (@p0::int, @p1::int, @p1::int, '001Q', @p2, '2026-11-20', 1, '058091', @p3) returning id", patient, user, aic, idEsterno).ToString();
         }
 
         /// <summary>The event XML the host hands to the COM server for one dose.</summary>
-        private string Evento(string dose, string aic = "T13AIC", string lotto = "LOT1", string luogo = "2", string sito = "<sito>LD</sito>")
+        private string Evento(string dose, string aic = "TSTAIC", string lotto = "LOT1", string luogo = "2", string sito = "<sito>LD</sito>")
         {
             return "<Evento><ELENCO_PARAMETRI><id_prescrizione_mw>" + Hex(dose) + "</id_prescrizione_mw><id_inoculatore_mw>" + user + "</id_inoculatore_mw>" +
                    "<lotto>" + lotto + "</lotto><data_scadenza_lotto>2027/06/30</data_scadenza_lotto><luogo_esecuzione>" + luogo + "</luogo_esecuzione>" +
@@ -146,10 +146,10 @@ namespace MilleExtractor.Tests
         [Fact]
         public void RefusedDoseReturnsTheRegistryError()
         {
-            string first = NewDose("T13NOMAP"), second = NewDose("T13NOMAP");
-            string esito = Call(() => com.InvioVaccinazione(Evento(first, "T13NOMAP"), "medico", "pwd"));
+            string first = NewDose("TSTNOMAP"), second = NewDose("TSTNOMAP");
+            string esito = Call(() => com.InvioVaccinazione(Evento(first, "TSTNOMAP"), "medico", "pwd"));
             Assert.StartsWith("[ERROR]Associazione vaccinale non indicata", esito);
-            Call(() => com.InvioVaccinazione(Evento(second, "T13NOMAP"), "medico", "pwd"));
+            Call(() => com.InvioVaccinazione(Evento(second, "TSTNOMAP"), "medico", "pwd"));
             Assert.Empty(Registry());
             // each refused dose keeps its own entry
             Assert.Equal(new[] { first, second }, Record().Data.Select(e => e.MwId));
@@ -244,8 +244,8 @@ namespace MilleExtractor.Tests
         public void TheExamplesEventCarriesTheWholeDose()
         {
             string dose = NewDose();
-            HostDb.Exec("update vaccini set lotto = 'LOT1', fornito_da_asl = true, pregresso_covid = '1', tampone_covid = '15/03/2021', codice_cat_rischio = 'T13R' where id = @p0::int", dose);
-            HostDb.Exec("insert into tbl_attributi (tabella, attributo, regione, codice, valore) values ('categoria_rischio', 'cod_reg', '200', 'T13R', 'P07')");
+            HostDb.Exec("update vaccini set lotto = 'LOT1', fornito_da_asl = true, pregresso_covid = '1', tampone_covid = '15/03/2021', codice_cat_rischio = 'TSTR' where id = @p0::int", dose);
+            HostDb.Exec("insert into tbl_attributi (tabella, attributo, regione, codice, valore) values ('categoria_rischio', 'cod_reg', '200', 'TSTR', 'P07')");
             Assert.Equal("[ERROR]Codice lotto obbligatorio", Example("vaccine", "send", patient, NewDose(), "medico", "pwd"));
             Example("vaccine", "send", patient, dose, "medico", "pwd");
             JToken sent = Registry().Single();
@@ -269,7 +269,7 @@ namespace MilleExtractor.Tests
         [Fact]
         public void PendingSendsAreReported()
         {
-            string dose = NewDose();
+            NewDose();
             Assert.True(Call(() => com.VerificaStatoInvio(user)));
             Assert.StartsWith("ATTENZIONE: SONO PRESENTI VACCINAZIONI DA INVIARE", Ui.Messages.Single());
             HostDb.Exec("update vaccini set id_esterno = 'X' where id_medico = @p0::int", user);
@@ -280,7 +280,7 @@ namespace MilleExtractor.Tests
         public void LotsCertificateAndDataComeFromTheRegistry()
         {
             Call(() => com.InvioVaccinazione(Evento(NewDose(), lotto: "L" + cf.Substring(6)), "medico", "pwd"));
-            string lotti = com.GetLotti("200201", "T13AIC", null, "medico", "pwd");
+            string lotti = com.GetLotti("200201", "TSTAIC", null, "medico", "pwd");
             Assert.Contains("<numero>L" + cf.Substring(6) + "</numero>", lotti);
             Assert.Contains("<scadenza>2027-06-30</scadenza>", lotti);
             string certificato = Encoding.UTF8.GetString(Convert.FromBase64String(com.CertificatoVaccinale(cf, "", "medico", "pwd")));
@@ -292,12 +292,12 @@ namespace MilleExtractor.Tests
         [Fact]
         public void SendabilityAnswersFromTheProductTables()
         {
-            HostDb.Exec("delete from mn_v_prodotti where codice_prodotto = 'T13PROD'");
-            HostDb.Exec("insert into mn_v_prodotti (codice_prodotto, descr_alter) values ('T13PROD', 'T13 FARMACO')");
-            HostDb.Exec("insert into tbl_attributi (tabella, attributo, regione, codice, valore) values ('tab_vac', 'farmaco', '200', 'T13FLU', 'T13 FARMACO')");
-            Assert.True(com.IsVaccinoInviabile("T13AIC"));
-            Assert.True(com.IsVaccinoInviabile("T13PROD"));
-            Assert.False(com.IsVaccinoInviabile("T13NOMAP"));
+            HostDb.Exec("delete from mn_v_prodotti where codice_prodotto = 'TSTPROD'");
+            HostDb.Exec("insert into mn_v_prodotti (codice_prodotto, descr_alter) values ('TSTPROD', 'TST FARMACO')");
+            HostDb.Exec("insert into tbl_attributi (tabella, attributo, regione, codice, valore) values ('tab_vac', 'farmaco', '200', 'TSTFLU', 'TST FARMACO')");
+            Assert.True(com.IsVaccinoInviabile("TSTAIC"));
+            Assert.True(com.IsVaccinoInviabile("TSTPROD"));
+            Assert.False(com.IsVaccinoInviabile("TSTNOMAP"));
         }
 
         private static string Payload(string root, string xml)
