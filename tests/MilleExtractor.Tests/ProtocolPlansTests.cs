@@ -33,7 +33,7 @@ namespace MilleExtractor.Tests
             {
                 Path.Combine(dir, "stubs/RegionServices/make-certs.sh"), Utility.GenericUtils.ROOTFOLDER,
                 Environment.CurrentDirectory, Path.GetDirectoryName(ProtocolRoutes.CertificateFile), Application.StartupPath,
-            }.Select(a => "'" + a + "'"))) { UseShellExecute = false });
+            }.Select(arg => "'" + arg + "'"))) { UseShellExecute = false });
             make.WaitForExit();
             Assert.Equal(0, make.ExitCode);
             server = RegionServer.Start(BaseUrl);

@@ -91,11 +91,11 @@ namespace MilleExtractor.Tests
         public void ListingShowsTheExamsWithAResultCodeAsAnswers()
         {
             string user = Doctor();
-            string a = Patient(user, Cf("BNCNNA"));
-            string b = Patient(user, Cf("VRDLCU"), "Verdi", "Luca");
-            Exam(a, "1");
-            Exam(b, "0");
-            Exam(b, null);
+            string bianchi = Patient(user, Cf("BNCNNA"));
+            string verdi = Patient(user, Cf("VRDLCU"), "Verdi", "Luca");
+            Exam(bianchi, "1");
+            Exam(verdi, "0");
+            Exam(verdi, null);
             Ui.Run(() => Open(user), f =>
             {
                 var form = (frmExtractor)f;

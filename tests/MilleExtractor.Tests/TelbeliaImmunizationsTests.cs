@@ -261,14 +261,14 @@ namespace MilleExtractor.Tests
         [Fact]
         public void SendingFailedDosesKeepTheirOwnRecords()
         {
-            string a = Dose("0005", "Antinfluenzale", "");
-            string b = Dose("PCV", "Pneumococco", "");
+            string flu = Dose("0005", "Antinfluenzale", "");
+            string pcv = Dose("PCV", "Pneumococco", "");
             Ui.Run(Window, form =>
             {
                 var f = (frmExtractor)form;
                 Extract(f);
                 f.btnOk_Click(null, null);
-                Assert.Equal(new[] { a, b }, Vacpugl().Select(e => (string)e["MwId"]).OrderBy(x => x));
+                Assert.Equal(new[] { flu, pcv }, Vacpugl().Select(e => (string)e["MwId"]).OrderBy(x => x));
                 Assert.All(Extract(f), r => Assert.Contains("lotto", r.Errore));
             });
         }
