@@ -93,50 +93,50 @@ namespace HostCalls
         }
 
         [STAThread]
-        public static int Main(string[] a)
+        public static int Main(string[] args)
         {
-            string what = a.Length > 1 ? a[0] + " " + a[1] : "";
+            string what = args.Length > 1 ? args[0] + " " + args[1] : "";
             var notifications = new Notifications();
             IGalsaraCom com = new VaccinazioniGALSARA();
             var doses = new VaccinoAdapter(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()));
             switch (what)
             {
                 case "notify open-immunization":
-                    notifications.Notification("OPEN_IMMUNIZATION", "<evento><segpaz>" + Hex(a[3]) + "</segpaz><segprov>" + a[2] + "</segprov><segtvac>" + a[4] + "</segtvac></evento>", "");
+                    notifications.Notification("OPEN_IMMUNIZATION", "<evento><segpaz>" + Hex(args[3]) + "</segpaz><segprov>" + args[2] + "</segprov><segtvac>" + args[4] + "</segtvac></evento>", "");
                     return 0;
                 case "notify scanned-immunization":
-                    notifications.Notification("OPEN_SCANNED_IMMUNIZATION", "<evento>" + Scan("OPEN_SCANNED_IMMUNIZATION_RESULT", a[2], a[3], a[4]) + "</evento>", "");
+                    notifications.Notification("OPEN_SCANNED_IMMUNIZATION", "<evento>" + Scan("OPEN_SCANNED_IMMUNIZATION_RESULT", args[2], args[3], args[4]) + "</evento>", "");
                     return 0;
                 case "notify scanned-recipe":
-                    notifications.Notification("OPEN_SCANNED_RECIPE", "<evento>" + Scan("OPEN_SCANNED_RECIPE_RESULT", a[2], a[3], a[4]) + "<segall>" + a[5] + "</segall></evento>", "");
+                    notifications.Notification("OPEN_SCANNED_RECIPE", "<evento>" + Scan("OPEN_SCANNED_RECIPE_RESULT", args[2], args[3], args[4]) + "<segall>" + args[5] + "</segall></evento>", "");
                     return 0;
                 case "vaccine send":
                 {
-                    Vaccino dose = doses.GetVaccinoByID(a[3], a[2]);
-                    string esito = com.InvioVaccinazione(Evento(dose), a[4], a[5]);
+                    Vaccino dose = doses.GetVaccinoByID(args[3], args[2]);
+                    string esito = com.InvioVaccinazione(Evento(dose), args[4], args[5]);
                     Console.WriteLine(esito);
                     // the host keeps the registry id on the dose, so that a later send is a change
                     if (!esito.StartsWith("[") && esito != "OK")
-                        doses.SetInformazioniAggiuntiveVaccino(a[2], a[3], dose.SitoInoculo, dose.ViaDiSomministrazione, dose.CampagnaVaccinale == true ? "1" : "0",
+                        doses.SetInformazioniAggiuntiveVaccino(args[2], args[3], dose.SitoInoculo, dose.ViaDiSomministrazione, dose.CampagnaVaccinale == true ? "1" : "0",
                             dose.PercorsoVaccinale == true ? "1" : "0", esito, dose.MotivoVaccinazione.FirstOrDefault(), dose.CodicePip,
                             dose.CodiceIstatLuogoVaccinazione, dose.CodiceDistrettoLuogoVaccinazione, dose.Oscurato == true);
                     return 0;
                 }
                 case "vaccine delete":
-                    Console.WriteLine(com.CancellaVaccinazione(Evento(doses.GetVaccinoByID(a[3], a[2])), a[4], a[5]));
+                    Console.WriteLine(com.CancellaVaccinazione(Evento(doses.GetVaccinoByID(args[3], args[2])), args[4], args[5]));
                     return 0;
                 case "vaccine pending":
-                    Console.WriteLine(com.VerificaStatoInvio(a[2]));
+                    Console.WriteLine(com.VerificaStatoInvio(args[2]));
                     return 0;
                 case "vaccine lots":
-                    Console.WriteLine(com.GetLotti(a[2], a[3], a.Length > 6 ? a[6] : null, a[4], a[5]));
+                    Console.WriteLine(com.GetLotti(args[2], args[3], args.Length > 6 ? args[6] : null, args[4], args[5]));
                     return 0;
                 case "vaccine certificate":
                 case "vaccine data":
                     try
                     {
-                        Console.WriteLine(a[1] == "data" ? com.RecuperoDatiVaccinali(a[2], "", a[3], a[4])
-                            : Encoding.UTF8.GetString(Convert.FromBase64String(com.CertificatoVaccinale(a[2], "", a[3], a[4]) ?? "")));
+                        Console.WriteLine(args[1] == "data" ? com.RecuperoDatiVaccinali(args[2], "", args[3], args[4])
+                            : Encoding.UTF8.GetString(Convert.FromBase64String(com.CertificatoVaccinale(args[2], "", args[3], args[4]) ?? "")));
                         return 0;
                     }
                     catch (Exception e)
@@ -146,7 +146,7 @@ namespace HostCalls
                         return 1;
                     }
                 case "vaccine sendable":
-                    Console.WriteLine(com.IsVaccinoInviabile(a[2]));
+                    Console.WriteLine(com.IsVaccinoInviabile(args[2]));
                     return 0;
             }
             Console.Error.WriteLine(Usage);
