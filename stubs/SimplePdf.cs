@@ -31,8 +31,8 @@ namespace StandIns
             }
             int xref = latin.GetByteCount(pdf.ToString());
             pdf.Append("xref\n0 ").Append(objects.Length + 1).Append("\n0000000000 65535 f \n");
-            foreach (int o in offsets)
-                pdf.Append(o.ToString("D10")).Append(" 00000 n \n");
+            foreach (int offset in offsets)
+                pdf.Append(offset.ToString("D10")).Append(" 00000 n \n");
             pdf.Append("trailer\n<< /Size ").Append(objects.Length + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
             return latin.GetBytes(pdf.ToString());
         }

@@ -110,35 +110,35 @@ namespace IpMxXpZEKtbOR2T44Gm
             lock (Lock)
             {
                 List<Registrazione> registro = Load();
-                Registrazione r;
+                Registrazione dose;
                 if (string.IsNullOrEmpty(id))
                 {
-                    r = new Registrazione { Id = NewId(registro), DataEffettuazione = DateTime.Today };
-                    registro.Add(r);
+                    dose = new Registrazione { Id = NewId(registro), DataEffettuazione = DateTime.Today };
+                    registro.Add(dose);
                 }
                 else
                 {
-                    r = registro.FirstOrDefault(x => x.Id == id);
-                    if (r == null)
+                    dose = registro.FirstOrDefault(x => x.Id == id);
+                    if (dose == null)
                         return "ERRORE: vaccinazione " + id + " non presente";
                 }
-                r.CodiceFiscale = codiceFiscale;
-                r.CodiceDose1 = codiceDose1;
-                r.CodiceDose2 = codiceDose2;
-                r.PregressoCovid = pregressoCovid;
-                r.Lotto = lotto;
-                r.ScadenzaLotto = scadenzaLotto == DateTime.MinValue ? (DateTime?)null : scadenzaLotto;
-                r.Luogo = luogo;
-                r.Sito = sito;
-                r.Via = via;
-                r.Sesso = sesso;
-                r.Campagna = campagna;
-                r.Regione = regione;
-                r.CodiceAic = codiceAic;
-                r.Operatore = username;
-                r.DataOraRegistrazione = DateTime.Now;
+                dose.CodiceFiscale = codiceFiscale;
+                dose.CodiceDose1 = codiceDose1;
+                dose.CodiceDose2 = codiceDose2;
+                dose.PregressoCovid = pregressoCovid;
+                dose.Lotto = lotto;
+                dose.ScadenzaLotto = scadenzaLotto == DateTime.MinValue ? (DateTime?)null : scadenzaLotto;
+                dose.Luogo = luogo;
+                dose.Sito = sito;
+                dose.Via = via;
+                dose.Sesso = sesso;
+                dose.Campagna = campagna;
+                dose.Regione = regione;
+                dose.CodiceAic = codiceAic;
+                dose.Operatore = username;
+                dose.DataOraRegistrazione = DateTime.Now;
                 Save(registro);
-                return r.Id;
+                return dose.Id;
             }
         }
 
@@ -162,7 +162,7 @@ namespace IpMxXpZEKtbOR2T44Gm
                 List<Registrazione> registro = Load();
                 if (registro.Any(x => x.IdVaccinazione == idVaccinazione && x.IdPaziente == idPaziente))
                     return "Errore: vaccinazione " + idVaccinazione + " già inoltrata";
-                var r = new Registrazione
+                var dose = new Registrazione
                 {
                     Id = NewId(registro),
                     IdVaccinazione = idVaccinazione,
@@ -180,9 +180,9 @@ namespace IpMxXpZEKtbOR2T44Gm
                     DataEffettuazione = dataEsecuzione.Value,
                     DataOraRegistrazione = DateTime.Now,
                 };
-                registro.Add(r);
+                registro.Add(dose);
                 Save(registro);
-                return r.Id;
+                return dose.Id;
             }
         }
 

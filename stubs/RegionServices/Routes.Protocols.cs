@@ -131,10 +131,10 @@ namespace RegionServices
                 case "<TIPOLOGIA_CURRENT>": from = to = today; break;
                 case "<TIPOLOGIA_LAST_TWO_WEEKS>": from = today.AddDays(-14); to = today; break;
                 case "<TIPOLOGIA_DATE_RANGE>":
-                    DateTime? da = Date((string)body["dataInizioDa"]), a = Date((string)body["dataInizioA"]);
-                    if (da == null || a == null)
+                    DateTime? inizioDa = Date((string)body["dataInizioDa"]), inizioA = Date((string)body["dataInizioA"]);
+                    if (inizioDa == null || inizioA == null)
                         return Error(400, "BAD_REQUEST", "intervallo di date mancante");
-                    from = da.Value.Date; to = a.Value.Date;
+                    from = inizioDa.Value.Date; to = inizioA.Value.Date;
                     break;
                 default: return Error(400, "BAD_REQUEST", "tipologia non valida: " + (string)body["tipologiaAusilio"]);
             }

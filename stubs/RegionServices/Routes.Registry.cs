@@ -57,15 +57,15 @@ namespace RegionServices
         }
 
         /// <summary>A field of a request or of a kept vaccination; names are matched in any case.</summary>
-        private static string S(JObject o, string name)
+        private static string S(JObject json, string name)
         {
-            return (string)o?.GetValue(name, StringComparison.OrdinalIgnoreCase) ?? "";
+            return (string)json?.GetValue(name, StringComparison.OrdinalIgnoreCase) ?? "";
         }
 
-        private static DateTime? Date(JObject o, string name)
+        private static DateTime? Date(JObject json, string name)
         {
             DateTime d;
-            return DateTime.TryParse(S(o, name), CultureInfo.InvariantCulture, DateTimeStyles.None, out d) && d.Year > 1900 ? d : (DateTime?)null;
+            return DateTime.TryParse(S(json, name), CultureInfo.InvariantCulture, DateTimeStyles.None, out d) && d.Year > 1900 ? d : (DateTime?)null;
         }
 
         private Response Inserisci(JObject v)
