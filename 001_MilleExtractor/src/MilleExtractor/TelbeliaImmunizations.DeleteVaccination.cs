@@ -6,10 +6,10 @@ namespace MilleExtractor
     {
         private bool EliminaVaccino(ImmunizationView v)
         {
-            dynamic ret = null;
+            dynamic esito = null;
             try
             {
-                ret = sist.Servizi.DeleteVaccinazione(((IPdsUser)practitioner).CodiceFiscale, v.Id);
+                esito = sist.Servizi.DeleteVaccinazione(((IPdsUser)practitioner).CodiceFiscale, v.Id);
             }
             catch (Exception ex)
             {
@@ -17,9 +17,9 @@ namespace MilleExtractor
                 v.Errore = ex.Message;
                 v.InErrore = true;
             }
-            // An exception leaves ret null, so the record falls through to the false branch with
+            // An exception leaves esito null, so the record falls through to the false branch with
             // the exception message kept.
-            if (ret?.successo != null && ret.successo.esito == "OK")
+            if (esito?.successo != null && esito.successo.esito == "OK")
             {
                 v.StatoVaccino = enStati.Eliminato;
                 v.DaInviare = false;
@@ -32,9 +32,9 @@ namespace MilleExtractor
             {
                 // A reply with neither an OK outcome nor errors returns false without flagging the
                 // record in error.
-                if (ret?.errore != null && ret.errore.Length > 0)
+                if (esito?.errore != null && esito.errore.Length > 0)
                 {
-                    foreach (var err in ret.errore)
+                    foreach (var err in esito.errore)
                     {
                         // Descriptions are appended to any earlier error text, each prefixed by "
                         // - ".

@@ -25,9 +25,9 @@ namespace MilleExtractor
             dynamic successo = null;
             try
             {
-                var idPratica = vaccino.IdMedicoResponsabile;
-                IUserAdapter<IUser> ua = new MilleBridge.Adapter.UserAdapter(mainFrm.ConnectionParams);
-                IUser user = ua.GetUserFromId(idPratica.IdStr);
+                var idMedico = vaccino.IdMedicoResponsabile;
+                IUserAdapter<IUser> userAdapter = new MilleBridge.Adapter.UserAdapter(mainFrm.ConnectionParams);
+                IUser user = userAdapter.GetUserFromId(idMedico.IdStr);
                 CF = user.CodiceFiscale;
             }
             catch (Exception)

@@ -102,10 +102,9 @@ namespace MilleExtractor
                     {
                         // Rows not yet sent show the literal "DaInviare" where the send code would
                         // be.
-                        bool DaInviare = v.DaInviare;
                         stringheVaccini.Add(
                             "<tr>"
-                                + "<td>" + (DaInviare ? "DaInviare" : v.Id) + "</td>"
+                                + "<td>" + (v.DaInviare ? "DaInviare" : v.Id) + "</td>"
                                 + "<td>" + v.Nome + "</td>"
                                 + "<td>" + v.CodiceFiscale + "</td>"
                                 + "<td>" + v.NomeVaccino + "</td>"
@@ -130,7 +129,7 @@ namespace MilleExtractor
 
                     // Rows are sorted as whole HTML strings, so order follows the send code first,
                     // with "DaInviare" rows placed by that text.
-                    string tabellaVaccini = stringheVaccini.OrderBy(o => o).Aggregate((a, b) => a + b);
+                    string tabellaVaccini = stringheVaccini.OrderBy(riga => riga).Aggregate((tabella, riga) => tabella + riga);
                     
                     htmlPage = "<html>" +
                                 "<head>" + "<title>Elenco vaccinazioni</title>" +

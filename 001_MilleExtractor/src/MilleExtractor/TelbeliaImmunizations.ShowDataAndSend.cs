@@ -67,9 +67,9 @@ namespace MilleExtractor
                     continue;
                 }
                 List<Vaccino> vaccini = (List<Vaccino>)item;
-                foreach (Vaccino data2 in vaccini)
+                foreach (Vaccino vaccino in vaccini)
                 {
-                    if (!acceptedVax.Contains(data2.CodiceVaccino))
+                    if (!acceptedVax.Contains(vaccino.CodiceVaccino))
                     {
                         continue;
                     }
@@ -78,25 +78,25 @@ namespace MilleExtractor
                     // rows still load.
                     try
                     {
-                        int num2 = 0;
-                        bool flag = false;
+                        int indiceImmagine = 0;
+                        bool inErrore = false;
                         string _vacCategoriaRischioCalc = string.Empty;
                         string _vacCatetgoriaCondizioRischioCalc = string.Empty;
-                        num2 = 0;
-                        paziente = mainFrm.GetPatientAdapter().GetPatientFromId(data2.IdPazienteMw.IdStr);
+                        indiceImmagine = 0;
+                        paziente = mainFrm.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
                         string vaccineExt = string.Empty;
                         // This default is kept when the category lookup finds no row or fails. The
                         // category then falls back to "00" and the condition to "01".
-                        Tuple<string, string> tuple = new Tuple<string, string>("", "Nessuna indicazione");
-                        vaccineExt = GetVaccineExt(data2);
+                        Tuple<string, string> categoria = new Tuple<string, string>("", "Nessuna indicazione");
+                        vaccineExt = GetVaccineExt(vaccino);
                         try
                         {
-                            tuple = GetCategoriaRischio(data2, tuple);
+                            categoria = GetCategoriaRischio(vaccino, categoria);
                             // A code with the CS prefix sets the category, and a code with the CR
                             // prefix sets the condition. A code has only one of the two prefixes,
                             // so one of the pair always keeps its default.
-                            _vacCategoriaRischioCalc = ((!tuple.Item1.StartsWith("CS")) ? "00" : tuple.Item1.Replace("CS", ""));
-                            _vacCatetgoriaCondizioRischioCalc = ((!tuple.Item1.StartsWith("CR")) ? "01" : tuple.Item1.Replace("CR", ""));
+                            _vacCategoriaRischioCalc = ((!categoria.Item1.StartsWith("CS")) ? "00" : categoria.Item1.Replace("CS", ""));
+                            _vacCatetgoriaCondizioRischioCalc = ((!categoria.Item1.StartsWith("CR")) ? "01" : categoria.Item1.Replace("CR", ""));
                         }
                         catch (Exception)
                         {
@@ -111,15 +111,15 @@ namespace MilleExtractor
                             {
                                 string mwCategoriaRischio = vaccineExt.Substring(1).PadRight(3, ' ').Substring(0, 3)
                                     .TrimEnd();
-                                _vacCategoriaRischioCalc = GetCategoriaRischioDescrizione(data2.CodiceVaccino, mwCategoriaRischio);
+                                _vacCategoriaRischioCalc = GetCategoriaRischioDescrizione(vaccino.CodiceVaccino, mwCategoriaRischio);
                             }
                             // Characters 4 to 6 hold the condition. In the same example, "A12 34"
                             // gives "34".
                             if (vaccineExt.Length >= 5)
                             {
-                                string mwCategoriaRischio2 = vaccineExt.Substring(4).PadRight(3, ' ').Substring(0, 3)
+                                string mwCondizioneRischio = vaccineExt.Substring(4).PadRight(3, ' ').Substring(0, 3)
                                     .TrimEnd();
-                                _vacCatetgoriaCondizioRischioCalc = GetCategoriaRischioDescrizione(data2.CodiceVaccino, mwCategoriaRischio2);
+                                _vacCatetgoriaCondizioRischioCalc = GetCategoriaRischioDescrizione(vaccino.CodiceVaccino, mwCondizioneRischio);
                             }
                         }
                         catch (Exception)
@@ -145,10 +145,10 @@ namespace MilleExtractor
                         }
                         // The entry is matched by the local dose id. If several entries match, the
                         // last one wins.
-                        JsonImmunization immuReference = jsonReference?.Data?.LastOrDefault((JsonImmunization d) => d.MwId == data2.Id);
+                        JsonImmunization immuReference = jsonReference?.Data?.LastOrDefault((JsonImmunization d) => d.MwId == vaccino.Id);
                         // A dose counts as sent only when the registry has returned an id for it.
-                        enStati enStati = ((!string.IsNullOrEmpty(immuReference?.ImmunizationId)) ? enStati.Inviato : enStati.Da_inviare);
-                        if (enStati == enStati.Inviato)
+                        enStati stato = ((!string.IsNullOrEmpty(immuReference?.ImmunizationId)) ? enStati.Inviato : enStati.Da_inviare);
+                        if (stato == enStati.Inviato)
                         {
                             JsonImmunization jsonImmunization = jsonReference.Data.Find((JsonImmunization d) => d.ImmunizationId == immuReference?.ImmunizationId);
                             if (allegatoByID != null)
@@ -156,35 +156,34 @@ namespace MilleExtractor
                                 // Fingerprint of the fields sent to the registry. It must match
                                 // the format in AggiornaListaVacciniPaziente exactly, or every
                                 // sent dose would show as needing an update.
-                                string text2 = string.Format("{0}-{1}|{2}|{3}|{4}|{5}|{6}", data2.DataEsecuzione, data2.CodiceCodifa, tuple.Item1, data2.FornitoDaAsl, data2.Lotto, data2.SitoInoculo, data2.ViaDiSomministrazione);
-                                if (jsonImmunization != null && jsonImmunization.ImmuCheckData != text2)
+                                string checkData = string.Format("{0}-{1}|{2}|{3}|{4}|{5}|{6}", vaccino.DataEsecuzione, vaccino.CodiceCodifa, categoria.Item1, vaccino.FornitoDaAsl, vaccino.Lotto, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione);
+                                if (jsonImmunization != null && jsonImmunization.ImmuCheckData != checkData)
                                 {
-                                    enStati = enStati.Da_aggiornare;
+                                    stato = enStati.Da_aggiornare;
                                 }
                             }
                         }
                         // Rows are selected for Send when they were never sent or when their data
                         // changed since sending.
-                        bool value = string.IsNullOrEmpty(immuReference?.ImmunizationId) || enStati == enStati.Da_aggiornare;
+                        bool daInviare = string.IsNullOrEmpty(immuReference?.ImmunizationId) || stato == enStati.Da_aggiornare;
                         string error = immuReference?.Error;
-                        string value2 = enStati.ToString();
                         list.Add(new ImmunizationView
                         {
-                            StatoImg = ((enStati == enStati.Da_inviare) ? mainFrm.imageList1.Images[num2] : mainFrm.imageList1.Images[1]),
-                            DataVaccino = data2.DataEsecuzione.Value.ToShortDateString(),
+                            StatoImg = ((stato == enStati.Da_inviare) ? mainFrm.imageList1.Images[indiceImmagine] : mainFrm.imageList1.Images[1]),
+                            DataVaccino = vaccino.DataEsecuzione.Value.ToShortDateString(),
                             Dettaglio = mainFrm.imageList1.Images[4],
                             Nome = paziente.Cognome + " " + paziente.Nome,
                             CodiceFiscale = paziente.CodiceFiscale,
-                            NomeVaccino = data2.Nome + " - " + data2.Descrizione + " Lotto " + data2.Lotto,
+                            NomeVaccino = vaccino.Nome + " - " + vaccino.Descrizione + " Lotto " + vaccino.Lotto,
                             Dato = _vacCatetgoriaCondizioRischioCalc + " - " + _vacCategoriaRischioCalc,
                             Id = immuReference?.ImmunizationId,
-                            Stato = value2,
-                            DaInviare = value,
+                            Stato = stato.ToString(),
+                            DaInviare = daInviare,
                             Elimina = mainFrm.imageList1.Images[14],
-                            InErrore = flag,
+                            InErrore = inErrore,
                             Errore = error,
-                            StatoVaccino = enStati,
-                            Vaccino = data2,
+                            StatoVaccino = stato,
+                            Vaccino = vaccino,
                             Paziente = paziente
                         });
                     }
@@ -253,7 +252,7 @@ namespace MilleExtractor
         /// </summary>
         private string GetCategoriaRischio(string mwCodiceVaccino, string mwCategoriaRischio)
         {
-            string text = string.Empty;
+            string valore = string.Empty;
             using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm.ConnectionParams))
             {
                 DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
@@ -270,24 +269,24 @@ namespace MilleExtractor
                         {
                             while (dbDataReader.Read())
                             {
-                                text = dbDataReader[0].ToString();
+                                valore = dbDataReader[0].ToString();
                             }
                         }
-                        if (string.IsNullOrEmpty(text))
+                        if (string.IsNullOrEmpty(valore))
                         {
                             dbCommand.CommandText = "SELECT valore from tbl_attributi where tabella = 'categoria_rischio' and attributo = 'cod_reg' and regione ='160' and codice = '" + EscapeSqlLiteral(mwCategoriaRischio) + "'";
                             using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
                             {
                                 while (dbDataReader.Read())
                                 {
-                                    text = dbDataReader[0].ToString();
+                                    valore = dbDataReader[0].ToString();
                                 }
                             }
                         }
                     }
                 }
             }
-            return text.Replace("CR", "").Replace("CS", "");
+            return valore.Replace("CR", "").Replace("CS", "");
         }
 
         /// <summary>
@@ -296,7 +295,7 @@ namespace MilleExtractor
         /// </summary>
         private string GetCategoriaRischioDescrizione(string mwCodiceVaccino, string mwCategoriaRischio)
         {
-            string text = string.Empty;
+            string descrizione = string.Empty;
             using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm.ConnectionParams))
             {
                 DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
@@ -313,24 +312,24 @@ namespace MilleExtractor
                         {
                             while (dbDataReader.Read())
                             {
-                                text = dbDataReader[0].ToString();
+                                descrizione = dbDataReader[0].ToString();
                             }
                         }
-                        if (string.IsNullOrEmpty(text))
+                        if (string.IsNullOrEmpty(descrizione))
                         {
                             dbCommand.CommandText = "SELECT descrizione from tbl_attributi where tabella = 'categoria_rischio' and attributo = 'cod_reg' and regione ='160' and codice = '" + EscapeSqlLiteral(mwCategoriaRischio) + "'";
                             using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
                             {
                                 while (dbDataReader.Read())
                                 {
-                                    text = dbDataReader[0].ToString();
+                                    descrizione = dbDataReader[0].ToString();
                                 }
                             }
                         }
                     }
                 }
             }
-            return text;
+            return descrizione;
         }
 
         /// <summary>
@@ -369,7 +368,7 @@ namespace MilleExtractor
         {
             try
             {
-                string str = ((codice.StartsWith("CS") || codice.StartsWith("CR")) ? "valore" : "codice");
+                string colonna = ((codice.StartsWith("CS") || codice.StartsWith("CR")) ? "valore" : "codice");
                 using (MilleDbStorage milleDbStorage = new MilleDbStorage(mainFrm.ConnectionParams))
                 {
                     DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
@@ -377,7 +376,7 @@ namespace MilleExtractor
                     {
                         using (DbCommand dbCommand = dbConnection.CreateCommand())
                         {
-                            dbCommand.CommandText = "SELECT descrizione FROM tbl_attributi WHERE tabella = 'categoria_rischio' AND attributo = 'cod_reg' AND regione='160' AND " + str + "= '" + EscapeSqlLiteral(codice) + "'";
+                            dbCommand.CommandText = "SELECT descrizione FROM tbl_attributi WHERE tabella = 'categoria_rischio' AND attributo = 'cod_reg' AND regione='160' AND " + colonna + "= '" + EscapeSqlLiteral(codice) + "'";
                             using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
                             {
                                 while (dbDataReader.Read())
@@ -403,7 +402,7 @@ namespace MilleExtractor
         public bool Send()
         {
             bool result = false;
-            foreach (ImmunizationView item in list.FindAll((ImmunizationView l) => l.DaInviare))
+            foreach (ImmunizationView item in list.FindAll((ImmunizationView riga) => riga.DaInviare))
             {
                 try
                 {
@@ -417,18 +416,18 @@ namespace MilleExtractor
                     string somministratoDaCalc = string.Empty;
                     string mwCategoriaRischioExt = string.Empty;
                     IPaziente paziente = null;
-                    Tuple<string, string> tuple = new Tuple<string, string>("", "Nessuna indicazione");
+                    Tuple<string, string> categoria = new Tuple<string, string>("", "Nessuna indicazione");
                     if (item.Vaccino != null)
                     {
                         vaccino = item.Vaccino;
                         mwCategoriaRischioExt = GetVaccineExt(vaccino);
                         try
                         {
-                            tuple = GetCategoriaRischio(vaccino, tuple);
+                            categoria = GetCategoriaRischio(vaccino, categoria);
                             // Same category and condition derivation as ShowData, except that here
                             // registry codes are produced instead of descriptions.
-                            codiceCatRischCalc = ((!tuple.Item1.StartsWith("CS")) ? "00" : tuple.Item1.Replace("CS", ""));
-                            codiceCatRischCondCalc = ((!tuple.Item1.StartsWith("CR")) ? "01" : tuple.Item1.Replace("CR", ""));
+                            codiceCatRischCalc = ((!categoria.Item1.StartsWith("CS")) ? "00" : categoria.Item1.Replace("CS", ""));
+                            codiceCatRischCondCalc = ((!categoria.Item1.StartsWith("CR")) ? "01" : categoria.Item1.Replace("CR", ""));
                         }
                         catch (Exception)
                         {
@@ -437,15 +436,15 @@ namespace MilleExtractor
                         {
                             if (mwCategoriaRischioExt.Length >= 2)
                             {
-                                string text = mwCategoriaRischioExt.Substring(1).PadRight(3, ' ').Substring(0, 3)
+                                string mwCategoriaRischio = mwCategoriaRischioExt.Substring(1).PadRight(3, ' ').Substring(0, 3)
                                     .TrimEnd();
-                                codiceCatRischCalc = GetCategoriaRischio(vaccino.CodiceVaccino, text);
+                                codiceCatRischCalc = GetCategoriaRischio(vaccino.CodiceVaccino, mwCategoriaRischio);
                             }
                             if (mwCategoriaRischioExt.Length >= 5)
                             {
-                                string text2 = mwCategoriaRischioExt.Substring(4).PadRight(3, ' ').Substring(0, 3)
+                                string mwCondizioneRischio = mwCategoriaRischioExt.Substring(4).PadRight(3, ' ').Substring(0, 3)
                                     .TrimEnd();
-                                codiceCatRischCondCalc = GetCategoriaRischio(vaccino.CodiceVaccino, text2);
+                                codiceCatRischCondCalc = GetCategoriaRischio(vaccino.CodiceVaccino, mwCondizioneRischio);
                             }
                         }
                         catch (Exception)
@@ -479,31 +478,31 @@ namespace MilleExtractor
                             }
                         }
                     }
-                    bool flag2 = false;
-                    bool value = false;
+                    bool riuscito = false;
+                    bool oscurato = false;
                     switch (item.StatoVaccino)
                     {
                         case enStati.Da_inviare:
                             // A new send also honours the dose's own obscured flag. An update uses
                             // only GetOscuramentoFSE.
-                            value = GetOscuramentoFSE(item, value) || vaccino.Oscurato.GetValueOrDefault();
-                            flag2 = InviaVaccino(item, vaccino, codiceCatRischCalc, codiceCatRischCondCalc, nomeLottoCalc, scadenzaLottoCalc, paziente, value, somministratoDaCalc);
+                            oscurato = GetOscuramentoFSE(item, oscurato) || vaccino.Oscurato.GetValueOrDefault();
+                            riuscito = InviaVaccino(item, vaccino, codiceCatRischCalc, codiceCatRischCondCalc, nomeLottoCalc, scadenzaLottoCalc, paziente, oscurato, somministratoDaCalc);
                             break;
                         case enStati.Da_aggiornare:
-                            value = GetOscuramentoFSE(item, value);
-                            flag2 = AggiornaVaccino(item, vaccino, codiceCatRischCalc, codiceCatRischCondCalc, nomeLottoCalc, scadenzaLottoCalc, paziente, value, somministratoDaCalc);
+                            oscurato = GetOscuramentoFSE(item, oscurato);
+                            riuscito = AggiornaVaccino(item, vaccino, codiceCatRischCalc, codiceCatRischCondCalc, nomeLottoCalc, scadenzaLottoCalc, paziente, oscurato, somministratoDaCalc);
                             break;
                         case enStati.Da_eliminare:
-                            flag2 = EliminaVaccino(item);
+                            riuscito = EliminaVaccino(item);
                             break;
                     }
-                    if (item.InErrore || !flag2)
+                    if (item.InErrore || !riuscito)
                     {
                         result = true;
                     }
                     // Runs after every send attempt, successful or not, so the record stores the
                     // latest error and refreshes the fingerprint.
-                    AggiornaListaVacciniPaziente(item, vaccino, tuple);
+                    AggiornaListaVacciniPaziente(item, vaccino, categoria);
                 }
                 catch (Exception)
                 {

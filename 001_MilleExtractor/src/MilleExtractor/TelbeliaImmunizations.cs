@@ -129,9 +129,9 @@ namespace MilleExtractor
                 dataExtractor = new VacciniExtractor();
                 // Dates are cut to midnight so the local extraction works on whole days regardless
                 // of the time part the pickers carry.
-                DateTime data1 = new DateTime(dpDataDa.Value.Year, dpDataDa.Value.Month, dpDataDa.Value.Day);
-                DateTime data2 = new DateTime(dpDataA.Value.Year, dpDataA.Value.Month, dpDataA.Value.Day);
-                dataExtractor.FindIdentities(mainFrm.SelectedPatient, practitioner, data1, data2);
+                DateTime giornoDa = new DateTime(dpDataDa.Value.Year, dpDataDa.Value.Month, dpDataDa.Value.Day);
+                DateTime giornoA = new DateTime(dpDataA.Value.Year, dpDataA.Value.Month, dpDataA.Value.Day);
+                dataExtractor.FindIdentities(mainFrm.SelectedPatient, practitioner, giornoDa, giornoA);
                 // Local rows are shown first; the pending deletions found below are appended to
                 // list afterwards and appear once the list is rebound at the end.
                 ShowData(dataExtractor);
@@ -140,20 +140,20 @@ namespace MilleExtractor
                     DbProviderFactory fact = adap.ProviderFactory;
                     using (DbConnection connection = mainFrm.CreateConnection(fact, mainFrm.ConnectionParams))
                     {
-                        using (DbCommand miaQuery1 = connection.CreateCommand())
+                        using (DbCommand command = connection.CreateCommand())
                         {
                             // The user id is embedded in the SQL text, with single quotes doubled
                             // so a quote in the id cannot end the literal; a null id becomes an
                             // empty string.
-                            miaQuery1.CommandText ="select codice from cart_immagini where userid = '" + (practitioner.IdMw.IdStr ?? "").Replace("'", "''") + "' and rowid= 'vacpugl'";
+                            command.CommandText ="select codice from cart_immagini where userid = '" + (practitioner.IdMw.IdStr ?? "").Replace("'", "''") + "' and rowid= 'vacpugl'";
 
-                            using (DbDataReader res1 = miaQuery1.ExecuteReader())
+                            using (DbDataReader reader = command.ExecuteReader())
                             {
-                                while (res1.Read())
+                                while (reader.Read())
                                 {
                                     JsonReference data = null;
                                     IAllegatiAdapter<Allegato> adapAllegati = new AllegatiAdapter(mainFrm.ConnectionParams);
-                                    var allegatoList = adapAllegati.GetAllegatoByID(res1[0].ToString(), "vacpugl", 0, TipoAllegato.JSON);
+                                    var allegatoList = adapAllegati.GetAllegatoByID(reader[0].ToString(), "vacpugl", 0, TipoAllegato.JSON);
                                     if (allegatoList != null)
                                     {
 
@@ -175,7 +175,7 @@ namespace MilleExtractor
                                         // The first column of the query is used both as the
                                         // attachment key and as the patient id, so each row stands
                                         // for one patient's pending deletions.
-                                        IPaziente pat = mainFrm.GetPatientAdapter().GetPatientFromId(res1[0].ToString());
+                                        IPaziente pat = mainFrm.GetPatientAdapter().GetPatientFromId(reader[0].ToString());
                                         list.Add(new ImmunizationView
                                         {
                                             StatoImg = mainFrm.imageList1.Images[3],
@@ -209,10 +209,10 @@ namespace MilleExtractor
                 mainFrm.ResultsBindingSource.ResumeBinding();
                 list.Clear();
                 mainFrm.resultsGrid.DataSource = mainFrm.ResultsBindingSource;
-                IPaziente p = mainFrm.GetPatientAdapter().GetPatientFromId(mainFrm.SelectedPatient.IdStr);
+                IPaziente paziente = mainFrm.GetPatientAdapter().GetPatientFromId(mainFrm.SelectedPatient.IdStr);
                 // This call goes through the dynamically loaded library; if Init failed to load
                 // it, sist is not set and the call throws here.
-                var listaVac = sist.Servizi.GetVaccinazioni(p.CodiceFiscale, practitioner.CodiceFiscale, GetTipoErogatore());
+                var listaVac = sist.Servizi.GetVaccinazioni(paziente.CodiceFiscale, practitioner.CodiceFiscale, GetTipoErogatore());
 
 
                 foreach (dynamic vac in listaVac.successo)
@@ -222,23 +222,22 @@ namespace MilleExtractor
                         // Pumps UI messages between rows so the form stays responsive while a long
                         // registry result is turned into rows.
                         Application.DoEvents();
-                        Boolean InErrore = false;
                         list.Add(new ImmunizationView
                         {
                             StatoImg = mainFrm.imageList1.Images[1],
                             DataVaccino = vac.dataSomministrazione,
                             Dettaglio = mainFrm.imageList1.Images[4],
-                            Nome = p.Cognome + " " + p.Nome,
-                            CodiceFiscale = p.CodiceFiscale,
+                            Nome = paziente.Cognome + " " + paziente.Nome,
+                            CodiceFiscale = paziente.CodiceFiscale,
                             NomeVaccino = string.Format("{0} Lotto {1}", vac.nomeFarmaco, vac.numeroLotto),
                             Dato = string.Format("{0} - {1}", GetDescrizioneRischio("CR" + vac.categoriaRischio), GetDescrizioneRischio("CS" + vac.condizioneRischio)),
                             Id = vac.idVaccinazione,
                             Stato = "Inviato",
                             DaInviare = false,
                             Elimina = mainFrm.imageList1.Images[14],
-                            InErrore = InErrore,
-                            Paziente = p,
-                            Vaccino = new VaccinoAdapter(mainFrm.ConnectionParams).GetVaccini(p.IdMw.IdStr, null, null, null, null, TipoEstrazioneVaccino.DaTutti, (string)vac.idVaccinazione).FirstOrDefault()
+                            InErrore = false,
+                            Paziente = paziente,
+                            Vaccino = new VaccinoAdapter(mainFrm.ConnectionParams).GetVaccini(paziente.IdMw.IdStr, null, null, null, null, TipoEstrazioneVaccino.DaTutti, (string)vac.idVaccinazione).FirstOrDefault()
                         });
                     }
                     catch (Exception)
