@@ -130,14 +130,14 @@ namespace MilleExtractor
                             {
                                 while (dataReader.Read())
                                 {
-                                    JsonGenericReference jspp = LoadJsonReference(dataReader[0].ToString());
-                                    foreach (var element in jspp.Data.FindAll(d => d.ToBeDeleted))
+                                    JsonGenericReference reference = LoadJsonReference(dataReader[0].ToString());
+                                    foreach (var element in reference.Data.FindAll(d => d.ToBeDeleted))
                                     {
                                         if (element?.Error?.Contains("#SHOW_ONLY_FIRST_TIME#") == true) continue;
-                                        string idp = dataReader[0].ToString();
-                                        if (!string.IsNullOrEmpty(parentForm.SelectedPatient?.IdStr) && parentForm.SelectedPatient.IdStr != idp) continue;
-                                        var paz = parentForm.GetPatientAdapter().GetPatientFromId(idp);
-                                        ExtractionResult gv = new ExtractionResult
+                                        string idPaziente = dataReader[0].ToString();
+                                        if (!string.IsNullOrEmpty(parentForm.SelectedPatient?.IdStr) && parentForm.SelectedPatient.IdStr != idPaziente) continue;
+                                        var paz = parentForm.GetPatientAdapter().GetPatientFromId(idPaziente);
+                                        ExtractionResult row = new ExtractionResult
                                         {
                                             StatoImg = parentForm.imageList1.Images[3],
                                             Data = "",
@@ -155,11 +155,11 @@ namespace MilleExtractor
                                             Stato = enStati.Da_eliminare,
                                             Paziente = paz
                                         };
-                                        items.Add(gv);
+                                        items.Add(row);
                                         if (element?.Error?.StartsWith("76 ") == true)
                                         {
-                                            gv.Errore += "#SHOW_ONLY_FIRST_TIME#";
-                                            SaveResultToAttachment(gv, null);
+                                            row.Errore += "#SHOW_ONLY_FIRST_TIME#";
+                                            SaveResultToAttachment(row, null);
                                         }
 
                                     }
@@ -184,7 +184,6 @@ namespace MilleExtractor
                     try
                     {
                         Application.DoEvents();
-                        var tmp = false;
                         items.Add(new ExtractionResult
                         {
                             StatoImg = parentForm.imageList1.Images[1],
@@ -198,7 +197,7 @@ namespace MilleExtractor
                             StatoDescrizione = "Inviato",
                             DaInviare = false,
                             Elimina = parentForm.imageList1.Images[14],
-                            InErrore = tmp,
+                            InErrore = false,
                             Errore = "",
                             Stato = enStati.Inviato,
                             Dati = null,
@@ -222,7 +221,7 @@ namespace MilleExtractor
 
         internal override void LoadBatchResults(Batching.IIdentityFinder extractor)
         {
-            int num = 0;
+            int caricati = 0;
 
             parentForm.ResultsBindingSource.Clear();
             parentForm.ResultsBindingSource.ResumeBinding();
@@ -243,21 +242,21 @@ namespace MilleExtractor
                     if (string.IsNullOrEmpty(item.CodiceMwRisultatoFuoriNorma)) continue;
                     try
                     {
-                        int num2 = 0;
+                        int indiceImmagine = 0;
                         string result = "";
-                        bool tmp = false;
-                        bool tmp2 = false;
-                        string text = new DateTime(parentForm.fromDatePicker.Value.Year, parentForm.fromDatePicker.Value.Month, 1).ToShortDateString();
-                        num2 = 0;
+                        bool inErrore = false;
+                        bool inCoda = false;
+                        string primoDelMese = new DateTime(parentForm.fromDatePicker.Value.Year, parentForm.fromDatePicker.Value.Month, 1).ToShortDateString();
+                        indiceImmagine = 0;
                         paziente = parentForm.GetPatientAdapter().GetPatientFromId(item.IdPazienteMw.IdStr);
-                        JsonGenericReference jspp = LoadJsonReference(item.IdPazienteMw.IdStr);
-                        JsonGeneric element = jspp?.Data?.LastOrDefault(d => d.MwId == item.Id);
-                        result = tmp2 ? $"Errore server, inviato alla coda." : tmp ? "Dettaglio errore" : "";
+                        JsonGenericReference reference = LoadJsonReference(item.IdPazienteMw.IdStr);
+                        JsonGeneric element = reference?.Data?.LastOrDefault(d => d.MwId == item.Id);
+                        result = inCoda ? $"Errore server, inviato alla coda." : inErrore ? "Dettaglio errore" : "";
                         enStati stato = string.IsNullOrEmpty(element?.Id) ? enStati.Da_inviare : enStati.Inviato;
 
                         this.items.Add(new ExtractionResult
                         {
-                            StatoImg = stato == enStati.Da_inviare ? parentForm.imageList1.Images[num2] : parentForm.imageList1.Images[1],
+                            StatoImg = stato == enStati.Da_inviare ? parentForm.imageList1.Images[indiceImmagine] : parentForm.imageList1.Images[1],
                             Data = item.DataRegistrazione.Value.ToString("yyyy/MM/dd"),
                             Nome = $"{paziente.Cognome.Trim()} {paziente.Nome.Trim()}",
                             CodiceFiscale = paziente.CodiceFiscale,
@@ -269,13 +268,13 @@ namespace MilleExtractor
                             StatoDescrizione = stato.ToString(),
                             DaInviare = (string.IsNullOrEmpty(element?.Id) || string.IsNullOrEmpty(element?.IdCustom) || stato == enStati.Da_aggiornare) && (element?.Deleted == false || element == null),
                             Elimina = parentForm.imageList1.Images[14],
-                            InErrore = tmp,
+                            InErrore = inErrore,
                             Errore = string.IsNullOrEmpty(element?.IdCustom) || element?.IdCustom == "-" ? element?.Error : "",
                             Stato = stato,
                             Dati = item,
                             Paziente = paziente
                         });
-                        num++;
+                        caricati++;
 
                     }
                     catch (Exception ex) { }
@@ -294,7 +293,7 @@ namespace MilleExtractor
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             var ret = base.Send();
-            AllegatiAdapter al = new AllegatiAdapter(parentForm.ConnectionParams);
+            AllegatiAdapter allegatiAdapter = new AllegatiAdapter(parentForm.ConnectionParams);
             //SINFONIA
             foreach (ExtractionResult current in items.FindAll(l => l.Stato == enStati.Inviato && l.DaInviare == true))
             {
@@ -318,7 +317,7 @@ namespace MilleExtractor
                     if (string.IsNullOrEmpty(operatore) || GetCampaniaCode(operatore) == "") operatore = "0";
                     if (string.IsNullOrEmpty(data)) data = current.Data;
                     if (string.IsNullOrEmpty(ora)) ora = item.DataRegistrazione.Value.ToString("HH:mm");
-                    var allegati = al.GetAllegatiByIDAccertamento(current.Paziente.IdMw.IdStr, item.Id);
+                    var allegati = allegatiAdapter.GetAllegatiByIDAccertamento(current.Paziente.IdMw.IdStr, item.Id);
                     string pdf = string.Empty;
                     if (allegati.Count > 0)
                     {
@@ -454,8 +453,8 @@ namespace MilleExtractor
             {
                 DAO.Millewin.ManagerProxy.getInstance().DebugLogManager.LogRequest(url, "CAMPANIA", "Token", ".xml", false);
                 DAO.Millewin.ManagerProxy.getInstance().DebugLogManager.LogResponse(response.StatusCode.ToString(), "CAMPANIA", "Token", ".xml", false);
-                var valoreSalute = JsonConvert.DeserializeObject<Dictionary<string, object>>(auth)["access_token"].ToString();
-                return valoreSalute.Length > 0 ? valoreSalute : null;
+                var accessToken = JsonConvert.DeserializeObject<Dictionary<string, object>>(auth)["access_token"].ToString();
+                return accessToken.Length > 0 ? accessToken : null;
             }
             catch (Exception) { }
 
