@@ -196,12 +196,12 @@ namespace MilleExtractor
             }
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void btnTrova_Click(object sender, EventArgs e)
         {
             StartSearch();
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnCerca_Click(object sender, EventArgs e)
         {
             StartSearch();
         }
@@ -216,7 +216,7 @@ namespace MilleExtractor
         {
         }
 
-        private void button4_MouseDown(object sender, MouseEventArgs e)
+        private void btnChiudi_MouseDown(object sender, MouseEventArgs e)
         {
             this.Close();
         }

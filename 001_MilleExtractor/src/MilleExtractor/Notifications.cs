@@ -56,21 +56,21 @@ namespace MilleExtractor
 
                 // Records whether any matching entry was flagged. Without one, nothing is written
                 // back and the stored attachment is left unchanged.
-                bool ltStored = false;
+                bool anyFlagged = false;
 
                 if (reference.Data.FindAll(d => d.MwId == idAccertamento).Count > 0)
                 {
-                    foreach (JsonGeneric xInfo in reference.Data.FindAll(d => d.MwId == idAccertamento))
+                    foreach (JsonGeneric entry in reference.Data.FindAll(d => d.MwId == idAccertamento))
                     {
                         // Entries with no Id are skipped, so they are not flagged and do not cause
                         // attachments to be deleted.
-                        if (!string.IsNullOrEmpty(xInfo.Id))
+                        if (!string.IsNullOrEmpty(entry.Id))
                         {
                             // Deleted is reset to false so that the entry reads as pending
                             // deletion and not as done.
-                            xInfo.ToBeDeleted = true;
-                            xInfo.Deleted = false;
-                            ltStored = true;
+                            entry.ToBeDeleted = true;
+                            entry.Deleted = false;
+                            anyFlagged = true;
                             // Errors here are ignored, so the flag is still saved even if removing
                             // the attachments fails. This runs once for each matching entry with
                             // an Id, so the same lookup and delete may repeat.
@@ -83,7 +83,7 @@ namespace MilleExtractor
                             catch (Exception) { }
                         }
                     }
-                    if (ltStored)
+                    if (anyFlagged)
                     {
                         List<Allegato> allegatiAll = new List<Allegato> {
                                 new Allegato() {
@@ -156,10 +156,10 @@ namespace MilleExtractor
                 // attachment is left as it is.
                 if (reference.Data.FindAll(d => d.MwId == idAccertamento).Count > 0)
                 {
-                    foreach (JsonImmunization xInfo in reference.Data.FindAll(d => d.MwId == idAccertamento))
+                    foreach (JsonImmunization entry in reference.Data.FindAll(d => d.MwId == idAccertamento))
                     {
-                        xInfo.ToBeDeleted = true;
-                        xInfo.Deleted = false;
+                        entry.ToBeDeleted = true;
+                        entry.Deleted = false;
                     }
                 }
                 List<Allegato> allegatiAll = new List<Allegato> {
