@@ -20,26 +20,26 @@ namespace Immunization.Extraction
         /// database, listing entries marked for deletion, or the online registry for the selected
         /// patient. Both paths end in the same sort, totals label and button state.
         /// </summary>
-        public void ExtractAndShowData(DateTime? a, DateTime? b)
+        public void ExtractAndShowData(DateTime? fromDate, DateTime? toDate)
         {
             DateTime startDate, endDate, date;
             if (!extractorForm.chkOnlyOnline.Checked)
             {
-                // In this branch a and b must both have values, since .Value throws
+                // In this branch fromDate and toDate must both have values, since .Value throws
                 // InvalidOperationException on null. Rebuilding each date from year, month and day
                 // keeps only the calendar date, so 14:30 on a given day becomes midnight of that
                 // day.
-                date = a.Value;
+                date = fromDate.Value;
                 var startYear = date.Year;
-                date = a.Value;
+                date = fromDate.Value;
                 var startMonth = date.Month;
-                date = a.Value;
+                date = fromDate.Value;
                 startDate = new DateTime(startYear, startMonth, date.Day);
-                date = b.Value;
+                date = toDate.Value;
                 var endYear = date.Year;
-                date = b.Value;
+                date = toDate.Value;
                 var endMonth = date.Month;
-                date = b.Value;
+                date = toDate.Value;
                 endDate = new DateTime(endYear, endMonth, date.Day);
                 dataService = new VacciniExtractor();
                 dataService.FindIdentities(extractorForm.SelectedPatient, currentUser, startDate, endDate);

@@ -18,7 +18,7 @@ namespace Immunization.Extraction
         /// sent state. Always returns true; any exception from the adapter propagates before the
         /// row is changed.
         /// </summary>
-        private bool SetInformazioniVaccino(MilleExtractor.ImmunizationView v, Vaccino vaccino, string idVaccino)
+        private bool SetInformazioniVaccino(MilleExtractor.ImmunizationView view, Vaccino vaccino, string idVaccino)
         {
             MilleBridge.Adapter.Interface.IVaccinoAdapter<Vaccino> vaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.ConnectionParams);
 
@@ -44,13 +44,13 @@ namespace Immunization.Extraction
 
             // Once stored, the row takes the identifier returned by the registry, so it no longer
             // reads as a new immunization in the summary.
-            v.Id = idVaccino;
-            v.DaInviare = false;
-            v.StatoImg = extractorForm.imageList1.Images[1];
-            v.StatoVaccino = MilleExtractor.enStati.Inviato;
-            v.Stato = v.StatoVaccino.ToString();
-            v.InErrore = false;
-            v.Errore = "";
+            view.Id = idVaccino;
+            view.DaInviare = false;
+            view.StatoImg = extractorForm.imageList1.Images[1];
+            view.StatoVaccino = MilleExtractor.enStati.Inviato;
+            view.Stato = view.StatoVaccino.ToString();
+            view.InErrore = false;
+            view.Errore = "";
             return true;
         }
 
@@ -76,12 +76,12 @@ namespace Immunization.Extraction
                     string title = "MilleExtractor - Riepilogo";
                     List<string> righe = new List<string>();
                     string headers = "Paziente: <b>" + this.currentUser.Cognome + " " + this.currentUser.Nome + "</b><br>Periodo Selezionato: Dal <b>" + extractorForm.fromDatePicker.Value.ToShortDateString() + "</b> Al <b>" + extractorForm.toDatePicker.Value.ToShortDateString() + "</b><br>Estrazione del giorno <b>" + DateTime.Now.ToShortDateString() + "</b>";
-                    foreach (MilleExtractor.ImmunizationView v in this.immunizations)
+                    foreach (MilleExtractor.ImmunizationView view in this.immunizations)
                     {
-                        bool cDaInviare = v.DaInviare;
+                        bool daInviare = view.DaInviare;
                         // Unsent rows have no registry id yet, so a fixed label takes the place of
                         // the id in the first cell.
-                        righe.Add("<tr class=notitle><td>" + (cDaInviare ? "Nuova Immunizzazione" : v.Id) + "</td><td>" + v.Nome + "</td><td>" + v.CodiceFiscale + "</td><td>" + v.NomeVaccino + "</td></tr>");
+                        righe.Add("<tr class=notitle><td>" + (daInviare ? "Nuova Immunizzazione" : view.Id) + "</td><td>" + view.Nome + "</td><td>" + view.CodiceFiscale + "</td><td>" + view.NomeVaccino + "</td></tr>");
                     }
                     if (righe.Count == 0)
                     {
@@ -101,9 +101,8 @@ namespace Immunization.Extraction
                 }
                 // The backslash keeps 'a' as a literal character in the date format instead of the
                 // AM/PM specifier.
-                string res = "Il riepilogo è stato generato il " + DateTime.Now.ToString("dddd d, \\alle ore H:mm");
+                return "Il riepilogo è stato generato il " + DateTime.Now.ToString("dddd d, \\alle ore H:mm");
 
-                return res; ;
             }
             catch (Exception) { htmlPage = ""; return ""; }
             finally
@@ -117,31 +116,31 @@ namespace Immunization.Extraction
         /// in error and false is returned. A non-true result with no exception leaves the row
         /// unchanged.
         /// </summary>
-        private bool DeleteVaccination(MilleExtractor.ImmunizationView a)
+        private bool DeleteVaccination(MilleExtractor.ImmunizationView view)
         {
             dynamic ret = null;
             try
             {
-                ret = this.dynamicHost.EliminaVaccinazione(extractorForm.username, extractorForm.password, a.Id, a.CodiceFiscale, this.currentUser.CodiceFiscale??"", this.currentUser.CodiceAsl);
+                ret = this.dynamicHost.EliminaVaccinazione(extractorForm.username, extractorForm.password, view.Id, view.CodiceFiscale, this.currentUser.CodiceFiscale??"", this.currentUser.CodiceAsl);
             }
             catch (Exception ex)
             {
-                a.StatoImg = extractorForm.imageList1.Images[2];
+                view.StatoImg = extractorForm.imageList1.Images[2];
 
-                a.Errore = ex.Message;
-                a.InErrore = true;
+                view.Errore = ex.Message;
+                view.InErrore = true;
             }
             // ret is dynamic, so this comparison resolves at run time, and a null ret makes it
             // false.
             if (ret == true)
             {
 
-                a.StatoVaccino = MilleExtractor.enStati.Eliminato;
-                a.DaInviare = false;
+                view.StatoVaccino = MilleExtractor.enStati.Eliminato;
+                view.DaInviare = false;
 
-                a.InErrore = false;
-                a.Errore = "";
-                a.Stato = a.StatoVaccino.ToString();
+                view.InErrore = false;
+                view.Errore = "";
+                view.Stato = view.StatoVaccino.ToString();
 
 
                 return true;
