@@ -105,7 +105,7 @@ namespace Immunization.Extraction
 									}
 									patient = this.extractorForm.GetPatientAdapter().GetPatientFromId(context.Vaccine.IdPazienteMw.IdStr);
 									JsonReference json = null;
-									Allegato attachment = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(this.extractorForm.ConnectionParams)).GetAllegatoByID(patient.IdMw.IdStr, "NETVAX", 0, TipoAllegato.CRONOLOGIA);
+									Allegato attachment = new AllegatiAdapter(this.extractorForm.ConnectionParams).GetAllegatoByID(patient.IdMw.IdStr, "NETVAX", 0, TipoAllegato.CRONOLOGIA);
 									if (attachment != null)
 									{
 										json = JsonConvert.DeserializeObject<JsonReference>(attachment.Testo, new JsonSerializerSettings
@@ -210,7 +210,7 @@ namespace Immunization.Extraction
 
 		private string LookupVaccineCode(string drugCode, string aicCode)
 		{
-			string text = string.Empty;
+			string name = string.Empty;
 			using (MilleDbStorage milleDbStorage = new MilleDbStorage(this.extractorForm.ConnectionParams))
 			{
 				DbProviderFactory providerFactory = milleDbStorage.ProviderFactory;
@@ -231,10 +231,10 @@ namespace Immunization.Extraction
 								// With several matches, the last row read wins. The fallback query
 								// is tried only when the exact drug+AIC pair gives nothing or an
 								// empty name.
-								text = dbDataReader[0].ToString();
+								name = dbDataReader[0].ToString();
 							}
 						}
-						bool notFound = string.IsNullOrEmpty(text);
+						bool notFound = string.IsNullOrEmpty(name);
 						if (notFound)
 						{
 							dbCommand.CommandText = "SELECT NomeAR FROM TCheckCodifaFarmaci WHERE CodiceAIC='" + EscapeSql(aicCode) + "'";
@@ -242,7 +242,7 @@ namespace Immunization.Extraction
 							{
 								while (dbDataReader.Read())
 								{
-									text = dbDataReader[0].ToString();
+									name = dbDataReader[0].ToString();
 								}
 							}
 						}
@@ -251,7 +251,7 @@ namespace Immunization.Extraction
 			}
 			// "^" and "'" are replaced with underscore runs so the name can be embedded in the
 			// outgoing payload. An empty result stays empty.
-			return text.Replace("^", "___").Replace("'", "____");
+			return name.Replace("^", "___").Replace("'", "____");
 		}
 
 		private string LookupDoseCode(string module, string code)
@@ -531,11 +531,11 @@ namespace Immunization.Extraction
 				// The configured pause in milliseconds between items throttles registry calls. The
 				// value must fit in Int16, at most 32767, or Convert throws outside the item's try
 				// block.
-				string delay = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("", "2022attFisfSarsro23");
+				string delay = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("", "2022attFisfSarsro23");
 				bool hasDelay = !string.IsNullOrEmpty(delay);
 				if (hasDelay)
 				{
-					Thread.Sleep((int)Convert.ToInt16(delay));
+					Thread.Sleep(Convert.ToInt16(delay));
 				}
 			}
 			// A data sync is queued once per batch, after all items, even when some items failed.
@@ -560,7 +560,7 @@ namespace Immunization.Extraction
 			{
 				bool blockSend;
 				// A missing or non-boolean setting parses as false.
-				bool.TryParse((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("", "BlockSendCronologiaTwoseconds"), out blockSend);
+				bool.TryParse(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("", "BlockSendCronologiaTwoseconds"), out blockSend);
 				enabled = milleDbStorage.IsSyncEnabled(this.currentUser.IdMw.IdStr, blockSend);
 			}
 			return enabled;

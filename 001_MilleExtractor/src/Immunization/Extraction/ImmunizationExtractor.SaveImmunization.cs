@@ -13,7 +13,7 @@ namespace Immunization.Extraction
 
     internal partial class ImmunizationExtractor : IExtractor
     {
-        private void SaveImmunization(ImmunizationView immunizationView, Vaccino vaccino, Tuple<string, string> codes, bool delete, string additionalInfo)
+        private void SaveImmunization(ImmunizationView immunizationView, Vaccino vaccino, Tuple<string, string> codes, bool delete, string lot)
         {
             // DataInserimento and DataAggiornamento are both set to now, so every save rewrites
             // the insertion date too.
@@ -21,12 +21,12 @@ namespace Immunization.Extraction
             state.Vaccine = vaccino;
             JsonReference jsonReference = null;
             IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(extractorForm.ConnectionParams);
-            Allegato allegatoByID = allegatiAdapter.GetAllegatoByID(((IPazienteBase)immunizationView.Paziente).IdMw.IdStr, "Vaccini", 0, TipoAllegato.Vaccini);
-            if (allegatoByID != null)
+            Allegato attachment = allegatiAdapter.GetAllegatoByID(((IPazienteBase)immunizationView.Paziente).IdMw.IdStr, "Vaccini", 0, TipoAllegato.Vaccini);
+            if (attachment != null)
             {
                 // Deserialization errors are ignored, so damaged text yields a partial object or
                 // null; null is replaced below with an empty list.
-                jsonReference = JsonConvert.DeserializeObject<JsonReference>(allegatoByID.Testo, new JsonSerializerSettings()
+                jsonReference = JsonConvert.DeserializeObject<JsonReference>(attachment.Testo, new JsonSerializerSettings()
                 {
                     Error = new EventHandler<Newtonsoft.Json.Serialization.ErrorEventArgs>(DelegateCache.Instance.IgnoreSerializationError)
                 });
@@ -86,7 +86,7 @@ namespace Immunization.Extraction
                     state.Vaccine.SitoInoculo,
                     firstCodeDescription,
                     secondCodeDescription,
-                    additionalInfo,
+                    lot,
                     state.Vaccine.LottoScadenza,
                     state.Vaccine.CodiceCodifa,
                     state.Vaccine.PregressoCovid,
@@ -142,7 +142,7 @@ namespace Immunization.Extraction
                                     state.Vaccine.SitoInoculo,
                                     firstCodeDescription,
                                     secondCodeDescription,
-                                    additionalInfo,
+                                    lot,
                                     state.Vaccine.LottoScadenza,
                                     state.Vaccine.CodiceCodifa,
                                     state.Vaccine.PregressoCovid,

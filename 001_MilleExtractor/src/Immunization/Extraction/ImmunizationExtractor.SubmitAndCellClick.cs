@@ -34,22 +34,22 @@ namespace Immunization.Extraction
         private bool SubmitVaccination(
           ImmunizationView view,
           Vaccino vaccine,
-          string firstCode,
-          string secondCode,
-          string detail,
+          string firstDose,
+          string secondDose,
+          string lot,
           string unusedText,
           IPaziente patient,
           bool unusedFlag,
-          string remark)
+          string sexCode)
         {
-          dynamic response = (object) null;
+          dynamic response = null;
           string tamponeDate = string.Empty;
           if (vaccine.PregressoCovid == "V")
           {
             DateTime result;
             // If the stored swab date does not parse as yyyyMMdd, result keeps its default value
             // and is sent formatted as 01/01/0001.
-            DateTime.TryParseExact(vaccine.TamponeCovid, "yyyyMMdd", (IFormatProvider) CultureInfo.InvariantCulture, DateTimeStyles.None, out result);
+            DateTime.TryParseExact(vaccine.TamponeCovid, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out result);
             tamponeDate = result.ToString("dd/MM/yyyy");
           }
           // The administrative fiscal code comes from the nation resources; when it is missing or
@@ -61,7 +61,7 @@ namespace Immunization.Extraction
           {
             // Dots are stripped from both codes. Location is "C" only for vaccinations done at the
             // patient's home and empty otherwise.
-            response = this.dynamicHost.TabellaAddVaccinazione(view.Id, firstCode?.Replace(".", ""), secondCode?.Replace(".", ""), vaccine.PregressoCovid ?? "", detail, vaccine.Luogo == LuogoEsecuzioneVaccino.CasaDellAssistita ? "C" : "", vaccine.SitoInoculo, vaccine.ViaDiSomministrazione, remark, tamponeDate, patient.CodiceFiscale, vaccine.LottoScadenza.GetValueOrDefault(), resourceForNation, vaccine.CodiceCodifa, this.extractorForm.username, this.extractorForm.password);
+            response = this.dynamicHost.TabellaAddVaccinazione(view.Id, firstDose?.Replace(".", ""), secondDose?.Replace(".", ""), vaccine.PregressoCovid ?? "", lot, vaccine.Luogo == LuogoEsecuzioneVaccino.CasaDellAssistita ? "C" : "", vaccine.SitoInoculo, vaccine.ViaDiSomministrazione, sexCode, tamponeDate, patient.CodiceFiscale, vaccine.LottoScadenza.GetValueOrDefault(), resourceForNation, vaccine.CodiceCodifa, this.extractorForm.username, this.extractorForm.password);
           }
           catch (Exception ex)
           {
@@ -127,24 +127,24 @@ namespace Immunization.Extraction
                   // successfully.
                   if (this.DeleteVaccination(view))
                   {
-                    IVaccinoAdapter<Vaccino> vaccinoAdapter = (IVaccinoAdapter<Vaccino>) new VaccinoAdapter(this.extractorForm.ConnectionParams);
+                    IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(this.extractorForm.ConnectionParams);
                     // Rows loaded from the registry may have no patient yet, so the patient is
                     // looked up by fiscal code under the current user's id.
                     if (view.Paziente == null)
                     {
-                      IPaziente paziente = ((IPatientAdapter<IPaziente>) new PazienteAdapter(this.extractorForm.ConnectionParams)).GetPatientFromCF((string) this.currentUser.IdMw.IdStr, view.CodiceFiscale);
+                      IPaziente paziente = new PazienteAdapter(this.extractorForm.ConnectionParams).GetPatientFromCF(this.currentUser.IdMw.IdStr, view.CodiceFiscale);
                       view.Paziente = paziente;
                     }
                     if (view.Vaccino == null)
                     {
                       // The match needs the date formatted as ddMMyyyy to equal Dato, the same
                       // dose id, and a vaccine code that is equal ignoring case.
-                      List<Vaccino> list = vaccinoAdapter.GetVaccinoByPatient((string) view.Paziente.IdMw.IdStr, new DateTime?(), TipoEstrazioneVaccino.DaTutti).FindAll((Predicate<Vaccino>) (x => x.Data.ToString("ddMMyyyy") == view.Dato.ToString() && x.IdDose == view.IdVaccino && x.IdVaccinoCodifa.ToLower() == view.CodiceVaccino.ToLower()));
+                      List<Vaccino> list = vaccinoAdapter.GetVaccinoByPatient(view.Paziente.IdMw.IdStr, new DateTime?(), TipoEstrazioneVaccino.DaTutti).FindAll(x => x.Data.ToString("ddMMyyyy") == view.Dato.ToString() && x.IdDose == view.IdVaccino && x.IdVaccinoCodifa.ToLower() == view.CodiceVaccino.ToLower());
                       if (list.FirstOrDefault<Vaccino>() != null)
                         view.Vaccino = list.FirstOrDefault<Vaccino>();
                     }
                     if (view.Vaccino != null)
-                      this.SaveImmunization(view, view.Vaccino, (Tuple<string, string>) null, true, "");
+                      this.SaveImmunization(view, view.Vaccino, null, true, "");
                     try
                     {
                       Vaccino vaccino = view.Vaccino;

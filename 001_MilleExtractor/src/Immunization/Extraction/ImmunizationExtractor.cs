@@ -234,13 +234,13 @@ namespace Immunization.Extraction
 			// view so later double-clicks skip the lookup.
 			if (immunizationView.Paziente == null)
 			{
-				IPaziente paziente = ((IPatientAdapter<IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm.ConnectionParams)).GetPatientFromCF(currentUser.IdMw.IdStr, immunizationView.CodiceFiscale);
+				IPaziente paziente = new MilleBridge.Adapter.PazienteAdapter(extractorForm.ConnectionParams).GetPatientFromCF(currentUser.IdMw.IdStr, immunizationView.CodiceFiscale);
 				immunizationView.Paziente = paziente;
 			}
-			string text = ((IPazienteBase)immunizationView.Paziente).IdMw.IdStr;
+			string patientId = ((IPazienteBase)immunizationView.Paziente).IdMw.IdStr;
 			// Without a records id there is nothing to open, so the user is told and no switch is
 			// attempted.
-			if (string.IsNullOrWhiteSpace(text))
+			if (string.IsNullOrWhiteSpace(patientId))
 			{
 				TopMostMessageBox.Show(StringResources.StringDecoder.GetText(10796) + Environment.NewLine + Environment.NewLine + StringResources.StringDecoder.GetText(10870), extractorForm.Text, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			}
@@ -249,14 +249,14 @@ namespace Immunization.Extraction
 				// The window is minimised first so the records program is visible when the patient
 				// opens.
 				extractorForm.WindowState = FormWindowState.Minimized;
-				int num = millewin.SetCurrentPatient(new IdMwPatient(text), StringResources.StringDecoder.GetText(13860));
+				int result = millewin.SetCurrentPatient(new IdMwPatient(patientId), StringResources.StringDecoder.GetText(13860));
 				// Return codes 0 and -1 get different explanations. Any other value is treated as
 				// success and shows nothing.
-				if (num == 0)
+				if (result == 0)
 				{
 					TopMostMessageBox.Show(StringResources.StringDecoder.GetText(13868) + Environment.NewLine + Environment.NewLine + StringResources.StringDecoder.GetText(13972), extractorForm.Text, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				}
-				else if (num == -1)
+				else if (result == -1)
 				{
 					TopMostMessageBox.Show(StringResources.StringDecoder.GetText(13868) + Environment.NewLine + Environment.NewLine + StringResources.StringDecoder.GetText(14234), extractorForm.Text, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 				}
