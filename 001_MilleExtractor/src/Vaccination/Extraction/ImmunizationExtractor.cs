@@ -192,7 +192,7 @@ namespace Vaccination.Extraction
 
 
 
-            form.resultsGrid.CellDoubleClick += DataGridView1_CellDoubleClick;
+            form.resultsGrid.CellDoubleClick += ResultsGrid_CellDoubleClick;
             form.FormClosed += Form_FormClosed;
 
             form.fromDatePicker.Visible = false;
@@ -249,7 +249,7 @@ namespace Vaccination.Extraction
 
         }
 
-        private void DataGridView1_CellDoubleClick(object? sender, DataGridViewCellEventArgs e)
+        private void ResultsGrid_CellDoubleClick(object? sender, DataGridViewCellEventArgs e)
         {
             // Loading a patient requires a running process whose name contains "millewin", matched
             // case-insensitively.
@@ -380,7 +380,7 @@ namespace Vaccination.Extraction
 
         }
 
-        private void LoadContacts(IIdentityFinder conn)
+        private void LoadContacts(IIdentityFinder identityFinder)
         {
             int i = 0;
 
@@ -392,18 +392,18 @@ namespace Vaccination.Extraction
             form.resultsGrid.DataSource = form.ResultsBindingSource;
 
           
-            foreach (object obj in conn.GetItems())
+            foreach (object obj in identityFinder.GetItems())
             {
 
                 if (obj is List<PatientRecord>)
                 {
-                    foreach (PatientRecord p in (List<PatientRecord>)obj)
+                    foreach (PatientRecord record in (List<PatientRecord>)obj)
                     {
                         try
                         {
                             // Patients without a fiscal code cannot be sent and are left out of
                             // the list.
-                            if (string.IsNullOrEmpty(p.CodiceFiscale))
+                            if (string.IsNullOrEmpty(record.CodiceFiscale))
                             {
                                 continue;
                             }
@@ -414,7 +414,7 @@ namespace Vaccination.Extraction
                             //Se paziente elaborato
 
                             JsonGenericReference? report = null;
-                            Beans.Allegato alg = ((IAllegatiAdapter<Beans.Allegato>)new AllegatiAdapter(form.ConnectionParams)).GetAllegatoByID(p.GetPatient().IdStr, JsonGenericReference.CATEGORY, 0, TipoAllegato.TestoLibero);
+                            Beans.Allegato alg = ((IAllegatiAdapter<Beans.Allegato>)new AllegatiAdapter(form.ConnectionParams)).GetAllegatoByID(record.GetPatient().IdStr, JsonGenericReference.CATEGORY, 0, TipoAllegato.TestoLibero);
                             if (alg != null)
                             {
                                 report = JsonConvert.DeserializeObject<JsonGenericReference>(alg.Testo, new JsonSerializerSettings
@@ -439,13 +439,13 @@ namespace Vaccination.Extraction
 
                             string statName = stato.ToString();
                             
-                            string cellulare = p.Cellulare;
+                            string cellulare = record.Cellulare;
                             // Keeps only '+' and digits, e.g. "+39 333-12 34" becomes
                             // "+393331234".
                             cellulare = Regex.Replace(cellulare, "[^+0-9]", "");
 
 
-                            string email = p.Email;
+                            string email = record.Email;
                             string proprCellulare = "Proprio";
                             string proprEmail = "Proprio";
 
@@ -491,12 +491,12 @@ namespace Vaccination.Extraction
                                   
                             // Empty contacts are shown as placeholder text; GridCellClick turns
                             // the placeholder back into an empty value before offering choices.
-                            ContactsView parent = new ContactsView
+                            ContactsView view = new ContactsView
                             {
                                 StatoImg = stato == enStati.Da_inviare ? form.imageList1.Images[img] : form.imageList1.Images[1],
                                 Dettaglio = form.imageList1.Images[4],
-                                Nome = p.Cognome + " " + p.Nome,
-                                CodiceFiscale = p.CodiceFiscale,
+                                Nome = record.Cognome + " " + record.Nome,
+                                CodiceFiscale = record.CodiceFiscale,
                                 Id = json?.IdCustom,
                                 Stato = statName,
                                 DaInviare = dainviare,
@@ -507,13 +507,13 @@ namespace Vaccination.Extraction
                                 Email = string.IsNullOrEmpty(email) ? "Email non disponibile" : email,
                                 ProprietarioCellulare = proprCellulare,
                                 ProprietarioEmail = proprEmail,
-                                Padre = p.GetRelative(),
-                                Madre = p.GetGuardian(),
-                                Tutore = p.GetReferral(),
-                                Tutore2 = p.GetInsurer(),
-                                CareGiver = p.GetSponsor(),
-                                PatientId = p.GetPatient().IdEsa,
-                                DataNascita = p.DataNascita,
+                                Padre = record.GetRelative(),
+                                Madre = record.GetGuardian(),
+                                Tutore = record.GetReferral(),
+                                Tutore2 = record.GetInsurer(),
+                                CareGiver = record.GetSponsor(),
+                                PatientId = record.GetPatient().IdEsa,
+                                DataNascita = record.DataNascita,
                             };
 
 
@@ -523,37 +523,37 @@ namespace Vaccination.Extraction
                             {
                                 //Minorenne con un genitore collegato, oppure paziente con tutore o caregiver collegato:
                                 //verifica quanti contatti sono disponibili
-                                if (((GetAgeInYears(p.DataNascita) < 18)
-                                    && (!string.IsNullOrEmpty(p.GetRelative()?.IdEsa) || !string.IsNullOrEmpty(p.GetGuardian()?.IdEsa))
-                                    || !string.IsNullOrEmpty(p.GetReferral()?.IdEsa) || !string.IsNullOrEmpty(p.GetInsurer()?.IdEsa) || !string.IsNullOrEmpty(p.GetSponsor()?.IdEsa)))
+                                if (((GetAgeInYears(record.DataNascita) < 18)
+                                    && (!string.IsNullOrEmpty(record.GetRelative()?.IdEsa) || !string.IsNullOrEmpty(record.GetGuardian()?.IdEsa))
+                                    || !string.IsNullOrEmpty(record.GetReferral()?.IdEsa) || !string.IsNullOrEmpty(record.GetInsurer()?.IdEsa) || !string.IsNullOrEmpty(record.GetSponsor()?.IdEsa)))
                                 {
                                     Dictionary<ContactAddressType, string> contactAddressesMailContacts = new Dictionary<ContactAddressType, string>();
-                                    contactAddressesMailContacts.Add(ContactAddressType.userMail, p.Email);
+                                    contactAddressesMailContacts.Add(ContactAddressType.userMail, record.Email);
 
-                                    var allMailContacts = GetContactsForEmail(patientAdapter, parent, contactAddressesMailContacts);
+                                    var allMailContacts = GetContactsForEmail(patientAdapter, view, contactAddressesMailContacts);
 
                                     Dictionary<ContactAddressType, string> contactAddressesMobileContacts = new Dictionary<ContactAddressType, string>();
-                                    contactAddressesMobileContacts.Add(ContactAddressType.mobilePhoneNumber, p.Cellulare);
+                                    contactAddressesMobileContacts.Add(ContactAddressType.mobilePhoneNumber, record.Cellulare);
 
-                                    var allMobileContacts = GetContactsForSMS(patientAdapter, parent, contactAddressesMobileContacts);
+                                    var allMobileContacts = GetContactsForSMS(patientAdapter, view, contactAddressesMobileContacts);
 
                                     //Se più di una email o sms lo metto in errore
                                     if (allMailContacts.Count > 1 || allMobileContacts.Count > 1)
                                     {
-                                        parent.Email = "Email non disponibile";
-                                        parent.Cellulare = "Cellulare non disponibile";
-                                        parent.Errore = "Questo paziente ha più contatti presenti nell'anagrafe Miliary";
-                                        parent.ProprietarioCellulare = string.Empty;
-                                        parent.ProprietarioEmail = string.Empty;
-                                        parent.DaInviare = false;
-                                        parent.InErrore = true;
+                                        view.Email = "Email non disponibile";
+                                        view.Cellulare = "Cellulare non disponibile";
+                                        view.Errore = "Questo paziente ha più contatti presenti nell'anagrafe Miliary";
+                                        view.ProprietarioCellulare = string.Empty;
+                                        view.ProprietarioEmail = string.Empty;
+                                        view.DaInviare = false;
+                                        view.InErrore = true;
                                     }
                                 }
                             }
 
 
 
-                            items.Add(parent);
+                            items.Add(view);
 
                             i++;
 
@@ -576,21 +576,21 @@ namespace Vaccination.Extraction
             bool isErr = false;
             isSending = true;
 
-            foreach (ContactsView aa in items.FindAll(l => l.DaInviare))
+            foreach (ContactsView row in items.FindAll(v => v.DaInviare))
             {
                 try
                 {
                     // Keeps the form responsive during the send loop, which runs on the UI thread.
                     Application.DoEvents();
 
-                    string id = aa.Id;
+                    string id = row.Id;
 
                     string note = "NoteA";
 
                     // Owner roles are compared lower-cased, so the "CareGiver" role set by the
                     // contact lists matches "caregiver" here; any other value, including
                     // "Proprio", maps to NoteA.
-                    switch (aa.ProprietarioCellulare.ToLower())
+                    switch (row.ProprietarioCellulare.ToLower())
                     {
                         case "padre":
                         case "madre":
@@ -609,7 +609,7 @@ namespace Vaccination.Extraction
                     }
 
                     string nota = "NoteA";
-                    switch (aa.ProprietarioEmail.ToLower())
+                    switch (row.ProprietarioEmail.ToLower())
                     {
                         case "padre":
                         case "madre":
@@ -631,14 +631,14 @@ namespace Vaccination.Extraction
 
                     // Only Da_inviare and Da_aggiornare rows call the service; for the other
                     // states id keeps the row's existing value.
-                    switch (aa.StatoContatto)
+                    switch (row.StatoContatto)
                     {
 
 
                         case enStati.Da_inviare:
                             try
                             {
-                                id = SendContact(id, aa.CodiceFiscale, currentUser.CodiceFiscale, aa.Email!, aa.Cellulare!, note, nota);
+                                id = SendContact(id, row.CodiceFiscale, currentUser.CodiceFiscale, row.Email!, row.Cellulare!, note, nota);
                             }
                             catch (Exception ex)
                             {
@@ -646,7 +646,7 @@ namespace Vaccination.Extraction
                                 // as id, which makes SendContact use PUT instead of POST.
                                 if (ex.Message.Contains("Duplicate entry"))
                                 {
-                                    id = SendContact("PATCH", aa.CodiceFiscale, currentUser.CodiceFiscale, aa.Email!, aa.Cellulare!, note, nota);
+                                    id = SendContact("PATCH", row.CodiceFiscale, currentUser.CodiceFiscale, row.Email!, row.Cellulare!, note, nota);
                                 }
                                 else
                                 {
@@ -657,7 +657,7 @@ namespace Vaccination.Extraction
                             break;
                         case enStati.Da_aggiornare:
 
-                            id = SendContact(id, aa.CodiceFiscale, currentUser.CodiceFiscale, aa.Email!, aa.Cellulare!, note, nota);
+                            id = SendContact(id, row.CodiceFiscale, currentUser.CodiceFiscale, row.Email!, row.Cellulare!, note, nota);
 
                             break;
                         case enStati.Da_eliminare:
@@ -672,9 +672,9 @@ namespace Vaccination.Extraction
                     // only raises the overall error flag.
                     if (!string.IsNullOrEmpty(id))
                     {
-                        aa.InErrore = false;
-                        aa.Errore = "";
-                        SaveContactReference(aa, id, false);
+                        row.InErrore = false;
+                        row.Errore = "";
+                        SaveContactReference(row, id, false);
                     }
                     else
                     {
@@ -684,12 +684,12 @@ namespace Vaccination.Extraction
                 }
                 catch (Exception ex)
                 {
-                    aa.InErrore = true;
-                    aa.Errore = ex.Message;
+                    row.InErrore = true;
+                    row.Errore = ex.Message;
 
                     // A failure is still persisted with an empty id, which stores the error text
                     // and contacts while keeping any id saved earlier.
-                    SaveContactReference(aa, "", false);
+                    SaveContactReference(row, "", false);
 
                     isErr = true;
 
@@ -746,7 +746,7 @@ namespace Vaccination.Extraction
         /// Sends one patient's contacts for the given doctor and returns the id assigned by the
         /// service; proprCellulare and proprEmail carry the note codes built in Send.
         /// </summary>
-        public string SendContact(string id, string cf, string medintcf, string email, string cell, string proprCellulare, string proprEmail)
+        public string SendContact(string id, string cf, string codiceFiscaleMedico, string email, string cell, string proprCellulare, string proprEmail)
         {
 
             // These ServicePointManager settings are process-wide and affect every other HTTPS
@@ -769,7 +769,7 @@ namespace Vaccination.Extraction
             ContattoRequest contatto = new ContattoRequest
             {
                 codice_fiscale = cf,
-                codice_fiscale_medico = medintcf,
+                codice_fiscale_medico = codiceFiscaleMedico,
                 // the placeholder of a missing address is not an address
                 email = email == "Email non disponibile" ? "" : email,
                 mobile = cell == "Cellulare non disponibile" ? "" : cell,
@@ -802,8 +802,8 @@ namespace Vaccination.Extraction
 
             ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(contatto));
 
-            var bh = client.Execute(request);
-            string content = bh!.Content!;
+            var response = client.Execute(request);
+            string content = response!.Content!;
 
             ManagerProxy.getInstance().DebugLogManager.LogResponse(content);
 
@@ -1317,17 +1317,16 @@ namespace Vaccination.Extraction
         /// </summary>
         public static int GetAgeInYears(DateTime birthDate)
         {
-            DateTime n = DateTime.Today; // avoid time of day issues
-            DateTime a = birthDate;
+            DateTime today = DateTime.Today; // avoid time of day issues
 
-            int age = n.Year - a.Year; // possible age
+            int age = today.Year - birthDate.Year; // possible age
 
-            if (a.Month > n.Month)
+            if (birthDate.Month > today.Month)
             {
                 age--; // birthday hasn't occurred this year
             }
-            else if (a.Month == n.Month &&
-                     a.Day > n.Day)
+            else if (birthDate.Month == today.Month &&
+                     birthDate.Day > today.Day)
             {
                 age--; // birthday hasn't occurred this month
             }
