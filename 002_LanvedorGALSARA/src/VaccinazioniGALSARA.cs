@@ -41,7 +41,6 @@ namespace Lanvedor.GALSARA
 
 
 
-        #region MaxCommMethodSizeForAntivirus
         /// <summary>
         /// Turns a hex string into text two digits at a time, each pair becoming one character;
         /// "4142" gives "AB". The input must have an even length, since an odd one makes
@@ -60,7 +59,6 @@ namespace Lanvedor.GALSARA
             }
             return StrValue;
         }
-        #endregion
 
         public string InvioVaccinazione(string xml, string username, string password)
         {
@@ -94,7 +92,6 @@ namespace Lanvedor.GALSARA
 
 
 
-        #region MaxCommMethodSizeForAntivirus
 
         /// <summary>
         /// Shows a warning and returns true when the user has sendable vaccinations that carry no
@@ -427,7 +424,6 @@ namespace Lanvedor.GALSARA
             bool store = aa.Store(toBeUpdated, false);
         }
 
-        #endregion
         
         /// <summary>
         /// Sends one new vaccination to the registry. It returns the registry's association id on
