@@ -266,8 +266,7 @@ namespace Lanvedor.GALSARA
                 else
                 {
                     vaccinazioneId = esito;
-                    string msg = "Vaccino inviato con successo.";
-                    TopMostMessageBox.Show(msg, "LANVEDOR", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    TopMostMessageBox.Show("Vaccino inviato con successo.", "LANVEDOR", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 // The local record is updated on failure too, so the error text is kept per
                 // patient; on failure the registry id is empty.
@@ -314,11 +313,10 @@ namespace Lanvedor.GALSARA
 
             if (jsonAllegatoCheck != null)
             {
-                string json1 = jsonAllegatoCheck.Testo;                
                 // Errors during deserialization are swallowed, so a malformed attachment yields a
                 // partial or null object and, when null, a fresh empty list that replaces the
                 // stored one on save.
-                json = JsonConvert.DeserializeObject<JsonReference>(json1, new JsonSerializerSettings
+                json = JsonConvert.DeserializeObject<JsonReference>(jsonAllegatoCheck.Testo, new JsonSerializerSettings
                 {
                     Error = (se, ev) =>
                     {
@@ -421,7 +419,7 @@ namespace Lanvedor.GALSARA
                                                     Riferimento = "paziente"
                                                 }
                                             };
-            bool store = aa.Store(toBeUpdated, false);
+            aa.Store(toBeUpdated, false);
         }
 
         
@@ -647,7 +645,6 @@ namespace Lanvedor.GALSARA
 
                 string assVacc = GetAssociazioneVaccinale(cod_aic_farmaco);
                 string nomeCommerciale = cod_aic_farmaco;
-                string cfPaziente = string.Empty;
                 
                 // Place "2" (at home) is passed as "1", as on insert. The lot expiry is sent, the
                 // execution date is not.
@@ -877,10 +874,9 @@ namespace Lanvedor.GALSARA
 
                 if (vResponse.Success)
                 {
-                    string msg = "Cancellazione eseguita con successo.";
                     // The success message box is shown from this method, so a caller running
                     // without a UI will still get a modal dialog.
-                    TopMostMessageBox.Show(msg, "LANVEDOR", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    TopMostMessageBox.Show("Cancellazione eseguita con successo.", "LANVEDOR", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return true;
                 }else
                     return false;
@@ -1092,8 +1088,7 @@ namespace Lanvedor.GALSARA
 
                 }
                 xmlLotti.AppendLine("</cercaLottiResponse>");
-                string xmlStringa1 = xmlLotti.ToString();
-                return xmlStringa1;
+                return xmlLotti.ToString();
             }
             catch (Exception ex)
             {
@@ -1134,9 +1129,7 @@ namespace Lanvedor.GALSARA
             {
                 request.AddParameter("AIC", aic, ParameterType.QueryString); // AIC Obbligatorio se Antigene non indicato
             }
-            // The cast assumes Execute returns a RestResponse; another IRestResponse type would
-            // throw InvalidCastException.
-            RestResponse response = (RestResponse)client.Execute(request);
+            RestResponse response = client.Execute(request);
             LogFull(request, response, "GetLotti_Full", client);
             ManagerProxy.getInstance().DebugLogManager.LogResponse(response.Content, "LANVEDOR", "GetLotti", ".xml", false);
 
