@@ -164,8 +164,8 @@ namespace Lanvedor.GALSARA
                 System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
                 xmlDoc.LoadXml(xml);
 
-                string codiceVaccinoTampone = string.Empty;
-                string codiceFarmacoTampone = string.Empty;
+                string codiceCondizioneSanitaria = string.Empty;
+                string codiceCategoriaRischio = string.Empty;
                 string id_prescrizione = ConvertHexToString(xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/id_prescrizione_mw").InnerText);
                 string id_paziente = ConvertHexToString(xmlDoc.SelectSingleNode("/Evento/Elenco_pazienti/PAZIENTE/@id_paziente_mw").InnerText);
                 // The inoculator id is used as it stands, without hex decoding, unlike the
@@ -191,13 +191,13 @@ namespace Lanvedor.GALSARA
                 { 
                     // The "P" prefix is removed from the health-condition code before sending; the
                     // Replace removes every "P", not only a leading one.
-                    codiceVaccinoTampone = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText.Replace("P", "");
+                    codiceCondizioneSanitaria = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText.Replace("P", "");
                 }
 
                 if (xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText != null)
                 {
                     // Likewise every "C" is removed from the risk-category code.
-                    codiceFarmacoTampone = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText.Replace("C", "");
+                    codiceCategoriaRischio = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText.Replace("C", "");
                 }
                 
                 string dataTampone = null;
@@ -252,7 +252,7 @@ namespace Lanvedor.GALSARA
 
                 // Place "2" means at home and is passed as "1", which NuovaVaccinazioneCore turns
                 // into ADomicilio = "True"; any other place gives "False".
-                string esito = NuovaVaccinazioneCore(user.CodiceAsl, codiceVaccinoTampone, codiceFarmacoTampone, pregresso_covid, codice_lotto, luogo_esecuzione == "2" ? "1" : "", comune_erogazione, sede, via_somm, cod_aic_farmaco, gravidanza, fornito_da_asl, dataTampone, paziente, dataEsecuzione, dataScadLotto, erogatore, assVacc, nomeCommerciale, esecutore, username, password);
+                string esito = NuovaVaccinazioneCore(user.CodiceAsl, codiceCondizioneSanitaria, codiceCategoriaRischio, pregresso_covid, codice_lotto, luogo_esecuzione == "2" ? "1" : "", comune_erogazione, sede, via_somm, cod_aic_farmaco, gravidanza, fornito_da_asl, dataTampone, paziente, dataEsecuzione, dataScadLotto, erogatore, assVacc, nomeCommerciale, esecutore, username, password);
 
                 string vaccinazioneId = string.Empty;
                 string error = string.Empty;
@@ -270,7 +270,7 @@ namespace Lanvedor.GALSARA
                 }
                 // The local record is updated on failure too, so the error text is kept per
                 // patient; on failure the registry id is empty.
-                AggiornaListaVacciniPaziente(paziente.IdMw, user.IdMw, vaccinazioneId, false, error, codiceVaccinoTampone, codiceFarmacoTampone, luogo_esecuzione, gravidanza, via_somm, sede, codice_lotto, lotto_scadenza, cod_aic_farmaco,
+                AggiornaListaVacciniPaziente(paziente.IdMw, user.IdMw, vaccinazioneId, false, error, codiceCondizioneSanitaria, codiceCategoriaRischio, luogo_esecuzione, gravidanza, via_somm, sede, codice_lotto, lotto_scadenza, cod_aic_farmaco,
                      pregresso_covid, dataTampone, nome_vaccino, nome_farmaco, id_prescrizione);
                 return esito;
             }
@@ -307,9 +307,9 @@ namespace Lanvedor.GALSARA
                                         string codiceAic, string pregressoCovid, string tamponeCovid, string vaccinoNome, string vaccinoDescrizione, string idVaccinoMw)
         {
             JsonReference json = null;
-            IAllegatiAdapter<Allegato> aa = new AllegatiAdapter(_connectionParams);
+            IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(_connectionParams);
 
-            var jsonAllegatoCheck = aa.GetAllegatoByID(idPaziente.IdStr, "vacsard", 0, TipoAllegato.File);
+            var jsonAllegatoCheck = allegatiAdapter.GetAllegatoByID(idPaziente.IdStr, "vacsard", 0, TipoAllegato.File);
 
             if (jsonAllegatoCheck != null)
             {
@@ -318,9 +318,9 @@ namespace Lanvedor.GALSARA
                 // stored one on save.
                 json = JsonConvert.DeserializeObject<JsonReference>(jsonAllegatoCheck.Testo, new JsonSerializerSettings
                 {
-                    Error = (se, ev) =>
+                    Error = (sender, args) =>
                     {
-                        ev.ErrorContext.Handled = true;
+                        args.ErrorContext.Handled = true;
                     }
                 });
             }
@@ -364,12 +364,12 @@ namespace Lanvedor.GALSARA
             else
             {
                 // Every entry sharing the id is updated, not only the first.
-                foreach (var vaccino in json.Data.FindAll(sameEntry))
+                foreach (var voce in json.Data.FindAll(sameEntry))
                 {
                     try
                     {
-                        vaccino.Error = errore;
-                        vaccino.MwId = idVaccinoMw;                        
+                        voce.Error = errore;
+                        voce.MwId = idVaccinoMw;                        
                     }
                     catch (Exception ex)
                     {
@@ -379,17 +379,17 @@ namespace Lanvedor.GALSARA
                     // succeeded; on error just the message and local id change.
                     if (string.IsNullOrEmpty(errore))
                     {
-                        if (vaccino.ToBeDeleted || forceAsDeleted)
+                        if (voce.ToBeDeleted || forceAsDeleted)
                         {
-                            vaccino.ToBeDeleted = false;
-                            vaccino.Deleted = true;
+                            voce.ToBeDeleted = false;
+                            voce.Deleted = true;
                             // Clearing the id leaves the deleted entry out of later matches by
                             // registry id.
-                            vaccino.ImmunizationId = "";
+                            voce.ImmunizationId = "";
                         }
                         else
                         {
-                            vaccino.ImmuCheckData = gravidanza + "|" +               
+                            voce.ImmuCheckData = gravidanza + "|" +               
                                        mwLuogo + "|" +
                                        viaDiSomministrazione + "|" +
                                        sitoInoculo + "|" +
@@ -419,7 +419,7 @@ namespace Lanvedor.GALSARA
                                                     Riferimento = "paziente"
                                                 }
                                             };
-            aa.Store(toBeUpdated, false);
+            allegatiAdapter.Store(toBeUpdated, false);
         }
 
         
@@ -439,7 +439,7 @@ namespace Lanvedor.GALSARA
             if (string.IsNullOrEmpty(baseUrl)) baseUrl = "https://registry.example/OnVacApi/api";
 
 
-            VaccinazioneInserimento vacciniInserimento = new VaccinazioneInserimento
+            VaccinazioneInserimento vaccinazioneInserimento = new VaccinazioneInserimento
             {
                 ADomicilio              = (luogoSomministrazione == "1").ToString(),
                 CodiceAic               = aicFarmaco,
@@ -472,7 +472,7 @@ namespace Lanvedor.GALSARA
             RestRequest request = new RestRequest();
             request.Method = Method.Post;
             request.Resource = "/RegistrazioneVaccinazione/InserisciVaccinazione";
-            request.AddJsonBody(vacciniInserimento);
+            request.AddJsonBody(vaccinazioneInserimento);
             string codiceKeyAzienda = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "LANVEDOR_auth_azienda", "200");
             // With no configured company key the default "200201" is sent.
             if (string.IsNullOrEmpty(codiceKeyAzienda)) codiceKeyAzienda = "200201";
@@ -483,7 +483,7 @@ namespace Lanvedor.GALSARA
 
             // The request body is logged before sending; the credentials go in headers and are not
             // part of it.
-            ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(vacciniInserimento, Newtonsoft.Json.Formatting.None), "LANVEDOR", "Vaccinazione_ADD", ".xml", false);
+            ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(vaccinazioneInserimento, Newtonsoft.Json.Formatting.None), "LANVEDOR", "Vaccinazione_ADD", ".xml", false);
 
             RestResponse response = client.Execute(request);
 
@@ -538,8 +538,8 @@ namespace Lanvedor.GALSARA
                                 // its id, so two local rows never share one registry record. Any
                                 // failure in this recovery is swallowed and the refusal is
                                 // returned.
-                                List<Vaccino> flag = vaccini.FindAll(v => v.IdEsterno == vacciniGalsara[0].IdAssociazione);
-                                if (flag.Count == 0)
+                                List<Vaccino> vacciniGiaAssociati = vaccini.FindAll(v => v.IdEsterno == vacciniGalsara[0].IdAssociazione);
+                                if (vacciniGiaAssociati.Count == 0)
                                     return vacciniGalsara[0].IdAssociazione;
                             }
                         }catch(Exception e) { }
@@ -566,8 +566,8 @@ namespace Lanvedor.GALSARA
                 System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
                 xmlDoc.LoadXml(xml);
 
-                string codiceVaccinoTampone = string.Empty;
-                string codiceFarmacoTampone = string.Empty;
+                string codiceCondizioneSanitaria = string.Empty;
+                string codiceCategoriaRischio = string.Empty;
                 string id_prescrizione = ConvertHexToString(xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/id_prescrizione_mw").InnerText);
                 string id_paziente = ConvertHexToString(xmlDoc.SelectSingleNode("/Evento/Elenco_pazienti/PAZIENTE/@id_paziente_mw").InnerText);
                 string id_inoculatore = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/id_inoculatore_mw").InnerText;
@@ -589,12 +589,12 @@ namespace Lanvedor.GALSARA
 
                 if (xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText != null)
                 {
-                    codiceVaccinoTampone = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText.Replace("P", "");
+                    codiceCondizioneSanitaria = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText.Replace("P", "");
                 }
 
                 if (xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText != null)
                 {
-                    codiceFarmacoTampone = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText.Replace("C", "");
+                    codiceCategoriaRischio = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText.Replace("C", "");
                 }
                 
                 string dataTampone = null;
@@ -648,7 +648,7 @@ namespace Lanvedor.GALSARA
                 
                 // Place "2" (at home) is passed as "1", as on insert. The lot expiry is sent, the
                 // execution date is not.
-                string esito = ModificaVaccinazioneCore(vaccino.IdEsterno, codiceVaccinoTampone, codiceFarmacoTampone, pregresso_covid, codice_lotto, luogo_esecuzione == "2" ? "1" : "", sede, via_somm, gravidanza, dataTampone, paziente.CodiceFiscale, dataScadLotto, erogatore, nomeCommerciale, username, password);
+                string esito = ModificaVaccinazioneCore(vaccino.IdEsterno, codiceCondizioneSanitaria, codiceCategoriaRischio, pregresso_covid, codice_lotto, luogo_esecuzione == "2" ? "1" : "", sede, via_somm, gravidanza, dataTampone, paziente.CodiceFiscale, dataScadLotto, erogatore, nomeCommerciale, username, password);
 
                 string vaccinazioneId = string.Empty;
                 string error = string.Empty;
@@ -662,7 +662,7 @@ namespace Lanvedor.GALSARA
                     vaccinazioneId = esito;
                 }
 
-                AggiornaListaVacciniPaziente(paziente.IdMw, user.IdMw, vaccinazioneId, false, error, codiceVaccinoTampone, codiceFarmacoTampone, luogo_esecuzione, gravidanza, via_somm, sede, codice_lotto, lotto_scadenza, cod_aic_farmaco,
+                AggiornaListaVacciniPaziente(paziente.IdMw, user.IdMw, vaccinazioneId, false, error, codiceCondizioneSanitaria, codiceCategoriaRischio, luogo_esecuzione, gravidanza, via_somm, sede, codice_lotto, lotto_scadenza, cod_aic_farmaco,
                      pregresso_covid, dataTampone, nome_vaccino, nome_farmaco, id_prescrizione);
                 return esito;
 
@@ -684,7 +684,7 @@ namespace Lanvedor.GALSARA
         /// </summary>
         public string ModificaVaccinazioneCore(string idEsterno, string codizioneRischioVaccinazione, string categoriaRischioVaccinazione, string pregresso_covid, string lotto, string luogoSomministrazione, string sitoInoculo, string viaSomm, string gravidanza, string dataPrimoTampone, string cfPaziente, DateTime dataScadenzaLotto, string unitaErogatrice, string nomeCommerciale, string username, string password)
         {
-            VaccinazioneModifica vacciniInserimento = new VaccinazioneModifica
+            VaccinazioneModifica vaccinazioneModifica = new VaccinazioneModifica
             {
                 IdAssociazione = idEsterno,
                 ADomicilio              = (luogoSomministrazione == "1").ToString(),
@@ -713,14 +713,14 @@ namespace Lanvedor.GALSARA
             RestRequest request = new RestRequest();
             request.Method = Method.Post;
             request.Resource = "/RegistrazioneVaccinazione/ModificaVaccinazione";
-            request.AddJsonBody(vacciniInserimento);
+            request.AddJsonBody(vaccinazioneModifica);
             string codiceKeyAzienda = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "LANVEDOR_auth_azienda", "200");
             if (string.IsNullOrEmpty(codiceKeyAzienda)) codiceKeyAzienda = "200201";
 
             request.AddHeader("AUTH_USER", username);
             request.AddHeader("AUTH_PWD", password);
             request.AddHeader("AUTH_AZIENDA", codiceKeyAzienda);
-            ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(vacciniInserimento, Newtonsoft.Json.Formatting.None), "LANVEDOR", "Vaccinazione_MOD", ".xml", false);
+            ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(vaccinazioneModifica, Newtonsoft.Json.Formatting.None), "LANVEDOR", "Vaccinazione_MOD", ".xml", false);
             RestResponse response = client.Execute(request);
 
             if (response?.StatusCode == System.Net.HttpStatusCode.Unauthorized)
@@ -740,7 +740,7 @@ namespace Lanvedor.GALSARA
 
                 if (vResponse.Success)
                 {                    
-                    return vacciniInserimento.IdAssociazione;
+                    return vaccinazioneModifica.IdAssociazione;
                 }
                 else
                 {
@@ -838,7 +838,7 @@ namespace Lanvedor.GALSARA
                                 .getResourceForNation("mw_gate", "LANVEDOR_unita_erogatrice_test");
             // A configured test unit replaces the caller's supplying unit.
             if (!string.IsNullOrEmpty(uniErog)) unitaErogatrice = uniErog;
-            VaccinazioneElimina inserimento = new VaccinazioneElimina
+            VaccinazioneElimina eliminazione = new VaccinazioneElimina
             {
                 CodiceFiscalePaziente   = cfPaziente,
                 CodiceUnitaErogatrice   = unitaErogatrice,
@@ -850,14 +850,14 @@ namespace Lanvedor.GALSARA
             RestRequest request = new RestRequest();
             request.Resource = "/RegistrazioneVaccinazione/EliminaVaccinazione";
             request.Method = Method.Post;
-            request.AddJsonBody(inserimento);
+            request.AddJsonBody(eliminazione);
             string codiceKeyAzienda = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "LANVEDOR_auth_azienda", "200");
             if (string.IsNullOrEmpty(codiceKeyAzienda)) codiceKeyAzienda = "200201";
 
             request.AddHeader("AUTH_USER", username);
             request.AddHeader("AUTH_PWD", password);
             request.AddHeader("AUTH_AZIENDA", codiceKeyAzienda);
-            ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(inserimento, Newtonsoft.Json.Formatting.None), "LANVEDOR", "Vaccinazione_DEL", ".xml", false);
+            ManagerProxy.getInstance().DebugLogManager.LogRequest(JsonConvert.SerializeObject(eliminazione, Newtonsoft.Json.Formatting.None), "LANVEDOR", "Vaccinazione_DEL", ".xml", false);
             RestResponse response = client.Execute(request);
             
             string content = response.Content;
@@ -925,17 +925,17 @@ namespace Lanvedor.GALSARA
 
                 if (content.Contains("Success"))
                 {
-                    VaccinazioneResponse vaccinazioneLotti = JsonConvert.DeserializeObject<VaccinazioneResponse>(content, new JsonSerializerSettings
+                    VaccinazioneResponse vResponse = JsonConvert.DeserializeObject<VaccinazioneResponse>(content, new JsonSerializerSettings
                     {
                         NullValueHandling = NullValueHandling.Ignore
                     });
 
-                    if (vaccinazioneLotti.Success)
+                    if (vResponse.Success)
                     {
-                        return vaccinazioneLotti.Certificato;
+                        return vResponse.Certificato;
                     }
                     else
-                        throw new Exception(vaccinazioneLotti.Message);
+                        throw new Exception(vResponse.Message);
                 }
             }
             catch (Exception ex)
@@ -1222,14 +1222,14 @@ namespace Lanvedor.GALSARA
             return "";
         }
 
-        protected internal DbConnection CreateConnection(DbProviderFactory _providerFactory, DBConnectionParams _connectionParams)
+        protected internal DbConnection CreateConnection(DbProviderFactory providerFactory, DBConnectionParams connectionParams)
         {
-            DbConnection _dbConnection = _providerFactory.CreateConnection();
-            _dbConnection.ConnectionString = _connectionParams.ConnectionString();
+            DbConnection dbConnection = providerFactory.CreateConnection();
+            dbConnection.ConnectionString = connectionParams.ConnectionString();
             // The connection is opened here, so the later State checks in the callers find it
             // already open.
-            _dbConnection.Open();
-            return _dbConnection;
+            dbConnection.Open();
+            return dbConnection;
         }
         /// <summary>
         /// Looks up the regional risk category first for vaccine code plus category, e.g. "001Q_5",
