@@ -531,7 +531,7 @@ namespace Immunization.Extraction
 				// The configured pause in milliseconds between items throttles registry calls. The
 				// value must fit in Int16, at most 32767, or Convert throws outside the item's try
 				// block.
-				string delay = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("", "2022attFisfSarsro23");
+				string delay = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("", "2022attFisfSarsro23");
 				bool hasDelay = !string.IsNullOrEmpty(delay);
 				if (hasDelay)
 				{
@@ -560,7 +560,7 @@ namespace Immunization.Extraction
 			{
 				bool blockSend;
 				// A missing or non-boolean setting parses as false.
-				bool.TryParse(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("", "BlockSendCronologiaTwoseconds"), out blockSend);
+				bool.TryParse((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("", "BlockSendCronologiaTwoseconds"), out blockSend);
 				enabled = milleDbStorage.IsSyncEnabled(this.currentUser.IdMw.IdStr, blockSend);
 			}
 			return enabled;

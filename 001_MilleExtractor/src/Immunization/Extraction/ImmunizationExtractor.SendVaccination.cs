@@ -101,7 +101,7 @@ namespace Immunization.Extraction
 			}
 			string mappedCode = CallSiteCache.GetMemberCallSite.Target(CallSiteCache.GetMemberCallSite, (object)this.dynamicHost, vaccine.CodiceCodifa);
 			dynamic result = null;
-			string administrativeFiscalCode = ManagerProxy.getInstance().PropertiesManager.getResourceForNation(StringResources.StringDecoder.GetText(-1788264668 << 2 ^ 1436872738), StringResources.StringDecoder.GetText(unchecked(1874045711 - 1509116340) ^ 364912941));
+			string administrativeFiscalCode = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForNation(StringResources.StringDecoder.GetText(-1788264668 << 2 ^ 1436872738), StringResources.StringDecoder.GetText(unchecked(1874045711 - 1509116340) ^ 364912941));
 			// Falls back to the user's CodiceFiscale when the nation resource is empty, and to ""
 			// when that is null too.
 			if (string.IsNullOrEmpty(administrativeFiscalCode))
