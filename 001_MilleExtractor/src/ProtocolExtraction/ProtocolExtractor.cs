@@ -168,9 +168,9 @@ namespace ProtocolExtraction
 
             // Handlers are attached here once. Calling SetGUI twice would add the columns and
             // every handler a second time.
-            _frmExtractor.resultsGrid.CellDoubleClick += GvEsami_CellDoubleClick;
-            _frmExtractor.resultsGrid.CellFormatting += GvRicercheNonMediche_CellFormatting;
-            _frmExtractor.FormClosed += _frmExtractor_FormClosed;
+            _frmExtractor.resultsGrid.CellDoubleClick += OnGridCellDoubleClick;
+            _frmExtractor.resultsGrid.CellFormatting += OnGridCellFormatting;
+            _frmExtractor.FormClosed += OnFormClosed;
             _frmExtractor.fromDatePicker.Visible = false;
             _frmExtractor.toDatePicker.Visible = false;
             _frmExtractor.lDataDa.Visible = false;
@@ -188,8 +188,8 @@ namespace ProtocolExtraction
             _frmExtractor.radioButton2.Text = "Attivi";
             _frmExtractor.radioButton3.Text = "Scaduti";
             _frmExtractor.radioButton3.Visible = true;
-            _frmExtractor.radioButton3.CheckedChanged += RbNonGiornate2_CheckedChanged;
-            _frmExtractor.radioButton1.CheckedChanged += RbGiornate1_CheckedChanged;
+            _frmExtractor.radioButton3.CheckedChanged += OnScadutiCheckedChanged;
+            _frmExtractor.radioButton1.CheckedChanged += OnTuttiCheckedChanged;
             _frmExtractor.lblPaz.Text = _paziente.Cognome + " " + _paziente.Nome;
             _frmExtractor.resultsGrid.RowsDefaultCellStyle.WrapMode = DataGridViewTriState.True;
             _frmExtractor.resultsGrid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCellsExceptHeaders;
@@ -199,14 +199,14 @@ namespace ProtocolExtraction
             _frmExtractor.lblTotali.Text = "Totali:0";
             _frmExtractor.btnSend.Visible = false;
             _frmExtractor.btnStampa.Visible = false;
-            _frmExtractor.Shown += _frmExtractor_Shown;
+            _frmExtractor.Shown += OnFormShown;
 
         }
 
         /// <summary>
         /// The iccpInterno column is visible only while radioButton1 is checked.
         /// </summary>
-        private void RbGiornate1_CheckedChanged(object sender, EventArgs e)
+        private void OnTuttiCheckedChanged(object sender, EventArgs e)
         {
             _frmExtractor.resultsGrid.Columns["iccpInterno"].Visible = _frmExtractor.radioButton1.Checked;
         }
@@ -215,7 +215,7 @@ namespace ProtocolExtraction
         /// The date pickers and their labels appear only while radioButton3 is checked, the only
         /// filter that sends dates.
         /// </summary>
-        private void RbNonGiornate2_CheckedChanged(object sender, EventArgs e)
+        private void OnScadutiCheckedChanged(object sender, EventArgs e)
         {
             _frmExtractor.lDataDa.Visible = _frmExtractor.radioButton3.Checked;
             _frmExtractor.lblAl.Visible = _frmExtractor.radioButton3.Checked;
@@ -226,7 +226,7 @@ namespace ProtocolExtraction
         /// <summary>
         ///  Imposto la formattazione per la colonna PDF e la colonna collegamento generico
         /// </summary>
-        private void GvRicercheNonMediche_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
+        private void OnGridCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             // iccpInterno is not shown from the bound data. It always displays the patient's
             // fiscal code.
@@ -264,24 +264,24 @@ namespace ProtocolExtraction
         /// Loading is triggered on Shown, so the list fills as soon as the form appears without a
         /// click.
         /// </summary>
-        private void _frmExtractor_Shown(object sender, EventArgs e)
+        private void OnFormShown(object sender, EventArgs e)
         {
             _frmExtractor.btnEstrai_Click(null, null);
         }
 
-        void _frmExtractor_FormClosed(object sender, FormClosedEventArgs e)
+        void OnFormClosed(object sender, FormClosedEventArgs e)
         {
             // When sync is enabled, closing the form queues a new sync row for the current user.
             if (CheckIsSyncEnabled())
             {
-                using (SyncQueueDao ssyncdsao = new SyncQueueDao(Utility.GenericUtils.GetParamsFromMillePs_dsn(Utility.GenericUtils.MilleDbCnnString())))
+                using (SyncQueueDao syncQueueDao = new SyncQueueDao(Utility.GenericUtils.GetParamsFromMillePs_dsn(Utility.GenericUtils.MilleDbCnnString())))
                 {
-                    ssyncdsao.AddRowForNewSync(_user.IdMw);
+                    syncQueueDao.AddRowForNewSync(_user.IdMw);
                 }
             }
         }
 
-        private void GvEsami_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
+        private void OnGridCellDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
 
         }

@@ -37,7 +37,7 @@ namespace jmoXJob4A95FoCGCebw
         private Beans.IUser _Utente;
         private Beans.IPaziente _assistito;
         List<MilleExtractor.ListaProtocolli> _ListaProtocolli;
-        private string _URL;
+        private string _accessToken;
         private Utility.DBConnectionParams _milleParams;
 
         private Boolean isAdmin = false;
@@ -64,8 +64,8 @@ namespace jmoXJob4A95FoCGCebw
             try
             {
                 // Failures are ignored here because the value is only cached. The request methods
-                // call get_URL_Piano again each time.
-                _URL = get_URL_Piano();
+                // call GetAccessToken again each time.
+                _accessToken = GetAccessToken();
             }
             catch
             {
@@ -102,7 +102,7 @@ namespace jmoXJob4A95FoCGCebw
         /// defaults. It returns null when the field is empty and "" when the call or the parsing
         /// fails. A missing field also takes the "" path, through the KeyNotFoundException.
         /// </summary>
-        private string get_URL_Piano()
+        private string GetAccessToken()
         {
             string URL = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(StringResources.StringDecoder.GetText(3250), StringResources.StringDecoder.GetText(5966), "");
             if (string.IsNullOrEmpty(URL))
@@ -141,9 +141,9 @@ namespace jmoXJob4A95FoCGCebw
                 ManagerProxy.getInstance().DebugLogManager.LogResponse(response.StatusCode.ToString(), StringResources.StringDecoder.GetText(3514), StringResources.StringDecoder.GetText(6562), StringResources.StringDecoder.GetText(3566), false);
 
                 var jsonObject = JsonConvert.DeserializeObject<Dictionary<string, object>>(content);
-                var x = jsonObject[StringResources.StringDecoder.GetText(6576)].ToString();
+                var token = jsonObject[StringResources.StringDecoder.GetText(6576)].ToString();
                 // An empty field becomes null, which callers concatenate as an empty string.
-                return x.Length > 0 ? x : null;
+                return token.Length > 0 ? token : null;
             }
             catch (Exception ex)
             {
@@ -212,12 +212,12 @@ namespace jmoXJob4A95FoCGCebw
 
             // The handlers are attached once per SetGUI call. Calling it twice on the same form
             // would add the columns twice and run every handler twice.
-            _mainForm.resultsGrid.CellDoubleClick += gcGRID_CellDoubleClick;
+            _mainForm.resultsGrid.CellDoubleClick += OnGridCellDoubleClick;
 
 
-            _mainForm.resultsGrid.CellFormatting += dataGridView1_CellFormatting;
+            _mainForm.resultsGrid.CellFormatting += OnGridCellFormatting;
 
-            _mainForm.FormClosed += frmbizplaces_FormClosed;
+            _mainForm.FormClosed += OnFormClosed;
 
             _mainForm.fromDatePicker.Visible = false;
 
@@ -244,7 +244,7 @@ namespace jmoXJob4A95FoCGCebw
             _mainForm.radioButton3.Text = StringResources.StringDecoder.GetText(7068);
 
             _mainForm.radioButton3.Visible = true;
-            _mainForm.radioButton3.CheckedChanged += fromDate_CheckedChanged;
+            _mainForm.radioButton3.CheckedChanged += OnPeriodoCheckedChanged;
 
 
 
@@ -266,7 +266,7 @@ namespace jmoXJob4A95FoCGCebw
             _mainForm.btnStampa.Visible = false;
 
 
-            _mainForm.Shown += new EventHandler(FExtractor_Shown);
+            _mainForm.Shown += new EventHandler(OnFormShown);
 
             
         }
@@ -276,7 +276,7 @@ namespace jmoXJob4A95FoCGCebw
         /// The date fields are only visible for the period query. SetGUI hides them at start-up,
         /// and this handler keeps them in step with radioButton3.
         /// </summary>
-        private void fromDate_CheckedChanged(object sender, EventArgs e)
+        private void OnPeriodoCheckedChanged(object sender, EventArgs e)
         {
             //Mostro o nascondo il campo della data per filtrare i piani in base alla data di validità
             _mainForm.fromDatePicker.Visible = _mainForm.radioButton3.Checked;
@@ -286,7 +286,7 @@ namespace jmoXJob4A95FoCGCebw
         }
 
 
-        void dataGridView1_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
+        void OnGridCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             if (_mainForm.resultsGrid.Columns[e.ColumnIndex].Name == StringResources.StringDecoder.GetText(6902))
             {
@@ -329,7 +329,7 @@ namespace jmoXJob4A95FoCGCebw
 
 
 
-        void FExtractor_Shown(object sender, EventArgs e)
+        void OnFormShown(object sender, EventArgs e)
         {
 
                 // The first extraction runs as soon as the form appears, with the default radio
@@ -338,7 +338,7 @@ namespace jmoXJob4A95FoCGCebw
         }
 
 
-        private void frmbizplaces_FormClosed(object sender, FormClosedEventArgs e)
+        private void OnFormClosed(object sender, FormClosedEventArgs e)
         {
 
             // A new sync is queued on close only when the channel is enabled for this user.
@@ -351,7 +351,7 @@ namespace jmoXJob4A95FoCGCebw
             }
         }
 
-        private void gcGRID_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
+        private void OnGridCellDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
 
         }
@@ -424,10 +424,10 @@ namespace jmoXJob4A95FoCGCebw
             var request = new RestRequest { Method = Method.Post };
 
             request.AddHeader(StringResources.StringDecoder.GetText(5386), StringResources.StringDecoder.GetText(4050));
-            // The header value is a fixed prefix followed by the token from get_URL_Piano, so
+            // The header value is a fixed prefix followed by the token from GetAccessToken, so
             // every list request first makes its own token request. When no token is obtained, the
             // value is just the prefix.
-            request.AddHeader(StringResources.StringDecoder.GetText(5338), StringResources.StringDecoder.GetText(7816) + get_URL_Piano());
+            request.AddHeader(StringResources.StringDecoder.GetText(5338), StringResources.StringDecoder.GetText(7816) + GetAccessToken());
 
             var body = new
             {
@@ -525,7 +525,7 @@ namespace jmoXJob4A95FoCGCebw
                 {
                     Cursor.Current = Cursors.WaitCursor;
                     // FormattedValue returns what CellFormatting produced, not the bound data, so
-                    // this reads the value set in dataGridView1_CellFormatting for this column.
+                    // this reads the value set in OnGridCellFormatting for this column.
                     var codicePiano = _mainForm.resultsGrid.CurrentRow.Cells[StringResources.StringDecoder.GetText(6670)].FormattedValue.ToString();
                     var codiceAssistito = _mainForm.resultsGrid.CurrentRow.Cells[StringResources.StringDecoder.GetText(6868)].FormattedValue.ToString();
                     var pdf = GetDetailPlan(_mainForm.CurrentUser.CodiceFiscale, codicePiano, codiceAssistito);
@@ -577,7 +577,7 @@ namespace jmoXJob4A95FoCGCebw
             var client = new RestClient(URL);
             var request = new RestRequest { Method = Method.Post };
             request.AddHeader(StringResources.StringDecoder.GetText(5386), StringResources.StringDecoder.GetText(4050));
-            request.AddHeader(StringResources.StringDecoder.GetText(5338), StringResources.StringDecoder.GetText(7816) + get_URL_Piano());
+            request.AddHeader(StringResources.StringDecoder.GetText(5338), StringResources.StringDecoder.GetText(7816) + GetAccessToken());
 
 
             var body = new
