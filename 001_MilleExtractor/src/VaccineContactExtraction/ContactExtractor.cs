@@ -47,10 +47,10 @@ namespace VaccineContactExtraction
 
 		public static Dictionary<string, string> lookupTable;
 
-		public void Init(IUser i, frmExtractor pnl)
+		public void Init(IUser currentUser, frmExtractor extractorForm)
 		{
-			user = i;
-			form = pnl;
+			user = currentUser;
+			form = extractorForm;
 			patientAdapter = new PazienteAdapter(form.ConnectionParams);
 			try
 			{
@@ -75,7 +75,7 @@ namespace VaccineContactExtraction
 			}
 			// Connects to the host application with the user's own credentials. This runs after
 			// the token block, so a failure there does not stop the connection.
-			millewin.Connetti(StringLookup.Get(-1480950889 ^ -1480963465), string.Empty, ((IPdsUser)i).Username, ((IPdsUser)i).Password, null);
+			millewin.Connetti(StringLookup.Get(-1480950889 ^ -1480963465), string.Empty, ((IPdsUser)currentUser).Username, ((IPdsUser)currentUser).Password, null);
 		}
 
 		/// <summary>
@@ -205,15 +205,15 @@ namespace VaccineContactExtraction
 		}
 
 		/// <summary>
-		/// Matches by substring and ignores case, so any process whose name contains A_0 counts.
+		/// Matches by substring and ignores case, so any process whose name contains processName counts.
 		/// For example "abc" matches "xabcy".
 		/// </summary>
-		internal static bool IsProcessRunning(string A_0)
+		internal static bool IsProcessRunning(string processName)
 		{
 			Process[] processes = Process.GetProcesses();
 			for (int i = 0; i < processes.Length; i++)
 			{
-				if (processes[i].ProcessName.ToLower().Contains(A_0.ToLower()))
+				if (processes[i].ProcessName.ToLower().Contains(processName.ToLower()))
 				{
 					return true;
 				}
@@ -297,11 +297,11 @@ namespace VaccineContactExtraction
 				form.ResultsBindingSource.ResumeBinding();
 				contacts.Clear();
 				form.resultsGrid.DataSource = form.ResultsBindingSource;
-				IPaziente patientFromId2 = form.GetPatientAdapter().GetPatientFromId(form.SelectedPatient.IdStr);
-				string vBBYZwQob = string.Empty;
-				if (!string.IsNullOrEmpty(vBBYZwQob))
+				IPaziente paziente = form.GetPatientAdapter().GetPatientFromId(form.SelectedPatient.IdStr);
+				string datiVaccinaliJson = string.Empty;
+				if (!string.IsNullOrEmpty(datiVaccinaliJson))
 				{
-					foreach (DatiVaccinali item2 in JsonConvert.DeserializeObject<DatiVaccinaliExport>(vBBYZwQob, new JsonSerializerSettings
+					foreach (DatiVaccinali datiVaccinali in JsonConvert.DeserializeObject<DatiVaccinaliExport>(datiVaccinaliJson, new JsonSerializerSettings
 					{
 						NullValueHandling = NullValueHandling.Ignore
 					}).DatiVaccinali)
@@ -314,9 +314,9 @@ namespace VaccineContactExtraction
 							{
 								StatoImg = form.imageList1.Images[1],
 								Dettaglio = form.imageList1.Images[4],
-								Nome = patientFromId2.Cognome + StringLookup.Get(-355963321 ^ -355958793) + patientFromId2.Nome,
-								CodiceFiscale = patientFromId2.CodiceFiscale,
-								Id = item2.IdAssociazione,
+								Nome = paziente.Cognome + StringLookup.Get(-355963321 ^ -355958793) + paziente.Nome,
+								CodiceFiscale = paziente.CodiceFiscale,
+								Id = datiVaccinali.IdAssociazione,
 								Stato = StringLookup.Get(~-1050448129 ^ 1050454058),
 								DaInviare = false,
 								Elimina = form.imageList1.Images[14],
@@ -346,7 +346,7 @@ namespace VaccineContactExtraction
 		/// Rebuilds contacts from the loader results. Only result lists of PatientRecord are read,
 		/// and other result objects are ignored.
 		/// </summary>
-		private void LoadContacts(IIdentityFinder estratto)
+		private void LoadContacts(IIdentityFinder finder)
 		{
 			// The binding source is cleared and rebound before contacts is refilled, so the grid
 			// never shows stale rows during the reload.
@@ -354,7 +354,7 @@ namespace VaccineContactExtraction
 			form.ResultsBindingSource.ResumeBinding();
 			contacts.Clear();
 			form.resultsGrid.DataSource = form.ResultsBindingSource;
-			foreach (object item in estratto.GetItems())
+			foreach (object item in finder.GetItems())
 			{
 				if (!(item is List<PatientRecord>))
 				{
@@ -511,7 +511,7 @@ namespace VaccineContactExtraction
 			bool flag = false;
 			// Only rows flagged DaInviare are sent. Rows in error or already sent are not included
 			// unless their flag was set again, for example by choosing an address in the grid.
-			foreach (ContactsView item in contacts.FindAll((ContactsView l) => l.DaInviare))
+			foreach (ContactsView item in contacts.FindAll((ContactsView row) => row.DaInviare))
 			{
 				try
 				{
@@ -580,10 +580,10 @@ namespace VaccineContactExtraction
 						flag = true;
 					}
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
 					item.InErrore = true;
-					item.Errore = ex2.Message;
+					item.Errore = ex.Message;
 					SaveContactAttachment(item, "");
 					flag = true;
 				}
@@ -820,9 +820,9 @@ namespace VaccineContactExtraction
 		/// Handles clicks on the e-mail and mobile columns. It opens the host's address chooser
 		/// with the patient's and relatives' addresses.
 		/// </summary>
-		public void GridCellClick(int colidx)
+		public void GridCellClick(int columnIndex)
 		{
-			if (form.resultsGrid.Columns[colidx].Name.ToLower() == StringLookup.Get(786018124 ^ 2003685974 ^ 1504980202))
+			if (form.resultsGrid.Columns[columnIndex].Name.ToLower() == StringLookup.Get(786018124 ^ 2003685974 ^ 1504980202))
 			{
 				int rowIndex = form.resultsGrid.SelectedCells[0].RowIndex;
 				ContactsView contactsView = (ContactsView)form.resultsGrid.Rows[rowIndex].DataBoundItem;
@@ -861,42 +861,42 @@ namespace VaccineContactExtraction
 					}
 				}
 			}
-			if (form.resultsGrid.Columns[colidx].Name.ToLower() == StringLookup.Get(-2130202759 ^ -2130182877))
+			if (form.resultsGrid.Columns[columnIndex].Name.ToLower() == StringLookup.Get(-2130202759 ^ -2130182877))
 			{
-				int rowIndex2 = form.resultsGrid.SelectedCells[0].RowIndex;
-				ContactsView contactsView2 = (ContactsView)form.resultsGrid.Rows[rowIndex2].DataBoundItem;
-				string phoneNumber = ((!(contactsView2.Cellulare == StringLookup.Get(unchecked(-(1043580495)) ^ -1043567249))) ? contactsView2.Cellulare : "");
-				List<Contact> showAddresses2 = GetMobileContacts(patientAdapter, contactsView2, new Dictionary<ContactAddressType, string> { 
+				int rowIndex = form.resultsGrid.SelectedCells[0].RowIndex;
+				ContactsView contactsView = (ContactsView)form.resultsGrid.Rows[rowIndex].DataBoundItem;
+				string phoneNumber = ((!(contactsView.Cellulare == StringLookup.Get(unchecked(-(1043580495)) ^ -1043567249))) ? contactsView.Cellulare : "");
+				List<Contact> showAddresses = GetMobileContacts(patientAdapter, contactsView, new Dictionary<ContactAddressType, string> { 
 				{
 					ContactAddressType.mobile,
 					phoneNumber
 				} });
-				DAO.Millewin.DaoTools.GetContactAddress(StringLookup.Get(unchecked(-1252248550 + 698087099) ^ -554143355), StringLookup.Get(-358494571 ^ -358509297), StringLookup.Get(-799019482 ^ -799033864), ContactAddressType.mobile, showAddresses2, Silent.Normal, forceDialog: true, out var idxContact2, out var msg2, StringLookup.Get(-1471796952 >> 5 ^ -45978945), StringLookup.Get(-2044902582 ^ -2044897638), "", 250);
-				int num2 = showAddresses2.Count - 1;
-				string text2 = ((0 <= idxContact2 && idxContact2 <= num2) ? showAddresses2[idxContact2].contactAddresses[ContactAddressType.mobile] : ((idxContact2 >= 0) ? msg2 : string.Empty));
-				if (!string.IsNullOrEmpty(text2))
+				DAO.Millewin.DaoTools.GetContactAddress(StringLookup.Get(unchecked(-1252248550 + 698087099) ^ -554143355), StringLookup.Get(-358494571 ^ -358509297), StringLookup.Get(-799019482 ^ -799033864), ContactAddressType.mobile, showAddresses, Silent.Normal, forceDialog: true, out var idxContact, out var msg, StringLookup.Get(-1471796952 >> 5 ^ -45978945), StringLookup.Get(-2044902582 ^ -2044897638), "", 250);
+				int num = showAddresses.Count - 1;
+				string text = ((0 <= idxContact && idxContact <= num) ? showAddresses[idxContact].contactAddresses[ContactAddressType.mobile] : ((idxContact >= 0) ? msg : string.Empty));
+				if (!string.IsNullOrEmpty(text))
 				{
-					form.resultsGrid.SelectedCells[0].Value = text2;
-					if (0 <= idxContact2 && idxContact2 <= num2)
+					form.resultsGrid.SelectedCells[0].Value = text;
+					if (0 <= idxContact && idxContact <= num)
 					{
-						form.resultsGrid.Rows[rowIndex2].Cells[StringLookup.Get(unchecked(-791689397 + -288198579) ^ -1079876322)].Value = showAddresses2[idxContact2].role;
+						form.resultsGrid.Rows[rowIndex].Cells[StringLookup.Get(unchecked(-791689397 + -288198579) ^ -1079876322)].Value = showAddresses[idxContact].role;
 					}
 					else
 					{
-						form.resultsGrid.Rows[rowIndex2].Cells[StringLookup.Get(-1367150083 ^ -1367170181)].Value = StringLookup.Get(-270731285 ^ -270739133);
+						form.resultsGrid.Rows[rowIndex].Cells[StringLookup.Get(-1367150083 ^ -1367170181)].Value = StringLookup.Get(-270731285 ^ -270739133);
 					}
-					if (phoneNumber != text2)
+					if (phoneNumber != text)
 					{
-						form.resultsGrid.Rows[rowIndex2].Cells[StringLookup.Get(unchecked(1136684720 + 755269550) ^ 1891949946)].Value = true;
+						form.resultsGrid.Rows[rowIndex].Cells[StringLookup.Get(unchecked(1136684720 + 755269550) ^ 1891949946)].Value = true;
 					}
 				}
 			}
 			// Applies only in online-only mode, where rows are ImmunizationView. In the other mode
 			// rows are ContactsView, and the cast would fail.
-			if (form.resultsGrid.Columns[colidx].Name.ToLower() == StringLookup.Get(1681477320 ^ 1681458036) && form.chkOnlyOnline.Checked)
+			if (form.resultsGrid.Columns[columnIndex].Name.ToLower() == StringLookup.Get(1681477320 ^ 1681458036) && form.chkOnlyOnline.Checked)
 			{
-				int rowIndex3 = form.resultsGrid.SelectedCells[0].RowIndex;
-				ImmunizationView immunizationView = (ImmunizationView)form.resultsGrid.Rows[rowIndex3].DataBoundItem;
+				int rowIndex = form.resultsGrid.SelectedCells[0].RowIndex;
+				ImmunizationView immunizationView = (ImmunizationView)form.resultsGrid.Rows[rowIndex].DataBoundItem;
 				if (!string.IsNullOrEmpty(immunizationView.Id) && TopMostMessageBox.Show(StringLookup.Get(27776678 ^ 27757240) + immunizationView.Id + StringLookup.Get(610861104 ^ 610873192), StringLookup.Get(unchecked(-1536569408 - -1952613494) ^ 416029244), MessageBoxButtons.YesNo) == DialogResult.Yes)
 				{
 					form.resultsGrid.Refresh();
@@ -930,8 +930,8 @@ namespace VaccineContactExtraction
 			});
 			if (!string.IsNullOrEmpty(rowdata.Padre?.IdEsa))
 			{
-				IPaziente patientFromId = _pAdapter.GetPatientFromId(rowdata.Padre?.IdStr);
-				if (patientFromId != null && !string.IsNullOrEmpty(patientFromId.Email))
+				IPaziente padre = _pAdapter.GetPatientFromId(rowdata.Padre?.IdStr);
+				if (padre != null && !string.IsNullOrEmpty(padre.Email))
 				{
 					list.Add(new Contact
 					{
@@ -939,11 +939,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.email,
-								patientFromId.Email
+								padre.Email
 							}
 						},
-						fullName = patientFromId.Cognome + StringLookup.Get(2073003089 ^ 1354414669 ^ 724905900) + patientFromId.Nome,
-						idMw = patientFromId.IdMw.IdEsa,
+						fullName = padre.Cognome + StringLookup.Get(2073003089 ^ 1354414669 ^ 724905900) + padre.Nome,
+						idMw = padre.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(unchecked(-1346791107 - -1982392862) ^ 635612647)
 					});
@@ -951,8 +951,8 @@ namespace VaccineContactExtraction
 			}
 			if (!string.IsNullOrEmpty(rowdata.Madre?.IdEsa))
 			{
-				IPaziente patientFromId2 = _pAdapter.GetPatientFromId(rowdata.Madre?.IdStr);
-				if (patientFromId2 != null && !string.IsNullOrEmpty(patientFromId2.Email))
+				IPaziente madre = _pAdapter.GetPatientFromId(rowdata.Madre?.IdStr);
+				if (madre != null && !string.IsNullOrEmpty(madre.Email))
 				{
 					list.Add(new Contact
 					{
@@ -960,11 +960,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.email,
-								patientFromId2.Email
+								madre.Email
 							}
 						},
-						fullName = patientFromId2.Cognome + StringLookup.Get(441190777 ^ 441194697) + patientFromId2.Nome,
-						idMw = patientFromId2.IdMw.IdEsa,
+						fullName = madre.Cognome + StringLookup.Get(441190777 ^ 441194697) + madre.Nome,
+						idMw = madre.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(-2044902582 ^ -2044891776)
 					});
@@ -972,8 +972,8 @@ namespace VaccineContactExtraction
 			}
 			if (!string.IsNullOrEmpty(rowdata.Tutore?.IdEsa))
 			{
-				IPaziente patientFromId3 = _pAdapter.GetPatientFromId(rowdata.Tutore?.IdStr);
-				if (patientFromId3 != null && !string.IsNullOrEmpty(patientFromId3.Email))
+				IPaziente tutore = _pAdapter.GetPatientFromId(rowdata.Tutore?.IdStr);
+				if (tutore != null && !string.IsNullOrEmpty(tutore.Email))
 				{
 					list.Add(new Contact
 					{
@@ -981,11 +981,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.email,
-								patientFromId3.Email
+								tutore.Email
 							}
 						},
-						fullName = patientFromId3.Cognome + StringLookup.Get(unchecked(-(-369847250)) ^ 369850978) + patientFromId3.Nome,
-						idMw = patientFromId3.IdMw.IdEsa,
+						fullName = tutore.Cognome + StringLookup.Get(unchecked(-(-369847250)) ^ 369850978) + tutore.Nome,
+						idMw = tutore.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(-366293795 << 4 ^ -1565727992)
 					});
@@ -993,8 +993,8 @@ namespace VaccineContactExtraction
 			}
 			if (!string.IsNullOrEmpty(rowdata.Tutore2?.IdEsa))
 			{
-				IPaziente patientFromId4 = _pAdapter.GetPatientFromId(rowdata.Tutore2?.IdStr);
-				if (patientFromId4 != null && !string.IsNullOrEmpty(patientFromId4.Email))
+				IPaziente secondoTutore = _pAdapter.GetPatientFromId(rowdata.Tutore2?.IdStr);
+				if (secondoTutore != null && !string.IsNullOrEmpty(secondoTutore.Email))
 				{
 					list.Add(new Contact
 					{
@@ -1002,11 +1002,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.email,
-								patientFromId4.Email
+								secondoTutore.Email
 							}
 						},
-						fullName = patientFromId4.Cognome + StringLookup.Get(unchecked(-(1762713843)) ^ -1762718019) + patientFromId4.Nome,
-						idMw = patientFromId4.IdMw.IdEsa,
+						fullName = secondoTutore.Cognome + StringLookup.Get(unchecked(-(1762713843)) ^ -1762718019) + secondoTutore.Nome,
+						idMw = secondoTutore.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(~-487248323 ^ 487259946)
 					});
@@ -1014,8 +1014,8 @@ namespace VaccineContactExtraction
 			}
 			if (!string.IsNullOrEmpty(rowdata.CareGiver?.IdEsa))
 			{
-				IPaziente patientFromId5 = _pAdapter.GetPatientFromId(rowdata.CareGiver?.IdStr);
-				if (patientFromId5 != null && !string.IsNullOrEmpty(patientFromId5.Email))
+				IPaziente careGiver = _pAdapter.GetPatientFromId(rowdata.CareGiver?.IdStr);
+				if (careGiver != null && !string.IsNullOrEmpty(careGiver.Email))
 				{
 					list.Add(new Contact
 					{
@@ -1023,11 +1023,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.email,
-								patientFromId5.Email
+								careGiver.Email
 							}
 						},
-						fullName = patientFromId5.Cognome + StringLookup.Get(610861104 ^ 610865536) + patientFromId5.Nome,
-						idMw = patientFromId5.IdMw.IdEsa,
+						fullName = careGiver.Cognome + StringLookup.Get(610861104 ^ 610865536) + careGiver.Nome,
+						idMw = careGiver.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(-1253630815 ^ -1253625253)
 					});
@@ -1060,8 +1060,8 @@ namespace VaccineContactExtraction
 			});
 			if (!string.IsNullOrEmpty(rowdata.Padre?.IdEsa))
 			{
-				IPaziente patientFromId = _pAdapter.GetPatientFromId(rowdata.Padre?.IdStr);
-				if (patientFromId != null && !string.IsNullOrEmpty(patientFromId.Cellulare))
+				IPaziente padre = _pAdapter.GetPatientFromId(rowdata.Padre?.IdStr);
+				if (padre != null && !string.IsNullOrEmpty(padre.Cellulare))
 				{
 					list.Add(new Contact
 					{
@@ -1069,11 +1069,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.mobile,
-								patientFromId.Cellulare
+								padre.Cellulare
 							}
 						},
-						fullName = patientFromId.Cognome + StringLookup.Get(814106931 ^ 814110851) + patientFromId.Nome,
-						idMw = patientFromId.IdMw.IdEsa,
+						fullName = padre.Cognome + StringLookup.Get(814106931 ^ 814110851) + padre.Nome,
+						idMw = padre.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(842320532 ^ 842327080)
 					});
@@ -1081,8 +1081,8 @@ namespace VaccineContactExtraction
 			}
 			if (!string.IsNullOrEmpty(rowdata.Madre?.IdEsa))
 			{
-				IPaziente patientFromId2 = _pAdapter.GetPatientFromId(rowdata.Madre?.IdStr);
-				if (patientFromId2 != null && !string.IsNullOrEmpty(patientFromId2.Cellulare))
+				IPaziente madre = _pAdapter.GetPatientFromId(rowdata.Madre?.IdStr);
+				if (madre != null && !string.IsNullOrEmpty(madre.Cellulare))
 				{
 					list.Add(new Contact
 					{
@@ -1090,11 +1090,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.mobile,
-								patientFromId2.Cellulare
+								madre.Cellulare
 							}
 						},
-						fullName = patientFromId2.Cognome + StringLookup.Get(2073003089 ^ 1354414669 ^ 724905900) + patientFromId2.Nome,
-						idMw = patientFromId2.IdMw.IdEsa,
+						fullName = madre.Cognome + StringLookup.Get(2073003089 ^ 1354414669 ^ 724905900) + madre.Nome,
+						idMw = madre.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(unchecked(1802694861 - 537615871) ^ 1265089540)
 					});
@@ -1102,8 +1102,8 @@ namespace VaccineContactExtraction
 			}
 			if (!string.IsNullOrEmpty(rowdata.Tutore?.IdEsa))
 			{
-				IPaziente patientFromId3 = _pAdapter.GetPatientFromId(rowdata.Tutore?.IdStr);
-				if (patientFromId3 != null && !string.IsNullOrEmpty(patientFromId3.Cellulare))
+				IPaziente tutore = _pAdapter.GetPatientFromId(rowdata.Tutore?.IdStr);
+				if (tutore != null && !string.IsNullOrEmpty(tutore.Cellulare))
 				{
 					list.Add(new Contact
 					{
@@ -1111,11 +1111,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.mobile,
-								patientFromId3.Cellulare
+								tutore.Cellulare
 							}
 						},
-						fullName = patientFromId3.Cognome + StringLookup.Get(~-190161388 ^ 190165083) + patientFromId3.Nome,
-						idMw = patientFromId3.IdMw.IdEsa,
+						fullName = tutore.Cognome + StringLookup.Get(~-190161388 ^ 190165083) + tutore.Nome,
+						idMw = tutore.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(2098587032 >> 6 ^ 32799054)
 					});
@@ -1123,8 +1123,8 @@ namespace VaccineContactExtraction
 			}
 			if (!string.IsNullOrEmpty(rowdata.Tutore2?.IdEsa))
 			{
-				IPaziente patientFromId4 = _pAdapter.GetPatientFromId(rowdata.Tutore2?.IdStr);
-				if (patientFromId4 != null && !string.IsNullOrEmpty(patientFromId4.Cellulare))
+				IPaziente secondoTutore = _pAdapter.GetPatientFromId(rowdata.Tutore2?.IdStr);
+				if (secondoTutore != null && !string.IsNullOrEmpty(secondoTutore.Cellulare))
 				{
 					list.Add(new Contact
 					{
@@ -1132,11 +1132,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.mobile,
-								patientFromId4.Cellulare
+								secondoTutore.Cellulare
 							}
 						},
-						fullName = patientFromId4.Cognome + StringLookup.Get(1800363555 ^ 1800359827) + patientFromId4.Nome,
-						idMw = patientFromId4.IdMw.IdEsa,
+						fullName = secondoTutore.Cognome + StringLookup.Get(1800363555 ^ 1800359827) + secondoTutore.Nome,
+						idMw = secondoTutore.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(unchecked(-838452710 + 478457669) ^ -360003657)
 					});
@@ -1144,8 +1144,8 @@ namespace VaccineContactExtraction
 			}
 			if (!string.IsNullOrEmpty(rowdata.CareGiver?.IdEsa))
 			{
-				IPaziente patientFromId5 = _pAdapter.GetPatientFromId(rowdata.CareGiver?.IdStr);
-				if (patientFromId5 != null && !string.IsNullOrEmpty(patientFromId5.Cellulare))
+				IPaziente careGiver = _pAdapter.GetPatientFromId(rowdata.CareGiver?.IdStr);
+				if (careGiver != null && !string.IsNullOrEmpty(careGiver.Cellulare))
 				{
 					list.Add(new Contact
 					{
@@ -1153,11 +1153,11 @@ namespace VaccineContactExtraction
 						{
 							{
 								ContactAddressType.mobile,
-								patientFromId5.Cellulare
+								careGiver.Cellulare
 							}
 						},
-						fullName = patientFromId5.Cognome + StringLookup.Get(248782953 ^ -1107543875 ^ -1289221788) + patientFromId5.Nome,
-						idMw = patientFromId5.IdMw.IdEsa,
+						fullName = careGiver.Cognome + StringLookup.Get(248782953 ^ -1107543875 ^ -1289221788) + careGiver.Nome,
+						idMw = careGiver.IdMw.IdEsa,
 						isUnderage = false,
 						role = StringLookup.Get(-336775973 ^ -336782815)
 					});
