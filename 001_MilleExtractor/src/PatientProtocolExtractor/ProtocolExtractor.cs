@@ -300,12 +300,11 @@ namespace PatientProtocolExtractor
             string strCodiceFiscaleMedicoUser = ((Beans.IPdsUser)this.user).CodiceFiscale;
             string strCodiceAslUser = ((Beans.IPdsUser)this.user).CodiceAsl;
             string strCodiceFiscalePaziente = ((Beans.Interface.IPazienteBase)this.patient).CodiceFiscale;
-            ProtocolQueryType requestType = queryType;
             // Date bounds are sent only for the date-range choice. Otherwise both are null, and
             // each JSON field then carries null.
             DateTime? datainizio = (queryType == ProtocolQueryType.DateRange) ? DataInizio : null;
             DateTime? datafine = (queryType == ProtocolQueryType.DateRange) ? DataFine : null;
-            string strJsonRes = this.ElencoPianiTerapeuticiAusiliDiabetici(strCodiceFiscaleMedicoUser, strCodiceAslUser, strCodiceFiscalePaziente, requestType, datainizio, datafine);
+            string strJsonRes = this.ElencoPianiTerapeuticiAusiliDiabetici(strCodiceFiscaleMedicoUser, strCodiceAslUser, strCodiceFiscalePaziente, queryType, datainizio, datafine);
             if (!string.IsNullOrEmpty(strJsonRes))
             {
                 // A response without listaProtocolli gives an empty list, so the sort and the
@@ -459,18 +458,18 @@ namespace PatientProtocolExtractor
 
             {
                 // An empty reason or Cancel yields an empty string, and nothing is deleted.
-                string text = Utility.TopMostMessageBox.ShowInputBox(MilleExtractor.ConfigurationManager.messageErrorsDelete[0].ToString(), MilleExtractor.ConfigurationManager.messageErrorsDelete[1].ToString(), MessageBoxButtons.OKCancel, "<input-caption>", "", -1, true, "", false);
-                if (!string.IsNullOrEmpty(text))
+                string motivo = Utility.TopMostMessageBox.ShowInputBox(MilleExtractor.ConfigurationManager.messageErrorsDelete[0].ToString(), MilleExtractor.ConfigurationManager.messageErrorsDelete[1].ToString(), MessageBoxButtons.OKCancel, "<input-caption>", "", -1, true, "", false);
+                if (!string.IsNullOrEmpty(motivo))
                 {
-                    string text2 = this.form.resultsGrid.CurrentRow.Cells["numeroProtocollo"].Value.ToString();
-                    string text3 = this.form.resultsGrid.CurrentRow.Cells["autorizzatoCon"].FormattedValue.ToString();
+                    string numeroProtocollo = this.form.resultsGrid.CurrentRow.Cells["numeroProtocollo"].Value.ToString();
+                    string autorizzatoCon = this.form.resultsGrid.CurrentRow.Cells["autorizzatoCon"].FormattedValue.ToString();
                     // Format argument order is protocol, authorization, then reason. The
                     // configured message must use {0}-{2} in that order.
-                    if (Utility.TopMostMessageBox.Show(string.Format(MilleExtractor.ConfigurationManager.messageErrorsDelete[3].ToString(), text2, text3, text), "<confirm-caption>", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes)
+                    if (Utility.TopMostMessageBox.Show(string.Format(MilleExtractor.ConfigurationManager.messageErrorsDelete[3].ToString(), numeroProtocollo, autorizzatoCon, motivo), "<confirm-caption>", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes)
                     {
                         try
                         {
-                            if (this.DeleteProtocol(((Beans.IPdsUser)this.form.CurrentUser).CodiceFiscale, ((Beans.Interface.IPazienteBase)this.patient).CodiceFiscale, text2, text))
+                            if (this.DeleteProtocol(((Beans.IPdsUser)this.form.CurrentUser).CodiceFiscale, ((Beans.Interface.IPazienteBase)this.patient).CodiceFiscale, numeroProtocollo, motivo))
                             {
                                 Utility.TopMostMessageBox.Show(MilleExtractor.ConfigurationManager.messageErrorsDelete[2].ToString());
                                 // The list is reloaded after a successful delete, using whichever
@@ -633,8 +632,7 @@ namespace PatientProtocolExtractor
             // the same anonymous body object. Renaming, adding or reordering body properties
             // changes the signed bytes, so the body sent and the body signed must stay the same
             // object.
-            var signature = rsacryptoServiceProvider.SignHash(rgbHash, CryptoConfig.MapNameToOID(HashAlgorithmName.SHA256.Name));
-            return signature;
+            return rsacryptoServiceProvider.SignHash(rgbHash, CryptoConfig.MapNameToOID(HashAlgorithmName.SHA256.Name));
         }
 
         public MilleExtractor.enRetrieveType GetRetrieveType()
