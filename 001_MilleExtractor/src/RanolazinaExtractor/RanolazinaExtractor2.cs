@@ -139,8 +139,8 @@ namespace RanolazinaExtractor
                     StringLookup.Get(-1062531529 >> 1 ^ -531264779),
                     false);
 
-                var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(contentV);
-                string token = obj[StringLookup.Get(-336775973 ^ -336777877)].ToString();
+                var json = JsonConvert.DeserializeObject<Dictionary<string, object>>(contentV);
+                string token = json[StringLookup.Get(-336775973 ^ -336777877)].ToString();
                 // An empty token gives null, while any exception gives "". Callers see either
                 // value as "no token".
                 return token.Length > 0 ? token : null;
@@ -163,37 +163,37 @@ namespace RanolazinaExtractor
             // GridCellClick, and the DataPropertyNames must match the ListaProtocolli properties.
             DataGridViewColumn column = new DataGridViewImageColumn();
             column = new DataGridViewTextBoxColumn();
-            (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(-671969696 ^ -671967316);
+            column.DataPropertyName = StringLookup.Get(-671969696 ^ -671967316);
             column.Name = StringLookup.Get(1302386023 ^ 1302383807);
             column.Width = 240;
             extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
-            (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(-1480950889 ^ -1480957341);
+            column.DataPropertyName = StringLookup.Get(-1480950889 ^ -1480957341);
             column.Name = StringLookup.Get(-1995330306 ^ -1995327760);
             column.Width = 120;
             extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
-            (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(unchecked(-398039941 + -505487822) ^ -903522173);
+            column.DataPropertyName = StringLookup.Get(unchecked(-398039941 + -505487822) ^ -903522173);
             column.Name = StringLookup.Get(1878227430 ^ 1878221744);
             column.Width = 120;
             extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
-            (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(unchecked(1511738571 + 1472313098) ^ -1310910047);
+            column.DataPropertyName = StringLookup.Get(unchecked(1511738571 + 1472313098) ^ -1310910047);
             column.Name = StringLookup.Get(1972548745 ^ 1972547089);
             column.Width = 120;
             extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewTextBoxColumn();
-            (column as DataGridViewTextBoxColumn).DataPropertyName = StringLookup.Get(unchecked(-791689397 + -288198579) ^ -1079890642);
+            column.DataPropertyName = StringLookup.Get(unchecked(-791689397 + -288198579) ^ -1079890642);
             column.Name = StringLookup.Get(unchecked(-1595553417 - -2018253294) ^ 422705585);
             column.Width = 250;
             extractorForm.resultsGrid.Columns.Add(column);
 
             column = new DataGridViewImageColumn();
-            (column as DataGridViewImageColumn).DataPropertyName = StringLookup.Get(-491771442 ^ -491769054);
+            column.DataPropertyName = StringLookup.Get(-491771442 ^ -491769054);
             column.Name = StringLookup.Get(unchecked(740469266 + -144588493) ^ 595882419);
             column.Width = 50;
             extractorForm.resultsGrid.Columns.Add(column);
@@ -493,10 +493,10 @@ namespace RanolazinaExtractor
         /// <summary>
         /// gestitsce il click sulla cella
         /// </summary>
-        /// <param name="iRow"></param>
-        public void GridCellClick(int iRow)
+        /// <param name="columnIndex"></param>
+        public void GridCellClick(int columnIndex)
         {
-            if (extractorForm.resultsGrid.Columns[iRow].Name.ToLower() == StringLookup.Get(unchecked(1511738571 + 1472313098) ^ -1310910151))
+            if (extractorForm.resultsGrid.Columns[columnIndex].Name.ToLower() == StringLookup.Get(unchecked(1511738571 + 1472313098) ^ -1310910151))
             {
                 if (extractorForm.resultsGrid.CurrentRow != null)
                 {
@@ -510,12 +510,12 @@ namespace RanolazinaExtractor
                         string data = extractorForm.resultsGrid.CurrentRow.Cells[StringLookup.Get(-270731285 ^ -270734017)].FormattedValue.ToString();
 
                         //effettuo la chiamata
-                        var bettyBlue = DownloadPrescrizione((extractorForm.CurrentUser as IPdsUser).CodiceFiscale, id, data);
+                        var pdf = DownloadPrescrizione((extractorForm.CurrentUser as IPdsUser).CodiceFiscale, id, data);
 
                         //creo il file e lo apro
                         string fileOut = Path.GetTempPath() + Guid.NewGuid().ToString() + StringLookup.Get(973010477 ^ 973002283);
 
-                        File.WriteAllBytes(fileOut, bettyBlue);
+                        File.WriteAllBytes(fileOut, pdf);
                         // The file opens with the shell's default application for its extension.
                         System.Diagnostics.Process.Start(fileOut);
                     }
