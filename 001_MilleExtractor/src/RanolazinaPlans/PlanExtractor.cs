@@ -63,38 +63,38 @@ namespace RanolazinaPlans
 
         private string GetUserToken()
         {
-            string text = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("SISS_FARMACI_EXTERNAL_URL_01", "", "") as string;
+            string url = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("SISS_FARMACI_EXTERNAL_URL_01", "", "") as string;
             
-            if (string.IsNullOrEmpty(text))
+            if (string.IsNullOrEmpty(url))
             {
-                text = "https://sissfarmaci.sanita/CEFarmaci/rest/farmaco/sundryUserService";
+                url = "https://sissfarmaci.sanita/CEFarmaci/rest/farmaco/sundryUserService";
             }
-            string text2 = "SERVICE_USER_PLACEHOLDER";
-            string text3 = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("SISS_FARMACI_EXTERNAL_UTENTE", "", "") as string;
-            if (!string.IsNullOrEmpty(text3))
+            string serviceUser = "SERVICE_USER_PLACEHOLDER";
+            string serviceUserConf = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("SISS_FARMACI_EXTERNAL_UTENTE", "", "") as string;
+            if (!string.IsNullOrEmpty(serviceUserConf))
             {
-                text2 = text3;
+                serviceUser = serviceUserConf;
             }
-            string text4 = "SERVICE_PASSWORD_PLACEHOLDER";
-            string text5 = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("SISS_FARMACI_EXTERNAL_USERPWD", "", "") as string;
-            if (!string.IsNullOrEmpty(text5))
+            string servicePassword = "SERVICE_PASSWORD_PLACEHOLDER";
+            string servicePasswordConf = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("SISS_FARMACI_EXTERNAL_USERPWD", "", "") as string;
+            if (!string.IsNullOrEmpty(servicePasswordConf))
             {
-                text4 = text5;
+                servicePassword = servicePasswordConf;
             }
-            RestClient restClient = new RestClient(text);
+            RestClient restClient = new RestClient(url);
             RestRequest restRequest = new RestRequest();
             restRequest.Method = Method.Post;
             restRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
             restRequest.AddHeader("Accept", "application/json");
-            restRequest.AddParameter("user", text2, true);
-            restRequest.AddParameter("pwd", text4, true);
+            restRequest.AddParameter("user", serviceUser, true);
+            restRequest.AddParameter("pwd", servicePassword, true);
             restRequest.AddParameter("facilityService", "CEFarmaci", true);
             RestResponse restResponse = restClient.Execute(restRequest, default(CancellationToken));
             String result = restResponse.Content;
 
             try
             {
-                DAO.Millewin.ManagerProxy.getInstance().DebugLogManager.LogRequest(text, "POST", "LOGIN", "PianiTerapeutici", false);
+                DAO.Millewin.ManagerProxy.getInstance().DebugLogManager.LogRequest(url, "POST", "LOGIN", "PianiTerapeutici", false);
                 DAO.Millewin.ManagerProxy.getInstance().DebugLogManager.LogResponse(restResponse.Content, "POST", "LOGIN", "PianiTerapeutici", false);
                 string s = JsonConvert.DeserializeObject<Dictionary<string, object>>(result)["userToken"].ToString();
                 return s.Length > 0 ? s : null;
@@ -246,8 +246,6 @@ namespace RanolazinaPlans
                 ((Beans.IPdsUser)this.user).CodiceAsl;
             string codiceFiscaleAssistito =
                 this.patient.CodiceFiscale;
-            ProtocolTypes.ProtocolStatus tipo2 =
-                tipo;
             DateTime? value;
             DateTime? dateTime;
             if (tipo != ProtocolTypes.ProtocolStatus.InibitoriPCSK9)
@@ -269,7 +267,7 @@ namespace RanolazinaPlans
             {
                 dateTime2 = dataA;
             }
-            string json = this.ElencoPianiTerapeuticiRanolazina(codicefiscaleMedico, codiceAsl, codiceFiscaleAssistito, tipo2, dateTime, dateTime2);
+            string json = this.ElencoPianiTerapeuticiRanolazina(codicefiscaleMedico, codiceAsl, codiceFiscaleAssistito, tipo, dateTime, dateTime2);
             if (!string.IsNullOrEmpty(json))
             {
                 this.protocols = JsonConvert.DeserializeObject<ElencoResponse>(json, new JsonSerializerSettings
@@ -285,7 +283,7 @@ namespace RanolazinaPlans
         public string ElencoPianiTerapeuticiRanolazina(string codicefiscaleMedico, string codiceAsl, string codiceFiscaleAssistito, ProtocolTypes.ProtocolStatus tipo, DateTime? dataInizio, DateTime? dataFine)
         {
             ServicePointManager.ServerCertificateValidationCallback =
-                (RemoteCertificateValidationCallback)((a, b, c, d) => d == SslPolicyErrors.None);
+                (sender, cert, chain, errors) => errors == SslPolicyErrors.None;
            
             ServicePointManager.SecurityProtocol =
                 SecurityProtocolType.Tls |
@@ -302,12 +300,6 @@ namespace RanolazinaPlans
             restRequest.Method = Method.Post;
             restRequest.AddHeader("Content-Type", "application/json");
             restRequest.AddHeader("JWT-Token", "Bearer " + this.GetUserToken());
-            string codicefiscaleMedico2 =
-            codicefiscaleMedico;
-            string codiceAsl2 =
-                codiceAsl;
-            string codiceFiscaleAssistito2 =
-                codiceFiscaleAssistito;
             string teraupticProtocolNameValue =
                 GetFilterCode(tipo);
             DateTime? value;
@@ -341,9 +333,9 @@ namespace RanolazinaPlans
           
             var items = new
             {
-                codicefiscaleMedico = codicefiscaleMedico2,
-                codiceAsl = codiceAsl2,
-                codiceFiscaleAssistito = codiceFiscaleAssistito2,
+                codicefiscaleMedico = codicefiscaleMedico,
+                codiceAsl = codiceAsl,
+                codiceFiscaleAssistito = codiceFiscaleAssistito,
                 teraupticProtocolNameValue = teraupticProtocolNameValue,
                 dataInizioDenominazione = value2,
                 dataFineDenominazione = value5
@@ -433,7 +425,7 @@ namespace RanolazinaPlans
         private byte[] DownloadPlanPdf(string codcedfiscaleMedico, string numeroPerPaziente, string protocolloAico)
         {
             ServicePointManager.ServerCertificateValidationCallback =
-                (RemoteCertificateValidationCallback)((a, b, c, d) => d == SslPolicyErrors.None);
+                (sender, cert, chain, errors) => errors == SslPolicyErrors.None;
 
             ServicePointManager.SecurityProtocol =
                 SecurityProtocolType.Tls |
