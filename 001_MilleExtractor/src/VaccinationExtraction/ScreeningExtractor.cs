@@ -135,8 +135,8 @@ namespace VaccinationExtraction
         // null. If the content is not JSON, the key is missing or the value is null, the exception
         // is caught and the result is an empty string. Callers therefore see null or "" on
         // failure, not an exception.
-        string text4 = JsonConvert.DeserializeObject<Dictionary<string, object>>(content)[StringResources.StringDecoder.GetText(1317445789 ^ 1317452077)].ToString();
-        return text4.Length > 0 ? text4 : null;
+        string token = JsonConvert.DeserializeObject<Dictionary<string, object>>(content)[StringResources.StringDecoder.GetText(1317445789 ^ 1317452077)].ToString();
+        return token.Length > 0 ? token : null;
       }
       catch (Exception)
       {
@@ -463,19 +463,19 @@ namespace VaccinationExtraction
           // The receipt type is chosen by a substring test on one cell's text: a match selects the
           // refusal receipt, anything else selects the enrolment receipt.
           bool rinuncia = form.resultsGrid.CurrentRow.Cells[StringResources.StringDecoder.GetText(~-1987624560 ^ 1987615153)].Value.ToString().Contains(StringResources.StringDecoder.GetText(1673298140 ^ 2055200849 ^ 432229603));
-          string value = form.resultsGrid.CurrentRow.Cells[StringResources.StringDecoder.GetText(-1403674375 ^ -1505463636 ^ 168937563)].Value.ToString();
-          string value2 = form.resultsGrid.CurrentRow.Cells[StringResources.StringDecoder.GetText(824046174 ^ 824040300)].Value.ToString();
+          string cfPaziente = form.resultsGrid.CurrentRow.Cells[StringResources.StringDecoder.GetText(-1403674375 ^ -1505463636 ^ 168937563)].Value.ToString();
+          string idScheda = form.resultsGrid.CurrentRow.Cells[StringResources.StringDecoder.GetText(824046174 ^ 824040300)].Value.ToString();
           // The enrolling user's fiscal code comes from form.CurrentUser here, while the list is
           // fetched with the user passed to Init.
-          byte[] array = RicevutaArruolamento(((IPdsUser)form.CurrentUser).CodiceFiscale, value, StringResources.StringDecoder.GetText(-(76516385) ^ -76521635), value2, rinuncia);
+          byte[] pdf = RicevutaArruolamento(((IPdsUser)form.CurrentUser).CodiceFiscale, cfPaziente, StringResources.StringDecoder.GetText(-(76516385) ^ -76521635), idScheda, rinuncia);
           // A new GUID gives every opened receipt its own temporary file name, so opening the same
           // receipt twice never collides with a file that is still open.
-          string text = Path.GetTempPath() + Guid.NewGuid().ToString() + StringResources.StringDecoder.GetText(-(-1841220229) ^ 1841228419);
-          // If no PDF came back, the array is null and WriteAllBytes throws. The catch below then
+          string tempFileName = Path.GetTempPath() + Guid.NewGuid().ToString() + StringResources.StringDecoder.GetText(-(-1841220229) ^ 1841228419);
+          // If no PDF came back, the pdf is null and WriteAllBytes throws. The catch below then
           // means nothing is opened.
-          File.WriteAllBytes(text, array);
+          File.WriteAllBytes(tempFileName, pdf);
           // Opens the file with whatever application the shell associates with its extension.
-          Process.Start(text);
+          Process.Start(tempFileName);
         }
         catch (Exception)
         {
