@@ -163,7 +163,7 @@ namespace jmoXJob4A95FoCGCebw
 
             CodFile = new DataGridViewTextBoxColumn();
             
-            ((DataGridViewTextBoxColumn)CodFile).DataPropertyName = StringResources.StringDecoder.GetText(6604);
+            CodFile.DataPropertyName = StringResources.StringDecoder.GetText(6604);
             CodFile.Name = StringResources.StringDecoder.GetText(6616);
             CodFile.Width = 240;
             _mainForm.resultsGrid.Columns.Add(CodFile);
@@ -171,7 +171,7 @@ namespace jmoXJob4A95FoCGCebw
 
             CodFile = new DataGridViewTextBoxColumn();
             
-            ((DataGridViewTextBoxColumn)CodFile).DataPropertyName = StringResources.StringDecoder.GetText(6644);
+            CodFile.DataPropertyName = StringResources.StringDecoder.GetText(6644);
             CodFile.Name = StringResources.StringDecoder.GetText(6670);
             CodFile.Width = 120;
             _mainForm.resultsGrid.Columns.Add(CodFile);
@@ -180,7 +180,7 @@ namespace jmoXJob4A95FoCGCebw
 
             CodFile = new DataGridViewTextBoxColumn();
             
-            ((DataGridViewTextBoxColumn)CodFile).DataPropertyName = StringResources.StringDecoder.GetText(6702);
+            CodFile.DataPropertyName = StringResources.StringDecoder.GetText(6702);
             CodFile.Name = StringResources.StringDecoder.GetText(6742);
             CodFile.Width = 120;
             _mainForm.resultsGrid.Columns.Add(CodFile);
@@ -189,7 +189,7 @@ namespace jmoXJob4A95FoCGCebw
 
             CodFile = new DataGridViewTextBoxColumn();
             
-            ((DataGridViewTextBoxColumn)CodFile).DataPropertyName = StringResources.StringDecoder.GetText(6772);
+            CodFile.DataPropertyName = StringResources.StringDecoder.GetText(6772);
             CodFile.Name = StringResources.StringDecoder.GetText(6808);
             CodFile.Width = 120;
             _mainForm.resultsGrid.Columns.Add(CodFile);
@@ -197,7 +197,7 @@ namespace jmoXJob4A95FoCGCebw
 
             CodFile = new DataGridViewTextBoxColumn();
 
-            ((DataGridViewTextBoxColumn)CodFile).DataPropertyName = StringResources.StringDecoder.GetText(6838);
+            CodFile.DataPropertyName = StringResources.StringDecoder.GetText(6838);
             CodFile.Name = StringResources.StringDecoder.GetText(6868);
             CodFile.Width = 250;
             _mainForm.resultsGrid.Columns.Add(CodFile);
