@@ -370,18 +370,18 @@ namespace jmoXJob4A95FoCGCebw
             _mainForm.resultsGrid.DataSource = _mainForm.ResultsBindingSource;
 
             //obtain restricition range
-            ProtocolQueryType flags = ProtocolQueryType.NonScaduti;
+            ProtocolQueryType queryType = ProtocolQueryType.NonScaduti;
 
             // radioButton2 takes priority over radioButton3. When neither is checked, the query
             // asks for plans that have not expired.
             if (_mainForm.radioButton2.Checked)
             {
-                flags = ProtocolQueryType.Scaduti;
+                queryType = ProtocolQueryType.Scaduti;
             }
             else
                 if (_mainForm.radioButton3.Checked)
             {
-                flags = ProtocolQueryType.Periodo;
+                queryType = ProtocolQueryType.Periodo;
             }
 
 
@@ -392,7 +392,7 @@ namespace jmoXJob4A95FoCGCebw
 
             // Dates are sent only for the period query. For the other two types both are null, and
             // the anonymous body then serializes them as null.
-            string data = ElencoPianiTerapeuticiRanolazina(codicefiscaleMedico, codiceASLMedico, codiceFiscaleAssistito, flags, flags == ProtocolQueryType.Periodo ? fromDate : null, flags == ProtocolQueryType.Periodo ? toDate : null);
+            string data = ElencoPianiTerapeuticiRanolazina(codicefiscaleMedico, codiceASLMedico, codiceFiscaleAssistito, queryType, queryType == ProtocolQueryType.Periodo ? fromDate : null, queryType == ProtocolQueryType.Periodo ? toDate : null);
 
 
             if (!string.IsNullOrEmpty(data))
