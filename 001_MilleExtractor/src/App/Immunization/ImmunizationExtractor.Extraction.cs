@@ -70,23 +70,23 @@ namespace App.Immunization
 									{
 										while (enumerator.MoveNext())
 										{
-											JsonImmunization ji = enumerator.Current;
-											IPaziente patientFromId = extractorForm.GetPatientAdapter().GetPatientFromId(dbDataReader[0].ToString());
+											JsonImmunization entry = enumerator.Current;
+											IPaziente patient = extractorForm.GetPatientAdapter().GetPatientFromId(dbDataReader[0].ToString());
 											this.immunizationViews.Add(new ImmunizationView
 											{
 												StatoImg = extractorForm.imageList1.Images[3],
 												DataVaccino = DateTime.Now.ToShortDateString(),
 												Dettaglio = null,
-												Nome = patientFromId.Cognome + Convert.ToChar(28).ToString() + patientFromId.Nome,
-												CodiceFiscale = patientFromId.CodiceFiscale,
-												NomeVaccino = ji.ImmuDescription,
-												Id = ji.ImmunizationId,
+												Nome = patient.Cognome + Convert.ToChar(28).ToString() + patient.Nome,
+												CodiceFiscale = patient.CodiceFiscale,
+												NomeVaccino = entry.ImmuDescription,
+												Id = entry.ImmunizationId,
 												Stato = "Da eliminare",
 												DaInviare = true,
 												Elimina = extractorForm.imageList1.Images[14],
 												InErrore = false,
 												StatoVaccino = enStati.Da_eliminare,
-												Paziente = patientFromId
+												Paziente = patient
 											});
 										}
 									}
@@ -103,13 +103,13 @@ namespace App.Immunization
 				extractorForm.ResultsBindingSource.ResumeBinding();
 				this.immunizationViews.Clear();
 				extractorForm.resultsGrid.DataSource = extractorForm.ResultsBindingSource;
-				IPaziente patientFromId2 = extractorForm.GetPatientAdapter().GetPatientFromId(extractorForm.SelectedPatient.IdStr);
-				dynamic obj = ((dynamic)this.ServiceProxy).GetStringTantumMW(patientFromId2.CodiceFiscale, this.currentUser.CodiceFiscale, this.currentUser.CodiceFiscale, "");
+				IPaziente selectedPatient = extractorForm.GetPatientAdapter().GetPatientFromId(extractorForm.SelectedPatient.IdStr);
+				dynamic response = this.ServiceProxy.GetStringTantumMW(selectedPatient.CodiceFiscale, this.currentUser.CodiceFiscale, this.currentUser.CodiceFiscale, "");
 				// An empty response adds no rows, but the totals and buttons below are still
 				// refreshed.
-				if (!string.IsNullOrEmpty(obj))
+				if (!string.IsNullOrEmpty(response))
 				{
-					List<DatiVaccinali> datiVaccinali = ((DatiVaccinaliExport)JsonConvert.DeserializeObject<DatiVaccinaliExport>(obj, new JsonSerializerSettings
+					List<DatiVaccinali> datiVaccinali = ((DatiVaccinaliExport)JsonConvert.DeserializeObject<DatiVaccinaliExport>(response, new JsonSerializerSettings
 					{
 						NullValueHandling = NullValueHandling.Ignore
 					})).DatiVaccinali;
@@ -117,7 +117,7 @@ namespace App.Immunization
 					{
 						while (enumerator2.MoveNext())
 						{
-							DatiVaccinali ji2 = enumerator2.Current;
+							DatiVaccinali record = enumerator2.Current;
 							try
 							{
 								// This keeps the form responsive while rows are added. A row that
@@ -127,13 +127,13 @@ namespace App.Immunization
 								this.immunizationViews.Add(new ImmunizationView
 								{
 									StatoImg = extractorForm.imageList1.Images[1],
-									DataVaccino = ji2.DataEffettuazione.ToShortDateString(),
+									DataVaccino = record.DataEffettuazione.ToShortDateString(),
 									Dettaglio = extractorForm.imageList1.Images[4],
-									Nome = patientFromId2.Cognome + Convert.ToChar(28).ToString() + patientFromId2.Nome,
-									CodiceFiscale = patientFromId2.CodiceFiscale,
-									NomeVaccino = ji2.Vaccinazioni?[0]?.DescrizioneVaccinazione + " " + ji2.DescrizioneNomeCommerciale + " L. " + ji2.CodiceLotto,
+									Nome = selectedPatient.Cognome + Convert.ToChar(28).ToString() + selectedPatient.Nome,
+									CodiceFiscale = selectedPatient.CodiceFiscale,
+									NomeVaccino = record.Vaccinazioni?[0]?.DescrizioneVaccinazione + " " + record.DescrizioneNomeCommerciale + " L. " + record.CodiceLotto,
 									Dato = "",
-									Id = ji2.IdAssociazione,
+									Id = record.IdAssociazione,
 									Stato = "Aggiornato",
 									DaInviare = false,
 									Elimina = extractorForm.imageList1.Images[14],
@@ -179,31 +179,31 @@ namespace App.Immunization
 						IPaziente iPaziente = null;
 						try
 						{
-							int num2 = 0;
+							int imageIndex = 0;
 							bool InErrore = false;
-							string arg = string.Empty;
-							string arg2 = string.Empty;
+							string firstCode = string.Empty;
+							string secondCode = string.Empty;
 							// An exception anywhere in this block drops only this vaccine from the
 							// list and shows its error.
 							iPaziente = extractorForm.GetPatientAdapter().GetPatientFromId(vaccino.IdPazienteMw.IdStr);
-							string text2 = string.Empty;
-							text2 = this.GetVaccineCodes(vaccino);
+							string vaccineCodes = string.Empty;
+							vaccineCodes = this.GetVaccineCodes(vaccino);
 							// If the dose lookup fails, the descriptions stay empty and the row is
 							// still listed.
 							try
 							{
-								if (text2.Length >= 2)
+								if (vaccineCodes.Length >= 2)
 								{
 									// The dose codes are the characters at positions 1–3 and 4–6,
 									// space-padded to three and trimmed at the end. For example,
 									// "X12 3" yields "12" and "3".
-									string codice_dose = text2.Substring(1).PadRight(3, ' ').Substring(0, 3).TrimEnd(new char[0]);
-									arg = this.ConvertFromCovidFormat(vaccino.CodiceVaccino, codice_dose);
+									string codice_dose = vaccineCodes.Substring(1).PadRight(3, ' ').Substring(0, 3).TrimEnd(new char[0]);
+									firstCode = this.ConvertFromCovidFormat(vaccino.CodiceVaccino, codice_dose);
 								}
-								if (text2.Length >= 5)
+								if (vaccineCodes.Length >= 5)
 								{
-									string codice_dose2 = text2.Substring(4).PadRight(3, ' ').Substring(0, 3).TrimEnd(new char[0]);
-									arg2 = this.ConvertFromCovidFormat(vaccino.CodiceVaccino, codice_dose2);
+									string codice_dose2 = vaccineCodes.Substring(4).PadRight(3, ' ').Substring(0, 3).TrimEnd(new char[0]);
+									secondCode = this.ConvertFromCovidFormat(vaccino.CodiceVaccino, codice_dose2);
 								}
 							}
 							catch (Exception)
@@ -247,19 +247,19 @@ namespace App.Immunization
 							// This is true exactly when the state is Da_aggiornare. For example,
 							// an empty IdEsterno and no matching stored entry give Da_aggiornare,
 							// so the row is marked to send.
-							bool flag = !((!string.IsNullOrEmpty((jsonImmunization != null) ? jsonImmunization.ImmunizationId : null) || !string.IsNullOrEmpty(vaccino.IdEsterno)) && enStati != enStati.Da_aggiornare);
-							string text4 = (jsonImmunization != null) ? jsonImmunization.Error : null;
-							string arg3 = enStati.ToString();
+							bool toSend = !((!string.IsNullOrEmpty((jsonImmunization != null) ? jsonImmunization.ImmunizationId : null) || !string.IsNullOrEmpty(vaccino.IdEsterno)) && enStati != enStati.Da_aggiornare);
+							string errorText = (jsonImmunization != null) ? jsonImmunization.Error : null;
+							string stato = enStati.ToString();
 							// Rows not to send never show a stored registry error.
-							if (!flag)
+							if (!toSend)
 							{
 								InErrore = false;
-								text4 = string.Empty;
+								errorText = string.Empty;
 							}
 							List<ImmunizationView> list = this.immunizationViews;
 							ImmunizationView item = new ImmunizationView
 							{
-								StatoImg = ((enStati == enStati.Da_aggiornare) ? extractorForm.imageList1.Images[num2] : extractorForm.imageList1.Images[1]),
+								StatoImg = ((enStati == enStati.Da_aggiornare) ? extractorForm.imageList1.Images[imageIndex] : extractorForm.imageList1.Images[1]),
 								DataVaccino = vaccino.DataEsecuzione.Value.ToShortDateString(),
 								Dettaglio = extractorForm.imageList1.Images[4],
 								Nome = string.Concat(new string[]
@@ -279,16 +279,16 @@ namespace App.Immunization
 								}),
 								Dato = string.Concat(new string[]
 								{
-									arg2,
+									secondCode,
 									"",
-									arg
+									firstCode
 								}),
 								Id = vaccino.IdEsterno,
-								Stato = arg3,
-								DaInviare = flag,
+								Stato = stato,
+								DaInviare = toSend,
 								Elimina = extractorForm.imageList1.Images[14],
 								InErrore = InErrore,
-								Errore = text4,
+								Errore = errorText,
 								StatoVaccino = enStati,
 								Vaccino = vaccino,
 								Paziente = iPaziente

@@ -94,29 +94,29 @@ namespace App.Immunization
         /// Returns true only when the service answers true; the record is then marked Eliminato and
         /// no longer pending.
         /// </summary>
-        private bool TryEliminate(ImmunizationView c)
+        private bool TryEliminate(ImmunizationView view)
         {
-            dynamic b = null;
+            dynamic response = null;
             try
             {
-                b = ServiceProxy.Fx5G6Qxldc("", "", c.Id, c.CodiceFiscale, ((IPdsUser)currentUser).CodiceFiscale);
+                response = ServiceProxy.Fx5G6Qxldc("", "", view.Id, view.CodiceFiscale, ((IPdsUser)currentUser).CodiceFiscale);
             }
             catch (Exception ex)
             {
-                // Image index 2 marks the row as failed; b stays null, so the method returns
+                // Image index 2 marks the row as failed; response stays null, so the method returns
                 // false.
-                c.StatoImg = extractorForm.imageList1.Images[2];
+                view.StatoImg = extractorForm.imageList1.Images[2];
 
-                c.Errore = ex.Message;
-                c.InErrore = true;
+                view.Errore = ex.Message;
+                view.InErrore = true;
             }
-            if (b == true)
+            if (response == true)
             {
-                c.StatoVaccino = enStati.Eliminato;
-                c.DaInviare = false;
-                c.InErrore = false;
-                c.Errore = "";
-                c.Stato = c.StatoVaccino.ToString();
+                view.StatoVaccino = enStati.Eliminato;
+                view.DaInviare = false;
+                view.InErrore = false;
+                view.Errore = "";
+                view.Stato = view.StatoVaccino.ToString();
                 return true;
             }
             return false;

@@ -18,12 +18,12 @@ namespace App.Immunization
 {
     partial class ImmunizationExtractor : MilleExtractor.IExtractor
     {
-        private bool inoltro(MilleExtractor.ImmunizationView v, Vaccino vaccino, string vaccineProductCode, string codiceACN, string lotCode, string codiceFisc, IPaziente paz, bool isPrimaDose, string vaccineManufacturerCode)
+        private bool SendVaccination(MilleExtractor.ImmunizationView v, Vaccino vaccino, string firstCode, string secondCode, string lotCode, string lotExpiry, IPaziente paz, bool forceSend, string vaccineManufacturerCode)
         {
             string _regione = ((Beans.IPdsUser)this.currentUser).CodiceFiscale;
-            IUser IUser = null;
+            IUser doctor = null;
 
-            // If this lookup fails, IUser stays null; the submit call then throws inside its own
+            // If this lookup fails, doctor stays null; the submit call then throws inside its own
             // try and the record takes the failure path.
             try
             {
@@ -34,8 +34,8 @@ namespace App.Immunization
                 {
                     idMedico = vaccino.IdMedico;
                 }
-                IUser = userAdapter.GetUserFromId(idMedico.IdStr);
-                _ = ((Beans.IPdsUser)IUser).CodiceFiscale;
+                doctor = userAdapter.GetUserFromId(idMedico.IdStr);
+                _ = ((Beans.IPdsUser)doctor).CodiceFiscale;
             }
             catch (Exception ex)
             {
@@ -56,19 +56,19 @@ namespace App.Immunization
             // ahead.
             if (vaccino.LottoScadenza == null)
             {
-                RestSharp.RestResponse response = ((dynamic)this.ServiceProxy).getJSONIndirizzo("CODICE_ASL_PREFIX" + ((Beans.IPdsUser)this.currentUser).CodiceAsl, vaccino.CodiceCodifa, this.extractorForm.username, this.extractorForm.password, string.Empty);
+                RestSharp.RestResponse response = this.ServiceProxy.getJSONIndirizzo("CODICE_ASL_PREFIX" + ((Beans.IPdsUser)this.currentUser).CodiceAsl, vaccino.CodiceCodifa, this.extractorForm.username, this.extractorForm.password, string.Empty);
                 if (response.Content != null && response.Content.Contains("data_scadenza"))
                 {
                     DateTime dtExp;
                     try
                     {
-                        List<MilleExtractor.LottiResponse> l = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MilleExtractor.LottiResponse>>(response.Content, new Newtonsoft.Json.JsonSerializerSettings()
+                        List<MilleExtractor.LottiResponse> lots = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MilleExtractor.LottiResponse>>(response.Content, new Newtonsoft.Json.JsonSerializerSettings()
                         {
                             NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
                         });
-                        Predicate<MilleExtractor.LottiResponse> lotto = x => x.CodiceLotto == lotCode;
-                        MilleExtractor.LottiResponse la = l.Find(new Predicate<MilleExtractor.LottiResponse>(lotto));
-                        dtExp = la.DataScadenza;
+                        Predicate<MilleExtractor.LottiResponse> matchesLot = x => x.CodiceLotto == lotCode;
+                        MilleExtractor.LottiResponse lotEntry = lots.Find(new Predicate<MilleExtractor.LottiResponse>(matchesLot));
+                        dtExp = lotEntry.DataScadenza;
                         vaccino.LottoScadenza = dtExp;
                     }
                     catch (Exception)
@@ -89,8 +89,7 @@ namespace App.Immunization
 			{
 				// PregressoCovid "S" is sent as "true" and other values pass unchanged;
 				// FornitoDaAsl null or false becomes "N".
-				var rispostaInoltro = ((dynamic)this.ServiceProxy).PostINoltroVaccinazioni(vaccineProductCode, codiceACN, vaccino.Id, vaccino.IdPazienteMw.IdStr, IUser.IdMw.IdStr, vaccino.PregressoCovid == "S" ? "true" : vaccino.PregressoCovid, vaccino.TamponeCovid, lotCode, "CODICE_FISCALE_EROGATORE", vaccino.CodiceIstatLuogoVaccinazione, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CodiceCodifa, vaccineManufacturerCode, vaccino.FornitoDaAsl == true ? "S" : "N", vaccino.DataEsecuzione, vaccino.LottoScadenza);
-				result = rispostaInoltro;
+				result = this.ServiceProxy.PostINoltroVaccinazioni(firstCode, secondCode, vaccino.Id, vaccino.IdPazienteMw.IdStr, doctor.IdMw.IdStr, vaccino.PregressoCovid == "S" ? "true" : vaccino.PregressoCovid, vaccino.TamponeCovid, lotCode, "CODICE_FISCALE_EROGATORE", vaccino.CodiceIstatLuogoVaccinazione, vaccino.SitoInoculo, vaccino.ViaDiSomministrazione, vaccino.CodiceCodifa, vaccineManufacturerCode, vaccino.FornitoDaAsl == true ? "S" : "N", vaccino.DataEsecuzione, vaccino.LottoScadenza);
 			}
 			catch (Exception ex)
 			{
@@ -107,7 +106,7 @@ namespace App.Immunization
 			}
 
 			// Drops the XML wrapper's opening tag so only the reply text is shown.
-			var r = ((string)result)?.Replace("<string xmlns=\"http://tempuri.org/\">", "");
+			var reply = ((string)result)?.Replace("<string xmlns=\"http://tempuri.org/\">", "");
 
 			// A null result means the call threw, so the exception message already in Errore is
 			// kept; a returned reply replaces it.
@@ -115,9 +114,9 @@ namespace App.Immunization
 			{
 				v.Errore = "";
 			}
-			if (!string.IsNullOrEmpty(r))
+			if (!string.IsNullOrEmpty(reply))
 			{
-				v.Errore = "Inoltro fallito: " + r;
+				v.Errore = "Inoltro fallito: " + reply;
 			}
 
 			// DaInviare stays true so a failed record remains queued for another attempt.

@@ -330,7 +330,7 @@ namespace App.Immunization
                     switch (view.StatoVaccino)
                     {
                         case enStati.Da_inviare:
-                            sent = inoltro(view, vaccine, firstCode, secondCode, lot, lotExpiry, patient, forceSend, sexCode);
+                            sent = SendVaccination(view, vaccine, firstCode, secondCode, lot, lotExpiry, patient, forceSend, sexCode);
                             break;
                         case enStati.Da_aggiornare:
                             sent = SubmitVaccine(view, vaccine, firstCode, secondCode, lot, lotExpiry, patient, forceSend, sexCode);

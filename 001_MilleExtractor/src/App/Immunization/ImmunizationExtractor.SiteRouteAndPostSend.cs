@@ -151,7 +151,7 @@ namespace App.Immunization
             return MilleExtractor.enRetrieveType.OnlySinglePAtient;
         }
 
-        public void PostSend(bool del)
+        public void PostSend(bool errors)
         {
             try
             {

@@ -14,7 +14,7 @@ namespace App.Immunization
         /// Sends one dose to the registry and returns the outcome of SetInformazioniVaccino on
         /// success; any failure marks the row in error (image 2) and returns false.
         /// </summary>
-        private bool SubmitVaccine(MilleExtractor.ImmunizationView Item, Beans.Vaccino v, string IdPazSesam, string IdVaccinoSesam, string UtenteMw, string CodiceCodifa, Beans.IPaziente Paziente, bool Update, string UTV)
+        private bool SubmitVaccine(MilleExtractor.ImmunizationView Item, Beans.Vaccino v, string firstCode, string secondCode, string lot, string lotExpiry, Beans.IPaziente patient, bool forceSend, string sexCode)
         {
             // Kept dynamic and null so a thrown call falls through to the shared error path below
             // with no result string.
@@ -42,16 +42,16 @@ namespace App.Immunization
                 // sent as "3", any other value as is.
                 Result = ServiceProxy.InserisciVaccino(
                     Item.Id,
-                    IdPazSesam?.Replace("01^^^CF^CF", ""),
-                    IdVaccinoSesam?.Replace("02^^^CI^CI", ""),
+                    firstCode?.Replace("01^^^CF^CF", ""),
+                    secondCode?.Replace("02^^^CI^CI", ""),
                     v.PregressoCovid == "true" ? "3" : v.PregressoCovid,
-                    UtenteMw,
+                    lot,
                     v.Luogo == Beans.LuogoEsecuzioneVaccino.Azienda ? "2" : "",
                     PrimaryCodeMap[v.SitoInoculo],
                     SecondaryCodeMap[v.ViaDiSomministrazione],
-                    UTV,
+                    sexCode,
                     NomeCampagna,
-                    Paziente.CodiceFiscale,
+                    patient.CodiceFiscale,
                     v.LottoScadenza.GetValueOrDefault(),
                     RegioneStr,
                     v.CodiceCodifa,
@@ -86,16 +86,16 @@ namespace App.Immunization
         }
 
         /// <summary>
-        /// Despite the name, r is used as a column index; the row always comes from the first
+        /// columnIndex picks the column; the row always comes from the first
         /// selected cell.
         /// </summary>
-        public void GridCellClick(int r)
+        public void GridCellClick(int columnIndex)
         {
-            var c = extractorForm.resultsGrid.Columns[r];
-            if (c.Name.ToLower() == "dettagli")
+            var column = extractorForm.resultsGrid.Columns[columnIndex];
+            if (column.Name.ToLower() == "dettagli")
             {
-                var si = extractorForm.resultsGrid.SelectedCells[0].RowIndex;
-                var Item = (MilleExtractor.ImmunizationView)extractorForm.resultsGrid.Rows[si].DataBoundItem;
+                var rowIndex = extractorForm.resultsGrid.SelectedCells[0].RowIndex;
+                var Item = (MilleExtractor.ImmunizationView)extractorForm.resultsGrid.Rows[rowIndex].DataBoundItem;
                 // Offline rows carry a full Vaccino for site and route; online rows only have
                 // NomeVaccino.
                 if (!extractorForm.chkOnlyOnline.Checked)
@@ -108,10 +108,10 @@ namespace App.Immunization
                 }
             }
             // Resending is only offered in online mode and needs a non-empty Id.
-            if (c.Name.ToLower() == "invia" && extractorForm.chkOnlyOnline.Checked)
+            if (column.Name.ToLower() == "invia" && extractorForm.chkOnlyOnline.Checked)
             {
-                var si = extractorForm.resultsGrid.SelectedCells[0].RowIndex;
-                var Item = (MilleExtractor.ImmunizationView)extractorForm.resultsGrid.Rows[si].DataBoundItem;
+                var rowIndex = extractorForm.resultsGrid.SelectedCells[0].RowIndex;
+                var Item = (MilleExtractor.ImmunizationView)extractorForm.resultsGrid.Rows[rowIndex].DataBoundItem;
                 if (string.IsNullOrEmpty(Item.Id))
                 {
                     return;
@@ -125,8 +125,7 @@ namespace App.Immunization
                         IVaccinoAdapter<Beans.Vaccino> m_BridgeVaccinoAdapter = new MilleBridge.Adapter.VaccinoAdapter(extractorForm.ConnectionParams);
                         if (Item.Paziente == null)
                         {
-                            var o = ((IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm.ConnectionParams)).GetPatientFromCF(currentUser.IdMw.IdStr, Item.CodiceFiscale);
-                            Item.Paziente = o;
+                            Item.Paziente = ((IPatientAdapter<Beans.IPaziente>)new MilleBridge.Adapter.PazienteAdapter(extractorForm.ConnectionParams)).GetPatientFromCF(currentUser.IdMw.IdStr, Item.CodiceFiscale);
                         }
                         if (Item.Vaccino == null)
                         {
@@ -159,7 +158,7 @@ namespace App.Immunization
                     extractorForm.resultsGrid.Refresh();
                 }
             }
-            if (c.Name.ToLower() == "vaccinoselezionato")
+            if (column.Name.ToLower() == "vaccinoselezionato")
             {
                 toggleSelezionati();
             }

@@ -32,10 +32,10 @@ namespace App.Immunization
         private Dictionary<string, Tuple<string, string>> fieldMappings;
         private bool isSending;
 
-        public void Init(IUser a, frmExtractor b)
+        public void Init(IUser user, frmExtractor form)
         {
-            currentUser = a;
-            extractorForm = b;
+            currentUser = user;
+            extractorForm = form;
             // If the instance fails to load, the error is swallowed and ServiceProxy stays null.
             // The connection below is attempted either way.
             try
@@ -47,7 +47,7 @@ namespace App.Immunization
             }
 
             // The user must be an IPdsUser, otherwise the cast throws.
-            millewin.Connetti("", string.Empty, ((IPdsUser)a).Username, ((IPdsUser)a).Password, null);
+            millewin.Connetti("", string.Empty, ((IPdsUser)user).Username, ((IPdsUser)user).Password, null);
         }
 
         ~ImmunizationExtractor()
@@ -161,7 +161,7 @@ namespace App.Immunization
             return new DateTime((DateTime.Now.Month > 8) ? DateTime.Now.Year : (DateTime.Now.Year - 1), 9, 1);
         }
 
-        private void OnFormShown(object a, EventArgs b)
+        private void OnFormShown(object sender, EventArgs e)
         {
             extractorForm.btnEstrai_Click(null, null);
             // The extraction runs as soon as the form is shown. If any row has no Paziente, the Ok
@@ -173,7 +173,7 @@ namespace App.Immunization
             }
         }
 
-        private void OnFormClosed(object a, FormClosedEventArgs b)
+        private void OnFormClosed(object sender, FormClosedEventArgs e)
         {
             // A send left unfinished takes priority over the success message. Only one of the two
             // messages is ever shown.
@@ -202,11 +202,11 @@ namespace App.Immunization
             }
         }
 
-        private void OnCellDoubleClick(object a, DataGridViewCellEventArgs b)
+        private void OnCellDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
             // A RowIndex of -1 is the header row, so header double-clicks are ignored. The check
             // for a running process must succeed before the record system is touched.
-            if (IsProcessRunning("millewin") && millewin != null && b.RowIndex >= 0)
+            if (IsProcessRunning("millewin") && millewin != null && e.RowIndex >= 0)
             {
                 ExtractSelectedPatient();
             }
@@ -220,11 +220,10 @@ namespace App.Immunization
             // the view, so later double-clicks skip the database.
             if(selectedView.Paziente == null)
             {
-                var paziente = new PazienteAdapter(extractorForm.ConnectionParams).GetPatientFromCF(currentUser.IdMw.IdStr, selectedView.CodiceFiscale);
-                selectedView.Paziente = paziente;
+                selectedView.Paziente = new PazienteAdapter(extractorForm.ConnectionParams).GetPatientFromCF(currentUser.IdMw.IdStr, selectedView.CodiceFiscale);
             }
-            string text = selectedView.Paziente.IdMw.IdStr;
-            if (string.IsNullOrWhiteSpace(text))
+            string patientId = selectedView.Paziente.IdMw.IdStr;
+            if (string.IsNullOrWhiteSpace(patientId))
             {
                 TopMostMessageBox.Show("Puntamento paziente non riuscito!" + Environment.NewLine + Environment.NewLine + "Verificare che il paziente non risulti cancellato.", extractorForm.Text, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 return;
@@ -235,7 +234,7 @@ namespace App.Immunization
             extractorForm.WindowState = FormWindowState.Minimized;
 
 
-            int result = millewin.SetCurrentPatient(new Beans.IdMwPatient(text), "Vaccinazioni");
+            int result = millewin.SetCurrentPatient(new Beans.IdMwPatient(patientId), "Vaccinazioni");
             // Only 0 and -1 are treated as failures. Any other result shows nothing.
             if (result == 0)
             {
