@@ -7,7 +7,7 @@ namespace App.Vaccination.Export
 {
     internal partial class ImmunizationExtractor : MilleExtractor.IExtractor
     {
-        private bool TrySendVaccination2(MilleExtractor.ImmunizationView view, Vaccino vaccine, string unitCode, string requestId, string doseInfo, string batchInfo, IPaziente patient, bool prenotata, string Note)
+        private bool TryAddVaccination(MilleExtractor.ImmunizationView view, Vaccino vaccine, string unitCode, string requestId, string lotNumber, string lotExpiry, IPaziente patient, bool prenotata, string doseNumber)
         {
             // Falls back to the current user's fiscal code; any failure looking up the responsible
             // doctor silently keeps this value.
@@ -26,12 +26,12 @@ namespace App.Vaccination.Export
                 result = loadedExtractor.Service.AddVaccinazioneIpatient(prenotata, requestId, vaccine.CodiceCodifa, patient.CodiceFiscale, cFiscaleUtengo,
                     "-" + currentUser.CodiceAsl, unitCode, vaccine.DataEsecuzione?.ToString("yyyy-MM-dd"),
                     !vaccine.CodiceVaccino.StartsWith("2") ? (vaccine.FornitoDaAsl.Value ? "A" : "P") : "A",
-                    doseInfo,
-                    batchInfo,
+                    lotNumber,
+                    lotExpiry,
                     GetInjectionSite(vaccine).Item1,
                     GestioneConsensi(),
                     GetAdministrationRoute(vaccine).Item1,
-                    Note,
+                    doseNumber,
                     vaccine.Luogo == LuogoEsecuzioneVaccino.Ambulatorio ? "C" : "",
                     vaccine.CodiceVaccino.StartsWith("2") ? patient.Cellulare : "",
                     vaccine.CodiceVaccino.StartsWith("2") ? patient.Email : ""

@@ -50,7 +50,7 @@ namespace App.Vaccination.Export
         {
           // The online record is removed before the extra data is written, so if the local save
           // below fails the online record is already gone and the grid still refreshes.
-          ExtractImmunization(deleteView);
+          DeleteVaccination(deleteView);
           try
           {
             IVaccinoAdapter<Vaccino> vaccinoAdapter = new VaccinoAdapter(extractorForm.ConnectionParams);

@@ -22,7 +22,7 @@ namespace App.Vaccination.Export {
         /// ResetVaccinationStatus succeeds; in every other case it returns false and any failure is
         /// recorded on the record itself.
         /// </summary>
-        private bool ExtractImmunization(ImmunizationView immunization) {
+        private bool DeleteVaccination(ImmunizationView immunization) {
             object response = null;
 
             try {

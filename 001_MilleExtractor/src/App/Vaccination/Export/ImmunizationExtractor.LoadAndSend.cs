@@ -70,13 +70,12 @@ namespace App.Vaccination.Export
             {
                 listaCodiciVaccini.Add(Constants.VaccinoZoster);
             }
-            foreach (object o in finder.GetItems())
+            foreach (object item in finder.GetItems())
             {
-                if (o is List<Vaccino>)
+                if (item is List<Vaccino>)
                 {
-                    foreach (Vaccino vac0 in (List<Vaccino>)o)
+                    foreach (Vaccino v in (List<Vaccino>)item)
                     {
-                        Vaccino v = vac0;
                         if (listaCodiciVaccini.Contains(v.CodiceVaccino))
                         {
                             IPaziente pazienteMW = null;
@@ -191,7 +190,7 @@ namespace App.Vaccination.Export
                                         // same dose, whatever its fingerprint; a changed dose is
                                         // told apart below.
                                         lastImmunizationForCurrentSeason = dataList.LastOrDefault(
-                                        (Func<JsonImmunization, bool>)(e =>
+                                        (e =>
                                             e.MwId == v.Id &&
                                             e.IdUtente == int.Parse(DatiGlobali.getInstance().IDUtente())));
                                     }
@@ -206,7 +205,7 @@ namespace App.Vaccination.Export
                                     // This looks the first entry of the dose up by id, patient
                                     // and user, so a dose that was sent and then edited is told
                                     // apart by its fingerprint.
-                                    JsonImmunization jsonImmunization = jsonReference.Data.Find((Predicate<JsonImmunization>)(e => e.MwId == v.Id
+                                    JsonImmunization jsonImmunization = jsonReference.Data.Find((e => e.MwId == v.Id
                      && e.PatientId == v.IdPazienteMw.IdStr
                      && e.IdUtente == Int32.Parse(DatiGlobali.getInstance().IDUtente())));
 
@@ -583,14 +582,14 @@ namespace App.Vaccination.Export
                             // when the dose is marked Oscurato. It is still posted, with that
                             // flag.
                             error = CheckExistingRecord(item, error) || v.Oscurato.GetValueOrDefault();
-                            ret = TrySendVaccination2(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
+                            ret = TryAddVaccination(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
                             break;
                         case enStati.Da_aggiornare:
                             error = CheckExistingRecord(item, error);
-                            ret = TrySendVaccination(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
+                            ret = TryUpdateVaccination(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
                             break;
                         case enStati.Da_eliminare:
-                            ret = ExtractImmunization(item);
+                            ret = DeleteVaccination(item);
                             break;
                         case enStati.Inviato:
                             break;

@@ -12,7 +12,7 @@ namespace App.Vaccination.Export
         /// Loads the patient's stored JSON attachment, merges this vaccination into it and writes
         /// the whole attachment back, so every earlier entry is kept.
         /// </summary>
-        private void SaveImmunization(MilleExtractor.ImmunizationView immunizationView, Beans.Vaccino vaccino, Tuple<string, string> tuple)
+        private void SaveImmunization(MilleExtractor.ImmunizationView immunizationView, Beans.Vaccino vaccino, Tuple<string, string> datiCatRischio)
         {
             ImmunizationLookup lookup = new ImmunizationLookup();
             lookup.Immunization = immunizationView;
@@ -45,7 +45,7 @@ namespace App.Vaccination.Export
                     {
                         vaccino.DataEsecuzione,
                         vaccino.CodiceCodifa,
-                        tuple.Item1,
+                        datiCatRischio.Item1,
                         vaccino.FornitoDaAsl,
                         vaccino.Lotto,
                         vaccino.SitoInoculo,
@@ -92,7 +92,7 @@ namespace App.Vaccination.Export
                         {
                             vaccino.DataEsecuzione,
                             vaccino.CodiceCodifa,
-                            tuple.Item1,
+                            datiCatRischio.Item1,
                             vaccino.FornitoDaAsl,
                             vaccino.Lotto,
                             vaccino.SitoInoculo,
@@ -102,7 +102,6 @@ namespace App.Vaccination.Export
                 }
             }
             string str = StringResources.StringDecoder.GetText(26062);
-            int num = 0;
             System.Collections.Generic.List<Beans.Allegato> list;
 list = new System.Collections.Generic.List<Beans.Allegato> {new Beans.Allegato
                 {
@@ -113,7 +112,7 @@ list = new System.Collections.Generic.List<Beans.Allegato> {new Beans.Allegato
                     DataInserimento = new DateTime?(DateTime.Now),
                     DataAggiornamento = new DateTime?(DateTime.Now),
                     Tipo = new Beans.TipoAllegato?(Beans.TipoAllegato.Json),
-                    Pagina = num,
+                    Pagina = 0,
                     Riferimento = StringResources.StringDecoder.GetText(11944)
                 }};
             // The attachment is written under the same id, page 0 and Json type used for the

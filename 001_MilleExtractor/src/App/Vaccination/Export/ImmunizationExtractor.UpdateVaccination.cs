@@ -17,7 +17,7 @@ namespace App.Vaccination.Export
         /// Returns true only when the service answers with status "OK". Any other reply returns
         /// false, and the row is marked failed only after an exception or a non-empty error list.
         /// </summary>
-        private bool TrySendVaccination(
+        private bool TryUpdateVaccination(
             MilleExtractor.ImmunizationView view,
             Beans.Vaccino vaccine,
             string facilityCode,
