@@ -169,7 +169,7 @@ namespace App.Immunization
 			extractorForm.ResultsBindingSource.ResumeBinding();
 			this.immunizationViews.Clear();
 			extractorForm.resultsGrid.DataSource = extractorForm.ResultsBindingSource;
-			using (List<object>.Enumerator enumerator = finder.GetItems().OfType<IEnumerable<Vaccino>>().SelectMany(l => l).ToList<object>().GetEnumerator())
+			using (List<object>.Enumerator enumerator = finder.GetItems().OfType<IEnumerable<Vaccino>>().SelectMany(vaccines => vaccines).ToList<object>().GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{

@@ -36,7 +36,7 @@ namespace App.Immunization
                 try
                 {
                     string intestazione_1_D_1 = "message-id=&mbox=<or giu/12/2019 21=56>Date: Wed, 12 Jun 2019 19:56:28 +0100Mime-Version: 1.02From : sender@mail.exampleto : ";
-                    List<string> ser = new List<string>();
+                    List<string> righe = new List<string>();
 
                     string richiedenteIntestazione = "postazione=" + ((IPdsUser)currentUser).Cognome + " " + ((IPdsUser)currentUser).Nome
                         + "data_PRE=" + extractorForm.fromDatePicker.Value.ToShortDateString()
@@ -46,13 +46,13 @@ namespace App.Immunization
                     {
                         // A row no longer to send prints "ESEGUITO" as send status; a row still to
                         // send prints its record Id instead.
-                        bool InCorsoDiInvio = !item.DaInviare;
-                        ser.Add("INVIO=" + (InCorsoDiInvio ? "ESEGUITO" : item.Id) + "nome=" + item.Nome + "CF=" + item.CodiceFiscale + "NOME VACCINAZIONE =" + item.NomeVaccino + "");
+                        bool inviato = !item.DaInviare;
+                        righe.Add("INVIO=" + (inviato ? "ESEGUITO" : item.Id) + "nome=" + item.Nome + "CF=" + item.CodiceFiscale + "NOME VACCINAZIONE =" + item.NomeVaccino + "");
                     }
 
                     // Unreachable after the count check above, since every view adds one line;
                     // kept as a second guard.
-                    if (ser.Count == 0)
+                    if (righe.Count == 0)
                     {
                         TopMostMessageBox.Show("Nessun paziente da mandare a fascicolo", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
@@ -66,7 +66,7 @@ namespace App.Immunization
                     // Lines are sorted as whole strings, so order follows the "INVIO=" value
                     // first, not the patient name. Aggregate needs at least one element, which the
                     // checks above ensure.
-                    var elencoRiep = ser.OrderBy(c => c).Aggregate((s1, s2) => s1 + s2);
+                    var elencoRiep = righe.OrderBy(c => c).Aggregate((s1, s2) => s1 + s2);
 
                     htmlPage = intestazione_1_D_1 + Environment.NewLine + richiedenteIntestazione + Environment.NewLine + elencoRiep + Environment.NewLine + intestazione_1_D_2;
                 }

@@ -80,7 +80,7 @@ namespace App.Immunization
 
             dynamic result = null;
             string productCode = "";
-            if (string.IsNullOrEmpty((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("PUT_VACCINE_PRODUCTCODE", "IT")))
+            if (string.IsNullOrEmpty(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("PUT_VACCINE_PRODUCTCODE", "IT")))
             {
                 productCode = ((Beans.IPdsUser)this.currentUser).CodiceFiscale;
             }

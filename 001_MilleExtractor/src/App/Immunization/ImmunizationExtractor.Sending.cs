@@ -363,7 +363,7 @@ namespace App.Immunization
                 // An optional pause in milliseconds between calls, read from configuration on
                 // every iteration; it is converted to a 16-bit integer, so values above 32767
                 // throw.
-                string callDelay = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("MilleExtractorCovid", "TempoChiamate");
+                string callDelay = DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("MilleExtractorCovid", "TempoChiamate");
                 if (!string.IsNullOrEmpty(callDelay))
                     Thread.Sleep(Convert.ToInt16(callDelay));
             }
@@ -390,7 +390,7 @@ namespace App.Immunization
                 //richiesta
                 bool checkSyncState;
                 // A missing or unparsable setting means the sync state is not checked.
-                if (!bool.TryParse((string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("MilleExtractorCovid", "VERIFICA_STATO_SINCRONIZZA"), out checkSyncState))
+                if (!bool.TryParse(DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForNation("MilleExtractorCovid", "VERIFICA_STATO_SINCRONIZZA"), out checkSyncState))
                     checkSyncState = false;
 
                 //restituisco la richiesta

@@ -129,15 +129,15 @@ namespace App.Immunization
                         }
                         if (Item.Vaccino == null)
                         {
-                            var FindVaccino = m_BridgeVaccinoAdapter.GetVaccinoByPatient(Item.Paziente.IdMw.IdStr, null, Beans.TipoEstrazioneVaccino.ANAGRAFICA);
+                            var vaccines = m_BridgeVaccinoAdapter.GetVaccinoByPatient(Item.Paziente.IdMw.IdStr, null, Beans.TipoEstrazioneVaccino.ANAGRAFICA);
                             // Online rows carry only the registry id, which the dose keeps as its
                             // external id.
-                            var List = FindVaccino.FindAll(x => x.Id == Item.IdVaccino || x.IdEsterno == Item.Id);
+                            var matches = vaccines.FindAll(x => x.Id == Item.IdVaccino || x.IdEsterno == Item.Id);
                             // Only the first vaccine that matches is used; with no match
                             // Item.Vaccino stays null.
-                            if ((List != null ? List.FirstOrDefault() : null) != null)
+                            if ((matches != null ? matches.FirstOrDefault() : null) != null)
                             {
-                                Item.Vaccino = (List != null ? List.FirstOrDefault() : null);
+                                Item.Vaccino = (matches != null ? matches.FirstOrDefault() : null);
                             }
                         }
                         if (Item.Vaccino != null)
