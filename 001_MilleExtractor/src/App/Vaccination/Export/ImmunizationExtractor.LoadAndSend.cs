@@ -27,7 +27,7 @@ namespace App.Vaccination.Export
         private void LoadImmunizations(IIdentityFinder finder)
         {
 
-            int vaccId = 0;
+            int imageIndex = 0;
 
 
             // Clears the grid source and the view list first, so a reload never shows rows left
@@ -97,7 +97,7 @@ namespace App.Vaccination.Export
 
                                 // Reset for each dose, so the counter above is only ever 0 when a
                                 // row is built.
-                                vaccId = 0;
+                                imageIndex = 0;
                                 pazienteMW = extractorForm.GetPatientAdapter().GetPatientFromId(v.IdPazienteMw.IdStr);
 
                                 diagnosi = string.Empty;
@@ -238,7 +238,7 @@ namespace App.Vaccination.Export
                                     new ImmunizationView()
                                     {
 
-                                        StatoImg = vStato == enStati.Da_inviare ? extractorForm.imageList1.Images[vaccId] : extractorForm.imageList1.Images[1],
+                                        StatoImg = vStato == enStati.Da_inviare ? extractorForm.imageList1.Images[imageIndex] : extractorForm.imageList1.Images[1],
                                         DataVaccino = v.DataEsecuzione.Value.ToShortDateString(),
                                         Dettaglio = extractorForm.imageList1.Images[4],
                                         Nome = pazienteMW.Cognome + " " + pazienteMW.Nome,
@@ -257,7 +257,7 @@ namespace App.Vaccination.Export
                                     }
                                 );
 
-                                vaccId++;
+                                imageIndex++;
                             }
                             catch (Exception ex)
                             {
