@@ -36,7 +36,7 @@ namespace App.Immunization
                 try
                 {
                     string intestazione_1_D_1 = "message-id=&mbox=<or giu/12/2019 21=56>Date: Wed, 12 Jun 2019 19:56:28 +0100Mime-Version: 1.02From : sender@mail.exampleto : ";
-                    List<string> ser = new List<string>();
+                    List<string> righe = new List<string>();
 
                     string richiedenteIntestazione = "postazione=" + ((IPdsUser)currentUser).Cognome + " " + ((IPdsUser)currentUser).Nome
                         + "data_PRE=" + extractorForm.fromDatePicker.Value.ToShortDateString()
@@ -46,13 +46,13 @@ namespace App.Immunization
                     {
                         // A row no longer to send prints "ESEGUITO" as send status; a row still to
                         // send prints its record Id instead.
-                        bool InCorsoDiInvio = !item.DaInviare;
-                        ser.Add("INVIO=" + (InCorsoDiInvio ? "ESEGUITO" : item.Id) + "nome=" + item.Nome + "CF=" + item.CodiceFiscale + "NOME VACCINAZIONE =" + item.NomeVaccino + "");
+                        bool inviato = !item.DaInviare;
+                        righe.Add("INVIO=" + (inviato ? "ESEGUITO" : item.Id) + "nome=" + item.Nome + "CF=" + item.CodiceFiscale + "NOME VACCINAZIONE =" + item.NomeVaccino + "");
                     }
 
                     // Unreachable after the count check above, since every view adds one line;
                     // kept as a second guard.
-                    if (ser.Count == 0)
+                    if (righe.Count == 0)
                     {
                         TopMostMessageBox.Show("Nessun paziente da mandare a fascicolo", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
@@ -66,7 +66,7 @@ namespace App.Immunization
                     // Lines are sorted as whole strings, so order follows the "INVIO=" value
                     // first, not the patient name. Aggregate needs at least one element, which the
                     // checks above ensure.
-                    var elencoRiep = ser.OrderBy(c => c).Aggregate((s1, s2) => s1 + s2);
+                    var elencoRiep = righe.OrderBy(c => c).Aggregate((s1, s2) => s1 + s2);
 
                     htmlPage = intestazione_1_D_1 + Environment.NewLine + richiedenteIntestazione + Environment.NewLine + elencoRiep + Environment.NewLine + intestazione_1_D_2;
                 }
@@ -94,29 +94,29 @@ namespace App.Immunization
         /// Returns true only when the service answers true; the record is then marked Eliminato and
         /// no longer pending.
         /// </summary>
-        private bool TryEliminate(ImmunizationView c)
+        private bool TryEliminate(ImmunizationView view)
         {
-            dynamic b = null;
+            dynamic response = null;
             try
             {
-                b = ServiceProxy.Fx5G6Qxldc("", "", c.Id, c.CodiceFiscale, ((IPdsUser)currentUser).CodiceFiscale);
+                response = ServiceProxy.Fx5G6Qxldc("", "", view.Id, view.CodiceFiscale, ((IPdsUser)currentUser).CodiceFiscale);
             }
             catch (Exception ex)
             {
-                // Image index 2 marks the row as failed; b stays null, so the method returns
+                // Image index 2 marks the row as failed; response stays null, so the method returns
                 // false.
-                c.StatoImg = extractorForm.imageList1.Images[2];
+                view.StatoImg = extractorForm.imageList1.Images[2];
 
-                c.Errore = ex.Message;
-                c.InErrore = true;
+                view.Errore = ex.Message;
+                view.InErrore = true;
             }
-            if (b == true)
+            if (response == true)
             {
-                c.StatoVaccino = enStati.Eliminato;
-                c.DaInviare = false;
-                c.InErrore = false;
-                c.Errore = "";
-                c.Stato = c.StatoVaccino.ToString();
+                view.StatoVaccino = enStati.Eliminato;
+                view.DaInviare = false;
+                view.InErrore = false;
+                view.Errore = "";
+                view.Stato = view.StatoVaccino.ToString();
                 return true;
             }
             return false;

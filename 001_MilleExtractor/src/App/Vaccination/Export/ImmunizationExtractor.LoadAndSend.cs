@@ -27,7 +27,7 @@ namespace App.Vaccination.Export
         private void LoadImmunizations(IIdentityFinder finder)
         {
 
-            int vaccId = 0;
+            int imageIndex = 0;
 
 
             // Clears the grid source and the view list first, so a reload never shows rows left
@@ -70,13 +70,12 @@ namespace App.Vaccination.Export
             {
                 listaCodiciVaccini.Add(Constants.VaccinoZoster);
             }
-            foreach (object o in finder.GetItems())
+            foreach (object item in finder.GetItems())
             {
-                if (o is List<Vaccino>)
+                if (item is List<Vaccino>)
                 {
-                    foreach (Vaccino vac0 in (List<Vaccino>)o)
+                    foreach (Vaccino v in (List<Vaccino>)item)
                     {
-                        Vaccino v = vac0;
                         if (listaCodiciVaccini.Contains(v.CodiceVaccino))
                         {
                             IPaziente pazienteMW = null;
@@ -98,7 +97,7 @@ namespace App.Vaccination.Export
 
                                 // Reset for each dose, so the counter above is only ever 0 when a
                                 // row is built.
-                                vaccId = 0;
+                                imageIndex = 0;
                                 pazienteMW = extractorForm.GetPatientAdapter().GetPatientFromId(v.IdPazienteMw.IdStr);
 
                                 diagnosi = string.Empty;
@@ -191,7 +190,7 @@ namespace App.Vaccination.Export
                                         // same dose, whatever its fingerprint; a changed dose is
                                         // told apart below.
                                         lastImmunizationForCurrentSeason = dataList.LastOrDefault(
-                                        (Func<JsonImmunization, bool>)(e =>
+                                        (e =>
                                             e.MwId == v.Id &&
                                             e.IdUtente == int.Parse(DatiGlobali.getInstance().IDUtente())));
                                     }
@@ -206,7 +205,7 @@ namespace App.Vaccination.Export
                                     // This looks the first entry of the dose up by id, patient
                                     // and user, so a dose that was sent and then edited is told
                                     // apart by its fingerprint.
-                                    JsonImmunization jsonImmunization = jsonReference.Data.Find((Predicate<JsonImmunization>)(e => e.MwId == v.Id
+                                    JsonImmunization jsonImmunization = jsonReference.Data.Find((e => e.MwId == v.Id
                      && e.PatientId == v.IdPazienteMw.IdStr
                      && e.IdUtente == Int32.Parse(DatiGlobali.getInstance().IDUtente())));
 
@@ -239,7 +238,7 @@ namespace App.Vaccination.Export
                                     new ImmunizationView()
                                     {
 
-                                        StatoImg = vStato == enStati.Da_inviare ? extractorForm.imageList1.Images[vaccId] : extractorForm.imageList1.Images[1],
+                                        StatoImg = vStato == enStati.Da_inviare ? extractorForm.imageList1.Images[imageIndex] : extractorForm.imageList1.Images[1],
                                         DataVaccino = v.DataEsecuzione.Value.ToShortDateString(),
                                         Dettaglio = extractorForm.imageList1.Images[4],
                                         Nome = pazienteMW.Cognome + " " + pazienteMW.Nome,
@@ -258,7 +257,7 @@ namespace App.Vaccination.Export
                                     }
                                 );
 
-                                vaccId++;
+                                imageIndex++;
                             }
                             catch (Exception ex)
                             {
@@ -583,14 +582,14 @@ namespace App.Vaccination.Export
                             // when the dose is marked Oscurato. It is still posted, with that
                             // flag.
                             error = CheckExistingRecord(item, error) || v.Oscurato.GetValueOrDefault();
-                            ret = TrySendVaccination2(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
+                            ret = TryAddVaccination(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
                             break;
                         case enStati.Da_aggiornare:
                             error = CheckExistingRecord(item, error);
-                            ret = TrySendVaccination(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
+                            ret = TryUpdateVaccination(item, v, vaccinoAssociato, vaccinoAssociato2, lotto, scadenza, paz, error, Tipo_vac_sentinella);
                             break;
                         case enStati.Da_eliminare:
-                            ret = ExtractImmunization(item);
+                            ret = DeleteVaccination(item);
                             break;
                         case enStati.Inviato:
                             break;
