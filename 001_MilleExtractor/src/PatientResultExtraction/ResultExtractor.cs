@@ -55,14 +55,14 @@ namespace PatientResultExtraction
 			if(!this.parentForm.chkOnlyOnline.Checked)
 			{
 				// The time of day is dropped so the query covers whole days from the pickers.
-				DateTime dateTime = new DateTime(dateFrom.Value.Year, dateFrom.Value.Month, dateFrom.Value.Day);
-				DateTime dateTime2 = new DateTime(dateTo.Value.Year, dateTo.Value.Month, dateTo.Value.Day);
+				DateTime start = new DateTime(dateFrom.Value.Year, dateFrom.Value.Month, dateFrom.Value.Day);
+				DateTime end = new DateTime(dateTo.Value.Year, dateTo.Value.Month, dateTo.Value.Day);
 				this.identityFinder = new AccertamentiQuery();
-				this.identityFinder.FindIdentities(this.parentForm.SelectedPatient, this.currentUser, dateTime, dateTime2);
+				this.identityFinder.FindIdentities(this.parentForm.SelectedPatient, this.currentUser, start, end);
 				this.LoadBatchResults(this.identityFinder);
 				using(MilleDbStorage mdb = new MilleDbStorage(this.parentForm.ConnectionParams))
 				{
-					DbProviderFactory providerFactory = ((BaseDao)mdb).ProviderFactory;
+					DbProviderFactory providerFactory = mdb.ProviderFactory;
 					using(DbConnection connection = this.parentForm.CreateConnection(providerFactory, this.parentForm.ConnectionParams))
 					{
 						using(DbCommand dbCommand = connection.CreateCommand())
@@ -89,28 +89,27 @@ namespace PatientResultExtraction
 												continue;
 											}
 										}
-										IPaziente patientFromId = this.parentForm.GetPatientAdapter().GetPatientFromId(reader[0].ToString());
-										ExtractionResult ff;
-										ExtractionResult orderItem = (ff = new ExtractionResult
+										IPaziente paziente = this.parentForm.GetPatientAdapter().GetPatientFromId(reader[0].ToString());
+										ExtractionResult orderItem = new ExtractionResult
 										{
 											StatoImg = this.parentForm.imageList1.Images[3],
 											Data = "",
 											Telefono = jsonGeneric.CustomData,
-											Nome = patientFromId.Cognome + " " + patientFromId.Nome,
-											CodiceFiscale = patientFromId.CodiceFiscale,
+											Nome = paziente.Cognome + " " + paziente.Nome,
+											CodiceFiscale = paziente.CodiceFiscale,
 											Risultato = jsonGeneric.CheckData,
 											Id = jsonGeneric.Id,
 											Errore = jsonGeneric.Error,
 											pdf = this.parentForm.imageList1.Images[16],
 											StatoDescrizione = "Cancellato",
 											DaInviare = true
-										});
-										ff.Elimina = this.parentForm.imageList1.Images[14];
-										ff.InErrore = false;
+										};
+										orderItem.Elimina = this.parentForm.imageList1.Images[14];
+										orderItem.InErrore = false;
 										// Da_eliminare makes Send call DeleteReview for this row
 										// instead of DoReviewInsert.
-										ff.Stato = MilleExtractor.enStati.Da_eliminare;
-										ff.Paziente = patientFromId;
+										orderItem.Stato = MilleExtractor.enStati.Da_eliminare;
+										orderItem.Paziente = paziente;
 										this.items.Add(orderItem);
 										if(jsonGeneric?.Error != null)
 										{
@@ -120,8 +119,7 @@ namespace PatientResultExtraction
 											flag = jsonGeneric?.Error?.StartsWith("Review Cancelled ");
 											if(flag != null && flag.Value)
 											{
-												ExtractionResult orderItem2 = orderItem;
-												orderItem2.Errore = orderItem2.Errore + AlreadySentNote;
+												orderItem.Errore = orderItem.Errore + AlreadySentNote;
 												this.SaveResultToAttachment(orderItem, null);
 											}
 										}
@@ -153,10 +151,8 @@ namespace PatientResultExtraction
 							{
 								// Keeps the form responsive while a long list is turned into rows.
 								Application.DoEvents();
-								bool flag2 = false;
-								List<ExtractionResult> orderList = this.items;
-								ExtractionResult orderItem2;
-								ExtractionResult orderItem = (orderItem2 = new ExtractionResult
+								bool inError = false;
+								ExtractionResult orderItem = new ExtractionResult
 								{
 									StatoImg = this.parentForm.imageList1.Images[1],
 									Data = dictionary["DATA"],
@@ -168,17 +164,17 @@ namespace PatientResultExtraction
 									pdf = this.parentForm.imageList1.Images[16],
 									StatoDescrizione = "Inviato",
 									DaInviare = false
-								});
-								orderItem2.Elimina = this.parentForm.imageList1.Images[14];
-								orderItem2.InErrore = flag2;
-								orderItem2.Errore = "";
-								orderItem2.Stato = MilleExtractor.enStati.Inviato;
-								orderItem2.Dati = null;
+								};
+								orderItem.Elimina = this.parentForm.imageList1.Images[14];
+								orderItem.InErrore = inError;
+								orderItem.Errore = "";
+								orderItem.Stato = MilleExtractor.enStati.Inviato;
+								orderItem.Dati = null;
 								// Portal-only rows have no patient and no exam. GridCellClick
 								// returns early for them, and they are not sent, because DaInviare
 								// is false.
-								orderItem2.Paziente = null;
-								orderList.Add(orderItem2);
+								orderItem.Paziente = null;
+								this.items.Add(orderItem);
 							}
 							catch(Exception)
 							{
@@ -215,9 +211,7 @@ namespace PatientResultExtraction
 						  select ord).ToList<ExtractionResult>();
 			this.parentForm.ResultsBindingSource.DataSource = this.items;
 			this.parentForm.btnSend.Enabled = (this.items.Count > 0);
-			Label lblTotali = this.parentForm.lblTotali;
-			int num = this.items.Count<ExtractionResult>();
-			lblTotali.Text = "Totali: " + num.ToString();
+			this.parentForm.lblTotali.Text = "Totali: " + this.items.Count<ExtractionResult>().ToString();
 			this.parentForm.btnStampa.Enabled = (this.items.Count > 0);
 		}
 
@@ -228,7 +222,7 @@ namespace PatientResultExtraction
 		internal MilleExtractor.JsonGenericReference LoadJsonReference(string patientId)
 		{
 			MilleExtractor.JsonGenericReference result = null;
-			Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(this.parentForm.ConnectionParams)).GetAllegatoByID(patientId, "DatiArmadioWeb", 0, TipoAllegato.Referto);
+			Allegato allegatoByID = new AllegatiAdapter(this.parentForm.ConnectionParams).GetAllegatoByID(patientId, "DatiArmadioWeb", 0, TipoAllegato.Referto);
 			if(allegatoByID != null)
 			{
 				result = JsonConvert.DeserializeObject<MilleExtractor.JsonGenericReference>(allegatoByID.Testo, new JsonSerializerSettings
@@ -252,25 +246,23 @@ namespace PatientResultExtraction
 			this.parentForm.ResultsBindingSource.ResumeBinding();
 			this.items.Clear();
 			this.parentForm.resultsGrid.DataSource = this.parentForm.ResultsBindingSource;
-			foreach(object obj in finder.GetItems())
+			foreach(object batch in finder.GetItems())
 			{
-				bool flag = obj is List<Accertamento>;
-				if(flag)
+				if(batch is List<Accertamento>)
 				{
-					List<Accertamento> list = (List<Accertamento>)obj;
+					List<Accertamento> list = (List<Accertamento>)batch;
 					if(list != null)
 					{
 						foreach(Accertamento accertamento in list)
 						{
 							// Exams with no out-of-range code are not listed.
-							bool flag2 = !string.IsNullOrEmpty(accertamento.CodiceMwRisultatoFuoriNorma);
-							if(flag2)
+							if(!string.IsNullOrEmpty(accertamento.CodiceMwRisultatoFuoriNorma))
 							{
 								IPaziente paziente = null;
 								try
 								{
-									int num2 = 0;
-									bool flag3 = false;
+									int imageIndex = 0;
+									bool inError = false;
 									paziente = this.parentForm.GetPatientAdapter().GetPatientFromId(accertamento.IdPazienteMw.IdStr);
 									// LastOrDefault: with more than one entry for the same exam,
 									// the latest one written decides the state.
@@ -287,11 +279,10 @@ namespace PatientResultExtraction
 											continue;
 										}
 									}
-									ExtractionResult orderItem;
-									ExtractionResult item = (orderItem = new ExtractionResult
+									ExtractionResult item = new ExtractionResult
 									{
-										StatoImg = ((enStati == MilleExtractor.enStati.Da_inviare) ? this.parentForm.imageList1.Images[num2] : this.parentForm.imageList1.Images[1])
-									});
+										StatoImg = ((enStati == MilleExtractor.enStati.Da_inviare) ? this.parentForm.imageList1.Images[imageIndex] : this.parentForm.imageList1.Images[1])
+									};
 									// DataRegistrazione.Value throws when it is null; the catch
 									// drops the row.
 									item.Data = accertamento.DataRegistrazione.Value.ToString("yyyyMMdd");
@@ -311,13 +302,12 @@ namespace PatientResultExtraction
 									// for sending.
 									item.DaInviare = ((!string.IsNullOrEmpty(jsonGeneric?.Id) && enStati != MilleExtractor.enStati.Da_aggiornare) ? false : true);
 									item.Elimina = this.parentForm.imageList1.Images[14];
-									item.InErrore = flag3;
+									item.InErrore = inError;
 									item.Errore = jsonGeneric?.Error;
 									item.Stato = enStati;
 									item.Dati = accertamento;
 									item.Paziente = paziente;
-									ExtractionResult orderItem2 = orderItem;
-									this.items.Add(orderItem2);
+									this.items.Add(item);
 									bool? flag5;
 									if(jsonGeneric?.Error != null)
 									{
@@ -326,8 +316,8 @@ namespace PatientResultExtraction
 										flag5 = jsonGeneric?.Error?.StartsWith("Review Active and Published");
 										if(flag5 != null && flag5.Value)
 										{
-											orderItem2.Errore = orderItem2.Errore + AlreadySentNote;
-											this.SaveResultToAttachment(orderItem2, accertamento);
+											item.Errore = item.Errore + AlreadySentNote;
+											this.SaveResultToAttachment(item, accertamento);
 										}
 									}
 								}
