@@ -337,20 +337,17 @@ namespace PatientResultExtraction
 		/// </summary>
 		public void GridCellClick(int columnIndex)
 		{
-			bool flag = this.parentForm.resultsGrid.Columns[columnIndex].Name.ToLower() == "no";
-			if(flag)
+			if(this.parentForm.resultsGrid.Columns[columnIndex].Name.ToLower() == "no")
 			{
 				// Uses the first selected cell's row, not the clicked one. With no selection this
 				// throws.
 				int rowIndex = this.parentForm.resultsGrid.SelectedCells[0].RowIndex;
 				ExtractionResult ord = (ExtractionResult)this.parentForm.resultsGrid.Rows[rowIndex].DataBoundItem;
-				bool flag2 = ord.Paziente == null;
-				if(flag2)
+				if(ord.Paziente == null)
 				{
 					return;
 				}
-				bool flag3 = TopMostMessageBox.Show("Eliminare i risultati di " + ord.Nome + "?\n\nATTENZIONE\n\n é stata attivata la modalità DEBUG", "Eliminare", MessageBoxButtons.YesNo) == DialogResult.Yes;
-				if(flag3)
+				if(TopMostMessageBox.Show("Eliminare i risultati di " + ord.Nome + "?\n\nATTENZIONE\n\n é stata attivata la modalità DEBUG", "Eliminare", MessageBoxButtons.YesNo) == DialogResult.Yes)
 				{
 					this.parentForm.SelectedPatient = ord.Paziente.IdMw;
 					this.parentForm.radioButton2.Checked = true;
@@ -359,24 +356,21 @@ namespace PatientResultExtraction
 					this.parentForm.btnEstrai_Click(null, null);
 				}
 			}
-			bool flag4 = this.parentForm.resultsGrid.Columns[columnIndex].Name.ToLower() == "risultato";
-			if(flag4)
+			if(this.parentForm.resultsGrid.Columns[columnIndex].Name.ToLower() == "risultato")
 			{
-				int rowIndex2 = this.parentForm.resultsGrid.SelectedCells[0].RowIndex;
-				ExtractionResult ord2 = (ExtractionResult)this.parentForm.resultsGrid.Rows[rowIndex2].DataBoundItem;
-				bool flag5 = !string.IsNullOrEmpty(ord2.Id);
-				if(flag5)
+				int rowIndex = this.parentForm.resultsGrid.SelectedCells[0].RowIndex;
+				ExtractionResult ord = (ExtractionResult)this.parentForm.resultsGrid.Rows[rowIndex].DataBoundItem;
+				if(!string.IsNullOrEmpty(ord.Id))
 				{
-					Accertamento accertamento = (Accertamento)ord2.Dati;
-					bool flag6 = accertamento == null;
-					if(!flag6)
+					Accertamento accertamento = (Accertamento)ord.Dati;
+					if(accertamento != null)
 					{
 						ProcessStartInfo processStartInfo = new ProcessStartInfo("https://www.armadioweb.com/PortaleMedici/cache/redirect.php?" + string.Concat(new string[]
 						{
 							"REQ=MES&USER=",
 							this.currentUser.IdMw.IdEsa,
 							"&PATIENT=",
-							ord2.Paziente.IdMw.IdEsa,
+							ord.Paziente.IdMw.IdEsa,
 							"&REQ_ID=",
 							Eu.Dedalus.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(accertamento.Id),
 							"&FROM_EXTERNAL_SOURCE=1"
@@ -418,8 +412,7 @@ namespace PatientResultExtraction
 			try
 			{
 				X509Certificate2 certificate;
-				bool flag = pluginName == "ArmadioWeb";
-				if(flag)
+				if(pluginName == "ArmadioWeb")
 				{
 					Type type = Assembly.LoadFrom("dll\\PortalePazientiArmadioWeb.dll").GetType("SYyoCHMF69JC4V5zqDC.q7toxadtjAiOfs72oqq");
 					this.portalClient = Activator.CreateInstance(type);
@@ -434,17 +427,17 @@ namespace PatientResultExtraction
 				}
 				else
 				{
-					Type type2 = Assembly.LoadFrom("dll\\PortalePazientiArmadioWeb.dll").GetType("SYyoCHMF69JC4V5zqDC.puiEyHfPCSIU5P5fivW");
-					this.portalClient = Activator.CreateInstance(type2);
-					Beans.Credenziali credenziali2 = EncryptedCredentialsWrapper.GetCredenziali("RestApi_armadioweb.com", true, this.currentUser.IdMw.IdStr, out certificate, "120");
-					string password2 = credenziali2.Password;
-					string username2 = credenziali2.Username;
-					string pincode = credenziali2.Pincode;
+					Type type = Assembly.LoadFrom("dll\\PortalePazientiArmadioWeb.dll").GetType("SYyoCHMF69JC4V5zqDC.puiEyHfPCSIU5P5fivW");
+					this.portalClient = Activator.CreateInstance(type);
+					Beans.Credenziali credenziali = EncryptedCredentialsWrapper.GetCredenziali("RestApi_armadioweb.com", true, this.currentUser.IdMw.IdStr, out certificate, "120");
+					string password = credenziali.Password;
+					string username = credenziali.Username;
+					string pincode = credenziali.Pincode;
 					WebProxy proxy = MillepatPorting.GetProxy(this.parentForm.ConnectionParams);
 					this.portalClient.GetType().InvokeMember("do7UZzgFfr", BindingFlags.InvokeMethod, null, this.portalClient, new object[]
 					{
-						username2,
-						password2,
+						username,
+						password,
 						pincode,
 						proxy
 					});
@@ -494,50 +487,44 @@ namespace PatientResultExtraction
 					if(stato == MilleExtractor.enStati.Da_inviare)
 					{
 						// Items that already have an Id are not re-sent, even when marked.
-						bool flag2 = string.IsNullOrEmpty(orderItem.Id);
-						if(flag2)
+						if(string.IsNullOrEmpty(orderItem.Id))
 						{
 							string valoreNormale = accertamento.ValoreNormale;
-							string text = string.Empty;
-							string text2 = string.Empty;
-							string text3 = string.Empty;
-							bool flag3 = !string.IsNullOrEmpty(valoreNormale);
-							if(flag3)
+							string contatto = string.Empty;
+							string data = string.Empty;
+							string ora = string.Empty;
+							if(!string.IsNullOrEmpty(valoreNormale))
 							{
 								// ValoreNormale line 1 gives the text up to the first tab. Line 2
 								// gives a first word and the rest after the first space. A missing
 								// line, tab or space leaves the part empty, so its default applies.
-								string text4 = GetLineAt(valoreNormale, 1);
-								text = text4?.Substring(0, Math.Max(0, text4.IndexOf("\t")));
-								string text5 = GetLineAt(valoreNormale, 2);
-								text2 = text5?.Substring(0, Math.Max(0, text5.IndexOf(" ")));
-								text3 = text5?.Substring(text5.IndexOf(" ") + 1);
+								string firstLine = GetLineAt(valoreNormale, 1);
+								contatto = firstLine?.Substring(0, Math.Max(0, firstLine.IndexOf("\t")));
+								string secondLine = GetLineAt(valoreNormale, 2);
+								data = secondLine?.Substring(0, Math.Max(0, secondLine.IndexOf(" ")));
+								ora = secondLine?.Substring(secondLine.IndexOf(" ") + 1);
 							}
-							bool flag4 = string.IsNullOrEmpty(text);
-							if(flag4)
+							if(string.IsNullOrEmpty(contatto))
 							{
 								// When no value is present, it falls back to the default and is
 								// then replaced by the service account id.
-								text = "info@armadioweb.com";
+								contatto = "info@armadioweb.com";
 							}
-							bool flag5 = text == "info@armadioweb.com";
-							if(flag5)
+							if(contatto == "info@armadioweb.com")
 							{
-								text = "<SERVICE_ACCOUNT_ID>";
+								contatto = "<SERVICE_ACCOUNT_ID>";
 							}
-							bool flag6 = string.IsNullOrEmpty(text2);
-							if(flag6)
+							if(string.IsNullOrEmpty(data))
 							{
-								text2 = orderItem.Data;
+								data = orderItem.Data;
 							}
-							bool flag7 = string.IsNullOrEmpty(text3);
-							if(flag7)
+							if(string.IsNullOrEmpty(ora))
 							{
-								text3 = accertamento.DataRegistrazione.Value.ToString("yyyyMMdd");
+								ora = accertamento.DataRegistrazione.Value.ToString("yyyyMMdd");
 							}
 							// Result flag: "0" for out of range, "1" otherwise. The asterisks are
 							// stripped from the second-line value.
-							dynamic insertResult = this.portalClient.DoReviewInsert((orderItem.Risultato == "Riferito fuori norma" || orderItem.Risultato == "POSITIVO") ? "0" : "1", orderItem.Telefono, this.currentUser.CodiceFiscale, this.currentUser.CodiceFiscale, orderItem.Paziente.CodiceFiscale, orderItem.Data, accertamento.DataRegistrazione.Value.ToString("yyyyMMdd"), text, text2.Replace("*", "") + " " + text3, orderItem.Paziente.Email, accertamento.CodiceAccertamento);
+							dynamic insertResult = this.portalClient.DoReviewInsert((orderItem.Risultato == "Riferito fuori norma" || orderItem.Risultato == "POSITIVO") ? "0" : "1", orderItem.Telefono, this.currentUser.CodiceFiscale, this.currentUser.CodiceFiscale, orderItem.Paziente.CodiceFiscale, orderItem.Data, accertamento.DataRegistrazione.Value.ToString("yyyyMMdd"), contatto, data.Replace("*", "") + " " + ora, orderItem.Paziente.Email, accertamento.CodiceAccertamento);
 							if(insertResult.Status == "OK")
 							{
 								orderItem.Id = insertResult.REQUEST_ID;
@@ -594,11 +581,9 @@ namespace PatientResultExtraction
 				}
 				catch(Eu.Dedalus.MilleCommons.Utility.MefException ex)
 				{
-					bool flag9 = ex.ErrorType == MefErrorType.CodiceRicettaRetry1Of3_Amp_4 || ex.ErrorType == MefErrorType.CodiceRicettaFailed1Of3_Timeout_8 || ex.ErrorType == MefErrorType.HsmPinCodeNotValid_15A;
-					if(flag9)
+					if(ex.ErrorType == MefErrorType.CodiceRicettaRetry1Of3_Amp_4 || ex.ErrorType == MefErrorType.CodiceRicettaFailed1Of3_Timeout_8 || ex.ErrorType == MefErrorType.HsmPinCodeNotValid_15A)
 					{
-						bool flag10 = ex.ErrorType == MefErrorType.HsmPinCodeNotValid_15A;
-						if(flag10)
+						if(ex.ErrorType == MefErrorType.HsmPinCodeNotValid_15A)
 						{
 							EncryptedCredentialsWrapper.DeletePin("RestApi_armadioweb.com", string.Empty, this.currentUser);
 						}
@@ -611,18 +596,17 @@ namespace PatientResultExtraction
 					result = true;
 					this.SaveResultToAttachment(orderItem, accertamento);
 				}
-				catch(Exception ex3)
+				catch(Exception ex)
 				{
-					string text6 = ex3.Message;
+					string message = ex.Message;
 					// The portal says the item is already being handled; the user is asked to
 					// reopen the window instead.
-					bool flag11 = text6.Contains("620: Already being handled");
-					if(flag11)
+					if(message.Contains("620: Already being handled"))
 					{
-						text6 = "Il risultato è stato aggiornato. Riaprire la finestra";
+						message = "Il risultato è stato aggiornato. Riaprire la finestra";
 					}
 					orderItem.StatoImg = this.parentForm.imageList1.Images[2];
-					orderItem.Errore = "Errore durante la richiesta: " + text6 + "\nDati ";
+					orderItem.Errore = "Errore durante la richiesta: " + message + "\nDati ";
 					orderItem.InErrore = true;
 					result = true;
 					this.SaveResultToAttachment(orderItem, accertamento);
@@ -637,7 +621,6 @@ namespace PatientResultExtraction
 		/// </summary>
 		public static string QueryFirstString(string tableName, string codiceFiscale, DBConnectionParams connectionParams)
 		{
-			string result;
 			using(DbConnection dbConnection = ResultExtractor.CreateConnection(connectionParams.ConnectionString()))
 			{
 				dbConnection.Open();
@@ -659,8 +642,7 @@ namespace PatientResultExtraction
 					}
 				}
 			}
-			result = string.Empty;
-			return result;
+			return string.Empty;
 		}
 
 		/// <summary>
@@ -668,15 +650,14 @@ namespace PatientResultExtraction
 		/// </summary>
 		public static string GetLineAt(string text, int lineNumber)
 		{
-			int num = 0;
+			int count = 0;
 			using(StringReader stringReader = new StringReader(text))
 			{
 				string line;
 				while((line = stringReader.ReadLine()) != null)
 				{
-					num++;
-					bool flag = lineNumber.Equals(num);
-					if(flag)
+					count++;
+					if(lineNumber.Equals(count))
 					{
 						return line;
 					}
