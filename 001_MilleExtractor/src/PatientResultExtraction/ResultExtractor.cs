@@ -677,7 +677,7 @@ namespace PatientResultExtraction
 		/// Read-modify-write of the patient's JSON attachment. It adds an entry for a new Id or
 		/// updates every entry with the same Id. Eliminato turns ToBeDeleted off and Deleted on.
 		/// </summary>
-		internal void SaveResultToAttachment(ExtractionResult ord, Accertamento a)
+		internal void SaveResultToAttachment(ExtractionResult ord, Accertamento accertamento)
 		{
 			MilleExtractor.JsonGenericReference jsonGenericReference = null;
 			IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.parentForm.ConnectionParams);
@@ -698,7 +698,7 @@ namespace PatientResultExtraction
 				jsonGenericReference.Data = new List<MilleExtractor.JsonGeneric>();
 			}
 			// Entries without a portal Id are told apart by their exam.
-			Predicate<MilleExtractor.JsonGeneric> sameEntry = (MilleExtractor.JsonGeneric d) => d.Id == ord.Id && (!string.IsNullOrEmpty(ord.Id) || d.MwId == ((a == null) ? "" : a.Id));
+			Predicate<MilleExtractor.JsonGeneric> sameEntry = (MilleExtractor.JsonGeneric d) => d.Id == ord.Id && (!string.IsNullOrEmpty(ord.Id) || d.MwId == ((accertamento == null) ? "" : accertamento.Id));
 			if(jsonGenericReference.Data.FindAll(sameEntry).Count == 0)
 			{
 				jsonGenericReference.Data.Add(new MilleExtractor.JsonGeneric
@@ -709,7 +709,7 @@ namespace PatientResultExtraction
 					IdCustom = ord.IdSecondario,
 					CustomData = ord.Telefono,
 					PatientId = ord.Paziente.IdMw.IdStr,
-					MwId = ((a == null) ? "" : a.Id),
+					MwId = ((accertamento == null) ? "" : accertamento.Id),
 					ToBeDeleted = false,
 					Error = ord.Errore
 				});
@@ -722,15 +722,14 @@ namespace PatientResultExtraction
 					{
 						jsonGeneric.IdCustom = ord.IdSecondario;
 						jsonGeneric.Error = ord.Errore;
-						// When a is null this throws after IdCustom and Error have been set; the
+						// When accertamento is null this throws after IdCustom and Error have been set; the
 						// catch keeps those two changes.
-						jsonGeneric.MwId = a.Id;
+						jsonGeneric.MwId = accertamento.Id;
 					}
 					catch(Exception)
 					{
 					}
-					bool flag = ord.Stato == MilleExtractor.enStati.Eliminato;
-					if(flag)
+					if(ord.Stato == MilleExtractor.enStati.Eliminato)
 					{
 						jsonGeneric.ToBeDeleted = false;
 						jsonGeneric.Deleted = true;
