@@ -81,14 +81,14 @@ namespace MilleExtraction
                                 {
                                     // Patients with no attachment, or with unreadable JSON, are
                                     // skipped.
-                                    var r = GetReferenceByPatientId(selectReader[0].ToString());
+                                    var reference = GetReferenceByPatientId(selectReader[0].ToString());
 
-                                    if (r?.Data == null)
+                                    if (reference?.Data == null)
                                     {
                                         continue;
                                     }
 
-                                    foreach (JsonGeneric d in r.Data.FindAll(d => d.ToBeDeleted))
+                                    foreach (JsonGeneric d in reference.Data.FindAll(d => d.ToBeDeleted))
                                     {
                                         // Entries marked " |E|" were closed after a permanent
                                         // failure and are not offered again.
@@ -97,15 +97,15 @@ namespace MilleExtraction
                                             continue;
                                         }
 
-                                        var p = Extractor.GetPatientAdapter().GetPatientFromId(selectReader[0].ToString());
+                                        var paziente = Extractor.GetPatientAdapter().GetPatientFromId(selectReader[0].ToString());
 
                                         ExtractionResult ord = new ExtractionResult()
                                         {
                                             StatoImg = Extractor.imageList1.Images[3],
                                             Data = "",
                                             Telefono = d.CustomData,
-                                            Nome = p.Cognome + " " + p.Nome,
-                                            CodiceFiscale = p.CodiceFiscale,
+                                            Nome = paziente.Cognome + " " + paziente.Nome,
+                                            CodiceFiscale = paziente.CodiceFiscale,
                                             Risultato = d.CheckData,
                                             Id = d.Id,
                                             Errore = d.Error,
@@ -117,7 +117,7 @@ namespace MilleExtraction
                                         ord.Elimina = Extractor.imageList1.Images[14];
                                         ord.InErrore = false;
                                         ord.Stato = enStati.Da_eliminare;
-                                        ord.Paziente = p;
+                                        ord.Paziente = paziente;
 
                                         Rows.Add(ord);
 
@@ -212,19 +212,19 @@ namespace MilleExtraction
 
         internal JsonGenericReference GetReferenceByPatientId(string patientId)
         {
-            JsonGenericReference r = null;
+            JsonGenericReference reference = null;
             IAllegatiAdapter<Beans.Allegato> daImmagini = new AllegatiAdapter(Extractor.ConnectionParams);
-            var rr = daImmagini.GetAllegatoByID(patientId, "MilleExtractor", 0, TipoAllegato.LINK);
-            if (rr != null)
+            var allegato = daImmagini.GetAllegatoByID(patientId, "MilleExtractor", 0, TipoAllegato.LINK);
+            if (allegato != null)
             {
                 // The error handler swallows parse errors, so broken attachment text gives null or
                 // a partly filled object rather than an exception. Callers check for null Data and
                 // treat that as having no tracking data.
-                r = JsonConvert.DeserializeObject<JsonGenericReference>(rr.Testo, new JsonSerializerSettings { Error = (se, ev) => { ev.ErrorContext.Handled = true; } });
+                reference = JsonConvert.DeserializeObject<JsonGenericReference>(allegato.Testo, new JsonSerializerSettings { Error = (se, ev) => { ev.ErrorContext.Handled = true; } });
 
             }
 
-            return r;
+            return reference;
 
         }
 
@@ -376,16 +376,16 @@ namespace MilleExtraction
 
                     // A browser is opened only for rows that carry an exam, so rows built from
                     // service data only are ignored.
-                    Beans.Accertamento va = (Beans.Accertamento)row.Dati;
+                    Beans.Accertamento accertamento = (Beans.Accertamento)row.Dati;
 
-                    if (va == null)
+                    if (accertamento == null)
                     {
                         return;
                     }
 
 
                     ProcessStartInfo psI = new ProcessStartInfo("BROWSER_EXECUTABLE");
-                    psI.Arguments = "http://go.millewin.it/apzm-prenotazione-pub/?patientId=" + ((Beans.Interface.IPazienteBase)row.Paziente).IdMw.IdEsa + "&cfAsl=" + this.User.IdMw.IdEsa + "&ref=" + Eu.Dedalus.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(va.Id) + "&optionId=1";
+                    psI.Arguments = "http://go.millewin.it/apzm-prenotazione-pub/?patientId=" + ((Beans.Interface.IPazienteBase)row.Paziente).IdMw.IdEsa + "&cfAsl=" + this.User.IdMw.IdEsa + "&ref=" + Eu.Dedalus.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(accertamento.Id) + "&optionId=1";
                     psI.WindowStyle = ProcessWindowStyle.Normal;
                     psI.CreateNoWindow = false;
                     psI.UseShellExecute = false;
@@ -458,9 +458,9 @@ namespace MilleExtraction
                     var username = credenziali.Username;
                     var pin = credenziali.Pincode;
                     // Only the second provider is given the proxy and the PIN.
-                    var wp = MillepatPorting.GetProxy(Extractor.ConnectionParams);
+                    var proxy = MillepatPorting.GetProxy(Extractor.ConnectionParams);
 
-                    this.Provider.SaveCredential(username, password, pin, wp);
+                    this.Provider.SaveCredential(username, password, pin, proxy);
 
 
                 }
@@ -478,15 +478,15 @@ namespace MilleExtraction
         /// <summary>
         /// Tengo solo i numeri....
         /// </summary>
-        /// <param name="s"></param>
+        /// <param name="text"></param>
         /// <returns></returns>
-        public static string KeepDigits(string s)
+        public static string KeepDigits(string text)
         {
             try
             {
                 // A null string makes Where throw, and the catch turns that into "". For example,
                 // "+39 333-12" gives "3933312".
-                return new string(s.Where(c => char.IsDigit(c)).ToArray());
+                return new string(text.Where(c => char.IsDigit(c)).ToArray());
 
             }
             catch (Exception)
@@ -711,10 +711,10 @@ namespace MilleExtraction
             return null;
 
         }
-        private static System.Data.Common.DbConnection CreateMySqlConnection(string builder)
+        private static System.Data.Common.DbConnection CreateMySqlConnection(string connectionString)
         {
             var conn = System.Data.Common.DbProviderFactories.GetFactory("MySql.Data.MySqlClient").CreateConnection();
-            conn.ConnectionString = builder;
+            conn.ConnectionString = connectionString;
             return conn;
         }
 
@@ -724,10 +724,10 @@ namespace MilleExtraction
             JsonGenericReference json = null;
 
             IAllegatiAdapter<Beans.Allegato> daImmagini = new AllegatiAdapter(Extractor.ConnectionParams);
-            var r = daImmagini.GetAllegatoByID(row.Paziente.IdMw.IdStr, "MilleExtractor", 0, TipoAllegato.LINK);
-            if (r != null)
+            var allegato = daImmagini.GetAllegatoByID(row.Paziente.IdMw.IdStr, "MilleExtractor", 0, TipoAllegato.LINK);
+            if (allegato != null)
             {
-                json = JsonConvert.DeserializeObject<JsonGenericReference>(r.Testo, new JsonSerializerSettings { Error = (se, ev) => { ev.ErrorContext.Handled = true; } });
+                json = JsonConvert.DeserializeObject<JsonGenericReference>(allegato.Testo, new JsonSerializerSettings { Error = (se, ev) => { ev.ErrorContext.Handled = true; } });
 
             }
 
@@ -1028,7 +1028,7 @@ namespace MilleExtraction
 
                     "<style>.titolo{font-family: 'Open Sans', 'HelveticaNeue', 'Helvetica Neue', Helvetica, Arial, sans-serif;font-size:14px;text-align:left;}" +
                     ".tableNewLoo{width100 % ;border-collapse:collapse;font-size:11px;text-align:left;}" +
-                    "td.n4eRdHfullPage{background-color:#eee;color:#000000;text-align:left;}" +
+                    "td.titleCell{background-color:#eee;color:#000000;text-align:left;}" +
                     "tr{page-break-inside:avoid;}" +
                     "th{border-style:solid;border-width:1px;border-color:#e0e0e0;}" +
                     "tbody th{text-align:left;font-size:14px;}" +
@@ -1037,7 +1037,7 @@ namespace MilleExtraction
 
                     "<table > " + htmlTrs +
                     "<tr> " +
-                    "<td class='n4eRdHfullPage'  colspan='5'> " + htmlTitle + " </td> " +
+                    "<td class='titleCell'  colspan='5'> " + htmlTitle + " </td> " +
                     "</tr>" +
 
                     "<tr> " +
