@@ -912,8 +912,7 @@ namespace PatientResultExtraction
 			{
 				htmlPage = string.Empty;
 				Cursor.Current = Cursors.WaitCursor;
-				bool flag = this.items.Count == 0;
-				if(flag)
+				if(this.items.Count == 0)
 				{
 					TopMostMessageBox.Show("Non ci sono dati da stampare", "Stampa risultai", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 					result = "";
@@ -922,14 +921,14 @@ namespace PatientResultExtraction
 				{
 					try
 					{
-						string text = string.Empty;
-						string text2 = "Eleggibilità Certificati Covid";
+						string totalLine = string.Empty;
+						string title = "Eleggibilità Certificati Covid";
 						List<string> list = new List<string>();
-						string text4 = "Operatore: " + this.currentUser.Cognome + " " + this.currentUser.Nome + " <br>Periodo:" + this.parentForm.fromDatePicker.Value.ToShortDateString() + " al " + this.parentForm.toDatePicker.Value.ToShortDateString() + " <br>Data Stampa:" + DateTime.Now.ToShortDateString() + "<br>";
+						string heading = "Operatore: " + this.currentUser.Cognome + " " + this.currentUser.Nome + " <br>Periodo:" + this.parentForm.fromDatePicker.Value.ToShortDateString() + " al " + this.parentForm.toDatePicker.Value.ToShortDateString() + " <br>Data Stampa:" + DateTime.Now.ToShortDateString() + "<br>";
 						foreach(ExtractionResult resultItem in this.items)
 						{
 							bool daInviare = resultItem.DaInviare;
-							string text5 = string.Concat(new string[]
+							string row = string.Concat(new string[]
 							{
 								"<td>",
 								daInviare ? "&nbsp;" : (resultItem.Id + ((resultItem != null && resultItem.IdSecondario?.Length > 1) ? (" ( " + resultItem?.IdSecondario + " ) ") : "")),
@@ -945,30 +944,27 @@ namespace PatientResultExtraction
 								resultItem.Risultato,
 								"</td>"
 							});
-							list.Add(text5);
+							list.Add(row);
 						}
-						bool flag2 = list.Count == 0;
-						if(flag2)
+						if(list.Count == 0)
 						{
 							TopMostMessageBox.Show("Non ci sono dati da stampare", "Stampa risultai", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 							result = "";
 						}
 						else
 						{
-							string str = "Numero: ";
-							int num = this.items.Count;
-							text = str + num.ToString() + "<br>";
-							string str2 = list.OrderBy(o => o).Aggregate((string a, string b) => a + b);
+							totalLine = "Numero: " + this.items.Count.ToString() + "<br>";
+							string rows = list.OrderBy(o => o).Aggregate((string a, string b) => a + b);
 							htmlPage = string.Concat(new object[]
 							{
 								"<h2><center><font face='arial'>",
-								text2,
+								title,
 								"</font></pro></center></H2>",
-								text4,
+								heading,
 								"<br><center><font face='arial' size='2'></font></pro><center>  <TABLE style='font-size:80.0%;' border=1 font face=’arial’> <TR><TH>#</TH><TH>Data</TH><TH>Paziente</TH><TH>Codice Fiscale</TH><TH>Telefono</TH><TH>Esito</TH> </TR>",
-								str2,
+								rows,
 								"</TABLE> ",
-								text,
+								totalLine,
 								"</center>"
 							});
 						}
