@@ -62,7 +62,7 @@ namespace Loading
             new PazienteAdapter(GenericUtils.GetParamsFromMillePs_dsn(GenericUtils.MilleDbCnnString()));
             using (MilleDbStorage milleDbStorage = new MilleDbStorage(_dbParams))
             {
-                _ = ((BaseDao)milleDbStorage).ProviderFactory;
+                _ = milleDbStorage.ProviderFactory;
                 DbConnection dbConnection;
                 using (dbConnection = PatientRepository.CreateConnection(_dbParams.ConnectionString()))
                 {

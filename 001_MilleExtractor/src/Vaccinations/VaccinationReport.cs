@@ -32,7 +32,7 @@ namespace Vaccinations
     /// </summary>
     internal class VaccinationReport : ResultExtractor
     {
-        public VaccinationReport(string argument) : base(argument)
+        public VaccinationReport(string pluginPath) : base(pluginPath)
         {
         }
 
