@@ -55,14 +55,14 @@ namespace PatientResultExtraction
 			if(!this.parentForm.chkOnlyOnline.Checked)
 			{
 				// The time of day is dropped so the query covers whole days from the pickers.
-				DateTime dateTime = new DateTime(dateFrom.Value.Year, dateFrom.Value.Month, dateFrom.Value.Day);
-				DateTime dateTime2 = new DateTime(dateTo.Value.Year, dateTo.Value.Month, dateTo.Value.Day);
+				DateTime start = new DateTime(dateFrom.Value.Year, dateFrom.Value.Month, dateFrom.Value.Day);
+				DateTime end = new DateTime(dateTo.Value.Year, dateTo.Value.Month, dateTo.Value.Day);
 				this.identityFinder = new AccertamentiQuery();
-				this.identityFinder.FindIdentities(this.parentForm.SelectedPatient, this.currentUser, dateTime, dateTime2);
+				this.identityFinder.FindIdentities(this.parentForm.SelectedPatient, this.currentUser, start, end);
 				this.LoadBatchResults(this.identityFinder);
 				using(MilleDbStorage mdb = new MilleDbStorage(this.parentForm.ConnectionParams))
 				{
-					DbProviderFactory providerFactory = ((BaseDao)mdb).ProviderFactory;
+					DbProviderFactory providerFactory = mdb.ProviderFactory;
 					using(DbConnection connection = this.parentForm.CreateConnection(providerFactory, this.parentForm.ConnectionParams))
 					{
 						using(DbCommand dbCommand = connection.CreateCommand())
@@ -89,28 +89,27 @@ namespace PatientResultExtraction
 												continue;
 											}
 										}
-										IPaziente patientFromId = this.parentForm.GetPatientAdapter().GetPatientFromId(reader[0].ToString());
-										ExtractionResult ff;
-										ExtractionResult orderItem = (ff = new ExtractionResult
+										IPaziente paziente = this.parentForm.GetPatientAdapter().GetPatientFromId(reader[0].ToString());
+										ExtractionResult orderItem = new ExtractionResult
 										{
 											StatoImg = this.parentForm.imageList1.Images[3],
 											Data = "",
 											Telefono = jsonGeneric.CustomData,
-											Nome = patientFromId.Cognome + " " + patientFromId.Nome,
-											CodiceFiscale = patientFromId.CodiceFiscale,
+											Nome = paziente.Cognome + " " + paziente.Nome,
+											CodiceFiscale = paziente.CodiceFiscale,
 											Risultato = jsonGeneric.CheckData,
 											Id = jsonGeneric.Id,
 											Errore = jsonGeneric.Error,
 											pdf = this.parentForm.imageList1.Images[16],
 											StatoDescrizione = "Cancellato",
 											DaInviare = true
-										});
-										ff.Elimina = this.parentForm.imageList1.Images[14];
-										ff.InErrore = false;
+										};
+										orderItem.Elimina = this.parentForm.imageList1.Images[14];
+										orderItem.InErrore = false;
 										// Da_eliminare makes Send call DeleteReview for this row
 										// instead of DoReviewInsert.
-										ff.Stato = MilleExtractor.enStati.Da_eliminare;
-										ff.Paziente = patientFromId;
+										orderItem.Stato = MilleExtractor.enStati.Da_eliminare;
+										orderItem.Paziente = paziente;
 										this.items.Add(orderItem);
 										if(jsonGeneric?.Error != null)
 										{
@@ -120,8 +119,7 @@ namespace PatientResultExtraction
 											flag = jsonGeneric?.Error?.StartsWith("Review Cancelled ");
 											if(flag != null && flag.Value)
 											{
-												ExtractionResult orderItem2 = orderItem;
-												orderItem2.Errore = orderItem2.Errore + AlreadySentNote;
+												orderItem.Errore = orderItem.Errore + AlreadySentNote;
 												this.SaveResultToAttachment(orderItem, null);
 											}
 										}
@@ -153,10 +151,8 @@ namespace PatientResultExtraction
 							{
 								// Keeps the form responsive while a long list is turned into rows.
 								Application.DoEvents();
-								bool flag2 = false;
-								List<ExtractionResult> orderList = this.items;
-								ExtractionResult orderItem2;
-								ExtractionResult orderItem = (orderItem2 = new ExtractionResult
+								bool inError = false;
+								ExtractionResult orderItem = new ExtractionResult
 								{
 									StatoImg = this.parentForm.imageList1.Images[1],
 									Data = dictionary["DATA"],
@@ -168,17 +164,17 @@ namespace PatientResultExtraction
 									pdf = this.parentForm.imageList1.Images[16],
 									StatoDescrizione = "Inviato",
 									DaInviare = false
-								});
-								orderItem2.Elimina = this.parentForm.imageList1.Images[14];
-								orderItem2.InErrore = flag2;
-								orderItem2.Errore = "";
-								orderItem2.Stato = MilleExtractor.enStati.Inviato;
-								orderItem2.Dati = null;
+								};
+								orderItem.Elimina = this.parentForm.imageList1.Images[14];
+								orderItem.InErrore = inError;
+								orderItem.Errore = "";
+								orderItem.Stato = MilleExtractor.enStati.Inviato;
+								orderItem.Dati = null;
 								// Portal-only rows have no patient and no exam. GridCellClick
 								// returns early for them, and they are not sent, because DaInviare
 								// is false.
-								orderItem2.Paziente = null;
-								orderList.Add(orderItem2);
+								orderItem.Paziente = null;
+								this.items.Add(orderItem);
 							}
 							catch(Exception)
 							{
@@ -215,9 +211,7 @@ namespace PatientResultExtraction
 						  select ord).ToList<ExtractionResult>();
 			this.parentForm.ResultsBindingSource.DataSource = this.items;
 			this.parentForm.btnSend.Enabled = (this.items.Count > 0);
-			Label lblTotali = this.parentForm.lblTotali;
-			int num = this.items.Count<ExtractionResult>();
-			lblTotali.Text = "Totali: " + num.ToString();
+			this.parentForm.lblTotali.Text = "Totali: " + this.items.Count<ExtractionResult>().ToString();
 			this.parentForm.btnStampa.Enabled = (this.items.Count > 0);
 		}
 
@@ -228,7 +222,7 @@ namespace PatientResultExtraction
 		internal MilleExtractor.JsonGenericReference LoadJsonReference(string patientId)
 		{
 			MilleExtractor.JsonGenericReference result = null;
-			Allegato allegatoByID = ((IAllegatiAdapter<Allegato>)new AllegatiAdapter(this.parentForm.ConnectionParams)).GetAllegatoByID(patientId, "DatiArmadioWeb", 0, TipoAllegato.Referto);
+			Allegato allegatoByID = new AllegatiAdapter(this.parentForm.ConnectionParams).GetAllegatoByID(patientId, "DatiArmadioWeb", 0, TipoAllegato.Referto);
 			if(allegatoByID != null)
 			{
 				result = JsonConvert.DeserializeObject<MilleExtractor.JsonGenericReference>(allegatoByID.Testo, new JsonSerializerSettings
@@ -252,25 +246,23 @@ namespace PatientResultExtraction
 			this.parentForm.ResultsBindingSource.ResumeBinding();
 			this.items.Clear();
 			this.parentForm.resultsGrid.DataSource = this.parentForm.ResultsBindingSource;
-			foreach(object obj in finder.GetItems())
+			foreach(object batch in finder.GetItems())
 			{
-				bool flag = obj is List<Accertamento>;
-				if(flag)
+				if(batch is List<Accertamento>)
 				{
-					List<Accertamento> list = (List<Accertamento>)obj;
+					List<Accertamento> list = (List<Accertamento>)batch;
 					if(list != null)
 					{
 						foreach(Accertamento accertamento in list)
 						{
 							// Exams with no out-of-range code are not listed.
-							bool flag2 = !string.IsNullOrEmpty(accertamento.CodiceMwRisultatoFuoriNorma);
-							if(flag2)
+							if(!string.IsNullOrEmpty(accertamento.CodiceMwRisultatoFuoriNorma))
 							{
 								IPaziente paziente = null;
 								try
 								{
-									int num2 = 0;
-									bool flag3 = false;
+									int imageIndex = 0;
+									bool inError = false;
 									paziente = this.parentForm.GetPatientAdapter().GetPatientFromId(accertamento.IdPazienteMw.IdStr);
 									// LastOrDefault: with more than one entry for the same exam,
 									// the latest one written decides the state.
@@ -287,11 +279,10 @@ namespace PatientResultExtraction
 											continue;
 										}
 									}
-									ExtractionResult orderItem;
-									ExtractionResult item = (orderItem = new ExtractionResult
+									ExtractionResult item = new ExtractionResult
 									{
-										StatoImg = ((enStati == MilleExtractor.enStati.Da_inviare) ? this.parentForm.imageList1.Images[num2] : this.parentForm.imageList1.Images[1])
-									});
+										StatoImg = ((enStati == MilleExtractor.enStati.Da_inviare) ? this.parentForm.imageList1.Images[imageIndex] : this.parentForm.imageList1.Images[1])
+									};
 									// DataRegistrazione.Value throws when it is null; the catch
 									// drops the row.
 									item.Data = accertamento.DataRegistrazione.Value.ToString("yyyyMMdd");
@@ -311,13 +302,12 @@ namespace PatientResultExtraction
 									// for sending.
 									item.DaInviare = ((!string.IsNullOrEmpty(jsonGeneric?.Id) && enStati != MilleExtractor.enStati.Da_aggiornare) ? false : true);
 									item.Elimina = this.parentForm.imageList1.Images[14];
-									item.InErrore = flag3;
+									item.InErrore = inError;
 									item.Errore = jsonGeneric?.Error;
 									item.Stato = enStati;
 									item.Dati = accertamento;
 									item.Paziente = paziente;
-									ExtractionResult orderItem2 = orderItem;
-									this.items.Add(orderItem2);
+									this.items.Add(item);
 									bool? flag5;
 									if(jsonGeneric?.Error != null)
 									{
@@ -326,8 +316,8 @@ namespace PatientResultExtraction
 										flag5 = jsonGeneric?.Error?.StartsWith("Review Active and Published");
 										if(flag5 != null && flag5.Value)
 										{
-											orderItem2.Errore = orderItem2.Errore + AlreadySentNote;
-											this.SaveResultToAttachment(orderItem2, accertamento);
+											item.Errore = item.Errore + AlreadySentNote;
+											this.SaveResultToAttachment(item, accertamento);
 										}
 									}
 								}
@@ -347,20 +337,17 @@ namespace PatientResultExtraction
 		/// </summary>
 		public void GridCellClick(int columnIndex)
 		{
-			bool flag = this.parentForm.resultsGrid.Columns[columnIndex].Name.ToLower() == "no";
-			if(flag)
+			if(this.parentForm.resultsGrid.Columns[columnIndex].Name.ToLower() == "no")
 			{
 				// Uses the first selected cell's row, not the clicked one. With no selection this
 				// throws.
 				int rowIndex = this.parentForm.resultsGrid.SelectedCells[0].RowIndex;
 				ExtractionResult ord = (ExtractionResult)this.parentForm.resultsGrid.Rows[rowIndex].DataBoundItem;
-				bool flag2 = ord.Paziente == null;
-				if(flag2)
+				if(ord.Paziente == null)
 				{
 					return;
 				}
-				bool flag3 = TopMostMessageBox.Show("Eliminare i risultati di " + ord.Nome + "?\n\nATTENZIONE\n\n é stata attivata la modalità DEBUG", "Eliminare", MessageBoxButtons.YesNo) == DialogResult.Yes;
-				if(flag3)
+				if(TopMostMessageBox.Show("Eliminare i risultati di " + ord.Nome + "?\n\nATTENZIONE\n\n é stata attivata la modalità DEBUG", "Eliminare", MessageBoxButtons.YesNo) == DialogResult.Yes)
 				{
 					this.parentForm.SelectedPatient = ord.Paziente.IdMw;
 					this.parentForm.radioButton2.Checked = true;
@@ -369,24 +356,21 @@ namespace PatientResultExtraction
 					this.parentForm.btnEstrai_Click(null, null);
 				}
 			}
-			bool flag4 = this.parentForm.resultsGrid.Columns[columnIndex].Name.ToLower() == "risultato";
-			if(flag4)
+			if(this.parentForm.resultsGrid.Columns[columnIndex].Name.ToLower() == "risultato")
 			{
-				int rowIndex2 = this.parentForm.resultsGrid.SelectedCells[0].RowIndex;
-				ExtractionResult ord2 = (ExtractionResult)this.parentForm.resultsGrid.Rows[rowIndex2].DataBoundItem;
-				bool flag5 = !string.IsNullOrEmpty(ord2.Id);
-				if(flag5)
+				int rowIndex = this.parentForm.resultsGrid.SelectedCells[0].RowIndex;
+				ExtractionResult ord = (ExtractionResult)this.parentForm.resultsGrid.Rows[rowIndex].DataBoundItem;
+				if(!string.IsNullOrEmpty(ord.Id))
 				{
-					Accertamento accertamento = (Accertamento)ord2.Dati;
-					bool flag6 = accertamento == null;
-					if(!flag6)
+					Accertamento accertamento = (Accertamento)ord.Dati;
+					if(accertamento != null)
 					{
 						ProcessStartInfo processStartInfo = new ProcessStartInfo("https://www.armadioweb.com/PortaleMedici/cache/redirect.php?" + string.Concat(new string[]
 						{
 							"REQ=MES&USER=",
 							this.currentUser.IdMw.IdEsa,
 							"&PATIENT=",
-							ord2.Paziente.IdMw.IdEsa,
+							ord.Paziente.IdMw.IdEsa,
 							"&REQ_ID=",
 							Eu.Dedalus.MilleCommons.Beans.Beans.GenericExtensionMethods.StringToHex(accertamento.Id),
 							"&FROM_EXTERNAL_SOURCE=1"
@@ -428,8 +412,7 @@ namespace PatientResultExtraction
 			try
 			{
 				X509Certificate2 certificate;
-				bool flag = pluginName == "ArmadioWeb";
-				if(flag)
+				if(pluginName == "ArmadioWeb")
 				{
 					Type type = Assembly.LoadFrom("dll\\PortalePazientiArmadioWeb.dll").GetType("SYyoCHMF69JC4V5zqDC.q7toxadtjAiOfs72oqq");
 					this.portalClient = Activator.CreateInstance(type);
@@ -444,17 +427,17 @@ namespace PatientResultExtraction
 				}
 				else
 				{
-					Type type2 = Assembly.LoadFrom("dll\\PortalePazientiArmadioWeb.dll").GetType("SYyoCHMF69JC4V5zqDC.puiEyHfPCSIU5P5fivW");
-					this.portalClient = Activator.CreateInstance(type2);
-					Beans.Credenziali credenziali2 = EncryptedCredentialsWrapper.GetCredenziali("RestApi_armadioweb.com", true, this.currentUser.IdMw.IdStr, out certificate, "120");
-					string password2 = credenziali2.Password;
-					string username2 = credenziali2.Username;
-					string pincode = credenziali2.Pincode;
+					Type type = Assembly.LoadFrom("dll\\PortalePazientiArmadioWeb.dll").GetType("SYyoCHMF69JC4V5zqDC.puiEyHfPCSIU5P5fivW");
+					this.portalClient = Activator.CreateInstance(type);
+					Beans.Credenziali credenziali = EncryptedCredentialsWrapper.GetCredenziali("RestApi_armadioweb.com", true, this.currentUser.IdMw.IdStr, out certificate, "120");
+					string password = credenziali.Password;
+					string username = credenziali.Username;
+					string pincode = credenziali.Pincode;
 					WebProxy proxy = MillepatPorting.GetProxy(this.parentForm.ConnectionParams);
 					this.portalClient.GetType().InvokeMember("do7UZzgFfr", BindingFlags.InvokeMethod, null, this.portalClient, new object[]
 					{
-						username2,
-						password2,
+						username,
+						password,
 						pincode,
 						proxy
 					});
@@ -504,50 +487,44 @@ namespace PatientResultExtraction
 					if(stato == MilleExtractor.enStati.Da_inviare)
 					{
 						// Items that already have an Id are not re-sent, even when marked.
-						bool flag2 = string.IsNullOrEmpty(orderItem.Id);
-						if(flag2)
+						if(string.IsNullOrEmpty(orderItem.Id))
 						{
 							string valoreNormale = accertamento.ValoreNormale;
-							string text = string.Empty;
-							string text2 = string.Empty;
-							string text3 = string.Empty;
-							bool flag3 = !string.IsNullOrEmpty(valoreNormale);
-							if(flag3)
+							string contatto = string.Empty;
+							string data = string.Empty;
+							string ora = string.Empty;
+							if(!string.IsNullOrEmpty(valoreNormale))
 							{
 								// ValoreNormale line 1 gives the text up to the first tab. Line 2
 								// gives a first word and the rest after the first space. A missing
 								// line, tab or space leaves the part empty, so its default applies.
-								string text4 = GetLineAt(valoreNormale, 1);
-								text = text4?.Substring(0, Math.Max(0, text4.IndexOf("\t")));
-								string text5 = GetLineAt(valoreNormale, 2);
-								text2 = text5?.Substring(0, Math.Max(0, text5.IndexOf(" ")));
-								text3 = text5?.Substring(text5.IndexOf(" ") + 1);
+								string firstLine = GetLineAt(valoreNormale, 1);
+								contatto = firstLine?.Substring(0, Math.Max(0, firstLine.IndexOf("\t")));
+								string secondLine = GetLineAt(valoreNormale, 2);
+								data = secondLine?.Substring(0, Math.Max(0, secondLine.IndexOf(" ")));
+								ora = secondLine?.Substring(secondLine.IndexOf(" ") + 1);
 							}
-							bool flag4 = string.IsNullOrEmpty(text);
-							if(flag4)
+							if(string.IsNullOrEmpty(contatto))
 							{
 								// When no value is present, it falls back to the default and is
 								// then replaced by the service account id.
-								text = "info@armadioweb.com";
+								contatto = "info@armadioweb.com";
 							}
-							bool flag5 = text == "info@armadioweb.com";
-							if(flag5)
+							if(contatto == "info@armadioweb.com")
 							{
-								text = "<SERVICE_ACCOUNT_ID>";
+								contatto = "<SERVICE_ACCOUNT_ID>";
 							}
-							bool flag6 = string.IsNullOrEmpty(text2);
-							if(flag6)
+							if(string.IsNullOrEmpty(data))
 							{
-								text2 = orderItem.Data;
+								data = orderItem.Data;
 							}
-							bool flag7 = string.IsNullOrEmpty(text3);
-							if(flag7)
+							if(string.IsNullOrEmpty(ora))
 							{
-								text3 = accertamento.DataRegistrazione.Value.ToString("yyyyMMdd");
+								ora = accertamento.DataRegistrazione.Value.ToString("yyyyMMdd");
 							}
 							// Result flag: "0" for out of range, "1" otherwise. The asterisks are
 							// stripped from the second-line value.
-							dynamic insertResult = this.portalClient.DoReviewInsert((orderItem.Risultato == "Riferito fuori norma" || orderItem.Risultato == "POSITIVO") ? "0" : "1", orderItem.Telefono, this.currentUser.CodiceFiscale, this.currentUser.CodiceFiscale, orderItem.Paziente.CodiceFiscale, orderItem.Data, accertamento.DataRegistrazione.Value.ToString("yyyyMMdd"), text, text2.Replace("*", "") + " " + text3, orderItem.Paziente.Email, accertamento.CodiceAccertamento);
+							dynamic insertResult = this.portalClient.DoReviewInsert((orderItem.Risultato == "Riferito fuori norma" || orderItem.Risultato == "POSITIVO") ? "0" : "1", orderItem.Telefono, this.currentUser.CodiceFiscale, this.currentUser.CodiceFiscale, orderItem.Paziente.CodiceFiscale, orderItem.Data, accertamento.DataRegistrazione.Value.ToString("yyyyMMdd"), contatto, data.Replace("*", "") + " " + ora, orderItem.Paziente.Email, accertamento.CodiceAccertamento);
 							if(insertResult.Status == "OK")
 							{
 								orderItem.Id = insertResult.REQUEST_ID;
@@ -604,11 +581,9 @@ namespace PatientResultExtraction
 				}
 				catch(Eu.Dedalus.MilleCommons.Utility.MefException ex)
 				{
-					bool flag9 = ex.ErrorType == MefErrorType.CodiceRicettaRetry1Of3_Amp_4 || ex.ErrorType == MefErrorType.CodiceRicettaFailed1Of3_Timeout_8 || ex.ErrorType == MefErrorType.HsmPinCodeNotValid_15A;
-					if(flag9)
+					if(ex.ErrorType == MefErrorType.CodiceRicettaRetry1Of3_Amp_4 || ex.ErrorType == MefErrorType.CodiceRicettaFailed1Of3_Timeout_8 || ex.ErrorType == MefErrorType.HsmPinCodeNotValid_15A)
 					{
-						bool flag10 = ex.ErrorType == MefErrorType.HsmPinCodeNotValid_15A;
-						if(flag10)
+						if(ex.ErrorType == MefErrorType.HsmPinCodeNotValid_15A)
 						{
 							EncryptedCredentialsWrapper.DeletePin("RestApi_armadioweb.com", string.Empty, this.currentUser);
 						}
@@ -621,18 +596,17 @@ namespace PatientResultExtraction
 					result = true;
 					this.SaveResultToAttachment(orderItem, accertamento);
 				}
-				catch(Exception ex3)
+				catch(Exception ex)
 				{
-					string text6 = ex3.Message;
+					string message = ex.Message;
 					// The portal says the item is already being handled; the user is asked to
 					// reopen the window instead.
-					bool flag11 = text6.Contains("620: Already being handled");
-					if(flag11)
+					if(message.Contains("620: Already being handled"))
 					{
-						text6 = "Il risultato è stato aggiornato. Riaprire la finestra";
+						message = "Il risultato è stato aggiornato. Riaprire la finestra";
 					}
 					orderItem.StatoImg = this.parentForm.imageList1.Images[2];
-					orderItem.Errore = "Errore durante la richiesta: " + text6 + "\nDati ";
+					orderItem.Errore = "Errore durante la richiesta: " + message + "\nDati ";
 					orderItem.InErrore = true;
 					result = true;
 					this.SaveResultToAttachment(orderItem, accertamento);
@@ -647,7 +621,6 @@ namespace PatientResultExtraction
 		/// </summary>
 		public static string QueryFirstString(string tableName, string codiceFiscale, DBConnectionParams connectionParams)
 		{
-			string result;
 			using(DbConnection dbConnection = ResultExtractor.CreateConnection(connectionParams.ConnectionString()))
 			{
 				dbConnection.Open();
@@ -669,8 +642,7 @@ namespace PatientResultExtraction
 					}
 				}
 			}
-			result = string.Empty;
-			return result;
+			return string.Empty;
 		}
 
 		/// <summary>
@@ -678,15 +650,14 @@ namespace PatientResultExtraction
 		/// </summary>
 		public static string GetLineAt(string text, int lineNumber)
 		{
-			int num = 0;
+			int count = 0;
 			using(StringReader stringReader = new StringReader(text))
 			{
 				string line;
 				while((line = stringReader.ReadLine()) != null)
 				{
-					num++;
-					bool flag = lineNumber.Equals(num);
-					if(flag)
+					count++;
+					if(lineNumber.Equals(count))
 					{
 						return line;
 					}
@@ -706,7 +677,7 @@ namespace PatientResultExtraction
 		/// Read-modify-write of the patient's JSON attachment. It adds an entry for a new Id or
 		/// updates every entry with the same Id. Eliminato turns ToBeDeleted off and Deleted on.
 		/// </summary>
-		internal void SaveResultToAttachment(ExtractionResult ord, Accertamento a)
+		internal void SaveResultToAttachment(ExtractionResult ord, Accertamento accertamento)
 		{
 			MilleExtractor.JsonGenericReference jsonGenericReference = null;
 			IAllegatiAdapter<Allegato> allegatiAdapter = new AllegatiAdapter(this.parentForm.ConnectionParams);
@@ -727,7 +698,7 @@ namespace PatientResultExtraction
 				jsonGenericReference.Data = new List<MilleExtractor.JsonGeneric>();
 			}
 			// Entries without a portal Id are told apart by their exam.
-			Predicate<MilleExtractor.JsonGeneric> sameEntry = (MilleExtractor.JsonGeneric d) => d.Id == ord.Id && (!string.IsNullOrEmpty(ord.Id) || d.MwId == ((a == null) ? "" : a.Id));
+			Predicate<MilleExtractor.JsonGeneric> sameEntry = (MilleExtractor.JsonGeneric d) => d.Id == ord.Id && (!string.IsNullOrEmpty(ord.Id) || d.MwId == ((accertamento == null) ? "" : accertamento.Id));
 			if(jsonGenericReference.Data.FindAll(sameEntry).Count == 0)
 			{
 				jsonGenericReference.Data.Add(new MilleExtractor.JsonGeneric
@@ -738,7 +709,7 @@ namespace PatientResultExtraction
 					IdCustom = ord.IdSecondario,
 					CustomData = ord.Telefono,
 					PatientId = ord.Paziente.IdMw.IdStr,
-					MwId = ((a == null) ? "" : a.Id),
+					MwId = ((accertamento == null) ? "" : accertamento.Id),
 					ToBeDeleted = false,
 					Error = ord.Errore
 				});
@@ -751,15 +722,14 @@ namespace PatientResultExtraction
 					{
 						jsonGeneric.IdCustom = ord.IdSecondario;
 						jsonGeneric.Error = ord.Errore;
-						// When a is null this throws after IdCustom and Error have been set; the
+						// When accertamento is null this throws after IdCustom and Error have been set; the
 						// catch keeps those two changes.
-						jsonGeneric.MwId = a.Id;
+						jsonGeneric.MwId = accertamento.Id;
 					}
 					catch(Exception)
 					{
 					}
-					bool flag = ord.Stato == MilleExtractor.enStati.Eliminato;
-					if(flag)
+					if(ord.Stato == MilleExtractor.enStati.Eliminato)
 					{
 						jsonGeneric.ToBeDeleted = false;
 						jsonGeneric.Deleted = true;
@@ -942,8 +912,7 @@ namespace PatientResultExtraction
 			{
 				htmlPage = string.Empty;
 				Cursor.Current = Cursors.WaitCursor;
-				bool flag = this.items.Count == 0;
-				if(flag)
+				if(this.items.Count == 0)
 				{
 					TopMostMessageBox.Show("Non ci sono dati da stampare", "Stampa risultai", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 					result = "";
@@ -952,14 +921,14 @@ namespace PatientResultExtraction
 				{
 					try
 					{
-						string text = string.Empty;
-						string text2 = "Eleggibilità Certificati Covid";
+						string totalLine = string.Empty;
+						string title = "Eleggibilità Certificati Covid";
 						List<string> list = new List<string>();
-						string text4 = "Operatore: " + this.currentUser.Cognome + " " + this.currentUser.Nome + " <br>Periodo:" + this.parentForm.fromDatePicker.Value.ToShortDateString() + " al " + this.parentForm.toDatePicker.Value.ToShortDateString() + " <br>Data Stampa:" + DateTime.Now.ToShortDateString() + "<br>";
+						string heading = "Operatore: " + this.currentUser.Cognome + " " + this.currentUser.Nome + " <br>Periodo:" + this.parentForm.fromDatePicker.Value.ToShortDateString() + " al " + this.parentForm.toDatePicker.Value.ToShortDateString() + " <br>Data Stampa:" + DateTime.Now.ToShortDateString() + "<br>";
 						foreach(ExtractionResult resultItem in this.items)
 						{
 							bool daInviare = resultItem.DaInviare;
-							string text5 = string.Concat(new string[]
+							string row = string.Concat(new string[]
 							{
 								"<td>",
 								daInviare ? "&nbsp;" : (resultItem.Id + ((resultItem != null && resultItem.IdSecondario?.Length > 1) ? (" ( " + resultItem?.IdSecondario + " ) ") : "")),
@@ -975,30 +944,27 @@ namespace PatientResultExtraction
 								resultItem.Risultato,
 								"</td>"
 							});
-							list.Add(text5);
+							list.Add(row);
 						}
-						bool flag2 = list.Count == 0;
-						if(flag2)
+						if(list.Count == 0)
 						{
 							TopMostMessageBox.Show("Non ci sono dati da stampare", "Stampa risultai", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 							result = "";
 						}
 						else
 						{
-							string str = "Numero: ";
-							int num = this.items.Count;
-							text = str + num.ToString() + "<br>";
-							string str2 = list.OrderBy(o => o).Aggregate((string a, string b) => a + b);
+							totalLine = "Numero: " + this.items.Count.ToString() + "<br>";
+							string rows = list.OrderBy(o => o).Aggregate((string a, string b) => a + b);
 							htmlPage = string.Concat(new object[]
 							{
 								"<h2><center><font face='arial'>",
-								text2,
+								title,
 								"</font></pro></center></H2>",
-								text4,
+								heading,
 								"<br><center><font face='arial' size='2'></font></pro><center>  <TABLE style='font-size:80.0%;' border=1 font face=’arial’> <TR><TH>#</TH><TH>Data</TH><TH>Paziente</TH><TH>Codice Fiscale</TH><TH>Telefono</TH><TH>Esito</TH> </TR>",
-								str2,
+								rows,
 								"</TABLE> ",
-								text,
+								totalLine,
 								"</center>"
 							});
 						}
