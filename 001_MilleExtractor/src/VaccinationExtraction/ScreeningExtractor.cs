@@ -98,12 +98,12 @@ namespace VaccinationExtraction
     /// </summary>
     private string GetAccessToken()
     {
-      string region = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(StringResources.StringDecoder.GetText(-(76516385) ^ -76513427), StringResources.StringDecoder.GetText(-225839388 ^ -225844822), "");
+      string url = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(StringResources.StringDecoder.GetText(-(76516385) ^ -76513427), StringResources.StringDecoder.GetText(-225839388 ^ -225844822), "");
       // Every endpoint and credential below follows the same rule: the regional property wins when
       // it is non-empty, otherwise the built-in default is used.
-      if (string.IsNullOrEmpty(region))
+      if (string.IsNullOrEmpty(url))
       {
-        region = StringResources.StringDecoder.GetText(1641700876 + -960771349 ^ 680935309);
+        url = StringResources.StringDecoder.GetText(1641700876 + -960771349 ^ 680935309);
       }
       string text = StringResources.StringDecoder.GetText(1798684269 - 1290779822 ^ 507910547);
       string text2 = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(StringResources.StringDecoder.GetText(-1108573971 >> 5 ^ -34641739), StringResources.StringDecoder.GetText(1026082460 ^ 1026088610), "");
@@ -117,7 +117,7 @@ namespace VaccinationExtraction
       {
         arg = text3;
       }
-      RestClient client = new RestClient(region);
+      RestClient client = new RestClient(url);
       RestRequest restRequest = new RestRequest();
       restRequest.Method = Method.Post;
       restRequest.AddHeader(StringResources.StringDecoder.GetText(1373966908 ^ 1373964086), StringResources.StringDecoder.GetText(1550022866 ^ 1550022400));
@@ -129,7 +129,7 @@ namespace VaccinationExtraction
       string content = restResponse.Content;
       try
       {
-        ManagerProxy.getInstance().DebugLogManager.LogRequest(region, StringResources.StringDecoder.GetText(2086403107 << 6 ^ 385811834), StringResources.StringDecoder.GetText(-60836364 ^ -1252009448 ^ 1224767054), StringResources.StringDecoder.GetText(-903325803 ^ -903325061));
+        ManagerProxy.getInstance().DebugLogManager.LogRequest(url, StringResources.StringDecoder.GetText(2086403107 << 6 ^ 385811834), StringResources.StringDecoder.GetText(-60836364 ^ -1252009448 ^ 1224767054), StringResources.StringDecoder.GetText(-903325803 ^ -903325061));
         ManagerProxy.getInstance().DebugLogManager.LogResponse(restResponse.StatusCode.ToString(), StringResources.StringDecoder.GetText(-665832344 ^ -665830958), StringResources.StringDecoder.GetText(1615266745 ^ -2012212199 ^ -396947966), StringResources.StringDecoder.GetText(-498347316 ^ -498344158));
         // The token is read from one key of the JSON response. If the value is empty the result is
         // null. If the content is not JSON, the key is missing or the value is null, the exception
@@ -382,14 +382,14 @@ namespace VaccinationExtraction
       // every HttpWebRequest-based connection, not only this one.
       ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
       ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
-      string region = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(StringResources.StringDecoder.GetText(586020034 ^ 586020976), StringResources.StringDecoder.GetText(~203105575 ^ -203099722), "");
-      if (string.IsNullOrEmpty(region))
+      string url = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion(StringResources.StringDecoder.GetText(586020034 ^ 586020976), StringResources.StringDecoder.GetText(~203105575 ^ -203099722), "");
+      if (string.IsNullOrEmpty(url))
       {
-        region = StringResources.StringDecoder.GetText(-301933021 ^ 1367082212 ^ -1082330783);
+        url = StringResources.StringDecoder.GetText(-301933021 ^ 1367082212 ^ -1082330783);
       }
       // The fiscal code is appended to the base URL exactly as given, with no encoding.
-      region = region + StringResources.StringDecoder.GetText(-2039775095 ^ -2039763781) + fiscalCode;
-      RestClient client = new RestClient(region);
+      url = url + StringResources.StringDecoder.GetText(-2039775095 ^ -2039763781) + fiscalCode;
+      RestClient client = new RestClient(url);
       RestRequest restRequest = new RestRequest();
       restRequest.Method = Method.Get;
       restRequest.AddHeader(StringResources.StringDecoder.GetText(-2103204214 >> 1 ^ -1051605425), StringResources.StringDecoder.GetText(-696657086 ^ -696658800));
@@ -402,7 +402,7 @@ namespace VaccinationExtraction
       // being returned.
       try
       {
-        ManagerProxy.getInstance().DebugLogManager.LogRequest(region, StringResources.StringDecoder.GetText(1550022866 ^ 1550021992), StringResources.StringDecoder.GetText(-950076429 ^ -950085685), StringResources.StringDecoder.GetText(-1161168575 ^ -1161169745));
+        ManagerProxy.getInstance().DebugLogManager.LogRequest(url, StringResources.StringDecoder.GetText(1550022866 ^ 1550021992), StringResources.StringDecoder.GetText(-950076429 ^ -950085685), StringResources.StringDecoder.GetText(-1161168575 ^ -1161169745));
         ManagerProxy.getInstance().DebugLogManager.LogResponse(restResponse.StatusCode.ToString() + StringResources.StringDecoder.GetText(1417232629 ^ 1417235783) + restResponse.Content, StringResources.StringDecoder.GetText(-2103204214 >> 1 ^ -1051599105), StringResources.StringDecoder.GetText(-1601525117 << 6 ^ 581602552), StringResources.StringDecoder.GetText(1103725019 ^ 1103727669));
       }
       catch (Exception)
@@ -572,7 +572,7 @@ namespace VaccinationExtraction
     private static List<Contact> BuildMobileContacts(IPatientAdapter<IPaziente> adapter, ContactsView contact, Dictionary<ContactAddressType, string> addresses)
     {
       List<Contact> list = new List<Contact>();
-      IPaziente patientFromId = adapter.GetPatientFromId(new IdMwPatient(contact.PatientId).IdStr);
+      IPaziente paziente = adapter.GetPatientFromId(new IdMwPatient(contact.PatientId).IdStr);
       Contact patientContact = new Contact();
       Dictionary<ContactAddressType, string> patientAddresses;
       // The patient's own mobile number replaces the caller's addresses unless the owner field
@@ -581,7 +581,7 @@ namespace VaccinationExtraction
       if (!contact.ProprietarioCellulare.Equals(StringResources.StringDecoder.GetText(-212670490 + 390110933 ^ 177448979)))
       {
         patientAddresses = new Dictionary<ContactAddressType, string>();
-        patientAddresses.Add(ContactAddressType.Cellulare, patientFromId.Cellulare);
+        patientAddresses.Add(ContactAddressType.Cellulare, paziente.Cellulare);
       }
       else
       {
@@ -600,14 +600,14 @@ namespace VaccinationExtraction
       // The presence test uses IdEsa, but the lookup uses IdStr.
       if (!string.IsNullOrEmpty(contact.Padre?.IdEsa))
       {
-        IPaziente patientFromId2 = adapter.GetPatientFromId(contact.Padre?.IdStr);
-        if (patientFromId2 != null && !string.IsNullOrEmpty(patientFromId2.Cellulare))
+        IPaziente padre = adapter.GetPatientFromId(contact.Padre?.IdStr);
+        if (padre != null && !string.IsNullOrEmpty(padre.Cellulare))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, patientFromId2.Cellulare } },
-            fullName = patientFromId2.Cognome + StringResources.StringDecoder.GetText(1837166122 ^ 1837170586) + patientFromId2.Nome,
-            idMw = patientFromId2.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, padre.Cellulare } },
+            fullName = padre.Cognome + StringResources.StringDecoder.GetText(1837166122 ^ 1837170586) + padre.Nome,
+            idMw = padre.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(~2011954514 ^ -2011943919)
           });
@@ -615,14 +615,14 @@ namespace VaccinationExtraction
       }
       if (!string.IsNullOrEmpty(contact.Madre?.IdEsa))
       {
-        IPaziente patientFromId3 = adapter.GetPatientFromId(contact.Madre?.IdStr);
-        if (patientFromId3 != null && !string.IsNullOrEmpty(patientFromId3.Cellulare))
+        IPaziente madre = adapter.GetPatientFromId(contact.Madre?.IdStr);
+        if (madre != null && !string.IsNullOrEmpty(madre.Cellulare))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, patientFromId3.Cellulare } },
-            fullName = patientFromId3.Cognome + StringResources.StringDecoder.GetText(-1987798044 + 1576459346 ^ -411342458) + patientFromId3.Nome,
-            idMw = patientFromId3.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, madre.Cellulare } },
+            fullName = madre.Cognome + StringResources.StringDecoder.GetText(-1987798044 + 1576459346 ^ -411342458) + madre.Nome,
+            idMw = madre.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(-244398653 << 3 ^ -1955200814)
           });
@@ -630,14 +630,14 @@ namespace VaccinationExtraction
       }
       if (!string.IsNullOrEmpty(contact.Tutore?.IdEsa))
       {
-        IPaziente patientFromId4 = adapter.GetPatientFromId(contact.Tutore?.IdStr);
-        if (patientFromId4 != null && !string.IsNullOrEmpty(patientFromId4.Cellulare))
+        IPaziente tutore = adapter.GetPatientFromId(contact.Tutore?.IdStr);
+        if (tutore != null && !string.IsNullOrEmpty(tutore.Cellulare))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, patientFromId4.Cellulare } },
-            fullName = patientFromId4.Cognome + StringResources.StringDecoder.GetText(-1603613251 << 3 ^ 55999576) + patientFromId4.Nome,
-            idMw = patientFromId4.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, tutore.Cellulare } },
+            fullName = tutore.Cognome + StringResources.StringDecoder.GetText(-1603613251 << 3 ^ 55999576) + tutore.Nome,
+            idMw = tutore.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(-759667596 ^ -759674196)
           });
@@ -645,14 +645,14 @@ namespace VaccinationExtraction
       }
       if (!string.IsNullOrEmpty(contact.Tutore2?.IdEsa))
       {
-        IPaziente patientFromId5 = adapter.GetPatientFromId(contact.Tutore2?.IdStr);
-        if (patientFromId5 != null && !string.IsNullOrEmpty(patientFromId5.Cellulare))
+        IPaziente secondoTutore = adapter.GetPatientFromId(contact.Tutore2?.IdStr);
+        if (secondoTutore != null && !string.IsNullOrEmpty(secondoTutore.Cellulare))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, patientFromId5.Cellulare } },
-            fullName = patientFromId5.Cognome + StringResources.StringDecoder.GetText(-1715055053 ^ 1186948035 ^ -545708992) + patientFromId5.Nome,
-            idMw = patientFromId5.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, secondoTutore.Cellulare } },
+            fullName = secondoTutore.Cognome + StringResources.StringDecoder.GetText(-1715055053 ^ 1186948035 ^ -545708992) + secondoTutore.Nome,
+            idMw = secondoTutore.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(-1161168575 ^ -1161177175)
           });
@@ -660,14 +660,14 @@ namespace VaccinationExtraction
       }
       if (!string.IsNullOrEmpty(contact.CareGiver?.IdEsa))
       {
-        IPaziente patientFromId6 = adapter.GetPatientFromId(contact.CareGiver?.IdStr);
-        if (patientFromId6 != null && !string.IsNullOrEmpty(patientFromId6.Cellulare))
+        IPaziente careGiver = adapter.GetPatientFromId(contact.CareGiver?.IdStr);
+        if (careGiver != null && !string.IsNullOrEmpty(careGiver.Cellulare))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, patientFromId6.Cellulare } },
-            fullName = patientFromId6.Cognome + StringResources.StringDecoder.GetText(1211925939 ^ 1211929603) + patientFromId6.Nome,
-            idMw = patientFromId6.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Cellulare, careGiver.Cellulare } },
+            fullName = careGiver.Cognome + StringResources.StringDecoder.GetText(1211925939 ^ 1211929603) + careGiver.Nome,
+            idMw = careGiver.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(-1403674375 ^ -1505463636 ^ 168950959)
           });
@@ -679,7 +679,7 @@ namespace VaccinationExtraction
     private static List<Contact> BuildEmailContacts(IPatientAdapter<IPaziente> adapter, ContactsView contact, Dictionary<ContactAddressType, string> addresses)
     {
       List<Contact> list = new List<Contact>();
-      IPaziente patientFromId = adapter.GetPatientFromId(new IdMwPatient(contact.PatientId).IdStr);
+      IPaziente paziente = adapter.GetPatientFromId(new IdMwPatient(contact.PatientId).IdStr);
       Contact patientContact = new Contact();
       Dictionary<ContactAddressType, string> patientAddresses;
       // This is the same rule as for mobile contacts, applied to email. The patient's own email is
@@ -687,7 +687,7 @@ namespace VaccinationExtraction
       if (!contact.ProprietarioEmail.Equals(StringResources.StringDecoder.GetText(646971472 ^ 646983416)))
       {
         patientAddresses = new Dictionary<ContactAddressType, string>();
-        patientAddresses.Add(ContactAddressType.Email, patientFromId.Email);
+        patientAddresses.Add(ContactAddressType.Email, paziente.Email);
       }
       else
       {
@@ -703,14 +703,14 @@ namespace VaccinationExtraction
       // non-empty email.
       if (!string.IsNullOrEmpty(contact.Padre?.IdEsa))
       {
-        IPaziente patientFromId2 = adapter.GetPatientFromId(contact.Padre?.IdStr);
-        if (patientFromId2 != null && !string.IsNullOrEmpty(patientFromId2.Email))
+        IPaziente padre = adapter.GetPatientFromId(contact.Padre?.IdStr);
+        if (padre != null && !string.IsNullOrEmpty(padre.Email))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, patientFromId2.Email } },
-            fullName = patientFromId2.Cognome + StringResources.StringDecoder.GetText(-(135048538) ^ -135052522) + patientFromId2.Nome,
-            idMw = patientFromId2.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, padre.Email } },
+            fullName = padre.Cognome + StringResources.StringDecoder.GetText(-(135048538) ^ -135052522) + padre.Nome,
+            idMw = padre.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(2086403107 << 6 ^ 385820284)
           });
@@ -718,14 +718,14 @@ namespace VaccinationExtraction
       }
       if (!string.IsNullOrEmpty(contact.Madre?.IdEsa))
       {
-        IPaziente patientFromId3 = adapter.GetPatientFromId(contact.Madre?.IdStr);
-        if (patientFromId3 != null && !string.IsNullOrEmpty(patientFromId3.Email))
+        IPaziente madre = adapter.GetPatientFromId(contact.Madre?.IdStr);
+        if (madre != null && !string.IsNullOrEmpty(madre.Email))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, patientFromId3.Email } },
-            fullName = patientFromId3.Cognome + StringResources.StringDecoder.GetText(512327493 ^ 464766318 ^ 87731099) + patientFromId3.Nome,
-            idMw = patientFromId3.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, madre.Email } },
+            fullName = madre.Cognome + StringResources.StringDecoder.GetText(512327493 ^ 464766318 ^ 87731099) + madre.Nome,
+            idMw = madre.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(-1855971481 ^ -1855966803)
           });
@@ -733,14 +733,14 @@ namespace VaccinationExtraction
       }
       if (!string.IsNullOrEmpty(contact.Tutore?.IdEsa))
       {
-        IPaziente patientFromId4 = adapter.GetPatientFromId(contact.Tutore?.IdStr);
-        if (patientFromId4 != null && !string.IsNullOrEmpty(patientFromId4.Email))
+        IPaziente tutore = adapter.GetPatientFromId(contact.Tutore?.IdStr);
+        if (tutore != null && !string.IsNullOrEmpty(tutore.Email))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, patientFromId4.Email } },
-            fullName = patientFromId4.Cognome + StringResources.StringDecoder.GetText(2049035959 ^ 2049040135) + patientFromId4.Nome,
-            idMw = patientFromId4.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, tutore.Email } },
+            fullName = tutore.Cognome + StringResources.StringDecoder.GetText(2049035959 ^ 2049040135) + tutore.Nome,
+            idMw = tutore.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(-2013121487 ^ -2013127959)
           });
@@ -748,14 +748,14 @@ namespace VaccinationExtraction
       }
       if (!string.IsNullOrEmpty(contact.Tutore2?.IdEsa))
       {
-        IPaziente patientFromId5 = adapter.GetPatientFromId(contact.Tutore2?.IdStr);
-        if (patientFromId5 != null && !string.IsNullOrEmpty(patientFromId5.Email))
+        IPaziente secondoTutore = adapter.GetPatientFromId(contact.Tutore2?.IdStr);
+        if (secondoTutore != null && !string.IsNullOrEmpty(secondoTutore.Email))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, patientFromId5.Email } },
-            fullName = patientFromId5.Cognome + StringResources.StringDecoder.GetText(389390839 ^ -368896418 ^ -46750183) + patientFromId5.Nome,
-            idMw = patientFromId5.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, secondoTutore.Email } },
+            fullName = secondoTutore.Cognome + StringResources.StringDecoder.GetText(389390839 ^ -368896418 ^ -46750183) + secondoTutore.Nome,
+            idMw = secondoTutore.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(-440946334 ^ -440950902)
           });
@@ -763,14 +763,14 @@ namespace VaccinationExtraction
       }
       if (!string.IsNullOrEmpty(contact.CareGiver?.IdEsa))
       {
-        IPaziente patientFromId6 = adapter.GetPatientFromId(contact.CareGiver?.IdStr);
-        if (patientFromId6 != null && !string.IsNullOrEmpty(patientFromId6.Email))
+        IPaziente careGiver = adapter.GetPatientFromId(contact.CareGiver?.IdStr);
+        if (careGiver != null && !string.IsNullOrEmpty(careGiver.Email))
         {
           list.Add(new Contact
           {
-            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, patientFromId6.Email } },
-            fullName = patientFromId6.Cognome + StringResources.StringDecoder.GetText(411959035 ^ 1105152292 ^ 1498588783) + patientFromId6.Nome,
-            idMw = patientFromId6.IdMw.IdEsa,
+            contactAddresses = new Dictionary<ContactAddressType, string> { { ContactAddressType.Email, careGiver.Email } },
+            fullName = careGiver.Cognome + StringResources.StringDecoder.GetText(411959035 ^ 1105152292 ^ 1498588783) + careGiver.Nome,
+            idMw = careGiver.IdMw.IdEsa,
             isUnderage = false,
             role = StringResources.StringDecoder.GetText(1069989234 ^ 1069978504)
           });
