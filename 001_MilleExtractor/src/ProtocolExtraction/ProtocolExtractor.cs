@@ -31,7 +31,7 @@ namespace ProtocolExtraction
         private Beans.IUser _user = null;
         private Beans.IPaziente _paziente = null;
         private List<ListaProtocolli> _listaProtocolliPaziente = null;
-        private string urlservizietichetta = "";
+        private string _accessToken = "";
         private DBConnectionParams m_dbConnParams;
         private bool _isSyncEnabled;
 
@@ -49,9 +49,9 @@ namespace ProtocolExtraction
             _paziente = pazienteAdapter.GetPatientFromId(_frmExtractor.SelectedPatient.IdStr);
             try
             {
-                // A failure here leaves urlservizietichetta as "". Each request calls the method
+                // A failure here leaves _accessToken as "". Each request calls the method
                 // again anyway, so this field is not what they use.
-                urlservizietichetta = urlServiziEtichettaIntegrato9();
+                _accessToken = GetAccessToken();
             }
             catch (Exception e)
             {
@@ -65,7 +65,7 @@ namespace ProtocolExtraction
         {
         }
 
-        private string urlServiziEtichettaIntegrato9()
+        private string GetAccessToken()
         {
             //TEST - le url sono nella corretta regione: 22
             string urlRest = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("URLBEIDESIDERATI_PS", "22", "");
@@ -76,11 +76,11 @@ namespace ProtocolExtraction
                 urlRest = "https://gateway-test.example/api/etichettainotecofattu/gf-emk-a4/prescrizione/elencoprotocolli";
             }
             // Default region code, replaced by the "02" resource when that is set.
-            string CodiceRegioneIntegrato9 = "130";
+            string codiceRegione = "130";
             string codice = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("URLBEIDESIDERATI_PS", "02", "");
             if (!string.IsNullOrEmpty(codice))
             {
-                CodiceRegioneIntegrato9 = codice;
+                codiceRegione = codice;
             }
             string subscription = "<SUBSCRIPTION_KEY>";
             string sub = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("URLBEIDESIDERATI_PS", "22subscription", "");
@@ -93,7 +93,7 @@ namespace ProtocolExtraction
             //usando il default RestSharp imposta il forma application/json con [0]=[]
             request.AddHeader("Content-Type", "application/json");
             request.AddHeader("Authorization", "Bearer <ACCESS_TOKEN>");
-            request.AddParameter("codiceregione", CodiceRegioneIntegrato9, true);
+            request.AddParameter("codiceregione", codiceRegione, true);
             request.AddParameter("Subscription-Key", subscription, true);
             request.AddParameter("Version", "2019-03-06", true);
             RestResponse response = client.Execute(request);
@@ -105,10 +105,10 @@ namespace ProtocolExtraction
                 ManagerProxy.getInstance().DebugLogManager.LogRequest(urlRest, "POST", "elenco protocolli", "200", false);
                 ManagerProxy.getInstance().DebugLogManager.LogResponse(response.Content, "POST", "elenco protocolli", "200", false);
 
-                string urlserv = JsonConvert.DeserializeObject<Dictionary<string, object>>(content)["urlServizi"].ToString();
+                string token = JsonConvert.DeserializeObject<Dictionary<string, object>>(content)["urlServizi"].ToString();
                 // An empty urlServizi gives null rather than "". A missing key, a non-JSON body or
                 // a null content falls into the catch and gives "".
-                return urlserv.Length > 0 ? urlserv : null;
+                return token.Length > 0 ? token : null;
             }
             catch (Exception e)
             {
@@ -347,10 +347,10 @@ namespace ProtocolExtraction
             RestClient client = new RestClient(urlJson);
             RestRequest request = new RestRequest { Method = Method.Post };
             request.AddHeader("Content-Type", "application/json");
-            // The bearer value is whatever urlServiziEtichettaIntegrato9 returns: the "urlServizi"
+            // The bearer value is whatever GetAccessToken returns: the "urlServizi"
             // field, null when that field is empty, or "" on any failure. In the last two cases
             // the header is just "Bearer " followed by nothing.
-            request.AddHeader("Authorization", "Bearer " + urlServiziEtichettaIntegrato9());
+            request.AddHeader("Authorization", "Bearer " + GetAccessToken());
 
             var ric = new
             {
@@ -529,7 +529,7 @@ namespace ProtocolExtraction
             RestClient client = new RestClient(urlJson);
             RestRequest request = new RestRequest { Method = Method.Post };
             request.AddHeader("Content-Type", "application/json");
-            request.AddHeader("Authorization", "Bearer " + urlServiziEtichettaIntegrato9());
+            request.AddHeader("Authorization", "Bearer " + GetAccessToken());
 
             var ric = new
             {
@@ -610,7 +610,7 @@ namespace ProtocolExtraction
             RestClient client = new RestClient(urlJson);
             RestRequest request = new RestRequest { Method = Method.Post };
             request.AddHeader("Content-Type", "application/json");
-            request.AddHeader("Authorization", "Bearer " + urlServiziEtichettaIntegrato9());
+            request.AddHeader("Authorization", "Bearer " + GetAccessToken());
 
             var ric = new
             {
