@@ -239,28 +239,28 @@ namespace MilleExtraction
 
             Extractor.resultsGrid.DataSource = Extractor.ResultsBindingSource;
 
-            foreach (object o in batch.GetItems())
+            foreach (object item in batch.GetItems())
             {
                 // The batch returns mixed object lists, and only exam lists are used.
-                if (o is List<Beans.Accertamento>)
+                if (item is List<Beans.Accertamento>)
                 {
-                    List<Beans.Accertamento> h = (List<Beans.Accertamento>)o;
+                    List<Beans.Accertamento> accertamenti = (List<Beans.Accertamento>)item;
 
-                    if (h != null)
+                    if (accertamenti != null)
 
                     {
-                        foreach (var a in h)
+                        foreach (var accertamento in accertamenti)
                         {
                             // Filro su solo fuori norma
 
-                            if (string.IsNullOrEmpty(a.CodiceMwRisultatoFuoriNorma) == false)
+                            if (string.IsNullOrEmpty(accertamento.CodiceMwRisultatoFuoriNorma) == false)
                             {
-                                IPaziente p = null;
+                                IPaziente paziente = null;
 
 
                                 try
                                 {
-                                    bool e = false;
+                                    bool inErrore = false;
 
                                     // ix is reset for every item, so a pending row always takes
                                     // image 0 from the image list.
@@ -268,26 +268,26 @@ namespace MilleExtraction
                                     // Guardo se c'è nella tabella link degli allegati recupero id_ws_vaccPrenotata
 
 
-                                    p = Extractor.GetPatientAdapter().GetPatientFromId(a.IdPazienteMw.IdStr);
+                                    paziente = Extractor.GetPatientAdapter().GetPatientFromId(accertamento.IdPazienteMw.IdStr);
 
 
-                                    JsonGenericReference json = this.GetReferenceByPatientId(a.IdPazienteMw.IdStr);
+                                    JsonGenericReference json = this.GetReferenceByPatientId(accertamento.IdPazienteMw.IdStr);
 
                                     // If the attachment holds several entries for the same exam,
                                     // the last one wins, so the newest tracking data is used.
-                                    JsonGeneric j = json?.Data?.LastOrDefault(d => d.MwId == a.Id);
+                                    JsonGeneric entry = json?.Data?.LastOrDefault(d => d.MwId == accertamento.Id);
 
                                     // Only the presence of a service Id decides the state: no Id
                                     // means still to send, any Id means sent. Rows are never set
                                     // to Da_aggiornare here, so DaInviare is true only when the Id
                                     // is missing.
-                                    var statoVacc = string.IsNullOrEmpty(j?.Id) ? enStati.Da_inviare : enStati.Inviato;
+                                    var statoVacc = string.IsNullOrEmpty(entry?.Id) ? enStati.Da_inviare : enStati.Inviato;
 
                                     // An error carrying the " |E|" marker means this item was
                                     // already given up on and saved that way. It is skipped on
                                     // every later load, so adding the marker takes a row out of
                                     // the list for good.
-                                    if (j?.Error?.Contains(" |E|") == true)
+                                    if (entry?.Error?.Contains(" |E|") == true)
                                     {
                                         continue;
                                     }
@@ -295,22 +295,22 @@ namespace MilleExtraction
                                     ExtractionResult ord = new ExtractionResult()
                                     {
                                         StatoImg = statoVacc == enStati.Da_inviare ? Extractor.imageList1.Images[ix] : Extractor.imageList1.Images[1],
-                                        Data = a.DataRegistrazione.Value.ToString("dd/MM/yyyy"),
-                                        Nome = p.Cognome + " " + p.Nome,
-                                        CodiceFiscale = p.CodiceFiscale,
-                                        Telefono = statoVacc == enStati.Inviato ? KeepDigits(j?.CustomData) : KeepDigits(p.Cellulare),
-                                        Risultato = a.CodiceMwRisultatoFuoriNorma == "1" ? "NOVAX" : "YESVAX",
-                                        Id = j?.Id,
-                                        pdf = string.IsNullOrEmpty(j?.Id) ? Extractor.imageList1.Images[16] : Extractor.imageList1.Images[12],
+                                        Data = accertamento.DataRegistrazione.Value.ToString("dd/MM/yyyy"),
+                                        Nome = paziente.Cognome + " " + paziente.Nome,
+                                        CodiceFiscale = paziente.CodiceFiscale,
+                                        Telefono = statoVacc == enStati.Inviato ? KeepDigits(entry?.CustomData) : KeepDigits(paziente.Cellulare),
+                                        Risultato = accertamento.CodiceMwRisultatoFuoriNorma == "1" ? "NOVAX" : "YESVAX",
+                                        Id = entry?.Id,
+                                        pdf = string.IsNullOrEmpty(entry?.Id) ? Extractor.imageList1.Images[16] : Extractor.imageList1.Images[12],
                                         StatoDescrizione = statoVacc.ToString(),
-                                        DaInviare = string.IsNullOrEmpty(j?.Id) || statoVacc == enStati.Da_aggiornare
+                                        DaInviare = string.IsNullOrEmpty(entry?.Id) || statoVacc == enStati.Da_aggiornare
                                     };
                                     ord.Elimina = Extractor.imageList1.Images[14];
-                                    ord.InErrore = e;
-                                    ord.Errore = j?.Error;
+                                    ord.InErrore = inErrore;
+                                    ord.Errore = entry?.Error;
                                     ord.Stato = statoVacc;
-                                    ord.Dati = a;
-                                    ord.Paziente = p;
+                                    ord.Dati = accertamento;
+                                    ord.Paziente = paziente;
 
 
 
@@ -319,10 +319,10 @@ namespace MilleExtraction
                                     // A Bad Request answer from an earlier send is marked with "
                                     // |E|" and saved back to the attachment at once. The row still
                                     // shows in this run but will not appear on the next load.
-                                    if (j?.Error?.StartsWith("400 : Bad Requ") == true)
+                                    if (entry?.Error?.StartsWith("400 : Bad Requ") == true)
                                     {
                                         ord.Errore += " |E|";
-                                        this.SaveReferenceAttachment(ord, a);
+                                        this.SaveReferenceAttachment(ord, accertamento);
                                     }
                                     ix++;
                                 }
