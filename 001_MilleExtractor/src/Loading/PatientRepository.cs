@@ -74,62 +74,62 @@ namespace Loading
                     {
                         // 1349 is only the starting capacity. The builder grows if the patient
                         // filter makes the text longer.
-                        StringBuilder stringBuilder2 = new StringBuilder(1349);
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(unchecked(-212670490 + 390110933) ^ 177411903));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-1603184488 ^ -1603155422));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(unchecked(1507196819 + 1490477269) ^ -1297321310));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(1296118472 << 4 ^ -736903294));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-566839692 ^ -566876920));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-1336633930 ^ -1336670452));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-268778304 >> 4 ^ -16826490));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(2049035959 ^ 2049006269));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-294024932 ^ -294052524));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(1317445789 ^ 1317418013));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(unchecked(1798684269 - 1290779822) ^ 507942151));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(unchecked(1798684269 - 1290779822) ^ 507941571));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-1377312812 << 6 ^ 2046257082));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-188834014 ^ -188871448));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(unchecked(1041191187 + -594691161) ^ 446535856));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-2103204214 >> 1 ^ -1051638003));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(1317445789 ^ 1317418063));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(1615266745 ^ -2012212199 ^ -396918102));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(unchecked(1874045711 - 1509116340) ^ 364966439));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-1161352424 ^ 1644495979 ^ -658326071));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(1914414010 >> 4 ^ 119613937));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-1603184488 ^ -1603154798));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(679675482 ^ 679711250));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(1318362807 ^ 1318325139));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-268778304 >> 4 ^ -16828142));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(unchecked(-(1681606225)) ^ -1681642797));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-2012770518 ^ -2012799600));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(916371590 ^ 916335436));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(unchecked(-(76516385)) ^ -76486699));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-713839751 ^ -713867471));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(~-963248371 ^ 963286408));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(108194514 ^ 108167012));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(1689820287 ^ 1689784067));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(1417232629 ^ 1417269839));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(458708231 >> 2 ^ 114640523));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-71340335 ^ -71304485));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-447974863 << 3 ^ 711132608));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(1774406310 ^ 1774444402));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(unchecked(-(-1841220229)) ^ 1841192083));
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(2094370642 ^ 2094340458));
+                        StringBuilder query = new StringBuilder(1349);
+                        query.AppendLine(StringResources.StringDecoder.GetText(unchecked(-212670490 + 390110933) ^ 177411903));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-1603184488 ^ -1603155422));
+                        query.AppendLine(StringResources.StringDecoder.GetText(unchecked(1507196819 + 1490477269) ^ -1297321310));
+                        query.AppendLine(StringResources.StringDecoder.GetText(1296118472 << 4 ^ -736903294));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-566839692 ^ -566876920));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-1336633930 ^ -1336670452));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-268778304 >> 4 ^ -16826490));
+                        query.AppendLine(StringResources.StringDecoder.GetText(2049035959 ^ 2049006269));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-294024932 ^ -294052524));
+                        query.AppendLine(StringResources.StringDecoder.GetText(1317445789 ^ 1317418013));
+                        query.AppendLine(StringResources.StringDecoder.GetText(unchecked(1798684269 - 1290779822) ^ 507942151));
+                        query.AppendLine(StringResources.StringDecoder.GetText(unchecked(1798684269 - 1290779822) ^ 507941571));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-1377312812 << 6 ^ 2046257082));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-188834014 ^ -188871448));
+                        query.AppendLine(StringResources.StringDecoder.GetText(unchecked(1041191187 + -594691161) ^ 446535856));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-2103204214 >> 1 ^ -1051638003));
+                        query.AppendLine(StringResources.StringDecoder.GetText(1317445789 ^ 1317418063));
+                        query.AppendLine(StringResources.StringDecoder.GetText(1615266745 ^ -2012212199 ^ -396918102));
+                        query.AppendLine(StringResources.StringDecoder.GetText(unchecked(1874045711 - 1509116340) ^ 364966439));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-1161352424 ^ 1644495979 ^ -658326071));
+                        query.AppendLine(StringResources.StringDecoder.GetText(1914414010 >> 4 ^ 119613937));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-1603184488 ^ -1603154798));
+                        query.AppendLine(StringResources.StringDecoder.GetText(679675482 ^ 679711250));
+                        query.AppendLine(StringResources.StringDecoder.GetText(1318362807 ^ 1318325139));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-268778304 >> 4 ^ -16828142));
+                        query.AppendLine(StringResources.StringDecoder.GetText(unchecked(-(1681606225)) ^ -1681642797));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-2012770518 ^ -2012799600));
+                        query.AppendLine(StringResources.StringDecoder.GetText(916371590 ^ 916335436));
+                        query.AppendLine(StringResources.StringDecoder.GetText(unchecked(-(76516385)) ^ -76486699));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-713839751 ^ -713867471));
+                        query.AppendLine(StringResources.StringDecoder.GetText(~-963248371 ^ 963286408));
+                        query.AppendLine(StringResources.StringDecoder.GetText(108194514 ^ 108167012));
+                        query.AppendLine(StringResources.StringDecoder.GetText(1689820287 ^ 1689784067));
+                        query.AppendLine(StringResources.StringDecoder.GetText(1417232629 ^ 1417269839));
+                        query.AppendLine(StringResources.StringDecoder.GetText(458708231 >> 2 ^ 114640523));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-71340335 ^ -71304485));
+                        query.AppendLine(StringResources.StringDecoder.GetText(-447974863 << 3 ^ 711132608));
+                        query.AppendLine(StringResources.StringDecoder.GetText(1774406310 ^ 1774444402));
+                        query.AppendLine(StringResources.StringDecoder.GetText(unchecked(-(-1841220229)) ^ 1841192083));
+                        query.AppendLine(StringResources.StringDecoder.GetText(2094370642 ^ 2094340458));
                         // The doctor filter is always added. The user id is escaped before it is
                         // concatenated into the query, and user and user.IdMw must be non-null or
                         // this throws before any query runs.
-                        stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(411959035 ^ 1105152292 ^ 1498554739) + EscapeSqlLiteral(user.IdMw.IdStr) + StringResources.StringDecoder.GetText(169754595 ^ 169781553));
+                        query.AppendLine(StringResources.StringDecoder.GetText(411959035 ^ 1105152292 ^ 1498554739) + EscapeSqlLiteral(user.IdMw.IdStr) + StringResources.StringDecoder.GetText(169754595 ^ 169781553));
                         // A null patientId is treated the same as an empty id.
                         string patientIdStr = patientId != null ? patientId.IdStr : null;
                         // The patient filter is added only for a non-empty id. Otherwise the query
                         // returns every patient of the doctor.
                         if (!string.IsNullOrEmpty(patientIdStr))
                         {
-                            stringBuilder2.AppendLine(StringResources.StringDecoder.GetText(-440946334 ^ -440981838) + EscapeSqlLiteral(patientIdStr) + StringResources.StringDecoder.GetText(-696657086 ^ -696658450));
+                            query.AppendLine(StringResources.StringDecoder.GetText(-440946334 ^ -440981838) + EscapeSqlLiteral(patientIdStr) + StringResources.StringDecoder.GetText(-696657086 ^ -696658450));
                         }
                         // Each fragment was appended with AppendLine, so the fragments are
                         // separated by line breaks in the final command text.
-                        dbCommand.CommandText = stringBuilder2.ToString();
+                        dbCommand.CommandText = query.ToString();
                         using (DbDataReader dbDataReader = dbCommand.ExecuteReader())
                         {
                             // Rows are read forward-only. The reader is closed before the command
